@@ -1,0 +1,121 @@
+using System;
+using System.Globalization;
+
+using GalbeLix.Core.Drafting;
+
+namespace GalbeLix.Core.Commands;
+
+/// <summary>
+/// Sets <see cref="DraftingSettings.DgnimportmodeCount"/> (0-1; default 0).
+/// </summary>
+public sealed class DgnimportmodeCommand : CadCommandBase
+{
+    public const int DefaultCount = 0;
+
+    public const int MinCount = 0;
+
+    public const int MaxCount = 1;
+
+    public override string Name => "DGNIMPORTMODE";
+
+    public override void Start(CommandContext ctx)
+    {
+        // An out-of-range stored value shows as the default 0 instead of the raw number.
+        var current = ResolveCount(ctx.Settings);
+        Prompt = $"DGNIMPORTMODE (chế độ nhập DGN {MinCount}-{MaxCount}) <{current}>:";
+        ctx.Msg(FormatStatus(ctx.Settings));
+    }
+
+    public override CommandResult OnEnter(CommandContext ctx) => ReportCurrent(ctx);
+
+    public override CommandResult OnText(string text, CommandContext ctx)
+    {
+        // Null text is treated as empty, and empty input reports the current value without
+        // changing it.
+        var line = (text ?? "").Trim();
+        if (string.IsNullOrEmpty(line))
+            return OnEnter(ctx);
+
+        // TryParseCount rejects both unparsable text and numbers outside 0–1.
+        if (!TryParseCount(line, out var count))
+        {
+            ctx.Msg($"DGNIMPORTMODE: chế độ nhập DGN phải là số nguyên từ {MinCount} đến {MaxCount}.");
+            return CommandResult.Continue;
+        }
+
+        ctx.Settings.DgnimportmodeCount = count;
+        return Finish(ctx);
+    }
+
+    public override void OnCancel(CommandContext ctx)
+    {
+        ctx.Msg("DGNIMPORTMODE: đã hủy.");
+        base.OnCancel(ctx);
+    }
+
+    public static CommandResult ReportCurrent(CommandContext ctx)
+    {
+        EnsureDefaults(ctx.Settings);
+        ctx.Msg(FormatStatus(ctx.Settings));
+        return CommandResult.Completed;
+    }
+
+    public static CommandResult Finish(CommandContext ctx)
+    {
+        EnsureDefaults(ctx.Settings);
+        // LastRun is set only when a value is recorded, not when the command just reports.
+        ctx.Settings.DgnimportmodeLastRun = true;
+        ctx.Msg(FormatRecorded(ctx.Settings));
+        ctx.Redraw();
+        return CommandResult.Completed;
+    }
+
+    public static CommandResult RunDgnimportmode(CommandContext ctx) =>
+        RunDgnimportmode(ResolveCount(ctx.Settings), ctx);
+
+    public static CommandResult RunDgnimportmode(int count, CommandContext ctx)
+    {
+        // Invalid counts return Continue and leave settings untouched.
+        if (!IsValidCount(count))
+        {
+            ctx.Msg($"DGNIMPORTMODE: chế độ nhập DGN phải là số nguyên từ {MinCount} đến {MaxCount}.");
+            return CommandResult.Continue;
+        }
+
+        ctx.Settings.DgnimportmodeCount = count;
+        return Finish(ctx);
+    }
+
+    public static void EnsureDefaults(DraftingSettings settings)
+    {
+        // Repairs an out-of-range stored value to the default 0 in place.
+        if (!IsValidCount(settings.DgnimportmodeCount))
+            settings.DgnimportmodeCount = DefaultCount;
+    }
+
+    public static int ResolveCount(DraftingSettings settings) =>
+        IsValidCount(settings.DgnimportmodeCount) ? settings.DgnimportmodeCount : DefaultCount;
+
+    public static bool TryParseCount(string input, out int count)
+    {
+        count = 0;
+        if (string.IsNullOrWhiteSpace(input))
+            return false;
+
+        var t = input.Trim();
+        // Invariant culture first, current culture as fallback; the range check applies to both.
+        if (!int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out count)
+            && !int.TryParse(t, NumberStyles.Integer, CultureInfo.CurrentCulture, out count))
+            return false;
+
+        return IsValidCount(count);
+    }
+
+    public static bool IsValidCount(int count) => count >= MinCount && count <= MaxCount;
+
+    public static string FormatStatus(DraftingSettings settings) =>
+        $"DGNIMPORTMODE hiện tại: count={ResolveCount(settings)}, lastRun={(settings.DgnimportmodeLastRun ? "true" : "false")}";
+
+    public static string FormatRecorded(DraftingSettings settings) =>
+        $"DGNIMPORTMODE = {ResolveCount(settings)}.";
+}

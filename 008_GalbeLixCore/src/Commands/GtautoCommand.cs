@@ -1,0 +1,186 @@
+using System;
+using System.Globalization;
+using GalbeLix.Core.Drafting;
+using GalbeLix.Core.Geometry;
+
+namespace GalbeLix.Core.Commands;
+
+/// <summary>GTAUTO — numeric on/off setting.</summary>
+public sealed class GtautoCommand : CadCommandBase
+{
+    /// <summary>
+    /// Stored values other than 0 or 1 read back as this default (on), unlike the group display
+    /// mode default of 0.
+    /// </summary>
+    public const int DefaultEnabled = 1;
+
+    public override string Name => "GTAUTO";
+
+    public override void Start(CommandContext ctx)
+    {
+        var current = ResolveEnabled(ctx.Settings);
+        // The prompt shows the resolved value, so an invalid stored value appears as 1.
+        Prompt = $"GTAUTO (0=off, 1=on, ON/OFF) <{current}>:";
+        ctx.Msg(FormatStatus(ctx.Settings));
+    }
+
+    public override CommandResult OnEnter(CommandContext ctx)
+    {
+        return ReportCurrent(ctx);
+    }
+
+    public override CommandResult OnText(string text, CommandContext ctx)
+    {
+        var input = (text ?? "").Trim();
+        if (string.IsNullOrEmpty(input))
+        {
+            // Blank input acts like Enter: it reports the current value and completes without
+            // changing it.
+            return OnEnter(ctx);
+        }
+
+        // TryParseInput already checks the range; the extra check keeps this path strict if the
+        // parser changes.
+        if (!TryParseInput(input, out var enabled) || !IsValidEnabled(enabled))
+        {
+            ctx.Msg("GTAUTO: dùng 0, 1, ON, hoặc OFF.");
+            return CommandResult.Continue;
+        }
+
+        ctx.Settings.GtautoEnabled = enabled;
+        return Finish(ctx);
+    }
+
+    public override void OnCancel(CommandContext ctx)
+    {
+        ctx.Msg("GTAUTO: đã hủy.");
+        base.OnCancel(ctx);
+    }
+
+    public static CommandResult ReportCurrent(CommandContext ctx)
+    {
+        EnsureDefaults(ctx.Settings);
+        ctx.Msg(FormatStatus(ctx.Settings));
+        return CommandResult.Completed;
+    }
+
+    public static CommandResult Finish(CommandContext ctx)
+    {
+        EnsureDefaults(ctx.Settings);
+        // LastRun is set only after a value is stored, never by a plain report.
+        ctx.Settings.GtautoLastRun = true;
+        ctx.Msg(FormatRecorded(ctx.Settings));
+        ctx.Redraw();
+        return CommandResult.Completed;
+    }
+
+    /// <summary>Headless run — set enabled when 0|1.</summary>
+    public static CommandResult RunGtauto(CommandContext ctx)
+    {
+        // With no argument this writes back the resolved value, which still sets LastRun and
+        // repairs a bad stored value.
+        return RunGtauto(ResolveEnabled(ctx.Settings), ctx);
+    }
+
+    public static CommandResult RunGtauto(int enabled, CommandContext ctx)
+    {
+        if (!IsValidEnabled(enabled))
+        {
+            ctx.Msg("GTAUTO: dùng 0, 1, ON, hoặc OFF.");
+            return CommandResult.Continue;
+        }
+
+        ctx.Settings.GtautoEnabled = enabled;
+        return Finish(ctx);
+    }
+
+    public static void EnsureDefaults(DraftingSettings settings)
+    {
+        if (!IsValidEnabled(settings.GtautoEnabled))
+        {
+            settings.GtautoEnabled = DefaultEnabled;
+        }
+    }
+
+    public static int ResolveEnabled(DraftingSettings settings)
+    {
+        if (!IsValidEnabled(settings.GtautoEnabled))
+        {
+            return DefaultEnabled;
+        }
+
+        return settings.GtautoEnabled;
+    }
+
+    /// <summary>Parses 0, 1, ON, or OFF.</summary>
+    public static bool TryParseInput(string? input, out int enabled)
+    {
+        enabled = 0;
+        if (string.IsNullOrWhiteSpace(input))
+        {
+            return false;
+        }
+
+        var trimmed = input.Trim();
+        // The keywords ignore case, so "on" and "ON" both give 1. The literals "1" and "0" are
+        // matched before numeric parsing.
+        if (trimmed.Equals("ON", StringComparison.OrdinalIgnoreCase) || trimmed == "1")
+        {
+            enabled = 1;
+            return true;
+        }
+
+        if (trimmed.Equals("OFF", StringComparison.OrdinalIgnoreCase) || trimmed == "0")
+        {
+            enabled = 0;
+            return true;
+        }
+
+        // This handles forms such as "+1" after trimming. Invariant culture is tried first, and
+        // any other number, for example 2, fails the range check.
+        if (!int.TryParse(
+                trimmed,
+                NumberStyles.Integer,
+                CultureInfo.InvariantCulture,
+                out enabled)
+            && !int.TryParse(
+                trimmed,
+                NumberStyles.Integer,
+                CultureInfo.CurrentCulture,
+                out enabled))
+        {
+            return false;
+        }
+
+        return IsValidEnabled(enabled);
+    }
+
+    public static bool IsValidEnabled(int enabled)
+    {
+        return enabled is 0 or 1;
+    }
+
+    /// <summary>
+    /// Values outside 0–1 are printed as plain invariant digits, with no on/off label.
+    /// </summary>
+    public static string FormatEnabled(int enabled)
+    {
+        return enabled switch
+        {
+            0 => "0 (off)",
+            1 => "1 (on)",
+            _ => enabled.ToString(CultureInfo.InvariantCulture),
+        };
+    }
+
+    public static string FormatStatus(DraftingSettings settings)
+    {
+        var enabled = ResolveEnabled(settings);
+        return $"GTAUTO hiện tại: enabled={enabled} ({(enabled == 1 ? "on" : "off")}), lastRun={(settings.GtautoLastRun ? "true" : "false")}";
+    }
+
+    public static string FormatRecorded(DraftingSettings settings)
+    {
+        return $"GTAUTO = {ResolveEnabled(settings)}.";
+    }
+}

@@ -1,0 +1,3 @@
+using GalbeLix.Core.Drafting;
+
+namespace GalbeLix.Core.Commands;
