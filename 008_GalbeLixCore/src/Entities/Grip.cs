@@ -1,0 +1,6 @@
+using GalbeLix.Core.Geometry;
+
+namespace GalbeLix.Core.Entities;
+
+/// <summary>Một grip của entity: chỉ số do entity tự đặt, vị trí thế giới và loại hiển thị.</summary>
+public readonly record struct Grip(Guid EntityId, int Index, Vec2 Position, GripKind Kind = GripKind.Normal);
