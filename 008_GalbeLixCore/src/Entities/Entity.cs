@@ -42,6 +42,18 @@ public abstract class Entity
     /// <summary>Thuộc tính phụ dạng khoá/giá trị (ghi chú, đánh dấu markup, dữ liệu mở rộng).</summary>
     public Dictionary<string, string> Properties { get; set; } = new(StringComparer.Ordinal);
 
+    /// <summary>Phase theo bảng liệt kê cũ, đọc/ghi qua <see cref="PhaseName"/>; null khi chưa gán hoặc tên lạ.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public EntityPhase? Phase
+    {
+        get => Enum.TryParse<EntityPhase>(PhaseName, true, out var p) ? p : null;
+        set => PhaseName = value?.ToString();
+    }
+
+    /// <summary>Id của vật được nhân bản ra vật này; tài liệu đọc một lần khi thêm vật (chép tỉ lệ chú giải) rồi xoá.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public Guid? NguonNhanBan { get; set; }
+
     /// <summary>Tên loại — tên lớp C# (CadLine, AecWall …).</summary>
     public string EntityType => GetType().Name;
 
@@ -102,15 +114,45 @@ public abstract class Entity
     {
         var c = CloneCore();
         if (c.Id == Id) c.Id = Guid.NewGuid();
-        c.LayerId = LayerId;
-        c.LevelId = LevelId;
-        c.PaperLayout = PaperLayout;
-        c.Hyperlink = Hyperlink;
-        c.Material = Material;
-        CopyCommon(this, c);
-        c.Properties = new Dictionary<string, string>(Properties, StringComparer.Ordinal);
+        ChepThuocTinhChungSang(c);
+        c.NguonNhanBan = Id;
         return c;
     }
+
+    /// <summary>
+    /// Nhân bản một tập vật: Id bản sao lấy từ <paramref name="idBanSao"/> (Guid.Empty hoặc bỏ trống = Id mới);
+    /// tham chiếu giữa các vật trong tập (đăng ký ở <see cref="EntityReferenceRegistry"/>) được nối lại vào bản sao.
+    /// </summary>
+    public static List<Entity> CloneSet(IEnumerable<Entity> sources, Func<Entity, Guid>? idBanSao = null)
+    {
+        var nguon = sources.ToList();
+        var ketQua = new List<Entity>(nguon.Count);
+        var doiId = new Dictionary<Guid, Guid>();
+        foreach (var e in nguon)
+        {
+            var c = e.CloneEntity();
+            if (idBanSao?.Invoke(e) is { } id && id != Guid.Empty) c.Id = id;
+            doiId.TryAdd(e.Id, c.Id);
+            ketQua.Add(c);
+        }
+        EntityReferenceRegistry.Remap(ketQua, doiId);
+        return ketQua;
+    }
+
+    /// <summary>Chép thuộc tính chung (lớp, tầng, layout, hiển thị, thuộc tính phụ) sang <paramref name="dich"/>; không chép Id, hình học, trạng thái chọn/ẩn.</summary>
+    public void ChepThuocTinhChungSang(Entity dich)
+    {
+        dich.LayerId = LayerId;
+        dich.LevelId = LevelId;
+        dich.PaperLayout = PaperLayout;
+        dich.Hyperlink = Hyperlink;
+        dich.Material = Material;
+        CopyCommon(this, dich);
+        dich.Properties = new Dictionary<string, string>(Properties, StringComparer.Ordinal);
+    }
+
+    /// <summary>Cho CloneCore của lớp con: chép phần chung sang bản sao.</summary>
+    protected void CopyBaseFieldsTo(Entity target) => ChepThuocTinhChungSang(target);
 
     private static void CopyCommon(Entity from, Entity to)
     {

@@ -1,0 +1,9 @@
+namespace GalbeLix.Core.Entities;
+
+/// <summary>Phase của vật theo bảng liệt kê cũ (tệp cũ ghi số); nay lưu bằng tên trong <see cref="Entity.PhaseName"/>.</summary>
+public enum EntityPhase
+{
+    Existing,
+    Proposed,
+    Demolition,
+}
