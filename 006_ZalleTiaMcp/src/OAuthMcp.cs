@@ -195,7 +195,7 @@ public sealed class OAuthMcp
             await JsonAsync(res, 200, new
             {
                 resource = $"{Goc}/mcp",
-                auth_servers = new[] { Goc },
+                authorization_servers = new[] { Goc },
                 bearer_methods_supported = new[] { "header" },
                 scopes_supported = new[] { "mcp" }
             });
