@@ -132,6 +132,45 @@ public sealed class SkiaPlotSink : IPlotSink, IDisposable
         _canvas.DrawRect(rect, paint);
     }
 
+    public void Text(Vec2 at, string content, PlotTextStyle style)
+    {
+        if (string.IsNullOrEmpty(content)) return;
+        using var font = new SKFont(PhongCuaKieu(style), (float)style.FontSize);
+        using var paint = new SKPaint
+        {
+            IsAntialias = true,
+            Style = SKPaintStyle.Fill,
+            Color = ToColor(style.Fill ?? PlotColor.Black, Alpha(style.Opacity)),
+        };
+        _canvas.Save();
+        // Giấy có trục y hướng xuống: góc xoay (ngược chiều kim đồng hồ) đổi dấu; lật, nghiêng và
+        // hệ số rộng áp trong hệ cục bộ của dòng chữ, gốc là điểm chân chữ.
+        _canvas.Translate((float)at.X, (float)at.Y);
+        if (style.RotationDeg != 0) _canvas.RotateDegrees((float)-style.RotationDeg);
+        if (style.MirrorAxisX is { } lat) { _canvas.Translate((float)lat, 0); _canvas.Scale(-1, 1); }
+        if (style.MirrorAxisY is { } mount) { _canvas.Translate(0, (float)mount); _canvas.Scale(1, -1); }
+        if (style.ObliqueDeg != 0) _canvas.Skew((float)-Math.Tan(style.ObliqueDeg * Math.PI / 180.0), 0);
+        if (style.WidthFactor > 0 && style.WidthFactor != 1) _canvas.Scale((float)style.WidthFactor, 1);
+        var align = style.Anchor switch
+        {
+            PlotTextAnchor.Middle => SKTextAlign.Center,
+            PlotTextAnchor.End => SKTextAlign.Right,
+            _ => SKTextAlign.Left,
+        };
+        if (_options.TextOutput == PlotTextOutput.Paths)
+        {
+            float rong = font.MeasureText(content);
+            float x = align == SKTextAlign.Center ? -rong / 2 : align == SKTextAlign.Right ? -rong : 0;
+            using var path = font.GetTextPath(content, new SKPoint(x, 0));
+            _canvas.DrawPath(path, paint);
+        }
+        else
+        {
+            _canvas.DrawText(content, 0, 0, align, font, paint);
+        }
+        _canvas.Restore();
+    }
+
     public bool VeDuocAnh => true;
 
     public void Anh(PlotAnh anh)

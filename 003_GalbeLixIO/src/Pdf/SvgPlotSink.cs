@@ -116,6 +116,29 @@ public sealed class SvgPlotSink(StreamWriter writer) : IPlotSink
         _sw.WriteLine(sb.ToString());
     }
 
+    public void Text(Vec2 at, string content, PlotTextStyle style)
+    {
+        if (string.IsNullOrEmpty(content)) return;
+        // Page y runs down: the CCW rotation is negated; mirror, oblique and width factor act in
+        // the text's own frame, whose origin is the baseline start.
+        var tf = new StringBuilder($"translate({N(at.X, style.PositionFormat)},{N(at.Y, style.PositionFormat)})");
+        if (style.RotationDeg != 0) tf.Append($" rotate({F4(-style.RotationDeg)})");
+        if (style.MirrorAxisX is { } lat) tf.Append($" translate({F4(lat)},0) scale(-1,1)");
+        if (style.MirrorAxisY is { } mount) tf.Append($" translate(0,{F4(mount)}) scale(1,-1)");
+        if (style.ObliqueDeg != 0) tf.Append($" skewX({F4(-style.ObliqueDeg)})");
+        if (style.WidthFactor > 0 && style.WidthFactor != 1) tf.Append($" scale({F4(style.WidthFactor)},1)");
+        var sb = new StringBuilder($"<text transform=\"{tf}\" font-size=\"{N(style.FontSize, style.SizeFormat)}\"");
+        sb.Append($" fill=\"{(style.Fill ?? PlotColor.Black).Svg}\"");
+        AppendOpacity(sb, "fill-opacity", style.Opacity);
+        if (style.Anchor != PlotTextAnchor.Start)
+            sb.Append(style.Anchor == PlotTextAnchor.Middle ? " text-anchor=\"middle\"" : " text-anchor=\"end\"");
+        if (!string.IsNullOrWhiteSpace(style.FontFamily)) sb.Append($" font-family=\"{Escape(style.FontFamily)}\"");
+        if (style.Bold) sb.Append(" font-weight=\"bold\"");
+        if (style.Italic) sb.Append(" font-style=\"italic\"");
+        sb.Append(" xml:space=\"preserve\">").Append(Escape(content)).Append("</text>");
+        _sw.WriteLine(sb.ToString());
+    }
+
     /// <summary>The SVG output supports raster images: they are embedded as PNG data URIs.</summary>
     public bool VeDuocAnh => true;
 
