@@ -74,12 +74,12 @@ public sealed class HideObjectsCommand : CadCommandBase
         var after = ObjectIsolationSnapshot.Capture(entities, wasIsolated);
         ctx.Undo.Push(new LambdaUndo(
             "HIDEOBJECTS",
-            Undo: () =>
+            undo: () =>
             {
                 before.Apply(ctx.Document);
                 ctx.Redraw();
             },
-            Redo: () =>
+            redo: () =>
             {
                 after.Apply(ctx.Document);
                 ctx.Redraw();

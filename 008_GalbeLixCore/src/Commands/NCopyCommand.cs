@@ -195,12 +195,12 @@ public sealed class NCopyCommand : CadCommandBase
         // remove; redo adds the same clone instance again.
         ctx.Document.AddEntity(clone);
         ctx.Undo.Push(new LambdaUndo("NCOPY",
-            onUndo: () =>
+            undo: () =>
             {
                 ctx.Document.RemoveEntity(clone.Id);
                 ctx.Redraw();
             },
-            onRedo: () =>
+            redo: () =>
             {
                 ctx.Document.AddEntity(clone);
                 ctx.Redraw();
