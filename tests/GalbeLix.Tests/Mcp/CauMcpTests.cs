@@ -35,7 +35,7 @@ public class CauMcpTests
     [Fact]
     public async Task Stdio_bridge_lists_one_tool_per_gateway_method_and_carries_a_call_to_the_gateway()
     {
-        await using var cong = new CongGia();
+        using var cong = new CongGia();
         await using var khach = await McpClient.CreateAsync(new StdioClientTransport(new()
         {
             Command = "dotnet",
@@ -61,7 +61,7 @@ public class CauMcpTests
     [Fact]
     public async Task Http_bridge_refuses_a_call_without_its_token_and_carries_one_with_it()
     {
-        await using var cong = new CongGia();
+        using var cong = new CongGia();
         var tc = new TuyChonHttp { Cong = CongTrong() };
         await using var may = new MayChuHttp(new KhachPipe(cong.TepPhatHien), TokenCau, tc);
         may.Start();
@@ -93,7 +93,7 @@ public class CauMcpTests
     [Fact]
     public async Task Public_url_oauth_flow_issues_a_token_after_the_bridge_token_and_pkce()
     {
-        await using var cong = new CongGia();
+        using var cong = new CongGia();
         var tc = new TuyChonHttp { Cong = CongTrong() };
         var goc = $"http://127.0.0.1:{tc.Cong}";
         tc.DiaChiCongKhai = new Uri(goc + "/");

@@ -1,54 +1,34 @@
-using System.IO.Pipes;
-using System.Text;
-using System.Text.Json;
+using GalbeLix.Core.TuDongHoa;
 
 namespace GalbeLix.Tests.Mcp;
 
 /// <summary>
-/// Stands in for the app's gateway in the bridge tests: a named-pipe server on this machine that
-/// writes its own cong.json, answers each JSON-RPC line carrying its token with the method's name
-/// and params echoed back, and refuses any other token.
+/// The app's gateway for the bridge tests: the real <see cref="CongTuDongHoa"/> on a named pipe,
+/// with a discovery file of its own, and, in place of the app's dispatcher, one that answers a
+/// request carrying the gateway's token with its method and params echoed back, refuses any other
+/// token, says nothing to a notification, and waits on "cho" until the request is cancelled.
 /// </summary>
-internal sealed class CongGia : IAsyncDisposable
+internal sealed class CongGia : IXuLyDong, IDisposable
 {
-    public const string Token = "ma-thu-cua-cong-gia";
-    private readonly string _pipe = "zalletia-test-" + Guid.NewGuid().ToString("N");
-    private readonly CancellationTokenSource _huy = new();
-    private readonly Task _vong;
-
+    public string Token { get; } = CongTuDongHoa.TaoMaBiMat();
     public string TepPhatHien { get; } = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-cong.json");
+    public TaskCompletionSource DaHuy { get; } = new();
+    private readonly CongTuDongHoa _cong;
 
-    public CongGia()
-    {
-        File.WriteAllText(TepPhatHien, JsonSerializer.Serialize(new { token = Token, pipe = _pipe, version = "test" }));
-        _vong = Task.Run(VongAsync);
-    }
+    public CongGia() => _cong = CongTuDongHoa.Mo(this, Token, "test", TepPhatHien);
 
-    private async Task VongAsync()
+    public async Task<string?> XuLyDongAsync(string dongJson, CancellationToken huy)
     {
-        while (!_huy.IsCancellationRequested)
+        var yc = ThongDiepJsonRpc.Doc(dongJson).YeuCau!;
+        if (yc.Id is null) return "";
+        if (yc.Token != Token) return ThongDiepJsonRpc.TraLoiLoi(yc.Id, -32000, "Token không đúng");
+        if (yc.Method == "cho")
         {
-            await using var may = new NamedPipeServerStream(_pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try { await may.WaitForConnectionAsync(_huy.Token); } catch (OperationCanceledException) { return; }
-            using var doc = new StreamReader(may, new UTF8Encoding(false), false, 4096, true);
-            using var yc = JsonDocument.Parse(await doc.ReadLineAsync() ?? "{}");
-            var goc = yc.RootElement;
-            var traLoi = goc.GetProperty("token").GetString() != Token
-                ? JsonSerializer.Serialize(new { jsonrpc = "2.0", id = goc.GetProperty("id"), error = new { code = -32000, message = "Token không đúng" } })
-                : JsonSerializer.Serialize(new
-                {
-                    jsonrpc = "2.0", id = goc.GetProperty("id"),
-                    result = new { method = goc.GetProperty("method").GetString(), @params = goc.TryGetProperty("params", out var p) ? p : default(JsonElement?) }
-                });
-            await may.WriteAsync(Encoding.UTF8.GetBytes(traLoi + "\n"));
-            await may.FlushAsync();
+            try { await Task.Delay(Timeout.Infinite, huy); }
+            catch (OperationCanceledException) { DaHuy.SetResult(); }
         }
+        return ThongDiepJsonRpc.TraLoiKetQua(yc.Id, new { method = yc.Method, @params = yc.Params });
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        _huy.Cancel();
-        await _vong;
-        File.Delete(TepPhatHien);
-    }
+    public void Dispose() => _cong.Dispose();
 }
