@@ -81,7 +81,7 @@ public sealed partial class CadCanvas : SKElement
         // Device labels: an above-floor/ground mount shows the tag followed by the mount label, or
         // the mount label alone when there is no tag. Every other mount reference shows only the
         // tag. If that label is blank, no text is drawn.
-        var label = tb.MountReference == ElectricalMountReference.AboveFinishedFloorOrGround
+        var label = tb.MountReference == ElectricalMountReference.Floor
             ? string.IsNullOrWhiteSpace(tb.Tag) ? tb.MountLabel : tb.Tag + " " + tb.MountLabel
             : tb.Tag;
         if (!string.IsNullOrWhiteSpace(label))

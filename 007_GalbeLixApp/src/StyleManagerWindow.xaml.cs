@@ -203,7 +203,7 @@ public partial class StyleManagerWindow : Window
         {
             MaterialName = VatLieuCoSan.FirstOrDefault() ?? "",
             ThicknessMm = _kieuDangSua.HasLayers ? 15 : _kieuDangSua.ThicknessMm,   // tường còn trơ: lớp đầu nhận nguyên bề dày, tổng giữ nguyên
-            Role = _kieuDangSua.HasLayers ? WallLayerRole.FinishExterior : WallLayerRole.Unspecified,
+            Role = _kieuDangSua.HasLayers ? WallLayerRole.Finish : WallLayerRole.Structure,
         };
         // Inserts below the selected row, or appends when nothing is selected.
         var viTri = WallLayerGrid.SelectedIndex >= 0 ? WallLayerGrid.SelectedIndex + 1 : Lops.Count;

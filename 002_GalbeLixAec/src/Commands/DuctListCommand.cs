@@ -143,7 +143,7 @@ public sealed class DuctCheckCommand : CadCommandBase
             var tk = d.Tally(tatCa);
             // Only outdoor condensers are flagged for having no run; other unit kinds may stand
             // without one.
-            if (d.Kind == AcUnitKind.OutdoorCondenser && !tk.HasRun)
+            if (d.Kind == AcUnitKind.Outdoor && !tk.HasRun)
             {
                 sai++;
                 ctx.Msg($"  · Dàn {d.PlanLabel} chưa có tuyến gió nào.");

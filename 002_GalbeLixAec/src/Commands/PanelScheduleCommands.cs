@@ -45,7 +45,7 @@ public static class PanelScheduleFromDrawing
             var board = new PanelBoard
             {
                 Ten = nhom.Key,
-                SoPha = nhom.Any(m => m.Phases >= 3) ? PanelPhase.Ba : PanelPhase.Mot,
+                SoPha = nhom.Any(m => m.Phases >= 3) ? PanelPhase.BaPha : PanelPhase.MotPha,
             };
             var stt = 1;
             foreach (var circuit in nhom)
@@ -53,7 +53,7 @@ public static class PanelScheduleFromDrawing
                 var po = new PanelCircuit
                 {
                     SoHieu = string.IsNullOrWhiteSpace(circuit.Name) ? $"L{stt}" : circuit.Name!.Trim(),
-                    SoPha = circuit.Phases >= 3 ? PanelPhase.Ba : PanelPhase.Mot,
+                    SoPha = circuit.Phases >= 3 ? PanelPhase.BaPha : PanelPhase.MotPha,
                     HeSoSuDung = circuit.DemandFactor > 0 ? circuit.DemandFactor : 1.0,
                     AptomatChotA = circuit.BreakerRatingA > 0 ? circuit.BreakerRatingA : null,
                     TietDienChotMm2 = circuit.ConductorSizeMm2 > 0 ? circuit.ConductorSizeMm2 : null,

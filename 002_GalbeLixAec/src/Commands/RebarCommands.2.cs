@@ -133,7 +133,7 @@ public sealed class RebarCommand : CadCommandBase
             LengthMm = p.Length ?? _hinh.LengthMm,
             CoverMm = p.Cover ?? 25,
             AnchoredEnds = p.AnchoredEnds ?? 2,
-            Placement = p.Placement ?? (_hinh.Ten == "dầm" ? RebarPlacement.Top : RebarPlacement.OuterPerimeter),
+            Placement = p.Placement ?? (_hinh.Ten == "dầm" ? RebarPlacement.Top : RebarPlacement.Perimeter),
             ConcreteGrade = p.Grade ?? "",
             StyleName = $"Thép dọc {_hinh.Ten}",
         };

@@ -1,4 +1,3 @@
-using GalbeLix.Aec.Materials;
 using GalbeLix.Aec.Styles;
 using GalbeLix.Core.Commands;
 

@@ -27,7 +27,7 @@ namespace GalbeLix.Aec.Entities
 
         /// <summary>按风管角色给推荐上限（改速/改弯的参考线，不强制）。</summary>
         public static double RecommendedMaxVelocityMs(DuctRole role)
-            => role == DuctRole.Supply ? MainMaxVelocityMs : BranchMaxVelocityMs;
+            => role == DuctRole.Main ? MainMaxVelocityMs : BranchMaxVelocityMs;
 
         /// <summary>矩形风管等效直径（返回 mm；任一边 &lt;= 0 返回 0）：<c>De = 1.3·(a·b)^0.625 / (a+b)^0.25</c>，
         /// <paramref name="aMm"/>/<paramref name="bMm"/> 为矩形宽高，单位 mm。</summary>

@@ -15,8 +15,8 @@ public static class QuyTacHeOng
         => he switch
         {
             PipeSystem.Drain => loai is not PlumbingFixtureKind.RoofDrain,
-            PipeSystem.SoilDrain => loai is PlumbingFixtureKind.WaterCloset or PlumbingFixtureKind.UrinalWc or PlumbingFixtureKind.Other,
-            PipeSystem.WasteDrain => loai is PlumbingFixtureKind.BasinWc or PlumbingFixtureKind.Shower or PlumbingFixtureKind.FloorDrain or PlumbingFixtureKind.BalconyDrain,
+            PipeSystem.SoilDrain => loai is PlumbingFixtureKind.WaterCloset or PlumbingFixtureKind.Urinal or PlumbingFixtureKind.Other,
+            PipeSystem.WasteDrain => loai is PlumbingFixtureKind.Lavatory or PlumbingFixtureKind.WashingMachine or PlumbingFixtureKind.FloorDrain or PlumbingFixtureKind.BalconyDrain,
             PipeSystem.StormDrain => loai is PlumbingFixtureKind.FloorDrain or PlumbingFixtureKind.BalconyDrain or PlumbingFixtureKind.RoofDrain,
             _ => false,
         };
@@ -27,7 +27,7 @@ public static class QuyTacHeOng
     /// </summary>
     public static bool HaiHeKhongDuocNoi(PipeSystem a, PipeSystem b)
     {
-        bool SinhHoat(PipeSystem h) => h is PipeSystem.SoilDrain or PipeSystem.WasteDrain or PipeSystem.CondenserDrain or PipeSystem.VentSupport;
+        bool SinhHoat(PipeSystem h) => h is PipeSystem.SoilDrain or PipeSystem.WasteDrain or PipeSystem.Drain or PipeSystem.Vent;
         // Joining a system to itself is always allowed.
         if (a == b) return false;
         // Storm drain is checked on both sides so the rule is symmetric regardless of argument

@@ -566,7 +566,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
                 // The mount label is added only for finished-floor references. An empty tag then
                 // yields only the mount label. For other references only the tag is shown, and a
                 // blank result draws nothing.
-                string nhan = device.MountReference != ElectricalMountReference.FinishedFloor
+                string nhan = device.MountReference != ElectricalMountReference.Floor
                     ? device.Tag
                     : !string.IsNullOrWhiteSpace(device.Tag) ? device.Tag + " " + device.MountLabel : device.MountLabel;
                 if (!string.IsNullOrWhiteSpace(nhan))

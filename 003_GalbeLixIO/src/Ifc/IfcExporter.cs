@@ -1384,10 +1384,9 @@ public sealed class IfcExporter
 
     private static string SanitaryType(PlumbingFixtureKind kind) => kind switch
     {
-        PlumbingFixtureKind.Basin => "WASHHANDBASIN",
-        PlumbingFixtureKind.Toilet => "TOILETPAN",
+        PlumbingFixtureKind.Lavatory => "WASHHANDBASIN",
+        PlumbingFixtureKind.WaterCloset => "TOILETPAN",
         PlumbingFixtureKind.Urinal => "URINAL",
-        PlumbingFixtureKind.Sink => "SINK",
         _ => "NOTDEFINED",
     };
 
@@ -1435,7 +1434,7 @@ public sealed class IfcExporter
             var shape = MepBoxShape(terminal.Position, terminal.WidthMm, terminal.HeightMm, 0, 0, terminal.StyleName);
             var placement = IdentityPlacement(storeyPlacement);
             var ifc = MepRoot(terminal.Id, "IFCAIRTERMINAL", "IFCFLOWTERMINAL",
-                terminal.Kind == AirTerminalKind.Diffuser ? "DIFFUSER" : "GRILLE",
+                terminal.Kind == AirTerminalKind.Supply ? "DIFFUSER" : "GRILLE",
                 terminal.StyleName, terminal.KindLabel, placement, shape, terminal.Tag);
             contained.Add(ifc);
             refs[terminal.Id] = ifc;

@@ -549,7 +549,7 @@ public sealed class IfcImporter
             var footing = new AecFoundation
             {
                 Id = GuidOf(e, "Móng"),
-                Kind = isStrip ? FoundationKind.Strip : FoundationKind.Spot,
+                Kind = isStrip ? FoundationKind.Strip : FoundationKind.Isolated,
                 Path = path,
                 WidthMm = widthQ ?? body.Points.Max(p => p.X) - body.Points.Min(p => p.X),
                 LengthMm = lengthQ ?? (isStrip

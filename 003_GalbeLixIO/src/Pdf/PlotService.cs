@@ -842,7 +842,7 @@ public static class PlotService
                         WriteArc(sink, CungTron(c, r, a1, sw), minX, maxY, elecPen);
                     // Devices mounted relative to the room show the mount label, after the tag
                     // when there is one. All other devices show only the tag.
-                    string elecLabel = elec.MountReference == ElectricalMountReference.Room
+                    string elecLabel = elec.MountReference == ElectricalMountReference.Floor
                         ? string.IsNullOrWhiteSpace(elec.Tag) ? elec.MountLabel : elec.Tag + " " + elec.MountLabel
                         : elec.Tag;
                     if (!string.IsNullOrWhiteSpace(elecLabel))

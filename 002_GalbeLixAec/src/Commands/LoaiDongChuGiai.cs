@@ -1,0 +1,9 @@
+namespace GalbeLix.Aec.Commands;
+
+/// <summary>Loại dòng chú giải MEP.</summary>
+public enum LoaiDongChuGiai
+{
+    KyHieu,
+    TuyenDay,
+    TuyenOng,
+}

@@ -1,0 +1,8 @@
+namespace GalbeLix.Aec.Entities;
+
+/// <summary>Dàn lạnh hay dàn nóng.</summary>
+public enum AcUnitKind
+{
+    Indoor,
+    Outdoor,
+}

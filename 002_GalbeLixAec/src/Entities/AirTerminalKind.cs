@@ -1,0 +1,8 @@
+namespace GalbeLix.Aec.Entities;
+
+/// <summary>Miệng gió cấp hay hồi.</summary>
+public enum AirTerminalKind
+{
+    Supply,
+    Return,
+}

@@ -1,0 +1,9 @@
+namespace GalbeLix.Aec.Model;
+
+/// <summary>Cấp va chạm MEP, nhẹ đến nặng.</summary>
+public enum MucVaCham
+{
+    HoHep,
+    ChongLan,
+    DamKetCau,
+}
