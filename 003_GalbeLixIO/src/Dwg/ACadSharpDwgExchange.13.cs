@@ -573,7 +573,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         }
     }
 
-    private sealed class HatchTho
+    private sealed partial class HatchTho
     {
         public double GocDo;
         public List<int> CoVong = new();

@@ -517,7 +517,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     }
 
     /// <summary>Bảng chờ ghi thành AcDbTable cùng bản chèn và khối hiển thị của nó.</summary>
-    private sealed class BangGocCho
+    private sealed partial class BangGocCho
     {
         public required ACadSharp.Entities.Insert Chen { get; init; }
         public required AcBlockRecord Khoi { get; init; }

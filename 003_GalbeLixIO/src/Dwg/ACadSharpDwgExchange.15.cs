@@ -17,14 +17,14 @@ using SkiaSharp;
 using Color = ACadSharp.Color;
 using Entity = GalbeLix.Core.Entities.Entity;
 using Hatch = ACadSharp.Entities.Hatch;
-using Ellipse = GalbeLix.Core.Entities.Ellipse;
-using Image = GalbeLix.Core.Entities.Image;
-using MText = GalbeLix.Core.Entities.MText;
-using Point = GalbeLix.Core.Entities.Point;
-using Solid = GalbeLix.Core.Entities.Solid;
-using Spline = GalbeLix.Core.Entities.Spline;
-using Text = GalbeLix.Core.Entities.Text;
-using Wipeout = GalbeLix.Core.Entities.Wipeout;
+using Ellipse = GalbeLix.Core.Entities.CadEllipse;
+using Image = GalbeLix.Core.Entities.CadImageReference;
+using MText = GalbeLix.Core.Entities.CadText;
+using Point = GalbeLix.Core.Entities.CadPoint;
+using Solid = GalbeLix.Core.Entities.CadSolid;
+using Spline = GalbeLix.Core.Entities.CadSpline;
+using Text = GalbeLix.Core.Entities.CadText;
+using Wipeout = GalbeLix.Core.Entities.CadWipeout;
 
 namespace GalbeLix.IO.Dwg;
 
@@ -73,11 +73,9 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         double K,
         bool MacDinh);
 
-    private sealed class HatchTho
+    // Thành viên: xem phần ở ACadSharpDwgExchange.13.cs.
+    private sealed partial class HatchTho
     {
-        public readonly List<double[]> HoNet = [];
-        public readonly List<int> CoVong = [];
-        public double GocDo;
     }
 
     private sealed class XrefKhiGhi

@@ -21,12 +21,9 @@ namespace GalbeLix.IO.Dwg;
 /// </summary>
 public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
 {
-    private sealed class BangGocCho
+    // Thành viên: xem phần ở ACadSharpDwgExchange.14.cs (bản chèn, khối ẩn "*T{n}", bảng, kho kiểu).
+    private sealed partial class BangGocCho
     {
-        public Insert Chen;                    // INSERT trỏ tới khối ẩn của bảng
-        public BlockRecord Khoi;               // khối ẩn "*T{n}" riêng của giọt
-        public CadTable Bang;
-        public TableStyleLibrary Kho;          // kho kiểu (vẽ + đo: dải TextStyle, độ cao chữ riêng kiểu)
     }
 
     /// <summary>Gắn X-Data của ứng dụng <paramref name="app"/> vào đối tượng, khai AppId nếu bản vẽ chưa có.</summary>
