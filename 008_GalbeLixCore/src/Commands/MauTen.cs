@@ -23,4 +23,10 @@ internal static class MauTen
         // matches them.
         return ten => regexes.Any(r => r.IsMatch(ten ?? ""));
     }
+
+    /// <summary>Tên có khớp mẫu không (cùng luật với TaoBoLoc).</summary>
+    public static bool Khop(string mau, string ten) => TaoBoLoc(mau)(ten);
+
+    /// <summary>Mẫu có ký tự đại diện '*' hoặc '?'.</summary>
+    public static bool CoKyTuMau(string mau) => (mau ?? "").IndexOfAny(['*', '?']) >= 0;
 }

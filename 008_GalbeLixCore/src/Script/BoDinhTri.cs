@@ -175,7 +175,7 @@ public sealed class BoDinhTri : INgonCanhChay
         // parameter.
         for (var i = 0; i < h.ThamSo.Count; i++)
             mtNho.DatTaiDay(h.ThamSo[i], thamSo[i]);
-        var ketQua = GiaTri.Rong;
+        GiaTri ketQua = GiaTri.Rong;
         foreach (var b in h.Than)
             ketQua = DinhTri(b, mtNho);
         return ketQua;

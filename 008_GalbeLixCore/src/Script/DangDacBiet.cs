@@ -159,7 +159,7 @@ public static class DangDacBiet
         {
             throw SaiDang(bt, "(lặp-khi điều-kiện thân…)");
         }
-        var cuoi = GiaTri.Rong;
+        GiaTri cuoi = GiaTri.Rong;
         while (true)
         {
             // A step is charged before each condition check, including the final false one, so
@@ -191,7 +191,7 @@ public static class DangDacBiet
         var cuoi = DoiSoEvrofen(nc.DinhTri(mau.Phan[2], mt), "giá trị cuối", mau.Phan[2].Vi);
         // Một môi trường con cho cả vòng: biến đếm không lọt ra ngoài.
         var mtVong = new MoiTruong(mt);
-        var rap = GiaTri.Rong;
+        GiaTri rap = GiaTri.Rong;
         // If dau > cuoi the body never runs and the result is rỗng; i++ could overflow only when
         // cuoi is long.MaxValue.
         for (var i = dau; i <= cuoi; i++)
@@ -248,7 +248,7 @@ public static class DangDacBiet
                 mau.Phan[1].Vi);
         }
         var mtVong = new MoiTruong(mt);
-        var rap = GiaTri.Rong;
+        GiaTri rap = GiaTri.Rong;
         foreach (var gt in ra.Phan)
         {
             nc.MotBuoc(bt.Vi); // danh sách dài cũng dẫn tới vòng lặp chạy lâu được
@@ -279,7 +279,7 @@ public static class DangDacBiet
     private static GiaTri Va(INgonCanhChay nc, DanhSach bt, MoiTruong mt)
     {
         // With no operands, the loop is skipped and the result is LuanLy.Dung.
-        var gt = LuanLy.Dung;
+        GiaTri gt = LuanLy.Dung;
         for (var i = 1; i < bt.Phan.Count; i++)
         {
             gt = nc.DinhTri(bt.Phan[i], mt);
@@ -309,7 +309,7 @@ public static class DangDacBiet
     /// <summary>Chạy từ <paramref name="tu"/> đến cuối, trả giá trị vế cuối (rỗng nếu không còn).</summary>
     private static GiaTri ChayDay(INgonCanhChay nc, IReadOnlyList<GiaTri> phan, int tu, MoiTruong mt)
     {
-        var rap = GiaTri.Rong;
+        GiaTri rap = GiaTri.Rong;
         for (var i = tu; i < phan.Count; i++)
         {
             rap = nc.DinhTri(phan[i], mt);

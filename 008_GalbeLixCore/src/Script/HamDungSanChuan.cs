@@ -754,7 +754,7 @@ public static class HamDungSanChuan
     }
 
     static GiaTri Khop(INgonCanhChay nc, IReadOnlyList<GiaTri> ts, ViTri vi) =>
-        LuanLy.Cua(ScriptCad.MauTen.Khop(DoiChuoi(ts[1], "khop", 2, vi), DoiChuoi(ts[0], "khop", 1, vi)));
+        LuanLy.Cua(Commands.MauTen.Khop(DoiChuoi(ts[1], "khop", 2, vi), DoiChuoi(ts[0], "khop", 1, vi)));
 
     /// <summary>«tu-dien k1 g1 k2 g2 …»: từng cặp khoá–giá trị theo thứ tự viết, khoá trùng thì cặp sau đè cặp
     /// trước (theo «Dat»); số tham số lẻ là lỗi số tham số.</summary>
