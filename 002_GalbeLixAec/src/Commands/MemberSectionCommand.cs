@@ -106,7 +106,7 @@ namespace GalbeLix.Aec.Commands
                 // width, so `D400` needs only one number.
                 if (dang == MemberSectionShape.Tron)
                     c.DatTietDienTron(ts.Rong ?? ts.Cao ?? c.Width);
-                else if (dang == MemberSectionShape.ChuNhat)
+                else if (dang == MemberSectionShape.Rectangular)
                     c.DatTietDienChuNhat(ts.Rong ?? c.Width, ts.Cao ?? c.Depth);
                 else if (dang.LaThepHinh())
                     c.DatTietDienThep(dang, ts.Cao ?? c.Depth, ts.Rong);
@@ -136,7 +136,7 @@ namespace GalbeLix.Aec.Commands
                 // `D400` becomes 400x400.
                 if (dang == MemberSectionShape.Tron)
                     b.DatTietDienChuNhat(ts.Rong ?? ts.Cao ?? b.Width, ts.Cao ?? ts.Rong ?? b.HeightMm);
-                else if (dang == MemberSectionShape.ChuNhat)
+                else if (dang == MemberSectionShape.Rectangular)
                     b.DatTietDienChuNhat(ts.Rong ?? b.Width, ts.Cao ?? b.HeightMm);
                 else if (dang.LaThepHinh())
                     b.DatTietDienThep(dang, ts.Cao ?? b.HeightMm, ts.Rong);

@@ -69,7 +69,7 @@ public static class MemberSectionParamParser
             {
                 // «400» = vuông; «400X600»/«400*600» = chữ nhật rộng X cao
                 if (!TryDoc2So(t, out double a, out var b)) { loi = "không hiểu '" + raw + "'"; return false; }
-                kq.Dang = MemberSectionShape.ChuNhat;
+                kq.Dang = MemberSectionShape.Rectangular;
                 kq.Rong = a;
                 kq.Cao = b ?? a;
                 continue;

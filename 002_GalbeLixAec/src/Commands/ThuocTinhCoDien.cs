@@ -227,7 +227,7 @@ public static class ThuocTinhCoDien
         Func<T, double, string?>? soat = null) where T : Entity =>
         new()
         {
-            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.So,
+            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.SoThuc,
             Doc = (_, e) => So(doc((T)e)),
             Phan = (c, _) => PhanSo(c, rb, false),
             Soat = soat is null ? null : (doc0, e, v) => soat((T)e, (double)v),
@@ -239,7 +239,7 @@ public static class ThuocTinhCoDien
         Func<T, double?> doc, Action<T, double?> ghi) where T : Entity =>
         new()
         {
-            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.So, ChoTrong = true,
+            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.SoThuc, ChoTrong = true,
             Doc = (_, e) => So(doc((T)e)),
             Phan = (c, _) => PhanSo(c, rb, true),
             Ghi = (_, e, v) => ghi((T)e, (double?)v),
@@ -261,7 +261,7 @@ public static class ThuocTinhCoDien
         Func<T, string?> doc, Action<T, string> ghi) where T : Entity =>
         new()
         {
-            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.Chu,
+            Ma = ma, KhoaNhan = khoa, NhanViet = nhan, Kieu = KieuTruongCoDien.KyTu,
             Doc = (_, e) => doc((T)e) ?? "",
             Phan = (c, _) => (c.Trim(), null),
             Ghi = (_, e, v) => ghi((T)e, (string)v),
@@ -490,7 +490,7 @@ public static class ThuocTinhCoDien
                 yield return new TruongCoDien
                 {
                     Ma = "TietDien", KhoaNhan = "PropMep_ConductorSize", NhanViet = "Tiết diện (mm²)",
-                    Kieu = KieuTruongCoDien.So,
+                    Kieu = KieuTruongCoDien.SoThuc,
                     Doc = (doc, x) => MachCua(doc, x) is { } m ? So(m.ConductorSizeMm2) : "",
                     Phan = (c, _) => PhanSo(c, RangBuoc.Duong, false),
                     Soat = (doc, x, _) => MachCua(doc, x) is not null ? null : LoiChuaCoMach,

@@ -32,9 +32,9 @@ public sealed class AecBeam : Entity
     public double? TopOffsetMm { get; set; }
 
     /// <summary>
-    /// Dạng hình tiết diện của dầm — mặc định <see cref="MemberSectionShape.ChuNhat"/>.
+    /// Dạng hình tiết diện của dầm — mặc định <see cref="MemberSectionShape.Rectangular"/>.
     /// </summary>
-    public MemberSectionShape SectionShape { get; set; } = MemberSectionShape.ChuNhat;
+    public MemberSectionShape SectionShape { get; set; } = MemberSectionShape.Rectangular;
 
     /// <summary>Bề dày bản cánh thép, mm — chỉ dùng khi là thép hình; 0 = bỏ qua.</summary>
     public double FlangeThicknessMm { get; set; }
@@ -119,7 +119,7 @@ public sealed class AecBeam : Entity
     /// </summary>
     public void DatTietDienChuNhat(double rongMm, double caoMm)
     {
-        SectionShape = MemberSectionShape.ChuNhat;
+        SectionShape = MemberSectionShape.Rectangular;
         Width = Math.Max(1.0, rongMm);
         // Height is clamped like width, so SoffitOffsetMm always subtracts at least 1 mm after
         // this call.

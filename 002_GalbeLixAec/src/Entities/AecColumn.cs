@@ -32,9 +32,9 @@ public sealed class AecColumn : Entity
     public double HeightMm { get; set; } = 3000.0;
 
     /// <summary>
-    /// Dạng hình tiết diện — mặc định <see cref="MemberSectionShape.ChuNhat"/>.
+    /// Dạng hình tiết diện — mặc định <see cref="MemberSectionShape.Rectangular"/>.
     /// </summary>
-    public MemberSectionShape SectionShape { get; set; } = MemberSectionShape.ChuNhat;
+    public MemberSectionShape SectionShape { get; set; } = MemberSectionShape.Rectangular;
 
     /// <summary>
     /// Bề dày bản cánh thép (mm) — chỉ dùng khi <see cref="SectionShape"/> là thép hình;
@@ -144,7 +144,7 @@ public sealed class AecColumn : Entity
     {
         // Fast path for an unrotated rectangle: an axis-aligned box widened by tol, with no
         // rotation math.
-        if ((SectionShape == MemberSectionShape.ChuNhat) && Math.Abs(RotationDeg) < 1e-9)
+        if ((SectionShape == MemberSectionShape.Rectangular) && Math.Abs(RotationDeg) < 1e-9)
         {
             return Math.Abs(world.X - Center.X) <= Width / 2.0 + tol &&
                    Math.Abs(world.Y - Center.Y) <= Depth / 2.0 + tol;
@@ -165,7 +165,7 @@ public sealed class AecColumn : Entity
             return local.Length <= Width / 2.0 + tol;
         }
 
-        if (SectionShape == MemberSectionShape.ChuNhat)
+        if (SectionShape == MemberSectionShape.Rectangular)
         {
             // Chữ nhật xoay — hộp bao trong toạ độ cục bộ chính là tiết diện.
             return true;
@@ -351,7 +351,7 @@ public sealed class AecColumn : Entity
     /// </summary>
     public void DatTietDienChuNhat(double rongMm, double sauMm)
     {
-        SectionShape = MemberSectionShape.ChuNhat;
+        SectionShape = MemberSectionShape.Rectangular;
         Width = Math.Max(1.0, rongMm);
         Depth = Math.Max(1.0, sauMm);
         FlangeThicknessMm = 0;

@@ -50,7 +50,7 @@ public readonly record struct MemberSection(
             return new MemberSection(MemberSectionShape.Tron, bw, bw, 0, 0); // tròn: bd BỎ QUA
         // Every other non-steel shape collapses to a rectangle, and the thicknesses are dropped.
         if (!shape.LaThepHinh())
-            return new MemberSection(MemberSectionShape.ChuNhat, bw, bd, 0, 0);
+            return new MemberSection(MemberSectionShape.Rectangular, bw, bd, 0, 0);
         // Both thicknesses must be positive to skip the catalog. If only one is given, the other
         // still comes from it.
         if (flangeThicknessMm > 0 && webThicknessMm > 0)
@@ -65,7 +65,7 @@ public readonly record struct MemberSection(
 
     /// <summary>Tiết diện chữ nhật — đường tắt <see cref="Create"/>.</summary>
     public static MemberSection ChuNhat(double widthMm, double depthMm) =>
-        Create(MemberSectionShape.ChuNhat, widthMm, depthMm);
+        Create(MemberSectionShape.Rectangular, widthMm, depthMm);
 
     /// <summary>Tiết diện tròn (đường kính).</summary>
     public static MemberSection Tron(double duongKinhMm) =>

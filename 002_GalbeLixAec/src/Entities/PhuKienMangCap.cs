@@ -2,13 +2,7 @@ using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Aec.Entities;
 
-/// <summary>Phụ kiện mang cáp suy ra từ nối giữa các đoạn mang cùng loại.</summary>
-public sealed record PhuKienMangCap(
-    bool LaTe,
-    AecCableTray? MangChinh,
-    AecCableTray? MangNhanh,
-    Vec2 Diem,
-    double GocDoChlechVeTrai = 0);
+// PhuKienMangCap (phụ kiện suy ra từ nối giữa các đoạn máng) là record trong AecCableTray.cs, dạng mà BocKhoiLuong đọc.
 
 /// <summary>
 /// Đếm phụ kiện mang cáp: cút góc ở chỗ đổi hướng; tê khi đoạn nhánh gặp thân ở đoạn giữa.
