@@ -49,7 +49,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     private struct CtxMaChu
     {
         public bool choDuoc;
-        public LegacyVietnameseEncoding bangMa;
+        public LegacyEncoding bangMa;
     }
 
     private struct CtxMau
@@ -71,7 +71,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     {
         public CadDocument cad;
         public ProjectDocument doc;
-        public IReadOnlyDictionary<string, LineStyle> kieuDaoDocDuoc;
+        public bool kieuDaoDocDuoc;
         public Dictionary<string, (List<Entity> Vat, List<bool> An, Vec2 Goc)?> vatBanThe;
         public Dictionary<string, string?> rieng;
         public Dictionary<string, AcBlockRecord> nguonTheoTen;
@@ -102,7 +102,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
 
     private struct CtxXref
     {
-        public DwgXrefMap ke;
+        public XrefKhiGhi ke;
         public Dictionary<string, string> duongTheoTienTo;
         public CadDocument cad;
         public ProjectDocument doc;
