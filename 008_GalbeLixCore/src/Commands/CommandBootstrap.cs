@@ -1471,7 +1471,7 @@ public static class CommandBootstrap
         engine.Register("-VIEW", () => new NamedViewCommand(tuongTac: true));
         engine.Register("VPORTS", () => new VportsCommand());
         engine.RegisterMany(new[] { "GEOGRAPHICLOCATION", "GEOGRAPHICLOCATIONEDIT" },
-            () => new GeographicLocationCommand());
+            () => new GeolocationCommand());
         engine.Register("PLOTTERMANAGER", () => new PlotterManagerCommand());
         engine.Register("VIEWPLOTDETAILS", () => new ViewPlotDetailsCommand());
         // One class opens or closes the file tabs; hien picks the direction.
