@@ -1360,7 +1360,7 @@ public sealed class HatchCommand : CadCommandBase
                 Vertices = boundary.ToList(),
                 LayerId = hatch.LayerId,
                 LevelId = hatch.LevelId,
-                Phase = hatch.Phase,
+                PhaseName = hatch.PhaseName,
             };
 
         ctx.AddWithUndo(bien, "HATCH");

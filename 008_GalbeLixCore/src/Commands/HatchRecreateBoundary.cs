@@ -51,7 +51,7 @@ public static class HatchRecreateBoundary
                     Vertices = vong.ToList(),
                     LayerId = hatch.LayerId,
                     LevelId = hatch.LevelId,
-                    Phase = hatch.Phase,
+                    PhaseName = hatch.PhaseName,
                 });
         }
 

@@ -116,7 +116,7 @@ public sealed class JoinCommand : CadCommandBase
             LevelId = arc.LevelId,
             ColorIndex = arc.ColorIndex,
             LinetypeName = arc.LinetypeName,
-            Phase = arc.Phase
+            PhaseName = arc.PhaseName
         };
         // The arc and circle objects are kept by reference, so undo and redo re-add the same
         // instances with the same Ids.
