@@ -78,7 +78,7 @@ public sealed class AcUnitCommand : CadCommandBase
         ctx.AddNewWithUndo(unit, Name);
         ctx.Msg($"ACUNIT: đặt {unit.KindLabel} {unit.PlanLabel}. "
               + $"Vẽ tuyến bằng DUCT, đặt miệng gió bằng GRILLE.");
-        return CommandResult.Commit;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -189,7 +189,7 @@ public sealed class AcUnitCommand : CadCommandBase
     {
         // Enter at the point step cancels because nothing has been placed yet; at any value step
         // it keeps the current value and returns to the point prompt.
-        if (_buoc == Buoc.ChoDiem) return CommandResult.Cancel;   // chưa đặt dàn nào
+        if (_buoc == Buoc.ChoDiem) return CommandResult.Cancelled;   // chưa đặt dàn nào
         HoiDiem();
         return CommandResult.Continue;                            // giữ lệnh mở
     }

@@ -33,7 +33,7 @@ public sealed class WallCommand : CadCommandBase
         {
             _start=point; RubberBandFrom=point;
             Prompt="Chỉ điểm tiếp theo:";
-            return CommandResult.NeedMorePoints;
+            return CommandResult.Continue;
         }
         var wall=new AecWall
         {
@@ -54,7 +54,7 @@ public sealed class WallCommand : CadCommandBase
         _start=point;
         RubberBandFrom=point;
         Prompt="Chỉ điểm tiếp (Enter kết thúc):";
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
     public override CommandResult OnEnter(CommandContext ctx)
     {
@@ -169,7 +169,7 @@ public sealed class SpaceCommand : CadCommandBase
         _pts.Add(point);
         RubberBandFrom=point;
         Prompt="Điểm tiếp (Enter kết thúc, cần ≥3):";
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
     public override CommandResult OnEnter(CommandContext ctx)
     {
@@ -242,7 +242,7 @@ public sealed class StyleListCommand : CadCommandBase
         if(_name.StartsWith("WALL") && _styles.Walls.Any(w=>w.Name==text))_styles.CurrentWallStyle=text;
         else if(_name.StartsWith("DOOR") && _styles.Doors.Any(d=>d.Name==text))_styles.CurrentDoorStyle=text;
         else if(_name.StartsWith("WINDOW") && _styles.Windows.Any(w=>w.Name==text))_styles.CurrentWindowStyle=text;
-        else {ctx.Msg("Không tìm thấy style.");return CommandResult.NeedMorePoints;}
+        else {ctx.Msg("Không tìm thấy style.");return CommandResult.Continue;}
         ctx.Msg("Style hiện tại = "+text);
         return CommandResult.Completed;
     }

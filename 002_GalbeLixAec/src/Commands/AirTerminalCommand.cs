@@ -252,8 +252,8 @@ public sealed class AirTerminalCommand : CadCommandBase
             return CommandResult.Continue;
         }
         if (_daDat == 0)
-        { ctx.Msg("GRILLE: chưa đặt miệng gió nào."); return CommandResult.Cancel; }
+        { ctx.Msg("GRILLE: chưa đặt miệng gió nào."); return CommandResult.Cancelled; }
         ctx.Msg($"GRILLE: đặt {_daDat} miệng gió.");
-        return CommandResult.Commit;
+        return CommandResult.Completed;
     }
 }

@@ -147,7 +147,7 @@ public sealed class AxisGridCommand : CadCommandBase
         switch (_buoc)
         {
             case Buoc.ChoGoc:
-                return CommandResult.Cancel;
+                return CommandResult.Cancelled;
             case Buoc.ChoBuocNgang:
             case Buoc.ChoBuocDung:
                 ctx.Msg($"{Name}: chưa có bước trục nào — gõ danh sách kiểu 4000,4000,3600 hoặc G để chia đều.");
@@ -165,7 +165,7 @@ public sealed class AxisGridCommand : CadCommandBase
                 _gocXoayRad = 0;
                 return Tao(ctx);
             default:
-                return CommandResult.Cancel;
+                return CommandResult.Cancelled;
         }
     }
 
@@ -203,7 +203,7 @@ public sealed class AxisGridCommand : CadCommandBase
     {
         // Guards against an origin that was never set; that cannot happen if the steps run in
         // order.
-        if (_goc is null) return CommandResult.Cancel;
+        if (_goc is null) return CommandResult.Cancelled;
         var luoi = new AecAxisGrid
         {
             Origin = _goc.Value,
@@ -215,7 +215,7 @@ public sealed class AxisGridCommand : CadCommandBase
         };
         ctx.AddNewWithUndo(luoi, Name);
         ctx.Msg(MoTa(luoi));
-        return CommandResult.FinishedKeep;
+        return CommandResult.Completed;
     }
 
     /// <summary>

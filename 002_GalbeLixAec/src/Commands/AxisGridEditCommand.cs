@@ -91,7 +91,7 @@ public sealed class AxisGridEditCommand : CadCommandBase
         if (luoiGanNhat is null)
         {
             ctx.Msg(Name + ": bản vẽ chưa có lưới trục nào.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         _luoi = luoiGanNhat;
         HoiViecSua(ctx);
@@ -108,7 +108,7 @@ public sealed class AxisGridEditCommand : CadCommandBase
             return CommandResult.Continue;
         }
         var luoi = _luoi;
-        if (luoi is null) return CommandResult.Cancel;
+        if (luoi is null) return CommandResult.Cancelled;
 
         if (_buoc == Buoc.ChonViecSua)
         {
@@ -210,7 +210,7 @@ public sealed class AxisGridEditCommand : CadCommandBase
     {
         // Enter ends the command, keeping any change already applied; without a chosen grid it
         // cancels.
-        return _luoi is not null ? CommandResult.FinishedKeep : CommandResult.Cancel;
+        return _luoi is not null ? CommandResult.Completed : CommandResult.Cancelled;
     }
 
     private void HoiViecSua(CommandContext ctx)
@@ -257,7 +257,7 @@ public sealed class AxisGridEditCommand : CadCommandBase
         if (doiSoTrucHayKhong) ctx.Msg($"{Name}: số trục đổi từ {soTruocDo.Item1}×{soTruocDo.Item2} thành {luoi.CountX}×{luoi.CountY} — mối neo bám THỨ TỰ trục, nên cấu kiện ngồi lại theo đúng thứ tự cũ. Thêm nhịp ở đầu chùm là cả hàng cột dịch sang trục bên cạnh; Ctrl+Z một lần trả lại cả lưới lẫn cấu kiện.");
         if (soDaSua > 0) ctx.Msg($"{Name}: {AxisGridSync.MoTa(soDaSua)}");
         ctx.Redraw();
-        return CommandResult.FinishedKeep;
+        return CommandResult.Completed;
     }
 
     private static AecAxisGrid? GanNhat(CommandContext ctx, Vec2 point)

@@ -70,7 +70,7 @@ public abstract class AxisMemberCommandBase : CadCommandBase
         Luoi = luoi;
         ctx.Msg(AxisGridCommand.MoTa(luoi));
         HoiSauKhiCoLuoi(ctx);
-        return CommandResult.None;
+        return CommandResult.Continue;
     }
 
     protected void HoiDoLech()
@@ -127,7 +127,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
                 return Tao(point.X, point.Y, ctx);
             default:
                 ctx.Msg($"{Name}: bước này cần gõ tên giao trục, không phải chỉ điểm.");
-                return CommandResult.None;
+                return CommandResult.Continue;
         }
     }
 
@@ -142,7 +142,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
         if (luoi == null || _buoc == Buoc.ChonLuoi)
         {
             ctx.Msg($"{Name}: chỉ một điểm nằm trên lưới trục cần dùng.");
-            return CommandResult.None;
+            return CommandResult.Continue;
         }
 
         if (_buoc == Buoc.NhapDoLech)
@@ -150,7 +150,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
             if (!GiaoTrucParser.TryDoLech(s, out var dx, out var dy, out var loi))
             {
                 ctx.Msg($"{Name}: {loi}");
-                return CommandResult.None;
+                return CommandResult.Continue;
             }
             return Tao(dx, dy, ctx);
         }
@@ -163,7 +163,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
             if (!GiaoTrucParser.TryParse(luoi, kyHieu, out var i, out var j, out var loi))
             {
                 ctx.Msg($"{Name}: {loi}");
-                return CommandResult.None;
+                return CommandResult.Continue;
             }
             moi.Add((i, j));
         }
@@ -172,7 +172,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
         _giao.AddRange(moi);
         _buoc = Buoc.NhapDoLech;
         HoiDoLech();
-        return CommandResult.None;
+        return CommandResult.Continue;
     }
 
     /// <summary>Enter ở bước độ lệch xác nhận (0,0); ở bước khác thì huỷ lệnh.</summary>
@@ -212,7 +212,7 @@ public sealed class AxisColumnCommand : AxisMemberCommandBase
             ? ""
             : $", lệch ({GiaoTrucParser.Format(dx)}, {GiaoTrucParser.Format(dy)}) mm";
         ctx.Msg($"{Name}: đặt {_giao.Count} cột tại {string.Join(", ", nhan)}{lech}.");
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 }
 
@@ -256,7 +256,7 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
                 return Tao(point.X, point.Y, ctx);
             default:
                 ctx.Msg($"{Name}: bước này cần gõ tên giao trục, không phải chỉ điểm.");
-                return CommandResult.None;
+                return CommandResult.Continue;
         }
     }
 
@@ -269,7 +269,7 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
         if (luoi == null || _buoc == Buoc.ChonLuoi)
         {
             ctx.Msg($"{Name}: chỉ một điểm nằm trên lưới trục cần dùng.");
-            return CommandResult.None;
+            return CommandResult.Continue;
         }
 
         if (_buoc == Buoc.NhapDoLech)
@@ -277,7 +277,7 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
             if (!GiaoTrucParser.TryDoLech(s, out var dx, out var dy, out var loi))
             {
                 ctx.Msg($"{Name}: {loi}");
-                return CommandResult.None;
+                return CommandResult.Continue;
             }
             return Tao(dx, dy, ctx);
         }
@@ -286,7 +286,7 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
         if (!GiaoTrucParser.TryParse(luoi, s, out var i, out var j, out var err))
         {
             ctx.Msg($"{Name}: {err}");
-            return CommandResult.None;
+            return CommandResult.Continue;
         }
 
         if (_buoc == Buoc.NhapDau)
@@ -302,13 +302,13 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
             if (_dau is { } d && d.i == i && d.j == j)
             {
                 ctx.Msg($"{Name}: hai đầu dầm đang là cùng một giao trục — dầm dài 0. Chọn giao khác.");
-                return CommandResult.None;
+                return CommandResult.Continue;
             }
             _cuoi = (i, j);
             _buoc = Buoc.NhapDoLech;
             HoiDoLech();
         }
-        return CommandResult.None;
+        return CommandResult.Continue;
     }
 
     /// <summary>Xem <see cref="AxisColumnCommand.OnEnter"/>.</summary>
@@ -333,7 +333,7 @@ public sealed class AxisBeamCommand : AxisMemberCommandBase
         ctx.AddNewWithUndo(dam, Name);
         ctx.Msg($"{Name}: dầm {luoi.LetterLabel(dj)}-{luoi.NumberLabel(di)} → {luoi.LetterLabel(cj)}-{luoi.NumberLabel(ci)}, " +
                $"dài {Vec2.Distance(dam.Start, dam.End):0} mm.");
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 }
 
@@ -385,7 +385,7 @@ public sealed class AxisCheckCommand : CadCommandBase
     /// <summary>
     /// Start does all the work, so Enter simply ends the command.
     /// </summary>
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finished;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 
     private static string MoTaCauKien(Entity e) => e switch
     {

@@ -313,7 +313,7 @@ namespace GalbeLix.Aec.Commands
             if (_diem.Count < 2)
             {
                 if (_diem.Count > 0) ctx.Msg("CABLETRAY: tuyến máng cần ít nhất 2 điểm.");
-                return Core.Commands.CommandResult.Cancel;
+                return Core.Commands.CommandResult.Cancelled;
             }
 
             // Every setting is copied from the template into a fresh entity, so later edits to
@@ -344,7 +344,7 @@ namespace GalbeLix.Aec.Commands
             ctx.Msg(tray.InvertDeclared
                 ? $"Đáy tuyến {tray.DeclaredStartInvertMm!.Value:0} mm so với cốt sàn tầng."
                 : "CHƯA khai cao độ đáy — MEPCLASH xếp tuyến này vào \"chưa dò được\", không phải \"sạch\". Gõ Z lúc vẽ để khai.");
-            return Core.Commands.CommandResult.CommitAndEnd;
+            return Core.Commands.CommandResult.Completed;
         }
     }
 

@@ -63,7 +63,7 @@ public sealed class AecHeightCommand : CadCommandBase
         if (!ThuTach(text, out var cao, out var be, out var banThang))
         {
             ctx.Msg("Không đọc được số. Ví dụ: 2400 hoặc 2400 S900 hoặc S900 hoặc B120.");
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
 
         // Snapshots are taken before any edit so that each undo entry pairs the entity's old state
@@ -106,7 +106,7 @@ public sealed class AecHeightCommand : CadCommandBase
             ctx.Msg(lyDo.Count > 0
                 ? string.Join(" ", lyDo)
                 : "Không có gì để đổi.");
-            return CommandResult.Finished;
+            return CommandResult.Completed;
         }
 
         // One undo entry is pushed per selected entity, including entities that were not changed,
@@ -132,7 +132,7 @@ public sealed class AecHeightCommand : CadCommandBase
         }
 
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     /// <summary>
@@ -302,7 +302,7 @@ public sealed class LevelCheckCommand : CadCommandBase
     static void ChiDuongSangSoatCaoDo(CommandContext ctx) =>
         ctx.Msg("Soát cao độ từng cấu kiện: ELEVAUDIT|SOATCAODO");
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finished;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }
 
 /// <summary>
@@ -355,7 +355,7 @@ public sealed class AecDimensionCommand : CadCommandBase
         // picked point.
         RubberBandFrom = null;
         Prompt = "Chỉ vị trí đường dim (offset):";
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     // ------------------------------------------------------------------
@@ -376,7 +376,7 @@ public sealed class AecDimensionCommand : CadCommandBase
         _step = Step.PickSecondOrOffset;
         RubberBandFrom = _start;
         Prompt = "Chỉ điểm thứ hai trên tường (Enter = dim cả chiều dài):";
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     CommandResult OnPickSecondOrOffset(Vec2 point, CommandContext ctx)
@@ -391,7 +391,7 @@ public sealed class AecDimensionCommand : CadCommandBase
             _step = Step.PickOffset;
             RubberBandFrom = _end;
             Prompt = "Chỉ vị trí đường dim (offset):";
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
 
         // A point off the wall discards the first pick, measures the full wall and uses that point
@@ -422,7 +422,7 @@ public sealed class AecDimensionCommand : CadCommandBase
 
         ctx.AddNewWithUndo(dim, Name);
         ctx.Msg($"Dim ≈ {dim.Measurement:0} mm");
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     // ------------------------------------------------------------------

@@ -114,7 +114,7 @@ public sealed class CeilingCommand : CadCommandBase
         if (_diem.Count < 3)
         {
             if (_diem.Count > 0) ctx.Msg("Trần cần ít nhất 3 đỉnh.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         return TaoTran(ctx, _diem, null);
     }
@@ -125,10 +125,10 @@ public sealed class CeilingCommand : CadCommandBase
         if (tuongs.Count == 0)
         {
             ctx.Msg("Chưa có tường nào để dò biên trần.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         var phong = SpaceBoundaryDetector.DetectRooms(tuongs);
-        if (phong.Count == 0) { ctx.Msg("Không dò được phòng kín nào từ tường."); return CommandResult.Cancel; }
+        if (phong.Count == 0) { ctx.Msg("Không dò được phòng kín nào từ tường."); return CommandResult.Cancelled; }
 
         double tong = 0; var sl = 0;
         // All rooms go into one undo group so a single undo removes every ceiling created here;
@@ -149,7 +149,7 @@ public sealed class CeilingCommand : CadCommandBase
 
         ctx.Msg($"CEILING: dò được {sl} tấm trần từ tường, tổng {tong / 1e6:0.00} m² "
             + "(đo LÒNG phòng, không tính phần nằm trong tường).");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
     private CommandResult TaoTran(CommandContext ctx, List<Vec2> dinh, CadPolyline? xoaBao)
@@ -157,7 +157,7 @@ public sealed class CeilingCommand : CadCommandBase
         if (dinh.Count < 3)
         {
             ctx.Msg("Trần cần ít nhất 3 đỉnh.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         var tran = Dung(ctx, dinh);
         // The new ceiling and the deletion of the outline are grouped so one undo restores both.
@@ -169,7 +169,7 @@ public sealed class CeilingCommand : CadCommandBase
         }
         finally { ctx.Undo.EndGroup("CEILING"); }
         ctx.Msg($"CEILING: {tran.AreaMm2 / 1e6:0.00} m² thạch cao, tấm dày {tran.ThicknessMm:0} mm, {tran.DropLabel} mm.");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
     private AecCeiling Dung(CommandContext ctx, IEnumerable<Vec2> dinh) => new()

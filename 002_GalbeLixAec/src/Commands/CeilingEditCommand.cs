@@ -47,7 +47,7 @@ public sealed class CeilingEditCommand : CadCommandBase
         if (!TryParse(text, out double? day, out double? treo))
         {
             ctx.Msg("Không đọc được số. Ví dụ: 15 hoặc 15 H550 hoặc H550.");
-            return CommandResult.Working;
+            return CommandResult.Continue;
         }
 
         // Snapshots must be taken before any property is set, so each undo entry holds the true
@@ -65,7 +65,7 @@ public sealed class CeilingEditCommand : CadCommandBase
 
         ctx.Msg($"CEILINGEDIT: {MoTa(chon)} — tổng {chon.Sum(t => t.AreaMm2) / 1e6:0.00} m² thạch cao.");
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;

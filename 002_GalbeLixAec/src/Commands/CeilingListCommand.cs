@@ -42,5 +42,5 @@ public sealed class CeilingListCommand : CadCommandBase
         ctx.Msg($"CEILINGLIST: tổng {chon.Sum(t => t.AreaMm2) / 1e6:0.00} m² trần.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finished;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }

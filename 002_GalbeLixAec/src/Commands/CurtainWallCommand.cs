@@ -55,17 +55,17 @@ public sealed class CurtainWallCommand : CadCommandBase {
         _buoc = buoc;
         ExpectsNumericText = true;
         Prompt = prompt;
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx) {
         // Clicks are ignored while a numeric option prompt is active.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.KeepRunning;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
         if (_start == null) {
             _start = point;
             RubberBandFrom = point; // điểm đầu cũng là tham chiếu "cách"/"vuông"
             HoiDiem();
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
 
         // The second click commits immediately. There is no Enter step, so options must be set
@@ -77,7 +77,7 @@ public sealed class CurtainWallCommand : CadCommandBase {
             LayerId = ctx.Document.GetOrCreateLayer("CURTAINWALL").Id,
             LevelId = ctx.Document.ActiveLevelId
         }, "CURTAINWALL");
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx) {
@@ -85,47 +85,47 @@ public sealed class CurtainWallCommand : CadCommandBase {
         switch (_buoc) {
             case Buoc.ChoChieuCao:
                 if (!SoNhapVao.TryDouble(s, out double h) || h <= 0) {
-                    ctx.Msg("Chiều cao vách kính phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Chiều cao vách kính phải là số dương (mm)."); return CommandResult.Continue; }
                 _chieuCao = h;
                 ctx.Msg($"Chiều cao vách = {_chieuCao:0} mm.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoCaoDoBau:
                 // The sill must be at least 0, unlike the stair and railing offsets, which may be
                 // negative.
                 if (!SoNhapVao.TryDouble(s, out double cd) || cd < 0) {
                     ctx.Msg("Cao độ bậu là số mm ≥ 0 so với cốt tầng; 0 là kính chạy thẳng từ sàn.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _caoDoBau = cd;
                 ctx.Msg($"Cao độ bậu = {_caoDoBau:0} mm so với cốt tầng.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoBeDay:
                 if (!SoNhapVao.TryDouble(s, out double t) || t <= 0) {
-                    ctx.Msg("Bề dày vách phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Bề dày vách phải là số dương (mm)."); return CommandResult.Continue; }
                 _beDay = t;
                 ctx.Msg($"Bề dày vách = {_beDay:0} mm.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoDoDung:
                 if (!SoNhapVao.TryDouble(s, out double ml) || ml <= 0) {
-                    ctx.Msg("Khoảng chia đố đứng phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Khoảng chia đố đứng phải là số dương (mm)."); return CommandResult.Continue; }
                 _doDung = ml;
                 ctx.Msg($"Khoảng đố đứng = {_doDung:0} mm.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoDoNgang:
                 // Zero is allowed here and means no transoms; mullion spacing at ChoDoDung must be
                 // strictly positive.
                 if (!SoNhapVao.TryDouble(s, out double dn) || dn < 0) {
                     ctx.Msg("Khoảng chia đố ngang là số mm ≥ 0; 0 là vách không có đố ngang.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _doNgang = dn;
                 ctx.Msg(_doNgang > 0
                     ? $"Khoảng đố ngang = {_doNgang:0} mm."
                     : "Vách không chia đố ngang.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
         }
 
         if (s.Equals("H", StringComparison.OrdinalIgnoreCase))
@@ -144,7 +144,7 @@ public sealed class CurtainWallCommand : CadCommandBase {
     public override CommandResult OnEnter(CommandContext ctx) {
         if (_buoc != Buoc.ChoDiem) {
             HoiDiem(); // Enter ở prompt tùy chọn thì hỏi lại điểm, không kết lệnh
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         // At the point prompt, Enter defers to the base command behaviour.
         return base.OnEnter(ctx);

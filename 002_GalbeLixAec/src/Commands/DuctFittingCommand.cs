@@ -55,7 +55,7 @@ public sealed class DuctFittingCommand : CadCommandBase
     {
         // A click while a numeric prompt is open is ignored, so a pending value is never left
         // half-entered.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.NeedMorePoints;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
 
         // Thừa kế kích thước và hướng từ các tuyến có đầu nằm gần điểm đặt.
         var tuyenGan = HvacShared.RunsEndingNear(ctx, point, 2000);
@@ -117,7 +117,7 @@ public sealed class DuctFittingCommand : CadCommandBase
         ctx.Msg($"DUCTFIT: đặt {fitting.KindLabel} {fitting.InletSizeMm:0}→{fitting.OutletSizeMm:0} mm, " +
                 $"góc rẽ {fitting.TurnAngleRad * 180.0 / Math.PI:0}°, nối {noi}/2 đầu vào tuyến" +
                 (noi < 2 ? " — dùng DUCTJOIN để nối nốt." : "."));
-        return CommandResult.Committed;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -132,12 +132,12 @@ public sealed class DuctFittingCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(t, out var goc) || Math.Abs(goc) >= 180)
                 {
                     ctx.Msg("Góc rẽ tính bằng độ, MANG DẤU trong khoảng (−180;180): dương = rẽ trái, âm = rẽ phải. Ví dụ: 90, −45.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.TurnAngleRad = goc * Math.PI / 180;
                 ctx.Msg($"Góc rẽ = {goc:0}° ({(goc >= 0 ? "rẽ trái" : "rẽ phải")}).");
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
 
             case Buoc.ChoBanKinh:
                 // Zero is allowed and means the default radius, which the message gives as 1.5
@@ -146,46 +146,46 @@ public sealed class DuctFittingCommand : CadCommandBase
                 {
                     ctx.Msg("Bán kính tim cút là số mm không âm; 0 = lấy mặc định " +
                             $"{1.5:0.0} lần bề rộng ống.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.CenterlineRadiusMm = bk;
                 ctx.Msg($"Bán kính tim = {_mau.EffectiveRadiusMm:0} mm.");
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
 
             case Buoc.ChoCoVao:
                 if (!ElecNumberParser.TryDouble(t, out var cvao) || cvao <= 0)
                 {
                     ctx.Msg("Cỡ đầu vào là số mm dương.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.InletSizeMm = cvao;
                 ctx.Msg($"Cỡ đầu vào = {cvao:0} mm.");
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
 
             case Buoc.ChoCoRa:
                 if (!ElecNumberParser.TryDouble(t, out var cra) || cra <= 0)
                 {
                     ctx.Msg("Cỡ đầu ra là số mm dương.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.OutletSizeMm = cra;
                 ctx.Msg($"Cỡ đầu ra = {cra:0} mm" +
                         (_mau.Kind == DuctFittingKind.Reducer ? $", nửa góc mở {_mau.TaperHalfAngleDeg:0.0}°." : "."));
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
 
             case Buoc.ChoChieuDai:
                 if (!ElecNumberParser.TryDouble(t, out var dai) || dai <= 0)
                 {
                     ctx.Msg("Chiều dài phụ kiện là số mm dương.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.LengthMm = dai;
                 ctx.Msg($"Chiều dài = {dai:0} mm.");
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
 
             case Buoc.ChoHuongVao:
                 // Any number is accepted here, including values beyond 360 or negative ones, with
@@ -193,12 +193,12 @@ public sealed class DuctFittingCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(t, out var huong))
                 {
                     ctx.Msg("Hướng vào tính bằng độ, đo ngược kim đồng hồ từ trục ngang.");
-                    return CommandResult.NeedMorePoints;
+                    return CommandResult.Continue;
                 }
                 _mau.InletAngleRad = huong * Math.PI / 180;
                 ctx.Msg($"Hướng vào = {huong:0}°.");
                 HoiDiem();
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
         }
 
         // Shortcut letters are checked only at the point step, since every numeric step returns
@@ -212,35 +212,35 @@ public sealed class DuctFittingCommand : CadCommandBase
                 _buoc = Buoc.ChoGocRe;
                 ExpectsNumericText = true;
                 Prompt = $"Góc rẽ (độ, + = rẽ trái) <{_mau.TurnAngleRad * 180.0 / Math.PI:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             case "R":
                 _buoc = Buoc.ChoBanKinh;
                 ExpectsNumericText = true;
                 Prompt = $"Bán kính tim cút (mm, 0 = mặc định) <{_mau.CenterlineRadiusMm:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             case "V":
                 _buoc = Buoc.ChoCoVao;
                 ExpectsNumericText = true;
                 Prompt = $"Cỡ đầu vào (mm) <{_mau.InletSizeMm:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             case "O":
                 _buoc = Buoc.ChoCoRa;
                 ExpectsNumericText = true;
                 Prompt = $"Cỡ đầu ra (mm) <{_mau.OutletSizeMm:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             case "L":
                 _buoc = Buoc.ChoChieuDai;
                 ExpectsNumericText = true;
                 Prompt = $"Chiều dài phụ kiện (mm) <{_mau.LengthMm:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             case "A":
                 _buoc = Buoc.ChoHuongVao;
                 ExpectsNumericText = true;
                 Prompt = $"Hướng gió vào (độ) <{_mau.InletAngleRad * 180.0 / Math.PI:0}>:";
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             default:
                 ctx.Msg($"DUCTFIT: không nhận \"{t}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông.");
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
         }
     }
 
@@ -258,15 +258,15 @@ public sealed class DuctFittingCommand : CadCommandBase
         }
         ctx.Msg($"Đổi sang {MoTa()}.");
         HoiDiem();
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
     {
         // Enter at the point step ends the command. At a numeric step it leaves the current value
         // as it is and goes back to the point prompt.
-        if (_buoc == Buoc.ChoDiem) return CommandResult.Cancel;
+        if (_buoc == Buoc.ChoDiem) return CommandResult.Cancelled;
         HoiDiem();
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
 }

@@ -74,7 +74,7 @@ public sealed class DuctJoinCommand : CadCommandBase
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         // Start ended without a prompt, so any text cancels rather than being read as a tag.
-        if (_cho == Cho.Khong) return CommandResult.Cancel;
+        if (_cho == Cho.Khong) return CommandResult.Cancelled;
         var t = (text ?? "").Trim();
 
         // The selection is read again at reply time, so a change made between Start and the reply
@@ -93,7 +93,7 @@ public sealed class DuctJoinCommand : CadCommandBase
                 var that = HvacShared.Runs(ctx).Select(x => x.Tag).Where(x => x.Length > 0).ToList();
                 ctx.Msg($"Không có tuyến nhãn \"{t}\"." +
                         (that.Count > 0 ? " Đang có: " + string.Join(", ", that) + "." : " Bản vẽ chưa có tuyến nào."));
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             }
             return GanVaoTuyen(ctx, miengChon, phuKienChon, tong);
         }
@@ -107,7 +107,7 @@ public sealed class DuctJoinCommand : CadCommandBase
                 var that = HvacShared.Units(ctx).Select(x => x.Tag).Where(x => x.Length > 0).ToList();
                 ctx.Msg($"Không có dàn nhãn \"{t}\"." +
                         (that.Count > 0 ? " Đang có: " + string.Join(", ", that) + "." : " Bản vẽ chưa có dàn nào."));
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
             }
             return GanTuyenVaoDan(ctx, tuyenChon, tong);
         }
@@ -117,7 +117,7 @@ public sealed class DuctJoinCommand : CadCommandBase
     {
         // When no prompt is pending, Enter simply commits. When one is pending, an empty reply
         // means detach.
-        return _cho == Cho.Khong ? CommandResult.Committed : OnText("", ctx);
+        return _cho == Cho.Khong ? CommandResult.Completed : OnText("", ctx);
     }
 
     /// <summary>Gắn mọi tuyến đang chọn vào dàn cho trước; đặt về null là gỡ khỏi dàn nào đang giữ.</summary>
@@ -154,7 +154,7 @@ public sealed class DuctJoinCommand : CadCommandBase
                     $"cấp {cong.SupplyAirflowM3H:0} m³/h.");
         }
         ctx.Redraw();
-        return CommandResult.Committed;
+        return CommandResult.Completed;
     }
 
     /// <summary>Gắn miệng gió và phụ kiện vào tuyến cho trước; đặt null là gỡ khỏi mọi tuyến đang giữ.</summary>
@@ -224,6 +224,6 @@ public sealed class DuctJoinCommand : CadCommandBase
                     $"{cong.VelocityMs:0.0} m/s.");
         }
         ctx.Redraw();
-        return CommandResult.Committed;
+        return CommandResult.Completed;
     }
 }

@@ -318,7 +318,7 @@ public sealed class DuctRunCommand : CadCommandBase
         if (_diem.Count < 2)
         {
             if (_diem.Count > 0) ctx.Msg("DUCT: tuyến ống gió cần ít nhất 2 điểm.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         // Copies the template's values into a new entity, so later key changes cannot alter the
         // saved run.
@@ -342,6 +342,6 @@ public sealed class DuctRunCommand : CadCommandBase
         ctx.AddNewWithUndo(run, Name);
         ctx.Msg($"DUCT: tuyến {run.Tag} {run.SizeLabel} dài {run.PlanLengthMm / 1000:0.00} m" +
                 (run.IsOrphan ? ", CHƯA nối vào dàn nào." : ", dàn " + _tenDan + ".") + CauCaoDo(run));
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 }

@@ -65,7 +65,7 @@ namespace GalbeLix.Aec.Commands
         {
             // OnText reaching here without a pending name prompt ends the command rather than
             // treating the text as a circuit name.
-            if (!_choTen) return CommandResult.Terminated;
+            if (!_choTen) return CommandResult.Cancelled;
 
             string ten = (text ?? "").Trim();
 
@@ -86,7 +86,7 @@ namespace GalbeLix.Aec.Commands
                 ctx.Msg($"Không có mạch tên \"{ten}\"." +
                         (co.Count == 0 ? " Bản vẽ chưa có mạch nào." : $" Đang có: {string.Join(", ", co)}."));
                 // Không thoát: hỏi lại tên để người dùng sửa, thay vì bắt chạy lệnh từ đầu.
-                return CommandResult.WaitPoint;
+                return CommandResult.Continue;
             }
 
             return Gan(ctx, thietBi, tuyen, mach);

@@ -75,7 +75,7 @@ public sealed class ElecCircuitCommand : CadCommandBase
     {
         // While a typed value is being asked for, picked points are ignored so that a stray click
         // cannot place the circuit half-configured.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.ContinueWaiting;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
 
         // Values are copied from the template into a new entity. Later edits to _mau therefore
         // never reach a circuit that has already been placed.
@@ -100,7 +100,7 @@ public sealed class ElecCircuitCommand : CadCommandBase
         ctx.AddNewWithUndo(circuit, Name);
         ctx.Msg($"ELECCIRCUIT: tạo mạch {circuit.PlanLabel}. " +
             "Gán thiết bị bằng ELECASSIGN, vẽ tuyến bằng ELECWIRE.");
-        return CommandResult.Finished; // một lần đặt rồi thoát
+        return CommandResult.Completed; // một lần đặt rồi thoát
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -118,19 +118,19 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 if (trimmed.Length == 0)
                 {
                     ctx.Msg("Tên lộ không được để trống — cả bảng tủ điện tra theo tên này.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 // Names must be unique, because panel schedules look circuits up by name. The same
                 // rule is what lets ELECWIRE find a circuit by typed name.
                 if (ElecShared.FindByName(ctx, trimmed) is { } daCo)
                 {
                     ctx.Msg($"Đã có mạch tên \"{trimmed}\". Đặt tên khác để bảng tủ điện không gộp nhầm hai lộ.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.Name = trimmed;
                 ctx.Msg($"Tên lộ = {trimmed}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoTu:
                 // An empty entry clears the source panel. Enter reaches this case as OnText("")
@@ -138,7 +138,7 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 _mau.PanelName = trimmed;
                 ctx.Msg(trimmed.Length == 0 ? "Bỏ tên tủ." : $"Tủ nguồn = {trimmed}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoTuCon:
                 // Trimmed, case-sensitive comparison. For example, "DB1" is rejected as its own
@@ -148,14 +148,14 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 {
                     ctx.Msg($"Lộ không cấp được chính tủ nguồn của nó ({trimmed}). " +
                             "Gõ tên tủ con khác hoặc Enter để bỏ.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.FeedsPanelName = trimmed;
                 ctx.Msg(trimmed.Length == 0
                     ? "Lộ này không cấp tủ con nào."
                     : $"Lộ này cấp tủ con {trimmed}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
         }
 
         // Numeric steps. A value that does not parse, or is out of range, keeps the same step so
@@ -166,35 +166,35 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(trimmed, out var r) || r <= 0)
                 {
                     ctx.Msg("Trị số aptomat là số A dương. Ví dụ: 10, 16, 20, 32.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.BreakerRatingA = r;
                 ctx.Msg($"Aptomat = {r:0} A.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoTietDien:
                 if (!ElecNumberParser.TryDouble(trimmed, out var s) || s <= 0)
                 {
                     ctx.Msg("Tiết diện là số mm² dương. Thông dụng: " +
                             string.Join(", ", AecElectricalCircuit.StandardConductorSizesMm2.Take(6)) + "…");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.ConductorSizeMm2 = s;
                 ctx.Msg($"Tiết diện dây = {s:0.0} mm².");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoDienAp:
                 if (!ElecNumberParser.TryDouble(trimmed, out var v) || v <= 0)
                 {
                     ctx.Msg("Điện áp là số V dương. Thông dụng: 220 (một pha), 380 (ba pha).");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.VoltageV = v;
                 ctx.Msg($"Điện áp = {v:0} V.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoHeSo:
                 // The demand factor must lie in (0;1]. For example, 0.8 is accepted, while 0 and
@@ -202,23 +202,23 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(trimmed, out var h) || h <= 0 || h > 1)
                 {
                     ctx.Msg("Hệ số đồng thời nằm trong khoảng (0;1]. Ví dụ: 1 = mọi thứ chạy cùng lúc.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.DemandFactor = h;
                 ctx.Msg($"Hệ số đồng thời = {h:0.00}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoHanRotAp:
                 if (!ElecNumberParser.TryDouble(trimmed, out var g) || g <= 0)
                 {
                     ctx.Msg("Hạn rớt áp là số phần trăm dương. Ví dụ: 5.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _mau.VoltageDropLimitPercent = g;
                 ctx.Msg($"Hạn rớt áp = {g:0.0}%.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
         }
 
         // Reached only at ChoDiem, since every other step has returned above. Letters are matched
@@ -229,39 +229,39 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 _buoc = Buoc.ChoTen;
                 ExpectsFreeText = true;
                 Prompt = $"Tên lộ <{_mau.Name}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "P":
                 _buoc = Buoc.ChoTu;
                 ExpectsFreeText = true;
                 Prompt = "Tên tủ điện nguồn (Enter = bỏ trống):";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "C":
                 _buoc = Buoc.ChoTuCon;
                 ExpectsFreeText = true;
                 Prompt = "Tên tủ con lộ này cấp điện (Enter = không cấp tủ nào):";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             // Numeric steps leave ExpectsFreeText false, as HoiDiem set it. Only the name steps
             // turn free text on.
             case "A":
                 _buoc = Buoc.ChoAptomat;
                 Prompt = $"Trị số aptomat (A) <{_mau.BreakerRatingA:0}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "S":
                 _buoc = Buoc.ChoTietDien;
                 Prompt = $"Tiết diện ruột dây (mm²) <{_mau.ConductorSizeMm2:0.0}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "U":
                 _buoc = Buoc.ChoDienAp;
                 Prompt = $"Điện áp danh định (V) <{_mau.VoltageV:0}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "F":
                 _buoc = Buoc.ChoHeSo;
                 Prompt = $"Hệ số đồng thời (0;1] <{_mau.DemandFactor:0.00}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "R":
                 _buoc = Buoc.ChoHanRotAp;
                 Prompt = $"Hạn rớt áp (%) <{_mau.VoltageDropLimitPercent:0.0}>:";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             // "3" and "1" also reset the voltage to 380 V or 220 V. Use U after choosing phases if
             // a different voltage is needed.
             case "3":
@@ -269,16 +269,16 @@ public sealed class ElecCircuitCommand : CadCommandBase
                 _mau.VoltageV = 380;
                 ctx.Msg($"Ba pha, {_mau.VoltageV:0} V.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "1":
                 _mau.Phases = 1;
                 _mau.VoltageV = 220;
                 ctx.Msg($"Một pha, {_mau.VoltageV:0} V.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             default:
                 ctx.Msg($"ELECCIRCUIT: không nhận \"{trimmed}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông.");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
         }
     }
 
@@ -291,6 +291,6 @@ public sealed class ElecCircuitCommand : CadCommandBase
         if (_buoc is Buoc.ChoTu or Buoc.ChoTuCon) return OnText("", ctx);
         // At every other step, Enter keeps the value shown in angle brackets.
         HoiDiem();
-        return CommandResult.ContinueWaiting;
+        return CommandResult.Continue;
     }
 }

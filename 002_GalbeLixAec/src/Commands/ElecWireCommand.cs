@@ -97,13 +97,13 @@ public sealed class ElecWireCommand : CadCommandBase
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
         // Points are ignored while a value is being typed.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.ContinueWaiting;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
 
         _diem.Add(point);
         // The rubber band follows from the last picked point.
         RubberBandFrom = point;
         HoiDiem();
-        return CommandResult.ContinueWaiting;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -118,34 +118,34 @@ public sealed class ElecWireCommand : CadCommandBase
                 if (!ElecNumberParser.TryInt(trimmed, out int n) || n < 1)
                 {
                     ctx.Msg("Số ruột là số nguyên ≥ 1. Chiếu sáng thường 2, ổ cắm có tiếp địa là 3.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _soRuot = n;
                 ctx.Msg($"Số ruột = {n}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoDoanDung:
                 if (!ElecNumberParser.TryDouble(trimmed, out double doan) || doan < 0)
                 {
                     ctx.Msg("Đoạn đứng là số mm không âm — tổng chiều dài thả xuống hoặc kéo lên.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _doanDung = doan;
                 ctx.Msg($"Đoạn đứng = {doan:0} mm.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoOng:
                 if (!ElecNumberParser.TryDouble(trimmed, out double v) || v < 0)
                 {
                     ctx.Msg("Đường kính ống là số mm không âm; 0 = không luồn ống.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _ong = v;
                 ctx.Msg($"Ống luồn = {v:0} mm.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoCaoDo:
                 // Any number is accepted, including negatives, because the height is measured from
@@ -153,12 +153,12 @@ public sealed class ElecWireCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(trimmed, out double day))
                 {
                     ctx.Msg("Cao độ đáy tuyến là số mm so với cốt sàn tầng; số âm là bình thường (tuyến đi trong sàn).");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _day = day;
                 ctx.Msg($"Cao độ đáy tuyến = {day:0} mm so với cốt sàn tầng.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoMach:
                 // An empty entry detaches the run from any circuit instead of being an error.
@@ -168,7 +168,7 @@ public sealed class ElecWireCommand : CadCommandBase
                     _tenMach = "";
                     ctx.Msg("Tuyến sẽ chưa thuộc mạch nào.");
                     HoiDiem();
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 // Only an existing circuit can be linked to the run. An unknown name keeps the
                 // step open so the user can retype it.
@@ -176,13 +176,13 @@ public sealed class ElecWireCommand : CadCommandBase
                 if (miem == null)
                 {
                     ctx.Msg($"Không có mạch tên \"{trimmed}\". Chạy ELECCIRCUIT để tạo lộ trước.");
-                    return CommandResult.ContinueWaiting;
+                    return CommandResult.Continue;
                 }
                 _machId = miem.Id;
                 _tenMach = miem.Name;
                 ctx.Msg($"Tuyến thuộc mạch {miem.PlanLabel}.");
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
 
             case Buoc.ChoNhan:
             {
@@ -192,10 +192,10 @@ public sealed class ElecWireCommand : CadCommandBase
                 {
                     bool ok = ElecNumberParser.TryDouble(x, out var giaTri);
                     return (ok, giaTri);
-                }, ctx, out double khoang)) return CommandResult.ContinueWaiting;
+                }, ctx, out double khoang)) return CommandResult.Continue;
                 _khoangNhan = khoang;
                 HoiDiem();
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             }
         }
 
@@ -208,31 +208,31 @@ public sealed class ElecWireCommand : CadCommandBase
             case "N":
                 _buoc = Buoc.ChoSoRuot;
                 HoiSo($"Số ruột dây <{_soRuot}>:");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "V":
                 _buoc = Buoc.ChoDoanDung;
                 HoiSo($"Tổng đoạn đứng của tuyến (mm) <{_doanDung:0}>:");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "O":
                 _buoc = Buoc.ChoOng;
                 HoiSo($"Đường kính ống luồn (mm, 0 = không ống) <{_ong:0}>:");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "Z":
                 _buoc = Buoc.ChoCaoDo;
                 HoiSo($"Cao độ đáy tuyến (mm so với cốt sàn tầng) <{(_day is { } k ? $"{k:0}" : "chưa khai")}>:");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "M":
                 _buoc = Buoc.ChoMach;
                 ExpectsFreeText = true;
                 Prompt = "Tên mạch của tuyến (Enter = chưa gán):";
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             case "L":
                 _buoc = Buoc.ChoNhan;
                 HoiSo(NhanTuyenLenh.PromptKhoangLap(_khoangNhan));
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
             default:
                 ctx.Msg($"ELECWIRE: không nhận \"{trimmed}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông.");
-                return CommandResult.ContinueWaiting;
+                return CommandResult.Continue;
         }
     }
 
@@ -243,7 +243,7 @@ public sealed class ElecWireCommand : CadCommandBase
         var probe = new AecWireRun { Route = loi };
         ctx.Msg($"Tuyến {probe.RouteLabel}.");
         HoiDiem();
-        return CommandResult.ContinueWaiting;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -253,7 +253,7 @@ public sealed class ElecWireCommand : CadCommandBase
         {
             // Enter ở bước hỏi số = dùng giá trị đang hiển thị trong ngoặc vuông.
             HoiDiem();
-            return CommandResult.ContinueWaiting;
+            return CommandResult.Continue;
         }
         // With fewer than two points nothing is created. The message is shown only when exactly
         // one point was picked, so an empty Enter simply cancels the command.
@@ -289,7 +289,7 @@ public sealed class ElecWireCommand : CadCommandBase
                 $"{run.ConductorCount} ruột → {run.ConductorLengthMm / 1000.0:0.00} m dây" +
                 (run.IsOrphan ? ", CHƯA thuộc mạch nào." : $", mạch {_tenMach}.") +
                 CauCaoDo(run));
-        return CommandResult.Finished; // một tuyến mỗi lần
+        return CommandResult.Completed; // một tuyến mỗi lần
     }
 
     // Câu báo cao độ đáy; tuyến chưa khai cao độ bị phép dò va chạm xếp vào "chưa dò được".

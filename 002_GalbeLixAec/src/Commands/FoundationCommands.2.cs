@@ -196,7 +196,7 @@ public sealed class FootingCommand : CadCommandBase
         // anything.
         if (_loai == FoundationKind.Strip && _tim.Count >= 2) return Dat(ctx, _tim);
         if (_loai == FoundationKind.Strip && _tim.Count > 0) ctx.Msg("Móng băng cần ít nhất 2 điểm tim.");
-        return CommandResult.Cancel;
+        return CommandResult.Cancelled;
     }
 
     private CommandResult Dat(CommandContext ctx, IReadOnlyList<Vec2> tim)
@@ -218,7 +218,7 @@ public sealed class FootingCommand : CadCommandBase
         ctx.AddNewWithUndo(f, "FOOTING");
         ctx.Msg($"FOOTING: {f.KindLabel} {f.SizeLabel}, cao {f.HeightMm:0}, {f.BaseLevelLabel} → "
             + $"đỉnh {f.TopElevationMm:+0;-0;0}, bê tông {f.ConcreteGrade} {f.ConcreteVolumeM3:0.000} m³.");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 }
 
@@ -248,7 +248,7 @@ public sealed class FootingEditCommand : CadCommandBase
     public override CommandResult OnText(string? text, CommandContext ctx)
     {
         var chon = Chon(ctx);
-        if (chon.Count == 0) return CommandResult.Cancel;
+        if (chon.Count == 0) return CommandResult.Cancelled;
         if (!FoundationParamParser.TryParse(text,
                 out var rong, out var dai, out var cao, out var cotDay, out var mac))
         {
@@ -272,10 +272,10 @@ public sealed class FootingEditCommand : CadCommandBase
             ctx.PushGeometryUndo(chon[k], truocSua[k], chon[k].CloneEntity(), "FOOTINGEDIT");
         ctx.Msg($"FOOTINGEDIT: {MoTa(chon)} — tổng bê tông {chon.Sum(m => m.ConcreteVolumeM3):0.000} m³.");
         ctx.Redraw();
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancel;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;
 
     private static List<AecFoundation> Chon(CommandContext ctx)
         => ctx.Document.SelectedEntities().OfType<AecFoundation>().ToList();
@@ -321,5 +321,5 @@ public sealed class FootingListCommand : CadCommandBase
             + $"{chon.Sum(m => m.ConcreteVolumeM3):0.000} m³ bê tông.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Done;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }

@@ -46,7 +46,7 @@ public sealed class LibExportCommand : CadCommandBase
     public override CommandResult OnText(string text, CommandContext ctx) => Export(ctx, text);
     public override CommandResult OnEnter(CommandContext ctx)
     {
-        if (ctx.ExportTextFile == null) return CommandResult.Finished;
+        if (ctx.ExportTextFile == null) return CommandResult.Completed;
         ctx.Msg("LIBEX: nhập đường dẫn file (.json).");
         return CommandResult.Continue;
     }
@@ -65,7 +65,7 @@ public sealed class LibExportCommand : CadCommandBase
 
     public CommandResult Export(CommandContext ctx, string rawPath)
     {
-        if (ctx.ExportTextFile == null) { Echo(ctx); return CommandResult.Finished; }
+        if (ctx.ExportTextFile == null) { Echo(ctx); return CommandResult.Completed; }
         // An empty or blank normalized path keeps the command open for another try, but a write
         // failure finishes it.
         var path = SaveAsCommand.NormalizePath(rawPath);
@@ -81,12 +81,12 @@ public sealed class LibExportCommand : CadCommandBase
             int n = _styles.Walls.Count + _styles.Doors.Count + _styles.Windows.Count
                     + _styles.Materials.Items.Count;
             ctx.Msg($"LIBEX: đã xuất {path} ({n} mục).");
-            return CommandResult.Finished;
+            return CommandResult.Completed;
         }
         catch (Exception ex)
         {
             ctx.Msg("LIBEX: lỗi — " + ex.Message);
-            return CommandResult.Finished;
+            return CommandResult.Completed;
         }
     }
 }
@@ -136,7 +136,7 @@ public sealed class LibImportCommand : CadCommandBase
         if (!StandardsWorkflow.TryRead(ctx, path, out var content, out var io))
         {
             ctx.Msg($"LIBIM: không đọc được {path} — {io}");
-            return CommandResult.Finished;
+            return CommandResult.Completed;
         }
 
         var payload = Parse(content);
@@ -146,7 +146,7 @@ public sealed class LibImportCommand : CadCommandBase
                                  && payload.Windows.Count == 0 && payload.Materials.Count == 0))
         {
             ctx.Msg($"LIBIM: {path} không có mục thư viện hợp lệ.");
-            return CommandResult.Finished;
+            return CommandResult.Completed;
         }
         return Merge(_styles, payload, ctx, path);
     }
@@ -203,7 +203,7 @@ public sealed class LibImportCommand : CadCommandBase
                 $"(tường {tm}+{tcd}, cửa đi {cm}+{ccd}, " +
                 $"cửa sổ {sm}+{scd}, vật liệu {vm}+{vcd}).");
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     /// <summary>Merge danh sách nạp vào đích theo TÊN (không phân biệt hoa-thường):

@@ -46,7 +46,7 @@ namespace GalbeLix.Aec.Commands
                     + "I300x150 R30 MB25 — HOP100x200 TW4.");
                 // NeedInfo keeps the command open, so a bad entry just reports the parse reason
                 // and waits for the next line.
-                return CommandResult.NeedInfo;
+                return CommandResult.Continue;
             }
 
             int bo_qua_goc_xoay = 0;
@@ -90,7 +90,7 @@ namespace GalbeLix.Aec.Commands
                     + "xuống nên xoay quanh trục dầm không đổi nét nào.");
             }
             ctx.Redraw();
-            return CommandResult.Done;
+            return CommandResult.Completed;
         }
 
         /// <summary>

@@ -75,6 +75,6 @@ namespace GalbeLix.Aec.Commands
         /// <summary>
         /// Everything is printed in Start, so Enter just finishes the command.
         /// </summary>
-        public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Done;
+        public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
     }
 }

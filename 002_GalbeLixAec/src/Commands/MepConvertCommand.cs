@@ -51,7 +51,7 @@ public sealed class MepConvertCommand : CadCommandBase
     public override CommandResult OnEnter(CommandContext ctx)
     {
         if (!_daChon)
-            return PhanLoai(ctx) ? CommandResult.Continue : CommandResult.Finish;
+            return PhanLoai(ctx) ? CommandResult.Continue : CommandResult.Completed;
         // Enter during a question takes the default answer "B", which skips this block.
         return TraLoi(ctx, "B");
     }
@@ -327,7 +327,7 @@ public sealed class MepConvertCommand : CadCommandBase
         }
         _dangHoi = null;
         LamXong(ctx);
-        return CommandResult.Finish;
+        return CommandResult.Completed;
     }
 
     // --- làm thật + báo -------------------------------------------------------

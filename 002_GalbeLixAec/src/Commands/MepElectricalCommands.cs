@@ -196,7 +196,7 @@ public sealed class ElecDeviceCommand : CadCommandBase
     {
         // Points are ignored while a value is being typed, so a stray click cannot place a device
         // with a half-entered parameter.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.KeepGoing;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
 
         var d = new AecElectricalDevice
         {
@@ -223,7 +223,7 @@ public sealed class ElecDeviceCommand : CadCommandBase
         ctx.AddNewWithUndo(d, Name);
         ctx.Msg($"ELECDEV: {d.KindLabel} {d.Tag} — {d.ConnectedLoadW:0} W, cao {d.MountLabel}" +
                 (d.IsOrphan ? ", CHƯA gán mạch." : $", mạch {_tenMach}."));
-        return CommandResult.KeepGoing;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -236,44 +236,44 @@ public sealed class ElecDeviceCommand : CadCommandBase
                 if (!ElecNumberParser.TryDouble(t, out double w) || w < 0)
                 {
                     ctx.Msg("Công suất là số W không âm. Ví dụ: 300, hoặc 0 cho thiết bị chỉ đóng cắt.");
-                    return CommandResult.KeepGoing;
+                    return CommandResult.Continue;
                 }
                 _mau.PowerW = w;
                 ctx.Msg($"Công suất = {w:0} W.");
                 HoiDiem();
-                return CommandResult.KeepGoing;
+                return CommandResult.Continue;
 
             case Buoc.ChoCaoDo:
                 if (!ElecNumberParser.TryDouble(t, out double cao) || cao < 0)
                 {
                     ctx.Msg("Cao độ lắp là số mm không âm. Ổ cắm 300, công tắc 1200 theo nếp hồ sơ.");
-                    return CommandResult.KeepGoing;
+                    return CommandResult.Continue;
                 }
                 _mau.MountHeightMm = cao;
                 ctx.Msg($"Cao độ lắp = {_mau.MountLabel}.");
                 HoiDiem();
-                return CommandResult.KeepGoing;
+                return CommandResult.Continue;
 
             case Buoc.ChoSoLuong:
                 // Fractional input is rounded before the ≥ 1 check, so "0.6" is accepted as 1 and
                 // "0.4" is rejected.
-                if (!ElecNumberParser.TryInt(t, out int sl) || sl < 1) { ctx.Msg("Số lượng là số nguyên ≥ 1 (ổ cắm đôi = 2)."); return CommandResult.KeepGoing; }
+                if (!ElecNumberParser.TryInt(t, out int sl) || sl < 1) { ctx.Msg("Số lượng là số nguyên ≥ 1 (ổ cắm đôi = 2)."); return CommandResult.Continue; }
                 _mau.Quantity = sl;
                 ctx.Msg($"Số lượng mỗi vị trí = {sl}.");
                 HoiDiem();
-                return CommandResult.KeepGoing;
+                return CommandResult.Continue;
 
             case Buoc.ChoNhan:
                 // An empty entry clears the manual tag and returns to auto numbering.
                 _nhanGoTay = t;
                 ctx.Msg(t.Length == 0 ? "Nhãn quay lại tự đánh số." : $"Nhãn cái kế tiếp = {t}.");
                 HoiDiem();
-                return CommandResult.KeepGoing;
+                return CommandResult.Continue;
 
             case Buoc.ChoMach:
             {
                 // An empty name explicitly unassigns the devices placed after it.
-                if (t.Length == 0) { _machId = System.Guid.Empty; _tenMach = ""; ctx.Msg("Thiết bị đặt tiếp sẽ CHƯA gán mạch."); HoiDiem(); return CommandResult.KeepGoing; }
+                if (t.Length == 0) { _machId = System.Guid.Empty; _tenMach = ""; ctx.Msg("Thiết bị đặt tiếp sẽ CHƯA gán mạch."); HoiDiem(); return CommandResult.Continue; }
                 var m = ElecShared.FindByName(ctx, t);
                 if (m is null)
                 {
@@ -283,13 +283,13 @@ public sealed class ElecDeviceCommand : CadCommandBase
                     ctx.Msg($"Không có mạch tên \"{t}\"." + (sansang.Count == 0
                         ? " Bản vẽ chưa có mạch nào — chạy ELECCIRCUIT trước."
                         : $" Đang có: {string.Join(", ", sansang)}."));
-                    return CommandResult.KeepGoing;
+                    return CommandResult.Continue;
                 }
                 _machId = m.Id;
                 _tenMach = m.Name;
                 ctx.Msg($"Gán vào mạch {m.PlanLabel}.");
                 HoiDiem();
-                return CommandResult.KeepGoing;
+                return CommandResult.Continue;
             }
         }
 
@@ -303,16 +303,16 @@ public sealed class ElecDeviceCommand : CadCommandBase
             case "Q": return DoiLoai(ctx, ElectricalDeviceKind.Fan);
             case "M": return DoiLoai(ctx, ElectricalDeviceKind.AirConditioner);
             case "X": return DoiLoai(ctx, ElectricalDeviceKind.Other);
-            case "W": _buoc = Buoc.ChoCongSuat; Prompt = $"Công suất một cái (W) <{_mau.PowerW:0}>:"; return CommandResult.KeepGoing;
+            case "W": _buoc = Buoc.ChoCongSuat; Prompt = $"Công suất một cái (W) <{_mau.PowerW:0}>:"; return CommandResult.Continue;
             case "H": _buoc = Buoc.ChoCaoDo;
                 Prompt = _mau.MountReference == MountHeightReference.AboveFinishedFloor
                     ? $"Cao độ lắp tính từ sàn (mm) <{_mau.MountHeightMm:0}>:"
                     : $"Khoảng cách hạ xuống khỏi trần (mm) <{_mau.MountHeightMm:0}>:";
-                return CommandResult.KeepGoing;
-            case "N": _buoc = Buoc.ChoSoLuong; Prompt = $"Số cái tại mỗi vị trí <{_mau.Quantity}>:"; return CommandResult.KeepGoing;
-            case "T": _buoc = Buoc.ChoNhan; ExpectsFreeText = true; Prompt = "Nhãn cho cái kế tiếp (Enter = tự đánh số):"; return CommandResult.KeepGoing;
-            case "G": _buoc = Buoc.ChoMach; ExpectsFreeText = true; Prompt = "Tên mạch để gán (Enter = chưa gán):"; return CommandResult.KeepGoing;
-            default: ctx.Msg($"ELECDEV: không nhận \"{text}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông."); return CommandResult.KeepGoing;
+                return CommandResult.Continue;
+            case "N": _buoc = Buoc.ChoSoLuong; Prompt = $"Số cái tại mỗi vị trí <{_mau.Quantity}>:"; return CommandResult.Continue;
+            case "T": _buoc = Buoc.ChoNhan; ExpectsFreeText = true; Prompt = "Nhãn cho cái kế tiếp (Enter = tự đánh số):"; return CommandResult.Continue;
+            case "G": _buoc = Buoc.ChoMach; ExpectsFreeText = true; Prompt = "Tên mạch để gán (Enter = chưa gán):"; return CommandResult.Continue;
+            default: ctx.Msg($"ELECDEV: không nhận \"{text}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông."); return CommandResult.Continue;
         }
     }
 
@@ -324,7 +324,7 @@ public sealed class ElecDeviceCommand : CadCommandBase
         _dem = 1;
         ctx.Msg("Đổi sang " + MoTaMau() + ".");
         HoiDiem();
-        return CommandResult.KeepGoing;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -337,10 +337,10 @@ public sealed class ElecDeviceCommand : CadCommandBase
             if (_buoc == Buoc.ChoNhan) _nhanGoTay = "";
             if (_buoc == Buoc.ChoMach) { _machId = System.Guid.Empty; _tenMach = ""; }
             HoiDiem();
-            return CommandResult.KeepGoing;
+            return CommandResult.Continue;
         }
         // Ending without placing anything reports a cancellation rather than a completion.
-        if (_daDat == 0) { ctx.Msg("ELECDEV: chưa đặt thiết bị nào."); return CommandResult.CancelledByUser; }
+        if (_daDat == 0) { ctx.Msg("ELECDEV: chưa đặt thiết bị nào."); return CommandResult.Cancelled; }
         ctx.Msg($"ELECDEV: đặt {_daDat} thiết bị.");
         return CommandResult.Completed;
     }

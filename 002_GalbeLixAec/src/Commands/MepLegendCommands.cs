@@ -95,7 +95,7 @@ public sealed class MepLegendCommand : CadCommandBase
             // Enter with nothing selected scans the whole model, which is what the default in the
             // region prompt offers.
             return Quet(ctx, chon.Count > 0 ? chon : ctx.Document.ModelEntities.ToList())
-                ? CommandResult.Working
+                ? CommandResult.Continue
                 : CommandResult.Completed;
         }
 
@@ -104,13 +104,13 @@ public sealed class MepLegendCommand : CadCommandBase
         var goc = _cu.Count > 0 ? ChuGiaiCoDien.GocBangCu(_cu) : null;
         if (goc is { } g) return Dat(ctx, g);
         ctx.Msg("MEPLEGEND: cần chỉ một điểm để đặt bảng chú giải.");
-        return CommandResult.Working;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
         // Points picked during the region step are ignored.
-        return _hoiDiem ? Dat(ctx, point) : CommandResult.Working;
+        return _hoiDiem ? Dat(ctx, point) : CommandResult.Continue;
     }
 
     /// <returns>False nếu vùng không có dòng nào — bảng rỗng không đáng đặt lên bản vẽ.</returns>
@@ -142,7 +142,7 @@ public sealed class MepLegendCommand : CadCommandBase
         var construct = doc.ActiveConstruct;
         // Without an active construct the undo actions would have no target, so nothing is
         // changed.
-        if (construct is null) return CommandResult.FailedNoOp;
+        if (construct is null) return CommandResult.Cancelled;
 
         // Mới trước, cũ sau: bảng cũ còn nằm tại chỗ khi bảng mới được dựng.
         var moi = ChuGiaiCoDien.Dung(doc, _dong, goc, doc.CurrentLayerId, doc.ActiveLevelId);

@@ -64,7 +64,7 @@ public sealed class NhayVuotCommand : CadCommandBase
         // An empty entry keeps the current mode, just like pressing Enter.
         if (nhap.Length == 0) return OnEnter(ctx);
         // Exactly one character from 0 to 2 is accepted; anything else keeps the prompt open.
-        if (nhap.Length != 1 || nhap[0] is < '0' or > '2') { ctx.Msg("Nhảy vượt: gõ 0, 1 hoặc 2."); return CommandResult.Keep; }
+        if (nhap.Length != 1 || nhap[0] is < '0' or > '2') { ctx.Msg("Nhảy vượt: gõ 0, 1 hoặc 2."); return CommandResult.Continue; }
 
         var cu = ctx.Document.NhayVuot;
         // This relies on the enum values being 0, 1 and 2 in the order the prompt lists them.
@@ -84,8 +84,8 @@ public sealed class NhayVuotCommand : CadCommandBase
             _ => "Nhảy vượt: bật cho dây vượt dây, ống vượt ống và dây vượt ống.",
         });
         ctx.Redraw();
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Done;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }

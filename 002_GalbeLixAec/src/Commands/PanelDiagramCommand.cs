@@ -62,7 +62,7 @@ public sealed class PanelDiagramCommand : CadCommandBase
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         if (_hoiDiem)
-            return CommandResult.NeedsMore;
+            return CommandResult.Continue;
         var t = (text ?? "").Trim();
         if (t.Length == 0 || t == "*")
             return Chon(ctx, null);
@@ -76,7 +76,7 @@ public sealed class PanelDiagramCommand : CadCommandBase
         {
             // Nhập sai tên thì hỏi lại; không tự coi là "vẽ tất cả" để khỏi vẽ nhầm quanh bản vẽ.
             ctx.Msg($"Không có tủ tên \"{t}\". Gõ đúng tên một tủ trong danh sách trên, hoặc Enter để vẽ tất cả.");
-            return CommandResult.NeedsMore;
+            return CommandResult.Continue;
         }
         return Chon(ctx, tu.Ten);
     }
@@ -90,12 +90,12 @@ public sealed class PanelDiagramCommand : CadCommandBase
         if (_cu.Count > 0 && SoDoMotSoi.GocSoDoCu(_cu) is { } goc)
             return Dat(ctx, goc);
         ctx.Msg("PANELDIAGRAM: cần chỉ một điểm để đặt sơ đồ.");
-        return CommandResult.NeedsMore;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
-        return _hoiDiem ? Dat(ctx, point) : CommandResult.NeedsMore;
+        return _hoiDiem ? Dat(ctx, point) : CommandResult.Continue;
     }
 
     private CommandResult Chon(CommandContext ctx, string? ten)
@@ -109,7 +109,7 @@ public sealed class PanelDiagramCommand : CadCommandBase
         // The replace prompt is shown only when an old diagram was found, since Enter can only
         // reuse a corner that exists.
         Prompt = _cu.Count > 0 ? CauDiemThay : CauDiem;
-        return CommandResult.NeedsMore;
+        return CommandResult.Continue;
     }
 
     private CommandResult Dat(CommandContext ctx, Vec2 goc)
@@ -119,7 +119,7 @@ public sealed class PanelDiagramCommand : CadCommandBase
         // With no active construct there is nowhere to add or restore entities, so nothing is
         // removed.
         if (ct == null)
-            return CommandResult.Error;
+            return CommandResult.Cancelled;
         var lop = doc.GetOrCreateLayer(Lop);
         var ket = SoDoMotSoi.Dung(_tu, _goc, goc, lop.Id, doc.ActiveLevelId);
         var moi = ket.Vat;
@@ -159,6 +159,6 @@ public sealed class PanelDiagramCommand : CadCommandBase
             ctx.Msg($"PANELDIAGRAM: vòng cấp điện {mv} — tủ lặp lại chỉ ghi tên ở cột phụ tải, không vẽ lại.");
         ctx.Msg($"{Name}: aptomat và tiết diện dây là gợi ý dựng hồ sơ theo thang thiết bị thông dụng, không thay thế tính toán của kỹ sư điện.");
         ctx.Redraw();
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }

@@ -135,7 +135,7 @@ public sealed class PanelScheduleCommand : CadCommandBase
         }
         ctx.Msg($"{Name}: đã đặt {_tu.Count} bảng tủ điện.");
         ctx.Redraw();
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }
 
@@ -220,7 +220,7 @@ public sealed class PanelOutCommand : CadCommandBase
         if (path.Length == 0)
         {
             ctx.Msg($"{Name}: chưa nhập đường dẫn.");
-            return CommandResult.NeedsMore;
+            return CommandResult.Continue;
         }
         var sb = new StringBuilder();
         foreach (var board in PanelScheduleFromDrawing.DocTu(ctx.Document))
@@ -230,6 +230,6 @@ public sealed class PanelOutCommand : CadCommandBase
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
         const string ChuThich = "File luôn dùng dấu phẩy và số thập phân dùng dấu chấm, kể cả khi máy đặt locale Việt Nam.";
         ctx.Msg($"{Name}: đã xuất {path}. Excel: mở bằng Data > From Text/CSV, encoding UTF-8, chọn dấu phân cách là dấu phẩy. {ChuThich}");
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }

@@ -52,7 +52,7 @@ public sealed class PlumbAssignCommand : CadCommandBase
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         // Text typed outside the name question cancels the command.
-        if (!_choTen) return CommandResult.Cancel;
+        if (!_choTen) return CommandResult.Cancelled;
         var t = (text ?? "").Trim();
         var thietBi = ctx.Document.SelectedEntities().OfType<AecPlumbingFixture>().ToList();
         // An empty name removes the fixtures from both systems, the same as pressing Enter.
@@ -68,14 +68,14 @@ public sealed class PlumbAssignCommand : CadCommandBase
             ctx.Msg($"Không có tuyến ống tên \"{t}\"." +
                     (danhSach.Count == 0 ? " Bản vẽ chưa có ống nào — chạy PLUMBPIPE trước."
                                          : " Đang có: " + string.Join(", ", danhSach) + "."));
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         return Dau(ctx, thietBi, chon);
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
     {
-        if (!_choTen) return CommandResult.EndChain;
+        if (!_choTen) return CommandResult.Completed;
         var thietBi = ctx.Document.SelectedEntities().OfType<AecPlumbingFixture>().ToList();
         return Dau(ctx, thietBi, null);
     }
@@ -88,7 +88,7 @@ public sealed class PlumbAssignCommand : CadCommandBase
             // Ống thông hơi đấu vào tuyến thoát, không đấu thẳng vào thiết bị.
             ctx.Msg($"PLUMBASSIGN: {ong.Name} là ống thông hơi — thông hơi đấu vào tuyến thoát chứ "
                   + $"không đấu thẳng vào thiết bị. Chọn tuyến thoát rồi gọi lại lệnh.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
 
         // All fixture changes fall into one undo group; finally closes the group even if an
@@ -133,6 +133,6 @@ public sealed class PlumbAssignCommand : CadCommandBase
             }
         }
         ctx.Redraw();
-        return CommandResult.EndChain;
+        return CommandResult.Completed;
     }
 }

@@ -57,7 +57,7 @@ public sealed class PlumbFixtureCommand : CadCommandBase
     {
         // A point picked while a value is being typed is ignored, so a stray click cannot place a
         // fixture with a half-set option.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.NeedMorePoints;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
         var f = new AecPlumbingFixture
         {
             Position = point, Kind = _mau.Kind, StyleName = _mau.StyleName,
@@ -72,7 +72,7 @@ public sealed class PlumbFixtureCommand : CadCommandBase
         ctx.AddNewWithUndo(f, Name);
         ctx.Msg($"PLUMBFIX: {f.KindLabel} {f.Tag} — cao {f.MountLabel}, {f.StubLabel}. " +
                 "Chưa đấu vào ống nào; dùng PLUMBASSIGN.");
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -86,29 +86,29 @@ public sealed class PlumbFixtureCommand : CadCommandBase
                 // A failed parse keeps the same step and prompt, so the user can retype without
                 // picking the option again.
                 if (!PlumbNumberParser.TryDouble(t, out var caoDo) || caoDo < 0)
-                { ctx.Msg("Cao độ lắp là số mm không âm, đo từ sàn hoàn thiện lên. 0 = đặt sàn."); return CommandResult.NeedMorePoints; }
-                _mau.MountHeightMm = caoDo; ctx.Msg("Cao độ lắp = " + _mau.MountLabel + "."); HoiDiem(); return CommandResult.NeedMorePoints;
+                { ctx.Msg("Cao độ lắp là số mm không âm, đo từ sàn hoàn thiện lên. 0 = đặt sàn."); return CommandResult.Continue; }
+                _mau.MountHeightMm = caoDo; ctx.Msg("Cao độ lắp = " + _mau.MountLabel + "."); HoiDiem(); return CommandResult.Continue;
             case Buoc.ChoChoCap:
                 if (!PlumbNumberParser.TryDouble(t, out var choCap) || choCap < 0)
-                { ctx.Msg("Đường kính chờ cấp là số mm không âm; 0 = thiết bị này không có chờ cấp."); return CommandResult.NeedMorePoints; }
-                _mau.SupplyDiameterMm = choCap; ctx.Msg($"Chờ cấp = D{choCap:0}."); HoiDiem(); return CommandResult.NeedMorePoints;
+                { ctx.Msg("Đường kính chờ cấp là số mm không âm; 0 = thiết bị này không có chờ cấp."); return CommandResult.Continue; }
+                _mau.SupplyDiameterMm = choCap; ctx.Msg($"Chờ cấp = D{choCap:0}."); HoiDiem(); return CommandResult.Continue;
             case Buoc.ChoChoThoat:
                 // Drain size must be above zero, unlike the supply size, where 0 means no supply
                 // stub.
                 if (!PlumbNumberParser.TryDouble(t, out var choThoat) || choThoat <= 0)
-                { ctx.Msg("Đường kính chờ thoát là số mm dương — mọi thiết bị vệ sinh đều phải thoát."); return CommandResult.NeedMorePoints; }
-                _mau.DrainDiameterMm = choThoat; ctx.Msg($"Chờ thoát = D{choThoat:0}."); HoiDiem(); return CommandResult.NeedMorePoints;
+                { ctx.Msg("Đường kính chờ thoát là số mm dương — mọi thiết bị vệ sinh đều phải thoát."); return CommandResult.Continue; }
+                _mau.DrainDiameterMm = choThoat; ctx.Msg($"Chờ thoát = D{choThoat:0}."); HoiDiem(); return CommandResult.Continue;
             case Buoc.ChoGocXoay:
                 // Any number, negative or above 360, is stored as given.
                 if (!PlumbNumberParser.TryDouble(t, out var gocXoay))
-                { ctx.Msg("Góc xoay là số độ, ngược kim đồng hồ. 0 = lưng thiết bị quay lên trên."); return CommandResult.NeedMorePoints; }
-                _mau.RotationDeg = gocXoay; ctx.Msg($"Góc xoay = {gocXoay:0}°."); HoiDiem(); return CommandResult.NeedMorePoints;
+                { ctx.Msg("Góc xoay là số độ, ngược kim đồng hồ. 0 = lưng thiết bị quay lên trên."); return CommandResult.Continue; }
+                _mau.RotationDeg = gocXoay; ctx.Msg($"Góc xoay = {gocXoay:0}°."); HoiDiem(); return CommandResult.Continue;
             case Buoc.ChoNhan:
                 // An empty label turns auto-numbering back on.
-                _nhanGoTay = t; ctx.Msg(t.Length == 0 ? "Nhãn quay lại tự đánh số." : "Nhãn cái kế tiếp = " + t + "."); HoiDiem(); return CommandResult.NeedMorePoints;
+                _nhanGoTay = t; ctx.Msg(t.Length == 0 ? "Nhãn quay lại tự đánh số." : "Nhãn cái kế tiếp = " + t + "."); HoiDiem(); return CommandResult.Continue;
             case Buoc.ChoSoLuong:
-                if (!PlumbNumberParser.TryInt(t, out var soLuong) || soLuong < 1) { ctx.Msg("Số lượng là số nguyên ≥ 1."); return CommandResult.NeedMorePoints; }
-                _mau.Quantity = soLuong; ctx.Msg($"Số cái tại mỗi vị trí = {soLuong}."); HoiDiem(); return CommandResult.NeedMorePoints;
+                if (!PlumbNumberParser.TryInt(t, out var soLuong) || soLuong < 1) { ctx.Msg("Số lượng là số nguyên ≥ 1."); return CommandResult.Continue; }
+                _mau.Quantity = soLuong; ctx.Msg($"Số cái tại mỗi vị trí = {soLuong}."); HoiDiem(); return CommandResult.Continue;
         }
         switch (t.ToUpperInvariant())
         {
@@ -120,20 +120,20 @@ public sealed class PlumbFixtureCommand : CadCommandBase
             case "M": return DoiLoai(ctx, PlumbingFixtureKind.WashingMachine);
             case "K": return DoiLoai(ctx, PlumbingFixtureKind.Other);
             case "H":
-                _buoc = Buoc.ChoCaoDo; Prompt = $"Cao độ lắp tính từ sàn (mm, 0 = đặt sàn) <{_mau.MountHeightMm:0}>:"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoCaoDo; Prompt = $"Cao độ lắp tính từ sàn (mm, 0 = đặt sàn) <{_mau.MountHeightMm:0}>:"; return CommandResult.Continue;
             case "C":
-                _buoc = Buoc.ChoChoCap; Prompt = $"Đường kính chờ cấp (mm, 0 = không có) <{_mau.SupplyDiameterMm:0}>:"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoChoCap; Prompt = $"Đường kính chờ cấp (mm, 0 = không có) <{_mau.SupplyDiameterMm:0}>:"; return CommandResult.Continue;
             case "D":
-                _buoc = Buoc.ChoChoThoat; Prompt = $"Đường kính chờ thoát (mm) <{_mau.DrainDiameterMm:0}>:"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoChoThoat; Prompt = $"Đường kính chờ thoát (mm) <{_mau.DrainDiameterMm:0}>:"; return CommandResult.Continue;
             case "A":
-                _buoc = Buoc.ChoGocXoay; Prompt = $"Góc xoay (độ) <{_mau.RotationDeg:0}>:"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoGocXoay; Prompt = $"Góc xoay (độ) <{_mau.RotationDeg:0}>:"; return CommandResult.Continue;
             case "N":
-                _buoc = Buoc.ChoNhan; ExpectsFreeText = true; Prompt = "Nhãn cho cái kế tiếp (Enter = tự đánh số):"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoNhan; ExpectsFreeText = true; Prompt = "Nhãn cho cái kế tiếp (Enter = tự đánh số):"; return CommandResult.Continue;
             case "S":
-                _buoc = Buoc.ChoSoLuong; Prompt = $"Số cái tại mỗi vị trí <{_mau.Quantity}>:"; return CommandResult.NeedMorePoints;
+                _buoc = Buoc.ChoSoLuong; Prompt = $"Số cái tại mỗi vị trí <{_mau.Quantity}>:"; return CommandResult.Continue;
             default:
                 ctx.Msg($"PLUMBFIX: không nhận \"{t}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông.");
-                return CommandResult.NeedMorePoints;
+                return CommandResult.Continue;
         }
     }
 
@@ -145,7 +145,7 @@ public sealed class PlumbFixtureCommand : CadCommandBase
         _dem = 1;
         ctx.Msg("Đổi sang " + MoTaMau() + ".");
         HoiDiem();
-        return CommandResult.NeedMorePoints;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -157,11 +157,11 @@ public sealed class PlumbFixtureCommand : CadCommandBase
             // Enter at the label step clears any typed label, restoring auto-numbering.
             if (_buoc == Buoc.ChoNhan) _nhanGoTay = "";
             HoiDiem();
-            return CommandResult.NeedMorePoints;
+            return CommandResult.Continue;
         }
         // Ending without placing anything is reported as a cancel, not as done.
-        if (_daDat == 0) { ctx.Msg("PLUMBFIX: chưa đặt thiết bị nào."); return CommandResult.Cancel; }
+        if (_daDat == 0) { ctx.Msg("PLUMBFIX: chưa đặt thiết bị nào."); return CommandResult.Cancelled; }
         ctx.Msg($"PLUMBFIX: đặt {_daDat} thiết bị vệ sinh.");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 }

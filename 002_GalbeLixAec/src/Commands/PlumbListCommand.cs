@@ -64,7 +64,7 @@ public sealed class PlumbListCommand : CadCommandBase
         }
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Done;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }
 
 /// <summary>PLUMBCHECK — các lỗi bản vẽ: ống dốc ngược, ống nhỏ hơn chờ nó phục vụ, mối nối trỏ vào tuyến ống đã bị xoá.</summary>
@@ -150,7 +150,7 @@ public sealed class PlumbCheckCommand : CadCommandBase
         ctx.Msg(loiDem == 0 ? "PLUMBCHECK: không thấy lỗi." : $"PLUMBCHECK: {loiDem} chỗ cần xem lại.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Done;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 
     /// <summary>Tìm tuyến có đầu chạm thân một tuyến thuộc hệ không được nối với nó
     /// (<see cref="QuyTacHeOng.HaiHeKhongDuocNoi"/>), tính cả bóng ống đứng của tầng khác.

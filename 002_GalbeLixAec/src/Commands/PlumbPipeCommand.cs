@@ -73,11 +73,11 @@ public sealed class PlumbPipeCommand : CadCommandBase
     {
         // Points are taken only at the point step, so a click during a text question cannot add a
         // vertex.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.KeepRunning;
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue;
         _diem.Add(point);
         RubberBandFrom = point;
         HoiDiem();
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -99,12 +99,12 @@ public sealed class PlumbPipeCommand : CadCommandBase
                         ? AecPipeRun.CommonDrainDiametersMm : AecPipeRun.CommonSupplyDiametersMm;
                     // The hint lists at most the first six common diameters.
                     ctx.Msg($"Đường kính là số mm dương. Thông dụng: {string.Join(", ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(thongDung, 6), x => $"D{x:0}"))}…");
-                    return CommandResult.KeepRunning;
+                    return CommandResult.Continue;
                 }
                 _duongKinh = d;
                 ctx.Msg($"Đường kính = D{d:0}.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoVatLieu:
                 switch (raw.ToUpperInvariant())
@@ -117,29 +117,29 @@ public sealed class PlumbPipeCommand : CadCommandBase
                     case "K": _vatLieu = PipeMaterial.Other; break;
                     default:
                         ctx.Msg("Chọn một chữ trong [P/U/H/G/T/K].");
-                        return CommandResult.KeepRunning;
+                        return CommandResult.Continue;
                 }
                 ctx.Msg($"Vật liệu = {new AecPipeRun { Material = _vatLieu }.MaterialLabel}.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoDayDau:
                 // Âm là BÌNH THƯỜNG — ống thoát chạy dưới sàn. Chỉ từ chối chữ không phải số.
                 if (!PlumbNumberParser.TryDouble(raw, out var dayDau))
                 {
                     ctx.Msg("Cao độ đáy ống là số mm so với cốt sàn; số âm là bình thường (ống chạy dưới sàn).");
-                    return CommandResult.KeepRunning;
+                    return CommandResult.Continue;
                 }
                 _dayDau = dayDau;
                 ctx.Msg($"Cao độ đáy đầu tuyến = {dayDau:0} mm.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoDayCuoi:
                 if (!PlumbNumberParser.TryDouble(raw, out var dayCuoi))
                 {
                     ctx.Msg("Cao độ đáy ống là số mm so với cốt sàn; số âm là bình thường.");
-                    return CommandResult.KeepRunning;
+                    return CommandResult.Continue;
                 }
                 _dayCuoiNhap = dayCuoi;
                 // Typing an end invert clears any slope so that OnEnter uses this number and not a
@@ -147,13 +147,13 @@ public sealed class PlumbPipeCommand : CadCommandBase
                 _docNhap = null;
                 ctx.Msg($"Cao độ đáy cuối tuyến = {dayCuoi:0} mm (bỏ độ dốc đã gõ, nếu có).");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoDoDoc:
                 if (!PlumbNumberParser.TrySlope(raw, out var doc) || doc <= 0)
                 {
                     ctx.Msg("Độ dốc là số dương, gõ được ba lối: 0.01 hoặc 1/100 hoặc 1%.");
-                    return CommandResult.KeepRunning;
+                    return CommandResult.Continue;
                 }
                 _docNhap = doc;
                 // A slope and a typed end invert are mutually exclusive; keeping both would leave
@@ -162,7 +162,7 @@ public sealed class PlumbPipeCommand : CadCommandBase
                 ctx.Msg($"Độ dốc = 1/{1 / doc:0} ({doc * 100:0.00}%). " +
                         "Cao độ đáy cuối sẽ suy ra từ chiều dài lúc kết thúc tuyến.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoTen:
                 // An empty name is allowed and means the name is generated automatically on
@@ -170,15 +170,15 @@ public sealed class PlumbPipeCommand : CadCommandBase
                 _ten = raw;
                 ctx.Msg(raw.Length == 0 ? "Tên tuyến quay lại tự đặt." : $"Tên tuyến = {raw}.");
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
 
             case Buoc.ChoNhan:
                 if (!NhanTuyenLenh.Doc(raw,
                         x => (PlumbNumberParser.TryDouble(x, out var kc), kc), ctx,
-                        out var kc)) return CommandResult.KeepRunning;
+                        out var kc)) return CommandResult.Continue;
                 _khoangNhan = kc;
                 HoiDiem();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
         }
 
         switch (raw.ToUpperInvariant())
@@ -193,41 +193,41 @@ public sealed class PlumbPipeCommand : CadCommandBase
             case "D":
                 _buoc = Buoc.ChoDuongKinh;
                 Prompt = $"Đường kính ống (mm) <{_duongKinh:0}>:";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "V":
                 _buoc = Buoc.ChoVatLieu;
                 Prompt = "Vật liệu ống [P=PP-R/U=uPVC/H=HDPE/G=gang/T=thép tráng kẽm/K=khác]:";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "B":
                 _buoc = Buoc.ChoDayDau;
                 Prompt = $"Cao độ đáy ống tại đầu tuyến (mm so với cốt sàn) <{(_dayDau is { } b ? $"{b:0}" : "chưa khai")}>:";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "E":
                 _buoc = Buoc.ChoDayCuoi;
                 // With no end invert typed, the shown default is the start invert, matching
                 // OnEnter when no slope is given.
                 var dayCuoiHienTai = _dayCuoiNhap ?? _dayDau;
                 Prompt = $"Cao độ đáy ống tại cuối tuyến (mm so với cốt sàn) <{(dayCuoiHienTai is { } b2 ? $"{b2:0}" : "chưa khai")}>:";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "I":
                 _buoc = Buoc.ChoDoDoc;
                 // The default shown is the suggested minimum slope for the current diameter,
                 // displayed as 1/N.
                 Prompt = $"Độ dốc ống thoát (0.01 / 1/100 / 1%) <1/{1 / AecPipeRun.MinimumDrainSlope(_duongKinh):0}>:";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "M":
                 _buoc = Buoc.ChoTen;
                 ExpectsFreeText = true;
                 Prompt = "Tên tuyến ống (Enter = tự đặt):";
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case "L":
                 _buoc = Buoc.ChoNhan;
                 ExpectsNumericText = true;
                 Prompt = NhanTuyenLenh.PromptKhoangLap(_khoangNhan);
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             default:
                 ctx.Msg($"PLUMBPIPE: không nhận \"{raw}\" ở bước này. Xem lại các chữ tắt trong ngoặc vuông.");
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
         }
     }
 
@@ -244,7 +244,7 @@ public sealed class PlumbPipeCommand : CadCommandBase
         _vatLieu = m;
         ctx.Msg("Đổi sang " + MoTa() + ".");
         HoiDiem();
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -257,14 +257,14 @@ public sealed class PlumbPipeCommand : CadCommandBase
             // không tên là nhận tên tự đặt. Không được kết thúc cả lệnh chỉ vì bấm Enter ngược dòng.
             if (_buoc == Buoc.ChoTen) _ten = "";
             HoiDiem();
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         // With fewer than two points the command cancels, and the warning is shown only if at
         // least one point was picked.
         if (_diem.Count < 2)
         {
             if (_diem.Count > 0) ctx.Msg("PLUMBPIPE: tuyến ống cần ít nhất 2 điểm.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
 
         // Chưa khai đáy đầu mà đã khai dốc hoặc đáy cuối thì lấy đáy đầu bằng 0.
@@ -300,7 +300,7 @@ public sealed class PlumbPipeCommand : CadCommandBase
                  : "";
         ctx.Msg($"PLUMBPIPE: {PlumbShared.Describe(pipe, v)}.{canh}"
               + CauCaoDo(pipe));
-        return CommandResult.EndChain;
+        return CommandResult.Completed;
     }
 
     /// <summary>

@@ -371,10 +371,10 @@ public sealed class PlumbRiserCommand : CadCommandBase
                 if (_daVe == 0)
                 {
                     ctx.Msg("PLUMBRISER: chưa vẽ ống đứng nào.");
-                    return CommandResult.Cancel;
+                    return CommandResult.Cancelled;
                 }
                 ctx.Msg($"PLUMBRISER: vẽ {_daVe} ống đứng.");
-                return CommandResult.Finish;
+                return CommandResult.Completed;
         }
     }
 }

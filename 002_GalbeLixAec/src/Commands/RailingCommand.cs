@@ -56,16 +56,16 @@ public sealed class RailingCommand : CadCommandBase {
         _buoc = buoc;
         ExpectsNumericText = true;
         Prompt = prompt;
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx) {
         // A click during a numeric prompt is ignored, so it never joins the path.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.KeepRunning; // đang hỏi số, không nhận click
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue; // đang hỏi số, không nhận click
         _pts.Add(point);
         RubberBandFrom = point;
         HoiDiemDau();
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx) {
@@ -73,40 +73,40 @@ public sealed class RailingCommand : CadCommandBase {
         switch (_buoc) {
             case Buoc.ChoChieuCao:
                 if (!SoNhapVao.TryDouble(s, out double h) || h <= 0) {
-                    ctx.Msg("Chiều cao lan can phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Chiều cao lan can phải là số dương (mm)."); return CommandResult.Continue; }
                 _chieuCao = h;
                 ctx.Msg($"Chiều cao lan can = {_chieuCao:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoCaoDoChan:
                 // Any parsed number is accepted; a negative value puts the base below the storey
                 // datum.
                 if (!SoNhapVao.TryDouble(s, out double cd)) {
                     ctx.Msg("Cao độ chân lan can là số mm so với cốt tầng; số âm là chân nằm dưới cốt tầng.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _caoDoChan = cd;
                 ctx.Msg($"Cao độ chân lan can = {_caoDoChan:+0;-0;0} mm so với cốt tầng.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoChenhCao:
                 // The rise is signed and unbounded. The message treats magnitudes up to 1e-9 as
                 // level, to avoid reporting a float-noise slope.
                 if (!SoNhapVao.TryDouble(s, out double cc)) {
                     ctx.Msg("Chênh cao chân là số mm từ điểm đầu tới điểm cuối; 0 là lan can nằm ngang.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _chenhCao = cc;
                 ctx.Msg(Math.Abs(_chenhCao) > 1e-9
                     ? $"Lan can dốc: chân lên {_chenhCao:+0;-0;0} mm từ đầu tới cuối."
                     : "Lan can nằm ngang.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoBeDay:
                 if (!SoNhapVao.TryDouble(s, out double t) || t <= 0) {
-                    ctx.Msg("Bề dày lan can phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Bề dày lan can phải là số dương (mm)."); return CommandResult.Continue; }
                 _beDay = t;
                 ctx.Msg($"Bề dày lan can = {_beDay:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
         }
 
         // Prompt không phải dãy số: dãy tùy chọn H/C/D/T.
@@ -127,10 +127,10 @@ public sealed class RailingCommand : CadCommandBase {
         // Enter at an option prompt returns to point picking and keeps the current value.
         if (_buoc != Buoc.ChoDiem) {
             HoiDiemDau(); // Enter ở prompt tùy chọn thì hỏi lại điểm, không kết lệnh
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         // A path needs two points; anything less cancels without adding an entity.
-        if (_pts.Count < 2) return CommandResult.Cancel;
+        if (_pts.Count < 2) return CommandResult.Cancelled;
         var e = new AecRailing {
             Path = _pts.ToList(), HeightMm = _chieuCao,
             BaseOffsetMm = _caoDoChan, BaseRiseMm = _chenhCao, ThicknessMm = _beDay,
@@ -139,6 +139,6 @@ public sealed class RailingCommand : CadCommandBase {
         };
         ctx.AddNewWithUndo(e, "RAILING");
         ctx.Msg($"RAILING h={_chieuCao:0}mm");
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }

@@ -60,21 +60,21 @@ public sealed class RampCommand : CadCommandBase
                 RubberBandFrom = point;
                 _buoc = Buoc.ChoDiemCuoi;
                 Prompt = "Chỉ điểm cuối ram dốc:";
-                return CommandResult.Working;
+                return CommandResult.Continue;
 
             case Buoc.ChoDiemCuoi:
                 if (_dau is null)
-                    return CommandResult.Working;
+                    return CommandResult.Continue;
                 // A zero-length ramp would have no run to divide the rise by, so a coincident end
                 // point is refused and the command keeps waiting.
                 if (Vec2.Distance(_dau.Value, point) < 1e-9)
                 {
                     ctx.Msg("Điểm cuối trùng điểm đầu — ram dốc phải có chiều dài.");
-                    return CommandResult.Working;
+                    return CommandResult.Continue;
                 }
                 return Dat(ctx, _dau.Value, point);
         }
-        return CommandResult.Working;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -88,23 +88,23 @@ public sealed class RampCommand : CadCommandBase
                 if (!SlabParamParser.TryDouble(phanTu, out double rong) || rong < 1)
                 {
                     ctx.Msg($"Bề rộng ram phải là số ≥ {1:0} mm.");
-                    return CommandResult.Working;
+                    return CommandResult.Continue;
                 }
                 _rong = rong;
                 ctx.Msg($"Bề rộng ram = {_rong:0} mm.");
                 HoiDiemDau();
-                return CommandResult.Working;
+                return CommandResult.Continue;
 
             case Buoc.ChoChenhCao:
                 if (!SlabParamParser.TryDouble(phanTu, out double chenh))
                 {
                     ctx.Msg("Chênh cao độ là số mm; âm là dốc xuống (ví dụ -1500).");
-                    return CommandResult.Working;
+                    return CommandResult.Continue;
                 }
                 _chenhCao = chenh;
                 ctx.Msg($"Chênh cao độ đầu–cuối = {_chenhCao:+0;-0;0} mm.");
                 HoiDiemDau();
-                return CommandResult.Working;
+                return CommandResult.Continue;
         }
 
         // Outside the two value steps, only a bare R or H is recognised; any other text is ignored
@@ -113,15 +113,15 @@ public sealed class RampCommand : CadCommandBase
         {
             _buoc = Buoc.ChoBeRong;
             Prompt = $"Bề rộng ram (mm) <{_rong:0}>:";
-            return CommandResult.Working;
+            return CommandResult.Continue;
         }
         if (phanTu.Equals("H", StringComparison.OrdinalIgnoreCase))
         {
             _buoc = Buoc.ChoChenhCao;
             Prompt = $"Chênh cao độ đầu–cuối (mm, âm là dốc xuống) <{_chenhCao:0}>:";
-            return CommandResult.Working;
+            return CommandResult.Continue;
         }
-        return CommandResult.Working;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -131,7 +131,7 @@ public sealed class RampCommand : CadCommandBase
         if (_buoc is Buoc.ChoBeRong or Buoc.ChoChenhCao)
         {
             HoiDiemDau();
-            return CommandResult.Working;
+            return CommandResult.Continue;
         }
         return CommandResult.Cancelled; // Enter khi đang chỉ điểm: thôi lệnh.
     }
@@ -154,6 +154,6 @@ public sealed class RampCommand : CadCommandBase
             : ".";
         ctx.Msg($"RAMP: dài {ram.RunLengthMm / 1000:0.00} m, rộng {ram.WidthMm:0} mm, " +
                 $"chênh cao {ram.RiseMm:+0;-0;0} mm, {ram.SlopeLabel}{canhBao}");
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 }

@@ -38,7 +38,7 @@ public sealed class RampEditCommand : CadCommandBase
         if (!TryParse(text, out double? rong, out double? chenhCao))
         {
             ctx.Msg("Không đọc được số. Ví dụ: 3000 hoặc 3000 H-1500 hoặc H-1500.");
-            return CommandResult.Working;
+            return CommandResult.Continue;
         }
 
         // Clones are taken before the edit so each undo pair holds the state before and after it.
@@ -53,7 +53,7 @@ public sealed class RampEditCommand : CadCommandBase
 
         ctx.Msg("RAMPEDIT: " + MoTa(chon) + ".");
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;

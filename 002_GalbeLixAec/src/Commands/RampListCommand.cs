@@ -39,5 +39,5 @@ public sealed class RampListCommand : CadCommandBase
                 $"{chon.Sum(r => r.SurfaceAreaMm2) / 1e6:0.00} m² mặt dốc, {RampEditCommand.DocLabel(chon)}.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finished;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }

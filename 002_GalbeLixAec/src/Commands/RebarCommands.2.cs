@@ -100,29 +100,29 @@ public sealed class RebarCommand : CadCommandBase
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
         // After a host is chosen, later clicks are ignored until the text is entered.
-        if (_cauKien != null) return CommandResult.ContinueCurrent;
+        if (_cauKien != null) return CommandResult.Continue;
         var cauKien = RebarCommands.TimCauKien(ctx, point);
         if (cauKien == null || !RebarHost.TryDescribe(cauKien, out var hinh))
         {
             ctx.Msg("REBAR: không có cột hay dầm nào ở chỗ này — dựng cấu kiện trước rồi mới đặt thép.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         _cauKien = cauKien; _hinh = hinh; _diem = point;
         ctx.Msg("REBAR: " + RebarHost.Describe(hinh) + ".");
         // From here on the command waits for typed notation instead of points.
         ExpectsFreeText = true;
         Prompt = "Thép dọc, ví dụ 4d20 CV BV25 M250 [CV=chu vi/T=lớp trên/D=lớp dưới, L=dài thân, BV=lớp bảo vệ, N=số đầu neo]:";
-        return CommandResult.ContinueCurrent;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
     {
-        if (_cauKien == null) return CommandResult.ContinueCurrent;
+        if (_cauKien == null) return CommandResult.Continue;
         var p = RebarParams.Parse(text);
         if (!p.Any)
         {
             ctx.Msg("Không đọc được tham số. Ví dụ: 4d20 CV BV25 M250, hoặc 3d16 D L6000.");
-            return CommandResult.ContinueCurrent;
+            return CommandResult.Continue;
         }
         var rebar = new AecRebar
         {
@@ -145,10 +145,10 @@ public sealed class RebarCommand : CadCommandBase
         if (rebar.ConcreteGrade.Length == 0)
             ctx.Msg("REBAR: chưa ghi mác bê tông — chiều dài neo đang lấy bậc dài nhất cho an toàn.");
         ctx.Redraw();
-        return CommandResult.Finish;
+        return CommandResult.Completed;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancel;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;
 }
 
 /// <summary>
@@ -171,28 +171,28 @@ public sealed class StirrupCommand : CadCommandBase
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
-        if (_cauKien != null) return CommandResult.ContinueCurrent;
+        if (_cauKien != null) return CommandResult.Continue;
         var cauKien = RebarCommands.TimCauKien(ctx, point);
         if (cauKien == null || !RebarHost.TryDescribe(cauKien, out var hinh))
         {
             ctx.Msg("STIRRUP: không có cột hay dầm nào ở chỗ này — dựng cấu kiện trước rồi mới đặt đai.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
         _cauKien = cauKien; _hinh = hinh; _diem = point;
         ctx.Msg("STIRRUP: " + RebarHost.Describe(hinh) + ".");
         ExpectsFreeText = true;
         Prompt = "Đai, ví dụ 8a100/200 VD800 [a=bước dày/bước thưa, VD=vùng dày mỗi đầu, BV=lớp bảo vệ]:";
-        return CommandResult.ContinueCurrent;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
     {
-        if (_cauKien == null) return CommandResult.ContinueCurrent;
+        if (_cauKien == null) return CommandResult.Continue;
         var p = StirrupParams.Parse(text);
         if (!p.Any)
         {
             ctx.Msg("Không đọc được tham số. Ví dụ: 8a100/200 VD800, hoặc 6a150.");
-            return CommandResult.ContinueCurrent;
+            return CommandResult.Continue;
         }
         var dai = new AecStirrup
         {
@@ -210,10 +210,10 @@ public sealed class StirrupCommand : CadCommandBase
             + $" → {dai.StirrupCount(_hinh)} vòng, {dai.TotalLengthMm(_hinh) / 1000:0.00} m,"
             + $" {dai.MassKg(_hinh):0.0} kg.");
         ctx.Redraw();
-        return CommandResult.Finish;
+        return CommandResult.Completed;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancel;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;
 
     /// <summary>
     /// Vùng dày gần đầu cột/dầm theo quy tắc thực hành: lấy 1,5 lần chiều cao tiết diện
@@ -287,7 +287,7 @@ public sealed class RebarListCommand : CadCommandBase
             + "Chiều dài neo là gợi ý dựng hồ sơ, không thay tính toán của kỹ sư kết cấu.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finish;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }
 
 /// <summary>
@@ -315,7 +315,7 @@ public sealed class RebarCheckCommand : CadCommandBase
         }
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finish;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }
 
 /// <summary>
@@ -343,12 +343,12 @@ public sealed class RebarSectionCommand : CadCommandBase
             if (cauKien == null || !RebarHost.TryDescribe(cauKien, out var hinh))
             {
                 ctx.Msg("REBARSECTION: không có cột hay dầm nào ở chỗ này.");
-                return CommandResult.Cancel;
+                return CommandResult.Cancelled;
             }
             _cauKien = cauKien; _hinh = hinh;
             RubberBandFrom = point;
             Prompt = "Chỉ điểm đặt tâm mặt cắt:";
-            return CommandResult.ContinueCurrent;
+            return CommandResult.Continue;
         }
 
         // All longitudinal groups on the host are drawn, but only the first stirrup found.
@@ -362,7 +362,7 @@ public sealed class RebarSectionCommand : CadCommandBase
         if (m.Outline.Count == 0)
         {
             ctx.Msg("REBARSECTION: tiết diện cấu kiện bằng 0 — không có gì để cắt.");
-            return CommandResult.Cancel;
+            return CommandResult.Cancelled;
         }
 
         // Gom cả mặt cắt vào một nhóm hoàn tác để Undo một lần là gỡ hết.
@@ -376,8 +376,8 @@ public sealed class RebarSectionCommand : CadCommandBase
         ctx.Msg($"REBARSECTION: mặt cắt {RebarHost.Describe(_hinh)} — {m.Bars.Count} thanh"
             + (stirrup == null ? ", chưa khai đai" : ", đai " + stirrup.Label) + ".");
         ctx.Redraw();
-        return CommandResult.Finish;
+        return CommandResult.Completed;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancel;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;
 }

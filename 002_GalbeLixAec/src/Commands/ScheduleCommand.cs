@@ -20,6 +20,6 @@ public sealed class ScheduleCommand : CadCommandBase
         var bytes = ScheduleCsvBuilder.BuildUtf8Bytes(ctx.Document, true, ',');
         File.WriteAllBytes(path, bytes);
         ctx.Msg("Đã xuất " + path + " (UTF-8 BOM). Excel: mở bằng Data > From Text/CSV, encoding UTF-8, chọn dấu phân cách là dấu phẩy. File luôn dùng dấu phẩy và số thập phân dùng dấu chấm, kể cả khi máy đặt locale Việt Nam.");
-        return CommandResult.Finish;
+        return CommandResult.Completed;
     }
 }

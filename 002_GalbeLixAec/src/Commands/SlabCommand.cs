@@ -63,7 +63,7 @@ public sealed class SlabCommand : CadCommandBase
                 _diem.Add(point);
                 RubberBandFrom = point;
                 Prompt = "Điểm tiếp (Enter kết thúc, cần ≥3):";
-                return CommandResult.Running;
+                return CommandResult.Continue;
 
             case Buoc.ChoDuongBao:
             {
@@ -71,7 +71,7 @@ public sealed class SlabCommand : CadCommandBase
                 if (pl is null)
                 {
                     ctx.Msg("Không thấy đường bao kín nào ở đó. Đường bao phải là pline ĐÃ khép kín, ≥3 đỉnh.");
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 _baoDaDung = pl;
                 _diem.Clear();
@@ -80,10 +80,10 @@ public sealed class SlabCommand : CadCommandBase
                 _diem.AddRange(pl.HasArcs ? pl.Flatten() : pl.Vertices);
                 _buoc = Buoc.ChoXoaDuongBao;
                 Prompt = "Xoá đường bao gốc? [Y=có/N=không] <N>:";
-                return CommandResult.Running;
+                return CommandResult.Continue;
             }
         }
-        return CommandResult.Running;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -97,12 +97,12 @@ public sealed class SlabCommand : CadCommandBase
                 if (!SlabParamParser.TryDouble(s, out var day) || day < 1)
                 {
                     ctx.Msg($"Chiều dày phải là số ≥ {1:0} mm.");
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 _day = day;
                 ctx.Msg($"Dày sàn = {_day:0} mm.");
                 HoiDiemDau();
-                return CommandResult.Running;
+                return CommandResult.Continue;
 
             case Buoc.ChoCot:
                 // Any number is accepted for the level, including negatives for a dropped slab and
@@ -110,12 +110,12 @@ public sealed class SlabCommand : CadCommandBase
                 if (!SlabParamParser.TryDouble(s, out var cot))
                 {
                     ctx.Msg("Cốt sàn là số mm so với cốt tầng; số âm là sàn hạ (ví dụ -50).");
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 _cot = cot;
                 ctx.Msg($"Cốt mặt sàn = {_cot:+0;-0;0} mm so với cốt tầng.");
                 HoiDiemDau();
-                return CommandResult.Running;
+                return CommandResult.Continue;
 
             case Buoc.ChoXoaDuongBao:
             {
@@ -130,7 +130,7 @@ public sealed class SlabCommand : CadCommandBase
                 {
                     _buoc = Buoc.ChoDuongBao;
                     Prompt = "Chọn đường bao kín để biến thành sàn:";
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 if (s.Equals("T", StringComparison.OrdinalIgnoreCase))
                     return TuDoTuTuong(ctx);
@@ -138,16 +138,16 @@ public sealed class SlabCommand : CadCommandBase
                 {
                     _buoc = Buoc.ChoDay;
                     Prompt = $"Chiều dày sàn (mm) <{_day:0}>:";
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 if (s.Equals("H", StringComparison.OrdinalIgnoreCase))
                 {
                     _buoc = Buoc.ChoCot;
                     Prompt = $"Cốt mặt sàn so với cốt tầng (mm, âm = sàn hạ) <{_cot:0}>:";
-                    return CommandResult.Running;
+                    return CommandResult.Continue;
                 }
                 // Unrecognised text is ignored and the current step is kept.
-                return CommandResult.Running;
+                return CommandResult.Continue;
         }
     }
 
@@ -160,7 +160,7 @@ public sealed class SlabCommand : CadCommandBase
         if (_buoc is Buoc.ChoDay or Buoc.ChoCot)
         {
             HoiDiemDau();
-            return CommandResult.Running;
+            return CommandResult.Continue;
         }
         if (_diem.Count < 3)
         {
@@ -204,7 +204,7 @@ public sealed class SlabCommand : CadCommandBase
         }
         finally { ctx.Undo.EndGroup("SLAB"); }
         ctx.Msg($"SLAB: dò được {rooms.Count} tấm sàn từ tường, tổng {tongM2 / 1_000_000:0.00} m², dày {_day:0} mm.");
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     private CommandResult TaoSan(CommandContext ctx, List<Vec2> dinh, CadPolyline? xoaBao)
@@ -228,7 +228,7 @@ public sealed class SlabCommand : CadCommandBase
         ctx.Msg($"SLAB: {slab.AreaMm2 / 1_000_000:0.00} m², dày {_day:0} mm, " +
                 $"bê tông {slab.ConcreteVolumeM3:0.000} m³" +
                 (Math.Abs(_cot) > 1e-9 ? $", sàn hạ {_cot:0} mm." : "."));
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     private AecSlab Dung(CommandContext ctx, IEnumerable<Vec2> dinh) => new()

@@ -43,7 +43,7 @@ public sealed class SlabListCommand : CadCommandBase
         ctx.Msg($"SLABLIST: tổng {m2 / 1_000_000:0.00} m² sàn, {m3:0.000} m³ bê tông.");
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Finished;
+    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 }
 
 /// <summary>
@@ -76,7 +76,7 @@ public sealed class SlabEditCommand : CadCommandBase
         if (!SlabParamParser.TryParse(text, out var day, out var cot))
         {
             ctx.Msg("Không đọc được số. Ví dụ: 120 hoặc 120 C-50 hoặc C-50.");
-            return CommandResult.Running;
+            return CommandResult.Continue;
         }
 
         // Geometry undo per slab
@@ -93,7 +93,7 @@ public sealed class SlabEditCommand : CadCommandBase
 
         ctx.Msg($"SLABEDIT: {MoTa(chon)} — tổng bê tông {chon.Sum(s => s.ConcreteVolumeM3):0.000} m³.");
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Cancelled;

@@ -34,7 +34,7 @@ public sealed class SlabHoleCommand : CadCommandBase
             if (pl is null)
             {
                 ctx.Msg("Không thấy đường bao kín nào ở đó.");
-                return CommandResult.Running;
+                return CommandResult.Continue;
             }
             _diem.Clear();
             _diem.AddRange(pl.HasArcs ? pl.Flatten() : pl.Vertices);
@@ -43,7 +43,7 @@ public sealed class SlabHoleCommand : CadCommandBase
         _diem.Add(point);
         RubberBandFrom = point;
         Prompt = "Điểm tiếp (Enter kết thúc, cần ≥3):";
-        return CommandResult.Running;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
@@ -53,7 +53,7 @@ public sealed class SlabHoleCommand : CadCommandBase
             _choDuongBao = true;
             Prompt = "Chọn đường bao kín làm lỗ sàn:";
         }
-        return CommandResult.Running;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnEnter(CommandContext ctx)
@@ -85,6 +85,6 @@ public sealed class SlabHoleCommand : CadCommandBase
         ctx.Msg($"SLABHOLE: lỗ {AecSlab.PolygonArea(_diem) / 1_000_000:0.00} m². " +
                 $"Sàn còn {slab.AreaMm2 / 1_000_000:0.00} m², bê tông {slab.ConcreteVolumeM3:0.000} m³.");
         ctx.Redraw();
-        return CommandResult.Finished;
+        return CommandResult.Completed;
     }
 }

@@ -63,17 +63,17 @@ public sealed class StairCommand : CadCommandBase {
         _buoc = buoc;
         ExpectsNumericText = true;
         Prompt = prompt;
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx) {
         // Clicks are ignored while a number is being asked, so a stray click never adds a run
         // point mid-option.
-        if (_buoc != Buoc.ChoDiem) return CommandResult.KeepRunning; // đang hỏi số, không nhận click
+        if (_buoc != Buoc.ChoDiem) return CommandResult.Continue; // đang hỏi số, không nhận click
         _pts.Add(point);
         RubberBandFrom = point;
         HoiDiemDau();
-        return CommandResult.KeepRunning;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx) {
@@ -83,39 +83,39 @@ public sealed class StairCommand : CadCommandBase {
                 // Width must be positive. A bad entry keeps the same prompt, so the user can
                 // retype.
                 if (!SoNhapVao.TryDouble(s, out double w) || w <= 0) {
-                    ctx.Msg("Bề rộng vế thang phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Bề rộng vế thang phải là số dương (mm)."); return CommandResult.Continue; }
                 _beRongVe = w;
                 ctx.Msg($"Bề rộng vế = {_beRongVe:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             // The base offset may be negative (a stair going down), so only a failed parse is
             // rejected.
             case Buoc.ChoCaoDoChan:
                 if (!SoNhapVao.TryDouble(s, out double cd)) {
                     ctx.Msg("Cao độ chân thang là số mm so với cốt tầng; số âm là thang đi xuống.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _caoDoChan = cd;
                 ctx.Msg($"Cao độ chân thang = {_caoDoChan:+0;-0;0} mm so với cốt tầng.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoChieuCaoLeo:
                 if (!SoNhapVao.TryDouble(s, out double h) || h <= 0) {
                     ctx.Msg("Chiều cao leo phải là số dương (mm) — thang leo 0 thì không phải thang.");
-                    return CommandResult.KeepRunning; }
+                    return CommandResult.Continue; }
                 _chieuCaoLeo = h;
                 ctx.Msg($"Chiều cao leo = {_chieuCaoLeo:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoBeRongBac:
                 if (!SoNhapVao.TryDouble(s, out double b) || b <= 0) {
-                    ctx.Msg("Bề rộng bậc phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Bề rộng bậc phải là số dương (mm)."); return CommandResult.Continue; }
                 _beRongBac = b;
                 ctx.Msg($"Bề rộng bậc = {_beRongBac:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoSoChieuNghi:
                 if (!SoNhapVao.TryInt(s, out int soChieu) || soChieu < 0) {
-                    ctx.Msg("Số chiếu nghỉ là số nguyên ≥ 0."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Số chiếu nghỉ là số nguyên ≥ 0."); return CommandResult.Continue; }
                 _soChieuNghi = soChieu;
                 // With zero landings there is no depth to ask, so picking resumes. Otherwise the
                 // depth prompt follows, and its default shows the last depth or else the run
@@ -127,14 +127,14 @@ public sealed class StairCommand : CadCommandBase {
                     return HoiSo(Buoc.ChoBeSauChieuNghi,
                         $"Bề sâu một chiếu nghỉ (mm) <{(_beSauChieuNghi > 0 ? _beSauChieuNghi : _beRongVe):0}>:");
                 }
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
             case Buoc.ChoBeSauChieuNghi:
                 if (!SoNhapVao.TryDouble(s, out double bc) || bc <= 0) {
-                    ctx.Msg("Bề sâu chiếu nghỉ phải là số dương (mm)."); return CommandResult.KeepRunning; }
+                    ctx.Msg("Bề sâu chiếu nghỉ phải là số dương (mm)."); return CommandResult.Continue; }
                 _beSauChieuNghi = bc;
                 ctx.Msg($"{_soChieuNghi} chiếu nghỉ, mỗi chiếu sâu {_beSauChieuNghi:0} mm.");
                 HoiDiemDau();
-                return CommandResult.KeepRunning;
+                return CommandResult.Continue;
         }
 
         // Prompt không phải dãy số: dãy tùy chọn W/C/H/B/N.
@@ -160,15 +160,15 @@ public sealed class StairCommand : CadCommandBase {
             // Enter dưới prompt bề sâu chiếu nghỉ nghĩa là "bằng bề rộng vế".
             ctx.Msg($"{_soChieuNghi} chiếu nghỉ, mỗi chiếu sâu bằng bề rộng vế.");
             HoiDiemDau();
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         if (_buoc != Buoc.ChoDiem) {
             HoiDiemDau(); // Enter ở prompt tùy chọn thì hỏi lại điểm, không kết lệnh
-            return CommandResult.KeepRunning;
+            return CommandResult.Continue;
         }
         // One point gives no run, so the command is cancelled rather than building a degenerate
         // stair.
-        if (_pts.Count < 2) return CommandResult.Cancel;
+        if (_pts.Count < 2) return CommandResult.Cancelled;
         double dai = 0;
         for (int i = 0; i < _pts.Count - 1; i++) dai += Vec2.Distance(_pts[i], _pts[i + 1]);
         // The first estimate is one riser per 280 mm of run length, and it is kept only when no
@@ -210,6 +210,6 @@ public sealed class StairCommand : CadCommandBase {
         // creation.
         foreach (string v in e.KiemTraSoLieu(hStorey))
             ctx.Msg("STAIR: " + v);
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }

@@ -27,7 +27,7 @@ public sealed class TagCommand : CadCommandBase
     {
         // Once a target is picked, further points are ignored until text arrives.
         if (_waitingText)
-            return CommandResult.NoChange;
+            return CommandResult.Continue;
 
         Entity? target = null;
 
@@ -73,20 +73,20 @@ public sealed class TagCommand : CadCommandBase
         if (target is null)
         {
             ctx.Msg("Không tìm thấy cửa/cửa sổ.");
-            return CommandResult.NoChange;
+            return CommandResult.Continue;
         }
 
         _targetId = target.Id;
         _waitingText = true;
         Prompt = "Nhập tag:";
-        return CommandResult.NoChange;
+        return CommandResult.Continue;
     }
 
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         // Text is only accepted after a successful pick.
         if (!_waitingText || !_targetId.HasValue)
-            return CommandResult.NoChange;
+            return CommandResult.Continue;
 
         text = text.Trim();
         // The target is looked up again by id, so an entity removed since picking falls to the
@@ -104,10 +104,10 @@ public sealed class TagCommand : CadCommandBase
                 ctx.Msg($"Window tag = {text}");
                 break;
             default:
-                return CommandResult.Error;
+                return CommandResult.Cancelled;
         }
 
         ctx.Redraw();
-        return CommandResult.Ok;
+        return CommandResult.Completed;
     }
 }

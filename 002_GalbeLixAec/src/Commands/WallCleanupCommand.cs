@@ -34,7 +34,7 @@ public sealed class WallCleanupCommand : CadCommandBase
         if (wall == null)
         {
             ctx.Msg("WALLCLEANUP: không tìm thấy tường.");
-            return CommandResult.Failed;
+            return CommandResult.Cancelled;
         }
 
         // Cleanup and merge run in one Commit, so a single undo reverts both.
@@ -44,7 +44,7 @@ public sealed class WallCleanupCommand : CadCommandBase
             return WallCleanup.JoinColinear(ctx.Document, wall);
         });
         ctx.Msg($"WALLCLEANUP: cleaned 1 wall, joined {joined}.");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
     private static CommandResult RunAll(CommandContext ctx)
@@ -56,7 +56,7 @@ public sealed class WallCleanupCommand : CadCommandBase
             return WallCleanup.JoinColinear(ctx.Document);
         });
         ctx.Msg($"WALLCLEANUP: cleaned {walls} wall(s), joined {joined}.");
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 
     public static bool IsAll(string input)

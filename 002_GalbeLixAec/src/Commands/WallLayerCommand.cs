@@ -165,7 +165,7 @@ public sealed class WallLayerCommand : CadCommandBase
         }
 
         // Enter trống = giữ nguyên cấu tạo hiện có, không xoá lớp hay đổi tổng bề dày
-        if (t.Length == 0) { ctx.Msg("WALLLAYER: giữ nguyên " + _kieu.Name + "."); return CommandResult.DoneKeepEntity; }
+        if (t.Length == 0) { ctx.Msg("WALLLAYER: giữ nguyên " + _kieu.Name + "."); return CommandResult.Completed; }
 
         // The thickness is captured before any change so the message can report the old value when
         // the new layer list sums to a different total.
@@ -178,7 +178,7 @@ public sealed class WallLayerCommand : CadCommandBase
             // if ThicknessMm is derived from the layers, so drawn and new walls keep their size.
             _kieu.ThicknessMm = batDauTruoc;        // chỉ bỏ cấu tạo lớp, không tự đẩy bề dày về 0
             ctx.Msg($"WALLLAYER: {_kieu.Name} bỏ cấu tạo lớp, giữ bề dày {WallLayerText.So(batDauTruoc)}mm.");
-            return CommandResult.DoneKeepEntity;
+            return CommandResult.Completed;
         }
 
         // A parse error keeps the command on the same prompt so the user can retype; the style's
@@ -199,7 +199,7 @@ public sealed class WallLayerCommand : CadCommandBase
         if (thieu.Count > 0)
             ctx.Msg("WALLLAYER: chưa có vật liệu " + string.Join(", ", thieu) + " trong danh mục — cột khối lượng và thành tiền của các lớp đó sẽ ra 0. Gõ WALLPRESET để nạp danh mục dựng sẵn.");
 
-        return CommandResult.DoneKeepEntity;
+        return CommandResult.Completed;
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
