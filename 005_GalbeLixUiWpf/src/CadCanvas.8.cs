@@ -8,7 +8,6 @@ using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
 using GalbeLix.Aec.Entities;
-using GalbeLix.Aec.Geometry;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.QuanLy;

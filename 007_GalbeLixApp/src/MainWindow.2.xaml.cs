@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Linq;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Drafting;
-using GalbeLix.Aec.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Geometry;

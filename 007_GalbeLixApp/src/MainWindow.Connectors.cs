@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using GalbeLix.Aec.Constructs;
 using GalbeLix.Aec.Styles;
 using GalbeLix.App.Ui;
 using GalbeLix.IO;

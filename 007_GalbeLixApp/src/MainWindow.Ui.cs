@@ -23,7 +23,6 @@ using GalbeLix.IO;
 using GalbeLix.Ui.Wpf;
 using GalbeLix.Assist;
 using GalbeLix.IO.Dwg;
-using GalbeLix.Aec.Templates;
 using Microsoft.Win32;
 using GalbeLix.Core.Scripting;
 

@@ -8,7 +8,6 @@ using GalbeLix.App.Hud;
 using GalbeLix.Assist.Embed;
 using GalbeLix.Assist.Anthropic;
 using GalbeLix.Assist.Search;
-using GalbeLix.Aec.Elements;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Dimensions;
 using GalbeLix.Core.Document;

@@ -5,8 +5,6 @@ using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
-using GalbeLix.Aec.Annotations;
-using GalbeLix.Aec.Annotations.TextFlow;
 using GalbeLix.Core.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;

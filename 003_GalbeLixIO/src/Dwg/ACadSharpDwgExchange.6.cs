@@ -7,7 +7,6 @@ using ACadSharp.Objects;
 using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using GalbeLix.Aec;
-using GalbeLix.Aec.Schedules;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Symbols;

@@ -6,7 +6,6 @@ using ACadSharp;
 using ACadSharp.IO;
 using ACadSharp.Tables.Collections;
 using GalbeLix.Aec;
-using GalbeLix.Aec.Classification;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;

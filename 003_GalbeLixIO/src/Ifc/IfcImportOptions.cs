@@ -1,5 +1,3 @@
-using GalbeLix.Aec.Authoring;
-
 namespace GalbeLix.IO.Ifc;
 
 /// <summary>
