@@ -24,7 +24,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     /// <summary>
     /// Đổi một thực thể của tài liệu thành các thực thể ACadSharp tương ứng.
     /// </summary>
-    internal static IEnumerable<Ac.Entity> ToAcEntities(Entity ent, ProjectDocument doc, ACadSharp.CadDocument cad, AecPlanIndex? plan = null)
+    private static IEnumerable<Ac.Entity> ToAcEntities(Entity ent, ProjectDocument doc, ACadSharp.CadDocument cad, AecPlanIndex? plan = null)
     {
         // Emits zero or more entities per source entity and skips unsupported types silently. Case
         // order matters because the first matching pattern wins, so the block-backed shape case
