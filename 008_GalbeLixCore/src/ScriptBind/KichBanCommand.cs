@@ -3,8 +3,8 @@ using GalbeLix.Core.Commands;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.History;
-using GalbeLix.Core.Layout;
+using GalbeLix.Core.Undo;
+using GalbeLix.Core.Sheets;
 using GalbeLix.Core.Script;
 
 namespace GalbeLix.Core.ScriptBind

@@ -1,7 +1,7 @@
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Layout;
+using GalbeLix.Core.Sheets;
 using GalbeLix.Core.Script;
 using GalbeLix.Core.ScriptCad;
 
