@@ -45,7 +45,7 @@ public static class PanelScheduleFromDrawing
             var board = new PanelBoard
             {
                 Ten = nhom.Key,
-                SoPha = nhom.Any(m => m.Phases >= 3) ? PanelPhase.Ba : PanelPhase.Mot,
+                SoPha = nhom.Any(m => m.Phases >= 3) ? PanelPhase.BaPha : PanelPhase.MotPha,
             };
             var stt = 1;
             foreach (var circuit in nhom)
@@ -53,7 +53,7 @@ public static class PanelScheduleFromDrawing
                 var po = new PanelCircuit
                 {
                     SoHieu = string.IsNullOrWhiteSpace(circuit.Name) ? $"L{stt}" : circuit.Name!.Trim(),
-                    SoPha = circuit.Phases >= 3 ? PanelPhase.Ba : PanelPhase.Mot,
+                    SoPha = circuit.Phases >= 3 ? PanelPhase.BaPha : PanelPhase.MotPha,
                     HeSoSuDung = circuit.DemandFactor > 0 ? circuit.DemandFactor : 1.0,
                     AptomatChotA = circuit.BreakerRatingA > 0 ? circuit.BreakerRatingA : null,
                     TietDienChotMm2 = circuit.ConductorSizeMm2 > 0 ? circuit.ConductorSizeMm2 : null,
@@ -135,7 +135,7 @@ public sealed class PanelScheduleCommand : CadCommandBase
         }
         ctx.Msg($"{Name}: đã đặt {_tu.Count} bảng tủ điện.");
         ctx.Redraw();
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }
 
@@ -220,7 +220,7 @@ public sealed class PanelOutCommand : CadCommandBase
         if (path.Length == 0)
         {
             ctx.Msg($"{Name}: chưa nhập đường dẫn.");
-            return CommandResult.NeedsMore;
+            return CommandResult.Continue;
         }
         var sb = new StringBuilder();
         foreach (var board in PanelScheduleFromDrawing.DocTu(ctx.Document))
@@ -230,6 +230,6 @@ public sealed class PanelOutCommand : CadCommandBase
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
         const string ChuThich = "File luôn dùng dấu phẩy và số thập phân dùng dấu chấm, kể cả khi máy đặt locale Việt Nam.";
         ctx.Msg($"{Name}: đã xuất {path}. Excel: mở bằng Data > From Text/CSV, encoding UTF-8, chọn dấu phân cách là dấu phẩy. {ChuThich}");
-        return CommandResult.Success;
+        return CommandResult.Completed;
     }
 }
