@@ -56,7 +56,7 @@ public sealed class CadArray : Entity
     /// </summary>
     public override void Transform(Func<Vec2, Vec2> map)
     {
-        var o = SourceEntities.Count > 0 && SourceEntities[0].GetSnapPoints().FirstOrDefault() is var p ? p : Vec2.Zero;
+        var o = SourceEntities.SelectMany(s => s.GetSnapPoints()).FirstOrDefault();
         var goc = map(o);
         double cot = (map(o + new Vec2(ColSpacing, 0)) - goc).Length;
         double hang = (map(o + new Vec2(0, RowSpacing)) - goc).Length;

@@ -42,14 +42,6 @@ public abstract class Entity
     /// <summary>Thuộc tính phụ dạng khoá/giá trị (ghi chú, đánh dấu markup, dữ liệu mở rộng).</summary>
     public Dictionary<string, string> Properties { get; set; } = new(StringComparer.Ordinal);
 
-    /// <summary>Phase theo bảng liệt kê cũ, đọc/ghi qua <see cref="PhaseName"/>; null khi chưa gán hoặc tên lạ.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
-    public EntityPhase? Phase
-    {
-        get => Enum.TryParse<EntityPhase>(PhaseName, true, out var p) ? p : null;
-        set => PhaseName = value?.ToString();
-    }
-
     /// <summary>Id của vật được nhân bản ra vật này; tài liệu đọc một lần khi thêm vật (chép tỉ lệ chú giải) rồi xoá.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public Guid? NguonNhanBan { get; set; }
