@@ -806,7 +806,7 @@ public sealed class CadDimension : Entity
         bool alignedRefs = IsLinear && Aligned;
         // For aligned linear dimensions the end of the dimension line stands in for the offset
         // point, and it is written back so DimLinePoint stays on the line after an end moves.
-        Vec2 dimMid = alignedRefs ? DimLineEndpoints().B : DimLinePoint;
+        Vec2 dimMid = alignedRefs ? DimLineEndpoints().DLineB : DimLinePoint;
         if (startIn) { Start += delta; count++; }
         if (endIn) { End += delta; count++; }
         if (trongKhung(dimMid)) { DimLinePoint = dimMid + delta; count++; }

@@ -273,7 +273,7 @@ public sealed class CadHatch : Entity
         Id = Guid.NewGuid(),
         LayerId = LayerId,
         LevelId = LevelId,
-        Phase = Phase,
+        PhaseName = PhaseName,
         Boundary = Boundary.ToList(),
         Pattern = Pattern,
         PatternScale = PatternScale,
@@ -613,7 +613,7 @@ public sealed class CadHatch : Entity
                 Id = Guid.NewGuid(),
                 LayerId = LayerId,
                 LevelId = LevelId,
-                Phase = Phase,
+                PhaseName = PhaseName,
                 IsClosed = true,
                 Vertices = Boundary.ToList(),
             };
@@ -628,7 +628,7 @@ public sealed class CadHatch : Entity
                 Id = Guid.NewGuid(),
                 LayerId = LayerId,
                 LevelId = LevelId,
-                Phase = Phase,
+                PhaseName = PhaseName,
                 Start = p0,
                 End = p1,
             };
