@@ -42,11 +42,11 @@ public partial class TableCellFormatWindow : Window
         CellDataType.Angle => host.TryFindResource("TbF_K_Angle") as string ?? "Góc",
         CellDataType.Currency => host.TryFindResource("TbF_K_Currency") as string ?? "Tiền tệ",
         CellDataType.Date => host.TryFindResource("TbF_K_Date") as string ?? "Ngày",
-        CellDataType.Decimal => host.TryFindResource("TbF_K_Decimal") as string ?? "Số thập phân",
+        CellDataType.DecimalNumber => host.TryFindResource("TbF_K_Decimal") as string ?? "Số thập phân",
         CellDataType.Percentage => host.TryFindResource("TbF_K_Percent") as string ?? "Phần trăm",
         CellDataType.Point => host.TryFindResource("TbF_K_Point") as string ?? "Điểm",
         CellDataType.Text => host.TryFindResource("Group_Text") as string ?? "Text",
-        CellDataType.Whole => host.TryFindResource("TbF_K_Whole") as string ?? "Số nguyên",
+        CellDataType.WholeNumber => host.TryFindResource("TbF_K_Whole") as string ?? "Số nguyên",
         _ => host.TryFindResource("TbM_NhomChung") as string ?? "General",
     };
 
@@ -126,13 +126,13 @@ public partial class TableCellFormatWindow : Window
         MauNgayBox.Text = _f.DateFormat;    // cho sửa tay dải mẫu lạ
 
         CellDataType k = _f.Type;
-        bool co = k is CellDataType.Angle or CellDataType.Currency or CellDataType.Decimal
-            or CellDataType.Percentage or CellDataType.Point or CellDataType.Whole;
+        bool co = k is CellDataType.Angle or CellDataType.Currency or CellDataType.DecimalNumber
+            or CellDataType.Percentage or CellDataType.Point or CellDataType.WholeNumber;
         Hien(NhanGocDonVi, GocDonViBox, k == CellDataType.Angle);
         Hien(NhanMauNgay, MauNgayBox, k == CellDataType.Date);
         // Whole is excluded from decimal places, and Angle is excluded from the thousands
         // separator on line 124.
-        Hien(NhanSoLe, SoLeBox, k is CellDataType.Angle or CellDataType.Currency or CellDataType.Decimal or CellDataType.Percentage or CellDataType.Point);
+        Hien(NhanSoLe, SoLeBox, k is CellDataType.Angle or CellDataType.Currency or CellDataType.DecimalNumber or CellDataType.Percentage or CellDataType.Point);
         Hien(NhanTienTo, TienToBox, co);
         Hien(NhanHauTo, HauToBox, co);
         NghinBox.Visibility = co && k != CellDataType.Angle ? Visibility.Visible : Visibility.Collapsed;

@@ -2,11 +2,7 @@ using GalbeLix.Core.Document;
 
 namespace GalbeLix.Core.Drafting;
 
-/// <summary>Mẫu nét đưa viễn đồ thị xem trước (đo theo px thiết bị, xen kẽ nét rồi hở, bắt đầu bằng nét).</summary>
-public readonly record struct MauNetXemTruoc(
-    bool LaNetLien,
-    IReadOnlyList<double> ChieuDuaiPx,
-    NguonMauNet Nguon);
+// MauNetXemTruoc (mẫu nét xem trước): bản được dựng nằm ở MauNetXemTruoc.cs.
 
 /// <summary>Nguồn mẫu nét viễn đồ thị xem trước đã dùng.</summary>
 public enum NguonMauNet

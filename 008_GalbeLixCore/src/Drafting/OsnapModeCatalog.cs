@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using OsnapMode = GalbeLix.Core.Geometry.OsnapMode;
+using OsnapMode = GalbeLix.Core.Drafting.OsnapMode;
 
 namespace GalbeLix.Core.Drafting;
 

@@ -134,7 +134,7 @@ public static class MTextDanhSach
             // A blank paragraph copies the previous paragraph's indent, so a gap inside a list
             // keeps the list's indent.
             if (string.IsNullOrWhiteSpace(Bo(chu[i])))
-                tl = truocDo is null ? doan : truocDo.Value with { Ma = null };
+                tl = truocDo is null ? doan : truocDo with { Ma = null };
             else if (dai == 0 && dauMoi.Length == 0)
                 tl = doan;                                                          // gỡ danh sách → lề gốc
             else
