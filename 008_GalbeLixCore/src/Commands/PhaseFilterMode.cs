@@ -1,7 +1,8 @@
 namespace GalbeLix.Core.Commands;
 
-/// <summary>Cách hiển thị theo phase (DraftingSettings.PhaseDisplayMode); mặc định hiện mọi phase.</summary>
+/// <summary>PHASEMODE: mọi phase đều hiện, hay chỉ phase của PHFILTER.</summary>
 public enum PhaseFilterMode
 {
     All,
+    Filtered,
 }

@@ -1,16 +1,16 @@
 namespace GalbeLix.Core.Entities;
 
 /// <summary>
-/// Điểm gắn chữ của đường dẫn, theo thứ tự hàng 1..5 của hộp thoại; 0 (mặc định) không dịch neo.
+/// Điểm gắn chữ vào đỉnh cuối đường dẫn (QLEADER): mặc định chữ ngồi trên ngạnh, không dời;
+/// năm chế độ giữa theo thứ tự hàng trong hộp thoại (1..5).
 /// </summary>
 public enum DiemGanChuDuongDan
 {
-    DinhDongDau = 1,
-    GiuaDongDau = 2,
-    GiuaKhoiChu = 3,
-    GiuaDongCuoi = 4,
-    DayDongCuoi = 5,
-
-    TrenNganDau = DinhDongDau,
-    VanBan = DayDongCuoi,
+    TrenNganDau,
+    DinhDongDau,
+    GiuaDongDau,
+    GiuaKhoiChu,
+    GiuaDongCuoi,
+    DayDongCuoi,
+    VanBan,
 }
