@@ -305,7 +305,7 @@ public static class IntentLexicon
     // =============================================================== labels
 
     /// <summary>Nhãn hiển thị của một nghĩa, theo ngôn ngữ.</summary>
-    public static string Label(string conceptId, string languageCode)
+    public static string Label(string conceptId, string? languageCode = null)
     {
         // A non-empty label from lexicon.json for this concept and language takes priority;
         // otherwise the Vietnamese built-in label is used, and unknown ids come back unchanged.
