@@ -225,7 +225,7 @@ public sealed class NoiKichBan
             try
             {
                 var tapBangVe = Can(_phien.Chon(dk), bt.Vi);
-                return TapVat.Goi(tapBangVe, bt.Vi, tep: bangVe.TaiLieu);
+                return TapVat.Goi(tapBangVe, bt.Vi, nha: bangVe.TaiLieu);
             }
             finally
             {
