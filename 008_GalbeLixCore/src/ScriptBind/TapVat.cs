@@ -67,7 +67,7 @@ namespace GalbeLix.Core.ScriptBind
     // Bản ghi kịch bản: loại, đối tượng gốc (nếu có) và các ô theo tên.
     public sealed class BanGhi : GiaTri, ITuNoi
     {
-        public BanGhi(string loai, object? goc, IReadOnlyDictionary<string, GiaTri> o, ViTri vi)
+        public BanGhi(string loai, object? goc, Dictionary<string, GiaTri> o, ViTri vi)
             : base(vi) { Loai = loai; Goc = goc; O = o; }
         public string Loai { get; }
         public object? Goc { get; }

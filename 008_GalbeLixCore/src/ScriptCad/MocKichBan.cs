@@ -19,6 +19,6 @@ public sealed class MocKichBan
     /// <summary>Bộ lệnh cho «lenh»; null thì phiên tự dựng một bộ lệnh lõi.</summary>
     public CommandEngine? BoLenh { get; init; }
 
-    /// <summary>Ghi các tờ của bản vẽ ra tệp PDF.</summary>
-    public Action<ProjectDocument, string>? GhiPdf { get; init; }
+    /// <summary>Ghi các tờ của bản vẽ ra tệp PDF; trả số trang đã ghi.</summary>
+    public Func<ProjectDocument, string, int>? GhiPdf { get; init; }
 }
