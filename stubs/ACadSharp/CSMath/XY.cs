@@ -13,6 +13,3 @@ public readonly record struct XYZ(double X, double Y, double Z)
     public static readonly XYZ Zero = new(0, 0, 0);
     public static readonly XYZ AxisZ = new(0, 0, 1);
 }
-
-/// <summary>Named by the callers' alias only.</summary>
-public readonly record struct Color(byte R, byte G, byte B);

@@ -236,7 +236,7 @@ public sealed class Hatch : Entity
         public sealed class Spline : Edge
         {
             public int Degree { get; set; } = 3;
-            public bool Rational { get; set; }
+            public bool IsRational { get; set; }
             public bool Periodic { get; set; }
             public List<double> Knots { get; } = new();
             public List<XYZ> ControlPoints { get; } = new();
@@ -248,7 +248,7 @@ public sealed class Hatch : Entity
             internal override void MapData(DxfMap m)
             {
                 Degree = m.I(94, Degree);
-                Rational = m.B(73, Rational);
+                IsRational = m.B(73, IsRational);
                 Periodic = m.B(74, Periodic);
                 m.Values(95, Knots, k => m.D(40, k));
                 m.Values(96, ControlPoints, p => new XYZ(m.D(10, p.X), m.D(20, p.Y), m.D(42, p.Z == 0 && !m.Reading ? 1 : p.Z)));

@@ -51,6 +51,15 @@ public class Circle : Entity
 [Attributes.DxfName("ARC")]
 public sealed class Arc : Circle
 {
+    public Arc() { }
+    public Arc(XYZ center, double radius, double startAngle, double endAngle)
+    {
+        Center = center;
+        Radius = radius;
+        StartAngle = startAngle;
+        EndAngle = endAngle;
+    }
+
     public double StartAngle { get; set; }
     public double EndAngle { get; set; } = Math.PI;
     internal override string SubclassMarker => "AcDbCircle";
@@ -75,6 +84,9 @@ public sealed class Ellipse : Entity
     public double StartParameter { get; set; }
     public double EndParameter { get; set; } = 2 * Math.PI;
     public XYZ Normal { get; set; } = XYZ.AxisZ;
+    /// <summary>The length of the major semi-axis.</summary>
+    public double MajorAxis => Math.Sqrt(MajorAxisEndPoint.X * MajorAxisEndPoint.X + MajorAxisEndPoint.Y * MajorAxisEndPoint.Y + MajorAxisEndPoint.Z * MajorAxisEndPoint.Z);
+    public double MinorAxis => MajorAxis * RadiusRatio;
     public bool IsFullEllipse => Math.Abs(Math.Abs(EndParameter - StartParameter) - 2 * Math.PI) < 1e-12;
 
     internal override void Map(DxfMap m)

@@ -11,6 +11,9 @@ public enum LwPolylineFlags : short { Default = 0, Closed = 1, Plinegen = 128 }
 [Attributes.DxfName("LWPOLYLINE")]
 public sealed class LwPolyline : Entity
 {
+    public LwPolyline() { }
+    public LwPolyline(IEnumerable<XY> points) => Vertices.AddRange(points.Select(p => new Vertex(p)));
+
     public List<Vertex> Vertices { get; } = new();
     public LwPolylineFlags Flags { get; set; }
     public double ConstantWidth { get; set; }

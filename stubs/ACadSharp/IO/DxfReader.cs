@@ -56,11 +56,14 @@ public static class DxfReader
             string first2 = r.Pairs.FirstOrDefault(p => p.Code == 2).Value?.Trim() ?? "";
             switch (r.Type)
             {
-                case "SECTION": section = first2; continue;
+                case "SECTION":
+                    section = first2;
+                    if (section == "HEADER") ReadHeader(doc, r.Pairs);
+                    continue;
                 case "ENDSEC": case "EOF": case "TABLE": case "ENDTAB": continue;
                 case "SEQEND": sequenceOwner = null; continue;
             }
-            if (section == "HEADER") { ReadHeader(doc, r.Pairs); continue; }
+            if (section == "HEADER") continue;
             if (section == "CLASSES") { doc.Classes.AddOrUpdate(ReadClass(r.Pairs)); continue; }
 
             CadObject? o = null;

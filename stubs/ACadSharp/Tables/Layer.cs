@@ -17,6 +17,8 @@ public sealed class Layer : TableEntry
     public bool PlotFlag { get; set; } = true;
     /// <summary>A negative colour index in the file means the layer is off.</summary>
     public bool IsOn { get; set; } = true;
+    /// <summary>The layer's bits of group 70.</summary>
+    public LayerFlags Flags { get => (LayerFlags)StandardFlags; set => StandardFlags = (int)value; }
     internal override string SubclassMarker => "AcDbLayerTableRecord";
 
     internal override void Map(DxfMap m)
@@ -30,3 +32,6 @@ public sealed class Layer : TableEntry
         LineWeight = m.E(370, LineWeight);
     }
 }
+
+[Flags]
+public enum LayerFlags : short { None = 0, Frozen = 1, FrozenNewViewports = 2, Locked = 4 }
