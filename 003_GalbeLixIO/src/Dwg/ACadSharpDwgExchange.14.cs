@@ -74,7 +74,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         public bool kieuDaoDocDuoc;
         public Dictionary<string, (List<Entity> Vat, List<bool> An, Vec2 Goc)?> vatBanThe;
         public Dictionary<string, string?> rieng;
-        public Dictionary<string, AcBlockRecord> nguonTheoTen;
+        public Dictionary<string, KhoiDongNguon> nguonTheoTen;
         public Dictionary<string, string> nguonCuaAnDanh;
         public Dictionary<string, Dictionary<string, string>?> doan;
         public Dictionary<string, BlockDefinition> dong;
