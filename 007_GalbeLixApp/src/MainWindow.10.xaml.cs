@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         ["MLEADERSTYLE"] = 'S', ["VIEW"] = 'R', ["ACTMANAGER"] = 'C',
     };
     static readonly double[] TextHeightPresets = { 50, 100, 150, 200, 250, 300, 400, 500, 750, 1000 };
-    static readonly (int Gia, string Nhan)[] FrameChoices =
+    static readonly (int Index, string Label)[] FrameChoices =
     {
         (0, "Not displayed"),
         (1, "Display and plot"),
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
     void MainWindow_Loaded(object a, RoutedEventArgs b)
     {
         KhoiDongTrace.Moc("Loaded: bắt đầu");
-        ApplyWorkspace(seed: true);
+        ApplyWorkspace(WorkspaceCombo.SelectedIndex);
         KhoiDongTrace.Moc("Loaded: ApplyWorkspace xong");
         WriteMsg("Command:");
         WriteMsg("Bảng Thuộc tính / Lớp: Ctrl+1 (mặc định ẩn)");
@@ -259,8 +259,8 @@ public partial class MainWindow : Window
                 if (WorkspaceCombo is not null) WorkspaceCombo.SelectedIndex = 0;
                 // The combo is reset to its first entry before ApplyWorkspace runs with seed
                 // false, so the workspace is rebuilt from index 0 and not from an earlier pick.
-                ApplyWorkspace(seed: false);
-                SetPropertiesVisible(false, focusCanvas: true);
+                ApplyWorkspace(WorkspaceCombo.SelectedIndex);
+                SetPropertiesVisible(false, remember: true);
                 var (w, h) = _ctx.KichThuocVungVe();
                 // The camera fits the extents of the active entities using the drawing area size
                 // taken from the context.

@@ -654,7 +654,7 @@ public partial class MainWindow : Window
             return;
 
         MepThanhLenh mep = MepDuoiChuot(e.GetPosition(CommandDock));
-        if (mep == MepThanhLenh.None)
+        if (mep == MepThanhLenh.Khong)
             return;
 
         _commandMep = mep;
@@ -674,7 +674,7 @@ public partial class MainWindow : Window
         if (!_commandDocked)
             return ThanhLenhNoi.MepTai(p.X, p.Y, CommandDock.ActualWidth, CommandDock.ActualHeight);
         // Docked, only the top 6px strip (Y from 0 to 6) resizes, and only vertically.
-        return (p.Y >= 0 && p.Y <= 6) ? MepThanhLenh.Canh : MepThanhLenh.None;
+        return (p.Y >= 0 && p.Y <= 6) ? MepThanhLenh.Tren : MepThanhLenh.Khong;
     }
 
     private void CommandDock_ResizeMove(object sender, MouseEventArgs e)
@@ -683,10 +683,10 @@ public partial class MainWindow : Window
         MepThanhLenh mepHienTai = _commandResizing ? _commandMep : MepDuoiChuot(e.GetPosition(CommandDock));
         CommandDock.Cursor = mepHienTai switch
         {
-            MepThanhLenh.Canh => System.Windows.Input.Cursors.SizeNS,
-            MepThanhLenh.CanhNgang or MepThanhLenh.MoRong => System.Windows.Input.Cursors.SizeWE,
-            MepThanhLenh.GocPhai => System.Windows.Input.Cursors.SizeNWSE,
-            MepThanhLenh.GocTrai => System.Windows.Input.Cursors.SizeNESW,
+            MepThanhLenh.Tren => System.Windows.Input.Cursors.SizeNS,
+            MepThanhLenh.Trai or MepThanhLenh.Phai => System.Windows.Input.Cursors.SizeWE,
+            MepThanhLenh.TrenTrai => System.Windows.Input.Cursors.SizeNWSE,
+            MepThanhLenh.TrenPhai => System.Windows.Input.Cursors.SizeNESW,
             _ => System.Windows.Input.Cursors.Arrow,
         };
 
@@ -716,7 +716,7 @@ public partial class MainWindow : Window
             return;
 
         _commandResizing = false;
-        _commandMep = MepThanhLenh.None;
+        _commandMep = MepThanhLenh.Khong;
         if (CommandDock.IsMouseCaptured)
             CommandDock.ReleaseMouseCapture();
         e.Handled = true;

@@ -263,7 +263,7 @@ public partial class MainWindow : Window
             // ThuChuyen decides whether the transition is allowed. Blocks already run or dismissed
             // are left as they are and keep their look.
             if (!Core.Ui.LuatKhoiScript.ThuChuyen(ref khoi.TrangThai,
-                    Core.Ui.ThaoTacKhoiScript.VoHieuHoa)) continue;
+                    Core.Ui.ThaoTacKhoiScript.CoKhoiMoi)) continue;
             KhoaKhoi(khoi);
             foreach (var button in new[] { khoi.Chay, khoi.Bo })
             {
@@ -306,14 +306,12 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(1)
         };
 
-        var khoiScript = new KhoiScript { OLenh = box };
 
         var chay = new Button { MinWidth = 64, Padding = new Thickness(12, 0, 12, 0), Height = 24, Cursor = System.Windows.Input.Cursors.Hand, Background = (Brush)FindResource("BrushAccent"), Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0) };
         chay.SetResourceReference(ContentProperty, "TheDuyet_Chay");
         var bo = new Button { MinWidth = 48, Padding = new Thickness(10, 0, 10, 0), Height = 24, Margin = new Thickness(6, 0, 0, 0), Cursor = System.Windows.Input.Cursors.Hand, Background = System.Windows.Media.Brushes.Transparent, Foreground = (Brush)FindResource("BrushMuted"), BorderBrush = (Brush)FindResource("BrushStroke"), BorderThickness = new Thickness(1) };
         bo.SetResourceReference(ContentProperty, "Assist_Bo");
-        khoiScript.Chay = chay;
-        khoiScript.Bo = bo;
+        var khoiScript = new KhoiScript { Chay = chay, Bo = bo, OLenh = box };
         chay.Click += (_, _) =>
         {
             // The state check comes before locking, so a second click or a double click cannot run
@@ -551,7 +549,7 @@ public partial class MainWindow : Window
         // Save runs before CapNhat_Click, so CapNhat_Click closes a document that has already been
         // saved.
         if (hop.KetQua == QuyetDinhEpCapNhat.LuuRoiCapNhat) Save_Click(this, new RoutedEventArgs());
-        if (hop.KetQua is QuyetDinhEpCapNhat.CapNhatLuon or QuyetDinhEpCapNhat.LuuRoiCapNhat)
+        if (hop.KetQua is QuyetDinhEpCapNhat.CapNhat or QuyetDinhEpCapNhat.LuuRoiCapNhat)
             CapNhat_Click(this, new RoutedEventArgs());
         else Close();
     }

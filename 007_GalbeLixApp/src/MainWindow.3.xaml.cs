@@ -83,12 +83,7 @@ public partial class MainWindow : Window
             {
                 // A click may arrive after editing has ended, so the handler checks first and does
                 // nothing then.
-                if (!DangSoan)
-                    return;
-                SoanChuDinhDang.DatDanhSachCuaVungTrenBanGoc(InPlaceTextBox, kieu);
-                BoCapNhatPhongTo();
-                Canvas.SetInPlaceTextFromEditor(SyncInPlaceText);
-                TraBanPhimOSoan();
+                ApDungDanhSach(kieu);
             };
             kieuDanhSach.Items.Add(mt);
         }
@@ -277,7 +272,7 @@ public partial class MainWindow : Window
         // Geometry rows and the object type are shown only for a single selection.
         if (sel.Count == 1)
         {
-            foreach (var o in DongHinhHoc(e))
+            foreach (var o in DongDoiTuong(e))
                 PropRows.Children.Add(o);
             PropRows.Children.Add(TieuDe(ChuoiProp("Prop_Other", "Khác")));
             PropRows.Children.Add(DongChu(ChuoiProp("Prop_ObjectType", "Loại đối tượng"), e.EntityType));

@@ -103,8 +103,8 @@ namespace GalbeLix.App
                 ArchitectureContent.UiLanguage = ngonNguNoiDung;
             }
 
-            _navDock.SetSide(PaletteSide.Left);
-            _propDock.SetSide(PaletteSide.Right);
+            _navDock.SetSide(PaletteSide.Trai);
+            _propDock.SetSide(PaletteSide.Phai);
             ApDungBenPanel();
             NapCaiDatBatDiem();
             NapCaiDatTuyChon();

@@ -558,7 +558,7 @@ namespace GalbeLix.App
 
             if (hop.DaInRa.Length > 0) WriteMsg("INNHIEUKHUNG: " + hop.DaInRa);
 
-            if (hop.YeuCau != InNhieuKhungWindow.YeuCauChi.None && hop.GiuLai is { } giu)
+            if (hop.YeuCau != InNhieuKhungWindow.YeuCauChi.Khong && hop.GiuLai is { } giu)
                 BatDauChiChoInNhieuKhung(hop.YeuCau, giu);
             else
                 RefreshUi();
@@ -580,6 +580,8 @@ namespace GalbeLix.App
                 return;
             }
 
+            _chonKhungDangCho = chon;
+            _giuInNhieuKhung = giu;
             _commands.Changed += XuLyChonKhungXong;
             Canvas.Focus();
             RefreshUi();
@@ -602,6 +604,8 @@ namespace GalbeLix.App
                 return;
             }
 
+            _giuHopThoaiIn = giu;
+            _khungInCu = khungCu;
             _commands.Changed += XuLyPlotAreaXong;
             Canvas.Focus();
             RefreshUi();

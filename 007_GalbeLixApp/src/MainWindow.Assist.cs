@@ -28,10 +28,6 @@ namespace GalbeLix.App;
 
 public partial class MainWindow
 {
-    private readonly PaletteDockState _assistDock = new(
-        PaletteDockDefault.Default.PositionPx,
-        PaletteDockDefault.Default.Width);
-
     private AssistPipeline Assist => _assistPipeline ??= AssistPipeline.Default();
 
     /// <summary>
@@ -133,17 +129,17 @@ public partial class MainWindow
             AssistInput.Text = "cau dang go do";
             AssistInput.SelectAll();
             System.Windows.Input.Keyboard.Focus(AssistInput);
-            ThuGoPhim("o chu, co boi den");
+            InChanDoanPhimSoanThao("o chu, co boi den");
             AssistInput.Select(AssistInput.Text.Length, 0);
-            ThuGoPhim("o chu, khong boi den");
+            InChanDoanPhimSoanThao("o chu, khong boi den");
             AssistInput.Text = "";
             System.Windows.Input.Keyboard.Focus(AssistInput);
-            ThuGoPhim("o chu rong");
+            InChanDoanPhimSoanThao("o chu rong");
             // Focus() does nothing on an element that is not focusable, so this must come first.
             Canvas.Focusable = true;
             Canvas.Focus();
             System.Windows.Input.Keyboard.Focus(Canvas);
-            ThuGoPhim("vung ve");
+            InChanDoanPhimSoanThao("vung ve");
             // Current is null once the application is shutting down, hence the null check.
             System.Windows.Application.Current?.Shutdown();
         }));
@@ -226,25 +222,25 @@ public partial class MainWindow
     {
         // Each scenario gets the Run and Discard buttons of the newest block and presses them in
         // the listed order.
-        ChayKichBan("Bo roi Chay", new Action<Button, Button>[]
+        ThuKhoiTroLy("Bo roi Chay", new Action<Button, Button>[]
         {
-            (_, bo) => NhanNutKhoi(bo),
-            (chay, _) => NhanNutKhoi(chay),
+            (_, bo) => BamNut(bo),
+            (chay, _) => BamNut(chay),
         });
-        ChayKichBan("Chay roi Bo", new Action<Button, Button>[]
+        ThuKhoiTroLy("Chay roi Bo", new Action<Button, Button>[]
         {
-            (chay, _) => NhanNutKhoi(chay),
-            (_, bo) => NhanNutKhoi(bo),
+            (chay, _) => BamNut(chay),
+            (_, bo) => BamNut(bo),
         });
-        ChayKichBan("Chay hai lan", new Action<Button, Button>[]
+        ThuKhoiTroLy("Chay hai lan", new Action<Button, Button>[]
         {
-            (chay, _) => NhanNutKhoi(chay),
-            (chay, _) => NhanNutKhoi(chay),
+            (chay, _) => BamNut(chay),
+            (chay, _) => BamNut(chay),
         });
-        ChayKichBan("Bo hai lan", new Action<Button, Button>[]
+        ThuKhoiTroLy("Bo hai lan", new Action<Button, Button>[]
         {
-            (_, bo) => NhanNutKhoi(bo),
-            (_, bo) => NhanNutKhoi(bo),
+            (_, bo) => BamNut(bo),
+            (_, bo) => BamNut(bo),
         });
     }
 

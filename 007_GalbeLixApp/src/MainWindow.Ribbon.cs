@@ -155,16 +155,16 @@ public partial class MainWindow
             // keep the old colour.
             var doi = truoc != maulunG;
             MauXemTruocConverter.MauLop = maulunG;
-            qo(EntityColorCombo, GalbeLix.Core.Commands.ThuocTinhRibbon.DanhSachMau(color), color);
+            GanNguonCombo(EntityColorCombo, GalbeLix.Core.Commands.ThuocTinhRibbon.DanhSachMau(color), color);
             if (doi) EntityColorCombo.Items.Refresh();
             var noi = GalbeLix.Core.Commands.KieuNetTuDanhSach.DanhSach(Canvas.Document, true).ToList();
             // A value from the selection that the drawing's list lacks is appended so the combo
             // can still show it.
             if (linetype is not null && !noi.Contains(linetype, StringComparer.OrdinalIgnoreCase)) noi.Add(linetype);
-            qo(EntityLinetypeCombo, noi, linetype);
+            GanNguonCombo(EntityLinetypeCombo, noi, linetype);
             var be = GalbeLix.Core.Commands.ThuocTinhRibbon.DanhSachBeDay().ToList();
             if (lineweight is not null && !be.Contains(lineweight)) be.Add(lineweight);
-            qo(EntityLineweightCombo, be, lineweight);
+            GanNguonCombo(EntityLineweightCombo, be, lineweight);
         }
         finally
         {
@@ -182,11 +182,11 @@ public partial class MainWindow
         _styleCombosLoading = true;
         try
         {
-            qp(TextStyleCombo, doc.TextStyles.Styles.Keys, doc.TextStyles.CurrentStyleName);
-            qp(DimStyleCombo, doc.DimStyles.Styles.Keys, doc.DimStyles.CurrentStyleName);
-            qp(TableStyleCombo, doc.TableStyles.Styles.Keys, doc.TableStyles.CurrentStyleName);
-            qp(MLeaderStyleCombo, doc.MLeaderStyles.Styles.Keys, doc.MLeaderStyles.CurrentStyleName);
-            qp(NamedViewCombo, doc.NamedViews.Keys, NamedViewCombo?.SelectedItem as string);
+            GanDanhSachKieu(TextStyleCombo, doc.TextStyles.Styles.Keys, doc.TextStyles.CurrentStyleName);
+            GanDanhSachKieu(DimStyleCombo, doc.DimStyles.Styles.Keys, doc.DimStyles.CurrentStyleName);
+            GanDanhSachKieu(TableStyleCombo, doc.TableStyles.Styles.Keys, doc.TableStyles.CurrentStyleName);
+            GanDanhSachKieu(MLeaderStyleCombo, doc.MLeaderStyles.Styles.Keys, doc.MLeaderStyles.CurrentStyleName);
+            GanDanhSachKieu(NamedViewCombo, doc.NamedViews.Keys, NamedViewCombo?.SelectedItem as string);
             SyncTextHeightCombo();
             SyncDimLayerCombo();
             SyncPlotCombos();
@@ -273,14 +273,14 @@ public partial class MainWindow
         var doc = Canvas.Document;
         var hien = (_ctx.Settings.DimlayerPath ?? "").Trim();
         // Colour index 7 is used when there is no current layer.
-        var ds = new List<DimLayerChoice> { new(DimLayerUseCurrent, qq(doc.CurrentLayer?.ColorIndex ?? 7)) };
+        var ds = new List<DimLayerChoice> { new(DimLayerUseCurrent, ChoiMauAci(doc.CurrentLayer?.ColorIndex ?? 7)) };
         ds.AddRange(doc.Layers
             .OrderBy(l => l.Name, StringComparer.OrdinalIgnoreCase)
-            .Select(l => new DimLayerChoice(l.Name, qq(l.ColorIndex))));
+            .Select(l => new DimLayerChoice(l.Name, ChoiMauAci(l.ColorIndex))));
         // A configured layer missing from the drawing is still listed so the current setting stays
         // selectable.
         if (hien.Length > 0 && !ds.Any(c => string.Equals(c.Name, hien, StringComparison.OrdinalIgnoreCase)))
-            ds.Add(new DimLayerChoice(hien, qq(7)));
+            ds.Add(new DimLayerChoice(hien, ChoiMauAci(7)));
         DimLayerCombo.ItemsSource = ds;
         // Safe lookup: the previous step guarantees a matching entry whenever the name is
         // non-empty.
@@ -332,8 +332,8 @@ public partial class MainWindow
     private void SyncPlotCombos()
     {
         var doc = Canvas.Document;
-        qs(PlotAreaCombo, PlotAreaCommand.RibbonAreas, PlotAreaCommand.ResolveArea(doc));
-        qs(PageSetupCombo, PlotPageSetupCommand.SupportedModes, PlotPageSetupCommand.ResolveMode(doc));
+        GanTuyChonCombo(PlotAreaCombo, PlotAreaCommand.RibbonAreas, PlotAreaCommand.ResolveArea(doc));
+        GanTuyChonCombo(PageSetupCombo, PlotPageSetupCommand.SupportedModes, PlotPageSetupCommand.ResolveMode(doc));
     }
 
     /// <summary>

@@ -411,8 +411,8 @@ public partial class MainWindow
             var added = Canvas.Document.Levels.Sum(l => Canvas.Document.Constructs.First(c => c.LevelId == l.Id).Entities.Count);
             WriteMsg($"Sample House: {Canvas.Document.Name} — {lv} level(s), {added} entity(ies).");
             if (WorkspaceCombo is not null) WorkspaceCombo.SelectedIndex = 0;
-            ApplyWorkspace(persist: false);
-            SetPropertiesVisible(false, persist: true);
+            ApplyWorkspace(WorkspaceCombo.SelectedIndex);
+            SetPropertiesVisible(false, remember: true);
             // Zoom extents on new content (kích thước vùng vẽ thực).
             var (drawW, drawH) = _ctx.KichThuocVungVe();
             Canvas.Camera.ZoomExtents(DiemKhungNhin.CuaTap(Canvas.Document, Canvas.Document.ActiveEntities),

@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
 using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.App;
