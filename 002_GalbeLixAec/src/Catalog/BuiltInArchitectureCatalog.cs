@@ -1,6 +1,3 @@
-using GalbeLix.Core.Dim.Meaning;
-using GalbeLix.Core.Dim.Revit;
-
 namespace GalbeLix.Aec.Catalog;
 
 /// <summary>Seed — wall/door/window styles + symbol blocks + tool palette.</summary>

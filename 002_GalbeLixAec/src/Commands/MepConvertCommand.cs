@@ -5,7 +5,6 @@ using GalbeLix.Core.Commands;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Layers;
 using GalbeLix.Core.Undo;
 
 namespace GalbeLix.Aec.Commands;

@@ -1,7 +1,6 @@
 using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Rendering;
 namespace GalbeLix.Aec.Commands;
 
 /// <summary>Đăng ký PANELDIAGRAM.</summary>

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using GalbeLix.Core.Controller;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
