@@ -111,9 +111,9 @@ public partial class FindReplaceWindow : Window
     FindOptions TuyChon()
     {
         var loai = default(FindTextTypes);
-        if (ChuDonBox.IsChecked == true) loai |= FindTextTypes.SingleLineText;
-        if (ThuocTinhBox.IsChecked == true) loai |= FindTextTypes.BlockAttributes;
-        if (KichThuocBox.IsChecked == true) loai |= FindTextTypes.DimensionText;
+        if (ChuDonBox.IsChecked == true) loai |= FindTextTypes.SingleOrMultiline;
+        if (ThuocTinhBox.IsChecked == true) loai |= FindTextTypes.AttributeValue;
+        if (KichThuocBox.IsChecked == true) loai |= FindTextTypes.DimensionOrLeader;
         if (BangBox.IsChecked == true) loai |= FindTextTypes.TableText;
         if (LienKetBox.IsChecked == true) loai |= FindTextTypes.Hyperlink;
         return new FindOptions

@@ -368,11 +368,11 @@ public partial class HatchWindow : Window
         // Only the "none" entry could have a null index here; it maps to 0.
         if (MauNenBox.SelectedItem is MauMuc nền) d.Background = nền.Aci ?? 0;
         if (HatchDialogEngine.TryParseAngle(AngleBox.Text, out double goc)) d.Angle = goc;
-        else _loiNhap.Add(HatchDraftError.AngleNotNumber);
+        else _loiNhap.Add(HatchDraftError.Angle);
         if (HatchDialogEngine.TryParseScale(ScaleBox.Text, out double tiLe)) d.Scale = tiLe;
-        else _loiNhap.Add(HatchDraftError.ScaleInvalid);
+        else _loiNhap.Add(HatchDraftError.Scale);
         if (HatchDialogEngine.TryParseSpacing(KhoangCachBox.Text, out double khoangCach)) d.Spacing = khoangCach;
-        else _loiNhap.Add(HatchDraftError.SpacingInvalid);
+        else _loiNhap.Add(HatchDraftError.Spacing);
         d.Double = DoiBox.IsChecked == true;
         d.RelativeToPaper = TheoGiayBox.IsChecked == true;
         d.OriginKind = GocChiDinhRadio.IsChecked == true ? HatchOriginKind.Specified : HatchOriginKind.UseCurrent;
@@ -388,7 +388,7 @@ public partial class HatchWindow : Window
         d.Layer = LopBox.SelectedIndex > 0 ? LopBox.SelectedItem as string ?? "." : ".";
         d.TransparencyKind = (HatchTransparencyKind)Math.Clamp(TrongSuotBox.SelectedIndex, 0, 3);
         if (HatchDialogEngine.TryParseTransparency(TrongSuotSoBox.Text, out int trongSuot)) d.TransparencyValue = trongSuot;
-        else _loiNhap.Add(HatchDraftError.TransparencyInvalid);
+        else _loiNhap.Add(HatchDraftError.Transparency);
         d.IslandDetection = DaoBox.IsChecked == true;
         // When no radio is checked the style falls back to OuterBoundary.
         d.IslandStyle = DaoThuongRadio.IsChecked == true ? HatchIslandStyle.Normal
@@ -396,7 +396,7 @@ public partial class HatchWindow : Window
         d.RetainBoundaries = GiuBienBox.IsChecked == true;
         d.RetainType = LoaiVatBox.SelectedIndex == 1 ? HatchRetainType.Region : HatchRetainType.Polyline;
         if (HatchDialogEngine.TryParseGapTolerance(HoDungBox.Text, out double hoDung)) d.GapTolerance = hoDung;
-        else _loiNhap.Add(HatchDraftError.GapToleranceInvalid);
+        else _loiNhap.Add(HatchDraftError.GapTolerance);
         d.InheritSourceOrigin = KeThuaNguonRadio.IsChecked == true;
         d.GradientTwoColors = HaiMauRadio.IsChecked == true;
         // An entry without a colour index leaves the gradient colour unchanged.
@@ -406,7 +406,7 @@ public partial class HatchWindow : Window
         d.GradientCentered = CanGiuaBox.IsChecked == true;
         if (GradientList.SelectedItem is OGradient o) d.GradientName = o.Chiso;
         if (HatchDialogEngine.TryParseAngle(GocGradientBox.Text, out double gocGradient)) d.GradientAngle = gocGradient;
-        else _loiNhap.Add(HatchDraftError.AngleNotNumber);
+        else _loiNhap.Add(HatchDraftError.Angle);
         d.GradientActive = TheTab.SelectedIndex == 1;
     }
 
@@ -711,7 +711,7 @@ public partial class HatchWindow : Window
         _dangNap = true;
         TapBox.Items.Clear();
         foreach (HatchBoundarySetChoice tap in HatchDialogEngine.BoundarySetChoices(_ngu.Session))
-            TapBox.Items.Add(tap == HatchBoundarySetChoice.Existing
+            TapBox.Items.Add(tap == HatchBoundarySetChoice.ExistingSet
                 ? Chuoi("HGd_Tap_TapCoSan", "Tập hiện có") : Chuoi("HGd_Tap_HienTai", "Khung nhìn hiện tại"));
         // The list order matches the enum values, so the enum value is used directly as the index.
         TapBox.SelectedIndex = (int)HatchDialogEngine.SelectedBoundarySet(_ngu.Session);
@@ -873,19 +873,19 @@ public partial class HatchWindow : Window
         {
             case HatchDraftError.None:
                 return true;
-            case HatchDraftError.AngleNotNumber:
+            case HatchDraftError.Angle:
                 Canh("HGd_Loi_Goc", "Góc phải là một số.");
                 break;
-            case HatchDraftError.ScaleInvalid:
+            case HatchDraftError.Scale:
                 Canh("HGd_Loi_TiLe", "Tỉ lệ phải là số lớn hơn 0.");
                 break;
-            case HatchDraftError.SpacingInvalid:
+            case HatchDraftError.Spacing:
                 Canh("HGd_Loi_KhoangCach", "Khoảng cách phải là số lớn hơn 0.");
                 break;
-            case HatchDraftError.GapToleranceInvalid:
+            case HatchDraftError.GapTolerance:
                 Canh("HGd_Loi_DungSai", "Dung sai hở phải là số từ 0 đến 5000.");
                 break;
-            case HatchDraftError.TransparencyInvalid:
+            case HatchDraftError.Transparency:
                 Canh("HGd_Loi_TrongSuot", "Độ trong suốt phải là số nguyên từ 0 đến 90.");
                 break;
             case HatchDraftError.CustomPatternMissing:

@@ -28,7 +28,7 @@ public partial class InsertPaletteWindow : Window
     private readonly InsertPaletteLists? _ds;
     private readonly bool _sanSang;
     private bool _dangNap = true;
-    private InsertPaletteTab _the = InsertPaletteTab.Current;
+    private InsertPaletteTab _the = InsertPaletteTab.CurrentDrawing;
     private readonly Func<string, string, BlockDefinition?> _taiTuTep;
     /// <summary>
     /// Starts at a value that TinhDauVet is unlikely to return, so DongBoNeuDoi redraws until the
@@ -132,7 +132,7 @@ public partial class InsertPaletteWindow : Window
     {
         if (!_sanSang) return;
         // Any sender other than the three named tabs maps to Current.
-        _the = sender == TheGanDay ? InsertPaletteTab.Recent : sender == TheYeuThich ? InsertPaletteTab.Favorites : sender == TheThuVien ? InsertPaletteTab.Library : InsertPaletteTab.Current;
+        _the = sender == TheGanDay ? InsertPaletteTab.Recent : sender == TheYeuThich ? InsertPaletteTab.Favorites : sender == TheThuVien ? InsertPaletteTab.Library : InsertPaletteTab.CurrentDrawing;
         BaoLoi.Visibility = Visibility.Collapsed;
         LamMoi();
     }
@@ -176,7 +176,7 @@ public partial class InsertPaletteWindow : Window
         };
         // The empty-tab hint is never shown on the Current tab or while a filter is typed. In
         // those cases an empty list is expected.
-        var rong = cacMuc.Count == 0 && _the != InsertPaletteTab.Current && LocBox.Text.Trim().Length == 0;
+        var rong = cacMuc.Count == 0 && _the != InsertPaletteTab.CurrentDrawing && LocBox.Text.Trim().Length == 0;
         ChuTrong.Text = rong ? Chuoi("Blk_TrongThe", "Chưa có khối nào ở thẻ này.") : "";
         ChuTrong.Visibility = rong ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -414,7 +414,7 @@ public partial class InsertPaletteWindow : Window
     {
         BaoLoi.Text = loi switch
         {
-            InsertPlanError.NoSelection => Chuoi("Blk_LoiChuaChon", "Chọn một khối trước đã."),
+            InsertPlanError.NoBlockName => Chuoi("Blk_LoiChuaChon", "Chọn một khối trước đã."),
             InsertPlanError.BadScale => Chuoi("Blk_LoiTyLeKhac0", "Tỉ lệ phải là số khác không (dương hoặc âm)."),
             InsertPlanError.BadRotation => Chuoi("Blk_LoiGoc", "Góc xoay phải là một số."),
             _ => Chuoi("Blk_LoiDiem", "Điểm chèn: X và Y phải là số."),

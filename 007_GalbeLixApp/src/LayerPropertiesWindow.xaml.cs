@@ -419,7 +419,7 @@ public partial class LayerPropertiesWindow : Window
         foreach (var lop in chon)
         {
             // Lớp nào không xoá được thì ghi tên lại để báo.
-            if (XoaLopTuBang.Xoa(tl, lop, _hoanTac) != LyDoKhongXoaLop.None)
+            if (XoaLopTuBang.Xoa(tl, lop, _hoanTac) != LyDoKhongXoaLop.Khong)
                 khongXoa.Add(lop.Name);
         }
         LamMoiBang();

@@ -205,15 +205,15 @@ namespace GalbeLix.App
 
             switch (Draft.Sua(h.Name, TenBox.Text ?? "", MoTaBox.Text ?? ""))
             {
-                case LinetypeEditResult.Da:
+                case LinetypeEditResult.Ok:
                     // Reselection uses the trimmed text, so the rebuilt list selects the renamed
                     // row even if the user typed spaces around it.
                     NapBang((TenBox.Text ?? "").Trim());
                     return true;
-                case LinetypeEditResult.TenRong:
+                case LinetypeEditResult.InvalidName:
                     Bao(Chuoi("Ltm_LoiTen", "Tên kiểu nét không hợp lệ."));
                     break;
-                case LinetypeEditResult.TenTrung:
+                case LinetypeEditResult.DuplicateName:
                     Bao(Chuoi("Ltm_LoiTrungTen", "Đã có kiểu nét trùng tên này."));
                     break;
             }
@@ -261,12 +261,12 @@ namespace GalbeLix.App
                 return;
             switch (Draft.Delete(ten))
             {
-                case LinetypeDeleteResult.Da:
+                case LinetypeDeleteResult.Deleted:
                     NapBang(null);
                     break;
                 // This result ends quietly without a message; any other result means deletion was
                 // refused and lists the reasons.
-                case LinetypeDeleteResult.KhongBietMat:
+                case LinetypeDeleteResult.NotFound:
                     break;
                 default:
                     // Chặn thì nói lý do.

@@ -52,10 +52,10 @@ namespace GalbeLix.App
                     ChayHatchChoHop(HatchSessionMode.Pick, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
                     break;
                 case HatchWindowAction.SelectObjects:
-                    ChayHatchChoHop(HatchSessionMode.Select, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
+                    ChayHatchChoHop(HatchSessionMode.CollectObjects, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
                     break;
                 case HatchWindowAction.NewBoundarySet:
-                    ChayHatchChoHop(HatchSessionMode.NewBoundarySet, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
+                    ChayHatchChoHop(HatchSessionMode.CollectBoundarySet, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
                     break;
                 case HatchWindowAction.Remove:
                     ChayHatchChoHop(HatchSessionMode.Remove, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
@@ -70,12 +70,12 @@ namespace GalbeLix.App
                     ChayHatchChoHop(HatchSessionMode.PickOrigin, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
                     break;
                 case HatchWindowAction.Inherit:
-                    ChayHatchChoHop(HatchSessionMode.Inherit, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
+                    ChayHatchChoHop(HatchSessionMode.PickSource, phien, () => MoHopThoaiHatch(truoc, phien, nhap, theGradient));
                     break;
                 default:
                     WriteMsg($"HATCH — mau {hop.PatternName}, ti le {Canvas.Settings.HpscaleValue:0.###}, " +
                              $"goc {Canvas.Settings.HpangValue:0.###} do");
-                    ChayHatchChoHop(phien.Boundaries.Count > 0 ? HatchSessionMode.Commit : HatchSessionMode.PickAndCommit,
+                    ChayHatchChoHop(phien.Boundaries.Count > 0 ? HatchSessionMode.Apply : HatchSessionMode.Direct,
                                     phien, null);
                     break;
             }

@@ -393,7 +393,7 @@ public partial class MainWindow : Window
         // those programmatic changes from being applied as a user layer choice.
         if (_dangDongBoLopRibbon || !IsLoaded) return;
         if (LayerCombo.SelectedItem is not string name) return;
-        if (ChonLopTuDanhSach.Chon(_ctx, name) == KetQuaChonLop.KhongExplode)
+        if (ChonLopTuDanhSach.Chon(_ctx, name) == KetQuaChonLop.TuChoi)
             return;
         Canvas.InvalidateCad();
         // The refresh is queued at Background priority so it runs after the combo has finished its

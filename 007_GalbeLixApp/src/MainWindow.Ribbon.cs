@@ -481,7 +481,7 @@ public partial class MainWindow
                     () => MoHopThoaiSuaHatch(h, draft));
                 return;
             case HatchWindowAction.Inherit:
-                ChayHatchChoHop(GalbeLix.Core.Commands.HatchSessionMode.Inherit, phien,
+                ChayHatchChoHop(GalbeLix.Core.Commands.HatchSessionMode.PickSource, phien,
                     () => MoHopThoaiSuaHatch(h, draft));
                 return;
             default:

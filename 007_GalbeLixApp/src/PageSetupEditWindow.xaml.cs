@@ -163,11 +163,11 @@ public partial class PageSetupEditWindow : Window
         PageSetupEditError loi = PageSetupManagerEngine.TryBuild(_goc, DocCacO(), out PageSetupRecord giay);
         if (loi != PageSetupEditError.None)
         {
-            InfoText.Text = loi == PageSetupEditError.BadScale
+            InfoText.Text = loi == PageSetupEditError.Scale
                 ? Chuoi("PgSE_LoiTiLe", "Tỉ lệ phải là số lớn hơn 0.")
                 : Chuoi("PgSE_LoiLech", "Lệch gốc in phải là số.");
-            (loi == PageSetupEditError.BadOffsetY ? OffsetYBox
-                : loi == PageSetupEditError.BadScale ? ScaleBox : OffsetXBox).Focus();
+            (loi == PageSetupEditError.OffsetY ? OffsetYBox
+                : loi == PageSetupEditError.Scale ? ScaleBox : OffsetXBox).Focus();
             // On a validation error KetQua stays null and DialogResult is left unset, so the
             // window stays open with focus on the field at fault.
             return;   // GIỮ hộp thoại mở theo AutoCAD

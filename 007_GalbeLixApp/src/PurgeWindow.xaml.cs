@@ -112,35 +112,35 @@ public partial class PurgeWindow : System.Windows.Window
 
     private string NhanLoai(GalbeLix.Core.Commands.PurgeCategory c) => c switch
     {
-        GalbeLix.Core.Commands.PurgeCategory.Block => Chuoi("Purge_Loai_Khoi", "Khối"),
+        GalbeLix.Core.Commands.PurgeCategory.Blocks => Chuoi("Purge_Loai_Khoi", "Khối"),
         GalbeLix.Core.Commands.PurgeCategory.LinetypeShapeStyle => Chuoi("Purge_Loai_ChiTiet", "Kiểu hình chi tiết"),
-        GalbeLix.Core.Commands.PurgeCategory.DimStyle => Chuoi("Purge_Loai_KichThuoc", "Kiểu kích thước"),
-        GalbeLix.Core.Commands.PurgeCategory.Group => Chuoi("Purge_Loai_Nhom", "Nhóm"),
-        GalbeLix.Core.Commands.PurgeCategory.Layer => Chuoi("Purge_Loai_Lop", "Lớp"),
-        GalbeLix.Core.Commands.PurgeCategory.Linetype => Chuoi("Purge_Loai_Net", "Kiểu nét"),
+        GalbeLix.Core.Commands.PurgeCategory.DimStyles => Chuoi("Purge_Loai_KichThuoc", "Kiểu kích thước"),
+        GalbeLix.Core.Commands.PurgeCategory.Groups => Chuoi("Purge_Loai_Nhom", "Nhóm"),
+        GalbeLix.Core.Commands.PurgeCategory.Layers => Chuoi("Purge_Loai_Lop", "Lớp"),
+        GalbeLix.Core.Commands.PurgeCategory.Linetypes => Chuoi("Purge_Loai_Net", "Kiểu nét"),
         GalbeLix.Core.Commands.PurgeCategory.Material => Chuoi("Purge_Loai_VatLieu", "Vật liệu"),
-        GalbeLix.Core.Commands.PurgeCategory.MLineStyle => Chuoi("Purge_Loai_Mline", "Kiểu đa tuyến"),
-        GalbeLix.Core.Commands.PurgeCategory.MLeaderStyle => Chuoi("Purge_Loai_MLeader", "Kiểu dẫn nhiều đoạn"),
+        GalbeLix.Core.Commands.PurgeCategory.MlineStyles => Chuoi("Purge_Loai_Mline", "Kiểu đa tuyến"),
+        GalbeLix.Core.Commands.PurgeCategory.MultileaderStyles => Chuoi("Purge_Loai_MLeader", "Kiểu dẫn nhiều đoạn"),
         GalbeLix.Core.Commands.PurgeCategory.PlotStyle => Chuoi("Purge_Loai_InStyle", "Kiểu in"),
         GalbeLix.Core.Commands.PurgeCategory.SectionStyle => Chuoi("Purge_Loai_MatCat", "Kiểu mặt cắt"),
         GalbeLix.Core.Commands.PurgeCategory.Shape => Chuoi("Purge_Loai_Hinh", "Hình dạng"),
-        GalbeLix.Core.Commands.PurgeCategory.TableStyle => Chuoi("Purge_Loai_Bang", "Kiểu bảng"),
-        GalbeLix.Core.Commands.PurgeCategory.TextStyle => Chuoi("Purge_Loai_Chu", "Kiểu chữ"),
+        GalbeLix.Core.Commands.PurgeCategory.TableStyles => Chuoi("Purge_Loai_Bang", "Kiểu bảng"),
+        GalbeLix.Core.Commands.PurgeCategory.TextStyles => Chuoi("Purge_Loai_Chu", "Kiểu chữ"),
         _ => Chuoi("Purge_Loai_KieuNhin", "Kiểu hiển thị"),
     };
 
     // Một câu lý do cho mỗi mã lý do.
     private string NhanLyDo(GalbeLix.Core.Commands.PurgeReason r) => r switch
     {
-        GalbeLix.Core.Commands.PurgeReason.HasReferences => Chuoi("Purge_Ly_Chen", "Nó đang được chèn trong bản vẽ."),
-        GalbeLix.Core.Commands.PurgeReason.NestedInBlock => Chuoi("Purge_Ly_KhoiCha", "Nó đang được dùng trong một khối khác."),
-        GalbeLix.Core.Commands.PurgeReason.ExemptPolicy => Chuoi("Purge_Ly_MacDinh", "Nó là mục mặc định."),
-        GalbeLix.Core.Commands.PurgeReason.ExemptCurrent => Chuoi("Purge_Ly_HienHanh", "Nó là mục hiện hành."),
-        GalbeLix.Core.Commands.PurgeReason.UsedByEntities => Chuoi("Purge_Ly_VatDung", "Nó đang được các đối tượng trong bản vẽ dùng."),
-        GalbeLix.Core.Commands.PurgeReason.UsedByLayer => Chuoi("Purge_Ly_LopDung", "Nó đang được các lớp dùng."),
-        GalbeLix.Core.Commands.PurgeReason.UsedByLinetype => Chuoi("Purge_Ly_NetDung", "Nó đang được các kiểu nét dùng."),
-        GalbeLix.Core.Commands.PurgeReason.UsedByBlock => Chuoi("Purge_Ly_TrongKhoi", "Nó đang được các đối tượng trong định nghĩa khối dùng."),
-        GalbeLix.Core.Commands.PurgeReason.NonEmptyGroup => Chuoi("Purge_Ly_NhomCoVat", "Nhóm vẫn còn chứa đối tượng."),
+        GalbeLix.Core.Commands.PurgeReason.InsertedInDrawing => Chuoi("Purge_Ly_Chen", "Nó đang được chèn trong bản vẽ."),
+        GalbeLix.Core.Commands.PurgeReason.ReferencedByBlock => Chuoi("Purge_Ly_KhoiCha", "Nó đang được dùng trong một khối khác."),
+        GalbeLix.Core.Commands.PurgeReason.DefaultItem => Chuoi("Purge_Ly_MacDinh", "Nó là mục mặc định."),
+        GalbeLix.Core.Commands.PurgeReason.CurrentItem => Chuoi("Purge_Ly_HienHanh", "Nó là mục hiện hành."),
+        GalbeLix.Core.Commands.PurgeReason.UsedByObjects => Chuoi("Purge_Ly_VatDung", "Nó đang được các đối tượng trong bản vẽ dùng."),
+        GalbeLix.Core.Commands.PurgeReason.UsedByLayers => Chuoi("Purge_Ly_LopDung", "Nó đang được các lớp dùng."),
+        GalbeLix.Core.Commands.PurgeReason.UsedByLinetypes => Chuoi("Purge_Ly_NetDung", "Nó đang được các kiểu nét dùng."),
+        GalbeLix.Core.Commands.PurgeReason.UsedInBlockDefinitions => Chuoi("Purge_Ly_TrongKhoi", "Nó đang được các đối tượng trong định nghĩa khối dùng."),
+        GalbeLix.Core.Commands.PurgeReason.GroupHasMembers => Chuoi("Purge_Ly_NhomCoVat", "Nhóm vẫn còn chứa đối tượng."),
         _ => Chuoi("Purge_Ly_Tham", "Nó phụ thuộc vào một tham chiếu ngoài."),
     };
 
@@ -390,7 +390,7 @@ public partial class PurgeWindow : System.Windows.Window
             ChiTietPanel.Children.Add(Dong(Chuoi("Purge_ChiTietTen", "Mục có tên:") + " " + q.Name));
             ChiTietPanel.Children.Add(Dong(Chuoi("Purge_ChiTietSoLan", "Số lần dùng") + ": " + q.UsageCount.ToString(CultureInfo.CurrentCulture)));
             // Insertion lines are listed only for blocks that actually have recorded uses.
-            if (q.Category == GalbeLix.Core.Commands.PurgeCategory.Block && q.Uses.Count > 0)
+            if (q.Category == GalbeLix.Core.Commands.PurgeCategory.Blocks && q.Uses.Count > 0)
             {
                 ChiTietPanel.Children.Add(Dong(string.Format(CultureInfo.CurrentCulture, Chuoi("Purge_ChiTietChenFmt", "Các lần chèn khối ({0})"), q.Uses.Count), dam: true));
                 foreach (var (lop, viTri) in q.Uses) ChiTietPanel.Children.Add(Dong(string.Format(CultureInfo.CurrentCulture, Chuoi("Purge_ChiTietTrenLopFmt", "Trên lớp {0} ({1})"), lop, viTri)));
@@ -402,8 +402,8 @@ public partial class PurgeWindow : System.Windows.Window
         if (ten == null || loai == null) return;
         switch (loai)
         {
-            case GalbeLix.Core.Commands.PurgeCategory.Block: VeKhoi(ten); break;
-            case GalbeLix.Core.Commands.PurgeCategory.TextStyle: VeMauChu(ten); break;
+            case GalbeLix.Core.Commands.PurgeCategory.Blocks: VeKhoi(ten); break;
+            case GalbeLix.Core.Commands.PurgeCategory.TextStyles: VeMauChu(ten); break;
         }
     }
 

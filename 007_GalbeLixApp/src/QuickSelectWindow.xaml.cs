@@ -101,13 +101,13 @@ namespace GalbeLix.App
 
         string TenLoai(QSelectEntityKind k) => k switch
         {
-            QSelectEntityKind.Any => Chuoi("QSel_NhieuLoai", "Nhiều loại"),
+            QSelectEntityKind.All => Chuoi("QSel_NhieuLoai", "Nhiều loại"),
             QSelectEntityKind.Line => Chuoi("QSel_LoaiDoanThang", "Đoạn thẳng (LINE)"),
-            QSelectEntityKind.Polyline => Chuoi("QSel_LoaiDaTuyen", "Đa tuyến (PLINE)"),
+            QSelectEntityKind.Pline => Chuoi("QSel_LoaiDaTuyen", "Đa tuyến (PLINE)"),
             QSelectEntityKind.Circle => Chuoi("QSel_LoaiDuongTron", "Đường tròn (CIRCLE)"),
             QSelectEntityKind.Arc => Chuoi("QSel_LoaiCung", "Cung (ARC)"),
             QSelectEntityKind.Text => Chuoi("QSel_LoaiChu", "Chữ (TEXT/MTEXT)"),
-            QSelectEntityKind.Block => Chuoi("QSel_LoaiKhoiChen", "Khối chèn (INSERT)"),
+            QSelectEntityKind.Insert => Chuoi("QSel_LoaiKhoiChen", "Khối chèn (INSERT)"),
             QSelectEntityKind.Hatch => Chuoi("QSel_LoaiVungTo", "Vùng tô (HATCH)"),
             _ => k.ToString(),
         };
@@ -116,9 +116,9 @@ namespace GalbeLix.App
         {
             QSelectProperty.Color => Chuoi("QSel_TT_Mau", "Màu"),
             QSelectProperty.Layer => Chuoi("QSel_TT_Lop", "Lớp"),
-            QSelectProperty.LinetypeName => Chuoi("QSel_TT_KieuNet", "Kiểu nét"),
+            QSelectProperty.Linetype => Chuoi("QSel_TT_KieuNet", "Kiểu nét"),
             QSelectProperty.LinetypeScale => Chuoi("QSel_TT_TyLeKieuNet", "Tỉ lệ kiểu nét"),
-            QSelectProperty.LineWeight => Chuoi("QSel_TT_BeDayNet", "Độ dày nét"),
+            QSelectProperty.Lineweight => Chuoi("QSel_TT_BeDayNet", "Độ dày nét"),
             QSelectProperty.Transparency => Chuoi("QSel_TT_DoTrongSuot", "Độ trong suốt"),
             QSelectProperty.Hyperlink => Chuoi("QSel_TT_LienKet", "Siêu liên kết"),
             _ => p.ToString(),
@@ -126,11 +126,11 @@ namespace GalbeLix.App
 
         string TenToanTu(QSelectOperator t) => t switch
         {
-            QSelectOperator.Eq => "= " + Chuoi("QSel_Tu_Bang", "Bằng"),
-            QSelectOperator.NotEq => "<> " + Chuoi("QSel_Tu_Khac", "Khác"),
-            QSelectOperator.Gt => "> " + Chuoi("QSel_Tu_Lon", "Lớn hơn"),
-            QSelectOperator.Lt => "< " + Chuoi("QSel_Tu_Nho", "Nhỏ hơn"),
-            QSelectOperator.Like => "* " + Chuoi("QSel_Tu_KyTuThay", "Khớp ký tự đại diện"),
+            QSelectOperator.Equals => "= " + Chuoi("QSel_Tu_Bang", "Bằng"),
+            QSelectOperator.NotEqual => "<> " + Chuoi("QSel_Tu_Khac", "Khác"),
+            QSelectOperator.Greater => "> " + Chuoi("QSel_Tu_Lon", "Lớn hơn"),
+            QSelectOperator.Less => "< " + Chuoi("QSel_Tu_Nho", "Nhỏ hơn"),
+            QSelectOperator.Wildcard => "* " + Chuoi("QSel_Tu_KyTuThay", "Khớp ký tự đại diện"),
             _ => Chuoi("QSel_Tu_TatCa", "Chọn tất cả"),
         };
 
@@ -143,7 +143,7 @@ namespace GalbeLix.App
         /// Index 0 is always Any. A missing or out-of-range selection also falls back to Any.
         /// </summary>
         QSelectEntityKind LoaiDangChon() =>
-            KindCombo.SelectedIndex is >= 0 and var i && i < _loai.Count ? _loai[i] : QSelectEntityKind.Any;
+            KindCombo.SelectedIndex is >= 0 and var i && i < _loai.Count ? _loai[i] : QSelectEntityKind.All;
 
         /// <summary>
         /// A missing selection falls back to Color.
@@ -155,7 +155,7 @@ namespace GalbeLix.App
         /// A missing or out-of-range selection falls back to Eq.
         /// </summary>
         QSelectOperator ToanTuDangChon() =>
-            ToanTuCombo.SelectedIndex is >= 0 and var i && i < _toanTu.Count ? _toanTu[i] : QSelectOperator.Eq;
+            ToanTuCombo.SelectedIndex is >= 0 and var i && i < _toanTu.Count ? _toanTu[i] : QSelectOperator.Equals;
 
         readonly System.Collections.Generic.List<QSelectEntityKind> _loai = new();
         readonly System.Collections.Generic.List<QSelectOperator> _toanTu = new();
@@ -171,7 +171,7 @@ namespace GalbeLix.App
             _dangNap = true;
             KindCombo.Items.Clear();
             _loai.Clear();
-            _loai.Add(QSelectEntityKind.Any);
+            _loai.Add(QSelectEntityKind.All);
             _loai.AddRange(QuickSelectDialogEngine.LoaiCoMat(_doc, TrongTapChon));
             foreach (QSelectEntityKind k in _loai) KindCombo.Items.Add(TenLoai(k));
             int i = _loai.IndexOf(truoc);
@@ -183,7 +183,7 @@ namespace GalbeLix.App
         {
             // On the first load the list is empty, so Eq is the operator to keep if the property
             // offers it. Otherwise the first operator is chosen.
-            QSelectOperator truoc = _toanTu.Count > 0 ? ToanTuDangChon() : QSelectOperator.Eq;
+            QSelectOperator truoc = _toanTu.Count > 0 ? ToanTuDangChon() : QSelectOperator.Equals;
             _dangNap = true;
             ToanTuCombo.Items.Clear();
             _toanTu.Clear();
@@ -205,7 +205,7 @@ namespace GalbeLix.App
             // none.
             GiaTriCombo.Text = GiaTriCombo.Items.Count > 0 ? (string)GiaTriCombo.Items[0]! : "";
             // The Any operator takes no value, so the box is disabled for it.
-            GiaTriCombo.IsEnabled = ToanTuDangChon() != QSelectOperator.Any;
+            GiaTriCombo.IsEnabled = ToanTuDangChon() != QSelectOperator.SelectAll;
             _dangNap = false;
         }
 
@@ -252,7 +252,7 @@ namespace GalbeLix.App
         void ToanTu_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_dangNap) return;
-            GiaTriCombo.IsEnabled = ToanTuDangChon() != QSelectOperator.Any;
+            GiaTriCombo.IsEnabled = ToanTuDangChon() != QSelectOperator.SelectAll;
             CapNhatNutOk();
         }
 

@@ -57,19 +57,19 @@ namespace GalbeLix.App
         // Nhãn của từng loại, theo thứ tự RenameCategory
         string NhanLoai(RenameCategory c) => c switch
         {
-            RenameCategory.Block => Chuoi("Ren_Loai_Khoi", "Khối"),
+            RenameCategory.Blocks => Chuoi("Ren_Loai_Khoi", "Khối"),
             RenameCategory.DetailViewStyle => Chuoi("Ren_Loai_ChiTiet", "Kiểu hình chi tiết"),
-            RenameCategory.DimStyle => Chuoi("Ren_Loai_KichThuoc", "Kiểu kích thước"),
-            RenameCategory.Layer => Chuoi("Ren_Loai_Lop", "Lớp"),
-            RenameCategory.Ltype => Chuoi("Ren_Loai_Net", "Kiểu nét"),
+            RenameCategory.DimStyles => Chuoi("Ren_Loai_KichThuoc", "Kiểu kích thước"),
+            RenameCategory.Layers => Chuoi("Ren_Loai_Lop", "Lớp"),
+            RenameCategory.Linetypes => Chuoi("Ren_Loai_Net", "Kiểu nét"),
             RenameCategory.Material => Chuoi("Ren_Loai_VatLieu", "Vật liệu"),
-            RenameCategory.MLeaderStyle => Chuoi("Ren_Loai_MLeader", "Kiểu dẫn nhiều đoạn"),
+            RenameCategory.MultileaderStyles => Chuoi("Ren_Loai_MLeader", "Kiểu dẫn nhiều đoạn"),
             RenameCategory.SectionViewStyle => Chuoi("Ren_Loai_MatCat", "Kiểu mặt cắt"),
-            RenameCategory.Table => Chuoi("Ren_Loai_Bang", "Kiểu bảng"),
-            RenameCategory.TextStyle => Chuoi("Ren_Loai_Chu", "Kiểu chữ"),
+            RenameCategory.TableStyles => Chuoi("Ren_Loai_Bang", "Kiểu bảng"),
+            RenameCategory.TextStyles => Chuoi("Ren_Loai_Chu", "Kiểu chữ"),
             RenameCategory.Ucs => Chuoi("Ren_Loai_Ucs", "Hệ toạ độ người dùng"),
-            RenameCategory.Viewport => Chuoi("Ren_Loai_Viewport", "Cửa sổ nhìn"),
-            _ => Chuoi("Ren_Loai_View", "Khung nhìn"),       // RenameCategory.View
+            RenameCategory.Viewports => Chuoi("Ren_Loai_Viewport", "Cửa sổ nhìn"),
+            _ => Chuoi("Ren_Loai_View", "Khung nhìn"),       // RenameCategory.Views
         };
 
         /// <summary>
@@ -114,9 +114,9 @@ namespace GalbeLix.App
             // below instead of receiving null.
             switch (Draft.Rename(LoaiDangChon, TenCuBox.Text ?? "", TenMoiBox.Text ?? ""))
             {
-                case RenameOutcome.NewNameInvalid: Bao(Chuoi("Ren_LoiTenMoi", "Tên mới không hợp lệ")); break;
-                case RenameOutcome.NewNameTaken: Bao(Chuoi("Ren_LoiTrung", "Tên mới bị trùng")); break;
-                case RenameOutcome.OldNameMissing: Bao(Chuoi("Ren_LoiTenCu", "Tên cũ không hợp lệ")); break;
+                case RenameOutcome.InvalidNew: Bao(Chuoi("Ren_LoiTenMoi", "Tên mới không hợp lệ")); break;
+                case RenameOutcome.DuplicateNew: Bao(Chuoi("Ren_LoiTrung", "Tên mới bị trùng")); break;
+                case RenameOutcome.InvalidOld: Bao(Chuoi("Ren_LoiTenCu", "Tên cũ không hợp lệ")); break;
                 // Any outcome not listed above is treated as a success and reloads the list.
                 default:
                     // Đổi tên xong thì nạp lại danh sách từ Core

@@ -73,8 +73,8 @@ namespace GalbeLix.App
             {
                 // Index 1 is "in use"; any other index, including -1, means all styles.
                 return LietKeBox.SelectedIndex == 1
-                    ? TableStyleListFilter.DangDung
-                    : TableStyleListFilter.TatCa;
+                    ? TableStyleListFilter.InUse
+                    : TableStyleListFilter.All;
             }
         }
 

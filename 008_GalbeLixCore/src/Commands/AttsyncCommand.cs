@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Input;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Undo;
 
 namespace GalbeLix.Core.Commands {

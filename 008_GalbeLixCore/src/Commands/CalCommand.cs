@@ -1,4 +1,4 @@
-using GalbeLix.Core.CadObjects;
+using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands;

@@ -1,5 +1,5 @@
-using GalbeLix.Core.Xrefs;
-using GalbeLix.Core.Units;
+using GalbeLix.Core.Document;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Commands;
 
 namespace GalbeLix.Core.Commands;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using GalbeLix.Core.Abstractions;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using GalbeLix.Core.Abstractions;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Undo;

@@ -1,6 +1,6 @@
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Input;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Drafting;
 using System;
 using System.Globalization;

@@ -1,5 +1,5 @@
 using GalbeLix.Core.Drafting;
-using GalbeLix.Core.IO;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;
 

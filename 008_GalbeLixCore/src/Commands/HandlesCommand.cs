@@ -1,6 +1,6 @@
 using System.Globalization;
 using GalbeLix.Core.Drafting;
-using GalbeLix.Core.Input;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;
 

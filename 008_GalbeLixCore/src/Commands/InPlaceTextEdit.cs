@@ -1,7 +1,7 @@
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Rendering;
+using GalbeLix.Core.Entities;
 
 namespace GalbeLix.Core.Commands;
 

@@ -43,7 +43,7 @@ public static class InsertPaletteModel
 
     /// <summary>
     /// Build the <c>INSERT</c> option list from the palette's plan (<c>ScaleMode</c>, screen pick flags,
-    /// <c>Explode</c>, <c>RepeatPlacement</c>). Scale: <see cref="InsertScaleMode.Square"/> uses <c>S s</c>;
+    /// <c>Explode</c>, <c>RepeatPlacement</c>). Scale: <see cref="InsertPaletteScaleMode.Uniform"/> uses <c>S s</c>;
     /// the three-axis mode uses <c>S x</c> when the factors agree and <c>XYZ x y z</c> otherwise.
     /// Outside the hyphen form a scale of <c>1</c> and a rotation of <c>0</c> omit the field entirely.
     /// </summary>
@@ -58,7 +58,7 @@ public static class InsertPaletteModel
         // cannot block placement.
         if (!options.ScaleOnScreen)
         {
-            if (options.ScaleMode == InsertScaleMode.Square)
+            if (options.ScaleMode == InsertPaletteScaleMode.Uniform)
             {
                 // Zero and non-finite factors are rejected because a zero scale collapses the
                 // block and NaN or infinity cannot be typed as a value.

@@ -5,7 +5,7 @@ using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Modifying;
+using GalbeLix.Core.Entities;
 using GalbeLix.Core.Undo;
 
 namespace GalbeLix.Core.Commands

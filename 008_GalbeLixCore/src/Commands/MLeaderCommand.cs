@@ -3,7 +3,7 @@ using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Modifying;
+using GalbeLix.Core.Entities;
 
 namespace GalbeLix.Core.Commands
 {

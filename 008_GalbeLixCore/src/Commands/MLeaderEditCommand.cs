@@ -4,7 +4,7 @@ using System.Linq;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Modifying;
+using GalbeLix.Core.Entities;
 using GalbeLix.Core.Undo;
 
 namespace GalbeLix.Core.Commands

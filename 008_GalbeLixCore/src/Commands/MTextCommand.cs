@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using GalbeLix.Core.Commands;
-using GalbeLix.Core.Drawing;
+using GalbeLix.Core.Entities;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;

@@ -1,4 +1,4 @@
-using GalbeLix.Core.Legal;
+using GalbeLix.Core;
 
 namespace GalbeLix.Core.Commands;
 

@@ -1,7 +1,7 @@
 using System;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Snap;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;
 

@@ -1,5 +1,5 @@
 using System.Globalization;
-using GalbeLix.Core.Typed;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Ui;
 
 namespace GalbeLix.Core.Commands;

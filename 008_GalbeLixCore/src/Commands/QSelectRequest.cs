@@ -1,5 +1,5 @@
-using GalbeLix.Core.Ai;
-using GalbeLix.Geometry;
+using GalbeLix.Core.Assist;
+using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands
 {

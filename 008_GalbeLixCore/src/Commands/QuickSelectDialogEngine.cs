@@ -39,7 +39,7 @@ public static class QuickSelectDialogEngine
         // kind in the enum.
         var ungVien = UngVien(doc, trongTapChon).ToList();
         return Enum.GetValues<QSelectEntityKind>()
-            .Where(k => k != QSelectEntityKind.Any
+            .Where(k => k != QSelectEntityKind.All
                         && ungVien.Any(e => QSelectCommand.MatchesEntityType(e, k)))
             .ToList();
     }

@@ -29,7 +29,7 @@ public sealed class RenameDraft
     public RenameOutcome Rename(RenameCategory loai, string oldName, string newName)
     {
         var outcome = RenameDialogEngine.Validate(_doc, loai, oldName, newName);
-        if (outcome != RenameOutcome.Success) return outcome;
+        if (outcome != RenameOutcome.Ok) return outcome;
 
         // Lấy canonical name (case-match item list).
         string canonical = RenameDialogEngine.Items(_doc, loai)

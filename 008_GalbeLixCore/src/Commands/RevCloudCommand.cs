@@ -1,5 +1,5 @@
 using System.Globalization;
-using GalbeLix.Core.Editor;
+using GalbeLix.Core.Text;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 

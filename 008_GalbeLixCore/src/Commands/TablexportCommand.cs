@@ -2,7 +2,7 @@ using System.Text;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Input;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands {
     /// <summary>TABLEXPORT: chọn một phần tử bảng rồi chạy lệnh này để xuất bảng ra CSV.</summary>

@@ -1,4 +1,4 @@
-using GalbeLix.Core.Documents;
+using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;

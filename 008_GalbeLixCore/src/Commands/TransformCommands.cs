@@ -1,7 +1,7 @@
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Layers;
-using GalbeLix.Core.Selection;
+using GalbeLix.Core.Document;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;
 

@@ -1,4 +1,4 @@
-using GalbeLix.Core.Documents;
+using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using GalbeLix.Core.Documents;
+using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.Core.Commands;
