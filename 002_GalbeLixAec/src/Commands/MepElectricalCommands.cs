@@ -305,7 +305,7 @@ public sealed class ElecDeviceCommand : CadCommandBase
             case "X": return DoiLoai(ctx, ElectricalDeviceKind.Other);
             case "W": _buoc = Buoc.ChoCongSuat; Prompt = $"Công suất một cái (W) <{_mau.PowerW:0}>:"; return CommandResult.Continue;
             case "H": _buoc = Buoc.ChoCaoDo;
-                Prompt = _mau.MountReference == MountHeightReference.AboveFinishedFloor
+                Prompt = _mau.MountReference == ElectricalMountReference.Floor
                     ? $"Cao độ lắp tính từ sàn (mm) <{_mau.MountHeightMm:0}>:"
                     : $"Khoảng cách hạ xuống khỏi trần (mm) <{_mau.MountHeightMm:0}>:";
                 return CommandResult.Continue;

@@ -1,0 +1,91 @@
+using GalbeLix.Aec.Entities;
+using GalbeLix.Core.Entities;
+using static GalbeLix.Tests.Aec.AecPhien;
+
+namespace GalbeLix.Tests.Aec;
+
+[Collection("Aec")]
+public class MepTests
+{
+    [Fact]
+    public void Ducts_and_fittings()
+    {
+        var s = new AecPhien().Run("DUCT", P(0, 0), P(5000, 0), "").Run("DUCTFIT", P(5000, 0));
+        Assert.Equal(5000, Assert.Single(s.All<AecDuctRun>()).PlanLengthMm, 3);
+        Assert.Single(s.All<AecDuctFitting>());
+    }
+
+    [Fact]
+    public void Plumbing_fixtures_and_pipes()
+    {
+        var s = new AecPhien().Run("PLUMBFIX", "X", P(500, 500), "").Run("PLUMBPIPE", P(0, 0), P(3000, 0), "");
+        Assert.Equal(PlumbingFixtureKind.WaterCloset, Assert.Single(s.All<AecPlumbingFixture>()).Kind);
+        Assert.Single(s.All<AecPipeRun>());
+    }
+
+    /// <summary>Một mạch, hai ổ cắm gán vào mạch, một tuyến dây của mạch và một tuyến máng cáp.</summary>
+    private static (AecPhien, AecElectricalCircuit) Dien()
+    {
+        var s = new AecPhien().Run("ELECCIRCUIT", P(0, 0));
+        var mach = Assert.Single(s.All<AecElectricalCircuit>());
+        s.Run("ELECDEV", "G", mach.Name, P(1000, 0), P(2000, 0), "")
+         .Run("ELECWIRE", "M", mach.Name, P(0, 0), P(2000, 0), "")
+         .Run("CABLETRAY", P(0, 1000), P(5000, 1000), "");
+        return (s, mach);
+    }
+
+    [Fact]
+    public void Electrical_devices_circuits_wires_and_cable_trays()
+    {
+        var (s, mach) = Dien();
+        Assert.All(s.All<AecElectricalDevice>(), d => Assert.Equal(mach.Id, d.CircuitId));
+        Assert.Equal(2, s.All<AecElectricalDevice>().Count);
+        Assert.Equal(mach.Id, Assert.Single(s.All<AecWireRun>()).CircuitId);
+        Assert.Single(s.All<AecCableTray>());
+    }
+
+    [Fact]
+    public void Panel_schedule_csv_and_single_line_diagram()
+    {
+        var (s, mach) = Dien();
+        s.Run("PANELSCHEDULE", P(10000, 0));
+        Assert.Single(s.All<CadTable>());
+        var csv = Path.Combine(Path.GetTempPath(), "zt-panel-" + Guid.NewGuid().ToString("N") + ".csv");
+        try
+        {
+            s.Run("PANELOUT", csv);
+            Assert.Contains(mach.Name, File.ReadAllText(csv));
+        }
+        finally { File.Delete(csv); }
+        int truoc = s.Doc.ActiveEntities.Count();
+        s.Run("PANELDIAGRAM", "", P(20000, 0));
+        Assert.True(s.Doc.ActiveEntities.Count() > truoc);
+    }
+
+    [Fact]
+    public void Clash_check_and_hop_over_mode()
+    {
+        var s = new AecPhien()
+            .Run("PLUMBPIPE", "B", "2800", "E", "2800", P(0, 0), P(4000, 0), "")
+            .Run("PLUMBPIPE", "B", "2800", "E", "2800", P(2000, -2000), P(2000, 2000), "");
+        s.Run("MEPCLASH");
+        Assert.Contains(s.Log, m => m.Contains("CHỒNG LẤN"));
+        s.Run("NHAYVUOT", "2");
+        Assert.Equal(2, (int)s.Doc.NhayVuot);
+    }
+
+    [Fact]
+    public void Symbol_conversion_and_legend()
+    {
+        var s = new AecPhien();
+        var khoi = GalbeLix.Aec.Catalog.ArchitectureContent.Current.Blocks.First(b => b.Layer == "ELEC" && b.Kind == "outlet");
+        Assert.True(s.Doc.Blocks.ContainsKey(khoi.Name) || GalbeLix.Aec.Catalog.ArchitectureContent.Current.SeedBlocks(s.Doc, false) > 0);
+        s.Doc.AddEntity(new CadBlockReference { BlockName = khoi.Name, Position = P(1000, 1000), LayerId = s.Doc.CurrentLayerId });
+        s.Run("MEPCONVERT", "");
+        Assert.Equal(ElectricalDeviceKind.Outlet, Assert.Single(s.All<AecElectricalDevice>()).Kind);
+
+        int truoc = s.Doc.ActiveEntities.Count();
+        s.Run("MEPLEGEND", "", P(8000, 8000));
+        Assert.True(s.Doc.ActiveEntities.Count() > truoc);
+    }
+}
