@@ -1,8 +1,9 @@
 namespace GalbeLix.Core.Entities;
 
-/// <summary>Loại giá trị động của <see cref="CadField"/> (ngày, tên tệp ...).</summary>
+/// <summary>Loại giá trị động của <see cref="CadField"/>: ngày, tên tệp, số vật.</summary>
 public enum FieldKind
 {
     Date,
-    FileName,
+    Filename,
+    ObjectCount,
 }
