@@ -301,7 +301,7 @@ public sealed partial class CadCanvas : SKElement
         EnsureDashCache(ltScale);
         // Demolition shapes always use the demolition dash unless selected, overriding their own
         // linetype.
-        if (ent.Phase == EntityPhase.Demolition && !ent.IsSelected)
+        if (string.Equals(ent.PhaseName, nameof(EntityPhase.Demolition), StringComparison.OrdinalIgnoreCase) && !ent.IsSelected)
             return _dashDemo;
         var dn = LinetypeDisplay.DinhNghiaThucDung(ent.LinetypeName, layer?.Linetype, Document.Linetypes);
         if (dn != null)

@@ -35,7 +35,7 @@ public sealed partial class CadCanvas : SKElement
         }
         // Proposed-phase entities are forced to a translucent grey (alpha 170) unless selected,
         // and then skip transparency; the fades below still apply to them.
-        if (ent.Phase == EntityPhase.Proposed && !ent.IsSelected)
+        if (string.Equals(ent.PhaseName, nameof(EntityPhase.Proposed), StringComparison.OrdinalIgnoreCase) && !ent.IsSelected)
             color = new SKColor(153, 153, 153, 170);
         else if (GalbeLix.Core.Commands.TransparencydisplayCommand.ResolveCount(Settings) != 0)
         {

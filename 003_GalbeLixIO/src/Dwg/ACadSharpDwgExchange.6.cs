@@ -220,17 +220,17 @@ namespace GalbeLix.IO.Dwg
         }
 
         /// <summary>TextMirrorFlag (74) → TextMirror Core.</summary>
-        private static GalbeLix.Core.Text.TextMirror DocCoLat(TextMirrorFlag co)
+        private static GalbeLix.Core.Entities.TextMirror DocCoLat(TextMirrorFlag co)
             => (co.HasFlag(TextMirrorFlag.Backward)
-                ? GalbeLix.Core.Text.TextMirror.X : 0)
+                ? GalbeLix.Core.Entities.TextMirror.Backward : 0)
                | (co.HasFlag(TextMirrorFlag.UpsideDown)
-                ? GalbeLix.Core.Text.TextMirror.Y : 0);
+                ? GalbeLix.Core.Entities.TextMirror.UpsideDown : 0);
 
         /// <summary>TextMirror Core → TextMirrorFlag (DXF 74).</summary>
-        private static TextMirrorFlag GhiCoLat(GalbeLix.Core.Text.TextMirror co)
-            => (co.HasFlag(GalbeLix.Core.Text.TextMirror.X)
+        private static TextMirrorFlag GhiCoLat(GalbeLix.Core.Entities.TextMirror co)
+            => (co.HasFlag(GalbeLix.Core.Entities.TextMirror.Backward)
                 ? TextMirrorFlag.Backward : TextMirrorFlag.None)
-               | (co.HasFlag(GalbeLix.Core.Text.TextMirror.Y)
+               | (co.HasFlag(GalbeLix.Core.Entities.TextMirror.UpsideDown)
                 ? TextMirrorFlag.UpsideDown : TextMirrorFlag.None);
 
         /// <summary>Ghi Core canh/điểm neo vào TextEntity AcCad.</summary>

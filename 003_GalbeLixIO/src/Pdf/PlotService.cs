@@ -1095,7 +1095,7 @@ public static class PlotService
                         PlotColor? fill = snapDefault ? tableDefaultFill : PlotAciPalette.ToPaperColor(t.ColorIndex);
                         sink.Text(map(t.Position), t.Content, new PlotTextStyle(
                             t.HeightMm, fill, PlotNumberFormat.ThreeDecimals, PlotNumberFormat.ThreeDecimals,
-                            t.Justify switch { TextJustify.MiddleCenter => PlotTextAnchor.Middle, TextJustify.BottomRight => PlotTextAnchor.End, _ => PlotTextAnchor.Start },
+                            t.Justify switch { TextJustify.Center => PlotTextAnchor.Middle, TextJustify.Right => PlotTextAnchor.End, _ => PlotTextAnchor.Start },
                             null, 1, t.RotationDeg));
                     }
                     break;
