@@ -5,6 +5,7 @@ using System.Linq;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
+using GalbeLix.Core.Tools;
 
 namespace GalbeLix.Core.Commands;
 
