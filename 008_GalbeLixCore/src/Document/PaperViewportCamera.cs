@@ -70,6 +70,9 @@ public static class PaperViewportCamera
         return fit;
     }
 
+    /// <summary>Khung nhìn đã có camera riêng: có tâm nhìn hoặc tỉ lệ đã đặt.</summary>
+    public static bool HasCustomCamera(PaperViewportStub vp) => vp.ViewCenter is not null || vp.Scale > 0;
+
     public static Vec2 ViewportCenter(PaperViewportStub vp)
         => new((vp.Min.X + vp.Max.X) * 0.5, (vp.Min.Y + vp.Max.Y) * 0.5);
 

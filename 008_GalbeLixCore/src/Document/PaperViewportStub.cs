@@ -17,7 +17,7 @@ public sealed record PaperViewportStub(
     Vec2 UcsOrigin = default,
     double UcsAngleDeg = 0)
 {
-    public bool HasCustomCamera => ViewportCamera.HasCustomCamera(this);
+    public bool HasCustomCamera => PaperViewportCamera.HasCustomCamera(this);
 
     /// <summary>
     /// The UCS counts as custom when the origin moved or the angle exceeds 1e-9 degrees. Rounding

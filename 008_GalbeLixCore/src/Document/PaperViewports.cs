@@ -75,7 +75,7 @@ public static class PaperViewports
             // the fit.
             var pts = modelPoints.ToList();
             if (pts.Count > 0)
-                center = PaperViewportCamera.Fit(stub, pts).ViewCenter;
+                center = PaperViewportCamera.Fit(stub, pts).Center;
         }
 
         // After this the viewport always has an explicit ViewCenter.
