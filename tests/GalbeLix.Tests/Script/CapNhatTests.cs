@@ -8,8 +8,8 @@ namespace GalbeLix.Tests.Script;
 
 public class CapNhatTests
 {
-    /// <summary>Máy chủ bản tin trên 127.0.0.1: trả bản tin và gói theo đường dẫn.</summary>
-    private static (HttpListener, string) MoMayChu(Dictionary<string, byte[]> tep)
+    /// <summary>Máy chủ bản tin trên 127.0.0.1: trả bản tin và gói theo đường dẫn, ghi lại thân các lệnh POST.</summary>
+    private static (HttpListener, string) MoMayChu(Dictionary<string, byte[]> tep, List<string>? daNhan = null)
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -26,6 +26,8 @@ public class CapNhatTests
                 HttpListenerContext c;
                 try { c = await may.GetContextAsync(); } catch { return; }
                 var ten = c.Request.Url!.AbsolutePath.Trim('/');
+                if (c.Request.HttpMethod == "POST")
+                    lock (tep) daNhan?.Add(ten + " " + new StreamReader(c.Request.InputStream).ReadToEnd());
                 if (tep.TryGetValue(ten, out var b)) { c.Response.ContentLength64 = b.Length; c.Response.OutputStream.Write(b); }
                 else c.Response.StatusCode = 404;
                 c.Response.Close();
@@ -101,5 +103,31 @@ public class CapNhatTests
         Assert.Contains("*TUONG_RAO,Tường rào\nA,2,-1", lin);
         Assert.Contains("TUONG_RAO", kq.GhiChu);
         Directory.Delete(goc, true);
+    }
+
+    [Fact]
+    public async Task Bao_loi_sap_chi_gui_kieu_loi_len_may_nay_roi_xoa_tep_cho()
+    {
+        var thuMuc = Directory.CreateTempSubdirectory("baoloi").FullName;
+        var cu = BaoLoiSapApp.ThuMucGoc;
+        var nhan = new List<string>();
+        var (may, goc) = MoMayChu(new Dictionary<string, byte[]> { ["loi/3.6.10"] = [] }, nhan);
+        try
+        {
+            BaoLoiSapApp.ThuMucGoc = thuMuc;
+            BaoLoiSapApp.GhiChoLanSau(new InvalidOperationException("đường dẫn riêng C:\\khach"), "3.6.10+abc");
+            Assert.DoesNotContain("khach", File.ReadAllText(Path.Combine(thuMuc, BaoLoiSapApp.TenTepCho)));
+
+            using var http = new HttpClient();
+            Assert.True(await BaoLoiSapApp.GuiNeuCoAsync(http, goc.TrimEnd('/')));
+            Assert.Equal(new[] { "loi/3.6.10 System.InvalidOperationException" }, nhan);
+            Assert.False(File.Exists(Path.Combine(thuMuc, BaoLoiSapApp.TenTepCho)));
+        }
+        finally
+        {
+            BaoLoiSapApp.ThuMucGoc = cu;
+            may.Stop();
+            Directory.Delete(thuMuc, true);
+        }
     }
 }
