@@ -13,6 +13,8 @@ public sealed class CadDocument
 {
     public CadDocument()
     {
+        RootDictionary = new CadDictionary();
+        Register(RootDictionary);
         Layers = Table("LAYER", n => new Layer(n));
         LineTypes = Table("LTYPE", n => new LineType(n));
         TextStyles = Table("STYLE", n => new TextStyle(n));
@@ -42,8 +44,22 @@ public sealed class CadDocument
         foreach (var l in Layouts) l.AssociatedBlock!.Layout = l;
     }
 
-    private Table<T> Table<T>(string name, Func<string, T> make) where T : TableEntry =>
-        new(name, make) { Document = this };
+    private Table<T> Table<T>(string name, Func<string, T> make) where T : TableEntry
+    {
+        var t = new Table<T>(name, make);
+        Register(t);
+        return t;
+    }
+
+    /// <summary>Gives an object added to the drawing its handle, as the drawing's objects get theirs when added.</summary>
+    internal void Register(CadObject o)
+    {
+        o.Document = this;
+        if (o.Handle == 0) o.Handle = Header.HandleSeed++;
+        if (o.XDictionary != null) Register(o.XDictionary);
+        foreach (var c in o.Children()) Register(c);
+        if (o is BlockRecord b) { Register(b.BlockEntity); Register(b.BlockEnd); foreach (var e in b.Entities) Register(e); }
+    }
 
     public CadHeader Header { get; } = new();
     public DxfClassCollection Classes { get; } = new();
@@ -54,7 +70,7 @@ public sealed class CadDocument
     public Table<AppId> AppIds { get; }
     public Table<VPort> VPorts { get; }
     public Table<BlockRecord> BlockRecords { get; }
-    public CadDictionary RootDictionary { get; } = new();
+    public CadDictionary RootDictionary { get; }
     public ObjectDictionaryCollection<Layout> Layouts { get; }
     public ObjectDictionaryCollection<Scale> Scales { get; }
     public ObjectDictionaryCollection<ImageDefinition> ImageDefinitions { get; }

@@ -14,7 +14,7 @@ public sealed class CadObjectCollection<T> : IEnumerable<T> where T : CadObject
     public void Add(T item)
     {
         item.Owner = Owner;
-        item.Document = Owner.Document;
+        Owner.Document?.Register(item);
         _items.Add(item);
     }
 

@@ -37,7 +37,7 @@ public class CadDictionary : NonGraphicalObject, IEnumerable<NonGraphicalObject>
     {
         if (ContainsKey(value.Name)) throw new ArgumentException($"'{value.Name}' is already in the dictionary.");
         value.Owner = this;
-        value.Document = Document;
+        Document?.Register(value);
         _entries.Add(value);
     }
 

@@ -16,6 +16,7 @@ public sealed class LineType : TableEntry
     public string Description { get; set; } = "";
     /// <summary>Dash lengths: positive a dash, negative a gap, 0 a dot.</summary>
     public List<Segment> Segments { get; } = new();
+    public void AddSegment(Segment segment) => Segments.Add(segment);
     public double PatternLength => Segments.Sum(s => Math.Abs(s.Length));
     internal override string SubclassMarker => "AcDbLinetypeTableRecord";
 

@@ -29,11 +29,11 @@ public sealed class EvaluationGraph : NonGraphicalObject
         public int Index { get; set; }
         public int Flags { get; set; } = 32;
         public EvaluationExpression? Expression { get; set; }
-        /// <summary>The first and last edge ending at this node, and the first and last starting from it (-1 for none).</summary>
-        public int FirstIncomingEdge { get; internal set; } = -1;
-        public int LastIncomingEdge { get; internal set; } = -1;
-        public int FirstOutgoingEdge { get; internal set; } = -1;
-        public int LastOutgoingEdge { get; internal set; } = -1;
+        /// <summary>The first and last edge ending at this node, then the first and last starting from it (-1 for none).</summary>
+        public int Data1 { get; internal set; } = -1;
+        public int Data2 { get; internal set; } = -1;
+        public int Data3 { get; internal set; } = -1;
+        public int Data4 { get; internal set; } = -1;
     }
 
     public sealed class Edge
@@ -60,10 +60,10 @@ public sealed class EvaluationGraph : NonGraphicalObject
             n.Index = m.I(91, n.Index);
             n.Flags = m.I(93, n.Flags);
             n.Expression = m.H(360, n.Expression);
-            n.FirstIncomingEdge = m.I(92, n.FirstIncomingEdge);
-            n.LastIncomingEdge = m.I(92, n.LastIncomingEdge);
-            n.FirstOutgoingEdge = m.I(92, n.FirstOutgoingEdge);
-            n.LastOutgoingEdge = m.I(92, n.LastOutgoingEdge);
+            n.Data1 = m.I(92, n.Data1);
+            n.Data2 = m.I(92, n.Data2);
+            n.Data3 = m.I(92, n.Data3);
+            n.Data4 = m.I(92, n.Data4);
         });
         m.Items(99, Edges, () => new Edge(), e =>
         {

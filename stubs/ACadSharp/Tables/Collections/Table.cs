@@ -21,7 +21,7 @@ public class Table<T> : CadObject, IEnumerable<T>, ITable where T : TableEntry
     {
         if (Contains(entry.Name)) throw new ArgumentException($"'{entry.Name}' is already in the table.");
         entry.Owner = this;
-        entry.Document = Document;
+        Document?.Register(entry);
         _entries.Add(entry);
     }
 
