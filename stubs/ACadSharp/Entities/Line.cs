@@ -164,3 +164,12 @@ public sealed class Ole2Frame : Entity
 {
     internal override void Map(DxfMap m) => base.Map(m);
 }
+
+/// <summary>An entity of a type the stand-in does not read; only its common properties and DXF name are kept.</summary>
+public sealed class UnknownEntity : Entity
+{
+    private readonly string _name;
+    internal UnknownEntity(string name) => _name = name;
+    public override string ObjectName => _name;
+    internal override void Map(DxfMap m) => base.Map(m);
+}

@@ -87,9 +87,9 @@ public static class DxfReader
                 o = doc.RootDictionary;
                 firstObject = false;
             }
-            else if (TypeOf(r) is { } type)
+            else if (TypeOf(r) is var type && (type != null || section is "BLOCKS" or "ENTITIES"))
             {
-                o = (CadObject)Activator.CreateInstance(type, nonPublic: true)!;
+                o = type != null ? (CadObject)Activator.CreateInstance(type, nonPublic: true)! : new UnknownEntity(r.Type);
                 if (o is Entity e && section is "BLOCKS" or "ENTITIES")
                 {
                     if (e is AttributeEntity or Vertex) { if (sequenceOwner != null) sequenceOwner.AddToSequence(e); else o = null; }
