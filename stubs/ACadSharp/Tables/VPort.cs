@@ -16,7 +16,8 @@ public sealed class VPort : TableEntry
     public XY Center { get; set; }
     public XYZ Direction { get; set; } = XYZ.AxisZ;
     public XYZ Target { get; set; }
-    public double ViewHeight { get; set; } = 1000;
+    /// <summary>0 when the drawing keeps no view.</summary>
+    public double ViewHeight { get; set; }
     public double AspectRatio { get; set; } = 1;
     /// <summary>Radians (degrees in the file).</summary>
     public double TwistAngle { get; set; }
