@@ -115,7 +115,7 @@ public static class DxfReader
                 else if (c == 102 && v.Trim() == "{ACAD_XDICTIONARY")
                 {
                     for (k++; k < r.Pairs.Count && r.Pairs[k].Code != 102; k++)
-                        if (r.Pairs[k].Code == 360) r.XDict = ulong.Parse(r.Pairs[k].Value.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        if (r.Pairs[k].Code == 360) ulong.TryParse(r.Pairs[k].Value.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out r.XDict);
                 }
                 else if (c == 102) { for (k++; k < r.Pairs.Count && r.Pairs[k].Code != 102; k++) { } }
                 else if (c != 330) break;
@@ -157,9 +157,9 @@ public static class DxfReader
             string v = pairs[i + 1].Value.Trim();
             switch (pairs[i].Value.Trim())
             {
-                case "$INSUNITS": doc.Header.InsUnits = (Types.Units.UnitsType)short.Parse(v, CultureInfo.InvariantCulture); break;
+                case "$INSUNITS" when short.TryParse(v, CultureInfo.InvariantCulture, out var u): doc.Header.InsUnits = (Types.Units.UnitsType)u; break;
                 case "$VISRETAIN": doc.Header.RetainXRefDependentVisibilitySettings = v != "0"; break;
-                case "$HANDSEED": doc.Header.HandleSeed = ulong.Parse(v, NumberStyles.HexNumber, CultureInfo.InvariantCulture); break;
+                case "$HANDSEED" when ulong.TryParse(v, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h): doc.Header.HandleSeed = h; break;
             }
         }
     }

@@ -66,12 +66,13 @@ public abstract class ExtendedDataRecord
 
     internal static ExtendedDataRecord? Parse(int c, string v)
     {
-        double D() => double.Parse(v.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        double D() => double.TryParse(v.Trim(), System.Globalization.NumberStyles.Float, inv, out var d) ? d : 0;
         return c switch
         {
             1000 => new ExtendedDataString(v),
             1002 => new ExtendedDataControlString(v.Trim() == "}"),
-            1005 => new ExtendedDataHandle(ulong.Parse(v.Trim(), System.Globalization.NumberStyles.HexNumber)),
+            1005 => new ExtendedDataHandle(ulong.TryParse(v.Trim(), System.Globalization.NumberStyles.HexNumber, inv, out var h) ? h : 0),
             1040 or 1041 or 1042 => new ExtendedDataReal(D()),
             1070 => new ExtendedDataInteger16((short)D()),
             1071 => new ExtendedDataInteger32((int)D()),
