@@ -38,8 +38,8 @@ public sealed class CadDocument
         BlockRecords.Add(new BlockRecord(BlockRecord.PaperSpaceName));
         RootDictionary.Add(new CadDictionary("ACAD_GROUP"));
         Layouts.Add(new Layout(Layout.ModelLayoutName) { AssociatedBlock = ModelSpace });
-        Layouts.Add(new Layout("Layout1") { AssociatedBlock = PaperSpace, TabOrder = 1 });
-        Scales.Add(new Scale("1:1") { IsUnitScale = true });
+        Layouts.Add(new Layout("Layout1") { AssociatedBlock = PaperSpace });
+        Scales.Add(new Scale("1:1"));
         TableStyles.Add(new TableStyle(TableStyle.DefaultName));
         foreach (var l in Layouts) l.AssociatedBlock!.Layout = l;
     }

@@ -9,7 +9,6 @@ public sealed class CadObjectCollection<T> : IEnumerable<T> where T : CadObject
 
     public CadObject Owner { get; }
     public int Count => _items.Count;
-    public T this[int i] => _items[i];
 
     public void Add(T item)
     {
@@ -18,9 +17,7 @@ public sealed class CadObjectCollection<T> : IEnumerable<T> where T : CadObject
         _items.Add(item);
     }
 
-    public void AddRange(IEnumerable<T> items) { foreach (var i in items) Add(i); }
     public bool Remove(T item) => _items.Remove(item);
-    public void Clear() => _items.Clear();
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -6,7 +6,7 @@ namespace ACadSharp;
 /// <summary>Group codes named by the callers.</summary>
 public enum DxfCode
 {
-    Text = 1, Real = 40, Int16 = 70, Int32 = 90, SoftPointerId = 330, HardPointerId = 340,
+    Real = 40,
 }
 
 /// <summary>A group code with its value, written as the code in group 70 then the value under the code.</summary>

@@ -11,7 +11,7 @@ namespace ACadSharp.Blocks;
 public sealed class Block : Entity
 {
     internal Block(BlockRecord record) => Owner = record;
-    public BlockRecord BlockOwner => (BlockRecord)Owner!;
+    internal BlockRecord BlockOwner => (BlockRecord)Owner!;
     public XYZ BasePoint { get; set; }
     /// <summary>The drawing file of an external reference (group 1).</summary>
     public string XRefPath { get; set; } = "";

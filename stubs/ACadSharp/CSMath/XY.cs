@@ -2,10 +2,7 @@
 namespace CSMath;
 
 /// <summary>A 2D point or vector.</summary>
-public readonly record struct XY(double X, double Y)
-{
-    public static readonly XY Zero = new(0, 0);
-}
+public readonly record struct XY(double X, double Y);
 
 /// <summary>A 3D point or vector.</summary>
 public readonly record struct XYZ(double X, double Y, double Z)

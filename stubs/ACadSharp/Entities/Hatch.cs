@@ -10,18 +10,13 @@ public enum HatchPatternType : short { UserDefined = 0, PreDefined = 1, Custom =
 public enum HatchStyleType : short { Normal = 0, Outer = 1, Ignore = 2 }
 
 [Flags]
-public enum BoundaryPathFlags : int
-{
-    Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32, SelfIntersecting = 64,
-    TextIsland = 128, Duplicate = 256,
-}
+public enum BoundaryPathFlags : int { Default = 0, External = 1, Polyline = 2 }
 
 /// <summary>A named line pattern: angles in radians (degrees in the file).</summary>
 public sealed class HatchPattern
 {
     public HatchPattern(string name) => Name = name;
     public string Name { get; set; }
-    public string Description { get; set; } = "";
     public List<Line> Lines { get; } = new();
 
     public sealed class Line
@@ -60,11 +55,9 @@ public sealed class HatchGradientPattern
 [Attributes.DxfName("HATCH")]
 public sealed class Hatch : Entity
 {
-    public double Elevation { get; set; }
     public XYZ Normal { get; set; } = XYZ.AxisZ;
     public HatchPattern Pattern { get; set; } = new("SOLID");
     public bool IsSolid { get; set; } = true;
-    public bool IsAssociative { get; set; }
     public List<BoundaryPath> Paths { get; } = new();
     public HatchStyleType Style { get; set; }
     public HatchPatternType PatternType { get; set; } = HatchPatternType.PreDefined;
@@ -72,18 +65,17 @@ public sealed class Hatch : Entity
     public double PatternAngle { get; set; }
     public double PatternScale { get; set; } = 1;
     public bool IsDouble { get; set; }
-    public double PixelSize { get; set; }
     public List<XY> SeedPoints { get; } = new();
     public HatchGradientPattern GradientColor { get; set; } = new();
 
     internal override void Map(DxfMap m)
     {
         base.Map(m);
-        Elevation = m.P(10, new XYZ(0, 0, Elevation)).Z;
+        m.P(10, XYZ.Zero);
         Normal = m.P(210, Normal);
         Pattern.Name = m.S(2, Pattern.Name);
         IsSolid = m.B(70, IsSolid);
-        IsAssociative = m.B(71, IsAssociative);
+        m.I(71, 0);
         m.Items(91, Paths, () => new BoundaryPath(), p => p.Map(m));
         Style = m.E(75, Style);
         PatternType = m.E(76, PatternType);
@@ -100,7 +92,7 @@ public sealed class Hatch : Entity
                 m.Values(79, l.DashLengths, d => m.D(49, d));
             });
         }
-        PixelSize = m.D(47, PixelSize);
+        m.D(47, 0);
         m.Values(98, SeedPoints, p => m.P2(10, p));
         // The DXF writer leaves the gradient to the exchange, which adds it after the seeds; the
         // DWG stand-in writes it itself.

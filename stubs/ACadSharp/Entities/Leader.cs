@@ -12,9 +12,7 @@ public sealed class Leader : Entity
 {
     public List<XYZ> Vertices { get; set; } = new();
     public bool ArrowHeadEnabled { get; set; } = true;
-    public bool PathType { get; set; }
     public double TextHeight { get; set; }
-    public double TextWidth { get; set; }
     public DimensionStyle? Style { get; set; }
     /// <summary>The annotation (MTEXT, block ...) the leader points out.</summary>
     public Entity? AssociatedAnnotation { get; set; }
@@ -26,26 +24,21 @@ public sealed class Leader : Entity
         var style = m.S(3, Style?.Name ?? DimensionStyle.DefaultName);
         if (m.Reading) Style = m.Document.DimensionStyles.Named(style);
         ArrowHeadEnabled = m.B(71, ArrowHeadEnabled);
-        PathType = m.B(72, PathType);
+        m.I(72, 0);
         m.I(73, AssociatedAnnotation is MText ? 0 : 3);
         TextHeight = m.D(40, TextHeight);
-        TextWidth = m.D(41, TextWidth);
         m.Values(76, Vertices, v => m.P(10, v));
         AssociatedAnnotation = m.H(340, AssociatedAnnotation);
         Normal = m.P(210, Normal);
     }
 }
 
+/// <summary>Which multileader properties override its style (group 90).</summary>
 [Flags]
 public enum MultiLeaderPropertyOverrideFlags : int
 {
-    None = 0, PathType = 1, LineColor = 2, LeaderLineType = 4, LeaderLineWeight = 8, EnableLanding = 16, LandingGap = 32,
-    EnableDogleg = 64, LandingDistance = 128, Arrowhead = 256, ArrowheadSize = 512, ContentType = 1024, TextStyle = 2048,
-    TextLeftAttachment = 4096, TextAngle = 8192, TextAlignment = 16384, TextColor = 32768, TextHeight = 65536,
-    TextFrame = 131072, EnableUseDefaultMText = 262144, BlockContent = 524288, BlockContentColor = 1048576,
-    BlockContentScale = 2097152, BlockContentRotation = 4194304, BlockConnectionType = 8388608, ScaleFactor = 16777216,
-    TextRightAttachment = 33554432, TextSwitchAlignmentType = 67108864, TextAttachmentDirection = 134217728,
-    TextTopAttachment = 268435456, TextBottomAttachment = 536870912,
+    None = 0, EnableLanding = 16, LandingGap = 32, EnableDogleg = 64, LandingDistance = 128, ArrowheadSize = 512,
+    ContentType = 1024, TextHeight = 65536,
 }
 
 /// <summary>A multileader (MULTILEADER): leader branches to one content, described by its context data.</summary>

@@ -87,7 +87,6 @@ public sealed class Ellipse : Entity
     /// <summary>The length of the major semi-axis.</summary>
     public double MajorAxis => Math.Sqrt(MajorAxisEndPoint.X * MajorAxisEndPoint.X + MajorAxisEndPoint.Y * MajorAxisEndPoint.Y + MajorAxisEndPoint.Z * MajorAxisEndPoint.Z);
     public double MinorAxis => MajorAxis * RadiusRatio;
-    public bool IsFullEllipse => Math.Abs(Math.Abs(EndParameter - StartParameter) - 2 * Math.PI) < 1e-12;
 
     internal override void Map(DxfMap m)
     {
@@ -144,23 +143,6 @@ public sealed class Face3D : Entity
 /// <summary>A paper space viewport; the exchange only recognises it.</summary>
 [Attributes.DxfName("VIEWPORT")]
 public sealed class Viewport : Entity
-{
-    public XYZ Center { get; set; }
-    public double Width { get; set; }
-    public double Height { get; set; }
-
-    internal override void Map(DxfMap m)
-    {
-        base.Map(m);
-        Center = m.P(10, Center);
-        Width = m.D(40, Width);
-        Height = m.D(41, Height);
-    }
-}
-
-/// <summary>An embedded OLE object; the exchange only names it.</summary>
-[Attributes.DxfName("OLE2FRAME")]
-public sealed class Ole2Frame : Entity
 {
     internal override void Map(DxfMap m) => base.Map(m);
 }

@@ -17,7 +17,6 @@ public sealed class LwPolyline : Entity
     public List<Vertex> Vertices { get; } = new();
     public LwPolylineFlags Flags { get; set; }
     public double ConstantWidth { get; set; }
-    public double Elevation { get; set; }
     public XYZ Normal { get; set; } = XYZ.AxisZ;
 
     public bool IsClosed
@@ -44,7 +43,6 @@ public sealed class LwPolyline : Entity
         int n = m.I(90, Vertices.Count);
         Flags = m.E(70, Flags);
         ConstantWidth = m.D(43, ConstantWidth);
-        Elevation = m.D(38, Elevation);
         if (!m.Reading)
         {
             foreach (var v in Vertices)
@@ -80,16 +78,11 @@ public sealed class LwPolyline : Entity
 [Flags]
 public enum PolylineFlags : short
 {
-    Default = 0, ClosedPolylineOrMeshInMDirection = 1, CurveFit = 2, SplineFit = 4, Polyline3D = 8, PolygonMesh = 16,
-    ClosedPolygonMeshInNDirection = 32, PolyfaceMesh = 64, ContinuousLinetypePattern = 128,
+    Default = 0, ClosedPolylineOrMeshInMDirection = 1, SplineFit = 4, Polyline3D = 8, ContinuousLinetypePattern = 128,
 }
 
 [Flags]
-public enum VertexFlags : short
-{
-    Default = 0, CurveFittingExtraVertex = 1, CurveFitTangent = 2, SplineVertexFromSplineFitting = 8,
-    SplineFrameControlPoint = 16, PolylineVertex3D = 32, PolygonMesh3D = 64, PolyfaceMeshVertex = 128,
-}
+public enum VertexFlags : short { Default = 0, SplineFrameControlPoint = 16 }
 
 /// <summary>A vertex of a POLYLINE (VERTEX).</summary>
 [Attributes.DxfName("VERTEX")]

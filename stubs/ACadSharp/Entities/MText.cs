@@ -23,7 +23,6 @@ public sealed class TextColumn
     public double Width { get; set; }
     public double Gutter { get; set; }
     public bool AutoHeight { get; set; }
-    public bool FlowReversed { get; set; }
     public List<double> Heights { get; } = new();
 }
 
@@ -111,7 +110,7 @@ public sealed class MText : Entity
         ColumnData.ColumnType = m.E(75, ColumnData.ColumnType);
         if (ColumnData.ColumnType == ColumnType.NoColumns) return;
         ColumnData.ColumnCount = m.I(76, ColumnData.ColumnCount);
-        ColumnData.FlowReversed = m.B(78, ColumnData.FlowReversed);
+        m.B(78, false);
         ColumnData.AutoHeight = m.B(79, ColumnData.AutoHeight);
         ColumnData.Width = m.D(48, ColumnData.Width);
         ColumnData.Gutter = m.D(49, ColumnData.Gutter);

@@ -10,7 +10,7 @@ public enum ClipType : short { Rectangular = 1, Polygonal = 2 }
 [Flags]
 public enum ImageDisplayFlags : short
 {
-    None = 0, ShowImage = 1, ShowNotAlignedImage = 2, UseClippingBoundary = 4, TransparencyIsOn = 8,
+    None = 0, ShowImage = 1, ShowNotAlignedImage = 2, UseClippingBoundary = 4,
 }
 
 /// <summary>What images and wipeouts share: placement in pixels, display flags and the clip boundary.</summary>

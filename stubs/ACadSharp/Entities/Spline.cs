@@ -8,7 +8,7 @@ namespace ACadSharp.Entities;
 public enum KnotParametrization : short { Chord = 0, SquareRoot = 1, Uniform = 2, Custom = 15 }
 
 [Flags]
-public enum SplineFlags : short { None = 0, Closed = 1, Periodic = 2, Rational = 4, Planar = 8, Linear = 16 }
+public enum SplineFlags : short { None = 0, Closed = 1, Rational = 4, Planar = 8 }
 
 /// <summary>A NURBS curve, by control points or by fit points (SPLINE).</summary>
 [Attributes.DxfName("SPLINE")]
@@ -22,8 +22,6 @@ public sealed class Spline : Entity
     public List<XYZ> FitPoints { get; } = new();
     public XYZ StartTangent { get; set; }
     public XYZ EndTangent { get; set; }
-    public double KnotTolerance { get; set; } = 1e-7;
-    public double ControlPointTolerance { get; set; } = 1e-7;
     public double FitTolerance { get; set; } = 1e-10;
     public KnotParametrization KnotParametrization { get; set; }
     public XYZ Normal { get; set; } = XYZ.AxisZ;
@@ -45,8 +43,8 @@ public sealed class Spline : Entity
         if (m.Reading) KnotParametrization = (f & 4096) != 0 ? KnotParametrization.Uniform : (f & 2048) != 0 ? KnotParametrization.SquareRoot : KnotParametrization.Chord;
         Degree = m.I(71, Degree);
         int nk = m.I(72, Knots.Count), nc = m.I(73, ControlPoints.Count), nf = m.I(74, FitPoints.Count);
-        KnotTolerance = m.D(42, KnotTolerance);
-        ControlPointTolerance = m.D(43, ControlPointTolerance);
+        m.D(42, 1e-7);
+        m.D(43, 1e-7);
         FitTolerance = m.D(44, FitTolerance);
         if (m.Reading ? m.Has(12) : StartTangent != default) StartTangent = m.P(12, StartTangent);
         if (m.Reading ? m.Has(13) : EndTangent != default) EndTangent = m.P(13, EndTangent);

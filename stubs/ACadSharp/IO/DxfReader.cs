@@ -171,7 +171,7 @@ public static class DxfReader
         return new DxfClass
         {
             DxfName = S(1), CppClassName = S(2), ApplicationName = S(3), ProxyFlags = (ProxyFlags)I(90),
-            InstanceCount = I(91), WasZombie = I(280) != 0, IsAnEntity = I(281) != 0,
+            IsAnEntity = I(281) != 0,
         };
     }
 }

@@ -11,10 +11,9 @@ namespace ACadSharp.IO;
 public class DxfWriterConfiguration
 {
     private readonly List<string> _headerVariables = new();
-    /// <summary>Header variables asked for beyond those always written.</summary>
-    public IReadOnlyList<string> HeaderVariables => _headerVariables;
     /// <summary>Write the dynamic block objects (evaluation graphs and their nodes).</summary>
     public bool WriteDynamicBlockData { get; set; }
+    /// <summary>Asks for a header variable; the stand-in always writes those it keeps ($INSUNITS, $VISRETAIN ...).</summary>
     public void AddHeaderVariable(string name) { if (!_headerVariables.Contains(name)) _headerVariables.Add(name); }
 }
 
@@ -45,8 +44,8 @@ public static class DxfWriter
                 m.Write(2, c.CppClassName);
                 m.Write(3, c.ApplicationName);
                 m.L(90, (long)c.ProxyFlags);
-                m.I(91, c.InstanceCount);
-                m.B(280, c.WasZombie);
+                m.I(91, 0);
+                m.B(280, false);
                 m.B(281, c.IsAnEntity);
             }
         });

@@ -8,18 +8,16 @@ namespace ACadSharp.Objects;
 [Attributes.DxfName("LAYOUT")]
 public sealed class Layout : NonGraphicalObject
 {
-    public const string ModelLayoutName = "Model";
+    internal const string ModelLayoutName = "Model";
     public Layout() { }
     public Layout(string name) : base(name) { }
 
     public BlockRecord? AssociatedBlock { get; set; }
-    public int TabOrder { get; set; }
 
     internal override void Map(DxfMap m)
     {
         m.S(100, "AcDbLayout");
         Name = m.S(1, Name);
-        TabOrder = m.I(71, TabOrder);
         AssociatedBlock = m.H(330, AssociatedBlock);
         if (m.Reading && AssociatedBlock != null) AssociatedBlock.Layout = this;
     }

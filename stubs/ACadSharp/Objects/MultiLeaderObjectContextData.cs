@@ -5,7 +5,7 @@ using CSMath;
 
 namespace ACadSharp.Objects;
 
-public enum LeaderContentType : short { None = 0, Block = 1, MText = 2, Tolerance = 3 }
+public enum LeaderContentType : short { None = 0, MText = 2 }
 
 /// <summary>The geometry of a multileader (its CONTEXT_DATA{ ... } groups).</summary>
 public sealed class MultiLeaderObjectContextData

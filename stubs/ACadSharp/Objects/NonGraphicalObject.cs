@@ -30,8 +30,6 @@ public class CadDictionary : NonGraphicalObject, IEnumerable<NonGraphicalObject>
     /// <summary>Entries are written with group 360 (hard owner) instead of 350.</summary>
     public bool HardOwnerFlag { get; set; }
     public DictionaryCloningFlags ClonningFlags { get; set; } = DictionaryCloningFlags.KeepExisting;
-    public int Count => _entries.Count;
-    public NonGraphicalObject this[string name] => TryGetEntry<NonGraphicalObject>(name, out var e) ? e : throw new KeyNotFoundException(name);
 
     public void Add(NonGraphicalObject value)
     {
@@ -43,7 +41,6 @@ public class CadDictionary : NonGraphicalObject, IEnumerable<NonGraphicalObject>
 
     internal void Clear() => _entries.Clear();
     public bool ContainsKey(string name) => TryGetEntry<NonGraphicalObject>(name, out _);
-    public bool Remove(string name) => TryGetEntry<NonGraphicalObject>(name, out var e) && _entries.Remove(e);
 
     public bool TryGetEntry<T>(string name, out T value) where T : NonGraphicalObject
     {

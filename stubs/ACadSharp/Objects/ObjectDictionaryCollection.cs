@@ -9,7 +9,7 @@ public sealed class ObjectDictionaryCollection<T> : IEnumerable<T> where T : Non
     internal ObjectDictionaryCollection(CadDocument doc, string key) { _doc = doc; _key = key; }
 
     /// <summary>The dictionary, made when first needed.</summary>
-    public CadDictionary Dictionary
+    private CadDictionary Dictionary
     {
         get
         {
@@ -20,7 +20,6 @@ public sealed class ObjectDictionaryCollection<T> : IEnumerable<T> where T : Non
     }
 
     public void Add(T item) => Dictionary.Add(item);
-    public bool Remove(string name) => Dictionary.Remove(name);
 
     public IEnumerator<T> GetEnumerator() =>
         (_doc.RootDictionary.TryGetEntry<CadDictionary>(_key, out var d) ? d.OfType<T>() : []).GetEnumerator();

@@ -12,7 +12,6 @@ public sealed class Scale : NonGraphicalObject
 
     public double PaperUnits { get; set; } = 1;
     public double DrawingUnits { get; set; } = 1;
-    public bool IsUnitScale { get; set; }
 
     internal override void Map(DxfMap m)
     {
@@ -21,6 +20,6 @@ public sealed class Scale : NonGraphicalObject
         Name = m.S(300, Name);
         PaperUnits = m.D(140, PaperUnits);
         DrawingUnits = m.D(141, DrawingUnits);
-        IsUnitScale = m.B(290, IsUnitScale);
+        m.B(290, PaperUnits == DrawingUnits);
     }
 }

@@ -7,7 +7,7 @@ namespace ACadSharp.Objects;
 [Attributes.DxfName("TABLESTYLE")]
 public sealed class TableStyle : NonGraphicalObject
 {
-    public const string DefaultName = "Standard";
+    internal const string DefaultName = "Standard";
     public TableStyle() { }
     public TableStyle(string name) : base(name) { }
 

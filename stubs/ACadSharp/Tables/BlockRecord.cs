@@ -10,7 +10,7 @@ namespace ACadSharp.Tables;
 public sealed class BlockRecord : TableEntry
 {
     public const string ModelSpaceName = "*Model_Space";
-    public const string PaperSpaceName = "*Paper_Space";
+    internal const string PaperSpaceName = "*Paper_Space";
 
     public BlockRecord() : this("") { }
 
@@ -35,7 +35,6 @@ public sealed class BlockRecord : TableEntry
     public BlockEnd BlockEnd { get; }
     public CadObjectCollection<Entity> Entities { get; }
     public BlockTypeFlags Flags { get; set; }
-    public bool IsAnonymous => Flags.HasFlag(BlockTypeFlags.Anonymous);
     /// <summary>The layout of a paper space block.</summary>
     public Objects.Layout? Layout { get; internal set; }
     internal override string SubclassMarker => "AcDbBlockTableRecord";

@@ -8,7 +8,7 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("DIMSTYLE")]
 public sealed class DimensionStyle : TableEntry
 {
-    public const string DefaultName = "Standard";
+    internal const string DefaultName = "Standard";
     public DimensionStyle() : this(DefaultName) { }
     public DimensionStyle(string name) : base(name) { }
 
@@ -77,7 +77,7 @@ public sealed class DimensionStyle : TableEntry
 }
 
 /// <summary>DIMTAD.</summary>
-public enum DimensionTextVerticalAlignment : short { Centered = 0, Above = 1, Outside = 2, JIS = 3, Below = 4 }
+public enum DimensionTextVerticalAlignment : short { Centered = 0, Above = 1, Below = 4 }
 
 /// <summary>DIMJUST.</summary>
 public enum DimensionTextHorizontalAlignment : byte
@@ -91,9 +91,8 @@ public enum TextMovement : short { MoveDimensionLineWithText = 0, AddLederWhenDi
 /// <summary>DIMZIN: bit 4 drops leading, bit 8 trailing decimal zeros.</summary>
 public enum ZeroHandling : byte
 {
-    SuppressZeroFeetAndInches = 0, ShowZeroFeetAndInches = 1, ShowZeroFeetSuppressZeroInches = 2, SuppressZeroFeetShowZeroInches = 3,
-    SuppressDecimalLeadingZeroes = 4, SuppressDecimalTrailingZeroes = 8, SuppressDecimalLeadingAndTrailingZeroes = 12,
+    SuppressZeroFeetAndInches = 0, SuppressDecimalLeadingZeroes = 4, SuppressDecimalTrailingZeroes = 8, SuppressDecimalLeadingAndTrailingZeroes = 12,
 }
 
 /// <summary>DIMAZIN.</summary>
-public enum AngularZeroHandling : byte { DisplayAll = 0, SuppressLeadingZeroes = 1, SuppressTrailingZeroes = 2, SuppressAll = 3 }
+public enum AngularZeroHandling : byte { DisplayAll = 0, SuppressTrailingZeroes = 2, SuppressAll = 3 }

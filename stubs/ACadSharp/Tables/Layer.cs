@@ -7,7 +7,7 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("LAYER")]
 public sealed class Layer : TableEntry
 {
-    public const string DefaultName = "0";
+    internal const string DefaultName = "0";
     public Layer() : this(DefaultName) { }
     public Layer(string name) : base(name) { }
 
@@ -34,4 +34,4 @@ public sealed class Layer : TableEntry
 }
 
 [Flags]
-public enum LayerFlags : short { None = 0, Frozen = 1, FrozenNewViewports = 2, Locked = 4 }
+public enum LayerFlags : short { None = 0, Frozen = 1, Locked = 4 }

@@ -7,9 +7,9 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("LTYPE")]
 public sealed class LineType : TableEntry
 {
-    public const string ByLayerName = "ByLayer";
-    public const string ByBlockName = "ByBlock";
-    public const string ContinuousName = "Continuous";
+    internal const string ByLayerName = "ByLayer";
+    internal const string ByBlockName = "ByBlock";
+    internal const string ContinuousName = "Continuous";
     public LineType() : this("") { }
     public LineType(string name) : base(name) { }
 

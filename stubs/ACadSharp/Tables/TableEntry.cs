@@ -9,7 +9,7 @@ public abstract class TableEntry : CadObject
     protected TableEntry(string name) => Name = name;
     public string Name { get; set; }
     /// <summary>Group 70.</summary>
-    public int StandardFlags { get; set; }
+    internal int StandardFlags { get; set; }
 
     internal override void Map(DxfMap m)
     {

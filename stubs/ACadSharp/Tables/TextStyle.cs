@@ -7,7 +7,7 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("STYLE")]
 public sealed class TextStyle : TableEntry
 {
-    public const string DefaultName = "Standard";
+    internal const string DefaultName = "Standard";
     public TextStyle() : this(DefaultName) { }
     public TextStyle(string name) : base(name) { }
 

@@ -8,7 +8,7 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("VPORT")]
 public sealed class VPort : TableEntry
 {
-    public const string DefaultName = "*Active";
+    internal const string DefaultName = "*Active";
     public VPort() : this(DefaultName) { }
     public VPort(string name) : base(name) { }
 

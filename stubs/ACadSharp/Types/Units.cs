@@ -11,5 +11,5 @@ public enum UnitsType : short
 /// <summary>Angle display format (DIMAUNIT).</summary>
 public enum AngularUnitFormat : short
 {
-    DecimalDegrees = 0, DegreesMinutesSeconds = 1, Gradians = 2, Radians = 3, SurveyorsUnits = 4,
+    DecimalDegrees = 0, DegreesMinutesSeconds = 1, Radians = 3,
 }

@@ -141,8 +141,6 @@ public sealed class BlockArrayAction : BlockAction
 {
     public EvalConnection? BaseConnection { get; set; }
     public EvalConnection? EndConnection { get; set; }
-    public double ColumnOffset { get; set; }
-    public double RowOffset { get; set; }
 
     internal override void Map(DxfMap m)
     {
@@ -150,7 +148,5 @@ public sealed class BlockArrayAction : BlockAction
         m.S(100, "AcDbBlockArrayAction");
         BaseConnection = EvalConnection.Map(m, BaseConnection, 92, 301);
         EndConnection = EvalConnection.Map(m, EndConnection, 93, 302);
-        ColumnOffset = m.D(140, ColumnOffset);
-        RowOffset = m.D(141, RowOffset);
     }
 }

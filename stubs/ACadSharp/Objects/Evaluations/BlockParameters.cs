@@ -11,11 +11,9 @@ public enum ValueSetType : short { None = 0, Enabled = 1, HasLimits = 2, HasIncr
 /// <summary>The value set type named as the writer's callers name it.</summary>
 public static class ParameterValueSetType
 {
-    public const ValueSetType None = ValueSetType.None;
     public const ValueSetType Enabled = ValueSetType.Enabled;
     public const ValueSetType HasLimits = ValueSetType.HasLimits;
     public const ValueSetType HasIncrement = ValueSetType.HasIncrement;
-    public const ValueSetType ValueList = ValueSetType.ValueList;
 }
 
 /// <summary>The values a parameter may take: limits, a step and a list.</summary>
@@ -67,14 +65,12 @@ public abstract class BlockElement : EvaluationExpression
 public abstract class BlockParameter : BlockElement
 {
     public bool ShowProperties { get; set; }
-    public bool ChainActions { get; set; }
 
     internal override void Map(DxfMap m)
     {
         base.Map(m);
         m.S(100, "AcDbBlockParameter");
         ShowProperties = m.B(280, ShowProperties);
-        ChainActions = m.B(281, ChainActions);
     }
 }
 
@@ -84,8 +80,6 @@ public abstract class Block2PtParameter : BlockParameter
     public XYZ FirstPoint { get; set; }
     public XYZ SecondPoint { get; set; }
     public List<long> GripIds { get; } = new();
-    public ParameterConnections FirstPointDisplacementX { get; } = new();
-    public ParameterConnections FirstPointDisplacementY { get; } = new();
     public ParameterConnections SecondPointDisplacementX { get; } = new();
     public ParameterConnections SecondPointDisplacementY { get; } = new();
 
@@ -96,8 +90,6 @@ public abstract class Block2PtParameter : BlockParameter
         FirstPoint = m.P(1010, FirstPoint);
         SecondPoint = m.P(1011, SecondPoint);
         m.Values(170, GripIds, g => m.L(91, g));
-        FirstPointDisplacementX.Map(m);
-        FirstPointDisplacementY.Map(m);
         SecondPointDisplacementX.Map(m);
         SecondPointDisplacementY.Map(m);
     }
@@ -135,9 +127,6 @@ public sealed class BlockXYParameter : Block2PtParameter
 [Attributes.DxfName("BLOCKPOLARPARAMETER")]
 public sealed class BlockPolarParameter : Block2PtParameter
 {
-    public string DistanceName { get; set; } = "";
-    public string AngleName { get; set; } = "";
-    public double Offset { get; set; }
     public ParameterValueSet DistanceValueSet { get; set; } = new();
     public ParameterValueSet AngleValueSet { get; set; } = new();
 
@@ -145,9 +134,6 @@ public sealed class BlockPolarParameter : Block2PtParameter
     {
         base.Map(m);
         m.S(100, "AcDbBlockPolarParameter");
-        DistanceName = m.S(305, DistanceName);
-        AngleName = m.S(307, AngleName);
-        Offset = m.D(140, Offset);
         DistanceValueSet = ParameterValueSet.Map(m, DistanceValueSet);
         AngleValueSet = ParameterValueSet.Map(m, AngleValueSet);
     }
@@ -158,7 +144,6 @@ public abstract class BlockGrip : BlockElement
 {
     public XYZ Location { get; set; }
     public bool Cycling { get; set; }
-    public int CyclingWeight { get; set; }
     public int ExpressionId1 { get; set; }
     public int ExpressionId2 { get; set; }
     public int Value93 { get; set; }
@@ -171,7 +156,6 @@ public abstract class BlockGrip : BlockElement
         ExpressionId2 = m.I(92, ExpressionId2);
         Location = m.P(1010, Location);
         Cycling = m.B(280, Cycling);
-        CyclingWeight = m.I(93, CyclingWeight);
         Value93 = m.I(94, Value93);
     }
 }

@@ -27,7 +27,6 @@ public sealed class EvaluationGraph : NonGraphicalObject
     public sealed class Node
     {
         public int Index { get; set; }
-        public int Flags { get; set; } = 32;
         public EvaluationExpression? Expression { get; set; }
         /// <summary>The first and last edge ending at this node, then the first and last starting from it (-1 for none).</summary>
         public int Data1 { get; internal set; } = -1;
@@ -58,7 +57,7 @@ public sealed class EvaluationGraph : NonGraphicalObject
         m.Items(98, Nodes, () => new Node(), n =>
         {
             n.Index = m.I(91, n.Index);
-            n.Flags = m.I(93, n.Flags);
+            m.I(93, 32);
             n.Expression = m.H(360, n.Expression);
             n.Data1 = m.I(92, n.Data1);
             n.Data2 = m.I(92, n.Data2);

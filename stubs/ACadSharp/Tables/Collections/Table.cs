@@ -33,8 +33,6 @@ public class Table<T> : CadObject, IEnumerable<T>, ITable where T : TableEntry
         return entry != null;
     }
 
-    public bool Remove(string name) => TryGetValue(name, out var e) && _entries.Remove(e);
-
     /// <summary>The named entry, added when missing (a reader looking a name up).</summary>
     internal T Named(string? name)
     {
