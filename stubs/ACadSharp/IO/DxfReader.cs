@@ -24,7 +24,13 @@ public static class DxfReader
         public ulong XDict;
     }
 
-    public static CadDocument Read(string path) => Parse(File.ReadAllText(path, Encoding.UTF8));
+    public static CadDocument Read(string path)
+    {
+        string text = File.ReadAllText(path, Encoding.UTF8);
+        if (text.StartsWith("AutoCAD Binary DXF", StringComparison.Ordinal))
+            throw new NotSupportedException($"'{Path.GetFileName(path)}' is a binary DXF, which the ACadSharp stand-in cannot read.");
+        return Parse(text);
+    }
 
     internal static CadDocument Parse(string text)
     {

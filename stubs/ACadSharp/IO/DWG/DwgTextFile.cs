@@ -12,5 +12,15 @@ internal static class DwgTextFile
         File.WriteAllText(path, DxfWriter.ToText(doc, new DxfWriterConfiguration { WriteDynamicBlockData = true }, dwg: true),
             new System.Text.UTF8Encoding(false));
 
-    internal static CadDocument Read(string path) => DxfReader.Read(path);
+    /// <summary>Reads the DXF text; a binary DWG (it starts with its version, "AC10..") is refused.</summary>
+    internal static CadDocument Read(string path)
+    {
+        using (var f = File.OpenRead(path))
+        {
+            var head = new byte[4];
+            if (f.Read(head, 0, 4) == 4 && head[0] == 'A' && head[1] == 'C' && head[2] == '1')
+                throw new NotSupportedException($"'{Path.GetFileName(path)}' is a binary DWG, which the ACadSharp stand-in cannot read; save it as DXF.");
+        }
+        return DxfReader.Read(path);
+    }
 }
