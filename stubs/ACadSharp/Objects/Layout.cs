@@ -17,7 +17,13 @@ public sealed class Layout : NonGraphicalObject
     internal override void Map(DxfMap m)
     {
         m.S(100, "AcDbLayout");
-        Name = m.S(1, Name);
+        if (!m.Reading) m.Write(1, Name);
+        else
+        {
+            // Other writers put the plot settings (with their own group 1) before the layout's name.
+            int at = m.Pairs.FindIndex(p => p.Code == 100 && p.Value.Trim() == "AcDbLayout");
+            Name = m.Pairs.Skip(at + 1).FirstOrDefault(p => p.Code == 1).Value ?? Name;
+        }
         AssociatedBlock = m.H(330, AssociatedBlock);
         if (m.Reading && AssociatedBlock != null) AssociatedBlock.Layout = this;
     }
