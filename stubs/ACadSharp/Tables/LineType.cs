@@ -7,15 +7,16 @@ namespace ACadSharp.Tables;
 [Attributes.DxfName("LTYPE")]
 public sealed class LineType : TableEntry
 {
-    public const string ByLayerName = "ByLayer";
-    public const string ByBlockName = "ByBlock";
-    public const string ContinuousName = "Continuous";
+    internal const string ByLayerName = "ByLayer";
+    internal const string ByBlockName = "ByBlock";
+    internal const string ContinuousName = "Continuous";
     public LineType() : this("") { }
     public LineType(string name) : base(name) { }
 
     public string Description { get; set; } = "";
     /// <summary>Dash lengths: positive a dash, negative a gap, 0 a dot.</summary>
     public List<Segment> Segments { get; } = new();
+    public void AddSegment(Segment segment) => Segments.Add(segment);
     public double PatternLength => Segments.Sum(s => Math.Abs(s.Length));
     internal override string SubclassMarker => "AcDbLinetypeTableRecord";
 
