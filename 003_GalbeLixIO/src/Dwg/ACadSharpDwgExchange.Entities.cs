@@ -71,8 +71,8 @@ public sealed partial class ACadSharpDwgExchange
             Value = nhan.Text ?? "",
             Height = nhan.HeightMm > 0 ? nhan.HeightMm : CaoChuCoDien,
             Rotation = nhan.RotationDeg * Math.PI / 180.0,
-            // 72 = 4 (Middle): canh giữa cả ngang lẫn dọc quanh điểm canh.
-            HorizontalAlignment = (Ac.TextHorizontalAlignment)4,
+            // Middle: canh giữa cả ngang lẫn dọc quanh điểm canh.
+            HorizontalAlignment = Ac.TextHorizontalAlignment.Middle,
         };
     }
 

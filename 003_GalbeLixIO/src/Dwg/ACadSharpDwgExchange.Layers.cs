@@ -118,7 +118,7 @@ public sealed partial class ACadSharpDwgExchange
                 continue;
             var lt = new AcLineType(def.Name) { Description = def.Description ?? "" };
             foreach (double dai in def.DoDai())
-                lt.AddSegment(new AcLineType.Segment { Length = dai });
+                lt.Segments.Add(new AcLineType.Segment { Length = dai });
             cad.LineTypes.Add(lt);
         }
     }
