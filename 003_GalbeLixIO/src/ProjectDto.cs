@@ -333,7 +333,7 @@ public sealed class ProjectDto
     private static T KhoRong<T>(T? library) where T : class, new() =>
         library ?? new T();
 
-    public (ProjectDocument doc, StyleLibrary styles) ToDocument()
+    public (ProjectDocument Document, StyleLibrary Styles) ToDocument()
     {
         // Libraries that the JSON gave as null are replaced with empty ones first, because the
         // rekeying below reads their inner maps.

@@ -5,13 +5,15 @@ using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
-using GalbeLix.Aec.Annotations;
-using GalbeLix.Aec.Annotations.TextFlow;
-using GalbeLix.Core.Aec;
+using Entity = ACadSharp.Entities.Entity;
+using BlockAction = ACadSharp.Objects.Evaluations.BlockAction;
+using GalbeLix.Aec.Entities;
+using GalbeLix.Aec.Model;
+using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Layers;
+using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.IO.Dwg;
 

@@ -8,10 +8,10 @@ using ACadSharp.XData;
 using GalbeLix.Core;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Styling;
+using GalbeLix.Core.Document;
 using GalbeLix.Core.Text;
-using GalbeLix.Core.Styling.Models;
-using CSColor = CSMath.Color;
+using GalbeLix.Core.Drafting;
+using CSColor = ACadSharp.Color;
 using CSLayer = ACadSharp.Tables.Layer;
 using LibArc = ACadSharp.Entities.Arc;
 using LibCircle = ACadSharp.Entities.Circle;
@@ -21,6 +21,7 @@ using System.Linq;
 using LibMLeader = ACadSharp.Entities.MultiLeader;
 using LibLeader = ACadSharp.Entities.Leader;
 using MLeaderObj = ACadSharp.Objects.MultiLeaderObjectContextData;
+using Entity = ACadSharp.Entities.Entity;
 
 namespace GalbeLix.IO.Dwg;
 

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 using GalbeLix.Aec;
-using GalbeLix.Core.Assets;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;

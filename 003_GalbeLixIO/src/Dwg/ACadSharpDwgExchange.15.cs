@@ -12,7 +12,7 @@ using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Styling;
+using GalbeLix.Core.Text;
 using SkiaSharp;
 using Color = ACadSharp.Color;
 using Entity = GalbeLix.Core.Entities.Entity;

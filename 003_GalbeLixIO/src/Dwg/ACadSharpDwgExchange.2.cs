@@ -11,7 +11,7 @@ using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.IO.Exchange;
+using GalbeLix.IO;
 
 namespace GalbeLix.IO.Dwg;
 
@@ -238,7 +238,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
                 Rotation = itm.RotationDeg * Math.PI / 180d,
                 Color = ToAcColor(itm.ColorIndex),
             };
-            GhiCanhLe(te, itm.Justify, TextVerticalJustify.Base, itm.Position - goc, itm.Position - goc);
+            GhiCanhLe(te, itm.Justify, TextVerticalJustify.Baseline, itm.Position - goc, itm.Position - goc);
             khoi.Entities.Add(te);
         }
         cad.BlockRecords.Add(khoi);

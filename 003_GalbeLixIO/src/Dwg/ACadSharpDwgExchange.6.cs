@@ -7,10 +7,10 @@ using ACadSharp.Objects;
 using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using GalbeLix.Aec;
-using GalbeLix.Aec.Schedules;
+using GalbeLix.Aec.Model;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Symbols;
+using GalbeLix.Core.Entities;
 using Cad = ACadSharp.Entities;
 using CadDoc = ACadSharp.CadDocument;
 
@@ -138,7 +138,7 @@ namespace GalbeLix.IO.Dwg
                 if (LaThanhPhanPhuMLeader(legacyLeader)) return null;
                 // Conversion to a multileader is tried first. The plain leader mapping is used
                 // only when DocMLeader returns null.
-                return DocMLeader(legacyLeader, layerId, levelId) ?? MapLeader(legacyLeader, layerId, levelId);
+                return (GalbeLix.Core.Entities.Entity?)DocMLeader(legacyLeader, layerId, levelId) ?? MapLeader(legacyLeader, layerId, levelId);
 
             case Cad.Ellipse ellipse:
                 return MapEllipse(ellipse, layerId, levelId);
@@ -221,17 +221,17 @@ namespace GalbeLix.IO.Dwg
         }
 
         /// <summary>TextMirrorFlag (74) → TextMirror Core.</summary>
-        private static GalbeLix.Core.Text.TextMirror DocCoLat(TextMirrorFlag co)
+        private static GalbeLix.Core.Entities.TextMirror DocCoLat(TextMirrorFlag co)
             => (co.HasFlag(TextMirrorFlag.Backward)
-                ? GalbeLix.Core.Text.TextMirror.X : 0)
+                ? GalbeLix.Core.Entities.TextMirror.Backward : 0)
                | (co.HasFlag(TextMirrorFlag.UpsideDown)
-                ? GalbeLix.Core.Text.TextMirror.Y : 0);
+                ? GalbeLix.Core.Entities.TextMirror.UpsideDown : 0);
 
         /// <summary>TextMirror Core → TextMirrorFlag (DXF 74).</summary>
-        private static TextMirrorFlag GhiCoLat(GalbeLix.Core.Text.TextMirror co)
-            => (co.HasFlag(GalbeLix.Core.Text.TextMirror.X)
+        private static TextMirrorFlag GhiCoLat(GalbeLix.Core.Entities.TextMirror co)
+            => (co.HasFlag(GalbeLix.Core.Entities.TextMirror.Backward)
                 ? TextMirrorFlag.Backward : TextMirrorFlag.None)
-               | (co.HasFlag(GalbeLix.Core.Text.TextMirror.Y)
+               | (co.HasFlag(GalbeLix.Core.Entities.TextMirror.UpsideDown)
                 ? TextMirrorFlag.UpsideDown : TextMirrorFlag.None);
 
         /// <summary>Ghi Core canh/điểm neo vào TextEntity AcCad.</summary>

@@ -6,7 +6,7 @@ using ACadSharp;
 using ACadSharp.IO;
 using ACadSharp.Tables.Collections;
 using GalbeLix.Aec;
-using GalbeLix.Aec.Classification;
+using GalbeLix.Aec.Catalog;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
@@ -114,7 +114,7 @@ public sealed partial class ACadSharpDwgExchange
         return "";
     }
 
-    private static CadDimension MapAlignedDimension(ACadSharp.Entities.DimensionAligned dim, Guid layerId, Guid levelId, bool aligned, double? rotationRad)
+    private static CadDimension MapAlignedDimension(ACadSharp.Entities.DimensionAligned dim, Guid layerId, Guid levelId, bool aligned, double? rotationRad = null)
     {
         var start = new Vec2(dim.FirstPoint.X, dim.FirstPoint.Y);
         var end = new Vec2(dim.SecondPoint.X, dim.SecondPoint.Y);

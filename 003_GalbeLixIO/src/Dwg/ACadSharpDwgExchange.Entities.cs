@@ -460,7 +460,7 @@ public sealed partial class ACadSharpDwgExchange
                 Rotation = itm.RotationDeg * Math.PI / 180d,
                 Color = ToAcColor(itm.ColorIndex),
             };
-            GhiCanhLe(te, itm.Justify, TextVerticalJustify.Base, itm.Position, itm.Position);
+            GhiCanhLe(te, itm.Justify, TextVerticalJustify.Baseline, itm.Position, itm.Position);
             yield return DanhDauPhu(cad, te);
         }
     }

@@ -1117,7 +1117,7 @@ public sealed class IfcExporter
             {
                 barLength = StepWriter.Num(straight.CutLengthMm);
             }
-            else if (reinforcement is AecStirrup loop && hasHost && RebarHost.TryDescribe(host.Entity, ref hostShape))
+            else if (reinforcement is AecStirrup loop && hasHost && RebarHost.TryDescribe(host.Entity, out hostShape))
             {
                 var loopLength = loop.OneLoopLengthMm(hostShape);
                 if (loopLength > 0d)

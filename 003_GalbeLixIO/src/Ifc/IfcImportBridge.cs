@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using GalbeLix.Aec.Entities;
-using GalbeLix.Aec.EntityIO;
+using GalbeLix.Aec.Model;
 using GalbeLix.Aec.Styles;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;

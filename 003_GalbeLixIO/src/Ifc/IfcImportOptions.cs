@@ -1,4 +1,4 @@
-using GalbeLix.Aec.Authoring;
+using GalbeLix.Aec.Styles;
 
 namespace GalbeLix.IO.Ifc;
 

@@ -316,8 +316,8 @@ public static class InNhieuKhungService
         foreach (var t in cacTrang.Where(t => !t.VuaKho && !t.VuaVungIn))
         {
             canhBao.Add(FormattableString.Invariant(
-                $"Trang {t.SoThuTu}: khung {t.Khung.Rong:0.#}×{t.Khung.Cao:0.#} lớn hơn vùng in được của khổ " +
-                $"{t.KhoGiay} ở tỉ lệ 1:{t.MauSo:0.###} — phần ngoài bị cắt."));
+                $"Trang {t.SoThuTu}: khung {t.Khung.Rong:0.#}×{t.Khung.Cao:0.#} lớn hơn vùng in được của khổ ") +
+                FormattableString.Invariant($"{t.KhoGiay} ở tỉ lệ 1:{t.MauSo:0.###} — phần ngoài bị cắt."));
         }
 
         // Distinct keeps the first occurrence of each line, in order.

@@ -172,7 +172,7 @@ public static class LayoutPlotService
 
         // Paper-space entities are drawn at page scale 1 with Y flipped by pageH, after the
         // viewports, so they sit on top of them.
-        PlotService.WriteEntities(sink, doc, 0.125, 0, pageH, 1, elements: doc.PaperEntities);
+        PlotService.WriteEntities(sink, doc, 0.125, 0, pageH, 1, entities: doc.PaperEntities);
         sink.Text(new Vec2(12, pageH - 10), $"{sheetName} — {doc.Name} — {DateTime.Now:yyyy-MM-dd}", new PlotTextStyle(4));
     }
 
@@ -234,7 +234,7 @@ public static class LayoutPlotService
         // An entity whose layer id is not found is still drawn; only layers frozen in this
         // viewport are hidden.
         PlotService.WriteEntities(sink, doc, dv, 0, 0, 1,
-            entityFilter: e => !layerName.TryGetValue(e.LayerId, out var ln)
+            chiVe: e => !layerName.TryGetValue(e.LayerId, out var ln)
                                || !ViewportLayerOverrides.IsFrozenForDisplay(doc, storeKey, ln));
     }
 

@@ -146,7 +146,7 @@ public static class PlotService
         // margin.
         bool clip = plan.Page is not null && !PlotAreaGeometry.AllowsMargin(plan.Scope.Applied);
         if (clip)
-            sink.BeginViewport(Vec2.Zero, plan.MaxX - plan.MinX, plan.MaxY - plan.MinY, Vec2.Zero);
+            sink.BeginViewport(Vec2.Zero, plan.MaxX - plan.MinX, plan.MaxY - plan.MinY, Vec2.Zero, 1.0, Vec2.Zero);
         WriteEntities(sink, doc, pen, plan.MinX, plan.MaxY, plan.TextFactor, settings);
         if (clip)
             sink.EndViewport();
@@ -385,10 +385,10 @@ public static class PlotService
                     WriteArc(sink, arc, minX, maxY, style.Pen(arc, PlotColor.Black, 1.5 * pen));
                     break;
                 case CadEllipse ellipse when ellipse.IsFull:
-                    sink.Ellipse([.. ellipse.SamplePoints().Select(map)], style.Pen(ellipse, PlotColor.Black, 1.2 * pen));
+                    sink.Ellipse([.. ellipse.SamplePoints(64).Select(map)], style.Pen(ellipse, PlotColor.Black, 1.2 * pen), PlotFill.None);
                     break;
                 case CadEllipse ellipseArc:
-                    sink.Polyline([.. ellipseArc.SamplePoints().Select(map)], style.Pen(ellipseArc, PlotColor.Black, 1.2 * pen));
+                    sink.Polyline([.. ellipseArc.SamplePoints(64).Select(map)], style.Pen(ellipseArc, PlotColor.Black, 1.2 * pen));
                     break;
                 case CadSpline spline:
                     List<Vec2> pts = settings is not null ? spline.SamplePoints(SplinesegsCommand.ResolveCount(settings)) : spline.SamplePoints();
@@ -1095,7 +1095,7 @@ public static class PlotService
                         PlotColor? fill = snapDefault ? tableDefaultFill : PlotAciPalette.ToPaperColor(t.ColorIndex);
                         sink.Text(map(t.Position), t.Content, new PlotTextStyle(
                             t.HeightMm, fill, PlotNumberFormat.ThreeDecimals, PlotNumberFormat.ThreeDecimals,
-                            t.Justify switch { TextJustify.MiddleCenter => PlotTextAnchor.Middle, TextJustify.BottomRight => PlotTextAnchor.End, _ => PlotTextAnchor.Start },
+                            t.Justify switch { TextJustify.Center => PlotTextAnchor.Middle, TextJustify.Right => PlotTextAnchor.End, _ => PlotTextAnchor.Start },
                             null, 1, t.RotationDeg));
                     }
                     break;
@@ -1250,7 +1250,7 @@ public static class PlotService
                         PlotColor.FromRgb(new PlotRgb(darkRgb.Item1, darkRgb.Item2, darkRgb.Item3)),
                         PlotColor.FromRgb(new PlotRgb(lightRgb.Item1, lightRgb.Item2, lightRgb.Item3)),
                         hatch.GradientStyle == 1,
-                        hatch.TransparencyMode == TransparencyMode.Value ? hatch.FillOpacity / 255.0 : 1,
+                        hatch.TransparencyMode == TransparencyMode.Explicit ? hatch.FillOpacity / 255.0 : 1,
                         Map(firstPoint), Map(secondPoint)));
                 return false;
             }
@@ -1280,7 +1280,7 @@ public static class PlotService
         }
         // Opacity applies only in Value mode. Stored opacity 128 maps to 0.35, and any other value
         // maps to opacity/255. For example, 255 gives 1 and 51 gives 0.2.
-        double alpha = hatch.TransparencyMode != TransparencyMode.Value
+        double alpha = hatch.TransparencyMode != TransparencyMode.Explicit
             ? 1.0
             : (hatch.FillOpacity == 128 ? 0.35 : hatch.FillOpacity / 255.0);
         sink.Polygon(boundary, pen1, new PlotFill(fill, alpha));
@@ -1568,7 +1568,7 @@ public static class PlotService
             // arc points exist.
             Line(dim.Start, dim.End);   // two dimension arm lines
             Line(dim.Start, dim.DimLinePoint);
-            var arc = dim.AngularArcPoints();
+            var arc = dim.AngularArcPoints(64);
             if (arc.Count == 2)
             {
                 double sweep = dim.AngularSweepRad();

@@ -101,7 +101,7 @@ public sealed class PlotStyleResolver
     /// Màu tô cho chữ và vùng tô theo bảng kiểu in; thiếu bảng thì dùng màu riêng của đối tượng, rồi
     /// <paramref name="fallback"/>.
     /// </summary>
-    public PlotColor? TextFill(Entity entity, PlotColor? fallback)
+    public PlotColor? TextFill(Entity entity, PlotColor? fallback = null)
     {
         // Without a table this can still return null when the caller passes a null fallback; Fill
         // below relies on that to put in its non-null value.
@@ -154,7 +154,7 @@ public sealed class PlotStyleResolver
     /// </summary>
     private PlotDash? ResolveDash(int aci)
     {
-        var style = _table?.ResolveLinetype(aci);
+        var style = _table?.ResolveLinetype(aci, PlotLinetype.UseObject);
         return style switch
         {
             PlotLinetype.Dashed => PlotDash.OnOff(6 * _pen, 4 * _pen),

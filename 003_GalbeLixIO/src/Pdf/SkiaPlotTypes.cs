@@ -45,7 +45,7 @@ public readonly record struct PlotDash(IReadOnlyList<double> Intervals)
 /// <summary>Bút nét: màu, độ rộng, kiểu nét đứt và độ mờ (null = mặc định).</summary>
 public readonly record struct PlotPen(
     PlotColor Color,
-    double? Width,
+    double? Width = null,
     PlotDash? Dash = null,
     double? Opacity = null);
 

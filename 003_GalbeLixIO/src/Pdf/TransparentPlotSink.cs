@@ -19,14 +19,14 @@ internal sealed class TransparentPlotSink : IPlotSink
     /// Opacities multiply, e.g. a pen at 0.5 under a sink at 0.4 ends up at 0.2; an unset opacity
     /// counts as 1.
     /// </summary>
-    private PlotPen Pen(PlotPen p) { var r = p; r.Opacity = (p.Opacity ?? 1.0) * _mo; return r; }
+    private PlotPen Pen(PlotPen p) => p with { Opacity = (p.Opacity ?? 1.0) * _mo };
     private PlotPen? Pen(PlotPen? p) => p.HasValue ? Pen(p.Value) : null;
     /// <summary>
     /// A fill with no colour is passed through unchanged, so "no fill" never becomes a translucent
     /// fill.
     /// </summary>
     private PlotFill Fill(PlotFill f) => f.Color is null ? f : f with { Opacity = (f.Opacity ?? 1.0) * _mo };
-    private PlotTextStyle Text(PlotTextStyle t) { var r = t; r.Opacity = (t.Opacity ?? 1.0) * _mo; return r; }
+    private PlotTextStyle Text(PlotTextStyle t) => t with { Opacity = (t.Opacity ?? 1.0) * _mo };
 
     public void BeginGroup(string? id = null, Vec2? translate = null, PlotPen? defaultPen = null) => _inner.BeginGroup(id, translate, Pen(defaultPen));
     public void EndGroup() => _inner.EndGroup();
