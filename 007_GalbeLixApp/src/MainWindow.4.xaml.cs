@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using GalbeLix.Aec.Catalog;
 using GalbeLix.Aec.Commands;
-using GalbeLix.Aec.Properties;
 using GalbeLix.Aec.Styles;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
@@ -20,7 +19,6 @@ using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Model;
 using GalbeLix.Core.Selection;
 using GalbeLix.Core.Undo;
-using GalbeLix.Aec.Assists;
 using GalbeLix.Assist.Core;
 using GalbeLix.Core.Document;
 using GalbeLix.IO;
@@ -103,8 +101,8 @@ namespace GalbeLix.App
                 ArchitectureContent.UiLanguage = ngonNguNoiDung;
             }
 
-            _navDock.SetSide(PaletteSide.Left);
-            _propDock.SetSide(PaletteSide.Right);
+            _navDock.SetSide(PaletteSide.Trai);
+            _propDock.SetSide(PaletteSide.Phai);
             ApDungBenPanel();
             NapCaiDatBatDiem();
             NapCaiDatTuyChon();

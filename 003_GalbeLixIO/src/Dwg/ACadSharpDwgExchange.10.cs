@@ -7,13 +7,9 @@ using ACadSharp.XData;
 using CSMath;
 using Entity = ACadSharp.Entities.Entity;
 using BlockAction = ACadSharp.Objects.Evaluations.BlockAction;
-using GalbeLix.Aec.Entities;
-using GalbeLix.Aec.Model;
-using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Drafting;
 
 namespace GalbeLix.IO.Dwg;
 

@@ -11,7 +11,6 @@ using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.IO;
 
 namespace GalbeLix.IO.Dwg;
 

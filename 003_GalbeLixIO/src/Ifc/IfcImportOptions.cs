@@ -1,5 +1,3 @@
-using GalbeLix.Aec.Styles;
-
 namespace GalbeLix.IO.Ifc;
 
 /// <summary>
