@@ -379,7 +379,7 @@ public static class PlotService
                     sink.Line(map(line.Start), map(line.End), style.Pen(line, PlotColor.Black, 2.0 * pen), PlotNumberFormat.RoundTrip);
                     break;
                 case CadCircle circle:
-                    sink.Circle(map(circle.Center), circle.Radius, style.Pen(circle, PlotColor.Black, 1.5 * pen));
+                    sink.Circle(map(circle.Center), circle.Radius, style.Pen(circle, PlotColor.Black, 1.5 * pen), PlotFill.None);
                     break;
                 case CadArc arc:
                     WriteArc(sink, arc, minX, maxY, style.Pen(arc, PlotColor.Black, 1.5 * pen));
