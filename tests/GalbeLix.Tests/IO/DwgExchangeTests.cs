@@ -1,0 +1,41 @@
+using GalbeLix.Core.Document;
+using GalbeLix.Core.Entities;
+using GalbeLix.IO.Dwg;
+
+namespace GalbeLix.Tests.IO;
+
+public class DwgExchangeTests
+{
+    [Theory]
+    [InlineData("ban-ve.dxf")]
+    [InlineData("ban-ve.dwg")]
+    public void ExportAndImportKeepsDrawing(string ten)
+    {
+        using var tam = new TempDir();
+        string tep = tam.File(ten);
+        var dwg = new ACadSharpDwgExchange();
+        dwg.ExportActiveConstruct(IoTestDocs.Drawing(), tep);
+
+        var lai = ProjectDocument.CreateDefault();
+        dwg.ImportIntoActiveConstruct(lai, tep);
+        var vat = lai.ModelEntities.ToList();
+
+        var lop = Assert.Single(lai.Layers, l => l.Name == "TUONG");
+        Assert.Equal(3, lop.ColorIndex);
+        Assert.All(vat, v => Assert.Equal(lop.Id, v.LayerId));
+        var line = Assert.Single(vat.OfType<CadLine>());
+        Assert.Equal(1000, line.End.X, 6);
+        var arc = Assert.Single(vat.OfType<CadArc>());
+        Assert.Equal(2500, arc.Mid.X, 3);
+        Assert.Equal(500, arc.Mid.Y, 3);
+        Assert.Equal(3, Assert.Single(vat.OfType<CadPolyline>()).Vertices.Count);
+        Assert.Contains(vat.OfType<CadText>(), t => t.Content == "Phòng khách");
+        var chen = Assert.Single(vat.OfType<CadBlockReference>());
+        Assert.Equal("CUA", chen.BlockName);
+        Assert.Equal("D1", chen.AttributeValues["SO"]);
+        Assert.Contains(lai.Blocks["CUA"].Entities.OfType<CadAttributeDef>(), a => a.Tag == "SO");
+        Assert.Equal("ANSI31", Assert.Single(vat.OfType<CadHatch>()).Pattern);
+        var kt = Assert.Single(vat.OfType<CadDimension>());
+        Assert.Equal(1000, Math.Abs(kt.End.X - kt.Start.X), 6);
+    }
+}
