@@ -13,7 +13,6 @@ using GalbeLix.Core.Geometry;
 using GalbeLix.Core.QuanLy;
 using GalbeLix.Core.Text;
 using GalbeLix.Core.UndoSystem;
-using GalbeLix.IO.Autocad;
 
 namespace GalbeLix.Ui.Wpf;
 

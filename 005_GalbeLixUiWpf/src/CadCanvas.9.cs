@@ -6,7 +6,6 @@ using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;
 using GalbeLix.IO;
-using GalbeLix.IO.Dxf;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;

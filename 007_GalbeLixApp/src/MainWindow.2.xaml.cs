@@ -18,7 +18,6 @@ using GalbeLix.Core.Rendering;
 using GalbeLix.Core.Ui;
 using GalbeLix.Aec.Styles;
 using GalbeLix.IO.Dwg;
-using GalbeLix.IO.Svg;
 using GalbeLix.AutoCAD;
 using GalbeLix.Ui.Wpf;
 namespace GalbeLix.App;

@@ -23,18 +23,11 @@ using GalbeLix.Assist.Core;
 using GalbeLix.Core.Document;
 using GalbeLix.IO;
 using GalbeLix.IO.Dwg;
-using GalbeLix.IO.Cloud;
-using GalbeLix.IO.Identity;
 using GalbeLix.Core.Platform;
 using GalbeLix.IO.Pdf;
-using GalbeLix.IO.Text;
 using GalbeLix.Core.Nlp;
 using GalbeLix.Core.Ui;
-using GalbeLix.IO.Watch;
 using GalbeLix.Ui.Wpf;
-using GalbeLix.IO.Ole;
-using GalbeLix.IO.Office;
-using GalbeLix.IO.Schedules.Excel;
 using GalbeLix.Core.NgonNgu;
 using GalbeLix.Core.Sheets;
 
