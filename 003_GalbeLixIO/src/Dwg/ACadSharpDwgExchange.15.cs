@@ -12,7 +12,6 @@ using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Styling;
 using SkiaSharp;
 using Color = ACadSharp.Color;
 using Entity = GalbeLix.Core.Entities.Entity;

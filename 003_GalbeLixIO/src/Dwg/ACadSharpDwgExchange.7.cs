@@ -113,7 +113,7 @@ public sealed partial class ACadSharpDwgExchange
         return "";
     }
 
-    private static CadDimension MapAlignedDimension(ACadSharp.Entities.DimensionAligned dim, Guid layerId, Guid levelId, bool aligned, double? rotationRad)
+    private static CadDimension MapAlignedDimension(ACadSharp.Entities.DimensionAligned dim, Guid layerId, Guid levelId, bool aligned, double? rotationRad = null)
     {
         var start = new Vec2(dim.FirstPoint.X, dim.FirstPoint.Y);
         var end = new Vec2(dim.SecondPoint.X, dim.SecondPoint.Y);
