@@ -91,6 +91,49 @@ namespace GalbeLix.App
         private void CapNhat_Click(object sender, RoutedEventArgs e) => Chot(QuyetDinhEpCapNhat.CapNhat);
         private void LuuRoiCapNhat_Click(object sender, RoutedEventArgs e) => Chot(QuyetDinhEpCapNhat.LuuRoiCapNhat);
         private void Thoat_Click(object sender, RoutedEventArgs e) => Chot(QuyetDinhEpCapNhat.Thoat);
+        private void HayThuSau_Click(object sender, RoutedEventArgs e) => Chot(QuyetDinhEpCapNhat.HayThuSau);
+
+        /// <summary>Đồng hồ đếm từ lúc hộp thoại mở.</summary>
+        internal BoDemThoiGian BoDem { get; } = new();
+
+        /// <summary>Chốt quyết định từ bên ngoài (ví dụ hẹn giờ tự đóng khi tải lỗi).</summary>
+        public void DatKetQua(QuyetDinhEpCapNhat quyet) => Chot(quyet);
+
+        /// <summary>Hiện lỗi tải trong khung lỗi.</summary>
+        public void HienLoi(string? loi)
+        {
+            LoiKhung.Visibility = Visibility.Visible;
+            LoiText.Text = string.IsNullOrWhiteSpace(loi) ? Chuoi("EpCapNhat_LoiTai", "Couldn't download the update — retrying.") : loi;
+        }
+
+        /// <summary>Tải lỗi vì mạng: cho chọn «Thử lại sau» và đặt nó làm nút mặc định.</summary>
+        public void NangNutChonHayThuSau()
+        {
+            NutHayThuSau.Content = Chuoi("EpCapNhat_HayThuSau", "Try later");
+            NutHayThuSau.Visibility = Visibility.Visible;
+            NutCapNhat.IsDefault = false;
+            NutHayThuSau.IsDefault = true;
+        }
+
+        /// <summary>Chạy <paramref name="viec"/> một lần sau <paramref name="sau"/> trên luồng giao diện.</summary>
+        public void HenGio(TimeSpan sau, Action viec)
+        {
+            var hen = new System.Windows.Threading.DispatcherTimer { Interval = sau };
+            hen.Tick += (_, _) =>
+            {
+                hen.Stop();
+                viec();
+            };
+            hen.Start();
+        }
+
+        /// <summary>Đếm thời gian đã trôi từ lúc tạo.</summary>
+        internal sealed class BoDemThoiGian
+        {
+            private readonly System.Diagnostics.Stopwatch _dem = System.Diagnostics.Stopwatch.StartNew();
+
+            public TimeSpan LayTroiLen() => _dem.Elapsed;
+        }
 
         protected override void OnClosing(CancelEventArgs e)
         {

@@ -481,6 +481,14 @@ public partial class LayerPropertiesWindow : Window
     }
 
     /// <summary>Hàng lớp dưới chuột (null nếu chuột ở ngoài lưới hoặc không trên hàng nào của lưới này).</summary>
+    /// <summary>Phần tử cha gần nhất kiểu <typeparamref name="T"/> trên cây hiển thị (kể cả chính nó).</summary>
+    private static T? TimCha<T>(DependencyObject? o) where T : DependencyObject
+    {
+        while (o is not null and not T)
+            o = o is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(o) : LogicalTreeHelper.GetParent(o);
+        return o as T;
+    }
+
     private DataGridRow? HangDuoiChuot(MouseEventArgs e)
     {
         var p = e.GetPosition(Grid);

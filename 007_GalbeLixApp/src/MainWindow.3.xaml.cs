@@ -112,15 +112,15 @@ public partial class MainWindow : Window
         items.Add(new Separator());
         items.Add(MucMenuChaTxt("TxtMenu_FindReplace", "Find and Replace...", (_, _) => MoTimThayOSoan()));
         var viet = MucMenuChaTxt("TxtMenu_ChangeCase", "Change Case", null);
-        viet.Items.Add(MucMenuChaTxt("TxtMenu_Upper", "UPPERCASE", (_, _) => ChuyenKieuVietOSoan(true)));
-        viet.Items.Add(MucMenuChaTxt("TxtMenu_Lower", "lowercase", (_, _) => ChuyenKieuVietOSoan(false)));
+        viet.Items.Add(MucMenuChaTxt("TxtMenu_Upper", "UPPERCASE", (_, _) => HoaThuongNoi(true)));
+        viet.Items.Add(MucMenuChaTxt("TxtMenu_Lower", "lowercase", (_, _) => HoaThuongNoi(false)));
         items.Add(viet);
         items.Add(new Separator());
         items.Add(MucMenuChaTxt("TxtMenu_Combine", "Combine Paragraphs",
-            (_, _) => GopDoanOSoan(), VungBoiTrenNhieuDoan()));
-        items.Add(MucMenuChaTxt("TxtMenu_RemoveFmt", "Remove Formatting", (_, _) => XoaDinhDangOSoan()));
+            (_, _) => GopDoanNoi(), VungBoiTrenNhieuDoan()));
+        items.Add(MucMenuChaTxt("TxtMenu_RemoveFmt", "Remove Formatting", (_, _) => XoaDinhDangNoi()));
         items.Add(new Separator());
-        items.Add(MucMenuChaTxt("Cap_Cancel", "Cancel", (_, _) => HuySoanChuoi()));
+        items.Add(MucMenuChaTxt("Cap_Cancel", "Cancel", (_, _) => HuyOSoanTaiCho()));
         return items;
     }
 

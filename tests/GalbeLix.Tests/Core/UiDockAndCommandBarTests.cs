@@ -52,6 +52,20 @@ public class UiDockAndCommandBarTests
     }
 
     [Fact]
+    public void Edit_keys_go_to_the_text_box_only_when_they_act_on_its_text()
+    {
+        // Ô lệnh trống: Ctrl+V/A dán, chọn đối tượng bản vẽ.
+        Assert.False(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.Dan, true, 0, 0));
+        Assert.False(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.ChonTatCa, true, 0, 0));
+        // Ô có chữ, không bôi: dán và chọn hết thuộc ô chữ, chép thì không.
+        Assert.True(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.Dan, true, 0, 5));
+        Assert.False(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.Chep, true, 0, 5));
+        // Ô chỉ đọc có bôi: chép được, cắt thì không.
+        Assert.True(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.Chep, false, 3, 5));
+        Assert.False(DinhTuyenPhimSoanThao.ThuocVeOChu(PhimSoanThao.Cat, false, 3, 5));
+    }
+
+    [Fact]
     public void Recent_files_command_counts_and_language_survive_a_reload()
     {
         var dir = Path.Combine(Path.GetTempPath(), "zt-ui-" + Guid.NewGuid().ToString("N"));
