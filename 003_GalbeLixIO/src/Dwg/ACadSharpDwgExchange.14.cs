@@ -49,7 +49,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     private struct CtxMaChu
     {
         public bool choDuoc;
-        public LegacyVietnameseEncoding bangMa;
+        public LegacyEncoding bangMa;
     }
 
     private struct CtxMau
@@ -71,10 +71,10 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     {
         public CadDocument cad;
         public ProjectDocument doc;
-        public IReadOnlyDictionary<string, LineStyle> kieuDaoDocDuoc;
+        public bool kieuDaoDocDuoc;
         public Dictionary<string, (List<Entity> Vat, List<bool> An, Vec2 Goc)?> vatBanThe;
         public Dictionary<string, string?> rieng;
-        public Dictionary<string, AcBlockRecord> nguonTheoTen;
+        public Dictionary<string, KhoiDongNguon> nguonTheoTen;
         public Dictionary<string, string> nguonCuaAnDanh;
         public Dictionary<string, Dictionary<string, string>?> doan;
         public Dictionary<string, BlockDefinition> dong;
@@ -102,7 +102,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
 
     private struct CtxXref
     {
-        public DwgXrefMap ke;
+        public XrefKhiGhi ke;
         public Dictionary<string, string> duongTheoTienTo;
         public CadDocument cad;
         public ProjectDocument doc;
@@ -517,7 +517,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     }
 
     /// <summary>Bảng chờ ghi thành AcDbTable cùng bản chèn và khối hiển thị của nó.</summary>
-    private sealed class BangGocCho
+    private sealed partial class BangGocCho
     {
         public required ACadSharp.Entities.Insert Chen { get; init; }
         public required AcBlockRecord Khoi { get; init; }

@@ -24,7 +24,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     /// <summary>
     /// Đổi một thực thể của tài liệu thành các thực thể ACadSharp tương ứng.
     /// </summary>
-    internal static IEnumerable<Ac.Entity> ToAcEntities(Entity ent, ProjectDocument doc, ACadSharp.CadDocument cad, AecPlanIndex? plan = null)
+    private static IEnumerable<Ac.Entity> ToAcEntities(Entity ent, ProjectDocument doc, ACadSharp.CadDocument cad, AecPlanIndex? plan = null)
     {
         // Emits zero or more entities per source entity and skips unsupported types silently. Case
         // order matters because the first matching pattern wins, so the block-backed shape case
@@ -566,7 +566,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
                 // The mount label is added only for finished-floor references. An empty tag then
                 // yields only the mount label. For other references only the tag is shown, and a
                 // blank result draws nothing.
-                string nhan = device.MountReference != ElectricalMountReference.FinishedFloor
+                string nhan = device.MountReference != ElectricalMountReference.Floor
                     ? device.Tag
                     : !string.IsNullOrWhiteSpace(device.Tag) ? device.Tag + " " + device.MountLabel : device.MountLabel;
                 if (!string.IsNullOrWhiteSpace(nhan))
