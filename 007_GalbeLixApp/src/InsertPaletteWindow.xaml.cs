@@ -6,7 +6,6 @@ using GalbeLix.Core.Commands;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Ucs;
 
 namespace GalbeLix.App;
 

@@ -4,7 +4,6 @@ using GalbeLix.Aec.Catalog;
 using GalbeLix.Core;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Document;
-using GalbeLix.Core.Document.Tables;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;

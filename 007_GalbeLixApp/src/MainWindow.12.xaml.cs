@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using GalbeLix.App.Controls;
 using GalbeLix.Core.Common;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Commands.Layers;

@@ -1,4 +1,3 @@
-using GalbeLix.Core.Commands.Context;
 using GalbeLix.Core.Entities;
 using System;
 using System.Linq;

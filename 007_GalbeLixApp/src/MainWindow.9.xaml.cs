@@ -8,10 +8,6 @@ using GalbeLix.Aec;
 using GalbeLix.Aec.Catalog;
 using GalbeLix.Core;
 using Microsoft.Win32;
-using GalbeLix.Ui.Wpf.Chat;
-using GalbeLix.Ui.Wpf.Chrome;
-using GalbeLix.Ui.Wpf.Interop;
-using GalbeLix.Ui.Wpf.Cloud;
 
 namespace GalbeLix.App
 {

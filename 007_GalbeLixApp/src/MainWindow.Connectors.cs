@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GalbeLix.Aec.Styles;
-using GalbeLix.App.Ui;
 using GalbeLix.IO;
 using GalbeLix.Core.Catalog;
 using GalbeLix.Core.Commands;

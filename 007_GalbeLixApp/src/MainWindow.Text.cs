@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using GalbeLix.Ai;
-using GalbeLix.Bridge.Cad;
 
 namespace GalbeLix.App;
 

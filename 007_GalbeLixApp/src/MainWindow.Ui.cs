@@ -24,7 +24,6 @@ using GalbeLix.Ui.Wpf;
 using GalbeLix.Assist;
 using GalbeLix.IO.Dwg;
 using Microsoft.Win32;
-using GalbeLix.Core.Scripting;
 
 namespace GalbeLix.App;
 
