@@ -386,7 +386,7 @@ public partial class DimStyleWindow : Window
         box.Items.Add("Default");
         foreach (double mm in DoDayNetLop.BangChuan)
         {
-            box.Items.Add(DoDayNetLop.Nhan(mm));
+            box.Items.Add(DoDayNetLop.Nhan(mm, "Default"));
             mat.Add((int)Math.Round(mm * 100));
         }
         // The number of fixed entries. Anything past this index is the single temporary entry for
@@ -407,7 +407,7 @@ public partial class DimStyleWindow : Window
                     mat.Add(wt);
                     // Non-negative weights are converted back from hundredths to mm for the label,
                     // e.g. 18 becomes 0.18. Unknown negative codes are shown as the raw number.
-                    box.Items.Add(wt >= 0 ? DoDayNetLop.Nhan(wt / 100.0) : wt.ToString(CultureInfo.InvariantCulture));
+                    box.Items.Add(wt >= 0 ? DoDayNetLop.Nhan(wt / 100.0, "Default") : wt.ToString(CultureInfo.InvariantCulture));
                     i = mat.Count - 1;
                 }
                 box.SelectedIndex = i;
@@ -903,7 +903,7 @@ public partial class DimStyleWindow : Window
             // rename is still carried over.
             if (goc == null || string.Equals(goc, moi, StringComparison.Ordinal)) continue;
             if (_doc != null)
-                DimStyleQuanLy.DoiTen(_doc, goc, moi);
+                DimStyleQuanLy.DoiTen(_doc, goc, moi, out _);
             else if (_lib.Styles.Remove(goc, out var kd)) { kd.Name = moi; _lib.Styles[moi] = kd; }
         }
         // Clones are saved so that the library and the dialog's working copies never share an

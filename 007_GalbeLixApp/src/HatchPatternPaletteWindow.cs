@@ -43,18 +43,18 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
             OMau? sanh = _luoi[i].Items.Cast<OMau>()
                 .FirstOrDefault(x => string.Equals(x.Ten, hienTai, StringComparison.OrdinalIgnoreCase));
             // Precedence: == binds tighter than the first ==? Actually == is left-associative, so
-            // this reads (mo == User) == (i == 3). The first matching tab wins, but a later match
+            // this reads (mo == Custom) == (i == 3). The first matching tab wins, but a later match
             // replaces it only when it agrees with the open mode: the loaded-file tab when mo is
-            // User, any other tab otherwise.
-            if (sanh != null && (choSanh < 0 || mo == HatchPatternType.User == (i == 3)))
+            // Custom, any other tab otherwise.
+            if (sanh != null && (choSanh < 0 || mo == HatchPatternType.Custom == (i == 3)))
             {
                 _luoi[i].SelectedItem = sanh;
                 choSanh = i;
             }
         }
-        // With no match choSanh stays -1, so Math.Max falls back to the first tab; User mode
+        // With no match choSanh stays -1, so Math.Max falls back to the first tab; Custom mode
         // always opens the loaded-file tab.
-        TheTab.SelectedIndex = mo == HatchPatternType.User ? 3 : Math.Max(0, choSanh);
+        TheTab.SelectedIndex = mo == HatchPatternType.Custom ? 3 : Math.Max(0, choSanh);
         // Set only after the grids are filled, so the SelectionChanged events raised while adding
         // items and preselecting do not reach CapNhatNutOK early.
         _sanSang = true;

@@ -226,10 +226,10 @@ public partial class HatchWindow : Window
         foreach (var thuTu in HatchDialogEngine.DrawOrders)
             ThuTuVeBox.Items.Add(thuTu switch
             {
-                HatchDrawOrder.RaSau => Chuoi("HGd_Ve_RaSau", "Đưa ra sau cùng"),
-                HatchDrawOrder.RaTruoc => Chuoi("HGd_Ve_RaTruoc", "Đưa ra trước cùng"),
-                HatchDrawOrder.SauBien => Chuoi("HGd_Ve_SauBien", "Đưa ra sau biên"),
-                HatchDrawOrder.TruocBien => Chuoi("HGd_Ve_TruocBien", "Đưa ra trước biên"),
+                HatchDrawOrder.SendToBack => Chuoi("HGd_Ve_RaSau", "Đưa ra sau cùng"),
+                HatchDrawOrder.BringToFront => Chuoi("HGd_Ve_RaTruoc", "Đưa ra trước cùng"),
+                HatchDrawOrder.SendBehindBoundary => Chuoi("HGd_Ve_SauBien", "Đưa ra sau biên"),
+                HatchDrawOrder.BringInFrontOfBoundary => Chuoi("HGd_Ve_TruocBien", "Đưa ra trước biên"),
                 _ => Chuoi("HGd_Ve_KhongGan", "Không gán"),
             });
         LopBox.Items.Add(Chuoi("HGd_Lop_HienHanh", "Dùng hiện hành"));
@@ -281,7 +281,7 @@ public partial class HatchWindow : Window
         TheoGiayBox.IsChecked = d.RelativeToPaper;
         KhoangCachBox.Text = HatchDialogEngine.FormatNumber(d.Spacing);
         ButBox.SelectedIndex = -1;
-        GocHienHanhRadio.IsChecked = d.OriginKind == HatchOriginKind.UseCurrent;
+        GocHienHanhRadio.IsChecked = d.OriginKind == HatchOriginKind.CurrentOrigin;
         GocChiDinhRadio.IsChecked = d.OriginKind == HatchOriginKind.Specified;
         VeHopBaoBox.IsChecked = d.DefaultToExtents;
         // ExtentsCorner runs 1..5 while the list index runs 0..4. For example, corner 5 selects
@@ -300,7 +300,7 @@ public partial class HatchWindow : Window
         TrongSuotSlider.Value = Math.Clamp(d.TransparencyValue, 0, 90);
         DaoBox.IsChecked = d.IslandDetection;
         DaoThuongRadio.IsChecked = d.IslandStyle == HatchIslandStyle.Normal;
-        DaoVanhRadio.IsChecked = d.IslandStyle == HatchIslandStyle.OuterBoundary;
+        DaoVanhRadio.IsChecked = d.IslandStyle == HatchIslandStyle.Outer;
         DaoBoQuaRadio.IsChecked = d.IslandStyle == HatchIslandStyle.Ignore;
         GiuBienBox.IsChecked = d.RetainBoundaries;
         LoaiVatBox.SelectedIndex = (int)d.RetainType;
@@ -375,7 +375,7 @@ public partial class HatchWindow : Window
         else _loiNhap.Add(HatchDraftError.SpacingInvalid);
         d.Double = DoiBox.IsChecked == true;
         d.RelativeToPaper = TheoGiayBox.IsChecked == true;
-        d.OriginKind = GocChiDinhRadio.IsChecked == true ? HatchOriginKind.Specified : HatchOriginKind.UseCurrent;
+        d.OriginKind = GocChiDinhRadio.IsChecked == true ? HatchOriginKind.Specified : HatchOriginKind.CurrentOrigin;
         d.DefaultToExtents = VeHopBaoBox.IsChecked == true;
         d.ExtentsCorner = Math.Clamp(MocBox.SelectedIndex + 1, 1, 5);
         d.StoreAsDefaultOrigin = LuuGocBox.IsChecked == true;
@@ -392,7 +392,7 @@ public partial class HatchWindow : Window
         d.IslandDetection = DaoBox.IsChecked == true;
         // When no radio is checked the style falls back to OuterBoundary.
         d.IslandStyle = DaoThuongRadio.IsChecked == true ? HatchIslandStyle.Normal
-            : DaoBoQuaRadio.IsChecked == true ? HatchIslandStyle.Ignore : HatchIslandStyle.OuterBoundary;
+            : DaoBoQuaRadio.IsChecked == true ? HatchIslandStyle.Ignore : HatchIslandStyle.Outer;
         d.RetainBoundaries = GiuBienBox.IsChecked == true;
         d.RetainType = LoaiVatBox.SelectedIndex == 1 ? HatchRetainType.Region : HatchRetainType.Polyline;
         if (HatchDialogEngine.TryParseGapTolerance(HoDungBox.Text, out double hoDung)) d.GapTolerance = hoDung;

@@ -123,7 +123,7 @@ public partial class LayerPropertiesWindow : Window
     /// không có trong danh sách thì nối thêm tên đó.</summary>
     internal IReadOnlyList<string> DanhSachKieuNet(Layer lop)
     {
-        var ds = KieuNetTuDanhSach.DanhSach(_dangNoi ?? _layTaiLieu(), phuTamThoi: false).ToList();
+        var ds = KieuNetTuDanhSach.DanhSach(_dangNoi ?? _layTaiLieu(), coTheoLop: false).ToList();
         // The comparison ignores case, so a layer holding "dashed" is not added again when
         // "DASHED" is already listed.
         if (!string.IsNullOrWhiteSpace(lop.Linetype)

@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         // Nothing is refreshed when the editor rejects the column count.
         if (!DangSoan || LenhSoanChu is not { } e)
             return;
-        if (!e.TrySetInPlaceColumns(soCot))
+        if (!e.TrySetInPlaceColumns(soCot, null, null))
             return;
         Canvas.InvalidateCad();
         SyncInPlaceText();

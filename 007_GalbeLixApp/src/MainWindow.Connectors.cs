@@ -329,7 +329,7 @@ public partial class MainWindow : Window
         var sel = Canvas.Document.SelectedEntities().ToList();
         if (sel.Count != 1 || sel[0] is not CadBlockReference block) return;
         // Rotation is about the block's own insertion point, so the block turns in place.
-        RotateCommand.ApplyRotate(_ctx, [block], block.Insertion, degrees * Math.PI / 180.0);
+        RotateCommand.ApplyRotate(_ctx, [block], block.Insertion, degrees * Math.PI / 180.0, false);
         var deg = (block.RotationRad * 180.0 / Math.PI) % 360.0;
         if (deg < 0) deg += 360.0;
         WriteMsg($"Góc xoay: {deg:0}°");

@@ -45,8 +45,8 @@ public partial class MainWindow
         thanh.Children.Add(NutNoi(Chu("S", false, false, System.Windows.TextDecorations.Strikethrough), Tip("Tip_StrikeSelectedText", "Strikethrough"), (s, e) => InPlaceStrike_Click(s, e!)));
         thanh.Children.Add(NutNoi(Chu("U", false, false, System.Windows.TextDecorations.Underline), Tip("Tip_UnderlineSelectedText", "Underline"), (s, e) => InPlaceUnderline_Click(s, e!)));
         thanh.Children.Add(NutNoi(Chu("O", false, false, System.Windows.TextDecorations.OverLine), Tip("Tip_OverlineSelectedText", "Overline"), (s, e) => InPlaceOverline_Click(s, e!)));
-        thanh.Children.Add(NutNoi(Chu("x²", false, false), Tip("Tip_TextSuperscript", "Superscript"), (_, _) => ChiSoNoi(GalbeLix.Core.Text.MTextBaseline.Tren)));
-        thanh.Children.Add(NutNoi(Chu("x₂", false, false), Tip("Tip_TextSubscript", "Subscript"), (_, _) => ChiSoNoi(GalbeLix.Core.Text.MTextBaseline.Duoi)));
+        thanh.Children.Add(NutNoi(Chu("x²", false, false), Tip("Tip_TextSuperscript", "Superscript"), (_, _) => ChiSoNoi(GalbeLix.Core.Text.MTextBaseline.Super)));
+        thanh.Children.Add(NutNoi(Chu("x₂", false, false), Tip("Tip_TextSubscript", "Subscript"), (_, _) => ChiSoNoi(GalbeLix.Core.Text.MTextBaseline.Sub)));
         string chuDoiHoaTen = Tip("Tip_TCASEChangeUppercaseLowercase", "Change Uppercase/Lowercase");
         thanh.Children.Add(NutNoi(Chu("ᴀ→A", false, false), chuDoiHoaTen + " (ABC)", (_, _) => HoaThuongNoi(true), 38));
         thanh.Children.Add(NutNoi(Chu("A→a", false, false), chuDoiHoaTen + " (abc)", (_, _) => HoaThuongNoi(false), 38));
@@ -75,9 +75,9 @@ public partial class MainWindow
             InPlaceColorCombo.SelectedIndex = _nColor.SelectedIndex;
         };
         thanh.Children.Add(_nColor);
-        thanh.Children.Add(NutNoi(Chu("≡", false, false), Tip("Tip_AlignLeft", "Left"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.TopLeft), 24));
-        thanh.Children.Add(NutNoi(Chu("☰", false, false), Tip("Tip_Center", "Centre"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.TopCenter), 24));
-        thanh.Children.Add(NutNoi(Chu("≣", false, false), Tip("Tip_AlignRight", "Right"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.TopRight), 24));
+        thanh.Children.Add(NutNoi(Chu("≡", false, false), Tip("Tip_AlignLeft", "Left"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Left), 24));
+        thanh.Children.Add(NutNoi(Chu("☰", false, false), Tip("Tip_Center", "Centre"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Center), 24));
+        thanh.Children.Add(NutNoi(Chu("≣", false, false), Tip("Tip_AlignRight", "Right"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Right), 24));
         _nSpacing = OXo(58, Tip("Tip_LineSpacingFactor", "Line spacing"), true);
         // ApDungGianDong takes no value, so the ribbon spacing text is set first and the apply
         // step then runs.

@@ -40,19 +40,19 @@ namespace GalbeLix.App
                 BatDauList.Items.Add(c.Kind switch
                 {
                     PageSetupStartKind.None => Chuoi("PgS_KhongCo", "<Không có>"),
-                    PageSetupStartKind.Device => Chuoi("PgSN_ThietBiMacDinh", "<Thiết bị xuất mặc định>"),
+                    PageSetupStartKind.DefaultDevice => Chuoi("PgSN_ThietBiMacDinh", "<Thiết bị xuất mặc định>"),
                     _ => c.Row!.Display
                 });
 
             // Reselects the start point matching the caller's row, by kind and by key compared
             // case-insensitively; a null chonSan gives -1 and skips the search.
             var giu = chonSan == null ? -1 : _chon.ToList().FindIndex(c =>
-                c.Kind == PageSetupStartKind.Row && c.Row!.Kind == chonSan.Kind
+                c.Kind == PageSetupStartKind.Existing && c.Row!.Kind == chonSan.Kind
                     && string.Equals(c.Row.Key, chonSan.Key, StringComparison.OrdinalIgnoreCase));
             // Falls back to the first template row; if there is none the index stays -1 and
             // nothing is selected, and OK then starts from None.
-            if (giu < 0) giu = _chon.ToList().FindIndex(c => c.Kind == PageSetupStartKind.Row
-                && c.Row!.Kind == PageSetupRowKind.Template);
+            if (giu < 0) giu = _chon.ToList().FindIndex(c => c.Kind == PageSetupStartKind.Existing
+                && c.Row!.Kind == PageSetupRowKind.Layout);
             BatDauList.SelectedIndex = giu;
 
             TenBox.Text = engine.SuggestName();
@@ -99,7 +99,7 @@ namespace GalbeLix.App
                 : new PageSetupStart(PageSetupStartKind.None, null);
             // The first try never reuses an existing name, so a duplicate comes back as an error
             // instead of overwriting without a prompt.
-            var tam = _engine.CreateNew(TenBox.Text, batDau, out var loi, reuseName: false);
+            var tam = _engine.CreateNew(TenBox.Text, batDau, out var loi, replace: false);
 
             // TRÙNG TÊN — hỏi riêng; Yes thì thay thế ngay.
             if (tam == null && loi == PageSetupNameError.Duplicate)
@@ -110,9 +110,9 @@ namespace GalbeLix.App
                 if (!Hoi(Chuoi("PgSN_TrungTieuDe", "Cài đặt trang in - Đã tồn tại"),
                     string.Format(Chuoi("PgSN_TrungHoiFmt", "{0} đã tồn tại. Bạn có muốn thay thế không?"), tenMoi)))
                     return;
-                // Only after the user answers Yes is CreateNew retried with reuseName true; any
+                // Only after the user answers Yes is CreateNew retried with replace true; any
                 // error from this retry falls through to the messages below.
-                tam = _engine.CreateNew(TenBox.Text, batDau, out loi, reuseName: true);
+                tam = _engine.CreateNew(TenBox.Text, batDau, out loi, replace: true);
             }
 
             if (tam == null)

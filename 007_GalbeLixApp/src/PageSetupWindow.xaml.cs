@@ -95,7 +95,7 @@ namespace GalbeLix.App
             // No key selects the first row; a key that matches no saved row also falls back to
             // index 0, and on an empty list 0 leaves nothing selected.
             var chon = giu == null ? 0
-                : _hang.FindIndex(h => h.Kind == PageSetupRowKind.Saved
+                : _hang.FindIndex(h => h.Kind == PageSetupRowKind.Named
                     && string.Equals(h.Key, giu, StringComparison.OrdinalIgnoreCase));
             DanhSach.SelectedIndex = chon < 0 ? 0 : chon;
 
@@ -187,7 +187,7 @@ namespace GalbeLix.App
             if (cuaSo.ShowDialog() == true && cuaSo.KetQua != null)
                 _engine.ApplyEdit(hang, cuaSo.KetQua);
             // Only saved rows keep their selection by key; other kinds go back to the first row.
-            NapDanhSach(hang.Kind == PageSetupRowKind.Saved ? hang.Key : null);
+            NapDanhSach(hang.Kind == PageSetupRowKind.Named ? hang.Key : null);
         }
 
         private void Nhap_Click(object sender, RoutedEventArgs e)
@@ -211,7 +211,7 @@ namespace GalbeLix.App
             _daNhap?.Invoke(them, thay, tenTep);
             // Reads the selection before the reload so a selected saved row stays selected after
             // new rows are added.
-            NapDanhSach(HangDangChon is { Kind: PageSetupRowKind.Saved } ? HangDangChon.Key : null);
+            NapDanhSach(HangDangChon is { Kind: PageSetupRowKind.Named } ? HangDangChon.Key : null);
         }
 
         private string? ChonTepHeThong()

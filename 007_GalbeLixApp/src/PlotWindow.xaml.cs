@@ -268,7 +268,7 @@ public partial class PlotWindow : Window
             // The preview changes the document's active setup just as printing does, so that
             // PlotPagePlan.ForPaper sees the same page that will be exported.
             ApDungCauHinh();
-            PlotPagePlan plan = PlotPagePlan.ForPaper(_doc);
+            PlotPagePlan plan = PlotPagePlan.ForPaper(_doc, 500, null, null);
             // This is the aspect ratio of the page. For example, PageW 420 and PageH 297 give
             // about 1.414, so the bitmap is 900 × round(900 / 1.414) = 636 px. A zero height gives
             // a square, and the floor of 1 keeps the bitmap at least one pixel tall.

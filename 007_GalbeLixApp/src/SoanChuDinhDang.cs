@@ -195,7 +195,7 @@ internal static class SoanChuDinhDang
             // The reduced size is based on the run's own height when it has one, otherwise on the
             // block size, and is never below 1.
             r.FontSize = Math.Max(1, coGoc * MTextBaselineGeometry.TiLeCo(k.Baseline));
-            r.BaselineAlignment = k.Baseline == MTextBaseline.Superscript
+            r.BaselineAlignment = k.Baseline == MTextBaseline.Super
                 ? BaselineAlignment.Superscript
                 : BaselineAlignment.Subscript;
         }
@@ -261,7 +261,7 @@ internal static class SoanChuDinhDang
         if (Math.Abs(t.Nghieng) > 1e-9) tag += "-q" + So(t.Nghieng);
         if (Math.Abs(t.Gian - 1) > 1e-9) tag += "-t" + So(t.Gian);
         if (Math.Abs(t.Rong - 1) > 1e-9) tag += "-w" + So(t.Rong);
-        if (t.Xep != MTextStack.Khong) tag += "-s" + ((int)t.Xep).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (t.Xep != MTextStack.None) tag += "-s" + ((int)t.Xep).ToString(System.Globalization.CultureInfo.InvariantCulture);
         return tag;
     }
 
@@ -272,7 +272,7 @@ internal static class SoanChuDinhDang
             return Them.Mac;
         }
         double nghieng = 0, gian = 1, rong = 1;
-        MTextStack xep = MTextStack.Khong;
+        MTextStack xep = MTextStack.None;
         // Tags have the form "x-rennobex-q…-t…"; splitting on '-' yields "x" and "rennobex" first, so
         // Skip(2) leaves only the field segments. Unknown or malformed fields are ignored and keep
         // their defaults.
@@ -357,9 +357,9 @@ internal static class SoanChuDinhDang
         List<TextRange> doans = DoanTrongVungChon(o);
         if (doans.Count == 0) return false;
         // When every selected run is already stacked, the command removes stacking instead.
-        if (doans.All(d => ThemCua(d).Xep != MTextStack.Khong))
+        if (doans.All(d => ThemCua(d).Xep != MTextStack.None))
         {
-            SuaThem(o, t => t with { Xep = MTextStack.Khong });
+            SuaThem(o, t => t with { Xep = MTextStack.None });
             return true;
         }
         string s = o.Selection.Text;
@@ -368,7 +368,7 @@ internal static class SoanChuDinhDang
         // separator.
         if (k < 0 || s.Contains('\n') || s.Contains('\r') || s.Length < 2) return false;
         if (k == 0 && s.Length == 1) return false;
-        MTextStack kieu = s[k] == '#' ? MTextStack.Cheo : s[k] == '^' ? MTextStack.Da : MTextStack.Xep;
+        MTextStack kieu = s[k] == '#' ? MTextStack.Diagonal : s[k] == '^' ? MTextStack.Tolerance : MTextStack.Fraction;
         if (s[k] != '/')
         {
             // '#' and '^' choose the stack kind and are then stored as '/', so the stacked text
@@ -499,7 +499,7 @@ internal static class SoanChuDinhDang
             // A stacked fraction can come back from the editor split across adjacent runs with the
             // same style. They are rejoined while the text so far has no '/' or ends in its only
             // '/', so "1" + "/" + "2" becomes "1/2", but two complete fractions stay separate.
-            if (kq.Count > 0 && r.Style.Stack != MTextStack.Khong && kq[^1].Style == r.Style)
+            if (kq.Count > 0 && r.Style.Stack != MTextStack.None && kq[^1].Style == r.Style)
             {
                 string truoc = kq[^1].Text;
                 if (!truoc.Contains('/') || (truoc.EndsWith('/') && truoc.Count(c => c == '/') == 1))
@@ -574,8 +574,8 @@ internal static class SoanChuDinhDang
         {
             if (te is Inline i)
             {
-                if (i.BaselineAlignment == BaselineAlignment.Superscript) return MTextBaseline.Superscript;
-                if (i.BaselineAlignment == BaselineAlignment.Subscript) return MTextBaseline.Subscript;
+                if (i.BaselineAlignment == BaselineAlignment.Superscript) return MTextBaseline.Super;
+                if (i.BaselineAlignment == BaselineAlignment.Subscript) return MTextBaseline.Sub;
             }
             nut = te.Parent;
         }
@@ -686,7 +686,7 @@ internal static class SoanChuDinhDang
         {
             return;
         }
-        BaselineAlignment dich = kieu == MTextBaseline.Superscript
+        BaselineAlignment dich = kieu == MTextBaseline.Super
             ? BaselineAlignment.Superscript
             : BaselineAlignment.Subscript;
         double tiLe = MTextBaselineGeometry.TiLeCo(kieu);
@@ -845,7 +845,7 @@ internal static class SoanChuDinhDang
 
     internal readonly record struct Them(double Nghieng, double Gian, double Rong, MTextStack Xep)
     {
-        public static readonly Them Mac = new(0, 1, 1, MTextStack.Khong);
+        public static readonly Them Mac = new(0, 1, 1, MTextStack.None);
 
         public bool LaMac => this == Mac;
     }
