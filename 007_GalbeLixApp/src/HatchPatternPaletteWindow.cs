@@ -9,7 +9,7 @@ namespace GalbeLix.App;
 /// <summary>
 /// Bảng chọn mẫu tô kiểu palette của BricsCAD Classic: bốn thẻ —
 /// Cổ điển, Vật liệu, Khác, Nạp từ tệp — mỗi thẻ một lưới ảnh mẫu.
-/// Chọn ở thẻ "Nạp từ tệp" thì LaMauNap bật (kiểu User), chọn nơi khác thì tắt.
+/// Chọn ở thẻ "Nạp từ tệp" thì LaMauNap bật (kiểu Custom), chọn nơi khác thì tắt.
 /// </summary>
 public partial class HatchPatternPaletteWindow : System.Windows.Window
 {
@@ -17,7 +17,7 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
     private readonly System.Windows.Controls.ListBox[] _luoi;
 
     /// <summary>
-    /// Mẫu tô vừa chọn thuộc thẻ Nạp từ tệp — caller tính kiểu User thay vì
+    /// Mẫu tô vừa chọn thuộc thẻ Nạp từ tệp — caller tính kiểu Custom thay vì
     /// Pre.
     /// </summary>
     public bool LaMauNap { get; private set; }
@@ -25,7 +25,7 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
 
     /// <summary>
     /// Bảng chọn mẫu: <paramref name="hienTai"/> tô xanh sẵn (mẫu đang đặt hoặc
-    /// dòng lệnh), và kiểu mở — User bày thẳng thẻ Nạp từ tệp.
+    /// dòng lệnh), và kiểu mở — Custom bày thẳng thẻ Nạp từ tệp.
     /// </summary>
     public HatchPatternPaletteWindow(string hienTai,
         IReadOnlyList<(string The, IReadOnlyList<string> Mau)> bang,
