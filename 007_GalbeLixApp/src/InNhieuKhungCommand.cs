@@ -137,7 +137,7 @@ public sealed class InNhieuKhungCommand : CadCommandBase
         if (ketQua.Khung.Count == 0)
         {
             ctx.Msg("-INNHIEUKHUNG: không có khung nào — chưa in gì.");
-            return CommandResult.Done;
+            return CommandResult.Completed;
         }
 
         // The name is remembered only once frames were found, so a mistyped name does not replace
@@ -173,6 +173,6 @@ public sealed class InNhieuKhungCommand : CadCommandBase
         {
             ctx.Msg("-INNHIEUKHUNG: không in được — " + ex.Message);
         }
-        return CommandResult.Done;
+        return CommandResult.Completed;
     }
 }

@@ -75,8 +75,8 @@ public partial class MainWindow : Window
                 var oKieu = OChon(KieuDauMutDuongDan.TatCa.Select(m => m.Ten), KieuDauMutDuongDan.Ten(ld.ArrowKind));
                 oKieu.SelectionChanged += (_, _) =>
                 {
-                    if (KieuDauMutDuongDan.Tu(oKieu.SelectedItem as string) is { } muc)
-                        ThuocTinhHinhHoc.Dat(ld, "Mut.Kieu", muc.Kieu);
+                    if (KieuDauMutDuongDan.TryDoc(oKieu.SelectedItem as string, out var kieu))
+                        ThuocTinhHinhHoc.Dat(ld, "Mut.Kieu", kieu);
                 };
                 yield return Khung(ChuoiProp("Prop_Arrow", "Mũi tên"), oKieu);
                 // The shown size is the effective size under EffectiveMLeaderScale. The typed text

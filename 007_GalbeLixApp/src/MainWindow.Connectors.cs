@@ -377,7 +377,7 @@ public partial class MainWindow : Window
     {
         // The current view is stored before zooming so that ZoomPrevious can return to it.
         Canvas.Camera.History.Remember(Canvas.Camera);
-        if (Canvas.Settings.TileMode == TileMode.Layout)
+        if (Canvas.Settings.TileMode == 0)
             Canvas.Camera.ZoomExtents(
                 Canvas.Document.PaperViewports.SelectMany(v => new[] { v.Min, v.Max }).DefaultIfEmpty(new Vec2(0, 0))
                     .Concat([new Vec2(0, 0), new Vec2(420, 297)]), Canvas.ActualWidth, Canvas.ActualHeight, 0.08, 1);

@@ -447,7 +447,7 @@ public partial class MainWindow
     /// </summary>
     private void MoHopThoaiSuaHatch(GalbeLix.Core.Entities.CadHatch h, GalbeLix.Core.Commands.HatchDraft? nhap)
     {
-        var tenLop = Canvas.Document.Layers.FirstOrDefault(l => l == h.Layer)?.Name;
+        var tenLop = Canvas.Document.Layers.FirstOrDefault(l => l.Id == h.LayerId)?.Name;
         var draft = nhap ?? GalbeLix.Core.Commands.HatchEditDialog.DraftFrom(h, Canvas.Settings, tenLop);
         // One session is kept across reopenings (recreate boundary, pick origin, inherit) and
         // cleared only on cancel or apply.

@@ -91,7 +91,7 @@ public sealed class PrintCommand : CadCommandBase
                 ctx.Msg(phamVi == PhamViIn.TheoTo
                     ? "INBANVE: bản vẽ chưa có tờ layout nào đã đặt tên — không có gì để in."
                     : "INBANVE: không dựng được tờ nào để in.");
-                return CommandResult.Done;
+                return CommandResult.Completed;
             }
 
             FixedDocument tai = PrintSheetBuilder.GoiThanhTaiLieu(cacTo);
@@ -117,14 +117,14 @@ public sealed class PrintCommand : CadCommandBase
                     ctx.Msg("INBANVE: máy này chưa cài máy in nào.");
                     break;
             }
-            return CommandResult.Done;
+            return CommandResult.Completed;
         }
         catch (Exception ex)
         {
             // Any failure is reported on the command line and ends the command. Nothing is
             // rethrown.
             ctx.Msg("INBANVE: lỗi — " + ex.Message);
-            return CommandResult.Done;
+            return CommandResult.Completed;
         }
     }
 }
