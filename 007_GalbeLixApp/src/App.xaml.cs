@@ -1,6 +1,7 @@
 using System.Windows;
 using GalbeLix.Core;
 using GalbeLix.Core.CapNhat;
+using GalbeLix.Core.NgonNgu;
 using GalbeLix.IO;
 
 namespace GalbeLix.App;

@@ -75,9 +75,9 @@ public partial class MainWindow
             InPlaceColorCombo.SelectedIndex = _nColor.SelectedIndex;
         };
         thanh.Children.Add(_nColor);
-        thanh.Children.Add(NutNoi(Chu("≡", false, false), Tip("Tip_AlignLeft", "Left"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Left), 24));
-        thanh.Children.Add(NutNoi(Chu("☰", false, false), Tip("Tip_Center", "Centre"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Center), 24));
-        thanh.Children.Add(NutNoi(Chu("≣", false, false), Tip("Tip_AlignRight", "Right"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Right), 24));
+        thanh.Children.Add(NutNoi(Chu("≡", false, false), Tip("Tip_AlignLeft", "Left"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Left, null), 24));
+        thanh.Children.Add(NutNoi(Chu("☰", false, false), Tip("Tip_Center", "Centre"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Center, null), 24));
+        thanh.Children.Add(NutNoi(Chu("≣", false, false), Tip("Tip_AlignRight", "Right"), (_, _) => ApDinhDangSoanChu(null, GalbeLix.Core.Entities.TextJustify.Right, null), 24));
         _nSpacing = OXo(58, Tip("Tip_LineSpacingFactor", "Line spacing"), true);
         // ApDungGianDong takes no value, so the ribbon spacing text is set first and the apply
         // step then runs.
