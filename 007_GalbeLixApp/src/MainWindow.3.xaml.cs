@@ -25,7 +25,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using WMatrix = System.Windows.Media.Matrix;
 using WPoint = System.Windows.Point;
-using CadLine = GalbeLix.Core.Entities.Line;
 
 namespace GalbeLix.App;
 
