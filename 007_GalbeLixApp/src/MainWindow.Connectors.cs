@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GalbeLix.Aec.Styles;
-using GalbeLix.App.Ui;
 using GalbeLix.IO;
 using GalbeLix.Core.Catalog;
 using GalbeLix.Core.Commands;
@@ -330,7 +329,7 @@ public partial class MainWindow : Window
         var sel = Canvas.Document.SelectedEntities().ToList();
         if (sel.Count != 1 || sel[0] is not CadBlockReference block) return;
         // Rotation is about the block's own insertion point, so the block turns in place.
-        RotateCommand.ApplyRotate(_ctx, [block], block.Insertion, degrees * Math.PI / 180.0);
+        RotateCommand.ApplyRotate(_ctx, [block], block.Insertion, degrees * Math.PI / 180.0, false);
         var deg = (block.RotationRad * 180.0 / Math.PI) % 360.0;
         if (deg < 0) deg += 360.0;
         WriteMsg($"Góc xoay: {deg:0}°");
@@ -378,7 +377,7 @@ public partial class MainWindow : Window
     {
         // The current view is stored before zooming so that ZoomPrevious can return to it.
         Canvas.Camera.History.Remember(Canvas.Camera);
-        if (Canvas.Settings.TileMode == TileMode.Layout)
+        if (Canvas.Settings.TileMode == 0)
             Canvas.Camera.ZoomExtents(
                 Canvas.Document.PaperViewports.SelectMany(v => new[] { v.Min, v.Max }).DefaultIfEmpty(new Vec2(0, 0))
                     .Concat([new Vec2(0, 0), new Vec2(420, 297)]), Canvas.ActualWidth, Canvas.ActualHeight, 0.08, 1);
