@@ -5,11 +5,11 @@ using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
-using GalbeLix.Core.Aec;
+using Entity = ACadSharp.Entities.Entity;
+using BlockAction = ACadSharp.Objects.Evaluations.BlockAction;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Layers;
 
 namespace GalbeLix.IO.Dwg;
 

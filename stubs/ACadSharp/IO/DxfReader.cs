@@ -24,7 +24,13 @@ public static class DxfReader
         public ulong XDict;
     }
 
-    public static CadDocument Read(string path) => Parse(File.ReadAllText(path, Encoding.UTF8));
+    public static CadDocument Read(string path)
+    {
+        string text = File.ReadAllText(path, Encoding.UTF8);
+        if (text.StartsWith("AutoCAD Binary DXF", StringComparison.Ordinal))
+            throw new NotSupportedException($"'{Path.GetFileName(path)}' is a binary DXF, which the ACadSharp stand-in cannot read.");
+        return Parse(text);
+    }
 
     internal static CadDocument Parse(string text)
     {
@@ -87,9 +93,9 @@ public static class DxfReader
                 o = doc.RootDictionary;
                 firstObject = false;
             }
-            else if (TypeOf(r) is { } type)
+            else if (TypeOf(r) is var type && (type != null || section is "BLOCKS" or "ENTITIES"))
             {
-                o = (CadObject)Activator.CreateInstance(type, nonPublic: true)!;
+                o = type != null ? (CadObject)Activator.CreateInstance(type, nonPublic: true)! : new UnknownEntity(r.Type);
                 if (o is Entity e && section is "BLOCKS" or "ENTITIES")
                 {
                     if (e is AttributeEntity or Vertex) { if (sequenceOwner != null) sequenceOwner.AddToSequence(e); else o = null; }
@@ -115,7 +121,7 @@ public static class DxfReader
                 else if (c == 102 && v.Trim() == "{ACAD_XDICTIONARY")
                 {
                     for (k++; k < r.Pairs.Count && r.Pairs[k].Code != 102; k++)
-                        if (r.Pairs[k].Code == 360) r.XDict = ulong.Parse(r.Pairs[k].Value.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        if (r.Pairs[k].Code == 360) ulong.TryParse(r.Pairs[k].Value.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out r.XDict);
                 }
                 else if (c == 102) { for (k++; k < r.Pairs.Count && r.Pairs[k].Code != 102; k++) { } }
                 else if (c != 330) break;
@@ -157,9 +163,9 @@ public static class DxfReader
             string v = pairs[i + 1].Value.Trim();
             switch (pairs[i].Value.Trim())
             {
-                case "$INSUNITS": doc.Header.InsUnits = (Types.Units.UnitsType)short.Parse(v, CultureInfo.InvariantCulture); break;
+                case "$INSUNITS" when short.TryParse(v, CultureInfo.InvariantCulture, out var u): doc.Header.InsUnits = (Types.Units.UnitsType)u; break;
                 case "$VISRETAIN": doc.Header.RetainXRefDependentVisibilitySettings = v != "0"; break;
-                case "$HANDSEED": doc.Header.HandleSeed = ulong.Parse(v, NumberStyles.HexNumber, CultureInfo.InvariantCulture); break;
+                case "$HANDSEED" when ulong.TryParse(v, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h): doc.Header.HandleSeed = h; break;
             }
         }
     }
@@ -171,7 +177,7 @@ public static class DxfReader
         return new DxfClass
         {
             DxfName = S(1), CppClassName = S(2), ApplicationName = S(3), ProxyFlags = (ProxyFlags)I(90),
-            InstanceCount = I(91), WasZombie = I(280) != 0, IsAnEntity = I(281) != 0,
+            IsAnEntity = I(281) != 0,
         };
     }
 }
