@@ -178,6 +178,8 @@ namespace GalbeLix.App
             RefreshUi();
             KhoiDongTrace.Moc("MainWindow: dựng xong, chờ Loaded", null);
             Loaded += MainWindow_Loaded;
+            // Bản cập nhật đã tải được giao việc thay tệp khi cửa sổ đã đóng hẳn.
+            Closed += (_, _) => BanGiaoChoBanMoiNeuCan();
         }
 
         private void LenhOSoan(RoutedUICommand lenh)
