@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using GalbeLix.Aec;
-using GalbeLix.Core.Assets;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
