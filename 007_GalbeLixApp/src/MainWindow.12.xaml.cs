@@ -16,9 +16,6 @@ using GalbeLix.Core.Geometry;
 using GalbeLix.Core.History;
 using GalbeLix.IO;
 using GalbeLix.Ui.Wpf;
-using GalbeLix.Ui.Wpf.Layout;
-using GalbeLix.Ui.Wpf.Views;
-using GalbeLix.Ui.Wpf.Workspace;
 using Microsoft.Win32;
 
 namespace GalbeLix.App;
