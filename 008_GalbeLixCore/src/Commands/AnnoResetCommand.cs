@@ -49,7 +49,7 @@ public sealed class AnnoResetCommand : CadCommandBase
         var tolerance = ctx.Camera.Scale * 8.0;
         var entity = SelectionService.PickEntity(
             ctx.Document, point, tolerance, ctx.Settings,
-            includeLocked: false, selectableOnly: false, ignoreCutoff: false);
+            false, false, false);
 
         // Clicks on empty space or non-annotative objects are ignored and picking continues.
         if (entity is null || !AnnoUpdateCommand.IsAnnotativeLikeEntity(entity))

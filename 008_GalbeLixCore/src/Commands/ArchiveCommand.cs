@@ -55,7 +55,7 @@ public sealed class ArchiveCommand : CadCommandBase
         => ETransmitCommand.BuildManifest(
             drawingFilePath,
             dependencies,
-            commandName: "ARCHIVE");
+            "ARCHIVE");
 
     public static CommandResult ApplyArchive(CommandContext ctx, string rawPath)
     {

@@ -130,7 +130,7 @@ public sealed class AuditCommand : CadCommandBase
                 {
                     // The removed construct is recorded alongside the entity so undo can put it
                     // back into the same construct.
-                    doc.RemoveEntitiesIn(construct, new[] { ins }, physicalImpact: true);
+                    doc.RemoveEntitiesIn(construct, new[] { ins }, true);
                     removedFrom.Add((construct, ins));
                     break;
                 }
@@ -165,7 +165,7 @@ public sealed class AuditCommand : CadCommandBase
             redo: () =>
             {
                 foreach (var (e, _) in layerBefore) e.LayerId = layer0Id;
-                foreach (var (c, e) in removedFrom) doc.RemoveEntitiesIn(c, new[] { e }, physicalImpact: true);
+                foreach (var (c, e) in removedFrom) doc.RemoveEntitiesIn(c, new[] { e }, true);
                 foreach (var (e, _, newL) in levelBefore) e.LevelId = newL;
                 foreach (var (e, _, newId) in idBefore) e.Id = newId;
                 doc.InvalidateSpatialIndex();

@@ -91,7 +91,7 @@ public sealed class BlendCommand : CadCommandBase
         // BLEND tìm nét ngay chỗ bấm, trong bán kính pick 8 lần tỉ lệ camera.
         double pick = ctx.Camera.Scale * 8.0;
         var net = SelectionService.PickEntity(ctx.Document, point, pick, ctx.Settings,
-            includeLocked: false, includeFrozenLayers: false, includeSaoChep: false);
+            false, false, false);
         if (net == null)
         {
             ctx.Msg("BLEND: không trúng nét nào — chỉ lại.");
@@ -289,8 +289,8 @@ public sealed class BlendCommand : CadCommandBase
                     // runs counter-clockwise, which fixes the tangent sense at both ends.
                     bool ccw = Vec2.Cross(arc.Mid - arc.Start, arc.End - arc.Start) > 0;
                     return ChonDau(conTro,
-                        dau: DauCung(arc.Start, tam, r, ccw, laDauCuoi: false),
-                        kia: DauCung(arc.End, tam, r, ccw, laDauCuoi: true),
+                        DauCung(arc.Start, tam, r, ccw, laDauCuoi: false),
+                        DauCung(arc.End, tam, r, ccw, laDauCuoi: true),
                         out ketQua);
                 }
 
@@ -299,8 +299,8 @@ public sealed class BlendCommand : CadCommandBase
                     var dinh = poly.Vertices;
                     int n = dinh.Count;
                     return ChonDau(conTro,
-                        dau: DauDoan(dinh[0], dinh[1], poly.BulgeAt(0), laDauCuoi: false),
-                        kia: DauDoan(dinh[n - 1], dinh[n - 2], poly.BulgeAt(n - 2), laDauCuoi: true),
+                        DauDoan(dinh[0], dinh[1], poly.BulgeAt(0), laDauCuoi: false),
+                        DauDoan(dinh[n - 1], dinh[n - 2], poly.BulgeAt(n - 2), laDauCuoi: true),
                         out ketQua);
                 }
 
@@ -310,8 +310,8 @@ public sealed class BlendCommand : CadCommandBase
                     double u0 = el.StartParam;
                     double u1 = el.StartParam + el.Sweep;
                     return ChonDau(conTro,
-                        dau: DauElip(el, u0, laDauCuoi: false),
-                        kia: DauElip(el, u1, laDauCuoi: true),
+                        DauElip(el, u0, laDauCuoi: false),
+                        DauElip(el, u1, laDauCuoi: true),
                         out ketQua);
                 }
 
@@ -326,8 +326,8 @@ public sealed class BlendCommand : CadCommandBase
                         return false;
                     }
                     return ChonDau(conTro,
-                        dau: DauMau(mau, 0, 1, 2),
-                        kia: DauMau(mau, mau.Count - 1, mau.Count - 2, mau.Count - 3),
+                        DauMau(mau, 0, 1, 2),
+                        DauMau(mau, mau.Count - 1, mau.Count - 2, mau.Count - 3),
                         out ketQua);
                 }
 

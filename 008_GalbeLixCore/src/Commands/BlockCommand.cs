@@ -386,7 +386,7 @@ internal static class BlockPacking
         GalbeLix.Core.Undo.ReferenceDetach chuyenTayCam = doc.LastDetach;
         // rebind: true lets the document re-link references to the removed entities; goMoiNoi
         // records this so undo and redo can replay it.
-        var goMoiNoi = doc.RemoveEntities(removed, rebind: true);
+        var goMoiNoi = doc.RemoveEntities(removed, true);
         var goKhoiChen = GalbeLix.Core.Undo.ReferenceDetach.Empty;
         // Constraints that touch the removed entities are detached and kept, so undo can reattach
         // them.

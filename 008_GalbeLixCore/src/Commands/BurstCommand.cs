@@ -94,13 +94,13 @@ public sealed class BurstCommand : CadCommandBase
         // detach record so that redo can restore those references after re-adding them.
         ctx.Undo.Push(new LambdaUndo("BURST", () =>
         {
-            detachDerived = ctx.Document.RemoveEntitiesIn(construct, added, detachInternal: false);
+            detachDerived = ctx.Document.RemoveEntitiesIn(construct, added, false);
             ctx.Document.RestoreEntities(construct, removed);
             detachSrc.Undo();
             ctx.Redraw();
         }, () =>
         {
-            ctx.Document.RemoveEntitiesIn(construct, removed, detachInternal: false);
+            ctx.Document.RemoveEntitiesIn(construct, removed, false);
             ctx.Document.RestoreEntities(construct, added);
             detachDerived.Undo();
             ctx.Redraw();

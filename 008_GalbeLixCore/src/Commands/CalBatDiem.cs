@@ -424,7 +424,7 @@ public static class CalBatDiem
         double dBest = double.MaxValue;
         foreach (var s in pl.Segments())
         {
-            double d = KhoangDoan(s.a, s.b, s.bulge, p);
+            double d = KhoangDoan(s.Dau, s.Cuoi, s.Bulge, p);
             if (d < dBest)
             {
                 dBest = d;
@@ -504,7 +504,7 @@ public static class CalBatDiem
                 return System.Math.Abs(Vec2.Distance(p, tam) - r);
             case CadPolyline pl:
                 return pl.Segments()
-                    .Select(s => KhoangDoan(s.a, s.b, s.bulge, p)).DefaultIfEmpty(double.MaxValue).Min();
+                    .Select(s => KhoangDoan(s.Dau, s.Cuoi, s.Bulge, p)).DefaultIfEmpty(double.MaxValue).Min();
             case CadPoint pt:
                 return Vec2.Distance(p, pt.Position);
             case CadBlockReference br:

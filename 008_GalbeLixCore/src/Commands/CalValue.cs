@@ -9,7 +9,7 @@ public readonly record struct CalValue(double Num, double X, double Y, double Z,
         return new CalValue(v, 0, 0, 0, false);
     }
 
-    public static CalValue Diem(double x, double y, double z)
+    public static CalValue Diem(double x, double y, double z = 0)
     {
         return new CalValue(0, x, y, z, true);
     }

@@ -79,7 +79,7 @@ public sealed class CenterMarkCommand : CadCommandBase
         var markSize = DimCenterCommand.ComputeMarkSize(dimCen);
         // One undo unit covers every line of the cross, so a single undo removes the whole mark.
         ctx.Undo.Push(new LambdaUndo("CENTERMARK",
-            undo: () => { ctx.Document.RemoveEntities(created, removeFromSelection: true); ctx.Redraw(); },
+            undo: () => { ctx.Document.RemoveEntities(created, true); ctx.Redraw(); },
             redo: () => { foreach (var e in created) ctx.Document.AddEntity(e); ctx.Redraw(); }));
         // F0 rounds the coordinates, so a centre at (12.6, 3.4) prints as (13, 3).
         ctx.Msg($"CENTERMARK: dấu tâm tại ({center.X:F0}, {center.Y:F0}), size={markSize:0.###}.");

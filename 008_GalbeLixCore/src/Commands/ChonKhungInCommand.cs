@@ -115,7 +115,7 @@ public sealed class ChonKhungInCommand : CadCommandBase
         // at any zoom level.
         var thamSo = ctx.Camera.Scale * 8.0;   // ~cổng bắt của AutoCAD
         var trung = SelectionService.PickEntity(ctx.Document, point, thamSo,
-            ctx.Settings, includeLockedLayers: false, prioritizeText: false, touchOnly: false);
+            ctx.Settings, false, false, false);
         if (trung is not CadBlockReference ref2)
         {
             ctx.Msg(trung == null
@@ -132,7 +132,7 @@ public sealed class ChonKhungInCommand : CadCommandBase
     {
         var thamSo = ctx.Camera.Scale * 8.0;
         var trung = SelectionService.PickEntity(ctx.Document, point, thamSo,
-            ctx.Settings, includeLockedLayers: false, prioritizeText: false, touchOnly: false);
+            ctx.Settings, false, false, false);
         if (trung == null)
         {
             ctx.Msg("CHONKHUNGIN: chưa trúng đối tượng nào — chỉ vào cạnh khung chữ nhật.");

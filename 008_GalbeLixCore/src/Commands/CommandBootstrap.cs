@@ -175,9 +175,9 @@ public static class CommandBootstrap
         engine.Register("ARC", () => new ArcCommand());
         // DIMLINEAR, DIMALIGNED and DIM share one class; forceAligned alone decides whether the
         // dimension is forced aligned.
-        engine.Register("DIMLINEAR", () => new DimLinearCommand(forceAligned: false));
-        engine.Register("DIMALIGNED", () => new DimLinearCommand(forceAligned: true));
-        engine.Register("DIM", () => new DimLinearCommand(forceAligned: false));
+        engine.Register("DIMLINEAR", () => new DimLinearCommand(false));
+        engine.Register("DIMALIGNED", () => new DimLinearCommand(true));
+        engine.Register("DIM", () => new DimLinearCommand(false));
         engine.Register("DIMCONTINUE", () => new DimContinueCommand());
         engine.Register("DIMCONT", () => new DimContinueCommand());
         engine.Register("QDIM", () => new QDimCommand());
@@ -317,7 +317,7 @@ public static class CommandBootstrap
         engine.Register("REFEDIT", () => new RefEditCommand());
         // The dash variant passes modLenh, following the same dash-means-command-line pattern as
         // -MTEXT.
-        engine.Register("-REFEDIT", () => new RefEditCommand(modLenh: true));
+        engine.Register("-REFEDIT", () => new RefEditCommand(true));
         engine.Register("REFCLOSE", () => new RefCloseCommand());
         engine.Register("REFSET", () => new RefSetCommand());
         engine.Register("BEDIT", () => new BEditCommand());
@@ -328,8 +328,8 @@ public static class CommandBootstrap
         engine.Register("-BVSTATE", () => new BVStateCommand("-BVSTATE"));
         engine.Register("BVSTATE", () => new BVStateCommand("BVSTATE"));
         // BVHIDE and BVSHOW share one class; laHienThi picks hide (false) or show (true).
-        engine.Register("BVHIDE", () => new BVHideShowCommand(laHienThi: false));
-        engine.Register("BVSHOW", () => new BVHideShowCommand(laHienThi: true));
+        engine.Register("BVHIDE", () => new BVHideShowCommand(false));
+        engine.Register("BVSHOW", () => new BVHideShowCommand(true));
         engine.Register("BLOOKUPTABLE", () => new BLookupTableCommand());
         engine.Register("BSAVE", () => new BSaveCommand());
         engine.RegisterMany(new[] { "THAMSO", "TSK" }, () => new ThamSoKhoiCommand());
@@ -445,8 +445,8 @@ public static class CommandBootstrap
         engine.Register("COMPARE", () => new CompareCommand());
         engine.Register("COMPARECLOSE", () => new CompareCloseCommand());
         // One class serves both directions; next picks forward or backward.
-        engine.Register("COMPARENEXT", () => new CompareNavCommand(next: true));
-        engine.Register("COMPAREPREV", () => new CompareNavCommand(next: false));
+        engine.Register("COMPARENEXT", () => new CompareNavCommand(true));
+        engine.Register("COMPAREPREV", () => new CompareNavCommand(false));
         // Each listed sysvar command is registered under its own Name. The factory calls TatCa()
         // again on every run and picks the entry by that name, so each run gets the instance
         // TatCa() returns then, not the one enumerated here. First throws if a later TatCa() no
@@ -1467,8 +1467,8 @@ public static class CommandBootstrap
         engine.RegisterMany(new[] { "ADCENTER", "ADC", "BLOCKSPALETTE",
                 "THUVIENDOITUONG", "TVDT" }, () => new AdCenterCommand());
         // VIEW opens without command-line prompts (tuongTac false); -VIEW uses the prompts.
-        engine.Register("VIEW", () => new NamedViewCommand(tuongTac: false));
-        engine.Register("-VIEW", () => new NamedViewCommand(tuongTac: true));
+        engine.Register("VIEW", () => new NamedViewCommand(false));
+        engine.Register("-VIEW", () => new NamedViewCommand(true));
         engine.Register("VPORTS", () => new VportsCommand());
         engine.RegisterMany(new[] { "GEOGRAPHICLOCATION", "GEOGRAPHICLOCATIONEDIT" },
             () => new GeolocationCommand());
@@ -1541,8 +1541,8 @@ public static class CommandBootstrap
         // R is a one-letter alias here, so it must not be reused for another command.
         engine.RegisterMany(new[] { "REDRAW", "REDRAWALL", "R" }, () => new RedrawCommand());
         // One class shows or hides the command line; hien selects which.
-        engine.Register("COMMANDLINE", () => new CommandLineDisplayCommand(hien: true));
-        engine.Register("COMMANDLINEHIDE", () => new CommandLineDisplayCommand(hien: false));
+        engine.Register("COMMANDLINE", () => new CommandLineDisplayCommand(true));
+        engine.Register("COMMANDLINEHIDE", () => new CommandLineDisplayCommand(false));
         engine.Register("QVLAYOUT", () => new QvLayoutCommand());
         engine.Register("SHOWMOTION", () => new ShowMotionCommand());
         engine.Register("XLIST", () => new XListCommand());

@@ -66,9 +66,9 @@ public sealed class ConvertCommand : CadCommandBase
             point,
             tol,
             ctx.Settings,
-            includeLocked: false,
-            fenceAlwaysEligible: false,
-            includeConstructionOnly: false);
+            false,
+            false,
+            false);
         if (picked is null)
         {
             return null;

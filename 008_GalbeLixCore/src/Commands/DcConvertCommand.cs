@@ -26,7 +26,7 @@ public sealed class DcConvertCommand : CadCommandBase
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
         var tol = ctx.Camera.Scale * 8;
-        var entity = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, boxMode: false, lassoMode: false, cycle: false);
+        var entity = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, false, false, false);
         if (entity != null)
         {
             entity.IsSelected = true;

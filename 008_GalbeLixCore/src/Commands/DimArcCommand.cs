@@ -206,7 +206,7 @@ public sealed class DimArcCommand : CadCommandBase
         // Pick tolerance of eight screen units converted to model units through the camera scale.
         var tol = ctx.Camera.Scale * 8;
         var hit = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings,
-            includeHidden: false, includeLocked: false, includeFrozen: false);
+            false, false, false);
 
         if (hit == null)
             return CommandResult.Continue;

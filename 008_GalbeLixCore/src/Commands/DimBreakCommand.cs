@@ -295,13 +295,13 @@ public sealed class DimBreakCommand : CadCommandBase
             () =>
             {
                 foreach (var (dim, before, _) in changes)
-                    EntityGeometry.CopyAll(before, dim);
+                    EntityGeometry.CopyGeom(before, dim);
                 ctx.Redraw();
             },
             () =>
             {
                 foreach (var (dim, _, after) in changes)
-                    EntityGeometry.CopyAll(after, dim);
+                    EntityGeometry.CopyGeom(after, dim);
                 ctx.Redraw();
             }));
     }

@@ -66,7 +66,7 @@ public sealed class DimJoggedCommand : CadCommandBase
                 double aperture = KhauDoBatDiem.ChonDoiTuong(ctx.Camera, ctx.Settings);
                 var hit = SelectionService.PickEntity(
                     ctx.Document, point, aperture, ctx.Settings,
-                    includeHatch: false, ignoreLocked: false, allLayers: false);
+                    false, false, false);
                 // TryGetRadiusCurve fills _center and _radius even on the failure path, but they
                 // are only read after a successful pick moves the phase on.
                 if (hit == null || !DimRadiusCommand.TryGetRadiusCurve(hit, out _center, out _radius))

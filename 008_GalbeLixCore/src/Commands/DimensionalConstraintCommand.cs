@@ -62,7 +62,7 @@ public sealed class DimensionalConstraintCommand : CadCommandBase
         // Pick tolerance is 8 screen units converted through the camera scale, so it stays
         // constant on screen at any zoom.
         var tol = ctx.Camera.Scale * 8;
-        var entity = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, boxMode: false, lassoMode: false, cycle: false);
+        var entity = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, false, false, false);
         if (entity == null)
         {
             ctx.Msg(Name + ": không trúng đối tượng nào.");

@@ -70,8 +70,8 @@ public sealed class EatteditCommand : CadCommandBase
         var viewPx = Math.Max(ctx.Camera.Scale * 8.0,
             ImpliedSelect.PickTol(ctx));
         var hits = SelectionService.PickEntities(ctx.Document, point, viewPx, ctx.Settings,
-            selectNothingBelowCursor: false, pickNestedBlockReference: true,
-            prioritizeClosedAreaFill: false);
+            false, true,
+            false);
         // The last hit is taken as the preferred one; nested block references can be picked.
         var br = hits.OfType<CadBlockReference>().LastOrDefault();
         // An attribute definition is used only when no block reference was hit and it is the last
@@ -240,8 +240,8 @@ public sealed class EatteditCommand : CadCommandBase
         var settings = ctx.Settings;
         var viewPixels = ctx.Camera.Scale * 8.0;
         var e = SelectionService.PickEntity(doc, point, viewPixels, settings,
-            selectNothingBelowCursor: false, pickFilledAreaContents: false,
-            prioritizeClosedAreaFill: false);
+            false, false,
+            false);
         if (e == null)
             return null;
 
@@ -270,7 +270,7 @@ public sealed class EatteditCommand : CadCommandBase
             attdef.Prompt = newPrompt ?? "";
 
         var after = (CadAttributeDef)attdef.CloneEntity();
-        ctx.PushGeometryUndo(attdef, before, after, commandName: "EATTEDIT");
+        ctx.PushGeometryUndo(attdef, before, after, "EATTEDIT");
         ctx.Msg($"EATTEDIT — tag {attdef.Tag}, hiển thị \"{attdef.DisplayText}\", prompt \"{attdef.Prompt}\".");
         return CommandResult.Completed;
     }

@@ -71,9 +71,9 @@ namespace GalbeLix.Core.Commands
                 point,
                 tol,
                 ctx.Settings,
-                strongOnly: false,
-                allowRecord: false,
-                useCurrentSelection: false);
+                false,
+                false,
+                false);
 
             if (entity == null) return null;
             if (EntityHyperlink.HasHyperlink(entity)) return entity;

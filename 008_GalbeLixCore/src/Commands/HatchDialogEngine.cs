@@ -287,13 +287,13 @@ public static class HatchDialogEngine
         d.DrawOrder = (HatchDrawOrder)HpdraworderCommand.ResolveCount(s);
         d.Layer = HplayerCommand.ResolvePath(s);
         // Kinds 1 and 2 map directly to ByLayer and ByBlock. Any other kind defers to the mode
-        // variable, where 1 means Value and anything else means Explicit.
+        // variable, where 1 means Value and anything else means UseCurrent.
         d.TransparencyKind = HptransparencyCommand.ResolveKind(s) switch
         {
             1 => HatchTransparencyKind.ByLayer,
             2 => HatchTransparencyKind.ByBlock,
             _ => HptransparencymodeCommand.ResolveCount(s) == 1
-                ? HatchTransparencyKind.Value : HatchTransparencyKind.Explicit,
+                ? HatchTransparencyKind.Value : HatchTransparencyKind.UseCurrent,
         };
         // The value is seeded even when the kind is not Value, so choosing Value in the dialog
         // starts from the stored number.

@@ -44,7 +44,7 @@ public sealed class LayFrzCommand : LapTheoLopCommandBase
     {
         // Locked layers cannot be picked here, so a click on a locked layer's object freezes
         // nothing.
-        var layer = LayerVisibilityCommands.PickLayer(ctx, point, allowLocked: false);
+        var layer = LayerVisibilityCommands.PickLayer(ctx, point, false);
         if (layer == null)
             return CommandResult.Continue;
 

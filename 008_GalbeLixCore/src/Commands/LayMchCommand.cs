@@ -98,7 +98,7 @@ public sealed class LayMchCommand : CadCommandBase
             ctx.Settings,
             includeOffLayers: true,
             includeLockedLayers: true,
-            useTrace: false);
+            false);
         if (hit == null)
             return null;
 

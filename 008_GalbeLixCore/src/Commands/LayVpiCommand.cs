@@ -30,8 +30,8 @@ public sealed class LayVpiCommand : CadCommandBase
             point,
             pickBuffer,
             ctx.Settings,
-            useCrossingWindow: false,
-            allowGroupSelection: false);
+            false,
+            false);
         if (entity is null)
         {
             // A miss keeps the command open so the user can pick again.

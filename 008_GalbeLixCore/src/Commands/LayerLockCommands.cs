@@ -47,7 +47,7 @@ public static class LayerLockCommands
             ctx.Settings,
             includeOffLayers: false,
             includeLockedLayers: includeLockedLayers,
-            useTrace: false);
+            false);
         return hit != null ? ResolveLayerFromEntity(ctx.Document, hit) : null;
     }
 }

@@ -35,7 +35,7 @@ public static class LayerVisibilityCommands
             ctx.Settings,
             includeOffLayers: includeOffLayers,
             includeLockedLayers: false,
-            useTrace: false);
+            false);
         return hit != null ? ResolveLayerFromEntity(ctx.Document, hit) : null;
     }
 }

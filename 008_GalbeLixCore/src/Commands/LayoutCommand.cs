@@ -552,7 +552,7 @@ public sealed class LayoutCommand : CadCommandBase
             // Redo removes the same objects with `recordUndo: false`, so replaying does not push a
             // new undo step inside this one.
             foreach (var (t, list, _) in daBo)
-                doc.RemoveEntitiesIn(t, list, recordUndo: false);
+                doc.RemoveEntitiesIn(t, list, false);
         });
 
         ctx.Msg(FormatDeletedMessage(name));
@@ -635,7 +635,7 @@ public sealed class LayoutCommand : CadCommandBase
                 // Both actions close over `tang` as it was at record time. If there was no active
                 // container, or nothing was copied, there is nothing to remove or restore.
                 if (tang is not null && moi.Count > 0)
-                    gobanphong = doc.RemoveEntitiesIn(tang, moi, recordUndo: false);
+                    gobanphong = doc.RemoveEntitiesIn(tang, moi, false);
             },
             khiLamLai: () =>
             {

@@ -399,12 +399,12 @@ public static class ModifyGeometry
         first.Bulges = CatCong(pl, 0, bestSeg + 1, bestSeg);
         // The width at the break point becomes the end width of the first half and the start width
         // of the second, so the taper continues across the cut.
-        first.ApplyWidths(widths.Take(bestSeg).Concat(new[] { (widths[bestSeg].start, widthAtBreak) }).ToList());
+        first.ApplyWidths(widths.Take(bestSeg).Concat(new[] { (widths[bestSeg].Dau, widthAtBreak) }).ToList());
         second = ClonePoly(pl);
         second.Vertices = new List<Vec2> { breakPoint };
         second.Vertices.AddRange(pl.Vertices.Skip(bestSeg + 1));
         second.Bulges = CatCong(pl, bestSeg, pl.SegmentCount - bestSeg, bestSeg);
-        second.ApplyWidths(new List<(double, double)> { (widthAtBreak, widths[bestSeg].end) }
+        second.ApplyWidths(new List<(double, double)> { (widthAtBreak, widths[bestSeg].Cuoi) }
             .Concat(widths.Skip(bestSeg + 1)).ToList());
         return first.Vertices.Count >= 2 && second.Vertices.Count >= 2;
 

@@ -241,7 +241,7 @@ public sealed class MtEditCommand : CadCommandBase, IInPlaceTextEdit
         // The pick tolerance is eight units at the camera scale, so it stays constant on screen.
         double tol = ctx.Camera.Scale * 8.0;
         Entity? hit = SelectionService.PickEntity(
-            ctx.Document, point, tol, ctx.Settings, allowLocked: false);
+            ctx.Document, point, tol, ctx.Settings, false);
         if (hit == null)
             return null;
 

@@ -16,7 +16,7 @@ public static class OffsetGeometry
             case CadLine l: return CadLine.PointToSegmentDistance(point, l.Start, l.End);
             case CadCircle c: return Math.Abs(Vec2.Distance(point, c.Center) - c.Radius);
             case CadPolyline pl when pl.Vertices.Count >= 2:
-                double edge = pl.Segments().Select(sg => KhoangCachToiDoan(sg.Tu, sg.Toi, sg.Bulge, point)).DefaultIfEmpty(double.MaxValue).Min();
+                double edge = pl.Segments().Select(sg => KhoangCachToiDoan(sg.Dau, sg.Cuoi, sg.Bulge, point)).DefaultIfEmpty(double.MaxValue).Min();
                 // A pick inside a closed polyline is reported as at most half the tolerance, so
                 // clicking within the shape selects it even when it is far from every edge.
                 if (pl.IsClosed && pl.Vertices.Count >= 3 && PointInPolygon(point, pl.HasArcs ? pl.Flatten() : pl.Vertices))
@@ -254,12 +254,12 @@ public static class OffsetGeometry
         int n = doan.Count;
         if (n == 0) return false;
         // Any zero-length segment makes the offset fail, since it has no direction to shift along.
-        if (doan.Any(gd => Vec2.Distance(gd.Tu, gd.Toi) < MinEdgeLen)) return false;   // cạnh suy biến
+        if (doan.Any(gd => Vec2.Distance(gd.Dau, gd.Cuoi) < MinEdgeLen)) return false;   // cạnh suy biến
         int canh = 0;
         double best = double.MaxValue;
         for (int i = 0; i < n; i++)                     // ưu tiên cạnh sát pick NHẤT
         {
-            var dPick = KhoangCachToiDoan(doan[i].Tu, doan[i].Toi, doan[i].Bulge, pick);
+            var dPick = KhoangCachToiDoan(doan[i].Dau, doan[i].Cuoi, doan[i].Bulge, pick);
             if (dPick < best) { best = dPick; canh = i; }
         }
 
@@ -283,7 +283,7 @@ public static class OffsetGeometry
             // The tolerance grows with the distance, so at 1000 units two endpoints within 1e-6
             // count as one vertex and no joining segment is added.
             if (Vec2.Distance(t, dvHi) <= Math.Max(MinEdgeLen, distance * MinEdgeLen)) return new[] { t };
-            var goc = doan[gt].Toi;                    // đỉnh gốc chung — chọn giao GẦN NHẤT
+            var goc = doan[gt].Cuoi;                    // đỉnh gốc chung — chọn giao GẦN NHẤT
             var diem = new List<Vec2>();
             bool congGt = tamCung[gt].HasValue;
             if (!tamCung[gt].HasValue && !tamCung[hi].HasValue)

@@ -4,10 +4,10 @@ namespace GalbeLix.Core.Commands
     /// A row is either an action button or a saved item; Key identifies it and Display is the text
     /// shown.
     /// </summary>
-    public enum PageSetupRowKind { Button, Item }
+    public enum PageSetupRowKind { Named, Layout }
     public sealed record PageSetupRow(PageSetupRowKind Kind, string Key, string Display);
 
-    public enum PageSetupStartKind { ShowList, Import, Create }
+    public enum PageSetupStartKind { None, DefaultDevice, Existing }
     public sealed record PageSetupStart(PageSetupStartKind Kind, PageSetupRow? Row = null);
 
     public sealed record PageSetupDetails(string Device, double WidthMm, double HeightMm, bool Landscape);

@@ -134,12 +134,12 @@ public sealed class PasteClipCommand : CadCommandBase
         var capturedAdded = newEntities.ToList();
         ctx.Undo.Push(new LambdaUndo(
             "PASTECLIP",
-            undoFn: () =>
+            () =>
             {
-                ctx.Document.RemoveEntities(capturedAdded, clearSelection: true);
+                ctx.Document.RemoveEntities(capturedAdded, true);
                 ctx.Redraw();
             },
-            redoFn: () =>
+            () =>
             {
                 foreach (var e in capturedAdded)
                     ctx.Document.AddEntity(e);

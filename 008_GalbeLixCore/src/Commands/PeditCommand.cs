@@ -135,8 +135,8 @@ public sealed class PeditCommand : CadCommandBase
                         p => RubberBandFrom = p);
                 var multiPick = SelectionService.PickEntity(
                     ctx.Document, point, ImpliedSelect.PickTol(ctx), ctx.Settings,
-                    ignoreLocked: false, ignoreFrozen: false,
-                    ignoreOutsideSelectedConstruct: false);
+                    false, false,
+                    false);
                 // A click that hits nothing starts a window selection at that point.
                 if (multiPick is null)
                     return ImpliedSelect.OnPoint(
@@ -186,8 +186,8 @@ public sealed class PeditCommand : CadCommandBase
         var tol = ctx.Camera.Scale * 8;
         var chon = SelectionService.PickEntity(
             ctx.Document, point, tol, ctx.Settings,
-            ignoreLocked: false, ignoreFrozen: false,
-            ignoreOutsideSelectedConstruct: false);
+            false, false,
+            false);
         if (chon is CadPolyline pl)
         {
             _polyline = pl;
@@ -263,7 +263,7 @@ public sealed class PeditCommand : CadCommandBase
         // The active construct is captured before removal, so undo puts the original back where it
         // was.
         var quyCu = ctx.Document.ActiveConstruct;
-        ctx.Document.RemoveEntities([net], alsoDeleteHandles: true);
+        ctx.Document.RemoveEntities([net], true);
         ctx.Document.AddEntity(pl);
         ctx.Undo.Push(new LambdaUndo(
             "PEDIT — biến thành polyline",
@@ -276,7 +276,7 @@ public sealed class PeditCommand : CadCommandBase
             },
             redo: () =>
             {
-                ctx.Document.RemoveEntities([net], alsoDeleteHandles: true);
+                ctx.Document.RemoveEntities([net], true);
                 ctx.Document.AddEntity(pl);
                 ctx.Redraw();
             }));
@@ -779,7 +779,7 @@ public sealed class PeditCommand : CadCommandBase
             TransparencyMode = pl.TransparencyMode, PhaseName = pl.PhaseName,
         };
         var quyCu = ctx.Document.ActiveConstruct;
-        ctx.Document.RemoveEntities([pl], alsoDeleteHandles: true);
+        ctx.Document.RemoveEntities([pl], true);
         ctx.Document.AddEntity(spline);
         ctx.Undo.Push(new LambdaUndo(
             "PEDIT Spline",
@@ -792,7 +792,7 @@ public sealed class PeditCommand : CadCommandBase
             },
             redo: () =>
             {
-                ctx.Document.RemoveEntities([pl], alsoDeleteHandles: true);
+                ctx.Document.RemoveEntities([pl], true);
                 ctx.Document.AddEntity(spline);
                 ctx.Redraw();
             }));
@@ -1125,7 +1125,7 @@ public sealed class PeditCommand : CadCommandBase
     private static void ThayPolylineBangCacManh(CadPolyline goc, List<CadPolyline> manh, CommandContext ctx, string ten)
     {
         var quyCu = ctx.Document.ActiveConstruct;
-        ctx.Document.RemoveEntities([goc], alsoDeleteHandles: true);
+        ctx.Document.RemoveEntities([goc], true);
         foreach (var pl in manh) ctx.Document.AddEntity(pl);
         ctx.Undo.Push(new LambdaUndo(ten,
             undo: () =>
@@ -1137,7 +1137,7 @@ public sealed class PeditCommand : CadCommandBase
             },
             redo: () =>
             {
-                ctx.Document.RemoveEntities([goc], alsoDeleteHandles: true);
+                ctx.Document.RemoveEntities([goc], true);
                 foreach (var pl in manh) ctx.Document.AddEntity(pl);
                 ctx.Redraw();
             }));
@@ -1338,7 +1338,7 @@ public sealed class PeditCommand : CadCommandBase
         merged.ColorIndex = seed.ColorIndex;
         merged.LinetypeName = seed.LinetypeName;
         merged.LinetypeGen = seed.LinetypeGen;
-        ctx.Document.RemoveEntities(consumed, alsoDeleteHandles: true);
+        ctx.Document.RemoveEntities(consumed, true);
         ctx.Document.AddEntity(merged);
         ctx.Undo.Push(new LambdaUndo(
             "PEDIT Join",
@@ -1354,7 +1354,7 @@ public sealed class PeditCommand : CadCommandBase
             },
             redo: () =>
             {
-                ctx.Document.RemoveEntities(consumed, alsoDeleteHandles: true);
+                ctx.Document.RemoveEntities(consumed, true);
                 ctx.Document.AddEntity(merged);
                 ctx.Redraw();
             }));

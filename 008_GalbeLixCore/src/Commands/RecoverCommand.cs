@@ -44,7 +44,7 @@ public sealed class RecoverCommand : CadCommandBase
         // Covers Enter arriving without Start having run.
         _plan ??= AuditPlan.Analyze(ctx.Document);
         if (!_plan.HasFixableIssues) return CommandResult.Completed;
-        return AuditCommand.ApplyFix(ctx, _plan, feature: "RECOVER");
+        return AuditCommand.ApplyFix(ctx, _plan, "RECOVER");
     }
 
     private static void ReportPlan(CommandContext ctx, AuditPlan plan)

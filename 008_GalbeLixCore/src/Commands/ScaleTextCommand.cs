@@ -235,9 +235,9 @@ public sealed class ScaleTextCommand : CadCommandBase
         double tol = ctx.Camera.Scale * 8;
         Entity? entity = SelectionService.PickEntity(
             ctx.Document, point, tol, ctx.Settings,
-            includeViewportFrames: false,
-            treatXrefInsertsAsOpaque: false,
-            allowBindEligibleHostsWithoutLiveDefinition: false);
+            false,
+            false,
+            false);
 
         if (entity == null)
             return null;

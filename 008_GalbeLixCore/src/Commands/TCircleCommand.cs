@@ -172,7 +172,7 @@ public sealed class TCircleCommand : CadCommandBase
         // screen at any zoom level.
         double tol = ctx.Camera.Scale * 8.0;
         var hit = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings,
-            pickAtCorner: false, allowButtonPick: false, allowHatchPick: false);
+            false, false, false);
         if (hit is null) return null;
         // Any other entity type under the cursor is reported and not picked, and the out flag lets
         // callers tell this case apart from hitting nothing.

@@ -171,9 +171,9 @@ public sealed class TCountCommand : CadCommandBase
             point,
             tol,
             ctx.Settings,
-            pickAtCorner: false,
-            allowButtonPick: false,
-            allowHatchPick: false);
+            false,
+            false,
+            false);
         if (hit is null) return null;
 
         if (IsCountableEntity(hit))

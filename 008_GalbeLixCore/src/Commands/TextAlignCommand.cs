@@ -195,9 +195,9 @@ public sealed class TextAlignCommand : CadCommandBase
             point,
             ctx.Camera.Scale * 8.0,
             ctx.Settings,
-            preferTextEntities: false,
-            preferHatchEntities: false,
-            preferBlockEntities: false);
+            false,
+            false,
+            false);
         if (hit is null) return null;
 
         // Chỉ chấp text — từ chối entity khác để người dùng biết lệnh chỉ áp dụng cho text.

@@ -262,7 +262,7 @@ public sealed class Txt2MtextCommand : CadCommandBase
             // New entities are added before the old ones are removed, and the removed list keeps
             // the original objects. Undo then re-adds those same instances with their original
             // Ids.
-            ctx.Document.RemoveEntities(convertible, deselect: true);
+            ctx.Document.RemoveEntities(convertible, true);
         }
         else
         {
@@ -274,7 +274,7 @@ public sealed class Txt2MtextCommand : CadCommandBase
                 removed.Add(text);
             }
 
-            ctx.Document.RemoveEntities(convertible, deselect: true);
+            ctx.Document.RemoveEntities(convertible, true);
         }
 
         // Both delegates capture the added and removed lists, so undo and redo swap exactly the
@@ -283,14 +283,14 @@ public sealed class Txt2MtextCommand : CadCommandBase
             "TXT2MTXT",
             () =>
             {
-                ctx.Document.RemoveEntities(added, deselect: true);
+                ctx.Document.RemoveEntities(added, true);
                 foreach (var entity in removed)
                     ctx.Document.AddEntity(entity);
                 ctx.Redraw();
             },
             () =>
             {
-                ctx.Document.RemoveEntities(removed, deselect: true);
+                ctx.Document.RemoveEntities(removed, true);
                 foreach (var entity in added)
                     ctx.Document.AddEntity(entity);
                 ctx.Redraw();

@@ -58,7 +58,7 @@ namespace GalbeLix.Core.Commands
             doc.ObjectIsolationActive = false;
             doc.ObjectIsolationRestore = null;
 
-            var after = ObjectIsolationSnapshot.Capture(entities, anyIsolated: false);
+            var after = ObjectIsolationSnapshot.Capture(entities, false);
 
             ctx.Undo.Push(new LambdaUndo(
                 "UNISOLATEOBJECTS",

@@ -147,7 +147,7 @@ public sealed class XBindCommand : CadCommandBase
 
         // The xref is removed before the insert is added, and the spatial index is rebuilt after
         // both.
-        doc.RemoveEntitiesIn(construct, new[] { xref }, notify: true);
+        doc.RemoveEntitiesIn(construct, new[] { xref }, true);
         construct.Entities.Add(insert);
         doc.InvalidateSpatialIndex();
         // The layer set returned here is re-added on undo and removed again on redo.
@@ -155,7 +155,7 @@ public sealed class XBindCommand : CadCommandBase
 
         ctx.Undo.Push(new LambdaUndo("XBIND", undo: () =>
         {
-            doc.RemoveEntitiesIn(construct, new[] { insert }, notify: true);
+            doc.RemoveEntitiesIn(construct, new[] { insert }, true);
             // Undo runs the steps in reverse: insert out, xref back, layers restored, then the
             // block restored or removed.
             doc.RestoreEntities(construct, new[] { xref });
@@ -173,7 +173,7 @@ public sealed class XBindCommand : CadCommandBase
             // Redo reinstalls the same definition object, including content copied at the first
             // bind.
             doc.Blocks[blockName] = def;
-            doc.RemoveEntitiesIn(construct, new[] { xref }, notify: true);
+            doc.RemoveEntitiesIn(construct, new[] { xref }, true);
             construct.Entities.Add(insert);
             foreach (var moi in conLopMoi)
                 if (!doc.Layers.Contains(moi)) doc.Layers.Add(moi);

@@ -117,7 +117,7 @@ public sealed class XClipCommand : CadCommandBase
         var tol = ctx.Camera.Scale * 8;
         // Entities inside an xref are excluded, so a click on xref content returns the xref
         // itself.
-        var hit = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, includeXrefChildren: false);
+        var hit = SelectionService.PickEntity(ctx.Document, point, tol, ctx.Settings, false);
         if (hit == null)
             return null;
 

@@ -58,7 +58,7 @@ public sealed class XopenCommand : CadCommandBase
         double tol = ctx.Camera.Scale * 8.0;
         var picked = SelectionService.PickEntity(
             ctx.Document, point, tol, ctx.Settings,
-            includeLockedLayers: false, includeFrozenLayers: false, includeAnnotation: false);
+            false, false, false);
         if (picked is null) return null;
         if (picked is CadXref xref) return xref;
         ctx.Msg("XOPEN: chọn CadXref.");

@@ -5,19 +5,21 @@ namespace GalbeLix.Core.Commands;
 
 public enum HatchPatternType { Predefined, UserDefined, Custom }
 
-public enum HatchOriginKind { CurrentOrigin, SpecifiedPoint }
+public enum HatchOriginKind { CurrentOrigin, Specified }
 
 public enum HatchDrawOrder
 {
-    None,
+    DoNotAssign,
+    SendToBack,
+    BringToFront,
     SendBehindBoundary,
     BringInFrontOfBoundary,
 }
 
-public enum HatchTransparencyKind { Bylayer, Byblock, Value }
+public enum HatchTransparencyKind { UseCurrent, ByLayer, ByBlock, Value }
 
 public enum HatchIslandStyle { Normal, Outer, Ignore }
-public enum HatchRetainType { Boundary, Region }
+public enum HatchRetainType { Polyline, Region }
 
 /// <summary>Bản nháp trạng thái hộp thoại HatchCreation trong RAM.</summary>
 public sealed class HatchDraft

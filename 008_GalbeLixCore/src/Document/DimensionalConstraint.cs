@@ -4,10 +4,10 @@ namespace GalbeLix.Core.Document;
 
 public enum DimensionalConstraintKind
 {
-    Distance,
-    HorizontalDistance,
-    VerticalDistance,
-    Angle,
+    Linear,
+    Vertical,
+    Aligned,
+    Angular,
     Radius,
     Diameter,
 }
