@@ -1137,6 +1137,132 @@ public sealed partial class SnapEngine
         return null;
     }
 
+    /// <summary>Độ sâu lồng khối tối đa khi bắt điểm vào hình bên trong khối chèn.</summary>
+    private const int SauKhoiToiDa = 8;
+
+    /// <summary>
+    /// Xét một vật cho lần bắt điểm: nét thẳng (Nearest, Intersection, Perpendicular), cung/tròn/ellipse
+    /// (Nearest, Center, Quadrant, Perpendicular, Tangent), điểm đặc trưng theo <see cref="ClassifyGenericPoint"/>,
+    /// tâm hình học của đa tuyến kín; khối chèn thì xét đệ quy hình trong khối qua <paramref name="bd"/>.
+    /// Toạ độ của vật ở hệ của vật; <paramref name="bd"/> đưa ra thế giới.
+    /// </summary>
+    private static void XetVat(Entity vat, ProjectDocument doc, Vec2? from, SoGhiBatDiem ghi, PhepDongDang bd, int sau, bool batHatch)
+    {
+        if (vat is CadHatch && !batHatch) return;
+        var modes = ghi.Modes;
+        bool laGoc = bd.LaDongNhat;
+        Vec2 Ra(Vec2 p) => laGoc ? p : bd.Ra(p);
+        Vec2 pVat = laGoc ? ghi.P : bd.Vao(ghi.P);
+        Vec2? tuVat = from is { } f ? (laGoc ? f : bd.Vao(f)) : null;
+        Span<Vec2> goc = stackalloc Vec2[4];
+        ghi.GocOTrongHeVat(goc, bd, laGoc);
+
+        // Điểm đặc trưng (End, Mid, Cen, Quad, Node, Ins …) nằm trong ô ngắm.
+        foreach (var diem in vat.GetSnapPoints())
+        {
+            var kieu = ClassifyGenericPoint(vat, diem);
+            if (kieu != OsnapMode.None && (modes & kieu) != 0 && kieu != OsnapMode.Cen) ghi.Xet(Ra(diem), kieu);
+        }
+
+        switch (vat)
+        {
+            case CadLine l:
+                XetGapKhuc(ghi, [l.Start, l.End], false, bd, laGoc, from);
+                break;
+            case CadXline xl:
+            {
+                var net = ghi.NetTam();
+                net.Add(NetBatDiem.DuongVoHan(Ra(xl.Point), Ra(xl.Point + xl.Direction) - Ra(xl.Point)));
+                XetCacNetThang(ghi, net, from, doanKeoDai: true);
+                break;
+            }
+            case CadRay ray:
+            {
+                var net = ghi.NetTam();
+                net.Add(NetBatDiem.Tia(Ra(ray.Point), Ra(ray.Point + ray.Direction) - Ra(ray.Point)));
+                XetCacNetThang(ghi, net, from, doanKeoDai: true);
+                break;
+            }
+            case CadPolyline pl:
+            {
+                var dinh = pl.Vertices;
+                int soDoan = dinh.Count - 1 + (pl.IsClosed && dinh.Count > 2 ? 1 : 0);
+                var net = ghi.NetTam();
+                bool cham = false;
+                for (int i = 0; i < soDoan; i++)
+                {
+                    Vec2 dau = dinh[i], cuoi = dinh[(i + 1) % dinh.Count];
+                    if (BulgeArc.IsStraight(pl.BulgeAt(i))) { net.Add(NetBatDiem.Doan(Ra(dau), Ra(cuoi))); continue; }
+                    if (BulgeArc.TryResolve(dau, cuoi, pl.BulgeAt(i), out var tam, out var r, out var g0, out var quet))
+                        cham |= XetCung(ghi, goc, pVat, tuVat, tam, r, null, g0, quet, dau, cuoi, Ra);
+                }
+                cham |= XetCacNetThang(ghi, net, from, doanKeoDai: false);
+                if (cham && pl.IsClosed && (modes & OsnapMode.GeoCen) != 0 && TryGeometricCenter(dinh, out var tamHinh))
+                    ghi.XetTamQuaVat(Ra(tamHinh), OsnapMode.GeoCen);
+                break;
+            }
+            case CadCircle c:
+                XetCung(ghi, goc, pVat, tuVat, c.Center, c.Radius, null, 0, 2 * Math.PI, default, default, Ra);
+                break;
+            case CadArc a when a.TryGetSweep(out var tamCung, out var rCung, out var g0Cung, out var quetCung):
+                XetCung(ghi, goc, pVat, tuVat, tamCung, rCung, a, g0Cung, quetCung, a.Start, a.End, Ra);
+                break;
+            case CadEllipse e:
+            {
+                var ganNhat = GanNhatTrenEllipse(e, pVat);
+                if (!EllipseChamO(ghi, goc, ganNhat, e)) break;
+                if ((modes & OsnapMode.Nea) != 0) ghi.Xet(Ra(ganNhat), OsnapMode.Nea);
+                if ((modes & OsnapMode.Cen) != 0) ghi.XetTamQuaVat(Ra(e.Center), OsnapMode.Cen);
+                if ((modes & OsnapMode.Per) != 0 && tuVat is { } tuE)
+                    foreach (var chan in ChanVuongGocEllipse(e, tuE)) ghi.XetVuongGoc(Ra(chan));
+                break;
+            }
+            case CadBlockReference chen:
+                if (sau >= SauKhoiToiDa || Math.Abs(chen.Scale) < 1e-12 || !doc.Blocks.TryGetValue(chen.BlockName, out var khoi)) break;
+                var bdCon = bd.Ghep(chen);
+                foreach (var con in KhoiDong.ApThamSo(khoi, chen))
+                    XetVat(con, doc, from, ghi, bdCon, sau + 1, batHatch);
+                break;
+            default:
+            {
+                var net = ghi.NetTam();
+                vat.GhiNetBatDiem(net);
+                if (net.Count == 0) break;
+                if (!laGoc)
+                    for (int i = 0; i < net.Count; i++) net[i] = net[i] with { A = bd.Ra(net[i].A), B = bd.Ra(net[i].B) };
+                XetCacNetThang(ghi, net, from, doanKeoDai: false);
+                break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Xét một cung (hoặc đường tròn khi quét 2π) ở hệ của vật: khi chạm ô ngắm thì Nearest, Center,
+    /// Quadrant trong quét, chân vuông góc và tiếp điểm từ điểm trước. Trả true khi cung chạm ô ngắm.
+    /// </summary>
+    private static bool XetCung(SoGhiBatDiem ghi, ReadOnlySpan<Vec2> goc, Vec2 pVat, Vec2? tuVat, Vec2 tam, double r,
+        CadArc? cung, double goc0, double quet, Vec2 dau, Vec2 cuoi, Func<Vec2, Vec2> ra)
+    {
+        if (r < 1e-12) return false;
+        bool tron = Math.Abs(quet) >= 2 * Math.PI - 1e-12;
+        var ganNhat = tron ? GanNhatTrenTron(pVat, tam, r) : GanNhatTrenCungQuet(pVat, tam, r, goc0, quet, dau, cuoi);
+        if (!CungChamO(ghi, goc, ganNhat, tam, r, cung, goc0, quet)) return false;
+        var modes = ghi.Modes;
+        bool TrenCung(Vec2 q) => tron || (cung != null ? DiemTrenCung(cung, tam, q) : GocNamTrongQuet(q, tam, goc0, quet));
+        if ((modes & OsnapMode.Nea) != 0) ghi.Xet(ra(ganNhat), OsnapMode.Nea);
+        if ((modes & OsnapMode.Cen) != 0) ghi.XetTamQuaVat(ra(tam), OsnapMode.Cen);
+        if ((modes & OsnapMode.Quad) != 0)
+            foreach (var q in QuadrantPoints(tam, r)) if (TrenCung(q)) ghi.Xet(ra(q), OsnapMode.Quad);
+        if (tuVat is { } tu)
+        {
+            if ((modes & OsnapMode.Per) != 0)
+                foreach (var q in PerpendicularOnCircle(tu, tam, r)) if (TrenCung(q)) ghi.XetVuongGoc(ra(q));
+            if ((modes & OsnapMode.Tan) != 0)
+                foreach (var q in TangentPoints(tu, tam, r)) if (TrenCung(q)) ghi.Xet(ra(q), OsnapMode.Tan);
+        }
+        return true;
+    }
+
     /// <summary>
     /// Phép đồng dạng 2D (ma trận 2×2 + gốc) từ hệ của vật (trong block) ra toạ độ thế giới.
     /// </summary>

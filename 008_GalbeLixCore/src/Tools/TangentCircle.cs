@@ -1,4 +1,5 @@
 using GalbeLix.Core.Entities;
+using GalbeLix.Core.Commands;
 using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Tools;
