@@ -4,10 +4,10 @@ namespace GalbeLix.Core.Document;
 
 public enum DimensionalConstraintKind
 {
-    Distance,
-    HorizontalDistance,
-    VerticalDistance,
-    Angle,
+    Aligned,
+    Linear,
+    Vertical,
+    Angular,
     Radius,
     Diameter,
 }

@@ -96,7 +96,7 @@ public static class DrawingComparer
         foreach (var goc in chuaGhepGoc)
             diff.Removed.Add(new DrawingDiffItem(
                 DiffKind.Removed, goc.Entity.EntityType, goc.LayerName, goc.ConstructName,
-                SnapId: Guid.Empty, BaseId: goc.Entity.Id,
+                NewId: Guid.Empty, OldId: goc.Entity.Id,
                 MatchBasis.None, Array.Empty<string>()));
 
         foreach (var ung in poolSauCon)
@@ -106,7 +106,7 @@ public static class DrawingComparer
             if (daGhepPhai2.Contains(ung.Entity.Id)) continue;
             diff.Added.Add(new DrawingDiffItem(
                 DiffKind.Added, ung.Entity.EntityType, ung.LayerName, ung.ConstructName,
-                SnapId: ung.Entity.Id, BaseId: Guid.Empty,
+                NewId: ung.Entity.Id, OldId: Guid.Empty,
                 MatchBasis.None, Array.Empty<string>()));
         }
 
@@ -184,7 +184,7 @@ public static class DrawingComparer
 
         diff.Changed.Add(new DrawingDiffItem(
             DiffKind.Changed, ung.Entity.EntityType, ung.LayerName, ung.ConstructName,
-            SnapId: ung.Entity.Id, BaseId: goc.Entity.Id, basis, dong));
+            NewId: ung.Entity.Id, OldId: goc.Entity.Id, basis, dong));
     }
 
     private static List<Snapshot> Chup(ProjectDocument doc)
@@ -278,7 +278,7 @@ public static class EntityFingerprint
             ("giai đoạn", e.PhaseName),
             ("ẩn", e.IsHidden ? "có" : "không"),
         };
-        if (e.TransparencyMode != TransparencyMode.None)
+        if (e.TransparencyMode != TransparencyMode.Legacy)
             dong.Add(("kiểu trong suốt", e.TransparencyMode.ToString()));
 
         if (e is CadBlockReference kh)
