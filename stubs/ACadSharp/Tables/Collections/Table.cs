@@ -21,7 +21,7 @@ public class Table<T> : CadObject, IEnumerable<T>, ITable where T : TableEntry
     {
         if (Contains(entry.Name)) throw new ArgumentException($"'{entry.Name}' is already in the table.");
         entry.Owner = this;
-        entry.Document = Document;
+        Document?.Register(entry);
         _entries.Add(entry);
     }
 
@@ -32,8 +32,6 @@ public class Table<T> : CadObject, IEnumerable<T>, ITable where T : TableEntry
         entry = _entries.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase))!;
         return entry != null;
     }
-
-    public bool Remove(string name) => TryGetValue(name, out var e) && _entries.Remove(e);
 
     /// <summary>The named entry, added when missing (a reader looking a name up).</summary>
     internal T Named(string? name)
