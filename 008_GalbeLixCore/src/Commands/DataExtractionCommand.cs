@@ -49,7 +49,7 @@ public sealed class DataExtractionCommand : CadCommandBase
         var doc = ctx.Document;
         var chon = doc.SelectedEntities().ToList();
         var vat = chon.Count > 0 ? chon : doc.ActiveEntities.ToList();
-        return vat.GroupBy(e => (Type: e.EntityType, Layer: DrawingComparer.LayerNameOf(doc, e.LayerId)))
+        return vat.GroupBy(e => (Type: e.EntityType, Layer: EntityFingerprint.LayerNameOf(doc, e.LayerId)))
             .Select(g => (g.Key.Type, g.Key.Layer, g.Count()))
             .OrderBy(r => r.Type, StringComparer.OrdinalIgnoreCase).ThenBy(r => r.Layer, StringComparer.OrdinalIgnoreCase)
             .ToList();
