@@ -4,9 +4,9 @@ namespace GalbeLix.Core.Document;
 
 public enum DimensionalConstraintKind
 {
+    Aligned,
     Linear,
     Vertical,
-    Aligned,
     Angular,
     Radius,
     Diameter,
