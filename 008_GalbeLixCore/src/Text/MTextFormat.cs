@@ -5,7 +5,7 @@ namespace GalbeLix.Core.Text;
 /// </summary>
 public readonly record struct MTextRun(string Text, MTextRunStyle Style);
 
-public enum MTextStack { None, Giua, TuTren, TuDuoi }
+public enum MTextStack { None, Giua, TuTren, TuDuoi, Fraction, Diagonal, Tolerance }
 
 /// <summary>Đường nét cơ sở của dòng so với chữ bình thường.</summary>
 public enum MTextBaseline { Normal, Super, Sub }
