@@ -97,9 +97,9 @@ public static class KhoiDong
         if (ts.Kind == BlockParamKind.Point)
             return TryDocDiem(GiaTri(chen, ts), out var p) ? p : ts.HandlePoint;
         if (ts.Kind != BlockParamKind.Xy) return null;
-        var (h, v) = XyHienTai(chen, ts);
+        var xy = XyHienTai(chen, ts);
         var (sx, sy) = DauXy(ts);
-        return ts.BasePoint + new Vec2(sx * h, sy * v);
+        return ts.BasePoint + new Vec2(sx * xy.X, sy * xy.Y);
     }
 
     /// <summary>Giá trị ghi từ tay cầm hai chiều kéo tới <paramref name="diem"/> (toạ độ khối, đã bỏ xoay).</summary>
@@ -115,11 +115,11 @@ public static class KhoiDong
         return Ghi(h) + ";" + Ghi(v);
     }
 
-    /// <summary>Giá trị XY đang dùng (ngang, dọc) — độ lệch tuyệt đối; không đọc được thì theo gốc–tay cầm.</summary>
-    public static (double Ngang, double Doc) XyHienTai(CadBlockReference chen, BlockParameter ts)
+    /// <summary>Giá trị XY đang dùng (X = ngang, Y = dọc) — độ lệch tuyệt đối; không đọc được thì theo gốc–tay cầm.</summary>
+    public static Vec2 XyHienTai(CadBlockReference chen, BlockParameter ts)
         => DocHai(GiaTri(chen, ts), out var h, out var v)
-            ? (h, v)
-            : (Math.Abs(ts.HandlePoint.X - ts.BasePoint.X), Math.Abs(ts.HandlePoint.Y - ts.BasePoint.Y));
+            ? new Vec2(h, v)
+            : new Vec2(Math.Abs(ts.HandlePoint.X - ts.BasePoint.X), Math.Abs(ts.HandlePoint.Y - ts.BasePoint.Y));
 
     private static (double, double) DauXy(BlockParameter ts)
         => (ts.HandlePoint.X < ts.BasePoint.X ? -1 : 1, ts.HandlePoint.Y < ts.BasePoint.Y ? -1 : 1);
@@ -193,11 +193,11 @@ public static class KhoiDong
             }
             case BlockParamKind.Xy:
             {
-                var (h, v) = XyHienTai(chen, p);
+                var xy = XyHienTai(chen, p);
                 var (sx, sy) = DauXy(p);
                 var m = a.XyMultiplier ?? new Vec2(1, 1);
-                return new Vec2(sx * (h - Math.Abs(p.HandlePoint.X - p.BasePoint.X)) * m.X,
-                                sy * (v - Math.Abs(p.HandlePoint.Y - p.BasePoint.Y)) * m.Y);
+                return new Vec2(sx * (xy.X - Math.Abs(p.HandlePoint.X - p.BasePoint.X)) * m.X,
+                                sy * (xy.Y - Math.Abs(p.HandlePoint.Y - p.BasePoint.Y)) * m.Y);
             }
             case BlockParamKind.Polar:
             {
@@ -264,7 +264,7 @@ public static class KhoiDong
                 {
                     double d0 = Vec2.Distance(p.BasePoint, p.HandlePoint);
                     if (d0 < Nho) break;
-                    double f = p.Kind == BlockParamKind.Xy ? XyHienTai(chen, p).Ngang / Math.Max(Nho, Math.Abs(p.HandlePoint.X - p.BasePoint.X))
+                    double f = p.Kind == BlockParamKind.Xy ? XyHienTai(chen, p).X / Math.Max(Nho, Math.Abs(p.HandlePoint.X - p.BasePoint.X))
                         : KhoangCachHienTai(chen, p) / d0;
                     if (!(f > Nho) || Math.Abs(f - 1) < Nho) break;
                     // Tham số đo từ giữa (hệ số gốc −0,5) co quanh điểm giữa.
@@ -326,9 +326,9 @@ public static class KhoiDong
         double daiHang = 0;
         if (p.Kind == BlockParamKind.Xy)
         {
-            var (h, v) = XyHienTai(chen, p);
+            var xy = XyHienTai(chen, p);
             var (sx, sy) = DauXy(p);
-            (huongCot, dai, huongHang, daiHang) = (new Vec2(sx, 0), h, new Vec2(0, sy), v);
+            (huongCot, dai, huongHang, daiHang) = (new Vec2(sx, 0), xy.X, new Vec2(0, sy), xy.Y);
         }
         else
         {
