@@ -9,7 +9,7 @@ namespace GalbeLix.App;
 /// <summary>
 /// Bảng chọn mẫu tô kiểu palette của BricsCAD Classic: bốn thẻ —
 /// Cổ điển, Vật liệu, Khác, Nạp từ tệp — mỗi thẻ một lưới ảnh mẫu.
-/// Chọn ở thẻ "Nạp từ tệp" thì LaMauNap bật (kiểu User), chọn nơi khác thì tắt.
+/// Chọn ở thẻ "Nạp từ tệp" thì LaMauNap bật (kiểu Custom), chọn nơi khác thì tắt.
 /// </summary>
 public partial class HatchPatternPaletteWindow : System.Windows.Window
 {
@@ -17,7 +17,7 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
     private readonly System.Windows.Controls.ListBox[] _luoi;
 
     /// <summary>
-    /// Mẫu tô vừa chọn thuộc thẻ Nạp từ tệp — caller tính kiểu User thay vì
+    /// Mẫu tô vừa chọn thuộc thẻ Nạp từ tệp — caller tính kiểu Custom thay vì
     /// Pre.
     /// </summary>
     public bool LaMauNap { get; private set; }
@@ -25,7 +25,7 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
 
     /// <summary>
     /// Bảng chọn mẫu: <paramref name="hienTai"/> tô xanh sẵn (mẫu đang đặt hoặc
-    /// dòng lệnh), và kiểu mở — User bày thẳng thẻ Nạp từ tệp.
+    /// dòng lệnh), và kiểu mở — Custom bày thẳng thẻ Nạp từ tệp.
     /// </summary>
     public HatchPatternPaletteWindow(string hienTai,
         IReadOnlyList<(string The, IReadOnlyList<string> Mau)> bang,
@@ -43,18 +43,18 @@ public partial class HatchPatternPaletteWindow : System.Windows.Window
             OMau? sanh = _luoi[i].Items.Cast<OMau>()
                 .FirstOrDefault(x => string.Equals(x.Ten, hienTai, StringComparison.OrdinalIgnoreCase));
             // Precedence: == binds tighter than the first ==? Actually == is left-associative, so
-            // this reads (mo == User) == (i == 3). The first matching tab wins, but a later match
+            // this reads (mo == Custom) == (i == 3). The first matching tab wins, but a later match
             // replaces it only when it agrees with the open mode: the loaded-file tab when mo is
-            // User, any other tab otherwise.
-            if (sanh != null && (choSanh < 0 || mo == HatchPatternType.User == (i == 3)))
+            // Custom, any other tab otherwise.
+            if (sanh != null && (choSanh < 0 || mo == HatchPatternType.Custom == (i == 3)))
             {
                 _luoi[i].SelectedItem = sanh;
                 choSanh = i;
             }
         }
-        // With no match choSanh stays -1, so Math.Max falls back to the first tab; User mode
+        // With no match choSanh stays -1, so Math.Max falls back to the first tab; Custom mode
         // always opens the loaded-file tab.
-        TheTab.SelectedIndex = mo == HatchPatternType.User ? 3 : Math.Max(0, choSanh);
+        TheTab.SelectedIndex = mo == HatchPatternType.Custom ? 3 : Math.Max(0, choSanh);
         // Set only after the grids are filled, so the SelectionChanged events raised while adding
         // items and preselecting do not reach CapNhatNutOK early.
         _sanSang = true;

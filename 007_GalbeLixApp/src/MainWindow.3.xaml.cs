@@ -25,7 +25,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using WMatrix = System.Windows.Media.Matrix;
 using WPoint = System.Windows.Point;
-using CadLine = GalbeLix.Core.Entities.Line;
 
 namespace GalbeLix.App;
 
@@ -112,15 +111,15 @@ public partial class MainWindow : Window
         items.Add(new Separator());
         items.Add(MucMenuChaTxt("TxtMenu_FindReplace", "Find and Replace...", (_, _) => MoTimThayOSoan()));
         var viet = MucMenuChaTxt("TxtMenu_ChangeCase", "Change Case", null);
-        viet.Items.Add(MucMenuChaTxt("TxtMenu_Upper", "UPPERCASE", (_, _) => ChuyenKieuVietOSoan(true)));
-        viet.Items.Add(MucMenuChaTxt("TxtMenu_Lower", "lowercase", (_, _) => ChuyenKieuVietOSoan(false)));
+        viet.Items.Add(MucMenuChaTxt("TxtMenu_Upper", "UPPERCASE", (_, _) => HoaThuongNoi(true)));
+        viet.Items.Add(MucMenuChaTxt("TxtMenu_Lower", "lowercase", (_, _) => HoaThuongNoi(false)));
         items.Add(viet);
         items.Add(new Separator());
         items.Add(MucMenuChaTxt("TxtMenu_Combine", "Combine Paragraphs",
-            (_, _) => GopDoanOSoan(), VungBoiTrenNhieuDoan()));
-        items.Add(MucMenuChaTxt("TxtMenu_RemoveFmt", "Remove Formatting", (_, _) => XoaDinhDangOSoan()));
+            (_, _) => GopDoanNoi(), VungBoiTrenNhieuDoan()));
+        items.Add(MucMenuChaTxt("TxtMenu_RemoveFmt", "Remove Formatting", (_, _) => XoaDinhDangNoi()));
         items.Add(new Separator());
-        items.Add(MucMenuChaTxt("Cap_Cancel", "Cancel", (_, _) => HuySoanChuoi()));
+        items.Add(MucMenuChaTxt("Cap_Cancel", "Cancel", (_, _) => HuyOSoanTaiCho()));
         return items;
     }
 
@@ -179,7 +178,7 @@ public partial class MainWindow : Window
         // Nothing is refreshed when the editor rejects the column count.
         if (!DangSoan || LenhSoanChu is not { } e)
             return;
-        if (!e.TrySetInPlaceColumns(soCot))
+        if (!e.TrySetInPlaceColumns(soCot, null, null))
             return;
         Canvas.InvalidateCad();
         SyncInPlaceText();

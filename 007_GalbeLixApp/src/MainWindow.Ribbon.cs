@@ -447,7 +447,7 @@ public partial class MainWindow
     /// </summary>
     private void MoHopThoaiSuaHatch(GalbeLix.Core.Entities.CadHatch h, GalbeLix.Core.Commands.HatchDraft? nhap)
     {
-        var tenLop = Canvas.Document.Layers.FirstOrDefault(l => l == h.Layer)?.Name;
+        var tenLop = Canvas.Document.Layers.FirstOrDefault(l => l.Id == h.LayerId)?.Name;
         var draft = nhap ?? GalbeLix.Core.Commands.HatchEditDialog.DraftFrom(h, Canvas.Settings, tenLop);
         // One session is kept across reopenings (recreate boundary, pick origin, inherit) and
         // cleared only on cancel or apply.
@@ -481,7 +481,7 @@ public partial class MainWindow
                     () => MoHopThoaiSuaHatch(h, draft));
                 return;
             case HatchWindowAction.Inherit:
-                ChayHatchChoHop(GalbeLix.Core.Commands.HatchSessionMode.Inherit, phien,
+                ChayHatchChoHop(GalbeLix.Core.Commands.HatchSessionMode.PickSource, phien,
                     () => MoHopThoaiSuaHatch(h, draft));
                 return;
             default:

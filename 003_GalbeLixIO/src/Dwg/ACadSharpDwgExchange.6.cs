@@ -9,7 +9,7 @@ using ACadSharp.XData;
 using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.Symbols;
+using GalbeLix.Core.Entities;
 using Cad = ACadSharp.Entities;
 using CadDoc = ACadSharp.CadDocument;
 
@@ -137,7 +137,7 @@ namespace GalbeLix.IO.Dwg
                 if (LaThanhPhanPhuMLeader(legacyLeader)) return null;
                 // Conversion to a multileader is tried first. The plain leader mapping is used
                 // only when DocMLeader returns null.
-                return DocMLeader(legacyLeader, layerId, levelId) ?? MapLeader(legacyLeader, layerId, levelId);
+                return (GalbeLix.Core.Entities.Entity?)DocMLeader(legacyLeader, layerId, levelId) ?? MapLeader(legacyLeader, layerId, levelId);
 
             case Cad.Ellipse ellipse:
                 return MapEllipse(ellipse, layerId, levelId);
