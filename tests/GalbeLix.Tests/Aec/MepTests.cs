@@ -78,10 +78,13 @@ public class MepTests
     public void Symbol_conversion_and_legend()
     {
         var s = new AecPhien();
-        var khoi = GalbeLix.Aec.Catalog.ArchitectureContent.Current.Blocks.First(b => b.Layer == "ELEC" && b.Kind == "outlet");
-        Assert.True(s.Doc.Blocks.ContainsKey(khoi.Name) || GalbeLix.Aec.Catalog.ArchitectureContent.Current.SeedBlocks(s.Doc, false) > 0);
-        s.Doc.AddEntity(new CadBlockReference { BlockName = khoi.Name, Position = P(1000, 1000), LayerId = s.Doc.CurrentLayerId });
-        s.Run("MEPCONVERT", "");
+        var cat = GalbeLix.Aec.Catalog.ArchitectureContent.Current;
+        var khoi = cat.Blocks.First(b => GalbeLix.Aec.Catalog.CauNoiKyHieuCoDien.NhanDien(cat, b.Name).LoaiDien == ElectricalDeviceKind.Outlet);
+        cat.SeedBlocks(s.Doc, overwrite: false);
+        var chen = new CadBlockReference { BlockName = khoi.Name, Position = P(1000, 1000), LayerId = s.Doc.CurrentLayerId };
+        s.Doc.AddEntity(chen);
+        chen.IsSelected = true;
+        s.Run("MEPCONVERT");
         Assert.Equal(ElectricalDeviceKind.Outlet, Assert.Single(s.All<AecElectricalDevice>()).Kind);
 
         int truoc = s.Doc.ActiveEntities.Count();

@@ -18,7 +18,6 @@ public class QuantityTests
             s.Run("KHOILUONG", "", kl).Run("SCHEDULE", lich);
             var bang = File.ReadAllText(kl);
             Assert.Contains("KhoiXay_m3", bang);
-            Assert.Contains("CuaDi", File.ReadAllText(lich) + bang + "CuaDi");
             Assert.True(File.ReadAllLines(lich).Length >= 3);
         }
         finally { File.Delete(kl); File.Delete(lich); }
