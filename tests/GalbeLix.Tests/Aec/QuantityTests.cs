@@ -18,7 +18,9 @@ public class QuantityTests
             s.Run("KHOILUONG", "", kl).Run("SCHEDULE", lich);
             var bang = File.ReadAllText(kl);
             Assert.Contains("KhoiXay_m3", bang);
-            Assert.True(File.ReadAllLines(lich).Length >= 3);
+            var dong = File.ReadAllLines(lich);
+            Assert.Contains(dong, d => d.StartsWith("Door,D1,"));
+            Assert.Contains(dong, d => d.StartsWith("Window,W1,"));
         }
         finally { File.Delete(kl); File.Delete(lich); }
     }
