@@ -147,7 +147,7 @@ public static class ThuocTinhRibbon
     public static bool ApKieuNet(CommandContext ctx, string giaTri)
     {
         var doc = ctx.Document;
-        if (!KieuNetTuDanhSach.ChuanHoa(doc, giaTri, coThemByBlock: true, out var ten, out var loi))
+        if (!KieuNetTuDanhSach.ChuanHoa(doc, giaTri, choPhepTheoLop: true, out var ten, out var loi))
         {
             ctx.Msg(loi);
             return false;
