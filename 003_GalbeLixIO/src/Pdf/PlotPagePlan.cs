@@ -23,7 +23,7 @@ public sealed record PlotPagePlan(
         Build(doc, margin, sheetNumber, plotDate, requirePaper: false);
 
     public static PlotPagePlan ForPaper(
-        ProjectDocument doc, double margin, string? sheetNumber, DateTime? plotDate) =>
+        ProjectDocument doc, double margin = 500.0, string? sheetNumber = null, DateTime? plotDate = null) =>
         Build(doc, margin, sheetNumber, plotDate, requirePaper: true);
 
     static PlotPagePlan Build(
