@@ -13,8 +13,6 @@ using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.History;
-using GalbeLix.Core.Rendering;
 using GalbeLix.Core.Ui;
 using GalbeLix.Aec.Styles;
 using GalbeLix.IO.Dwg;
