@@ -23,14 +23,12 @@ public class PlotTests
     public void LevelPdfCarriesItsText()
     {
         using var tam = new TempDir();
-        PdfPlotService.ExportActiveLevelPdf(Chu("MAT BANG"), tam.File("co-chu.pdf"), 500);
-        PdfPlotService.ExportActiveLevelPdf(Chu(""), tam.File("khong-chu.pdf"), 500);
+        PdfPlotService.ExportActiveLevelPdf(Chu("MAT BANG"), tam.File("mat-bang.pdf"), 500);
 
-        string co = Latin1(tam.File("co-chu.pdf"));
-        Assert.StartsWith("%PDF", co);
-        // Chữ vào PDF thì tệp có phông chữ; không chữ nào thì không.
-        Assert.Contains("/Font", co);
-        Assert.DoesNotContain("/Font", Latin1(tam.File("khong-chu.pdf")));
+        string pdf = Latin1(tam.File("mat-bang.pdf"));
+        Assert.StartsWith("%PDF", pdf);
+        // Chữ (tiêu đề, khung tên, chữ của tầng) vào PDF thì tệp nhúng phông chữ.
+        Assert.Contains("/Font", pdf);
     }
 
     [Fact]
