@@ -28,11 +28,13 @@ public class IfcTests
 
         Assert.StartsWith("ISO-10303-21;", noiDung);
         Assert.Contains("FILE_SCHEMA(('IFC4'))", noiDung);
-        var tuongLai = lai.ModelEntities.OfType<AecWall>().ToList();
+        // Mỗi tầng IFC nhập thành một tầng của bản vẽ, nên vật nằm trong cấu kiện của tầng ấy.
+        var vat = lai.Constructs.SelectMany(c => c.Entities).ToList();
+        var tuongLai = vat.OfType<AecWall>().ToList();
         Assert.Equal(2, tuongLai.Count);
         Assert.Contains(tuongLai, w => Math.Abs(Vec2.Distance(w.Start, w.End) - 5000) < 1);
-        var cuaLai = Assert.Single(lai.ModelEntities.OfType<AecDoor>());
+        var cuaLai = Assert.Single(vat.OfType<AecDoor>());
         Assert.Equal(900, cuaLai.Width, 3);
-        Assert.Single(lai.ModelEntities.OfType<AecSlab>());
+        Assert.Single(vat.OfType<AecSlab>());
     }
 }

@@ -36,14 +36,14 @@ public class PlotTests
     {
         using var tam = new TempDir();
         var doc = Chu("");
-        Assert.True(NamedLayoutLibrary.Create(doc, "Tờ 1"));
-        Assert.True(NamedLayoutLibrary.Create(doc, "Tờ 2"));
+        Assert.True(NamedLayoutLibrary.Create(doc, "Tờ thêm"));
+        int soTo = doc.NamedLayouts.Keys.Count(k => !NamedLayoutLibrary.IsModelLayout(k));
 
         int trang = PdfPlotService.ExportLayoutsPdf(doc, tam.File("to.pdf"));
 
-        Assert.Equal(2, trang);
+        Assert.Equal(soTo, trang);
         string pdf = Latin1(tam.File("to.pdf"));
-        Assert.Contains("/Count 2", pdf);
+        Assert.Contains($"/Count {soTo}", pdf);
         // Mỗi tờ có dòng tên tờ ở chân trang.
         Assert.Contains("/Font", pdf);
     }
