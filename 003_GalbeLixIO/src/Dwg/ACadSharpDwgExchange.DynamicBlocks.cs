@@ -34,7 +34,7 @@ public sealed partial class ACadSharpDwgExchange
                 continue;
             }
             // Bốn chỉ số cạnh của nút (vào đầu, vào cuối, ra đầu, ra cuối) chỉ đặt được qua setter không công khai.
-            datNut ??= new[] { "FirstIncomingEdge", "LastIncomingEdge", "FirstOutgoingEdge", "LastOutgoingEdge" }
+            datNut ??= new[] { "Data1", "Data2", "Data3", "Data4" }
                 .Select(ten => typeof(EvaluationGraph.Node).GetProperty(ten, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!
                     .GetSetMethod(true)!)
                 .ToArray();
