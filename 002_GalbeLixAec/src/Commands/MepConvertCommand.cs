@@ -371,7 +371,7 @@ public sealed class MepConvertCommand : CadCommandBase
                         // history so this undo step does not create its own history entry. The old
                         // inserts come back next, and `boCu.Undo()` then reverses the removal
                         // recorded by `RemoveEntities`.
-                        doc.RemoveEntitiesIn(construct, moi, recordHistory: false);
+                        doc.RemoveEntitiesIn(construct, moi, datTayCam: false);
                         doc.RestoreEntities(construct, cu);
                         boCu.Undo();
                         ctx.Redraw();
@@ -380,7 +380,7 @@ public sealed class MepConvertCommand : CadCommandBase
                     {
                         // Redo runs the same swap the other way. It leaves `boCu` alone, so the
                         // removal record is only used on the undo path.
-                        doc.RemoveEntitiesIn(construct, cu, recordHistory: false);
+                        doc.RemoveEntitiesIn(construct, cu, datTayCam: false);
                         doc.RestoreEntities(construct, moi);
                         ctx.Redraw();
                     }));

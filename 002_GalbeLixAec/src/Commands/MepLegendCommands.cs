@@ -151,7 +151,7 @@ public sealed class MepLegendCommand : CadCommandBase
         // References to the old legend are kept and the detach is recorded, so undo can reattach
         // them after the entities are restored.
         var goCu = cu.Count > 0
-            ? doc.RemoveEntities(cu, keepReferences: true)
+            ? doc.RemoveEntities(cu, datTayCam: true)
             : ReferenceDetach.Empty;
 
         foreach (var e in moi) doc.AddEntity(e);

@@ -127,14 +127,14 @@ public sealed class PanelDiagramCommand : CadCommandBase
         // them after later runs reset the fields.
         var cu = _cu;
         // Hình trên dây là liên kết, xóa nó trơ ra thì dây mồ côi — nên đi cùng, và undo trả về.
-        var goCu = cu.Count > 0 ? doc.RemoveEntities(cu, keepReferences: true) : ReferenceDetach.Empty;
+        var goCu = cu.Count > 0 ? doc.RemoveEntities(cu, datTayCam: true) : ReferenceDetach.Empty;
         foreach (var e in moi)
             doc.AddEntity(e);
         ctx.Undo.Push(new LambdaUndo(Name, () =>
         {
             // Undo removes the new diagram first, then restores the old one and reattaches the
             // wires that referred to it.
-            doc.RemoveEntitiesIn(ct, moi, keepReferences: false);
+            doc.RemoveEntitiesIn(ct, moi, datTayCam: false);
             if (cu.Count > 0)
             {
                 doc.RestoreEntities(ct, cu);
@@ -146,7 +146,7 @@ public sealed class PanelDiagramCommand : CadCommandBase
             // Redo detaches the old diagram without keeping references, mirroring the state left
             // after the first run.
             if (cu.Count > 0)
-                doc.RemoveEntitiesIn(ct, cu, keepReferences: false);
+                doc.RemoveEntitiesIn(ct, cu, datTayCam: false);
             doc.RestoreEntities(ct, moi);
             ctx.Redraw();
         }));

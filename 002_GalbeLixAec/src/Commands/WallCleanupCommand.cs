@@ -103,7 +103,7 @@ public sealed class WallCleanupCommand : CadCommandBase
     {
         // Removal happens before geometry restore; the index loop relies on originals and clones
         // being in the same order.
-        ctx.Document.RemoveEntities(toRemove, resolveHosted: true);
+        ctx.Document.RemoveEntities(toRemove, datTayCam: true);
         foreach (var e in toAdd)
             if (ctx.Document.ActiveEntities.All(x => x.Id != e.Id))
                 ctx.Document.AddEntity(e);

@@ -67,7 +67,7 @@ public sealed class AecAcUnit : Entity
             terminalCount++;
             // Any kind other than Supply counts as return. Negative airflows are clamped to 0 so
             // they cannot reduce a total.
-            if (terminal.Kind == AcAirTerminalKind.Supply)
+            if (terminal.Kind == AirTerminalKind.Supply)
                 supply += Math.Max(0.0, terminal.AirflowM3H);
             else returned += Math.Max(0.0, terminal.AirflowM3H);
         }

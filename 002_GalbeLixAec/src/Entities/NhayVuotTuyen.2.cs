@@ -78,7 +78,7 @@ public static class NhayVuotTuyen
         var viTri = new Dictionary<Entity, int>(ReferenceEqualityComparer.Instance);
         for (int i = 0; i < tuyen.Count; i++) viTri[tuyen[i].Vat] = i;
 
-        var chiSo = new SpatialIndex(cellSize: 2000);
+        var chiSo = new SpatialIndex(cellSizeMm: 2000);
         chiSo.Rebuild(tuyen.Select(t => t.Vat));
 
         int soGiao = 0;
