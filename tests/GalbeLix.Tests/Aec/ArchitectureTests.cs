@@ -1,5 +1,6 @@
 using GalbeLix.Aec.Commands;
 using GalbeLix.Aec.Entities;
+using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Aec.AecPhien;
 
 namespace GalbeLix.Tests.Aec;
@@ -83,5 +84,16 @@ public class ArchitectureTests
         Assert.Equal(2400, wall.HeightMm);
         s.Run("LEVELCHECK", "");
         Assert.Contains(s.Log, m => m.StartsWith("LEVELCHECK"));
+    }
+
+    [Fact]
+    public void Elevations_and_sections_are_drawn_from_the_walls()
+    {
+        var s = new AecPhien().Phong();
+        s.Run("ELEVDRAW", "");
+        int mat = s.All<CadPolyline>().Count;
+        Assert.True(mat > 0);
+        s.Run("SECTION", P(2500, -1000), P(2500, 5000));
+        Assert.True(s.All<CadPolyline>().Count > mat);
     }
 }

@@ -81,7 +81,7 @@ public class MepTests
         var cat = GalbeLix.Aec.Catalog.ArchitectureContent.Current;
         var khoi = cat.Blocks.First(b => GalbeLix.Aec.Catalog.CauNoiKyHieuCoDien.NhanDien(cat, b.Name).LoaiDien == ElectricalDeviceKind.Outlet);
         cat.SeedBlocks(s.Doc, overwrite: false);
-        var chen = new CadBlockReference { BlockName = khoi.Name, Position = P(1000, 1000), LayerId = s.Doc.CurrentLayerId };
+        var chen = new CadBlockReference { BlockName = khoi.Name, Insertion = P(1000, 1000), LayerId = s.Doc.CurrentLayerId };
         s.Doc.AddEntity(chen);
         chen.IsSelected = true;
         s.Run("MEPCONVERT");
