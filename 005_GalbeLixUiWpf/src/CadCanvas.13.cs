@@ -226,7 +226,7 @@ public sealed partial class CadCanvas : SKElement
         return new SKColor(r, g, b);
     }
     /// <summary>DYNPIVIS — khi nào PickPoint kéo được bung dynamic + rubber.</summary>
-    private bool NenHienDynamic(ref bd trangThai)
+    private bool NenHienDynamic(ref (bool dangGo, Vec2 world) trangThai)
     {
         // Values 0 and 2 match typing-only and always; every other value falls back to showing the
         // boxes while a command prompts for a point rather than picking objects.
@@ -239,7 +239,7 @@ public sealed partial class CadCanvas : SKElement
     }
 
     /// <summary>DYNPICOORDS/DYNPIFORMAT: x,y khi không có điểm gốc hoặc phải giữ XY; ngược lại tọa độ tương đối (x,y hoặc khoảng cách/góc).</summary>
-    private string DinhDangToaDoDynamic(Vec2? tu, bool giuToaDoXY, ref bd trangThai)
+    private string DinhDangToaDoDynamic(Vec2? tu, bool giuToaDoXY, ref (bool dangGo, Vec2 world) trangThai)
     {
         if (!tu.HasValue || giuToaDoXY) return DinhDangXY(trangThai.world, ref trangThai);
         // With DYNPICOORDS 1 the absolute point is formatted even when a base point exists;
@@ -252,7 +252,7 @@ public sealed partial class CadCanvas : SKElement
         return LuprecCommand.DinhDangKhoangCachGoc(q.Length, d, Settings, Settings.Polar && !Settings.Ortho);
     }
     /// <summary>DYNPICOORDS — Cartesian x,y theo UNITMODE/LUPREC.</summary>
-    private string DinhDangXY(Vec2 q, ref bd trangThai) => $"{LuprecCommand.DinhDangDoDai(q.X, Settings)} , {LuprecCommand.DinhDangDoDai(q.Y, Settings)}";
+    private string DinhDangXY(Vec2 q, ref (bool dangGo, Vec2 world) trangThai) => $"{LuprecCommand.DinhDangDoDai(q.X, Settings)} , {LuprecCommand.DinhDangDoDai(q.Y, Settings)}";
 
     /// <summary>Khóa ảnh nền: thay đổi bất kỳ thành phần nào thì vẽ lại nền.</summary>
     private readonly partial record struct KhoaAnhNen(
