@@ -1,4 +1,5 @@
 using GalbeLix.Core.Data;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Undo;

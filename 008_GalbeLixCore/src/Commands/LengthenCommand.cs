@@ -238,8 +238,8 @@ public sealed class LengthenCommand : CadCommandBase
         // The pick radius is 8 screen units scaled by the camera, so it stays the same size on
         // screen at any zoom.
         var pickRadius = ctx.Camera.Scale * 8;
-        var entity = SelectionService.PickEntity(ctx.Document, point, pickRadius, false,
-            ctx.Settings, false);
+        var entity = SelectionService.PickEntity(ctx.Document, point, pickRadius,
+            ctx.Settings, false, false);
         if (entity is null) { ctx.Msg("LENGTHEN: không có đối tượng nào ở đó."); return false; }
         if (entity is not (CadLine or CadArc)) { ctx.Msg("LENGTHEN: chỉ làm được nét thẳng và cung."); return false; }
         line = entity; return true;
