@@ -98,23 +98,30 @@ public sealed partial class ACadSharpDwgExchange
     }
 
     /// <summary>
-    /// Biểu trưng cơ điện ra tệp thành một khối "RENNOBEX_…" (hình mặt bằng quanh điểm đặt) cùng bản chèn;
-    /// null khi đối tượng không có hình nào để đưa vào khối.
+    /// Biểu trưng cơ điện ra tệp thành một khối "RENNOBEX_…" (hình mặt bằng quanh điểm đặt) cùng bản chèn
+    /// mang nhãn của đối tượng làm thuộc tính NHAN; null khi đối tượng không có hình nào để đưa vào khối.
     /// </summary>
     private static Ac.Insert? KhoiCoDienRa(Entity vat, ProjectDocument doc, ACadSharp.CadDocument cad, AecPlanIndex? plan)
     {
         IEnumerable<(Vec2, Vec2)> doan;
         IEnumerable<(Vec2 Center, double Radius)> vong = [];
         IEnumerable<(Vec2 Center, double Radius, double StartAngle, double EndAngle)> cung = [];
-        Vec2 goc;
+        Vec2 goc, neo;
+        string nhan;
         switch (vat)
         {
             case AecElectricalDevice d:
-                doan = d.GetPlanSegments(); vong = d.GetPlanCircles(); cung = d.GetPlanArcs(); goc = d.Position; break;
+                doan = d.GetPlanSegments(); vong = d.GetPlanCircles(); cung = d.GetPlanArcs(); goc = d.Position; neo = d.LabelAnchor;
+                // Cùng nhãn như khi ghi hình rời (xem ToAcEntities).
+                nhan = d.MountReference != ElectricalMountReference.Floor ? d.Tag
+                    : !string.IsNullOrWhiteSpace(d.Tag) ? d.Tag + " " + d.MountLabel : d.MountLabel;
+                break;
             case AecPlumbingFixture f:
-                doan = f.GetPlanSegments(); vong = f.GetPlanCircles(); cung = f.GetPlanArcs(); goc = f.Position; break;
+                doan = f.GetPlanSegments(); vong = f.GetPlanCircles(); cung = f.GetPlanArcs(); goc = f.Position; neo = f.LabelAnchor;
+                nhan = !string.IsNullOrWhiteSpace(f.Tag) ? f.Tag + " " + f.MountLabel : f.MountLabel;
+                break;
             case AecAcUnit u:
-                doan = u.GetPlanSegments(); goc = u.Position; break;
+                doan = u.GetPlanSegments(); goc = u.Position; neo = u.LabelAnchor; nhan = u.PlanLabel; break;
             default:
                 return null;
         }
@@ -127,13 +134,18 @@ public sealed partial class ACadSharpDwgExchange
         string khoa = string.Join(";", hinh.Select(h => Fingerprint(h) ?? ""));
         var bam = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(khoa));
         string ten = TienToKhoiCoDien + vat.GetType().Name + "_" + Convert.ToHexString(bam, 0, 4);
+        var cho = new XYZ(neo.X - goc.X, neo.Y - goc.Y, 0);
         if (!cad.BlockRecords.Contains(ten))
         {
             var ghi = new ACadSharp.Tables.BlockRecord(ten);
             foreach (var h in hinh) ghi.Entities.Add(h);
+            ghi.Entities.Add(new Ac.AttributeDefinition { Tag = "NHAN", Prompt = "Nhãn", InsertPoint = cho, Height = CaoChuCoDien });
             cad.BlockRecords.Add(ghi);
         }
-        return new Ac.Insert(cad.BlockRecords[ten]) { InsertPoint = new XYZ(goc.X, goc.Y, 0) };
+        var chen = new Ac.Insert(cad.BlockRecords[ten]) { InsertPoint = new XYZ(goc.X, goc.Y, 0) };
+        if (!string.IsNullOrWhiteSpace(nhan))
+            chen.Attributes.Add(new Ac.AttributeEntity { Tag = "NHAN", Value = nhan, InsertPoint = new XYZ(neo.X, neo.Y, 0), Height = CaoChuCoDien });
+        return chen;
     }
 
     // ── Vùng tô ─────────────────────────────────────────────────────────
