@@ -96,6 +96,9 @@ public sealed partial class CadCanvas : SKElement
     /// <summary>Nhãn góc tuyến polar (hiển thị ở trạng thái / tooltip tùy chọn).</summary>
     public string? NhanPolar { get; private set; }
 
+    /// <summary>Gợi ý hướng góc khi lệnh CHONGOCHUONG chờ điểm (cửa sổ chính đặt).</summary>
+    public string? HuongChonGocHuong { get; set; }
+
     /// <summary>Nhãn đang kéo grip — tooltip tùy chọn nhỏ.</summary>
     public string? CauHoiKeoGripDaVe { get; private set; }
 
