@@ -239,6 +239,21 @@ public sealed partial class CadCanvas : SKElement
     private static SKTypeface PhongDoan(MTextRunStyle kieu) =>
         SkiaTextMetrics.PhongDoan(kieu.Font, kieu.Bold, kieu.Italic);
 
+    /// <summary>Cỡ chữ màn hình (px) của một đoạn: cao riêng của đoạn theo tỉ lệ với cao chữ của khối.</summary>
+    private static double CoChuDoan(MTextRunStyle kieu, CadText text, float coKhoi) =>
+        coKhoi * (text.Height > 0 && kieu.HeightMm is { } cao ? cao / text.Height : 1);
+
+    /// <summary>Bố trí một đoạn ở cỡ màn hình, đo bằng phông của đoạn.</summary>
+    private static MTextBoTriDoan BoTriDoan(MTextRun doan, CadText text, float coKhoi, SKFont font)
+    {
+        font.Typeface = PhongDoan(doan.Style);
+        return MTextBoTri.Dung(doan, CoChuDoan(doan.Style, text, coKhoi), (chu, co) =>
+        {
+            font.Size = (float)co;
+            return font.MeasureText(chu);
+        });
+    }
+
     private void EnsureDashCache(double ltScale)
     {
         // The three built-in effects are rebuilt only when the linetype scale changes, and the old

@@ -49,8 +49,8 @@ public sealed partial class CadCanvas : SKElement
                 // The corners are normalised with Min and Abs because the y axis can flip on
                 // screen, which makes the rectangle size non-negative.
                 canvas.DrawRect(SKRect.Create(
-                    (float)Math.Min(a.x, b.x), (float)Math.Min(a.y, b.y),
-                    (float)Math.Abs(b.x - a.x), (float)Math.Abs(b.y - a.y)), fillPaint);
+                    (float)Math.Min(a.sx, b.sx), (float)Math.Min(a.sy, b.sy),
+                    (float)Math.Abs(b.sx - a.sx), (float)Math.Abs(b.sy - a.sy)), fillPaint);
             }
         }
 
@@ -111,11 +111,11 @@ public sealed partial class CadCanvas : SKElement
             return;
         using var path = new SKPath();
         var p0 = Camera.WorldToScreen(verts[0], w, h);
-        path.MoveTo((float)p0.x, (float)p0.y);
+        path.MoveTo((float)p0.sx, (float)p0.sy);
         for (int i = 1; i < verts.Count; i++)
         {
             var p = Camera.WorldToScreen(verts[i], w, h);
-            path.LineTo((float)p.x, (float)p.y);
+            path.LineTo((float)p.sx, (float)p.sy);
         }
         canvas.DrawPath(path, paint);
     }
@@ -201,11 +201,11 @@ public sealed partial class CadCanvas : SKElement
             };
             using var path = new SKPath();
             var p0 = Camera.WorldToScreen(v0, w, h);
-            path.MoveTo((float)p0.x, (float)p0.y);
+            path.MoveTo((float)p0.sx, (float)p0.sy);
             foreach (var v in new[] { v1, v2, v3 })
             {
                 var p = Camera.WorldToScreen(v, w, h);
-                path.LineTo((float)p.x, (float)p.y);
+                path.LineTo((float)p.sx, (float)p.sy);
             }
             path.Close();
             canvas.DrawPath(path, fill);
@@ -245,8 +245,8 @@ public sealed partial class CadCanvas : SKElement
         // The screen corners are normalised into left/top and right/bottom, because
         // world-to-screen conversion can flip the y axis.
         var dich = new SKRect(
-            (float)Math.Min(s0.x, s1.x), (float)Math.Min(s0.y, s1.y),
-            (float)Math.Max(s0.x, s1.x), (float)Math.Max(s0.y, s1.y));
+            (float)Math.Min(s0.sx, s1.sx), (float)Math.Min(s0.sy, s1.sy),
+            (float)Math.Max(s0.sx, s1.sx), (float)Math.Max(s0.sy, s1.sy));
         // A target rectangle wholly off screen is also counted as drawn, and the bitmap draw is
         // skipped.
         if (dich.Right < 0 || dich.Bottom < 0 || dich.Left > w || dich.Top > h)
@@ -283,11 +283,11 @@ public sealed partial class CadCanvas : SKElement
         var path = _duongGapKhuc ??= new SKPath();
         path.Reset();
         var p0 = Camera.WorldToScreen(pts[0], w, h);
-        path.MoveTo((float)p0.x, (float)p0.y);
+        path.MoveTo((float)p0.sx, (float)p0.sy);
         for (int i = 1; i < pts.Count; i++)
         {
             var p = Camera.WorldToScreen(pts[i], w, h);
-            path.LineTo((float)p.x, (float)p.y);
+            path.LineTo((float)p.sx, (float)p.sy);
         }
         if (dong)
             path.Close();
@@ -338,7 +338,7 @@ public sealed partial class CadCanvas : SKElement
     {
         var p1 = Camera.WorldToScreen(a, w, h);
         var p2 = Camera.WorldToScreen(b, w, h);
-        canvas.DrawLine((float)p1.x, (float)p1.y, (float)p2.x, (float)p2.y, paint);
+        canvas.DrawLine((float)p1.sx, (float)p1.sy, (float)p2.sx, (float)p2.sy, paint);
     }
 
     private void DrawAxisGrid(SKCanvas canvas, AecAxisGrid grid, int w, int h, SKPaint paint)
@@ -378,7 +378,7 @@ public sealed partial class CadCanvas : SKElement
         SKCanvas canvas, Vec2 tam, string nhan, float banKinhPx, double caoChu, int w, int h, SKPaint bong)
     {
         var c = Camera.WorldToScreen(tam, w, h);
-        canvas.DrawCircle((float)c.x, (float)c.y, banKinhPx, bong);
+        canvas.DrawCircle((float)c.sx, (float)c.sy, banKinhPx, bong);
         // The text is shifted down by 0.36 of its height so the label sits roughly centred in the
         // circle.
         var chuAt = new Vec2(tam.X, tam.Y - caoChu * 0.36);
@@ -509,7 +509,7 @@ public sealed partial class CadCanvas : SKElement
             // Bán kính chấm theo đường kính thật, tối thiểu 0,5 px.
             float rPx = (float)(bar.DiameterMm / 2 / Math.Max(Camera.Scale, 1e-9));
             // Each dot is kept at least 0.5 px, so thin bars stay visible when zoomed out.
-            canvas.DrawCircle((float)s.x, (float)s.y, Math.Max(rPx, 0.5f), dot);
+            canvas.DrawCircle((float)s.sx, (float)s.sy, Math.Max(rPx, 0.5f), dot);
         }
         // The label sits 300 mm below the bottom edge of the section. For example, with depth 500
         // it is placed at Marker.Y - 550.

@@ -159,7 +159,7 @@ public sealed partial class CadCanvas : SKElement
         else
             VeNhanDocTuyen(canvas, ong.GetRunLabels(), w, h, paint);
     }
-    private void VeBongOngDung(SKCanvas canvas, int w, int h, string vpKey)
+    private void VeBongOngDung(SKCanvas canvas, int w, int h, string? vpKey = null)
     {
         // Only shadows that pass both the viewport filter and the view-bounds test are drawn, each
         // using its own layer.
@@ -263,7 +263,7 @@ public sealed partial class CadCanvas : SKElement
         // The center is found from the original arc's three points, not from the dimension arc.
         // The radius is then taken to the first dimension-arc point, so the dimension arc shares
         // the original arc's center but sits at its own offset.
-        CadDimension.TryArcCircle(dim.Start, dim.ArcMid, dim.End, ref dc, ref dr);
+        CadDimension.TryArcCircle(dim.Start, dim.ArcMid, dim.End, out dc, out dr);
         var arcR = Vec2.Distance(dc, arcA1);
         // The sweep starts at the angle of the first dimension-arc point, despite the variable's
         // name. Stepping the full signed sweep from there ends at the far end of the dimension

@@ -77,7 +77,7 @@ public sealed partial class CadCanvas
             canvas.Restore();
 
             if (clip is not null)
-                DrawClipOutline(canvas, clip);
+                DrawClipOutline(canvas, clip, active: true);
         }
 
         DrawDisplayOverlays(canvas, w, h);

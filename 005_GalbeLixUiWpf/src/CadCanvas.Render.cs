@@ -250,14 +250,14 @@ public sealed partial class CadCanvas : SKElement
                 if (!AttdispCommand.ShouldShowAttributeDef(adef, Settings.AttdispMode)) break;
                 DrawText(canvas, adef.BaselineOrigin, adef.DisplayText, adef.Height,
                     w, h, paint, adef.Justify, adef.RotationDeg,
-                    widthFactor: adef.WidthFactor, phepLat: adef.PhepLat, oblique: adef.ObliqueDeg);
+                    widthFactor: adef.WidthFactor, phepLat: adef.PhepLat, obliqueDeg: adef.ObliqueDeg);
                 break;
             case CadField fld:
                 // Fields are evaluated at draw time with the current clock, so date fields refresh
                 // on every redraw.
                 DrawText(canvas, fld.Position, fld.DisplayText(Document, DateTime.Now), fld.Height,
                     w, h, paint, fld.Justify, lineStep: 1.2,
-                    widthFactor: 1d, phepLat: default, oblique: 0d);
+                    widthFactor: 1d, phepLat: default, obliqueDeg: 0d);
                 break;
             case CadTable tableEnt:
                 DrawTable(canvas, tableEnt, w, h, paint);
