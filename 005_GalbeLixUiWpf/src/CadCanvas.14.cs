@@ -49,8 +49,9 @@ namespace GalbeLix.Ui.Wpf
             DangChon,
             Trang,
             Trong,
-            DangSua,
-            Vang,
+            // The field being typed in and the active field are drawn selected.
+            DangSua = DangChon,
+            Vang = DangChon,
         }
     }
 }

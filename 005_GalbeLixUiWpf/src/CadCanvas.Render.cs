@@ -83,7 +83,7 @@ public sealed partial class CadCanvas : SKElement
             if (ent.IsSelected) w2 = Math.Max(w2, 2.5f);
         }
         // Hover width is set last so it overrides both the default and the lineweight result.
-        if (hoverNoi) w2 = _hoverVong == CheHoBam.MuctieuChenTrongSane ? 7f : 3f;
+        if (hoverNoi) w2 = _hoverVong == HoverVong.Quang ? 7f : 3f;
         // Paint tái dùng giữa các lần vẽ để tránh cấp phát mới cho mỗi phần tử.
         SKPaint paint = _entityPaint ??= new SKPaint();
         paint.Color = color;
