@@ -83,7 +83,7 @@ public sealed partial class CadCanvas : SKElement
             if (ent.IsSelected) w2 = Math.Max(w2, 2.5f);
         }
         // Hover width is set last so it overrides both the default and the lineweight result.
-        if (hoverNoi) w2 = _hoverVong == CheHoBam.MuctieuChenTrongSane ? 7f : 3f;
+        if (hoverNoi) w2 = _hoverVong == HoverVong.Quang ? 7f : 3f;
         // Paint tái dùng giữa các lần vẽ để tránh cấp phát mới cho mỗi phần tử.
         SKPaint paint = _entityPaint ??= new SKPaint();
         paint.Color = color;
@@ -250,14 +250,14 @@ public sealed partial class CadCanvas : SKElement
                 if (!AttdispCommand.ShouldShowAttributeDef(adef, Settings.AttdispMode)) break;
                 DrawText(canvas, adef.BaselineOrigin, adef.DisplayText, adef.Height,
                     w, h, paint, adef.Justify, adef.RotationDeg,
-                    widthFactor: adef.WidthFactor, phepLat: adef.PhepLat, oblique: adef.ObliqueDeg);
+                    widthFactor: adef.WidthFactor, phepLat: adef.PhepLat, obliqueDeg: adef.ObliqueDeg);
                 break;
             case CadField fld:
                 // Fields are evaluated at draw time with the current clock, so date fields refresh
                 // on every redraw.
                 DrawText(canvas, fld.Position, fld.DisplayText(Document, DateTime.Now), fld.Height,
                     w, h, paint, fld.Justify, lineStep: 1.2,
-                    widthFactor: 1d, phepLat: default, oblique: 0d);
+                    widthFactor: 1d, phepLat: default, obliqueDeg: 0d);
                 break;
             case CadTable tableEnt:
                 DrawTable(canvas, tableEnt, w, h, paint);
