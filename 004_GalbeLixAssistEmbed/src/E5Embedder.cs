@@ -55,7 +55,7 @@ public sealed class E5Embedder : IDisposable
         {
             using var stream = File.OpenRead(paths.TokenizerPath);
             // Neither <s> nor </s> is added here, because ToModelIds inserts both itself.
-            var tokenizer = Microsoft.ML.Tokenizers.SentencePieceTokenizer.Create(stream, addBeginOfSentence: false, addEndOfSentence: false);
+            var tokenizer = Microsoft.ML.Tokenizers.SentencePieceTokenizer.Create(stream, addBeginningOfSentence: false, addEndOfSentence: false);
             var session = new InferenceSession(paths.OnnxPath);
             // This is cleared only on success, so after a failed load the reason stays readable
             // until the next attempt. It is static, so it is shared by every caller.
