@@ -1,4 +1,4 @@
-using GalbeLix.Core;
+using GalbeLix.Core.Legal;
 
 namespace GalbeLix.Core.Commands;
 

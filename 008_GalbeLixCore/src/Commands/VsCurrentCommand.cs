@@ -132,6 +132,10 @@ public sealed partial class VsCurrentCommand : CadCommandBase
         return false;
     }
 
+    /// <summary>Khoá so sánh: chữ hoa, bỏ khoảng trắng, '_' và '-' ("2d wireframe" → "2DWIREFRAME").</summary>
+    private static string Compact(string s)
+        => new string(s.Where(c => !char.IsWhiteSpace(c) && c is not '_' and not '-').ToArray()).ToUpperInvariant();
+
     public static string ResolveVisualStyle(DraftingSettings settings)
     {
         // A null or whitespace-only stored style is read as the default. This value is not checked

@@ -5,74 +5,80 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Drafting;
 
 /// <summary>
-/// Cách hiển thị vùng tô dùng chung cho màn hình, in và hộp thoại: hai màu chuyển sắc, trục chuyển sắc,
-/// màu nền dưới hoạ tiết, độ đục mặc định theo HPTRANSPARENCY, và lớp phủ mật độ khi hoạ tiết quá dày.
+/// Quy tắc hiển thị vùng tô dùng chung cho màn hình, bản in và hộp thoại: độ đục mặc định, nền dưới hoạ tiết,
+/// hai màu và trục chuyển sắc, mẫu quá dày thì tô phẳng, nét mẫu theo linetype (HPLINETYPE).
 /// </summary>
 public static class HatchDisplay
 {
-    /// <summary>Độ đục mặc định: vùng tô thường nửa đục, chuyển sắc đục hẳn.</summary>
-    private const byte DucMacDinhTo = 128, DucMacDinhChuyenSac = 255;
+    /// <summary>Độ đục vùng tô mới theo HPTRANSPARENCY: giá trị riêng 0–90 % → 255·(100−t)/100; theo lớp / khối hoặc 0 → 128.</summary>
+    public static byte ResolveFillOpacity(DraftingSettings s) => DoDuc(s, 128);
 
-    /// <summary>Khoảng cách đường hoạ tiết trên màn hình (px) dưới mức này thì thay bằng lớp phủ mật độ.</summary>
-    private const double KhoangPxToiThieu = 3.0;
+    /// <summary>Như <see cref="ResolveFillOpacity"/> cho vùng chuyển sắc; mặc định đục hẳn (255).</summary>
+    public static byte ResolveGradientOpacity(DraftingSettings s) => DoDuc(s, 255);
 
-    /// <summary>Hai màu RGB của chuyển sắc; một màu thì màu hai là màu một pha trắng (GradientTint → 1) hoặc đen (→ 0).</summary>
-    public static ((byte, byte, byte), (byte, byte, byte)) HaiMauChuyenSac(CadHatch hatch, Func<int, (byte, byte, byte)> aciRgb)
-    {
-        var mot = aciRgb(hatch.GradientColorStart);
-        if (!hatch.GradientOneColor) return (mot, aciRgb(hatch.GradientColorEnd));
-        double t = Math.Clamp(double.IsFinite(hatch.GradientTint) ? hatch.GradientTint : 1, 0, 1);
-        byte Pha(byte c) => (byte)Math.Round(t >= 0.5 ? c + (255 - c) * (t - 0.5) * 2 : c * t * 2);
-        return (mot, (Pha(mot.Item1), Pha(mot.Item2), Pha(mot.Item3)));
-    }
-
-    /// <summary>Hai đầu trục chuyển sắc thẳng: qua tâm hộp bao, theo góc, phủ hết hình chiếu của biên lên trục.</summary>
-    public static (Vec2 From, Vec2 To) TrucChuyenSac(IReadOnlyList<Vec2> boundary, double angleDeg, bool centered)
-    {
-        if (boundary.Count == 0) return (Vec2.Zero, new Vec2(1, 0));
-        var tam = new Vec2((boundary.Min(p => p.X) + boundary.Max(p => p.X)) / 2, (boundary.Min(p => p.Y) + boundary.Max(p => p.Y)) / 2);
-        double g = (double.IsFinite(angleDeg) ? angleDeg : 0) * Math.PI / 180;
-        var u = new Vec2(Math.Cos(g), Math.Sin(g));
-        double lo = boundary.Min(p => Vec2.Dot(p - tam, u)), hi = boundary.Max(p => Vec2.Dot(p - tam, u));
-        if (centered) { hi = Math.Max(Math.Abs(lo), Math.Abs(hi)); lo = -hi; }
-        if (hi - lo < 1e-9) hi = lo + 1;
-        return (tam + u * lo, tam + u * hi);
-    }
-
-    /// <summary>Màu nền (ACI) vẽ dưới hoạ tiết; null khi không đặt hoặc là vùng tô đặc/chuyển sắc.</summary>
-    public static int? NenMauDuoiHoaTiet(CadHatch hatch) =>
-        hatch.BackgroundColorIndex is > 0 and <= 256 && !hatch.IsGradient && !hatch.IsWipeout
-        && !string.Equals(hatch.Pattern, "SOLID", StringComparison.OrdinalIgnoreCase)
-            ? hatch.BackgroundColorIndex : null;
-
-    /// <summary>HPLINETYPE khác 0: hoạ tiết vẽ theo kiểu nét của vùng tô.</summary>
-    public static bool ShowsPatternLinetype(DraftingSettings settings) => settings.HplinetypeCount != 0;
-
-    private static byte TuHpTransparency(DraftingSettings s, byte macDinh)
+    private static byte DoDuc(DraftingSettings s, byte macDinh)
     {
         if (HptransparencyCommand.ResolveKind(s) != 0) return macDinh;
-        int pt = HptransparencyCommand.ResolveCount(s);
-        return pt > 0 ? (byte)(255 - Math.Round(255.0 * pt / 100)) : macDinh;
+        int t = HptransparencyCommand.ResolveCount(s);
+        return t <= 0 ? macDinh : (byte)Math.Clamp((int)Math.Round(255.0 * (100 - t) / 100.0, MidpointRounding.AwayFromZero), 0, 255);
     }
 
-    public static byte ResolveFillOpacity(DraftingSettings s) => TuHpTransparency(s, DucMacDinhTo);
-
-    public static byte ResolveGradientOpacity(DraftingSettings s) => TuHpTransparency(s, DucMacDinhChuyenSac);
+    /// <summary>Màu nền (ACI 1–255) tô dưới hoạ tiết; null với tô đặc, chuyển sắc, wipeout hoặc không đặt nền.</summary>
+    public static int? NenMauDuoiHoaTiet(CadHatch h)
+        => h.IsWipeout || h.IsGradientFill || h.IsSolidFill || h.BackgroundColorIndex is < 1 or > 255 ? null : h.BackgroundColorIndex;
 
     /// <summary>
-    /// Khi mọi họ đường đều dày hơn <see cref="KhoangPxToiThieu"/> px trên màn hình thì trả độ đục (0..1) của lớp
-    /// phủ thay cho từng nét: tổng phủ của các họ (tỉ lệ mực × bề rộng nét px ÷ khoảng px); null thì vẽ nét.
+    /// Hai màu của vùng chuyển sắc (RGB). Một màu: màu thứ hai là màu thứ nhất pha về trắng theo sắc độ
+    /// (<see cref="CadHatch.GradientTint"/> 0 = tối, 1 = sáng).
     /// </summary>
-    public static double? LodFillAlpha(IReadOnlyList<(double, double)> families, double cameraScale, double beRongNetPx)
+    public static ((byte, byte, byte), (byte, byte, byte)) HaiMauChuyenSac(CadHatch h, Func<int, (byte, byte, byte)> aciRgb)
     {
-        if (families.Count == 0 || !(cameraScale > 0)) return null;
-        double trong = 1;
-        foreach (var (buoc, muc) in families)
-        {
-            double px = Math.Abs(buoc) / cameraScale;
-            if (!double.IsFinite(px) || px >= KhoangPxToiThieu) return null;
-            trong *= 1 - Math.Clamp(muc * beRongNetPx / Math.Max(px, 1e-9), 0, 1);
-        }
-        return Math.Clamp(1 - trong, 0.05, 1);
+        var mau1 = aciRgb(h.GradientColorStart);
+        if (!h.GradientOneColor) return (mau1, aciRgb(h.GradientColorEnd));
+        double t = Math.Clamp(h.GradientTint, 0, 1);
+        byte Pha(byte c) => (byte)Math.Round(t >= 0.5 ? c + (255 - c) * (t - 0.5) * 2 : c * t * 2);
+        return (mau1, (Pha(mau1.Item1), Pha(mau1.Item2), Pha(mau1.Item3)));
     }
+
+    /// <summary>
+    /// Trục chuyển sắc tuyến tính qua khung bao của biên theo góc (độ): giữa → ngang qua tâm; không giữa → dời
+    /// một phần tư về phía đầu, như AutoCAD.
+    /// </summary>
+    public static (Vec2 From, Vec2 To) TrucChuyenSac(IReadOnlyList<Vec2> bien, double gocDo, bool giua)
+    {
+        if (bien.Count == 0) return (Vec2.Zero, new Vec2(1, 0));
+        var huong = new Vec2(1, 0).Rotate(gocDo * Math.PI / 180);
+        var tam = new Vec2((bien.Min(p => p.X) + bien.Max(p => p.X)) / 2, (bien.Min(p => p.Y) + bien.Max(p => p.Y)) / 2);
+        double lo = bien.Min(p => Vec2.Dot(p - tam, huong)), hi = bien.Max(p => Vec2.Dot(p - tam, huong));
+        if (hi - lo < 1e-9) hi = lo + 1;
+        var from = tam + huong * lo;
+        var to = tam + huong * hi;
+        if (!giua)
+        {
+            var lech = huong * ((hi - lo) / 4);
+            from -= lech;
+            to -= lech;
+        }
+        return (from, to);
+    }
+
+    /// <summary>
+    /// Mẫu dày quá (khoảng cách đường nhỏ hơn 3 px ở tỉ lệ hiện tại): trả độ phủ 0–1 để tô phẳng thay cho vẽ từng
+    /// đường; null khi mẫu đủ thưa để vẽ thật.
+    /// </summary>
+    public static double? LodFillAlpha(IReadOnlyList<(double Buoc, double Muc)> hoDuong, double tiLeCamera, double netPx)
+    {
+        if (hoDuong.Count == 0 || !(tiLeCamera > 0)) return null;
+        double phu = 0;
+        foreach (var (buoc, muc) in hoDuong)
+        {
+            double px = buoc / tiLeCamera;
+            if (!(px > 0) || px >= 3) return null;
+            phu += Math.Clamp(muc, 0, 1) * netPx / px;
+        }
+        return Math.Clamp(phu, 0.05, 1);
+    }
+
+    /// <summary>Nét hoạ tiết vẽ theo linetype của vùng tô khi HPLINETYPE = 1.</summary>
+    public static bool ShowsPatternLinetype(DraftingSettings s) => HplinetypeCommand.ResolveCount(s) == 1;
 }
