@@ -1,5 +1,6 @@
 using GalbeLix.Core.Data;
 using GalbeLix.Core.Entities;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Undo;
 

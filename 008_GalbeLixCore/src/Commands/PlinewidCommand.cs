@@ -1,5 +1,6 @@
 using System.Globalization;
 using GalbeLix.Core.Drafting;
+using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands;
 
