@@ -2,18 +2,20 @@ using GalbeLix.Core.Entities;
 
 namespace GalbeLix.Core.Commands;
 
-/// <summary>Làm mới mọi FIELD của tài liệu khi sự kiện <paramref name="trigger"/> có bit bật trong FIELDEVAL.</summary>
+/// <summary>Tự làm mới field khi mở / lưu / in … theo các bit FIELDEVAL đang bật.</summary>
 public static class FieldAutoUpdate
 {
-    /// <summary>Trả số field đổi giá trị; không ghi bước hoàn tác (như khi lưu/in).</summary>
-    public static int RefreshIfEnabled(CommandContext ctx, int trigger)
+    public static int RefreshIfEnabled(CommandContext ctx, FieldUpdateTrigger trigger) => RefreshIfEnabled(ctx, (int)trigger);
+
+    /// <summary>Làm mới mọi field của bản vẽ khi FIELDEVAL có bit <paramref name="bits"/>; trả số field đổi giá trị.</summary>
+    public static int RefreshIfEnabled(CommandContext ctx, int bits)
     {
-        if ((ctx.Settings.FieldevalCount & trigger) == 0) return 0;
+        int eval = ctx.Settings.FieldevalCount is >= 0 and <= 31 ? ctx.Settings.FieldevalCount : 31;
+        if ((eval & bits) == 0) return 0;
         var now = DateTime.Now;
         int doi = 0;
         foreach (var f in ctx.Document.Constructs.SelectMany(c => c.Entities).OfType<CadField>())
             if (f.Refresh(ctx.Document, now)) doi++;
-        if (doi > 0) ctx.Redraw();
         return doi;
     }
 }

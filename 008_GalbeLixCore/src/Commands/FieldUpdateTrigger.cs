@@ -1,11 +1,12 @@
 namespace GalbeLix.Core.Commands;
 
-/// <summary>Các bit của FIELDEVAL: sự kiện làm mới field tự động.</summary>
-public static class FieldUpdateTrigger
+/// <summary>Các lúc field tự cập nhật (bit của FIELDEVAL).</summary>
+[Flags]
+public enum FieldUpdateTrigger
 {
-    public const int Open = 1;
-    public const int Save = 2;
-    public const int Plot = 4;
-    public const int ETransmit = 8;
-    public const int Regen = 16;
+    Open = 1,
+    Save = 2,
+    Plot = 4,
+    ETransmit = 8,
+    Regen = 16,
 }
