@@ -281,7 +281,8 @@ public sealed partial class CadCanvas : SKElement
 
     // Fill alpha of a hatch, honouring the transparency display setting.
     private byte DoDucVungTo(CadHatch hatch, Layer? layer) =>
-        hatch.TransparencyMode == GalbeLix.Core.Entities.TransparencyMode.ByAncestor
+        // A legacy value of 0 keeps the hatch's own fill opacity.
+        hatch.TransparencyMode == GalbeLix.Core.Entities.TransparencyMode.Legacy && hatch.Transparency == 0
             ? hatch.FillOpacity
             : (TransparencydisplayCommand.ResolveCount(Settings) == 0
                 ? (byte)255

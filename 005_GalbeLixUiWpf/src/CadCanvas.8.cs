@@ -10,9 +10,7 @@ using SkiaSharp.Views.WPF;
 using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
-using GalbeLix.Core.QuanLy;
 using GalbeLix.Core.Text;
-using GalbeLix.Core.UndoSystem;
 
 namespace GalbeLix.Ui.Wpf;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GalbeLix.Aec.Entities;
-using GalbeLix.Core.Compat;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;

@@ -576,16 +576,16 @@ public sealed partial class CadCanvas : SKElement
                         if (baseEnt is CadHatch bienHatch && bien is CadHatch bHatchMoi)
                             bHatchMoi.NhanNetTuNguon(bienHatch, br.BienHinh);
                         bien.IsSelected = br.IsSelected;
-                        // ByParentBlock takes the insert's resolved transparency and becomes
-                        // Explicit; an unset ByLayerOrEntity value inherits the insert's own value
+                        // ByBlock takes the insert's resolved transparency and becomes
+                        // Explicit; an unset Legacy value inherits the insert's own value
                         // or, failing that, its resolved one.
-                        if (bien.TransparencyMode == TransparencyMode.ByParentBlock)
+                        if (bien.TransparencyMode == TransparencyMode.ByBlock)
                         {
                             bien.Transparency = EntityTransparency.ChoHinhConTrongKhoi(br, LayerOf(br)?.TransparencyPercent ?? 0);
                             bien.TransparencyMode = TransparencyMode.Explicit;
                         }
-                        else if (bien.TransparencyMode == TransparencyMode.ByLayerOrEntity && bien.Transparency <= 0)
-                            bien.Transparency = br.TransparencyMode == TransparencyMode.ByLayerOrEntity ? br.Transparency
+                        else if (bien.TransparencyMode == TransparencyMode.Legacy && bien.Transparency <= 0)
+                            bien.Transparency = br.TransparencyMode == TransparencyMode.Legacy ? br.Transparency
                                 : EntityTransparency.ChoHinhConTrongKhoi(br, LayerOf(br)?.TransparencyPercent ?? 0);
                         DrawEntity(canvas, bien, LayerOf(bien), w, h, sauKhoi + 1);
                     }
@@ -623,17 +623,17 @@ public sealed partial class CadCanvas : SKElement
                                 && (dungLayerKhung || ShouldDrawEntity(inner, null)))
                             {
                                 var ent2 = inner;
-                                // ByParentBlock and inherited transparency clone the inner entity
+                                // ByBlock and inherited transparency clone the inner entity
                                 // before changing it, so the xref's stored content is never
                                 // modified by drawing.
-                                if (inner.TransparencyMode == TransparencyMode.ByParentBlock)
+                                if (inner.TransparencyMode == TransparencyMode.ByBlock)
                                 {
                                     ent2 = inner.CloneEntity();
                                     ent2.Transparency = EntityTransparency.ChoHinhConTrongKhoi(xref, LayerOf(xref)?.TransparencyPercent ?? 0);
                                     ent2.TransparencyMode = TransparencyMode.Explicit;
                                 }
                                 else if (xref.Transparency > 0 && inner.Transparency <= 0
-                                    && inner.TransparencyMode == TransparencyMode.ByLayerOrEntity)
+                                    && inner.TransparencyMode == TransparencyMode.Legacy)
                                 {
                                     ent2 = inner.CloneEntity();
                                     ent2.Transparency = xref.Transparency;
