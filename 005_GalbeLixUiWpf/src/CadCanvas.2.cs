@@ -260,7 +260,7 @@ public sealed partial class CadCanvas : SKElement
                 // Edges are projected only when EdgeMode is 1 and ProjMode is non-zero.
                 bool chieu = Settings.EdgeMode == 1 && Settings.ProjMode != 0;
                 Vec2 dauBo = default, cuoiBo = default;
-                if (ModifyGeometry.TryFindTrimRemoved(duong, raw, lenhXen.EffectiveEdges(ctx), chieu, ref dauBo, ref cuoiBo, 0.001))
+                if (ModifyGeometry.TryFindTrimRemoved(duong, raw, lenhXen.EffectiveEdges(ctx), chieu, out dauBo, out cuoiBo, 0.001))
                 {
                     _hoverTrimRemoved = (dauBo, cuoiBo);
                     // Clear the hover so the trim preview is shown in place of the highlight.

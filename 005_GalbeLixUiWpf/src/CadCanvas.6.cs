@@ -27,10 +27,10 @@ public sealed partial class CadCanvas : SKElement
         // At least two points are needed for a segment.
         if (pts.Count < 2) return;
 
-        // Every kind except HangRao is drawn as a lasso, and DaGiacCuaSo selects its window form.
+        // Every kind except HangRao is drawn as a lasso, and DaGiacBaoTron selects its window form.
         if (kieu != CommandEngine.KieuChonDinh.HangRao)
         {
-            DrawLasso(canvas, pts, kieu == CommandEngine.KieuChonDinh.DaGiacCuaSo, w, h);
+            DrawLasso(canvas, pts, kieu == CommandEngine.KieuChonDinh.DaGiacBaoTron, w, h);
             return;
         }
 
@@ -61,7 +61,7 @@ public sealed partial class CadCanvas : SKElement
 
         if (_cursorWorld is not { } b) return;
 
-        var window = kieu == CommandEngine.KieuKhungEp.Co;
+        var window = kieu == CommandEngine.KieuKhungEp.CuaSo;
         DrawSelectionBox(canvas, a, b, window, w, h);
     }
 

@@ -470,7 +470,7 @@ public sealed partial class CadCanvas
         if (Settings.ApBox == 0) return;
 
         var (scx, scy) = Camera.WorldToScreen(world, w, h);
-        var nuaCanh = KhauDoBatDiem.NuaCanhOApBoxPx(Settings, Camera.Scale);
+        var nuaCanh = (float)KhauDoBatDiem.NuaCanhOApBoxPx(Settings, Camera.Scale);
 
         using var paint = new SKPaint
         {

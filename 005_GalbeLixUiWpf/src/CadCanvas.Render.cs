@@ -385,7 +385,7 @@ public sealed partial class CadCanvas : SKElement
                             // Segment 0 is always drawn; the remaining segments are shown only
                             // when ShowDoorSwing is on.
                             if (i == 0 || Settings.Display.Plan.ShowDoorSwing)
-                                DrawSeg(canvas, doorSegments[i].Start, doorSegments[i].End, w, h, paint);
+                                DrawSeg(canvas, doorSegments[i].A, doorSegments[i].B, w, h, paint);
                         }
                     }
                     if (!string.IsNullOrEmpty(aDoor.Tag))
@@ -419,7 +419,7 @@ public sealed partial class CadCanvas : SKElement
                 if (nguOpen != null)
                 {
                     foreach (var seg in aOpen.GetPlanJambSegments(nguOpen))
-                        DrawSeg(canvas, seg.Start, seg.End, w, h, paint);
+                        DrawSeg(canvas, seg.A, seg.B, w, h, paint);
                 }
                 break;
             case AecSpace sp:
