@@ -76,6 +76,17 @@ public class KichBanTests
     }
 
     [Fact]
+    public void KICHBAN_loi_luc_chay_hoan_tac_nhung_gi_da_ve()
+    {
+        var (engine, ctx, dong) = BanVe();
+        ChayTep(engine, ctx, "(lenh \"LINE\" \"0,0\" \"100,0\" \"\")\n(/ 1 0)");
+
+        Assert.Contains(dong, d => d.Contains("Lỗi phép tính") && d.Contains("dòng 2"));
+        Assert.Contains(dong, d => d.Contains("đã hoàn tác sạch"));
+        Assert.Empty(ctx.Document.ActiveEntities.OfType<CadLine>());
+    }
+
+    [Fact]
     public void Ham_kich_ban_tao_lop_chon_vat_va_tinh_khoi_luong()
     {
         var (_, ctx, _) = BanVe();
