@@ -1,0 +1,72 @@
+using GalbeLix.Core.Entities;
+using static GalbeLix.Tests.Commands.LenhPhien;
+
+namespace GalbeLix.Tests.Commands;
+
+public class DrawCommandTests
+{
+    [Fact]
+    public void LineChainsSegmentsUntilEnter()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), P(100, 50), "");
+        var l = s.All<CadLine>();
+        Assert.Equal(2, l.Count);
+        Assert.Equal(P(100, 50), l[1].End);
+    }
+
+    [Fact]
+    public void PlineCloseMakesClosedPolyline()
+    {
+        var pl = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "C").One<CadPolyline>();
+        Assert.True(pl.IsClosed);
+        Assert.Equal(3, pl.Vertices.Count);
+    }
+
+    [Fact]
+    public void CircleCenterRadiusAndDiameter()
+    {
+        var s = new LenhPhien().Run("CIRCLE", P(10, 10), "25").Run("CIRCLE", P(0, 0), "D", "40");
+        var c = s.All<CadCircle>();
+        Assert.Equal(25, c[0].Radius, 6);
+        Assert.Equal(20, c[1].Radius, 6);
+    }
+
+    [Fact]
+    public void ArcThroughThreePoints()
+    {
+        var a = new LenhPhien().Run("ARC", P(0, 0), P(50, 50), P(100, 0)).One<CadArc>();
+        Assert.Equal(P(100, 0), a.End);
+    }
+
+    [Fact]
+    public void RectangFromTwoCorners()
+    {
+        var pl = new LenhPhien().Run("RECTANG", P(0, 0), P(200, 100)).One<CadPolyline>();
+        Assert.True(pl.IsClosed);
+        Assert.Equal(4, pl.Vertices.Count);
+        Assert.Contains(P(200, 100), pl.Vertices);
+    }
+
+    [Fact]
+    public void PolygonInscribedHexagon()
+    {
+        var pl = new LenhPhien().Run("POLYGON", "6", P(0, 0), "I", "50").One<CadPolyline>();
+        Assert.Equal(6, pl.Vertices.Count);
+        Assert.All(pl.Vertices, v => Assert.Equal(50, v.Length, 6));
+    }
+
+    [Fact]
+    public void EllipseFromAxisEndpoints()
+    {
+        var e = new LenhPhien().Run("ELLIPSE", P(0, 0), P(100, 0), P(50, 20)).One<CadEllipse>();
+        Assert.Equal(P(50, 0), e.Center);
+        Assert.Equal(20, e.MinorRadius, 6);
+    }
+
+    [Fact]
+    public void SplineThroughFitPoints()
+    {
+        var sp = new LenhPhien().Run("SPLINE", P(0, 0), P(50, 40), P(100, 0), P(150, 40), "").One<CadSpline>();
+        Assert.True(sp.ControlPoints.Count >= 4);
+    }
+}

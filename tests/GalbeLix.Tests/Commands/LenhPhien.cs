@@ -1,0 +1,57 @@
+using GalbeLix.Core.Commands;
+using GalbeLix.Core.Document;
+using GalbeLix.Core.Drafting;
+using GalbeLix.Core.Geometry;
+using GalbeLix.Core.Undo;
+using GalbeLix.Core.View;
+
+namespace GalbeLix.Tests.Commands;
+
+/// <summary>Một phiên lệnh như MainWindow.RebuildContext dựng: lõi đăng ký vào CommandEngine, lệnh chạy qua engine.</summary>
+internal sealed class LenhPhien
+{
+    public CommandEngine Engine { get; } = new();
+    public List<string> Log { get; } = new();
+    public CommandContext Ctx { get; }
+    public ProjectDocument Doc => Ctx.Document;
+
+    public LenhPhien()
+    {
+        CommandBootstrap.RegisterCore(Engine);
+        Ctx = new CommandContext
+        {
+            Document = ProjectDocument.CreateDefault(), Settings = new DraftingSettings(), Snap = new SnapEngine(),
+            Undo = new UndoStack(), Camera = new Camera2D(), WriteMessage = Log.Add, Commands = Engine,
+        };
+    }
+
+    /// <summary>Chạy lệnh với dãy trả lời: Vec2 là điểm, "" là Enter, chữ khác là gõ.</summary>
+    public LenhPhien Run(string lenh, params object[] traLoi)
+    {
+        Assert.True(Engine.TryStart(lenh, Ctx), lenh);
+        foreach (var x in traLoi)
+        {
+            if (x is Vec2 p) Engine.SubmitPoint(p, Ctx);
+            else if (x is "") Engine.SubmitEnter(Ctx);
+            else Engine.SubmitText((string)x, Ctx);
+        }
+        return this;
+    }
+
+    /// <summary>Ghi các dòng ra một tệp .scr tạm rồi chạy như SCRIPT chạy.</summary>
+    public LenhPhien Script(params string[] dong)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("glx").FullName, "t.scr");
+        File.WriteAllLines(path, dong);
+        ScriptCommand.ApplyScript(Ctx, path);
+        return this;
+    }
+
+    public List<T> All<T>() => Doc.ActiveEntities.OfType<T>().ToList();
+
+    public T One<T>() => Assert.Single(All<T>());
+
+    public bool Said(string s) => Log.Any(l => l.Contains(s, StringComparison.OrdinalIgnoreCase));
+
+    public static Vec2 P(double x, double y) => new(x, y);
+}
