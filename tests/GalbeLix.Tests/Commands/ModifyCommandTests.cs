@@ -1,0 +1,136 @@
+using GalbeLix.Core.Entities;
+using static GalbeLix.Tests.Commands.LenhPhien;
+
+namespace GalbeLix.Tests.Commands;
+
+public class ModifyCommandTests
+{
+    private static LenhPhien OneLine() => new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "");
+
+    [Fact]
+    public void MoveByBaseAndSecondPoint()
+    {
+        var l = OneLine().Run("MOVE", "ALL", "", P(0, 0), P(10, 20)).One<CadLine>();
+        Assert.Equal(P(10, 20), l.Start);
+        Assert.Equal(P(110, 20), l.End);
+    }
+
+    [Fact]
+    public void CopyLeavesOriginalAndAddsCopy()
+    {
+        var l = OneLine().Run("COPY", "ALL", "", P(0, 0), P(0, 50), "").All<CadLine>();
+        Assert.Equal(2, l.Count);
+        Assert.Contains(l, x => x.Start == P(0, 50));
+    }
+
+    [Fact]
+    public void RotateNinetyAboutOrigin()
+    {
+        var l = OneLine().Run("ROTATE", "ALL", "", P(0, 0), "90").One<CadLine>();
+        Assert.Equal(0, l.End.X, 6);
+        Assert.Equal(100, l.End.Y, 6);
+    }
+
+    [Fact]
+    public void ScaleByFactor()
+    {
+        var l = OneLine().Run("SCALE", "ALL", "", P(0, 0), "2").One<CadLine>();
+        Assert.Equal(200, l.End.X, 6);
+    }
+
+    [Fact]
+    public void MirrorKeepsSourceByDefault()
+    {
+        var l = OneLine().Run("MIRROR", "ALL", "", P(0, 0), P(0, 10), "").All<CadLine>();
+        Assert.Equal(2, l.Count);
+        Assert.Contains(l, x => Math.Abs(x.End.X + 100) < 1e-6);
+    }
+
+    [Fact]
+    public void OffsetLineByDistance()
+    {
+        var l = OneLine().Run("OFFSET", "10", P(50, 0), P(50, 30), "").All<CadLine>();
+        Assert.Equal(2, l.Count);
+        Assert.Contains(l, x => Math.Abs(x.Start.Y - 10) < 1e-6 && Math.Abs(x.End.Y - 10) < 1e-6);
+    }
+
+    [Fact]
+    public void TrimCutsAtCuttingEdge()
+    {
+        var s = OneLine().Run("LINE", P(50, -50), P(50, 50), "").Run("TRIM", P(80, 0), "");
+        Assert.Contains(s.All<CadLine>(), x => Math.Abs(Math.Max(x.Start.X, x.End.X) - 50) < 1e-6 && x.Start.Y == 0);
+    }
+
+    [Fact]
+    public void ExtendReachesBoundary()
+    {
+        var s = OneLine().Run("LINE", P(150, -50), P(150, 50), "").Run("EXTEND", P(90, 0), "");
+        Assert.Contains(s.All<CadLine>(), x => x.Start.Y == 0 && Math.Abs(Math.Max(x.Start.X, x.End.X) - 150) < 1e-6);
+    }
+
+    [Fact]
+    public void FilletWithRadiusAddsArc()
+    {
+        var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("FILLET", "R", "10").Run("FILLET", P(50, 0), P(0, 50));
+        var a = s.One<CadArc>();
+        Assert.Contains(new[] { a.Start, a.End }, v => (v - P(10, 0)).Length < 1e-6);
+        Assert.Contains(new[] { a.Start, a.End }, v => (v - P(0, 10)).Length < 1e-6);
+    }
+
+    [Fact]
+    public void ChamferByDistancesAddsBevel()
+    {
+        var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("CHAMFER", "D", "10", "10", P(50, 0), P(0, 50));
+        Assert.Equal(3, s.All<CadLine>().Count);
+        Assert.Contains(s.All<CadLine>(), x => Math.Abs(Vec(x) - Math.Sqrt(200)) < 1e-6);
+    }
+
+    private static double Vec(CadLine x) => (x.End - x.Start).Length;
+
+    [Fact]
+    public void BreakBetweenTwoPointsSplitsLine()
+    {
+        var l = OneLine().Run("BREAK", P(30, 0), P(60, 0)).All<CadLine>();
+        Assert.Equal(2, l.Count);
+        Assert.Equal(70, l.Sum(Vec), 6);
+    }
+
+    [Fact]
+    public void JoinCollinearLines()
+    {
+        var s = OneLine().Run("LINE", P(100, 0), P(200, 0), "").Run("JOIN", P(50, 0), P(150, 0), "");
+        var l = s.All<Entity>();
+        Assert.Single(l);
+    }
+
+    [Fact]
+    public void ExplodeRectangleIntoLines()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(200, 100)).Run("EXPLODE", "ALL", "");
+        Assert.Equal(4, s.All<CadLine>().Count);
+        Assert.Empty(s.All<CadPolyline>());
+    }
+
+    [Fact]
+    public void EraseRemovesSelection()
+    {
+        var s = OneLine().Run("ERASE", "ALL", "");
+        Assert.Empty(s.All<CadLine>());
+    }
+
+    [Fact]
+    public void RectangularArrayCopiesRowsAndColumns()
+    {
+        var s = new LenhPhien().Run("CIRCLE", P(0, 0), "5").Run("ARRAY", "ALL", "", "R", "2", "3", "50", "40");
+        var a = s.One<CadArray>();
+        Assert.Equal(6, a.Members().Count());
+        Assert.Equal((2, 3, 50.0, 40.0), (a.Rows, a.Cols, a.RowSpacing, a.ColSpacing));
+    }
+
+    [Fact]
+    public void PeditClosesPolyline()
+    {
+        var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("PEDIT", P(50, 0), "C", "");
+        Assert.True(s.One<CadPolyline>().IsClosed);
+    }
+}
