@@ -1,0 +1,77 @@
+using GalbeLix.Core.Entities;
+using static GalbeLix.Tests.Commands.LenhPhien;
+
+namespace GalbeLix.Tests.Commands;
+
+/// <summary>Chữ, bảng, kích thước, đường dẫn và mặt tô.</summary>
+public class AnnotationCommandTests
+{
+    [Fact]
+    public void TextPlacesSingleLineAtPoint()
+    {
+        var t = new LenhPhien().Run("TEXT", P(10, 20), "300", "0", "Xin chao", "").One<CadText>();
+        Assert.Equal(("Xin chao", 300.0, false), (t.Content, t.Height, t.IsMultiline));
+    }
+
+    [Fact]
+    public void MtextInBoxIsMultiline()
+    {
+        var t = new LenhPhien().Run("MTEXT", P(0, 1000), P(2000, 0), "Dong 1\\PDong 2", "").One<CadText>();
+        Assert.True(t.IsMultiline);
+        Assert.Contains("Dong 2", t.Content);
+    }
+
+    [Fact]
+    public void TableWithColsRowsAtInsertionPoint()
+    {
+        var t = new LenhPhien().Run("TABLE", "3", "4", P(0, 0)).One<CadTable>();
+        Assert.Equal(3, t.Cols);
+        Assert.True(t.Rows >= 4);
+    }
+
+    [Fact]
+    public void DimlinearMeasuresHorizontalDistance()
+    {
+        var d = new LenhPhien().Run("DIMLINEAR", P(0, 0), P(1200, 300), P(600, -500)).One<CadDimension>();
+        Assert.Equal((P(0, 0), P(1200, 300)), (d.Start, d.End));
+        Assert.False(d.Aligned);
+    }
+
+    [Fact]
+    public void DimstyleSaveMakesNamedCurrentStyle()
+    {
+        var s = new LenhPhien().Run("DIMSTYLE", "S", "KT100");
+        Assert.True(s.Doc.DimStyles.Styles.ContainsKey("KT100"));
+        Assert.Equal("KT100", s.Doc.DimStyles.CurrentStyleName);
+    }
+
+    [Fact]
+    public void QdimDimensionsEachSegmentOfSelection()
+    {
+        var s = new LenhPhien().Run("PLINE", P(0, 0), P(1000, 0), P(2500, 0), "")
+            .Run("QDIM", P(500, 0), "", P(1000, -800));
+        Assert.True(s.All<CadDimension>().Count >= 2, string.Join("\n", s.Log));
+    }
+
+    [Fact]
+    public void MleaderCarriesText()
+    {
+        var m = new LenhPhien().Run("MLEADER", P(0, 0), P(500, 500), "Ghi chu").One<CadMLeader>();
+        Assert.Equal("Ghi chu", m.Text);
+    }
+
+    [Fact]
+    public void QleaderWithTextLines()
+    {
+        var l = new LenhPhien().Run("QLEADER", P(0, 0), P(500, 500), P(800, 500), "", "Dong dau", "").One<CadLeader>();
+        Assert.Contains("Dong dau", l.Text);
+    }
+
+    [Fact]
+    public void HatchPickInsideClosedRectangle()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(1000, 1000)).Run("HATCH", P(500, 500), "");
+        Assert.True(s.One<CadHatch>().TryGetBounds(out var min, out var max));
+        Assert.Equal((P(0, 0), P(1000, 1000)), (min, max));
+    }
+}
