@@ -6,6 +6,9 @@ using System.Text.Json;
 using ModelContextProtocol;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using GalbeLix.Core.Assist;
+using GalbeLix.Core.TuDongHoa;
+using GalbeLix.Tests.TuDongHoa;
 using ZalleTia.Mcp;
 
 namespace GalbeLix.Tests.Mcp;
@@ -35,7 +38,7 @@ public class CauMcpTests
     [Fact]
     public async Task Stdio_bridge_lists_one_tool_per_gateway_method_and_carries_a_call_to_the_gateway()
     {
-        using var cong = new CongGia();
+        using var cong = new CongThu();
         await using var khach = await McpClient.CreateAsync(new StdioClientTransport(new()
         {
             Command = "dotnet",
@@ -44,10 +47,11 @@ public class CauMcpTests
         }));
 
         Assert.Equal(CongCu, (await khach.ListToolsAsync()).Select(t => t.Name).Order());
-        var kq = KetQua(await khach.CallToolAsync("get_entities", new Dictionary<string, object?> { ["layer"] = "TUONG" }));
-        Assert.Equal("get_entities", kq.GetProperty("method").GetString());
-        Assert.Equal("TUONG", kq.GetProperty("params").GetProperty("layer").GetString());
-        Assert.False(kq.GetProperty("params").TryGetProperty("max", out _));
+        cong.TrenLuongGiaoDien(() => AssistRunner.Run(cong.Engine, cong.Ctx, ["LINE", "0,0", "10,0", "(ENTER)"]));
+        Assert.Equal(1, KetQua(await khach.CallToolAsync("get_status")).GetProperty("document").GetProperty("entityCount").GetInt32());
+        var ds = KetQua(await khach.CallToolAsync("get_entities", new Dictionary<string, object?> { ["max"] = 5 }));
+        Assert.Equal(1, ds.GetProperty("total").GetInt32());
+        Assert.Equal(10, ds.GetProperty("entities")[0].GetProperty("bounds").GetProperty("maxX").GetDouble());
     }
 
     [Fact]
@@ -61,7 +65,7 @@ public class CauMcpTests
     [Fact]
     public async Task Http_bridge_refuses_a_call_without_its_token_and_carries_one_with_it()
     {
-        using var cong = new CongGia();
+        using var cong = new CongThu();
         var tc = new TuyChonHttp { Cong = CongTrong() };
         await using var may = new MayChuHttp(new KhachPipe(cong.TepPhatHien), TokenCau, tc);
         may.Start();
@@ -78,9 +82,12 @@ public class CauMcpTests
             AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + TokenCau },
         }));
         Assert.Equal(CongCu, (await khach.ListToolsAsync()).Select(t => t.Name).Order());
+        cong.TraLoi = QuyetDinhDuyet.ChapNhan;
         var kq = KetQua(await khach.CallToolAsync("run_commands", new Dictionary<string, object?> { ["lines"] = new[] { "LINE", "0,0", "10,0", "(ENTER)" } }));
-        Assert.Equal("run_commands", kq.GetProperty("method").GetString());
-        Assert.Equal(4, kq.GetProperty("params").GetProperty("lines").GetArrayLength());
+        Assert.Equal(1, kq.GetProperty("entityCountAfter").GetInt32());
+        var loi = await khach.CallToolAsync("open_drawing", new Dictionary<string, object?> { ["path"] = "nha.zalletia.json" });
+        Assert.True(loi.IsError);
+        Assert.Contains("-32602", ((TextContentBlock)loi.Content[0]).Text);
     }
 
     [Fact]
@@ -93,7 +100,7 @@ public class CauMcpTests
     [Fact]
     public async Task Public_url_oauth_flow_issues_a_token_after_the_bridge_token_and_pkce()
     {
-        using var cong = new CongGia();
+        using var cong = new CongThu();
         var tc = new TuyChonHttp { Cong = CongTrong() };
         var goc = $"http://127.0.0.1:{tc.Cong}";
         tc.DiaChiCongKhai = new Uri(goc + "/");
@@ -142,6 +149,6 @@ public class CauMcpTests
             TransportMode = HttpTransportMode.StreamableHttp,
             AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + access },
         }));
-        Assert.Equal("get_status", KetQua(await khach.CallToolAsync("get_status")).GetProperty("method").GetString());
+        Assert.Equal(1, KetQua(await khach.CallToolAsync("get_status")).GetProperty("protocol").GetInt32());
     }
 }
