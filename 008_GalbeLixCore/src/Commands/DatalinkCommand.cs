@@ -1,6 +1,7 @@
 using GalbeLix.Core.Data;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
+using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Undo;
 
