@@ -20,10 +20,8 @@ using Ellipse = GalbeLix.Core.Entities.CadEllipse;
 using Image = GalbeLix.Core.Entities.CadImageReference;
 using MText = GalbeLix.Core.Entities.CadText;
 using Point = GalbeLix.Core.Entities.CadPoint;
-using Solid = GalbeLix.Core.Entities.CadSolid;
 using Spline = GalbeLix.Core.Entities.CadSpline;
 using Text = GalbeLix.Core.Entities.CadText;
-using Wipeout = GalbeLix.Core.Entities.CadWipeout;
 
 namespace GalbeLix.IO.Dwg;
 
