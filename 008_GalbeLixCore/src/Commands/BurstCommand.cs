@@ -17,6 +17,7 @@ public sealed class BurstCommand : CadCommandBase
     /// <summary>Bắt đầu — yêu cầu chọn block insert.</summary>
     public override void Start(CommandContext ctx)
     {
+        ExpectsSelection = true;
         Prompt = "Chọn block insert rồi Enter (BURST):";
         ctx.Msg("BURST — block insert → geometry; attribute → text (MVP)");
     }
