@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GalbeLix.Aec.Entities;
-using GalbeLix.Core.Compat;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;
@@ -12,9 +11,6 @@ using SkiaSharp.Views.WPF;
 using Entity = GalbeLix.Core.Entities.Entity;
 using TextJustify = GalbeLix.Core.Entities.TextJustify;
 using CadHatch = GalbeLix.Core.Entities.CadHatch;
-using CadHelix = GalbeLix.Core.Entities.CadHelix;
-using CadMesh = GalbeLix.Core.Entities.CadMesh;
-using CadSection = GalbeLix.Core.Entities.CadSection;
 using CadTable = GalbeLix.Core.Entities.CadTable;
 using CadTolerance = GalbeLix.Core.Entities.CadTolerance;
 using CadLeader = GalbeLix.Core.Entities.CadLeader;
@@ -23,23 +19,12 @@ using CadArc = GalbeLix.Core.Entities.CadArc;
 using CadCircle = GalbeLix.Core.Entities.CadCircle;
 using CadDimension = GalbeLix.Core.Entities.CadDimension;
 using CadEllipse = GalbeLix.Core.Entities.CadEllipse;
-using CadImage = GalbeLix.Core.Entities.CadImage;
 using CadLine = GalbeLix.Core.Entities.CadLine;
-using CadLwPolyline = GalbeLix.Core.Entities.CadLwPolyline;
-using CadMText = GalbeLix.Core.Entities.CadMText;
 using CadPoint = GalbeLix.Core.Entities.CadPoint;
-using CadPolyline3d = GalbeLix.Core.Entities.CadPolyline3d;
 using CadRay = GalbeLix.Core.Entities.CadRay;
-using CadShape = GalbeLix.Core.Entities.CadShape;
 using CadSpline = GalbeLix.Core.Entities.CadSpline;
-using CadSolid = GalbeLix.Core.Entities.CadSolid;
 using CadText = GalbeLix.Core.Entities.CadText;
-using CadTract = GalbeLix.Core.Entities.CadTract;
-using CadTrace = GalbeLix.Core.Entities.CadTrace;
 using CadWipeout = GalbeLix.Core.Entities.CadWipeout;
-using CadRasterImage = GalbeLix.Core.Entities.CadRasterImage;
-using CadViewport = GalbeLix.Core.Entities.CadViewport;
-using CadXLine = GalbeLix.Core.Entities.CadXLine;
 
 namespace GalbeLix.Ui.Wpf;
 
@@ -173,7 +158,7 @@ public sealed partial class CadCanvas : SKElement
         else
             VeNhanDocTuyen(canvas, ong.GetRunLabels(), w, h, paint);
     }
-    private void VeBongOngDung(SKCanvas canvas, int w, int h, string vpKey)
+    private void VeBongOngDung(SKCanvas canvas, int w, int h, string? vpKey = null)
     {
         // Only shadows that pass both the viewport filter and the view-bounds test are drawn, each
         // using its own layer.
@@ -277,7 +262,7 @@ public sealed partial class CadCanvas : SKElement
         // The center is found from the original arc's three points, not from the dimension arc.
         // The radius is then taken to the first dimension-arc point, so the dimension arc shares
         // the original arc's center but sits at its own offset.
-        CadDimension.TryArcCircle(dim.Start, dim.ArcMid, dim.End, ref dc, ref dr);
+        CadDimension.TryArcCircle(dim.Start, dim.ArcMid, dim.End, out dc, out dr);
         var arcR = Vec2.Distance(dc, arcA1);
         // The sweep starts at the angle of the first dimension-arc point, despite the variable's
         // name. Stepping the full signed sweep from there ends at the far end of the dimension
