@@ -1,4 +1,7 @@
+using System.Globalization;
 using GalbeLix.Aec.Catalog;
+using GalbeLix.Aec.Entities;
+using GalbeLix.Core.ScriptBind;
 using static GalbeLix.Tests.Aec.AecPhien;
 
 namespace GalbeLix.Tests.Aec;
@@ -37,5 +40,20 @@ public class QuantityTests
         Assert.True(cat.SeedBlocks(s.Doc, overwrite: false) >= 0);
         Assert.True(s.Doc.Blocks.ContainsKey("WC_600x800"));
         Assert.Equal("bm_dien", BoMonThuVien.Cua("electrical"));
+    }
+
+    [Fact]
+    public void Khoi_luong_script_function_measures_one_wall()
+    {
+        var s = new AecPhien().Run("WALL", P(0, 0), P(5000, 0), "").Run("COLUMN", P(9000, 0));
+        var wall = s.All<AecWall>()[0];
+        var kq = NoiKichBan.Chay(s.Ctx, "kl", "(in (khoi-luong (đầu (chon :loai \"AecWall\")) :dien-tich))");
+        Assert.True(kq.ThanhCong, kq.Loi);
+        double cao = wall.HeightMm > 0 ? wall.HeightMm : 3000;
+        Assert.Equal(5.0 * cao / 1000, double.Parse(kq.DongRa.Single(), CultureInfo.InvariantCulture), 6);
+
+        var sai = NoiKichBan.Chay(s.Ctx, "kl", "(khoi-luong (đầu (chon :loai \"AecColumn\")))");
+        Assert.False(sai.ThanhCong);
+        Assert.Contains("TƯỜNG", sai.Loi);
     }
 }
