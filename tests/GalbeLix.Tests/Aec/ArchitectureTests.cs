@@ -82,8 +82,9 @@ public class ArchitectureTests
         wall.IsSelected = true;
         s.Run("AECHEIGHT", "2400");
         Assert.Equal(2400, wall.HeightMm);
+        // Tường 2400 dưới sàn tầng trên ở +3300: hở tầng.
         s.Run("LEVELCHECK", "");
-        Assert.Contains(s.Log, m => m.StartsWith("LEVELCHECK"));
+        Assert.Contains(s.Log, m => m.StartsWith("LEVELCHECK: 1 chỗ hở tầng"));
     }
 
     [Fact]
