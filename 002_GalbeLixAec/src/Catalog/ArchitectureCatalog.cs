@@ -51,7 +51,8 @@ public sealed class ArchitectureCatalog
 
     /// <summary>
     /// Thêm kiểu tường/cửa/cửa sổ của thư viện vào bảng kiểu; refresh true thì kiểu cùng tên cũng lấy lại
-    /// số đo của thư viện. Trả số kiểu thêm mới.
+    /// số đo của thư viện, và mỗi kiểu bị đổi số đo để lại một cảnh báo trong <see cref="StyleLibrary.StyleWarnings"/>.
+    /// Trả số kiểu thêm mới.
     /// </summary>
     public int ApplyStyles(StyleLibrary styles, bool refresh = false)
     {
@@ -60,20 +61,34 @@ public sealed class ArchitectureCatalog
         {
             var k = styles.FindWall(w.Name);
             if (k == null) { styles.Walls.Add(new WallStyle { Name = w.Name, ThicknessMm = w.ThicknessMm }); n++; }
-            else if (refresh && !k.HasLayers) k.ThicknessMm = w.ThicknessMm;
+            else if (refresh && !k.HasLayers && k.ThicknessMm != w.ThicknessMm)
+            { CanhBao(styles, $"Kiểu tường \"{k.Name}\" lấy lại bề dày thư viện {w.ThicknessMm:0} mm (đang là {k.ThicknessMm:0})."); k.ThicknessMm = w.ThicknessMm; }
         }
         foreach (var d in Doors)
         {
             var k = styles.FindDoor(d.Name);
             if (k == null) { styles.Doors.Add(new DoorStyle { Name = d.Name, WidthMm = d.WidthMm, HeightMm = d.HeightMm, SwingLeft = d.SwingLeft }); n++; }
-            else if (refresh) { k.WidthMm = d.WidthMm; k.HeightMm = d.HeightMm; k.SwingLeft = d.SwingLeft; }
+            else if (refresh && (k.WidthMm != d.WidthMm || k.HeightMm != d.HeightMm || k.SwingLeft != d.SwingLeft))
+            {
+                CanhBao(styles, $"Kiểu cửa \"{k.Name}\" lấy lại số đo thư viện {d.WidthMm:0}×{d.HeightMm:0}.");
+                k.WidthMm = d.WidthMm; k.HeightMm = d.HeightMm; k.SwingLeft = d.SwingLeft;
+            }
         }
         foreach (var w in Windows)
         {
             var k = styles.FindWindow(w.Name);
             if (k == null) { styles.Windows.Add(new WindowStyle { Name = w.Name, WidthMm = w.WidthMm, HeightMm = w.HeightMm, SillMm = w.SillMm }); n++; }
-            else if (refresh) { k.WidthMm = w.WidthMm; k.HeightMm = w.HeightMm; k.SillMm = w.SillMm; }
+            else if (refresh && (k.WidthMm != w.WidthMm || k.HeightMm != w.HeightMm || k.SillMm != w.SillMm))
+            {
+                CanhBao(styles, $"Kiểu cửa sổ \"{k.Name}\" lấy lại số đo thư viện {w.WidthMm:0}×{w.HeightMm:0}, bệ {w.SillMm:0}.");
+                k.WidthMm = w.WidthMm; k.HeightMm = w.HeightMm; k.SillMm = w.SillMm;
+            }
         }
         return n;
+    }
+
+    private static void CanhBao(StyleLibrary styles, string loi)
+    {
+        lock (styles.StyleWarnings) styles.StyleWarnings.Add(loi);
     }
 }

@@ -43,6 +43,22 @@ public class QuantityTests
     }
 
     [Fact]
+    public void Session_styles_get_catalog_sizes_back_only_when_refreshed()
+    {
+        var styles = new GalbeLix.Aec.Styles.StyleLibrary();
+        var doc = GalbeLix.Core.Document.ProjectDocument.CreateDefault();
+        ArchitectureContent.ApplyToSession(styles, doc, refreshSystemStyles: false);
+        var cua = styles.FindDoor("CuaDi_900")!;
+        cua.WidthMm = 950;
+        ArchitectureContent.ApplyToSession(styles, doc, refreshSystemStyles: false);
+        Assert.Equal(950, cua.WidthMm);
+        Assert.Empty(styles.StyleWarnings);
+        ArchitectureContent.ApplyToSession(styles, doc);
+        Assert.Equal(900, cua.WidthMm);
+        Assert.Contains(styles.StyleWarnings, w => w.Contains("CuaDi_900"));
+    }
+
+    [Fact]
     public void Khoi_luong_script_function_measures_one_wall()
     {
         var s = new AecPhien().Run("WALL", P(0, 0), P(5000, 0), "").Run("COLUMN", P(9000, 0));
