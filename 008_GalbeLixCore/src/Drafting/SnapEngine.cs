@@ -1157,7 +1157,22 @@ public sealed partial class SnapEngine
         Span<Vec2> goc = stackalloc Vec2[4];
         ghi.GocOTrongHeVat(goc, bd, laGoc);
 
-        // Điểm đặc trưng (End, Mid, Cen, Quad, Node, Ins …) nằm trong ô ngắm.
+        // Điểm (Node) và điểm chèn của chữ, khối chèn (Insertion) có kiểu bắt riêng.
+        switch (vat)
+        {
+            case CadPoint nut:
+                if ((modes & OsnapMode.Node) != 0) ghi.Xet(Ra(nut.Position), OsnapMode.Node);
+                return;
+            case CadText chu:
+                if ((modes & OsnapMode.Ins) != 0) ghi.Xet(Ra(chu.Position), OsnapMode.Ins);
+                return;
+            case CadBlockReference chenGoc when (modes & OsnapMode.Ins) != 0:
+                ghi.Xet(Ra(chenGoc.Insertion), OsnapMode.Ins);
+                break;
+        }
+
+        // Điểm đặc trưng (End, Mid, Cen, Quad …) nằm trong ô ngắm.
+        if (vat is not CadBlockReference)
         foreach (var diem in vat.GetSnapPoints())
         {
             var kieu = ClassifyGenericPoint(vat, diem);
