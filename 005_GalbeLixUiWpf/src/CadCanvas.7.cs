@@ -108,7 +108,7 @@ public sealed partial class CadCanvas : SKElement
     {
         GalbeLix.Core.Drafting.DisplaySettings d = Settings.Display;
         IReadOnlyList<ElevationProjection.Face> faces =
-            ElevationProjection.FromActiveConstruct(Document, d.DefaultWallHeightMm, d.Elevation);
+            ElevationProjection.FromActiveConstruct(Document, d.DefaultWallHeightMm, d.Elevation.GetValueOrDefault());
         if (faces.Count == 0)
             return;
 
