@@ -24,7 +24,6 @@ using CadPoint = GalbeLix.Core.Entities.CadPoint;
 using CadRay = GalbeLix.Core.Entities.CadRay;
 using CadSpline = GalbeLix.Core.Entities.CadSpline;
 using CadText = GalbeLix.Core.Entities.CadText;
-using CadWipeout = GalbeLix.Core.Entities.CadWipeout;
 
 namespace GalbeLix.Ui.Wpf;
 
