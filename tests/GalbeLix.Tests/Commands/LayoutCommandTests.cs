@@ -1,0 +1,31 @@
+using static GalbeLix.Tests.Commands.LenhPhien;
+
+namespace GalbeLix.Tests.Commands;
+
+/// <summary>Layout, khung nhìn giấy, page setup.</summary>
+public class LayoutCommandTests
+{
+    [Fact]
+    public void LayoutNewThenSetMakesItCurrentPaperSpace()
+    {
+        var s = new LenhPhien().Run("LAYOUT", "N", "Ban ve 1").Run("LAYOUT", "S", "Ban ve 1");
+        Assert.True(s.Doc.NamedLayouts.ContainsKey("Ban ve 1"));
+        Assert.Equal("Ban ve 1", s.Doc.CurrentLayoutName);
+        Assert.True(s.Doc.DangOKhongGianGiay);
+    }
+
+    [Fact]
+    public void MviewAddsPaperViewportInLayout()
+    {
+        var s = new LenhPhien().Run("LAYOUT", "N", "L1").Run("LAYOUT", "S", "L1").Run("MVIEW", P(10, 10), P(200, 150));
+        Assert.Single(s.Doc.PaperViewports);
+    }
+
+    [Fact]
+    public void PagesetupSavesNamedSetup()
+    {
+        var s = new LenhPhien().Run("PAGESETUP", "PS1", "A3", "L", "100");
+        var r = s.Doc.PageSetups.Setups.Values.Single(x => x.Name == "PS1");
+        Assert.Equal(("A3", true, (double?)100), (r.PaperSize, r.Landscape, r.Scale));
+    }
+}
