@@ -15,13 +15,15 @@ internal sealed class LenhPhien
     public CommandContext Ctx { get; }
     public ProjectDocument Doc => Ctx.Document;
 
-    public LenhPhien()
+    /// <param name="docBanVe">Bộ đọc bản vẽ đối chiếu mà App nối vào DocBanVeSoSanh (ở App là bộ đọc của IO).</param>
+    public LenhPhien(Func<string, ProjectDocument>? docBanVe = null)
     {
         CommandBootstrap.RegisterCore(Engine);
         Ctx = new CommandContext
         {
             Document = ProjectDocument.CreateDefault(), Settings = new DraftingSettings(), Snap = new SnapEngine(),
             Undo = new UndoStack(), Camera = new Camera2D(), WriteMessage = Log.Add, Commands = Engine,
+            DocBanVeSoSanh = docBanVe,
         };
     }
 
