@@ -74,4 +74,11 @@ public class AnnotationCommandTests
         Assert.True(s.One<CadHatch>().TryGetBounds(out var min, out var max));
         Assert.Equal((P(0, 0), P(1000, 1000)), (min, max));
     }
+
+    [Fact]
+    public void FieldObjectCountShowsEntityCount()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), P(100, 100), "").Run("FIELD", "O", P(0, 500));
+        Assert.Contains("2", s.One<CadField>().CachedText);
+    }
 }

@@ -69,4 +69,21 @@ public class DrawCommandTests
         var sp = new LenhPhien().Run("SPLINE", P(0, 0), P(50, 40), P(100, 0), P(150, 40), "").One<CadSpline>();
         Assert.True(sp.ControlPoints.Count >= 4);
     }
+
+    [Fact]
+    public void MeasurePlacesPointsAtIntervals()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "").Run("MEASURE", P(50, 0), "30");
+        Assert.Equal(new[] { 30.0, 60, 90 }, s.All<CadPoint>().Select(p => Math.Round(p.Position.X, 6)));
+    }
+
+    [Fact]
+    public void RegionReplacesClosedPolyline()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(200, 100)).Run("REGION", "ALL", "");
+        Assert.Empty(s.All<CadPolyline>());
+        var r = s.One<CadHatch>();
+        Assert.True(r.IsRegion);
+        Assert.Equal(4, r.Boundary.Count);
+    }
 }

@@ -34,4 +34,11 @@ public class GroupSelectionCommandTests
         Assert.All(Chon(s), e => Assert.IsType<CadLine>(e));
         Assert.Contains("HAI", s.Doc.SelectionFilters.Names());
     }
+
+    [Fact]
+    public void FenceSelectsOnlyCrossedEntities()
+    {
+        var s = BaNet().Run("FENCE", P(50, -10), P(50, 20), "");
+        Assert.Equal(P(0, 0), Assert.IsType<CadLine>(Assert.Single(Chon(s))).Start);
+    }
 }

@@ -28,4 +28,13 @@ public class LayoutCommandTests
         var r = s.Doc.PageSetups.Setups.Values.Single(x => x.Name == "PS1");
         Assert.Equal(("A3", true, (double?)100), (r.PaperSize, r.Landscape, r.Scale));
     }
+
+    [Fact]
+    public void PlotareaWindowStoresRectangleAndUndoRestores()
+    {
+        var s = new LenhPhien().Run("PLOTAREA", "W", P(100, 50), P(0, 0));
+        Assert.Equal(("Window", P(0, 0), P(100, 50)), (s.Doc.PlotArea, s.Doc.PlotWindow!.Value.Min, s.Doc.PlotWindow.Value.Max));
+        s.Run("U");
+        Assert.Null(s.Doc.PlotWindow);
+    }
 }
