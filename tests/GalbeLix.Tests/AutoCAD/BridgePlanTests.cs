@@ -99,4 +99,15 @@ public class BridgePlanTests
         string missing = Temp("khong-co.zalletia.json");
         Assert.Equal(missing, Assert.Throws<FileNotFoundException>(() => AdCommands.PlanBridgeImport(missing)).FileName);
     }
+
+    [Fact]
+    public void A_door_whose_wall_is_not_in_the_source_stops_the_plan()
+    {
+        string dwg = Temp("nha.dwg");
+        var door = _ctx.Document.ActiveEntities.OfType<AecDoor>().Single();
+        new AecSideCar { Doors = { door } }.SaveBesideDwg(dwg);
+
+        var ex = Assert.Throws<InvalidOperationException>(() => AdCommands.PlanBridgeImport(Path.ChangeExtension(dwg, ".aec.json")));
+        Assert.Contains($"missing host wall {WallId}", ex.Message);
+    }
 }
