@@ -1,12 +1,10 @@
 using GalbeLix.Aec.Display;
 using GalbeLix.Aec.Entities;
 using GalbeLix.Aec.Styles;
-using GalbeLix.Core.Attributes;
 using GalbeLix.Core.Commands;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Drafting;
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Frames;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;
 using GalbeLix.IO;
