@@ -1,3 +1,4 @@
+using System.IO;
 using GalbeLix.Core.Document;
 using GalbeLix.IO.Pdf;
 

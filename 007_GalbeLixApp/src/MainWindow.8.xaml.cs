@@ -318,11 +318,11 @@ namespace GalbeLix.App
                 {
                     case ChonDiemCommand.TrangThai.Xong:
                         _commands.Changed -= XuLyChonGocHuongXong;
-                        if (chonGoc.KetQua is { } huong)
+                        if (chonGoc.Goc is { } huong)
                         {
-                            nhap.AngleDirection = 0;
-                            nhap.AngleZ = LenhDoGoc.KinhGocTu(huong);
-                            WriteMsg($"UNITS: da do goc = {nhap.AngleZ:0.00} do.");
+                            nhap.Clockwise = false;
+                            nhap.BaseAngle = huong;
+                            WriteMsg($"UNITS: da do goc = {nhap.BaseAngle:0.00} do.");
                         }
                         MoHopThoaiUnits(nhap, true);
                         break;

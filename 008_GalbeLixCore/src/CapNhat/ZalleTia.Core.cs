@@ -229,6 +229,16 @@ public static class ChinhSachCapNhat
 {
     public static bool PhaiEp(TrangThaiCapNhat trangThai) => trangThai is
         TrangThaiCapNhat.CoBanMoi or TrangThaiCapNhat.DangTai or TrangThaiCapNhat.SanSang;
+
+    /// <summary>Thời gian hộp ép cập nhật canh trước khi trao quyền huỷ lượt tải.</summary>
+    public static readonly TimeSpan LanGac = TimeSpan.FromSeconds(1);
+
+    /// <summary>
+    /// Số lần trao quyền huỷ cần làm lúc này: một lần, khi dịch vụ còn giữ quyền, chưa trao lần nào
+    /// và hộp đã canh quá <see cref="LanGac"/>; còn lại 0.
+    /// </summary>
+    public static int TraQuyenMatLanGac(TimeSpan daTroi, bool laNguoiTrao, int soTraQuyen) =>
+        laNguoiTrao && soTraQuyen == 0 && daTroi >= LanGac ? 1 : 0;
 }
 
 public sealed class DichVuCapNhat
@@ -261,6 +271,12 @@ public sealed class DichVuCapNhat
     public string? ThuMucBanMoi { get; private set; }
 
     public long DaTai { get; private set; }
+
+    /// <summary>Quyền huỷ lượt tải đang chạy.</summary>
+    public ChuHuyTai ChuHuyTai { get; } = new();
+
+    /// <summary>Lượt tải đang (hoặc đã dừng) ở chặng mạng, trước khi gói về đủ.</summary>
+    public bool TrongNetwork { get; private set; }
     public long TongTai { get; private set; }
 
     private readonly Func<string, CancellationToken, Task<string>> _layChu;
@@ -340,6 +356,9 @@ public sealed class DichVuCapNhat
 
         TrangThai = TrangThaiCapNhat.DangTai;
         DaTai = 0;
+        ChuHuyTai.LamMoi();
+        using var huyGop = CancellationTokenSource.CreateLinkedTokenSource(huy, ChuHuyTai.Token);
+        TrongNetwork = true;
         // This is the declared size, later replaced by the downloader's reported total.
         TongTai = BanTin.CoByte;
 
@@ -348,7 +367,7 @@ public sealed class DichVuCapNhat
             _thuMucLamViec,
             h => _layLuong(BanTin.DiaChiTep, h),
             (da, tong) => { DaTai = da; TongTai = tong; khiDoiTienDo?.Invoke(); },
-            huy).ConfigureAwait(false);
+            huyGop.Token).ConfigureAwait(false);
 
         if (!tai.ThanhCong)
         {
@@ -356,6 +375,7 @@ public sealed class DichVuCapNhat
             Loi = tai.Loi;
             return false;
         }
+        TrongNetwork = false;
 
         KetQuaGiaiNen g = BoGiaiNenGoi.GiaiNen(
             tai.DuongDanGoi, Path.Combine(_thuMucLamViec, "ban-moi"));

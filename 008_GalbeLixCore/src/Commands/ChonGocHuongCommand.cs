@@ -1,8 +1,9 @@
+using System.Globalization;
 using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands;
 
-public sealed class ChonGocHuongCommand : CadCommandBase
+public sealed class ChonGocHuongCommand : ChonDiemCommand
 {
     /// <summary>
     /// The first picked point; null means the next point becomes the start of the direction.
@@ -13,8 +14,14 @@ public sealed class ChonGocHuongCommand : CadCommandBase
 
     public double? Goc { get; private set; }
 
+    /// <summary>Gợi ý cho vùng vẽ khi đang chờ điểm thứ hai: gốc của hướng; null khi chưa có.</summary>
+    public string? AngleHint() => _a is { } a
+        ? string.Format(CultureInfo.InvariantCulture, "{0:0.####}, {1:0.####}", a.X, a.Y)
+        : null;
+
     public override void Start(CommandContext ctx)
     {
+        base.Start(ctx);
         _a = null;
         Goc = null;
         Prompt = "Chỉ điểm thứ nhất:";
@@ -45,11 +52,16 @@ public sealed class ChonGocHuongCommand : CadCommandBase
         // Goc in [0, 360).
         g = Math.Round(g, 9);
         Goc = g >= 360 ? 0 : g;
+        Trang = TrangThai.Xong;
         return CommandResult.Completed;
     }
 
     /// <summary>
     /// Enter ends the command; if no second point was taken, Goc stays null.
     /// </summary>
-    public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
+    public override CommandResult OnEnter(CommandContext ctx)
+    {
+        Trang = TrangThai.Xong;
+        return CommandResult.Completed;
+    }
 }

@@ -70,6 +70,10 @@ namespace GalbeLix.Core.Document
             return true;
         }
 
+        /// <summary>Đặt kiểu hiện hành của bản vẽ (xoá overrides cục bộ). Trả false nếu không có kiểu tên này.</summary>
+        public static bool DatHienHanh(ProjectDocument doc, string ten)
+            => doc.DimStyles.SetCurrent(ten);
+
         /// <summary>Có bao nhiêu kích thước đang dùng kiểu này — để hiện trong hộp thoại.</summary>
         public static int DemHinhDung(ProjectDocument doc, string ten)
             => doc.ActiveEntities.OfType<CadDimension>()
