@@ -38,6 +38,29 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void DimcontinueAndDimbaselineStartFromLastDimension()
+    {
+        var s = new LenhPhien().Run("DIMLINEAR", P(0, 0), P(1000, 0), P(500, -300))
+            .Run("DIMCONTINUE", P(2000, 0), "", "").Run("DIMBASELINE", P(2500, 0), "", "");
+        var d = s.All<CadDimension>();
+        Assert.Equal(3, d.Count);
+        Assert.Equal((P(1000, 0), P(2000, 0)), (d[1].Start, d[1].End));
+        Assert.Equal((P(1000, 0), P(2500, 0)), (d[2].Start, d[2].End));
+        Assert.True(d[2].DimLinePoint.Y < d[1].DimLinePoint.Y);
+    }
+
+    [Fact]
+    public void DimradiusAndDimangularMeasureCircleAndCorner()
+    {
+        var s = new LenhPhien().Run("CIRCLE", P(3000, 0), "500").Run("LINE", P(0, 0), P(1000, 0), P(1000, 1000), "")
+            .Run("DIMRADIUS", P(3500, 0), P(3800, 300)).Run("DIMANGULAR", P(500, 0), P(1000, 500), P(800, 200));
+        var r = s.All<CadDimension>().Single(x => x.IsRadius);
+        Assert.Equal(500, (r.End - r.Start).Length, 6);
+        Assert.Single(s.All<CadDimension>(), x => x.IsAngular);
+        Assert.True(s.Said("90°"), string.Join("\n", s.Log));
+    }
+
+    [Fact]
     public void DimstyleSaveMakesNamedCurrentStyle()
     {
         var s = new LenhPhien().Run("DIMSTYLE", "S", "KT100");
