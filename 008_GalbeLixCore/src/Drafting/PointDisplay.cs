@@ -11,6 +11,9 @@ public static class PointDisplay
 {
     public const double DefaultPercent = 5.0;
 
+    /// <summary>Hình gốc của PDMODE: 0 chấm, 1 không vẽ, 2 chữ thập, 3 chữ X, 4 gạch đứng.</summary>
+    public const int Dot = 0, Cross = 2, XCross = 3, Vertical = 4;
+
     /// <summary>Valid display modes: base 0–4 plus optional circle/square frame.</summary>
     public static bool IsValidPdMode(int mode) =>
         mode >= 0 && BaseShape(mode) <= 4 && (mode & ~127) == 0;
