@@ -11,7 +11,7 @@ public static class PointDisplay
 {
     public const double DefaultPercent = 5.0;
 
-    /// <summary>Hình gốc của PDMODE: 0 chấm, 1 không vẽ, 2 chữ thập, 3 chữ X, 4 gạch đứng.</summary>
+    /// <summary>Base shapes of <c>pdMode</c> (<see cref="BaseShape"/>); 1 draws nothing.</summary>
     public const int Dot = 0, Cross = 2, XCross = 3, Vertical = 4;
 
     /// <summary>Valid display modes: base 0–4 plus optional circle/square frame.</summary>
