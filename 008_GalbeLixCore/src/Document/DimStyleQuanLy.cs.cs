@@ -33,9 +33,6 @@ namespace GalbeLix.Core.Document
             return true;
         }
 
-        /// <summary>Đặt kiểu hiện hành của bản vẽ (bỏ ghi đè tạm); false khi không có kiểu tên này.</summary>
-        public static bool DatHienHanh(ProjectDocument doc, string ten) => doc.DimStyles.SetCurrent(ten);
-
         /// <summary>Xoá thật. Trả false nếu luật chặn.</summary>
         public static bool Xoa(ProjectDocument doc, string ten)
             => XoaDuoc(doc, ten, out _) && doc.DimStyles.Styles.Remove(ten);
