@@ -463,16 +463,16 @@ public partial class MainWindow : Window
         {
             if (!int.TryParse(v, out var aci))
                 return;
-            // ByLayer and ByBlock go to ACeCommand.Set instead of being written as entity colours.
-            if (aci is EntityColors.ByLayer or EntityColors.ByBlock)
+            // ByLayer and ByBlock go through CHPROP's colour path instead of the plain recolour.
+            if (aci is AciColor.ByLayer or AciColor.ByBlock)
             {
-                ACeCommand.Set(_ctx, ACeCommand.ColorSet, aci);
+                ChPropCommand.ApplyColor(_ctx, aci.ToString(CultureInfo.InvariantCulture));
                 return;
             }
             // Other values outside 0–255 are ignored, and the swatch keeps its old colour.
             if (aci is < 0 or > 255)
                 return;
-            EntityColors.SetColor(_ctx.Document, sel, aci);
+            ColorCommand.AssignToEntities(_ctx, sel, aci);
             TinhMau(aci);
         });
 
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
                 // Picks made while the panel is being refilled are ignored.
                 if (_dangNapProp)
                     return;
-                EntityColors.SetColor(_ctx.Document, sel, aci);
+                ColorCommand.AssignToEntities(_ctx, sel, aci);
                 oSo.Text = aci.ToString(CultureInfo.InvariantCulture);
                 TinhMau(aci);
             }),

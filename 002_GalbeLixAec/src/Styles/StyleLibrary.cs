@@ -40,6 +40,22 @@ public sealed class StyleLibrary
     }
 
     /// <summary>
+    /// Chép toàn bộ kiểu và kiểu đang chọn của <paramref name="other"/> vào thư viện này (giữ nguyên đối tượng
+    /// thư viện, để nơi đang giữ nó thấy kiểu mới); danh sách được chép, kiểu bên trong dùng chung.
+    /// </summary>
+    public void CopyFrom(StyleLibrary other)
+    {
+        if (ReferenceEquals(other, this)) return;
+        Walls = other.Walls.ToList();
+        Doors = other.Doors.ToList();
+        Windows = other.Windows.ToList();
+        Materials = other.Materials;
+        CurrentWallStyle = other.CurrentWallStyle;
+        CurrentDoorStyle = other.CurrentDoorStyle;
+        CurrentWindowStyle = other.CurrentWindowStyle;
+    }
+
+    /// <summary>
     /// Gộp danh mục kiểu của tệp nạp vào thư viện này: tên mới thì thêm, tên trùng thì giữ kiểu đang có
     /// và trả một cảnh báo khi số đo khác nhau.
     /// </summary>

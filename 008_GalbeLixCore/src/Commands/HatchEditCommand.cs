@@ -13,6 +13,9 @@ public sealed class HatchEditCommand : CadCommandBase
 {
     private CadHatch? _hatch;
     private char _tuyChon;
+    /// <summary>Chế độ tạo lại biên (<see cref="BeginRecreate"/>): loại biên đã chọn, null khi chưa hỏi xong.</summary>
+    private bool _taoLaiBien;
+    private bool? _bienLaRegion;
 
     /// <summary>App gắn vào để mở hộp thoại sửa hatch sau khi chọn.</summary>
     public Action<CadHatch>? MoHopThoai { get; set; }
@@ -23,6 +26,8 @@ public sealed class HatchEditCommand : CadCommandBase
     {
         _hatch = null;
         _tuyChon = '\0';
+        _taoLaiBien = false;
+        _bienLaRegion = null;
         Prompt = "Chọn hatch:";
         if (GetPreselectedHatch(ctx.Document) is { } h) Chon(h, ctx);
     }
@@ -52,10 +57,41 @@ public sealed class HatchEditCommand : CadCommandBase
         return CommandResult.Continue;
     }
 
+    /// <summary>
+    /// Mục "Tạo lại biên" của hộp thoại: hỏi loại biên (P = đa tuyến, R = region) rồi có liên kết hatch với
+    /// biên mới không, xong chạy <see cref="HatchRecreateBoundary.Run"/>.
+    /// </summary>
+    public void BeginRecreate(CadHatch h, CommandContext ctx)
+    {
+        _hatch = h;
+        _taoLaiBien = true;
+        _bienLaRegion = null;
+        ExpectsFreeText = true;
+        Prompt = "Loại biên [Polyline/Region] <Polyline>:";
+    }
+
+    private CommandResult TaoLaiBien(CadHatch h, string t, CommandContext ctx)
+    {
+        char c = t.Length == 0 ? '\0' : char.ToUpperInvariant(t[0]);
+        if (_bienLaRegion is null)
+        {
+            if (c is not ('\0' or 'P' or 'R')) { ctx.Msg("HATCHEDIT: gõ P hoặc R."); return CommandResult.Continue; }
+            _bienLaRegion = c == 'R';
+            Prompt = "Liên kết hatch với biên mới? [Yes/No] <Yes>:";
+            return CommandResult.Continue;
+        }
+        if (c is not ('\0' or 'Y' or 'N')) { ctx.Msg("HATCHEDIT: gõ Y hoặc N."); return CommandResult.Continue; }
+        var kq = HatchRecreateBoundary.Run(ctx, h, _bienLaRegion.Value, c != 'N');
+        ctx.Msg($"HATCHEDIT: đã tạo {kq.Created} đối tượng biên{(kq.Associated ? ", hatch liên kết với biên mới" : "")}.");
+        ctx.Redraw();
+        return CommandResult.Completed;
+    }
+
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         var t = (text ?? "").Trim();
         if (_hatch is not { } h) { ctx.Msg("HATCHEDIT: chọn hatch trước."); return CommandResult.Continue; }
+        if (_taoLaiBien) return TaoLaiBien(h, t, ctx);
         if (t.Length == 0) return OnEnter(ctx);
         if (_tuyChon == '\0')
         {
@@ -97,7 +133,10 @@ public sealed class HatchEditCommand : CadCommandBase
         return CommandResult.Continue;
     }
 
-    public override CommandResult OnEnter(CommandContext ctx) => _hatch == null ? CommandResult.Cancelled : CommandResult.Completed;
+    public override CommandResult OnEnter(CommandContext ctx) =>
+        _hatch == null ? CommandResult.Cancelled
+        : _taoLaiBien ? TaoLaiBien(_hatch, "", ctx)
+        : CommandResult.Completed;
 
     /// <summary>Hatch duy nhất trong tập chọn sẵn (null khi không chọn hatch nào hoặc chọn nhiều hơn một).</summary>
     public static CadHatch? GetPreselectedHatch(GalbeLix.Core.Document.ProjectDocument doc)
