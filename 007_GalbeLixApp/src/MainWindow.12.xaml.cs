@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         {
             // Zero rows returns the first item without calling GetRow.
             if (bang.Rows <= 0) return mucViTri;
-            string? goc = bang.GetRow(hang).CellStyleName;
+            string? goc = bang.GetRow(hang - 1).CellStyleName;
             // A blank style, or a name not among the resolved style's named cells, shows as the
             // first item.
             return !string.IsNullOrWhiteSpace(goc) && dsMuc.Contains(goc) ? goc : mucViTri;
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
             // "9" gives 5 and "abc" gives 1.
             _hangKieuO = Math.Clamp(int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 1, 1,
                 Math.Max(1, bang.Rows));
-            string? goc = bang.GetRow(_hangKieuO).CellStyleName;
+            string? goc = bang.GetRow(_hangKieuO - 1).CellStyleName;
             // dangNap stays set while the dropdown only mirrors the chosen row, so the
             // SelectionChanged handler does not write that style back to the table.
             dangNap = true;
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             // Có run được chọn → sửa cả run; hàng CHỌN vẫn luôn đổi đúng hàng đó (nếu hàng là 1 run, cùng tác động)
             var danhSach = runIds.Count > 0
                 ? runIds.SelectMany(id => BangGhepRuns.SoDongRun(bang, id)).ToList()
-                : new List<int> { _hangKieuO };
+                : new List<int> { _hangKieuO - 1 };
             // A missing selection is treated as the first item.
             string mucChon = oKieu.SelectedItem as string ?? mucViTri;
             // The first item stands for no named style and is stored as null. This clears the

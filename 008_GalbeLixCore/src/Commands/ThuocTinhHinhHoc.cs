@@ -123,6 +123,37 @@ public static class ThuocTinhHinhHoc
     }
 
     /// <summary>
+    /// Ghi một thuộc tính sửa được từ palette theo khoá: <c>Mut.Kieu</c> (kiểu mũi tên,
+    /// <see cref="DimArrowheadKind"/>) và <c>Mut.CoDo</c> (cỡ mũi tên mm, chuỗi số ≥ 0; 0 = theo tỉ lệ) của
+    /// <see cref="CadLeader"/>. Khoá lạ hay giá trị sai thì không ghi và trả false.
+    /// </summary>
+    public static bool Dat(Entity e, string khoa, object? giaTri)
+    {
+        switch (e, khoa)
+        {
+            case (CadLeader ld, "Mut.Kieu") when giaTri is DimArrowheadKind kieu:
+                ld.ArrowKind = kieu;
+                return true;
+            case (CadLeader ld, "Mut.CoDo")
+                when NumberInput.TryParse(giaTri?.ToString(), out var co) && double.IsFinite(co) && co >= 0:
+                ld.ArrowSizeMm = co;
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    /// <summary>
+    /// Sửa đối tượng qua <paramref name="doi"/> (khoá <paramref name="khoa"/> là tên thuộc tính palette bị
+    /// sửa, vd. <c>CellStyle</c>); trả lại chính đối tượng.
+    /// </summary>
+    public static T Doi<T>(T e, string khoa, Action<T> doi) where T : Entity
+    {
+        doi(e);
+        return e;
+    }
+
+    /// <summary>
     /// M6.6 — nhãn tiếng Việt cho GUI. Chỉ đổi TÊN DÒNG, thứ tự và GIÁ TRỊ giữ nguyên
     /// từ <see cref="CacDong"/>. Nhãn lạ/chưa dịch trả thẳng nhãn gốc.
     /// </summary>

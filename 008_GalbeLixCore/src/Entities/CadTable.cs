@@ -94,6 +94,16 @@ namespace GalbeLix.Core.Entities
             return RowCellStyles[row] ?? "";
         }
 
+        /// <summary>Hàng <paramref name="row"/> (chỉ số từ 0); hàng ngoài bảng hay chưa đặt kiểu ô cho CellStyleName null.</summary>
+        public CadTableRow GetRow(int row)
+        {
+            var ten = RowCellStyleName(row);
+            return new CadTableRow(ten.Length == 0 ? null : ten);
+        }
+
+        /// <summary>Ghi lại một hàng (chỉ số từ 0); CellStyleName null hay rỗng bỏ kiểu ô riêng của hàng.</summary>
+        public void SetRow(int row, CadTableRow value) => SetRowCellStyle(row, value.CellStyleName ?? "");
+
         /// <summary>
         /// 设 / 清一行的样式名；
         /// 清空名字表示该行又沿用「按行类别」的常规逻辑。数组惰性建立，全空则回收为 null（保持旧项目零字段）。
