@@ -51,9 +51,9 @@ internal static class ImpliedSelect
         var hit = SelectionService.PickEntity(ctx.Document, point, PickTol(ctx), ctx.Settings, false, false, false);
         if (hit != null)
         {
-            // A single pick sets the flag directly, so in deselect mode picking an entity that is
-            // not selected has no effect.
-            hit.IsSelected = !drop;
+            // A single pick takes the hit's whole group (PICKSTYLE), as the engine's own pick does;
+            // in deselect mode it removes instead.
+            SelectionService.SelectWithGroupExpand(ctx.Document, hit, drop ? SelectionMode.Remove : SelectionMode.Add, ctx.Settings);
             ctx.Msg(drop
                 ? $"Còn {ctx.Document.SelectedEntities().Count()} đang chọn"
                 : $"Đã chọn {ctx.Document.SelectedEntities().Count()}");

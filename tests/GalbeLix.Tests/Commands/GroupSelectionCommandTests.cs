@@ -20,6 +20,16 @@ public class GroupSelectionCommandTests
     }
 
     [Fact]
+    public void PickingOneMemberMovesTheWholeGroup()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "").Run("LINE", P(0, 50), P(100, 50), "")
+            .Run("GROUP", "G1", P(50, 0), P(50, 50), "").Run("CIRCLE", P(500, 0), "10")
+            .Run("MOVE", P(50, 0), "", P(0, 0), P(0, 1000));
+        Assert.All(s.All<CadLine>(), l => Assert.True(l.Start.Y >= 1000));
+        Assert.Equal(P(500, 0), s.One<CadCircle>().Center);
+    }
+
+    [Fact]
     public void QselectByTypeSelectsOnlyThatType()
     {
         var s = BaNet().Run("QSELECT", "CIRCLE", "");
