@@ -4,6 +4,7 @@ using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.IO.Pdf;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
