@@ -112,18 +112,22 @@ public static class DauBatDiem
     }
 
     /// <summary>
-    /// Hộp tooltip góc trên trái (x, y): nền, viền mảnh và chữ; <paramref name="dam"/> thêm dấu mũi tên
-    /// báo câu hỏi có tùy chọn (14 px bên phải). Trả về hộp đã vẽ.
+    /// Hộp tooltip góc trên trái (x, y): nền, viền mảnh và chữ (mỗi '\n' một dòng); <paramref name="dam"/> thêm
+    /// dấu mũi tên báo câu hỏi có tùy chọn (14 px bên phải). Trả về hộp đã vẽ.
     /// </summary>
     public static SKRect VeHop(SKCanvas canvas, string chu, float x, float y, SKFont font, bool dam, KieuTooltip kieu)
     {
-        var hop = new SKRect(x, y, x + font.MeasureText(chu) + 10f + (dam ? 14f : 0f), y + CaoHop(font));
+        var dong = chu.Split('\n');
+        float caoDong = font.Metrics.Descent - font.Metrics.Ascent;
+        var hop = new SKRect(x, y, x + dong.Max(d => font.MeasureText(d)) + 10f + (dam ? 14f : 0f),
+            y + CaoHop(font) + caoDong * (dong.Length - 1));
         using var nen = new SKPaint { Color = MauNenHop(kieu), Style = SKPaintStyle.Fill };
         using var vien = new SKPaint { Color = new SKColor(80, 80, 80), Style = SKPaintStyle.Stroke, StrokeWidth = 1 };
         using var but = new SKPaint { Color = MauChuHop(kieu), IsAntialias = true };
         canvas.DrawRect(hop, nen);
         canvas.DrawRect(hop, vien);
-        canvas.DrawText(chu, x + 5f, y + 3f - font.Metrics.Ascent, SKTextAlign.Left, font, but);
+        for (int i = 0; i < dong.Length; i++)
+            canvas.DrawText(dong[i], x + 5f, y + 3f - font.Metrics.Ascent + caoDong * i, SKTextAlign.Left, font, but);
         if (dam)
         {
             float mx = hop.Right - 9f, my = hop.MidY;
