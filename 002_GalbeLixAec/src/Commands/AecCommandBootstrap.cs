@@ -94,6 +94,7 @@ public static class AecCommandBootstrap
         HamKichBanAecBootstrap.Register();
         GalbeLix.Core.Entities.CoreEntityReferences.Register();
         GalbeLix.Aec.Entities.AecEntityReferences.Register();
+        GalbeLix.Aec.Display.CaoDoCauKien.DangKy();
         NoiMocDoiHinh();
 
         // Each alias maps to a factory, so every call builds a fresh command over the shared style

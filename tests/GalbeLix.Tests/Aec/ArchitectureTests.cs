@@ -85,6 +85,10 @@ public class ArchitectureTests
         // Tường 2400 dưới sàn tầng trên ở +3300: hở tầng.
         s.Run("LEVELCHECK", "");
         Assert.Contains(s.Log, m => m.StartsWith("LEVELCHECK: 1 chỗ hở tầng"));
+        // ELEVAUDIT đo được cao độ tường qua bộ đo Aec đăng ký vào ElevationModel.
+        s.Run("ELEVAUDIT");
+        Assert.Contains(s.Log, m => m.StartsWith("ELEVAUDIT"));
+        Assert.DoesNotContain(s.Log, m => m.Contains("Chưa soi được AecWall"));
     }
 
     [Fact]
