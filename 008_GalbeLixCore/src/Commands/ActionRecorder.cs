@@ -49,9 +49,9 @@ namespace GalbeLix.Core.Commands
 
         public static bool IsRecording(DraftingSettings settings) => For(settings).Recording;
 
-        // Kho của phiên, hoặc một kho mới.
+        // Kho của phiên, hoặc một kho mới ở thư mục ACTRECPATH (trống = mặc định).
         public static ActionMacroStore Store(CommandContext ctx)
-            => ctx.ActionMacros ?? new ActionMacroStore(null);
+            => ctx.ActionMacros ?? new ActionMacroStore(string.IsNullOrWhiteSpace(ctx.Settings.ActrecpathPath) ? null : ctx.Settings.ActrecpathPath);
 
         // Lệnh điều khiển trình ghi — phát lại không được tái diễn.
         public static bool IsRecorderCommand(string name)

@@ -8,8 +8,11 @@ public class ActionRecorderCommandTests
     [Fact]
     public void RecordedMacroReplaysAsCommand()
     {
-        var s = new LenhPhien().Run("ACTRECORD", "ON").Run("CIRCLE", P(0, 0), "10").Run("ACTSTOP", "VETRON");
-        Assert.True(s.Engine.IsRegistered("VETRON"), string.Join("\n", s.Log));
+        var thuMuc = Directory.CreateTempSubdirectory("glx").FullName;
+        var s = new LenhPhien().Run("ACTRECPATH", thuMuc)
+            .Run("ACTRECORD", "ON").Run("CIRCLE", P(0, 0), "10").Run("ACTSTOP", "VETRON");
+        Assert.True(File.Exists(Path.Combine(thuMuc, "VETRON.json")), string.Join("\n", s.Log));
+        Assert.True(s.Engine.IsRegistered("VETRON"));
         s.Run("VETRON");
         var c = s.All<CadCircle>();
         Assert.Equal(2, c.Count);
