@@ -320,6 +320,7 @@ public partial class MainWindow
         if (win.ShowDialog() != true)
             return;
         WriteMsg("Đã cập nhật Drafting Settings.");
+        CaiDatBatDiemDaLuu.Luu(Canvas.Settings);
         RefreshUi();
         Canvas.InvalidateCad();
     }

@@ -14,6 +14,34 @@ public static class CaiDatBatDiemDaLuu
     public static string ThuMucGoc { get; set; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalleTia");
 
+    /// <summary>Các thuộc tính được <see cref="Luu"/> ghi: trạng thái bắt điểm, polar, snap, lưới, nhập động.</summary>
+    public static readonly string[] TenLuu =
+    {
+        nameof(DraftingSettings.OsMode), nameof(DraftingSettings.AutoSnap), nameof(DraftingSettings.Ortho),
+        nameof(DraftingSettings.PolarIncrementDeg), nameof(DraftingSettings.PolarMode), nameof(DraftingSettings.PolarDist),
+        nameof(DraftingSettings.SnapToGrid), nameof(DraftingSettings.SnapUnitX), nameof(DraftingSettings.SnapUnitY),
+        nameof(DraftingSettings.SnaptypeCount), nameof(DraftingSettings.SnapstylCount), nameof(DraftingSettings.ShowGrid),
+        nameof(DraftingSettings.GridUnitX), nameof(DraftingSettings.GridUnitY), nameof(DraftingSettings.GridmajorCount),
+        nameof(DraftingSettings.GriddisplayCount), nameof(DraftingSettings.GridSubdivide), nameof(DraftingSettings.GridstyleCount),
+        nameof(DraftingSettings.DynMode), nameof(DraftingSettings.DynPrompt),
+    };
+
+    /// <summary>Ghi các thuộc tính <see cref="TenLuu"/> của <paramref name="s"/> ra tệp, để lần chạy sau <see cref="ApDung"/> nạp lại.</summary>
+    public static void Luu(DraftingSettings s)
+    {
+        ArgumentNullException.ThrowIfNull(s);
+        try
+        {
+            Directory.CreateDirectory(ThuMucGoc);
+            File.WriteAllLines(Path.Combine(ThuMucGoc, TenTep), TenLuu.Select(ten =>
+                ten + "=" + Convert.ToString(typeof(DraftingSettings).GetProperty(ten)!.GetValue(s), CultureInfo.InvariantCulture)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Không ghi được thì lần sau dùng cài đặt mặc định.
+        }
+    }
+
     /// <summary>Nạp các giá trị đã lưu vào <paramref name="s"/>; dòng sai tên/kiểu bị bỏ qua.</summary>
     public static void ApDung(DraftingSettings s)
     {
