@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 {
                     // Radius and diameter are left out here because the editable rows above
                     // already show them.
-                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "BanKinh.Nhan" && m.Nhan != "DuongKinh.Nhan"))
+                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "Radius" && m.Nhan != "Diameter"))
                         yield return DongChu(NhanHinhHoc(muc.Nhan), muc.GiaTri);
                 }
                 break;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             case GalbeLix.Core.Entities.CadBlockReference br:
                 yield return TieuDe(ChuoiProp("Prop_Geometry", "Hình học"));
                 {
-                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "BanKinh.Nhan" && m.Nhan != "DuongKinh.Nhan"))
+                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "Radius" && m.Nhan != "Diameter"))
                         yield return DongChu(NhanHinhHoc(muc.Nhan), muc.GiaTri);
                 }
                 // PI "Tỉ lệ": X..Z hiện luôn
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
                 yield return DongSo(tiLeMuc + " Y", So(br.ScaleY), v => { if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var so)) br.ScaleY = so; });
                 yield return DongSo(tiLeMuc + " Z", So(br.ScaleZ), v => { if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var so)) br.ScaleZ = so; });
                 {
-                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "BanKinh.Nhan" && m.Nhan != "DuongKinh.Nhan"))
+                    foreach (var muc in ThuocTinhHinhHoc.CacDong(e, Canvas.Document.DimStyles).Where(m => m.Nhan != "Radius" && m.Nhan != "Diameter"))
                         yield return DongChu(NhanHinhHoc(muc.Nhan), muc.GiaTri);
                 }
                 break;
