@@ -104,4 +104,27 @@ public class AnnotationCommandTests
         var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), P(100, 100), "").Run("FIELD", "O", P(0, 500));
         Assert.Contains("2", s.One<CadField>().CachedText);
     }
+
+    [Fact]
+    public void DimexThenDimimCarriesStylesToAnotherDrawing()
+    {
+        var tep = Path.Combine(Directory.CreateTempSubdirectory("glx").FullName, "kt.dim");
+        var s = new LenhPhien().Run("DIMSTYLE", "S", "KT100");
+        s.Doc.DimStyles.ModifyCurrent(d => d.TextHeightMm = 333);
+        s.Run("DIMEX", tep);
+        var kia = new LenhPhien().Run("DIMIM", tep);
+        Assert.Equal(333, kia.Doc.DimStyles.Styles["KT100"].TextHeightMm);
+    }
+
+    [Fact]
+    public void HatcheditChangesPatternAndScale()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 100)).Run("HATCH", P(50, 50), "")
+            .Run("HATCHEDIT", P(50, 50), "P", "ANSI31", "S", "3", "");
+        var h = s.One<CadHatch>();
+        Assert.Equal(("ANSI31", 3.0), (h.Pattern, h.PatternScale));
+        s.Run("U");
+        Assert.Equal("ANSI31", h.Pattern);
+        Assert.Equal(1, h.PatternScale);
+    }
 }
