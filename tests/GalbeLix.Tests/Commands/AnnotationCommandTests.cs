@@ -30,6 +30,13 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void TableditWritesPickedCell()
+    {
+        var t = new LenhPhien().Run("TABLE", "2", "2", P(0, 0)).Run("TABLEDIT", P(500, -250), "2", "1", "Xin chao", "").One<CadTable>();
+        Assert.Equal(new[] { "", "", "Xin chao", "" }, t.Cells);
+    }
+
+    [Fact]
     public void DimlinearMeasuresHorizontalDistance()
     {
         var d = new LenhPhien().Run("DIMLINEAR", P(0, 0), P(1200, 300), P(600, -500)).One<CadDimension>();
