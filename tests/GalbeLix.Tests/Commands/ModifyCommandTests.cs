@@ -112,10 +112,13 @@ public class ModifyCommandTests
     }
 
     [Fact]
-    public void EraseRemovesSelection()
+    public void EraseRemovesSelectionAndOopsBringsItBack()
     {
         var s = OneLine().Run("ERASE", "ALL", "");
         Assert.Empty(s.All<CadLine>());
+        s.Run("CIRCLE", P(0, 0), "5").Run("OOPS");
+        Assert.Equal(P(100, 0), s.One<CadLine>().End);
+        Assert.Single(s.All<CadCircle>());
     }
 
     [Fact]
