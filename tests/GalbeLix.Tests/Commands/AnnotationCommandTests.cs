@@ -30,6 +30,13 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void TableditWritesPickedCell()
+    {
+        var t = new LenhPhien().Run("TABLE", "2", "2", P(0, 0)).Run("TABLEDIT", P(500, -250), "2", "1", "Xin chao", "").One<CadTable>();
+        Assert.Equal(new[] { "", "", "Xin chao", "" }, t.Cells);
+    }
+
+    [Fact]
     public void DimlinearMeasuresHorizontalDistance()
     {
         var d = new LenhPhien().Run("DIMLINEAR", P(0, 0), P(1200, 300), P(600, -500)).One<CadDimension>();
@@ -103,5 +110,28 @@ public class AnnotationCommandTests
     {
         var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), P(100, 100), "").Run("FIELD", "O", P(0, 500));
         Assert.Contains("2", s.One<CadField>().CachedText);
+    }
+
+    [Fact]
+    public void DimexThenDimimCarriesStylesToAnotherDrawing()
+    {
+        var tep = Path.Combine(Directory.CreateTempSubdirectory("glx").FullName, "kt.dim");
+        var s = new LenhPhien().Run("DIMSTYLE", "S", "KT100");
+        s.Doc.DimStyles.ModifyCurrent(d => d.TextHeightMm = 333);
+        s.Run("DIMEX", tep);
+        var kia = new LenhPhien().Run("DIMIM", tep);
+        Assert.Equal(333, kia.Doc.DimStyles.Styles["KT100"].TextHeightMm);
+    }
+
+    [Fact]
+    public void HatcheditChangesPatternAndScale()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 100)).Run("HATCH", P(50, 50), "")
+            .Run("HATCHEDIT", P(50, 50), "P", "ANSI31", "S", "3", "");
+        var h = s.One<CadHatch>();
+        Assert.Equal(("ANSI31", 3.0), (h.Pattern, h.PatternScale));
+        s.Run("U");
+        Assert.Equal("ANSI31", h.Pattern);
+        Assert.Equal(1, h.PatternScale);
     }
 }
