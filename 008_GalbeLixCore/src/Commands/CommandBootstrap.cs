@@ -278,8 +278,6 @@ public static class CommandBootstrap
         engine.Register("DIMTMOVE", () => new DimTmoveCommand());
         engine.Register("DIMUPT", () => new DimUptCommand());
         engine.Register("DIMJOGLINE", () => new DimJoglineCommand());
-        // This is the second registration of DIMJOG; the first one maps it to DimJoggedCommand.
-        engine.Register("DIMJOG", () => new DimJoglineCommand());
         engine.Register("DIMJOGANG", () => new DimJogangCommand());
         engine.Register("DIMREASSOCIATE", () => new DimReassociateCommand());
         engine.Register("DIMREASSOC", () => new DimReassociateCommand());

@@ -13,6 +13,7 @@ public sealed class ZoomCommand : CadCommandBase
 {
     private Vec2? _goc1;
     private bool _choTam;
+    private Vec2? _tam;
 
     public override string Name => "ZOOM";
 
@@ -20,6 +21,7 @@ public sealed class ZoomCommand : CadCommandBase
     {
         _goc1 = null;
         _choTam = false;
+        _tam = null;
         ExpectsNumericText = false;
         Prompt = "ZOOM [All/Extents/Previous/Window/Center/In/Out] hoặc hệ số <góc cửa sổ>:";
     }
@@ -28,9 +30,12 @@ public sealed class ZoomCommand : CadCommandBase
     {
         if (_choTam)
         {
-            GhiNho(ctx);
-            ctx.Camera.Target = point;
-            return Xong(ctx);
+            if (_tam != null) return CommandResult.Continue;
+            _tam = point;
+            ExpectsNumericText = true;
+            var (_, cao) = ctx.KichThuocVungVe();
+            Prompt = $"Độ phóng (nX) hoặc chiều cao khung nhìn <{(ctx.Camera.Scale * cao).ToString("0.####", CultureInfo.InvariantCulture)}>:";
+            return CommandResult.Continue;
         }
         if (_goc1 is not { } a)
         {
@@ -48,6 +53,7 @@ public sealed class ZoomCommand : CadCommandBase
     public override CommandResult OnText(string text, CommandContext ctx)
     {
         var t = (text ?? "").Trim().ToUpperInvariant();
+        if (_tam is { } tam) return PhongQuanhTam(ctx, tam, t);
         switch (t)
         {
             case "": return OnEnter(ctx);
@@ -78,6 +84,7 @@ public sealed class ZoomCommand : CadCommandBase
 
     public override CommandResult OnEnter(CommandContext ctx)
     {
+        if (_tam is { } tam) return PhongQuanhTam(ctx, tam, "");
         if (_choTam || _goc1 != null) return CommandResult.Cancelled;
         ZoomExtents(ctx);
         return Xong(ctx);
@@ -98,6 +105,27 @@ public sealed class ZoomCommand : CadCommandBase
         if (!ctx.Camera.History.TryRestore(ctx.Camera))
             ctx.Msg("ZOOM: không còn khung nhìn trước.");
         ctx.Redraw();
+    }
+
+    /// <summary>ZOOM C: đặt tâm, rồi "nX" phóng theo hệ số, số trần là chiều cao khung nhìn (đơn vị bản vẽ), rỗng giữ tỉ lệ.</summary>
+    private static CommandResult PhongQuanhTam(CommandContext ctx, Vec2 tam, string t)
+    {
+        var (_, cao) = ctx.KichThuocVungVe();
+        double scale = ctx.Camera.Scale;
+        if (t.Length > 0)
+        {
+            bool heSo = t.EndsWith('X');
+            if (!double.TryParse(heSo ? t[..^1] : t, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || !(v > 0) || !double.IsFinite(v))
+            {
+                ctx.Msg("ZOOM: cần độ phóng nX hoặc chiều cao > 0.");
+                return CommandResult.Continue;
+            }
+            scale = heSo ? scale / v : v / cao;
+        }
+        GhiNho(ctx);
+        ctx.Camera.Target = tam;
+        ctx.Camera.Scale = Math.Clamp(scale, ctx.Camera.MinScale, ctx.Camera.MaxScale);
+        return Xong(ctx);
     }
 
     private static CommandResult PhongTheoHeSo(CommandContext ctx, double k)

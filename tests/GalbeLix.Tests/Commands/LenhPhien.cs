@@ -15,6 +15,9 @@ internal sealed class LenhPhien
     public CommandContext Ctx { get; }
     public ProjectDocument Doc => Ctx.Document;
 
+    /// <summary>Các lần gọi bộ lưu / bộ xuất mà App nối vào (SaveProjectAs, DxfExport, PdfExport, PlotExport): (tên, đường dẫn).</summary>
+    public List<(string Hook, string Path)> Ghi { get; } = new();
+
     /// <param name="docBanVe">Bộ đọc bản vẽ đối chiếu mà App nối vào DocBanVeSoSanh (ở App là bộ đọc của IO).</param>
     public LenhPhien(Func<string, ProjectDocument>? docBanVe = null)
     {
@@ -24,6 +27,8 @@ internal sealed class LenhPhien
             Document = ProjectDocument.CreateDefault(), Settings = new DraftingSettings(), Snap = new SnapEngine(),
             Undo = new UndoStack(), Camera = new Camera2D(), WriteMessage = Log.Add, Commands = Engine,
             DocBanVeSoSanh = docBanVe,
+            SaveProjectAs = p => Ghi.Add(("save", p)), DxfExport = p => Ghi.Add(("dxf", p)),
+            PdfExport = p => Ghi.Add(("pdf", p)), PlotExport = p => Ghi.Add(("svg", p)),
         };
     }
 

@@ -18,6 +18,10 @@ public class ViewCommandTests
         Assert.NotEqual(vua, cam.Scale);
         s.Run("ZOOM", "P");
         Assert.Equal(vua, cam.Scale, 9);
+        // ZOOM C: tâm rồi chiều cao khung nhìn (vùng vẽ mặc định cao 800 px).
+        s.Run("ZOOM", "C", P(500, 600), "1600");
+        Assert.Equal(P(500, 600), cam.Target);
+        Assert.Equal(2, cam.Scale, 9);
     }
 
     [Fact]
