@@ -208,34 +208,10 @@ public sealed class DivideCommand : CadCommandBase
             return CommandResult.Cancelled;
         }
 
-        var created = new List<Entity>();
         // Same rule as for blocks: an open curve gets N−1 points, a closed one gets N.
         int from = curve.IsClosed ? 0 : 1;
-        for (int i = from; i < segments; i++)
-        {
-            double fraction = (double)i / segments;
-            var point = new CadPoint
-            {
-                Position = curve.PointAtFraction(fraction),
-                LayerId = layerId,
-                LevelId = levelId
-            };
-            LweightCommand.ApplyCurrentLineweight(point, ctx);
-            ctx.Document.AddEntity(point);
-            created.Add(point);
-        }
-
-        // The undo entry keeps the same entity instances, so redo adds the identical objects back.
-        ctx.Undo.Push(new LambdaUndo("DIVIDE", () =>
-        {
-            ctx.Document.RemoveEntities(created, true);
-            ctx.Redraw();
-        }, () =>
-        {
-            foreach (var entity in created)
-                ctx.Document.AddEntity(entity);
-            ctx.Redraw();
-        }));
+        var created = DivideMeasureBlock.DatDiem(ctx, curve,
+            Enumerable.Range(from, segments - from).Select(i => (double)i / segments), layerId, levelId, "DIVIDE");
 
         ctx.Msg($"DIVIDE: {segments} đoạn → {created.Count} marker point.");
         ctx.Redraw();
@@ -246,6 +222,27 @@ public sealed class DivideCommand : CadCommandBase
 /// <summary>Chèn khối tại điểm chia dùng chung cho DIVIDE/MEASURE.</summary>
 public static class DivideMeasureBlock
 {
+    /// <summary>
+    /// Một point marker tại mỗi phân số dọc nét, lớp / tầng cho trước, nét in hiện hành; một bước undo giữ đúng các
+    /// đối tượng đó để làm lại thêm lại chính chúng.
+    /// </summary>
+    public static List<Entity> DatDiem(CommandContext ctx, DivisibleCurve curve, IEnumerable<double> fractions, Guid layerId, Guid levelId, string undoName)
+    {
+        var created = new List<Entity>();
+        foreach (double fraction in fractions)
+        {
+            var point = new CadPoint { Position = curve.PointAtFraction(fraction), LayerId = layerId, LevelId = levelId };
+            LweightCommand.ApplyCurrentLineweight(point, ctx);
+            ctx.Document.AddEntity(point);
+            created.Add(point);
+        }
+        if (created.Count > 0)
+            ctx.Undo.Push(new LambdaUndo(undoName,
+                () => { ctx.Document.RemoveEntities(created, true); ctx.Redraw(); },
+                () => { foreach (var entity in created) ctx.Document.AddEntity(entity); ctx.Redraw(); }));
+        return created;
+    }
+
     public static bool TryResolveBlockName(CommandContext ctx, string input, out string name)
     {
         name = "";

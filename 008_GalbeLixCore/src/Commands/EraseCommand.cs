@@ -1,5 +1,4 @@
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands;
 
@@ -7,35 +6,13 @@ namespace GalbeLix.Core.Commands;
 /// ERASE (E): xóa đối tượng chọn (chọn trước thì xóa ngay). Bản sao đối tượng đã xóa giữ ở
 /// <c>Document.LastErased</c> để OOPS khôi phục; một bước undo.
 /// </summary>
-public sealed class EraseCommand : CadCommandBase
+public sealed class EraseCommand : SelectionActionCommandBase
 {
-    private Vec2? _boxStart;
-
     public override string Name => "ERASE";
-    public override bool ChonQuaImpliedSelect => true;
 
-    public override void Start(CommandContext ctx)
-    {
-        var chonTruoc = ctx.Document.SelectedEntities().ToList();
-        if (chonTruoc.Count > 0)
-        {
-            ApplyErase(ctx, chonTruoc);
-            ctx.Commands?.ReleaseActive();
-            return;
-        }
-        ExpectsSelection = true;
-        Prompt = "Chọn đối tượng cần xóa:";
-    }
+    protected override string SelectPrompt => "Chọn đối tượng cần xóa:";
 
-    public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
-        => ImpliedSelect.OnPoint(ctx, point, ref _boxStart, p => RubberBandFrom = p);
-
-    public override CommandResult OnEnter(CommandContext ctx)
-    {
-        if (ImpliedSelect.OnEnter(ctx, () => { }) == CommandResult.Cancelled)
-            return CommandResult.Cancelled;
-        return ApplyErase(ctx, ctx.Document.SelectedEntities().ToList());
-    }
+    protected override CommandResult ApDung(CommandContext ctx, IReadOnlyList<Entity> vat) => ApplyErase(ctx, vat);
 
     /// <summary>Xóa <paramref name="targets"/> (bỏ qua vật trên lớp khóa) trong một bước undo.</summary>
     public static CommandResult ApplyErase(CommandContext ctx, IReadOnlyList<Entity> targets)

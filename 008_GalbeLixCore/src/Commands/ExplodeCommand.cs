@@ -7,33 +7,13 @@ namespace GalbeLix.Core.Commands;
 /// EXPLODE (X): tách khối chèn thành các đối tượng của định nghĩa (đưa về toạ độ bản vẽ, định nghĩa thuộc tính
 /// giữ nguyên là ATTDEF), polyline thành các đoạn thẳng và cung. Vật khác giữ nguyên. Một nhóm undo.
 /// </summary>
-public sealed class ExplodeCommand : CadCommandBase
+public sealed class ExplodeCommand : SelectionActionCommandBase
 {
-    private Vec2? _boxStart;
-
     public override string Name => "EXPLODE";
-    public override bool ChonQuaImpliedSelect => true;
 
-    public override void Start(CommandContext ctx)
-    {
-        if (ctx.Document.SelectedEntities().Any())
-        {
-            Apply(ctx, ctx.Document.SelectedEntities().ToList());
-            ctx.Commands?.ReleaseActive();
-            return;
-        }
-        ExpectsSelection = true;
-        Prompt = "Chọn đối tượng cần tách:";
-    }
+    protected override string SelectPrompt => "Chọn đối tượng cần tách:";
 
-    public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
-        => ImpliedSelect.OnPoint(ctx, point, ref _boxStart, p => RubberBandFrom = p);
-
-    public override CommandResult OnEnter(CommandContext ctx)
-    {
-        if (ImpliedSelect.OnEnter(ctx, () => { }) == CommandResult.Cancelled) return CommandResult.Cancelled;
-        return Apply(ctx, ctx.Document.SelectedEntities().ToList());
-    }
+    protected override CommandResult ApDung(CommandContext ctx, IReadOnlyList<Entity> vat) => Apply(ctx, vat);
 
     public static CommandResult Apply(CommandContext ctx, IReadOnlyList<Entity> vat)
     {

@@ -129,18 +129,7 @@ public sealed class MeasureCommand : CadCommandBase
             ctx.Redraw();
             return CommandResult.Completed;
         }
-        var created = new List<Entity>();
-        foreach (var f in fractions)
-        {
-            var point = new CadPoint { Position = curve.PointAtFraction(f), LayerId = layerId, LevelId = levelId };
-            LweightCommand.ApplyCurrentLineweight(point, ctx);
-            ctx.Document.AddEntity(point);
-            created.Add(point);
-        }
-        if (created.Count > 0)
-            ctx.Undo.Push(new LambdaUndo("MEASURE",
-                () => { ctx.Document.RemoveEntities(created, true); ctx.Redraw(); },
-                () => { foreach (var e in created) ctx.Document.AddEntity(e); ctx.Redraw(); }));
+        var created = DivideMeasureBlock.DatDiem(ctx, curve, fractions, layerId, levelId, "MEASURE");
         ctx.Msg($"MEASURE: {created.Count} marker point cách {len:0.####}.");
         ctx.Redraw();
         return CommandResult.Completed;

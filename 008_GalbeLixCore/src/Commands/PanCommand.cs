@@ -3,23 +3,23 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>PAN (P): điểm gốc rồi điểm đích — khung nhìn dời theo véc-tơ gốc→đích (hình chạy theo chuột).</summary>
-public sealed class PanCommand : CadCommandBase
+public class PanCommand : CadCommandBase
 {
-    private Vec2? _goc;
+    protected Vec2? Goc { get; private set; }
 
     public override string Name => "PAN";
 
     public override void Start(CommandContext ctx)
     {
-        _goc = null;
+        Goc = null;
         Prompt = "PAN — điểm gốc:";
     }
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
-        if (_goc is not { } goc)
+        if (Goc is not { } goc)
         {
-            _goc = point;
+            Goc = point;
             RubberBandFrom = point;
             Prompt = "Điểm đích:";
             return CommandResult.Continue;

@@ -1,5 +1,4 @@
 using GalbeLix.Core.Entities;
-using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.Core.Commands;
 
@@ -7,33 +6,13 @@ namespace GalbeLix.Core.Commands;
 /// REGION: đổi các vòng kín chọn được (polyline kín, đường tròn) thành region (<see cref="RegionConversion"/>);
 /// nguồn bị xóa như DELOBJ. Vật không kín được bỏ qua. Một nhóm undo.
 /// </summary>
-public sealed class RegionCommand : CadCommandBase
+public sealed class RegionCommand : SelectionActionCommandBase
 {
-    private Vec2? _boxStart;
-
     public override string Name => "REGION";
-    public override bool ChonQuaImpliedSelect => true;
 
-    public override void Start(CommandContext ctx)
-    {
-        if (ctx.Document.SelectedEntities().Any())
-        {
-            Apply(ctx, ctx.Document.SelectedEntities().ToList());
-            ctx.Commands?.ReleaseActive();
-            return;
-        }
-        ExpectsSelection = true;
-        Prompt = "Chọn vòng kín:";
-    }
+    protected override string SelectPrompt => "Chọn vòng kín:";
 
-    public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
-        => ImpliedSelect.OnPoint(ctx, point, ref _boxStart, p => RubberBandFrom = p);
-
-    public override CommandResult OnEnter(CommandContext ctx)
-    {
-        if (ImpliedSelect.OnEnter(ctx, () => { }) == CommandResult.Cancelled) return CommandResult.Cancelled;
-        return Apply(ctx, ctx.Document.SelectedEntities().ToList());
-    }
+    protected override CommandResult ApDung(CommandContext ctx, IReadOnlyList<Entity> vat) => Apply(ctx, vat);
 
     public static CommandResult Apply(CommandContext ctx, IReadOnlyList<Entity> nguon)
     {

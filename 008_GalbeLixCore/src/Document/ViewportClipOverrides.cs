@@ -43,7 +43,7 @@ public static class ViewportClipOverrides
 
     /// <summary>Điểm nằm ngoài biên cắt của khung nhìn đang dùng (không có biên thì không ngoài).</summary>
     public static bool IsPointOutsideClip(ProjectDocument doc, DraftingSettings settings, Vec2 point) =>
-        ResolveBoundary(doc, ActiveViewportKey(settings, doc)) is { } bien && !TrongDaGiac(bien, point);
+        ResolveBoundary(doc, ActiveViewportKey(settings, doc)) is { } bien && !Commands.BoundaryDetector.PointInPolygon(point, bien);
 
     /// <summary>Hộp bao của thực thể nằm hẳn ngoài hộp bao biên cắt của khung nhìn đang dùng.</summary>
     public static bool IsEntityOutsideClip(ProjectDocument doc, DraftingSettings settings, Entity ent)
@@ -51,16 +51,5 @@ public static class ViewportClipOverrides
         if (ResolveBoundary(doc, ActiveViewportKey(settings, doc)) is not { } bien
             || !TryGetAabb(bien, out var cMin, out var cMax) || !ent.TryGetBounds(out var min, out var max)) return false;
         return max.X < cMin.X || min.X > cMax.X || max.Y < cMin.Y || min.Y > cMax.Y;
-    }
-
-    /// <summary>Điểm trong đa giác theo luật chẵn lẻ.</summary>
-    private static bool TrongDaGiac(IReadOnlyList<Vec2> dg, Vec2 p)
-    {
-        bool trong = false;
-        for (int i = 0, j = dg.Count - 1; i < dg.Count; j = i++)
-            if ((dg[i].Y > p.Y) != (dg[j].Y > p.Y)
-                && p.X < (dg[j].X - dg[i].X) * (p.Y - dg[i].Y) / (dg[j].Y - dg[i].Y) + dg[i].X)
-                trong = !trong;
-        return trong;
     }
 }

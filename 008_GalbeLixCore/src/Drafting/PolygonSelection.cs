@@ -20,14 +20,7 @@ public static class PolygonSelection
 
     /// <summary>Điểm trong đa giác (luật chẵn lẻ; đa giác tự khép).</summary>
     public static bool PointInPolygon(Vec2 p, IReadOnlyList<Vec2> dg)
-    {
-        bool trong = false;
-        for (int i = 0, j = dg.Count - 1; i < dg.Count; j = i++)
-            if ((dg[i].Y > p.Y) != (dg[j].Y > p.Y)
-                && p.X < (dg[j].X - dg[i].X) * (p.Y - dg[i].Y) / (dg[j].Y - dg[i].Y) + dg[i].X)
-                trong = !trong;
-        return trong;
-    }
+        => Commands.BoundaryDetector.PointInPolygon(p, dg);
 
     /// <summary>Mọi đỉnh của đường nằm trong đa giác.</summary>
     public static bool ContainedInPolygon(IReadOnlyList<Vec2> duong, IReadOnlyList<Vec2> dg) =>

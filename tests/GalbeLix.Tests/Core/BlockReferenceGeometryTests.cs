@@ -1,22 +1,12 @@
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
+using static GalbeLix.Tests.Core.EntityGeometryTests;
 
 namespace GalbeLix.Tests.Core;
 
 /// <summary>A block reference moves, turns, scales and mirrors its content exactly as the transform would.</summary>
 public class BlockReferenceGeometryTests
 {
-    private static Vec2 Move(Vec2 p) => p + new Vec2(5, 5);
-    private static Vec2 Rotate90(Vec2 p) => p.Rotate(Math.PI / 2);
-    private static Vec2 Scale2(Vec2 p) => p * 2;
-    private static Vec2 MirrorY(Vec2 p) => new(-p.X, p.Y);
-
-    private static void Near(Vec2 expected, Vec2 actual)
-    {
-        Assert.Equal(expected.X, actual.X, 6);
-        Assert.Equal(expected.Y, actual.Y, 6);
-    }
-
     [Fact]
     public void Block_reference_maps_its_content_like_the_transform_itself()
     {

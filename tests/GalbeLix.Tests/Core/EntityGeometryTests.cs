@@ -7,12 +7,12 @@ namespace GalbeLix.Tests.Core;
 public class EntityGeometryTests
 {
     private static readonly double S = Math.Sqrt(0.5);
-    private static Vec2 Move(Vec2 p) => p + new Vec2(5, 5);
-    private static Vec2 Rotate90(Vec2 p) => p.Rotate(Math.PI / 2);
-    private static Vec2 Scale2(Vec2 p) => p * 2;
-    private static Vec2 MirrorY(Vec2 p) => new(-p.X, p.Y);
+    internal static Vec2 Move(Vec2 p) => p + new Vec2(5, 5);
+    internal static Vec2 Rotate90(Vec2 p) => p.Rotate(Math.PI / 2);
+    internal static Vec2 Scale2(Vec2 p) => p * 2;
+    internal static Vec2 MirrorY(Vec2 p) => new(-p.X, p.Y);
 
-    private static void Near(Vec2 expected, Vec2 actual)
+    internal static void Near(Vec2 expected, Vec2 actual)
     {
         Assert.Equal(expected.X, actual.X, 6);
         Assert.Equal(expected.Y, actual.Y, 6);
