@@ -6,5 +6,5 @@ public enum BoMonKyHieu
     KhongRo,
     Dien,
     Nuoc,
-    Khac,
+    Khac = KhongRo,
 }

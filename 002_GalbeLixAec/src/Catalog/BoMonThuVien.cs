@@ -12,9 +12,9 @@ public static class BoMonThuVien
     {
         "architectural" or "transport" or "dxf_doors" or "dxf_windows" or "dxf_elev" or "dxf_neo" => "bm_kien_truc",
         "structure" => "bm_ket_cau",
-        "kitchen" or "furniture" or "sanitary" or "dxf_furniture" or "dxf_cabinets" or "dxf_appliances" or "dxf_fixtures" => "bm_noi_that",
+        "kitchen" or "furniture" or "dxf_furniture" or "dxf_cabinets" or "dxf_appliances" or "dxf_fixtures" => "bm_noi_that",
         "electrical" or "dxf_electrical" => "bm_dien",
-        "plumbing" or "dxf_mep" => "bm_cap_thoat_nuoc",
+        "plumbing" or "sanitary" or "dxf_mep" => "bm_cap_thoat_nuoc",
         "hvac" => "bm_hvac",
         "fire" => "bm_pccc",
         "outdoor" or "landscape" or "water" or "pattern" or "dxf_landscape" => "bm_canh_quan",
@@ -30,9 +30,9 @@ public static class BoMonThuVien
         {
             "bm_kien_truc" => vi ? "Kiến trúc" : "Architecture",
             "bm_ket_cau" => vi ? "Kết cấu" : "Structure",
-            "bm_noi_that" => vi ? "Nội thất / Vệ sinh" : "Interior / Sanitary",
+            "bm_noi_that" => vi ? "Nội thất" : "Interior",
             "bm_dien" => vi ? "Điện" : "Electrical",
-            "bm_cap_thoat_nuoc" => vi ? "Cấp thoát nước" : "Plumbing",
+            "bm_cap_thoat_nuoc" => vi ? "Cấp thoát nước / Vệ sinh" : "Plumbing / Sanitary",
             "bm_hvac" => vi ? "Điều hoà thông gió" : "HVAC",
             "bm_pccc" => vi ? "PCCC" : "Fire protection",
             "bm_canh_quan" => vi ? "Cảnh quan" : "Landscape",

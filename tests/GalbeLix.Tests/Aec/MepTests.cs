@@ -91,4 +91,17 @@ public class MepTests
         s.Run("MEPLEGEND", "", P(8000, 8000));
         Assert.True(s.Doc.ActiveEntities.Count() > truoc);
     }
+
+    [Fact]
+    public void Symbol_conversion_takes_sanitary_fixtures_and_skips_non_mep_blocks()
+    {
+        var s = new AecPhien();
+        GalbeLix.Aec.Catalog.ArchitectureContent.Current.SeedBlocks(s.Doc, overwrite: false);
+        foreach (var ten in new[] { "WC_600x800", "OCam_100x100", "Giuong_900x2000" })
+            s.Doc.AddEntity(new CadBlockReference { BlockName = ten, Insertion = P(1000, 1000), LayerId = s.Doc.CurrentLayerId });
+        s.Run("SELECTALL").Run("MEPCONVERT");
+        Assert.Equal(PlumbingFixtureKind.WaterCloset, Assert.Single(s.All<AecPlumbingFixture>()).Kind);
+        Assert.Equal(ElectricalDeviceKind.Outlet, Assert.Single(s.All<AecElectricalDevice>()).Kind);
+        Assert.Contains(s.Log, m => m.StartsWith("Bỏ qua 1 bản chèn không thuộc nhóm") && m.Contains("Giuong_900x2000"));
+    }
 }
