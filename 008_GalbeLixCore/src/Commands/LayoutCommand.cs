@@ -850,7 +850,7 @@ public sealed class LayoutCommand : CadCommandBase
                 ctx.Msg($"  {ten}{note}");
             else
             {
-                int vp = doc.NamedLayouts[ten].Count;
+                int vp = note.Length > 0 ? doc.PaperViewports.Count : doc.NamedLayouts[ten].Count;
                 ctx.Msg($"  {ten} ({vp} viewport(s)){note}");
             }
         }

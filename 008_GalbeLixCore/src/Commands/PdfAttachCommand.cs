@@ -58,6 +58,7 @@ public sealed class PdfAttachCommand : CadCommandBase
 
         _insertion = point;
         _step = Step.Options;
+        ExpectsFreeText = true;
         Prompt = "Tỷ lệ (Enter=1) hoặc scale,trang (vd. 2,3):";
         ctx.Msg("PDFATTACH: chọn tỷ lệ/trang hoặc Enter = 1.");
         return CommandResult.Continue;

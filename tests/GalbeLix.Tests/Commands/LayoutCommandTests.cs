@@ -37,4 +37,12 @@ public class LayoutCommandTests
         s.Run("U");
         Assert.Null(s.Doc.PlotWindow);
     }
+
+    [Fact]
+    public void LayoutListCountsLiveViewportsOfCurrentLayout()
+    {
+        var s = new LenhPhien().Run("LAYOUT", "N", "L1").Run("LAYOUT", "S", "L1")
+            .Run("MVIEW", P(10, 10), P(200, 150)).Run("MVIEW", P(210, 10), P(400, 150)).Run("LAYOUT", "?");
+        Assert.True(s.Said("L1 (2 viewport(s)) *"));
+    }
 }

@@ -29,4 +29,11 @@ public class XrefUnderlayCommandTests
         var s = new LenhPhien().Run("PDFATTACH", TepTam("mat.pdf"), "", P(50, 60), "");
         Assert.Single(s.All<CadPdfUnderlay>());
     }
+
+    [Fact]
+    public void PdfattachTakesTypedScaleAndPage()
+    {
+        var u = new LenhPhien().Run("PDFATTACH", TepTam("mat.pdf"), P(50, 60), "2,3").One<CadPdfUnderlay>();
+        Assert.Equal((2.0, (int?)3), (u.Scale, u.Page));
+    }
 }
