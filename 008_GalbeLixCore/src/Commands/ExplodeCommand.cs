@@ -55,7 +55,7 @@ public sealed class ExplodeCommand : SelectionActionCommandBase
                 ctx.Msg($"EXPLODE: không có định nghĩa khối '{insert.BlockName}'.");
                 continue;
             }
-            foreach (var clone in Entity.CloneSet(def.Entities))
+            foreach (var clone in Entity.CloneSet(KhoiDong.ApThamSo(def, insert)))
             {
                 if (clone.LayerId == Guid.Empty) clone.LayerId = insert.LayerId;
                 clone.LevelId = insert.LevelId;

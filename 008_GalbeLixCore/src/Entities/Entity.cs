@@ -60,7 +60,11 @@ public abstract class Entity
     public virtual IReadOnlyList<Grip> GetGrips() =>
         GetSnapPoints().Select((p, i) => new Grip(Id, i, p)).ToList();
 
-    public virtual void MoveGrip(int index, Vec2 newWorld) { }
+    public virtual void MoveGrip(int index, Vec2 newWorld)
+    {
+        foreach (var g in GetGrips())
+            if (g.Index == index) { var d = newWorld - g.Position; Transform(p => p + d); return; }
+    }
 
     /// <summary>Khung bao; mặc định lấy từ các điểm bắt.</summary>
     public virtual bool TryGetBounds(out Vec2 min, out Vec2 max)

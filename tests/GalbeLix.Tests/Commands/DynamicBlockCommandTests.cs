@@ -21,4 +21,19 @@ public class DynamicBlockCommandTests
         Assert.Equal(def.Entities.OfType<CadLine>().Single().Id, Assert.Single(a.TargetIds));
         Assert.Null(s.Doc.PhienSoanKhoi);
     }
+
+    [Fact]
+    public void ExplodeDynamicInsertKeepsParameterValues()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(1000, 0), "").Run("LINE", P(0, 0), P(0, 500), "")
+            .Run("BLOCK", "KE", P(0, 0), "ALL", "")
+            .Run("BEDIT", "KE")
+            .Run("BPARAMETER", "L", P(0, 0), P(1000, 0), P(500, -50), "")
+            .Run("BACTION", "Distance1", "S", "ALL", "")
+            .Run("BCLOSE", "S")
+            .Run("INSERT", "KE", P(3000, 0), "")
+            .Run("THAMSO", P(3000, 250), "", "Distance1", "1500")
+            .Run("EXPLODE", P(3000, 250), "");
+        Assert.Contains(s.All<CadLine>(), l => (l.End - P(4500, 0)).Length < 1e-6);
+    }
 }

@@ -112,6 +112,16 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void DraggingGripZeroMovesTextAndPoint()
+    {
+        var s = new LenhPhien().Run("TEXT", P(10, 20), "300", "0", "Xin chao", "").Run("POINT", P(50, 50));
+        s.One<CadText>().MoveGrip(0, P(110, 220));
+        s.One<CadPoint>().MoveGrip(0, P(60, 70));
+        Assert.Equal(P(110, 220), s.One<CadText>().Position);
+        Assert.Equal(P(60, 70), s.One<CadPoint>().Position);
+    }
+
+    [Fact]
     public void EraseRemovesSelectionAndOopsBringsItBack()
     {
         var s = OneLine().Run("ERASE", "ALL", "");
