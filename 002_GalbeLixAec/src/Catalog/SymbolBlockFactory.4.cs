@@ -149,7 +149,7 @@ public static partial class SymbolBlockFactory
     /// w=1000, d=600 gives 6 rows of 100 and 5 columns of 200. Odd rows shift their joints by half
     /// a brick, and the range check drops joints that the shift pushes onto or past the edge.
     /// </summary>
-    private static List<Ent> BuildPatBrick(double w, double d){var s=BuildRect(w,d);int rows=Math.Max(3,(int)(d/100));int cols=Math.Max(3,(int)(w/200));for(int r=1;r<rows;r++){double y=-d/2+d*r/rows;s.Add(Line(new Vec2(-w/2,y),new Vec2(w/2,y)));double off=(r%2)*(w/cols/2);for(int c=1;c<cols;c++){double x=-w/2+off+w*c/cols;if(x>-w/2&&x<w/2){s.Add(Line(new Vec2(x,y-d/rows),new Vec2(x,y)));}}}return s;}
+    private static List<Ent> BuildPatBrick(double w, double d){var s=BuildRect(w,d);int rows=Math.Max(3,(int)(d/100));int cols=Math.Max(3,(int)(w/200));for(int r=1;r<=rows;r++){double y=-d/2+d*r/rows;if(r<rows)s.Add(Line(new Vec2(-w/2,y),new Vec2(w/2,y)));double off=(r%2)*(w/cols/2);for(int c=1;c<cols;c++){double x=-w/2+off+w*c/cols;if(x>-w/2&&x<w/2){s.Add(Line(new Vec2(x,y-d/rows),new Vec2(x,y)));}}}return s;}
     /// <summary>
     /// The tile pitch is never below 80, so a small area may get no inner lines at all; e.g. w=300,
     /// d=200 gives t=80 and lines at x=-70, 10 and 90.
