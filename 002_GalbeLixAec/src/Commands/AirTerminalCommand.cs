@@ -248,6 +248,11 @@ public sealed class AirTerminalCommand : CadCommandBase
             {
                 _nhanGoTay = "";
             }
+            else if (_buoc == Buoc.ChoTuyen)
+            {
+                _tuyenId = Guid.Empty; _tenTuyen = ""; _tuyenDoChiDinh = false;
+                ctx.Msg("Quay lại tự cắm vào tuyến gần nhất.");
+            }
             HoiDiem();
             return CommandResult.Continue;
         }

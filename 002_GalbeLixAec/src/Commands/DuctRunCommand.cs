@@ -311,7 +311,8 @@ public sealed class DuctRunCommand : CadCommandBase
     public override CommandResult OnEnter(CommandContext ctx)
     {
         // Enter during a sub-prompt cancels that prompt and keeps the current value. It does not
-        // finish the run.
+        // finish the run. At the unit prompt Enter unlinks the run, as the prompt says.
+        if (_buoc == Buoc.ChoDan) return OnText("", ctx);
         if (_buoc != Buoc.ChoDiem) { HoiDiem(); return CommandResult.Continue; }
         // With 0 points, Enter just cancels quietly. With 1 point, it warns and then cancels,
         // discarding that point.

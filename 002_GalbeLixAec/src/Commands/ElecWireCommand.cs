@@ -248,7 +248,9 @@ public sealed class ElecWireCommand : CadCommandBase
 
     public override CommandResult OnEnter(CommandContext ctx)
     {
-        // At a value step, Enter returns to picking points without changing the value.
+        // At a value step, Enter returns to picking points without changing the value. At the
+        // circuit prompt Enter leaves the run unassigned, as the prompt says.
+        if (_buoc == Buoc.ChoMach) return OnText("", ctx);
         if (_buoc != Buoc.ChoDiem)
         {
             // Enter ở bước hỏi số = dùng giá trị đang hiển thị trong ngoặc vuông.
