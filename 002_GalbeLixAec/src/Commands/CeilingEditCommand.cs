@@ -77,7 +77,7 @@ public sealed class CeilingEditCommand : CadCommandBase
     private static bool TryParse(string text, out double? day, out double? treo)
     {
         day = null; treo = null;
-        var noiDung = (text ?? "").Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+        var noiDung = SlabParamParser.TachPhan(text);
         foreach (var token0 in noiDung)
         {
             var t = token0.Trim();

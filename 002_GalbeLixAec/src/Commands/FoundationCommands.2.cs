@@ -35,7 +35,7 @@ internal static class FoundationParamParser
         // command overwrites only the non-null ones.
         rong = dai = cao = cotDay = null;
         mac = null;
-        foreach (var phan in (text ?? "").Split([' ', ',', ';'], StringSplitOptions.RemoveEmptyEntries))
+        foreach (var phan in SlabParamParser.TachPhan(text))
         {
             var p = phan.Trim();
             if (p.Length == 0) continue;

@@ -65,7 +65,7 @@ public sealed class RampEditCommand : CadCommandBase
     private static bool TryParse(string text, out double? rong, out double? chenhCao)
     {
         rong = null; chenhCao = null;
-        var noiDung = (text ?? "").Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+        var noiDung = SlabParamParser.TachPhan(text);
         foreach (var token0 in noiDung)
         {
             var t = token0.Trim();

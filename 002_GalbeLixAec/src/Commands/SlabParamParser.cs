@@ -12,10 +12,11 @@ internal static class SlabParamParser
     public static bool TryParse(string? text, out double? day, out double? cot)
     {
         day = null; cot = null;
-        // Parts may be separated by spaces, commas or semicolons, and empty pieces are dropped.
-        foreach (var part in (text ?? "").Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+        // Empty pieces are dropped.
+        foreach (var part in TachPhan(text))
         {
             var t = part.Trim();
+            if (t.Length == 0) continue;
             bool laCot = t.StartsWith("C", StringComparison.OrdinalIgnoreCase);
             bool laDay = t.StartsWith("D", StringComparison.OrdinalIgnoreCase);
             // A leading "D" marks the thickness part ("D100").
@@ -27,6 +28,13 @@ internal static class SlabParamParser
         }
         return day.HasValue || cot.HasValue;
     }
+
+    /// <summary>
+    /// Parts are separated by spaces, semicolons or commas, but a comma between digits is a decimal
+    /// comma and stays inside its part ("120,5 C0" gives "120,5" and "C0").
+    /// </summary>
+    public static string[] TachPhan(string? text)
+        => System.Text.RegularExpressions.Regex.Split(text ?? "", @"[ ;]+|(?<!\d),|,(?!\d)");
 
     /// <summary>
     /// Invariant culture is tried first so "1.5" always works; the current culture is the fallback
