@@ -27,7 +27,12 @@ public static class SpaceBoundaryDetector
         }
 
         // Không có mặt nào — dùng hộp giới hạn của tường làm phòng
-        if (rooms.Count == 0) return [FallbackBoundingRoom(walls)];
+        if (rooms.Count == 0)
+        {
+            var fallback = FallbackBoundingRoom(walls);
+            var b = fallback.Boundary;
+            return b[2].X > b[0].X && b[2].Y > b[0].Y ? new[] { fallback } : Array.Empty<DetectedRoom>();
+        }
         return rooms;
     }
 
@@ -81,10 +86,11 @@ public static class SpaceBoundaryDetector
         if (Math.Abs(denom) < 1e-9) return false;                // song song
         var w = b0 - a0;
         // t is the crossing on the first segment and u on the second; u accepts its ends within
-        // 1e-9, so a T-junction where wall j ends on wall i still cuts wall i.
+        // NodeTol of length, so a T-junction where wall j ends on or near wall i still cuts wall i.
         t = Vec2.Cross(w, db) / denom;
         var u = Vec2.Cross(w, da) / denom;
-        return t > 1e-9 && t < 1 - 1e-9 && u >= -1e-9 && u <= 1 + 1e-9;
+        var uTol = NodeTol / db.Length;
+        return t > 1e-9 && t < 1 - 1e-9 && u >= -uTol && u <= 1 + uTol;
     }
 
     private static Vec2 Lerp(Vec2 a, Vec2 b, double t) => a + (b - a) * t;

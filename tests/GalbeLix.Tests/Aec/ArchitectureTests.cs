@@ -52,6 +52,18 @@ public class ArchitectureTests
     }
 
     [Fact]
+    public void Spaceauto_splits_at_a_partition_ending_just_short_and_skips_a_lone_wall()
+    {
+        var s = new AecPhien().Phong();
+        s.Doc.AddEntity(new AecWall { Start = P(2500, 4000), End = P(2500, 0.5), Thickness = 200 });
+        s.Run("SPACEAUTO");
+        Assert.Equal(2, s.All<AecSpace>().Count);
+
+        s = new AecPhien().Run("WALL", P(0, 0), P(5000, 0), "").Run("SPACEAUTO");
+        Assert.Empty(s.All<AecSpace>());
+    }
+
+    [Fact]
     public void Slabs_ceilings_roofs_and_ramps_are_placed_from_points()
     {
         var s = new AecPhien();
