@@ -241,7 +241,7 @@ public static class WallCleanup
         if (stemB && roleA == JunctionRole.Through) return true;
 
         // Không có stem nào → không đụng
-        return stemA || stemB;
+        return false;
     }
 
     private static JunctionRole ClassifyEnd(

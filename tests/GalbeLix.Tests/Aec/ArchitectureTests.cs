@@ -27,6 +27,14 @@ public class ArchitectureTests
     }
 
     [Fact]
+    public void A_wall_is_not_joined_to_the_line_of_a_distant_wall()
+    {
+        // Tường thứ hai dừng 100 mm trước đường kéo dài của tường thứ nhất, còn tường ấy ở xa 4000 mm.
+        var s = new AecPhien().Run("WALL", P(0, 0), P(1000, 0), "").Run("WALL", P(5000, 3000), P(5000, 100), "");
+        Assert.Equal(P(5000, 100), s.All<AecWall>()[1].End);
+    }
+
+    [Fact]
     public void Wall_layers_set_the_style_thickness_and_presets_load()
     {
         var s = new AecPhien();
