@@ -265,12 +265,13 @@ public static class MepClash
         chiSo.Rebuild(tuyens.Select(t => t.Vat));
         var viTri = new Dictionary<Guid, int>();
         for (int i = 0; i < tuyens.Count; i++) viTri[tuyens[i].Vat.Id] = i;
+        double nuaRongLonNhat = tuyens.Max(t => t.NuaRongMm);
 
         for (int ia = 0; ia < tuyens.Count; ia++)
         {
             HoSoTuyen ht = tuyens[ia];
-            // Hộp bao nới nửa rộng của tuyến cộng ngưỡng lớn nhất.
-            var (mn, mx) = HopBao(ht.Duong, ht.NuaRongMm + ng.LonNhatMm);
+            // Hộp bao nới nửa rộng của tuyến, cộng nửa rộng lớn nhất trong danh sách và ngưỡng lớn nhất.
+            var (mn, mx) = HopBao(ht.Duong, ht.NuaRongMm + nuaRongLonNhat + ng.LonNhatMm);
             foreach (Entity ung in chiSo.Query(mn, mx))
             {
                 // Requiring ib > ia checks each pair once and skips a run against itself. Hits

@@ -75,6 +75,17 @@ public class MepTests
     }
 
     [Fact]
+    public void Clash_check_finds_a_wide_duct_drawn_after_a_thin_pipe()
+    {
+        // Mép ống gió rộng 1000 chạm ống nước, dù tim ống gió cách tim ống nước 500 mm.
+        var s = new AecPhien()
+            .Run("PLUMBPIPE", "B", "2800", "E", "2800", P(0, 1600), P(4000, 1600), "")
+            .Run("DUCT", "W", "1000", "Z", "2700", P(0, 2100), P(4000, 2100), "");
+        s.Run("MEPCLASH");
+        Assert.Contains(s.Log, m => m.Contains("CHỒNG LẤN"));
+    }
+
+    [Fact]
     public void Symbol_conversion_and_legend()
     {
         var s = new AecPhien();
