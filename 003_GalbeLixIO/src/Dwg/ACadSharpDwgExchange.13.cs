@@ -217,7 +217,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
             var att = new ACadE.AttributeEntity
             {
                 Tag = hien.Tag,
-                Height = hien.Height * (chen.ScaleY > 0 ? chen.ScaleY : 1.0),
+                Height = hien.Height * (Math.Abs(chen.ScaleY) > 1e-12 ? Math.Abs(chen.ScaleY) : 1.0),
                 Rotation = (hien.RotationDeg + gocChen) * Math.PI / 180.0,
                 WidthFactor = hien.WidthFactor > 0 ? hien.WidthFactor : 1.0,
                 Mirror = GhiCoLat(hien.Mirror),
