@@ -121,13 +121,13 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         {
             new(solid.FirstCorner.X, solid.FirstCorner.Y),
             new(solid.SecondCorner.X, solid.SecondCorner.Y),
-            new(solid.ThirdCorner.X, solid.ThirdCorner.Y),
-            new(solid.FourthCorner.X, solid.FourthCorner.Y)
+            new(solid.FourthCorner.X, solid.FourthCorner.Y),
+            new(solid.ThirdCorner.X, solid.ThirdCorner.Y)
         };
         // SOLID 3 đỉnh lặp lại đỉnh cuối; CadHatch.Boundary là vòng khép nên bỏ đỉnh lặp.
         while (pts.Count > 3 && Vec2.Distance(pts[^1], pts[^2]) < 1e-9)
             pts.RemoveAt(pts.Count - 1);
-        // The corner order is kept as read.
+        // The corners are taken in boundary order: first, second, fourth, third.
         var h = new CadHatch { Boundary = pts, Pattern = "SOLID", FillOpacity = 255 };
         h.LayerId = layerId; h.LevelId = levelId;
         return h;

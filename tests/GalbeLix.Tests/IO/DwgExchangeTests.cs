@@ -1,5 +1,6 @@
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
+using GalbeLix.Core.Geometry;
 using GalbeLix.IO.Dwg;
 
 namespace GalbeLix.Tests.IO;
@@ -37,5 +38,26 @@ public class DwgExchangeTests
         Assert.Equal("ANSI31", Assert.Single(vat.OfType<CadHatch>()).Pattern);
         var kt = Assert.Single(vat.OfType<CadDimension>());
         Assert.Equal(1000, Math.Abs(kt.End.X - kt.Start.X), 6);
+    }
+
+    [Fact]
+    public void ImportedSolidFillsItsRectangle()
+    {
+        using var tam = new TempDir();
+        string tep = tam.File("solid.dxf");
+        var cad = new ACadSharp.CadDocument();
+        // SOLID lưu bốn góc theo hình chữ Z: dưới trái, dưới phải, trên trái, trên phải.
+        cad.Entities.Add(new ACadSharp.Entities.Solid
+        {
+            FirstCorner = new(0, 0, 0), SecondCorner = new(1000, 0, 0),
+            ThirdCorner = new(0, 500, 0), FourthCorner = new(1000, 500, 0),
+        });
+        ACadSharp.IO.DxfWriter.Write(tep, cad);
+
+        var doc = ProjectDocument.CreateDefault();
+        new ACadSharpDwgExchange().ImportIntoActiveConstruct(doc, tep);
+
+        var vung = Assert.Single(doc.ModelEntities.OfType<CadHatch>());
+        Assert.Equal([new Vec2(0, 0), new Vec2(1000, 0), new Vec2(1000, 500), new Vec2(0, 500)], vung.Boundary);
     }
 }
