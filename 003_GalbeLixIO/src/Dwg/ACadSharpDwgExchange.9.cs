@@ -69,7 +69,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
 
     private static bool IsReservedBlockName(string name) =>
         string.Equals(name, "*Model_Space", StringComparison.OrdinalIgnoreCase) ||
-        string.Equals(name, "*Paper_Space", StringComparison.OrdinalIgnoreCase);
+        name?.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) == true;
 
     // ---------- Arcs ----------
 

@@ -76,7 +76,7 @@ public static class DxfSymbolImporter
 
     private static bool IsReserved(string? name) =>
         string.Equals(name, "*Model_Space", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(name, "*Paper_Space", StringComparison.OrdinalIgnoreCase);
+        || name?.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>Hình học hoặc mở Insert (CFG372). Insert invisible bị bỏ.</summary>
     private static void ThemHinh(List<Entity> ra, ACadSharp.Entities.Entity ent, int sau)
