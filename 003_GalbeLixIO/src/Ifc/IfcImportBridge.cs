@@ -137,6 +137,7 @@ public static class IfcImportBridge
             ? MergeStyles(model)
             : (new List<WallStyle>(), new List<MaterialDefinition>());
         var entityCount = addedBatches.Sum(b => b.Entities.Count);
+        var addedLayers = doc.Layers.Skip(layersBefore).ToList();
 
         // Undo runs in reverse order of creation, entities first, then constructs, then levels, so
         // nothing is left pointing at a removed container. Redo rebuilds them in forward order.
@@ -155,6 +156,7 @@ public static class IfcImportBridge
         },
         () =>
         {
+            foreach (var layer in addedLayers) doc.Layers.Add(layer);
             foreach (var level in addedLevels) doc.Levels.Add(level);
             foreach (var construct in addedConstructs) doc.Constructs.Add(construct);
             foreach (var (construct, batch) in addedBatches) doc.RestoreEntities(construct, batch);

@@ -1,6 +1,7 @@
 using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
+using GalbeLix.Core.Undo;
 using GalbeLix.IO.Ifc;
 
 namespace GalbeLix.Tests.IO;
@@ -36,5 +37,26 @@ public class IfcTests
         var cuaLai = Assert.Single(vat.OfType<AecDoor>());
         Assert.Equal(900, cuaLai.Width, 3);
         Assert.Single(vat.OfType<AecSlab>());
+    }
+
+    [Fact]
+    public void ImportUndoneAndRedoneKeepsItsLayers()
+    {
+        using var tam = new TempDir();
+        var doc = ProjectDocument.CreateDefault();
+        doc.AddEntity(new AecWall { Start = new Vec2(0, 0), End = new Vec2(5000, 0), Thickness = 200, HeightMm = 3000 });
+        string tep = tam.File("nha.ifc");
+        IfcExportBridge.Export(doc, tep, 3000);
+        // Bản vẽ nhận chưa có lớp WALL, nên lần nhập tạo lớp ấy.
+        var lai = ProjectDocument.CreateDefault();
+        lai.Layers.RemoveAll(l => l.Name == "WALL");
+        var undo = new UndoStack();
+
+        IfcImportBridge.Import(lai, tep, undo);
+        undo.Undo();
+        undo.Redo();
+
+        var tuong = Assert.Single(lai.Constructs.SelectMany(c => c.Entities).OfType<AecWall>());
+        Assert.Contains(lai.Layers, l => l.Id == tuong.LayerId);
     }
 }
