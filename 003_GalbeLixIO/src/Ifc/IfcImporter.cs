@@ -644,9 +644,8 @@ public sealed class IfcImporter
 
             var world = placement.Compose(extrusion.Position);
             var start = new V2(world.X, world.Y);
-            var dir = along.Normalized();
-            // Direction here stays in the extrusion's local frame. The rotation of the placement
-            // is not applied to it, unlike in ReadBeams.
+            var dir = placement.ApplyDir(along.Normalized());
+            // Direction is rotated by the placement into plan, as in ReadBeams.
             var run = extrusion.Depth * along.Length;
 
             var rect = ReadRectangle(extrusion.Profile);
@@ -1821,6 +1820,8 @@ public sealed class IfcImporter
         // The extrusion direction is taken as the Z axis of Position. ExtrudedDirection in
         // argument 2 is not read here.
         var position = ReadAxis2Placement3D(_f.Get(solid.Arg(1)), out var axis);
+        var axisLen = Math.Sqrt(axis.X * axis.X + axis.Y * axis.Y + axis.Z * axis.Z);
+        if (axisLen > 1e-12) axis = new V3(axis.X / axisLen, axis.Y / axisLen, axis.Z / axisLen);
         var depth = solid.Arg(3).AsNumber(0) * _scale;
         // Extrusions with zero or negative depth are dropped, which makes the caller skip the
         // element.
