@@ -20,8 +20,8 @@ public readonly record struct PlotColor(string Svg, PlotRgb Rgb)
             return Black;
         }
 
-        // Svg keeps the input text unchanged, with or without the '#'.
-        return new PlotColor(hex, new PlotRgb(r, g, b));
+        // Svg always carries the leading '#', whether or not the input had it.
+        return new PlotColor("#" + h, new PlotRgb(r, g, b));
     }
 
     /// <summary>Màu từ RGB: tên SVG là mã hex của chính màu đó.</summary>
