@@ -22,8 +22,8 @@ public sealed class ProjectFolderStore
         _ = Directory.CreateDirectory(constructsDir);
         _ = Directory.CreateDirectory(Path.Combine(folder, "sheets"));
 
-        // doc.Name is used unsanitized here, while level names below are sanitized.
-        var projectPath = Path.Combine(folder, doc.Name + ".zalletia.json");
+        // Characters invalid in a file name are replaced by "_"; any other name is kept as it is.
+        var projectPath = Path.Combine(folder, string.Join("_", doc.Name.Split(Path.GetInvalidFileNameChars())) + ".zalletia.json");
         _json.Save(doc, styles, projectPath);
 
         foreach (var level in doc.Levels)
@@ -78,9 +78,10 @@ public sealed class ProjectFolderStore
         {
             throw new FileNotFoundException("No .zalletia.json file in project folder.", folder);
         }
-        // Sorting by file name makes the choice repeatable when the folder holds more than one
-        // project file.
-        return candidates.OrderBy(Path.GetFileName).First();
+        // The most recently written project file wins, and the file name breaks ties, so the
+        // choice is repeatable when the folder holds more than one project file.
+        return candidates.OrderByDescending(f => File.GetLastWriteTimeUtc(f))
+                         .ThenBy(Path.GetFileName).First();
     }
 
     /// <summary>

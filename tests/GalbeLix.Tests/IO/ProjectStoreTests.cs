@@ -37,4 +37,22 @@ public class ProjectStoreTests
         Assert.Equal(doc.ModelEntities.Count(), lai.ModelEntities.Count());
         Assert.Contains(lai.Layers, l => l.Name == "TUONG" && l.ColorIndex == 3);
     }
+
+    [Fact]
+    public void RenamedProjectSavedAgainReopensUnderItsNewName()
+    {
+        using var tam = new TempDir();
+        var doc = IoTestDocs.Drawing();
+        var store = new ProjectFolderStore();
+        doc.Name = "A";
+        store.SaveProjectFolder(doc, new StyleLibrary(), tam.Path);
+        File.SetLastWriteTimeUtc(doc.FilePath!, DateTime.UtcNow.AddHours(-1));
+
+        doc.Name = "B/1";
+        store.SaveProjectFolder(doc, new StyleLibrary(), tam.Path);
+        var (lai, _) = store.LoadProjectFolder(tam.Path);
+
+        Assert.Equal(tam.Path, Path.GetDirectoryName(lai.FilePath));
+        Assert.Equal("B/1", lai.Name);
+    }
 }
