@@ -51,13 +51,16 @@ public sealed partial class CadCanvas : SKElement
         return true;
     }
 
+    private bool _menuTuBanPhim;
+
     private void OnRightDown(object? sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (Context == null || Commands == null) return;
         // Shift is checked before the grip test, so Shift+right-click opens the snap menu even
         // over a grip.
-        if (System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift)
-            || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightShift))
+        if (!_menuTuBanPhim
+            && (System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift)
+            || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightShift)))
         {
             ShowOsnapOverrideMenu();
             e.Handled = true;
@@ -202,7 +205,9 @@ public sealed partial class CadCanvas : SKElement
             System.Windows.Input.Mouse.PrimaryDevice,
             Environment.TickCount,
             System.Windows.Input.MouseButton.Right) { RoutedEvent = MouseRightButtonDownEvent, Source = this };
-        OnRightDown(this, fakeRightArgs);
+        _menuTuBanPhim = true;
+        try { OnRightDown(this, fakeRightArgs); }
+        finally { _menuTuBanPhim = false; }
         e.Handled = true;
     }
 
