@@ -39,10 +39,10 @@ public sealed partial class CadCanvas
             {
                 var soSanh = Document.PhienSoSanh;
 
-                // When the comparison is set to put the other design in front, it is drawn before
-                // the active entities so they paint over it; otherwise it is drawn after them,
-                // further down.
-                if (soSanh is not null && Settings.CompareFront == FrontOrder.KiaFront)
+                // When the comparison is set to put the other design in front, it is drawn after
+                // the active entities so it paints over them, further down; otherwise it is drawn
+                // before them so they paint over it.
+                if (soSanh is not null && Settings.CompareFront != FrontOrder.KiaFront)
                     VeBanKiaSoSanh(canvas, soSanh, w, h);
 
                 foreach (var e in Document.ActiveEntities)
@@ -63,7 +63,7 @@ public sealed partial class CadCanvas
 
                 if (soSanh is not null)
                 {
-                    if (Settings.CompareFront != FrontOrder.KiaFront)
+                    if (Settings.CompareFront == FrontOrder.KiaFront)
                         VeBanKiaSoSanh(canvas, soSanh, w, h);
 
                     VeMaySoSanh(canvas, soSanh, w, h);
