@@ -99,7 +99,7 @@ public sealed partial class CadCanvas : SKElement
                 foreach (Entity ban in arr.Members())
                 {
                     ban.IsSelected = ent.IsSelected;
-                    DrawEntity(canvas, ban, LayerOf(ban), w, h, 0);
+                    DrawEntity(canvas, ban, LayerOf(ban), w, h, sauKhoi);
                 }
                 break;
             case CadLine ln:
