@@ -263,6 +263,7 @@ public partial class FindReplaceWindow : Window
             // Only a successful replace pushes an undo step and raises the count.
             DayHoanTac(new[] { (dich, cu, moi) }, now);
             SoDaThay++;
+            _ctx.Redraw();
         }
         // Ghi nhớ đối tượng khớp kế tiếp trước khi tìm lại.
         var ke = _khop.Skip(_viTri + 1).Select(h => h.Entity).FirstOrDefault(x => !ReferenceEquals(x, dich));
