@@ -126,7 +126,7 @@ internal static class InputBridge
             // Modifier is held down across the key press, e.g. "chord 17 65" presses 17, taps 65,
             // then releases 17.
             case "chord": Down(Num(p[1])); Key(Num(p[2])); Up(Num(p[1])); return $"chord {p[1]}+{p[2]}";
-            case "wait": Sleep(Num(p[1])); return $"wait {p[1]}";
+            case "wait": Pump(Num(p[1])); return $"wait {p[1]}";
             case "pos": // báo vị trí con trỏ, gốc cửa sổ trên màn hình và cửa sổ đang ở trước.
                 bool ok = GetCursorPos(out POINT pt);
                 Point r = window.PointToScreen(new Point(0, 0));
@@ -142,6 +142,16 @@ internal static class InputBridge
     /// </summary>
     static int Num(string s) => int.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
     static void Sleep(int ms) => System.Threading.Thread.Sleep(ms);
+
+    /// <summary>Chờ trong khi vẫn cho luồng giao diện xử lý công việc đang xếp hàng.</summary>
+    private static void Pump(int ms)
+    {
+        var frame = new DispatcherFrame();
+        var t = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(ms) };
+        t.Tick += (_, _) => { t.Stop(); frame.Continue = false; };
+        t.Start();
+        Dispatcher.PushFrame(frame);
+    }
 
     /// <summary>Đổi điểm trong cửa sổ ra tọa độ tuyệt đối 0..65535 cho SendInput.</summary>
     static (int, int) ToAbs(Window window, int x, int y)
