@@ -216,12 +216,12 @@ public partial class InsertPaletteWindow : Window
         if (e.ChangedButton != MouseButton.Left) return;
         if (e.OriginalSource is not DependencyObject d) return;
         if (ItemsControl.ContainerFromElement(DanhSachKhoi, d) is not ListBoxItem item) return;
-        if (item.Content is InsertPaletteItem it) { DanhSachKhoi.SelectedItem = it; ChenKhoi(it.Ten); }
+        if (item.Content is InsertPaletteItem it) { DanhSachKhoi.SelectedItem = it; ChenMuc(it.Muc); }
     }
 
     private void Khoi_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DanhSachKhoi.SelectedItem is InsertPaletteItem it) { e.Handled = true; ChenKhoi(it.Ten); }
+        if (e.Key == Key.Enter && DanhSachKhoi.SelectedItem is InsertPaletteItem it) { e.Handled = true; ChenMuc(it.Muc); }
     }
 
     /// <summary>Đọc số trong ô. Trống hoặc không đọc được thì NaN.</summary>
