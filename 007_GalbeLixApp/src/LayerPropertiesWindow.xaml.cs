@@ -243,6 +243,7 @@ public partial class LayerPropertiesWindow : Window
             // The popup is closed before the colour is applied, so the palette is not left open
             // over a refreshed grid.
             nhung.IsOpen = false;
+            CommitPendingEdits();
             lop.ColorIndex = aci;
             Grid.Items.Refresh();
             _daDoi?.Invoke();
@@ -388,8 +389,11 @@ public partial class LayerPropertiesWindow : Window
     {
         NoiLai();
         var tl = _dangNoi!;
-        // The name comes from the layer count. For example, with 3 layers the new one is "Layer4".
-        var lop = new Layer { Name = $"Layer{tl.Layers.Count + 1}" };
+        // The name starts from the layer count and skips numbers already taken. For example, with 3 layers the new one is "Layer4".
+        int so = tl.Layers.Count + 1;
+        while (tl.Layers.Any(l => string.Equals(l.Name, $"Layer{so}", StringComparison.OrdinalIgnoreCase)))
+            so++;
+        var lop = new Layer { Name = $"Layer{so}" };
         tl.Layers.Add(lop);
         // Clearing the search and selecting "All" each trigger their own refresh through the
         // change handlers.
