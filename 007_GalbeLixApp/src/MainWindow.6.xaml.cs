@@ -340,6 +340,8 @@ public partial class MainWindow : Window
     private void InPlaceSpacing_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (_dangNapThanhChu) return;
+        if (InPlaceSpacingCombo?.SelectedItem is not string giaTri) return;
+        InPlaceSpacingCombo.Text = giaTri;
         ApDungGianDong();
     }
 
