@@ -374,7 +374,7 @@ namespace GalbeLix.App
                 // Workspace-dependent chrome (navigator, tabs) is reapplied from the combo box,
                 // since ApplyWorkspace does nothing while _cleanScreen is set and was skipped
                 // while hidden.
-                ApplyWorkspace(WorkspaceCombo.SelectedIndex == 1);
+                ApplyWorkspace(WorkspaceCombo.SelectedIndex);
                 WriteMsg("<Clean screen off>");
             }
         }
@@ -680,9 +680,9 @@ Plot: xuất SVG → mở browser → in PDF", "ZalleTia — Help (F1)");
                 // Copied into a local so each closure captures its own index instead of the shared
                 // loop variable.
                 var index = i;
-                // This overload treats only index 1 as Drafting & Annotation; any other item,
-                // index 2 included, applies workspace 0.
-                item.Click += (_, _) => ApplyWorkspace(index == 1);
+                // Selecting the item in the combo box applies the workspace through
+                // WorkspaceCombo_Changed and keeps the combo box in step.
+                item.Click += (_, _) => WorkspaceCombo.SelectedIndex = index;
                 menu.Items.Add(item);
             }
             menu.PlacementTarget = (System.Windows.UIElement)sender;
