@@ -200,8 +200,44 @@ public sealed class CuaRaMayInWindows : ICuaRaMayIn
             return KetQuaIn.NguoiDungHuy;
         }
 
-        hopThoai.PrintDocument(taiLieu.DocumentPaginator, tenViec);
+        DocumentPaginator phanTrang = taiLieu.DocumentPaginator;
+        if (hopThoai.PageRangeSelection == PageRangeSelection.UserPages)
+        {
+            PageRange khoang = hopThoai.PageRange;
+            phanTrang = new PhanTrangChon(phanTrang, khoang.PageFrom - 1, khoang.PageTo - khoang.PageFrom + 1);
+        }
+
+        hopThoai.PrintDocument(phanTrang, tenViec);
         return KetQuaIn.DaGui;
+    }
+
+    /// <summary>Chỉ đưa ra các trang trong khoảng người dùng chọn của tài liệu gốc.</summary>
+    private sealed class PhanTrangChon : DocumentPaginator
+    {
+        private readonly DocumentPaginator _goc;
+        private readonly int _dau;
+        private readonly int _dem;
+
+        public PhanTrangChon(DocumentPaginator goc, int dau, int dem)
+        {
+            _goc = goc;
+            _dau = dau;
+            _dem = dem;
+        }
+
+        public override DocumentPage GetPage(int pageNumber) => _goc.GetPage(_dau + pageNumber);
+
+        public override bool IsPageCountValid => true;
+
+        public override int PageCount => _dem;
+
+        public override System.Windows.Size PageSize
+        {
+            get => _goc.PageSize;
+            set => _goc.PageSize = value;
+        }
+
+        public override IDocumentPaginatorSource Source => _goc.Source;
     }
 }
 
