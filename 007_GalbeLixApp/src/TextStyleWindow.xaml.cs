@@ -235,7 +235,7 @@ public partial class TextStyleWindow : System.Windows.Window
         // Clones, so later edits in this still-open window do not reach the library before the
         // next Apply.
         foreach (var d in _nhap.Values) { _lib.Save(d.Clone()); }
-        foreach (var ten in _daXoa) { _lib.Styles.Remove(ten); }
+        foreach (var ten in _daXoa) { if (!_nhap.ContainsKey(ten)) _lib.Styles.Remove(ten); }
         // Cleared so a second Apply does not repeat the removals.
         _daXoa.Clear();
         if (_dinhLamHienTai is not null) { _lib.SetCurrent(_dinhLamHienTai); }
