@@ -872,7 +872,7 @@ public sealed class RuleInterpreter : IIntentInterpreter
         var name = ReadLayerName(text);
 
         // "xoá layer DOOR" must never fall into the LAYOFF reply.
-        if (ContainsWord(text, "xoa") || ContainsWord(text, "delete"))
+        if (ContainsWord(text, "xoa") || ContainsWord(text, "delete") || IsDrawRequest(text, "layer", "lop"))
         {
             return null;
         }
@@ -1069,9 +1069,9 @@ public sealed class RuleInterpreter : IIntentInterpreter
 
         if (concept is null)
         {
-            // AllWords uses substring Contains. Without a scope word ("het", "all", ...) the rule
+            // AllWords is matched by HasAllWord. Without a scope word ("het", "all", ...) the rule
             // asks what to erase instead of clearing the drawing.
-            if (!AllWords.Any(text.Contains))
+            if (!HasAllWord(text))
             {
                 return AssistReply.Ask(
                     "Xoá cái gì? Chọn đối tượng trên bản vẽ rồi bấm Delete, hoặc nói rõ loại cần xoá.",
@@ -1100,7 +1100,7 @@ public sealed class RuleInterpreter : IIntentInterpreter
             return null;
         }
 
-        if (!AllWords.Any(text.Contains))
+        if (!HasAllWord(text))
         {
             return AssistReply.Ask(
                 "Xoá " + IntentLexicon.Label(concept) + " nào? Chọn trên bản vẽ rồi bấm Delete, hoặc gõ rõ là xoá tất cả.",
@@ -1243,7 +1243,7 @@ public sealed class RuleInterpreter : IIntentInterpreter
         bool wantsDim = ContainsWord(text, "kich thuoc") || ContainsWord(text, "dimension") || ContainsWord(text, "dimlinear");
         bool wantsMeasure = ContainsWord(text, "khoang cach") || ContainsWord(text, "do dai") || ContainsWord(text, "distance") || ContainsWord(text, "measure");
 
-        if (!wantsDim && !wantsMeasure)
+        if ((!wantsDim && !wantsMeasure) || IsDrawRequest(text, "kich thuoc", "dimension", "dimlinear", "khoang cach", "do dai", "distance", "measure"))
         {
             return null;
         }
@@ -1371,10 +1371,22 @@ public sealed class RuleInterpreter : IIntentInterpreter
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// "moi " keeps its trailing space because these entries are tested with Contains, not
-    /// ContainsWord.
+    /// "moi " keeps its trailing space because an entry ending in a space is tested with Contains,
+    /// not ContainsWord.
     /// </summary>
     private static readonly string[] AllWords = { "het", "tat ca", "toan bo", "moi ", "all", "every", "everything" };
+
+    private static bool HasAllWord(string text) =>
+        AllWords.Any(w => w.EndsWith(' ') ? text.Contains(w) : ContainsWord(text, w));
+
+    /// <summary>"ve tuong dai 5m tren lop A": a draw verb and a drawable concept named before any of
+    /// <paramref name="later"/>, so "tao lop tuong" stays a layer request.</summary>
+    private static bool IsDrawRequest(string text, params string[] later) =>
+        IntentLexicon.FirstVerb(text) == "draw"
+        && IntentLexicon.FindConcepts(text) is [var hit, ..]
+        && hit.ConceptId is "line" or "wall" or "beam" or "rectangle" or "circle"
+            or "polygon" or "space" or "column" or "arc" or "door" or "window"
+        && !ContainsWord(text[..hit.Index], later);
 
     /// <summary>Reads "xoa het tren lop DIM" → "DIM".</summary>
     private static string? ReadLayerName(string text)

@@ -29,6 +29,15 @@ public class TroLyTests
     }
 
     [Fact]
+    public void Xoa_mot_buc_tuong_hoi_lai_chu_khong_xoa_het_tuong()
+    {
+        var troLy = AssistPipeline.Default();
+
+        Assert.Equal("rule:erase-needs-scope", troLy.Interpret(AssistRequest.Of("erase the wall")).Source);
+        Assert.Equal("rule:erase-all", troLy.Interpret(AssistRequest.Of("erase all walls")).Source);
+    }
+
+    [Fact]
     public void Tro_ly_ve_duong_tron_theo_cau_trong_mot_nhom_hoan_tac()
     {
         var engine = new CommandEngine();
