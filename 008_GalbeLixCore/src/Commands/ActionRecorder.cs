@@ -306,6 +306,10 @@ namespace GalbeLix.Core.Commands
                             ctx.Msg("ACTPLAY: chạy ACTPLAY rồi nhập toạ độ điểm gốc mới; Enter suông = dùng điểm đã ghi.");
                             return;
                     }
+
+                    // A nested macro stopped at a marker: this run stops too, so the paused
+                    // playback stays the one that Resume continues.
+                    if (state.Suspended is not null) return;
                 }
 
                 ctx.Msg($"ACTPLAY: đã phát '{playback.Macro.Name}' — {steps.Count} bước.");
