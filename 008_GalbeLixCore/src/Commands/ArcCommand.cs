@@ -147,7 +147,7 @@ public override string Name => "ARC";
         if (_b is { })
         {
             // A là góc ôm — dấu là chiều quay.
-            if (Key(input, "A", "ANGLE"))
+            if (_mode != Mode.ThreePoint && Key(input, "A", "ANGLE"))
                 return BeginAsk(Ask.Angle, "Góc ôm của cung (độ):");
             if (_mode is Mode.StartCenterEnd or Mode.CenterStartEnd && Key(input, "L", "LENGTH"))
                 return BeginAsk(Ask.ChordLength, "Chiều dài dây cung:");
