@@ -220,7 +220,7 @@ public sealed class AreaCommand : CadCommandBase
         ctx.Settings.AreaValue = _cheDo != CheDo.Thuong ? _tong : IsValidValue(area) ? area : 0.0;   // lưu kết quả mới nhất
         ctx.Settings.AreaLastRun = true;
         ctx.Settings.PerimeterValue = IsValidValue(perimeter) ? perimeter : 0.0;
-        var msg = $"Diện tích = {UnitFormatter.FormatArea(ctx.Settings.AreaValue, ctx.Settings)} mm², " +
+        var msg = $"Diện tích = {UnitFormatter.FormatArea(IsValidValue(area) ? area : 0.0, ctx.Settings)} mm², " +
                   $"chu vi = {LuprecCommand.DinhDangDoDai(perimeter, ctx.Settings)}{UnitFormatter.LengthSuffix(ctx.Settings)}";
         ctx.Msg(msg);
         ctx.Settings.KetQuaDoGanNhat = msg;
