@@ -88,7 +88,7 @@ public sealed class ArrayCloseCommand : CadCommandBase
         var sau = php.NetDeGhiVe();
         // The before and after sets are cloned on every undo and redo, with ids preserved, so
         // repeated undo/redo never shares entity instances with the array.
-        mang.SourceEntities = sau;
+        mang.SourceEntities = Entity.CloneSet(sau, e => e.Id);
         ctx.Undo.Push(new Undo.LambdaUndo("ARRAYEDIT",
             undo: () => mang.SourceEntities = Entity.CloneSet(truoc, e => e.Id),
             redo: () => mang.SourceEntities = Entity.CloneSet(sau, e => e.Id)));
