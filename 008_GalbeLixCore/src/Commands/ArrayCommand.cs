@@ -40,7 +40,7 @@ public sealed class ArrayCommand : CadCommandBase {
     private double _polarFillAngleDeg = 360.0;
 
     /// <summary>Số bản sao tối đa (kể cả bản gốc) — guard treo lệnh ở mọi đường NhanVao/ApplyRectangular/ApplyPolar.</summary>
-    private const int MaxArrayCount = 32767;
+    internal const int MaxArrayCount = 32767;
 
     public ArrayCommand(Kind? preset = null) => _preset = preset;
 
@@ -215,6 +215,10 @@ public sealed class ArrayCommand : CadCommandBase {
                 if (!TryParsePositiveInt(t, out _cols)) {
                     ctx.Msg("ARRAY: số cột phải là số nguyên ≥ 1."); return CommandResult.Continue;
                 }
+                if ((long)_rows * _cols > MaxArrayCount) {
+                    _cols = 0;
+                    ctx.Msg($"ARRAY: hàng × cột tối đa {MaxArrayCount}."); return CommandResult.Continue;
+                }
                 // A 1×1 grid would create no copies, so the command stops here instead of asking
                 // for spacings.
                 if (_rows == 1 && _cols == 1) {
@@ -327,7 +331,7 @@ public sealed class ArrayCommand : CadCommandBase {
     }
 
     private static bool TryParsePositiveInt(string text, out int value) {
-        // The upper bound caps rows and cols each at MaxArrayCount, but it does not limit their
+        // The upper bound caps rows and cols each at MaxArrayCount; the Cols step caps their
         // product.
         if (!int.TryParse(text, out value) || value < 1 || value > MaxArrayCount) { value = 0; return false; }
         return true;

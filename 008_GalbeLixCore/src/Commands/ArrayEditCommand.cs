@@ -189,9 +189,9 @@ public sealed class ArrayEditCommand : CadCommandBase
                 if (input.Length == 0) { PromptRectOption(arr); return CommandResult.Continue; }
                 // Values below 1 are rejected and the phase stays the same, so the user is asked
                 // again.
-                if (!int.TryParse(input, out var rows) || rows < 1)
+                if (!int.TryParse(input, out var rows) || rows < 1 || (long)rows * arr.Cols > ArrayCommand.MaxArrayCount)
                 {
-                    ctx.Msg("ARRAYEDIT: số hàng phải là số nguyên ≥ 1.");
+                    ctx.Msg($"ARRAYEDIT: số hàng phải là số nguyên ≥ 1, hàng × cột tối đa {ArrayCommand.MaxArrayCount}.");
                     return CommandResult.Continue;
                 }
                 // The change runs inside ApplyRectChange so one undo step covers it.
@@ -200,9 +200,9 @@ public sealed class ArrayEditCommand : CadCommandBase
                 return CommandResult.Continue;
             case RectPhase.ColsCount:
                 if (input.Length == 0) { PromptRectOption(arr); return CommandResult.Continue; }
-                if (!int.TryParse(input, out var cols) || cols < 1)
+                if (!int.TryParse(input, out var cols) || cols < 1 || (long)arr.Rows * cols > ArrayCommand.MaxArrayCount)
                 {
-                    ctx.Msg("ARRAYEDIT: số cột phải là số nguyên ≥ 1.");
+                    ctx.Msg($"ARRAYEDIT: số cột phải là số nguyên ≥ 1, hàng × cột tối đa {ArrayCommand.MaxArrayCount}.");
                     return CommandResult.Continue;
                 }
                 ApplyRectChange(ctx, arr, () => arr.Cols = cols);
