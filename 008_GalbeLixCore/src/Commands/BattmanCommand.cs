@@ -198,7 +198,7 @@ public sealed class BattmanCommand : CadCommandBase
         // An exact key match is tried first; the scan below runs only when that fails, and returns
         // the dictionary key, which may differ from the definition's Name.
         if (doc.Blocks.TryGetValue(trimmed, out BlockDefinition? blk))
-            return blk.Name;
+            return trimmed;
 
         foreach (var kv in doc.Blocks)
         {
@@ -295,8 +295,8 @@ public sealed class BattmanCommand : CadCommandBase
         ctx.Msg($"BATTMAN: {names.Count} block có ATTDEF:");
         foreach (string name in names)
         {
-            // Indexing by Name assumes each definition's Name is also its dictionary key.
-            int count = CollectAttdefs(ctx.Document.Blocks[name]).Count;
+            // The definition is found by its Name, which need not match its dictionary key.
+            int count = CollectAttdefs(ctx.Document.Blocks.Values.First(b => b.Name == name)).Count;
             ctx.Msg($"  {name} ({count} attdef)");
         }
 
