@@ -245,7 +245,13 @@ public static class CalBatDiem
                     if (TamBanKinh(e, p) is not { } qb)
                         return false;
                     var diems = SnapEngine.QuadrantPoints(qb.tam, qb.r)
-                        .Where(q => e is not CadArc arc || TrongCung(qb.tam, arc.Start, arc.Mid, arc.End, q))
+                        .Where(q => e switch
+                        {
+                            CadArc arc => TrongCung(qb.tam, arc.Start, arc.Mid, arc.End, q),
+                            CadPolyline plq when DimArcCommand.DoanCungCuaPolyline(plq, p) is { } cq =>
+                                TrongCung(qb.tam, cq.Start, cq.Mid, cq.End, q),
+                            _ => true
+                        })
                         .OrderBy(q => Vec2.Distance(q, p))
                         .ToList();
                     if (diems.Count == 0)
