@@ -337,6 +337,8 @@ public sealed class ChamferCommand : CadCommandBase
         var trim = ctx.Settings.TrimmodeCount == 0;
         // The endpoints are saved first because TryChamferLines may shorten the lines in place.
         var a0 = a.Start; var a1 = a.End; var b0 = b.Start; var b1 = b.End;
+        var before1 = a.CloneEntity();
+        var before2 = b.CloneEntity();
         if (!ModifyGeometry.TryChamferLines(a, b, distanceA, distanceB, out var newA, out var newB, tol))
         {
             ctx.Msg("CHAMFER: hai line không giao góc hoặc khoảng cách quá lớn.");
@@ -344,11 +346,17 @@ public sealed class ChamferCommand : CadCommandBase
         }
 
         // With trimming off, the original endpoints are put back, so only the new bevel segment is
-        // added.
+        // added. Trimmed lines and the bevel form one undo group, so a single U reverts the chamfer.
+        ctx.Undo.BeginGroup();
         if (trim)
         {
             a.Start = a0; a.End = a1;
             b.Start = b0; b.End = b1;
+        }
+        else
+        {
+            ctx.PushGeometryUndo(a, before1, a.CloneEntity(), "CHAMFER");
+            ctx.PushGeometryUndo(b, before2, b.CloneEntity(), "CHAMFER");
         }
 
         // The bevel line goes on the current layer and level, and uses the current colour and line
@@ -357,6 +365,7 @@ public sealed class ChamferCommand : CadCommandBase
         ColorCommand.ApplyCurrentColor(chamfer, ctx);
         LinetypeCommand.ApplyCurrentLinetype(chamfer, ctx);
         ctx.AddWithUndo(chamfer, "CHAMFER");
+        ctx.Undo.EndGroup("CHAMFER");
         ctx.Redraw();
         return CommandResult.Completed;
     }

@@ -85,6 +85,14 @@ public class ModifyCommandTests
         Assert.Contains(s.All<CadLine>(), x => Math.Abs(Vec(x) - Math.Sqrt(200)) < 1e-6);
     }
 
+    [Fact]
+    public void ChamferUndoRestoresTrimmedLines()
+    {
+        var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("CHAMFER", "D", "10", "10", P(50, 0), P(0, 50)).Run("U");
+        Assert.Equal(2, s.All<CadLine>().Count);
+        Assert.All(s.All<CadLine>(), x => Assert.Equal(P(0, 0), x.Start));
+    }
+
     private static double Vec(CadLine x) => (x.End - x.Start).Length;
 
     [Fact]
