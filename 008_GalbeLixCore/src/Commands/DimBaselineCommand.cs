@@ -157,6 +157,7 @@ public sealed class DimBaselineCommand : CadCommandBase
     private void BeginFromBase(CadDimension dim, CommandContext ctx)
     {
         _base = dim;
+        _stepIndex = 1;
         // Marks the chosen dimension as the last linear one, so a later run offers it as the base
         // again.
         ctx.Document.LastLinearDimId = dim.Id;
