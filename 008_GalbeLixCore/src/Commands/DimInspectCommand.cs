@@ -49,6 +49,9 @@ public sealed class DimInspectCommand : CadCommandBase
 
     public override CommandResult OnPoint(Vec2 point, CommandContext ctx)
     {
+        if (_done)
+            return CommandResult.Completed;
+
         if (_step != Step.Pick)
             return CommandResult.Continue;
 
@@ -134,7 +137,10 @@ public sealed class DimInspectCommand : CadCommandBase
         // Picking a dimension that is already checked turns the check off at once, with no label
         // prompt.
         if (dim.InspectEnabled)
+        {
+            _done = true;
             return ApplyDisableInspect(ctx, dim);
+        }
 
         _target = dim;
         // The snapshot is taken before the flag changes, so one undo entry covers both the flag
