@@ -124,6 +124,8 @@ public sealed class DimOrdinateCommand : CadCommandBase
         if (_forceX is { } forceX)
         {
             dim.IsOrdinateX = forceX;
+            dim.End = LeaderElbow(_feature, point, forceX);
+            DimStyleCommand.ApplyCurrentStyle(dim, ctx);
         }
 
         // Text option, color and linetype are applied before the undoable add so that undo and
