@@ -611,7 +611,7 @@ public sealed class DimensionalConstraintCommand : CadCommandBase
         // Direction difference folded into 0..180; at most 90 is treated as the second line lying
         // left of the first, so the rotation keeps that side.
         var currentLeft = (((Math.Atan2(db.Y, db.X) - Math.Atan2(da.Y, da.X)) * 180.0 / Math.PI % 180.0) + 180.0) % 180.0 <= 90.000000001;
-        var rotated = da.Rotate(currentLeft ? rad : -rad);
+        var rotated = da.Rotate(currentLeft ? rad : rad - Math.PI);
 
         // Lines are rotated about their intersection when one exists, otherwise about the second
         // line's start.
