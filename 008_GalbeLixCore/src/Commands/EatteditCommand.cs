@@ -81,6 +81,7 @@ public sealed class EatteditCommand : CadCommandBase
             _target = recPick;
             _step = Step.DefaultValue;
             _newDefault = "";
+            ExpectsFreeText = true;
             Prompt = "Nhập giá trị mặc định mới (Enter = trống):";
             ctx.Msg($"EATTEDIT — tag {recPick.Tag}, default \"{recPick.DisplayText}\", prompt \"{recPick.Prompt}\".");
             return CommandResult.Continue;
