@@ -107,7 +107,8 @@ public sealed class CircleCommand : CadCommandBase
                     PromptRadius(ctx);
                     return CommandResult.Continue;
                 }
-                return Create(Vec2.Distance(_c.Value, point), ctx);
+                var khoangCach = Vec2.Distance(_c.Value, point);
+                return Create(_diameter ? khoangCach / 2 : khoangCach, ctx);
         }
     }
 
@@ -389,7 +390,10 @@ public sealed class PlineCommand : CadCommandBase
         // to bulge 1, which is a half circle (θ = 180°, tan(45°) = 1).
         if (_pts.Count < 2) return 1;
         // Cung đi tiếp theo hướng nét đang vẽ, như AutoCAD làm khi người dùng để yên.
-        var tieptuyen = (from - _pts[^2]).Normalized();
+        var daycu = (from - _pts[^2]).Normalized();
+        var quay = 2 * Math.Atan(_bulges[^1]);
+        var tieptuyen = new Vec2(daycu.X * Math.Cos(quay) - daycu.Y * Math.Sin(quay),
+                                 daycu.X * Math.Sin(quay) + daycu.Y * Math.Cos(quay));
         var day = to - from;
         // A zero-length incoming direction or chord gives no angle to measure, so the segment
         // falls back to straight (bulge 0).

@@ -23,12 +23,27 @@ public class DrawCommandTests
     }
 
     [Fact]
+    public void PlineArcFollowsTangentOfPreviousArc()
+    {
+        var pl = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), "A", P(200, 100), P(300, 200), "").One<CadPolyline>();
+        Assert.Equal(Math.Tan(Math.PI / 8), pl.Bulges[1], 6);
+        Assert.Equal(-Math.Tan(Math.PI / 8), pl.Bulges[2], 6);
+    }
+
+    [Fact]
     public void CircleCenterRadiusAndDiameter()
     {
         var s = new LenhPhien().Run("CIRCLE", P(10, 10), "25").Run("CIRCLE", P(0, 0), "D", "40");
         var c = s.All<CadCircle>();
         Assert.Equal(25, c[0].Radius, 6);
         Assert.Equal(20, c[1].Radius, 6);
+    }
+
+    [Fact]
+    public void CircleDiameterByPickedPoint()
+    {
+        var c = new LenhPhien().Run("CIRCLE", P(0, 0), "D", P(40, 0)).One<CadCircle>();
+        Assert.Equal(20, c.Radius, 6);
     }
 
     [Fact]
