@@ -43,7 +43,7 @@ public static class FindDialogEngine
         if (mau == null) return source;
         var hay = Chuan(source, o);
         MatchCollection ms;
-        try { ms = mau.Matches(hay); }
+        try { ms = mau.Matches(hay); _ = ms.Count; }
         catch (RegexMatchTimeoutException) { return source; }
         var sb = new StringBuilder();
         int at = 0;
@@ -124,13 +124,14 @@ public static class FindDialogEngine
     /// <summary>Chép lại các chuỗi của <paramref name="nguon"/> vào các trường ghi được của <paramref name="dich"/> nơi chúng khác nhau.</summary>
     public static void KhoiPhucChu(Entity nguon, Entity dich, ProjectDocument doc, DateTime now)
     {
-        var nguons = CacTruong(nguon, doc, now).ToList();
-        var dichs = CacTruong(dich, doc, now).ToList();
+        var nguons = CacTruong(nguon, doc, now).Where(f => f.Ghi != null && f.Loai != FindTextTypes.Hyperlink).ToList();
+        var dichs = CacTruong(dich, doc, now).Where(f => f.Ghi != null && f.Loai != FindTextTypes.Hyperlink).ToList();
         // Fields are paired by position, so source and target must produce them in the same order;
         // with a table or attribute set of different size only the shared prefix is restored.
         for (int i = 0; i < Math.Min(nguons.Count, dichs.Count); i++)
             if (dichs[i].Ghi != null && !string.Equals(dichs[i].Gia, nguons[i].Gia, StringComparison.Ordinal))
                 dichs[i].Ghi!(nguons[i].Gia);
+        if (!string.Equals(dich.Hyperlink, nguon.Hyperlink, StringComparison.Ordinal)) dich.Hyperlink = nguon.Hyperlink;
     }
 
     private static IEnumerable<Entity> UngVien(ProjectDocument doc, FindOptions o)
