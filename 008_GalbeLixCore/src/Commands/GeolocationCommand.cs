@@ -156,7 +156,9 @@ public sealed class GeolocationCommand : CadCommandBase
     {
         // The latitude step also accepts both values on one line, e.g. "10.5, 106.7", which
         // completes without a longitude prompt.
-        if (TryParseLatLon(input, out var lat, out var lon, out var error))
+        var singleLocaleNumber = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator == "," &&
+            double.TryParse(input, NumberStyles.Float, CultureInfo.CurrentCulture, out _);
+        if (TryParseLatLon(input, out var lat, out var lon, out var error) && !singleLocaleNumber)
             return ApplyLatlong(lat, lon, ctx);
 
         if (!TryParseDouble(input, out lat))
