@@ -224,9 +224,10 @@ internal sealed class HatchEditBien
         // Only removed holes are remembered; they drive the excluded-island list and the boundary
         // links on commit.
         foreach (int c in danhDau.Where(c => c > 0)) _loDaBo.Add(_vongGoc[c]);
-        bool boVongNgoai = danhDau.Contains(0);
-        // Index i is shifted by one because Skip(1) drops the outer loop at index 0.
-        var giuLai = _vongGoc.Skip(1).Where((_, i) => !danhDau.Contains(i + 1)).ToList();
+        bool boVongNgoai = danhDau.Contains(0) && CungVong(goc.Ngoai, _vongGoc[0]);
+        // Kept holes come from the group's current state, so loops added or moved there earlier stay.
+        var boCac = danhDau.Select(c => _vongGoc[c]).ToList();
+        var giuLai = goc.Lo.Where(h => !boCac.Any(b => CungVong(h, b))).ToList();
         if (!boVongNgoai)
         {
             // Dao nam ngay trong cac nom vua bo duoc noi len lai lam nom.
