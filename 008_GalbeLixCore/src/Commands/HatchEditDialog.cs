@@ -33,8 +33,8 @@ public static class HatchEditDialog
         // độ trong suốt alpha mà không báo.
         var ct = hatch.TransparencyMode;
         // Only the legacy mode with zero Transparency carries its real translucency in
-        // FillOpacity; ByLayer, ByBlock or a nonzero legacy value keep whatever HatchDraft.From
-        // set.
+        // FillOpacity; ByLayer, ByBlock or a nonzero legacy value keep the kind that Inherit took
+        // from the hatch.
         bool chuanNap = ct == TransparencyMode.Legacy && hatch.Transparency == 0;
         if (chuanNap)
         {
@@ -117,6 +117,7 @@ public static class HatchEditDialog
         else if (d.Color is { } aci && aci != h.ColorIndex)
         {
             h.ColorIndex = aci;
+            h.TrueColorRgb = null;
         }
 
         var ten = (d.Layer ?? "").Trim();
@@ -156,8 +157,8 @@ public static class HatchEditDialog
                 {
                     h.TransparencyMode = TransparencyMode.Legacy;
                     h.Transparency = 0;
-                    h.FillOpacity = MacDinhDoDuc(d.GradientActive);
                 }
+                h.FillOpacity = MacDinhDoDuc(d.GradientActive);
                 break;
         }
 
