@@ -68,9 +68,9 @@ public static class HatchRecreateBoundary
             {
                 // Chụp trạng thái trước khi đổi để "Hoàn tác" khôi phục được hình hatch.
                 var before = (CadHatch)hatch.CloneEntity();
-                // Only the first new object is attached; in polyline mode the other loops are
-                // created but not linked.
-                if (HatchAssociation.Attach(hatch, new[] { ungVien[0].Id }, default, hatch.IslandStyle))
+                // Every new object is attached; in polyline mode all loops are
+                // created and linked.
+                if (HatchAssociation.Attach(hatch, ungVien.Select(e => e.Id).ToArray(), default, hatch.IslandStyle))
                 {
                     // Attach không tự đẩy lịch sử-hoàn-tác — đẩy riêng một bước hình học.
                     var after = (CadHatch)hatch.CloneEntity();

@@ -1,3 +1,4 @@
+using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
@@ -133,5 +134,18 @@ public class AnnotationCommandTests
         s.Run("U");
         Assert.Equal("ANSI31", h.Pattern);
         Assert.Equal(1, h.PatternScale);
+    }
+
+    [Fact]
+    public void HatchRecreatedBoundaryLinksEveryLoop()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 100)).Run("RECTANG", P(40, 40), P(60, 60))
+            .Run("HATCH", P(20, 20), "");
+        var h = s.One<CadHatch>();
+        s.Run("HATCHEDIT");
+        ((HatchEditCommand)s.Engine.Active!).BeginRecreate(h, s.Ctx);
+        s.Engine.SubmitText("P", s.Ctx);
+        s.Engine.SubmitText("Y", s.Ctx);
+        Assert.Equal(s.All<CadPolyline>().Skip(2).Select(p => p.Id), h.BoundaryEntityIds);
     }
 }
