@@ -105,11 +105,12 @@ public sealed class HptransparencyCommand : CadCommandBase
     }
 
     /// <summary>
-    /// Does not pass the stored kind, so re-running resets the kind to None even if ByLayer or
-    /// ByBlock was set.
+    /// Keeps the stored kind, so re-running leaves a ByLayer or ByBlock setting in place.
     /// </summary>
     public static CommandResult RunHptransparency(CommandContext ctx) =>
-        RunHptransparency(ResolveCount(ctx.Settings), ctx);
+        ResolveKind(ctx.Settings) == KindByBlock
+            ? Finish(ctx)
+            : RunHptransparency(ResolveCount(ctx.Settings), ctx, ResolveKind(ctx.Settings) == KindByLayer);
 
     /// <summary>
     /// The kind is taken only from the byLayer flag; ByBlock cannot be set through this path.
