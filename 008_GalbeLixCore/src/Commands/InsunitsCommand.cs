@@ -84,7 +84,7 @@ public sealed class InsunitsCommand : CadCommandBase
 
     /// <summary>Report current INSUNITS (AutoCAD-style two-arg wrapper).</summary>
     public static CommandResult RunInsunits(CommandContext ctx)
-        => RunInsunits(ResolveCount(ctx.Settings), ctx);
+        => ReportCurrent(ctx);
 
     /// <summary>Set count without prompting (AutoCAD-style two-arg wrapper).</summary>
     public static CommandResult RunInsunits(int count, CommandContext ctx)

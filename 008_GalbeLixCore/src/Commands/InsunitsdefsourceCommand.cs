@@ -89,7 +89,7 @@ public sealed class InsunitsdefsourceCommand : CadCommandBase
 
     /// <summary>Report current INSUNITSDEFSOURCE (AutoCAD-style two-arg wrapper).</summary>
     public static CommandResult RunInsunitsdefsource(CommandContext ctx)
-        => RunInsunitsdefsource(ResolveCount(ctx.Settings), ctx);
+        => ReportCurrent(ctx);
 
     /// <summary>Set count without prompting (AutoCAD-style two-arg wrapper).</summary>
     public static CommandResult RunInsunitsdefsource(int count, CommandContext ctx)
