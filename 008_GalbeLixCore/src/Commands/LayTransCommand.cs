@@ -154,7 +154,7 @@ public sealed class LayTransCommand : CadCommandBase
             {
                 // Restoring the recorded old layer rather than the mapping source keeps chained
                 // mappings reversible.
-                foreach ((Entity entity, Guid old, Guid _) in changes)
+                foreach ((Entity entity, Guid old, Guid _) in Enumerable.Reverse(changes))
                 {
                     entity.LayerId = old;
                 }

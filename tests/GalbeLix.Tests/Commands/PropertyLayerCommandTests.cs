@@ -43,4 +43,12 @@ public class PropertyLayerCommandTests
         Assert.True(s.Doc.Linetypes.Contains("MYDASH"));
         Assert.Equal("MYDASH", s.Ctx.Settings.CeLtype);
     }
+
+    [Fact]
+    public void LaytransChainedMappingUndoReturnsToFirstLayer()
+    {
+        var s = new LenhPhien().Run("-LAYER", "M", "A", "").Run("LINE", P(0, 0), P(10, 0), "")
+            .Run("LAYTRANS", "A=B;B=C").Run("U");
+        Assert.Equal(s.Doc.Layers.First(x => x.Name == "A").Id, s.One<CadLine>().LayerId);
+    }
 }
