@@ -96,6 +96,9 @@ public sealed class LayoutCommand : CadCommandBase
                 "N" => Create(ten, ctx),
                 "S" => Set(ten, ctx),
                 "D" => Delete(ten, ctx),
+                "T" => ctx.LoadProjectDocument is null
+                    ? HoiTen("T", ctx)
+                    : (HoiTen("T", ctx), BuocTepMau(ten, ctx)).Item2,
                 _ => BatDauVoiTen(tuyChon, ten, ctx)
             };
         }
