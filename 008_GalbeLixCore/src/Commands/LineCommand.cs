@@ -75,6 +75,9 @@ public sealed class LineCommand : CadCommandBase
             Draw(last, point, ctx);
         }
 
+        _dangHoiChieuDaiNoiTiep = false;
+        _huongNoiTiep = null;
+        ExpectsNumericText = false;
         _pts.Add(point);
         RubberBandFrom = point;
         PromptNext();
