@@ -294,6 +294,7 @@ public sealed class LinetypeDraft
             _types.Remove(ten); _goc.Remove(ten);
             d.Name = moi;
             _types[moi] = d; _goc[moi] = goc;
+            if (Same(CurrentName, ten)) CurrentName = moi;
         }
         _daSua = true;
         return LinetypeEditResult.Ok;
