@@ -179,6 +179,11 @@ namespace GalbeLix.Core.Commands
                 ctx.Msg(msg);
                 return CommandResult.Continue;
             }
+            if (_daDoi > 0 && _truoc != null)
+            {
+                ctx.PushGeometryUndo(_target, _truoc, _target.CloneEntity(), "MLEADEREDIT");
+                _daDoi = 0;
+            }
             return BeginOption(opt, ctx);
         }
 
