@@ -78,10 +78,12 @@ public sealed class MTextCommand : CadCommandBase, IInPlaceTextEdit
 
     private void PromptOpposite()
     {
-        _step = Step.OppositeCorner;
+        _step = _corner is null ? Step.FirstCorner : Step.OppositeCorner;
         ExpectsNumericText = false;
         ExpectsFreeText = false;
-        Prompt = "Chỉ góc đối diện hoặc [H=cao chữ/J=canh lề/L=giãn dòng/R=xoay/S=kiểu chữ/W=bề rộng/C=cột]:";
+        Prompt = _corner is null
+            ? "Chỉ góc thứ nhất của khung chữ:"
+            : "Chỉ góc đối diện hoặc [H=cao chữ/J=canh lề/L=giãn dòng/R=xoay/S=kiểu chữ/W=bề rộng/C=cột]:";
     }
 
     private void PromptContent()

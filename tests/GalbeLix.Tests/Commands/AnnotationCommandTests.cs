@@ -23,6 +23,13 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void MtextHeightOptionBeforeFirstCorner()
+    {
+        var t = new LenhPhien().Run("MTEXT", "H", "50", P(0, 1000), P(2000, 0), "Chu", "").One<CadText>();
+        Assert.Equal(50, t.Height);
+    }
+
+    [Fact]
     public void TableWithColsRowsAtInsertionPoint()
     {
         var t = new LenhPhien().Run("TABLE", "3", "4", P(0, 0)).One<CadTable>();
