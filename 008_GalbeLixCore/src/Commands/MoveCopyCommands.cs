@@ -350,11 +350,11 @@ public sealed class CopyCommand : CadCommandBase
                 PromptBase();
             });
         }
-        // Enter at any option prompt abandons that option and goes back to the base prompt, not
-        // out of the command.
+        // Enter at any option prompt abandons that option and goes back to the base or destination
+        // prompt, not out of the command.
         if (_ask != Ask.None)
         {
-            PromptBase();
+            if (_base is null) PromptBase(); else PromptDest();
             return CommandResult.Continue;
         }
         // Enter before any base point cancels the command. After a base point, Enter ends the
