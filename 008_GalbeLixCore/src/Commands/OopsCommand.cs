@@ -64,11 +64,11 @@ namespace GalbeLix.Core.Commands
             // The undo closures capture a snapshot of the restored objects, so later changes to
             // the added list do not affect them.
             var restored = added.ToList();
-            // The lambda labelled redo removes the objects and the lambda labelled undo re-adds
+            // The lambda labelled undo removes the objects and the lambda labelled redo re-adds
             // the same instances. The order follows LambdaUndo's parameter names.
             ctx.Undo.Push(new LambdaUndo("OOPS",
-                redo: () => { ctx.Document.RemoveEntities(restored, true); ctx.Redraw(); },
-                undo: () => { foreach (var r in restored) ctx.Document.AddEntity(r); ctx.Redraw(); }));
+                redo: () => { foreach (var r in restored) ctx.Document.AddEntity(r); ctx.Redraw(); },
+                undo: () => { ctx.Document.RemoveEntities(restored, true); ctx.Redraw(); }));
 
             ctx.Msg(skipped == 0
                 ? $"OOPS: đã khôi phục {restored.Count} đối tượng."

@@ -140,6 +140,13 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void UndoAfterOopsErasesRestoredLineAgain()
+    {
+        var s = OneLine().Run("ERASE", "ALL", "").Run("OOPS").Run("U");
+        Assert.Empty(s.All<CadLine>());
+    }
+
+    [Fact]
     public void RectangularArrayCopiesRowsAndColumns()
     {
         var s = new LenhPhien().Run("CIRCLE", P(0, 0), "5").Run("ARRAY", "ALL", "", "R", "2", "3", "50", "40");
