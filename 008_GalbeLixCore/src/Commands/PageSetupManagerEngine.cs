@@ -141,7 +141,8 @@ public sealed class PageSetupManagerEngine
         if (ten.Length == 0) return PageSetupNameError.Empty;
         // Internal names are rejected under the same InvalidChar code as forbidden characters.
         if (!RenameDialogEngine.IsValidName(ten) || IsInternalName(ten)) return PageSetupNameError.InvalidChar;
-        if (_doc.PageSetups.Setups.ContainsKey(ten)) return PageSetupNameError.Duplicate;
+        if (_doc.PageSetups.Setups.Keys.Any(k =>
+            string.Equals(k, ten, StringComparison.OrdinalIgnoreCase))) return PageSetupNameError.Duplicate;
         return PageSetupNameError.None;
     }
 
