@@ -395,9 +395,9 @@ public sealed class PeditCommand : CadCommandBase
         ctx.Undo.EndGroup("PEDIT — biến thành polyline");
         ctx.Msg($"PEDIT: đã biến {_netChoBienNhieu.Count} nét thành polyline.");
         _netChoBienNhieu.Clear();
-        // An empty snapshot is paired with the conversion group. U then restores _tap only from
+        // A snapshot of the set is paired with the conversion group. U then restores _tap only from
         // polylines that still exist, which are the ones the user picked.
-        _tapTruoc.Push(new List<CadPolyline>()); // snapshot rỗng cho lượt biến nét — U gỡ lượt này
+        _tapTruoc.Push(_tap.ToList()); // snapshot tập cho lượt biến nét — U gỡ lượt này
         _steps++;
         ctx.Redraw();
         PromptMenu();
@@ -443,7 +443,10 @@ public sealed class PeditCommand : CadCommandBase
             case Phase.JoinFuzz:
                 return NoiNhieu(0, ctx); // mặc định fuzz = 0
             case Phase.LtypeGen:
-                return AfterStep(ctx, ApplyLinetypeGen(ctx, DangChinh.ToList(), DangBatNetQuaDinh()));
+            {
+                var batMacDinh = DangBatNetQuaDinh();
+                return AfterStep(ctx, ApDungChoTap(ctx, "PEDIT Ltype gen", pl => ApplyLinetypeGen(ctx, new[] { pl }, batMacDinh)));
+            }
             case Phase.VertexMenu:
                 return DinhKe(ctx); // Enter = N
             case Phase.VertexBreakGo:
@@ -527,9 +530,9 @@ public sealed class PeditCommand : CadCommandBase
             case Phase.LtypeGen:
                 if (key.Length == 0) return OnEnter(ctx);
                 if (Is(key, "ON", "BAT", "BẬT", "1"))
-                    return AfterStep(ctx, ApplyLinetypeGen(ctx, DangChinh.ToList(), true));
+                    return AfterStep(ctx, ApDungChoTap(ctx, "PEDIT Ltype gen", pl => ApplyLinetypeGen(ctx, new[] { pl }, true)));
                 if (Is(key, "OFF", "TAT", "TẮT", "0"))
-                    return AfterStep(ctx, ApplyLinetypeGen(ctx, DangChinh.ToList(), false));
+                    return AfterStep(ctx, ApDungChoTap(ctx, "PEDIT Ltype gen", pl => ApplyLinetypeGen(ctx, new[] { pl }, false)));
                 ctx.Msg("PEDIT: trả lời ON hoặc OFF.");
                 return CommandResult.Continue;
             case Phase.VertexMenu:

@@ -161,4 +161,12 @@ public class ModifyCommandTests
         var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("PEDIT", P(50, 0), "C", "");
         Assert.True(s.One<CadPolyline>().IsClosed);
     }
+
+    [Fact]
+    public void PeditUndoOfLineConversionKeepsPickedPolylines()
+    {
+        var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("LINE", P(200, 0), P(300, 0), "")
+            .Run("PEDIT", "M", "ALL", "", "Y", "U", "C", "");
+        Assert.True(s.One<CadPolyline>().IsClosed);
+    }
 }
