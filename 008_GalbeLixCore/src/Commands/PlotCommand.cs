@@ -465,9 +465,11 @@ public sealed class PlotCommand : CadCommandBase
         if (!DocSo(x, out var so) || so <= 0 || !double.IsFinite(so))
             return false;
         // A lone number below 1 is read as a fraction of the drawing and inverted, so "0.5" gives
-        // 2 and "100" stays 100. A lone number is not converted for inch mode, unlike the paired
-        // form.
+        // 2 and "100" stays 100. In inch mode a lone number is converted to per millimetre, like
+        // the paired form.
         mauSo = so >= 1 ? so : 1 / so;
+        if (inch)
+            mauSo /= 25.4;
         return true;
     }
 

@@ -45,4 +45,12 @@ public class LayoutCommandTests
             .Run("MVIEW", P(10, 10), P(200, 150)).Run("MVIEW", P(210, 10), P(400, 150)).Run("LAYOUT", "?");
         Assert.True(s.Said("L1 (2 viewport(s)) *"));
     }
+
+    [Fact]
+    public void PlotLoneScaleNumberInInchModeIsConvertedToMillimetre()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 50), "")
+            .Run("-PLOT", "Y", "", "PDF", "", "I", "", "", "", "2", "", "", "", "", "", "", "Y", "Y");
+        Assert.Equal(2 / 25.4, s.Doc.PageSetups.Setups["Model"].Scale!.Value, 9);
+    }
 }
