@@ -42,9 +42,13 @@ public static class PolylineCorners
             double lenIn = (corner - prev).Length, lenOut = (next - corner).Length;
             // The corner's trim points are stored as fractions along the incoming and outgoing
             // segments, so the old widths can be sampled at those points later.
-            goc[i] = (true, p, q, bulge,
-                      lenIn > 1e-12 ? 1.0 - (corner - p).Length / lenIn : 1.0,
-                      lenOut > 1e-12 ? (q - corner).Length / lenOut : 0.0);
+            double dau0 = lenIn > 1e-12 ? 1.0 - (corner - p).Length / lenIn : 1.0;
+            double cuoi1 = lenOut > 1e-12 ? (q - corner).Length / lenOut : 0.0;
+            // A corner whose trim would overlap an already cut neighbour on the shared edge is left as it is.
+            var gTruoc = goc[(i - 1 + n) % n];
+            var gSau = goc[(i + 1) % n];
+            if ((gTruoc.ok && dau0 < gTruoc.sauCuoi1) || (gSau.ok && cuoi1 > gSau.sauDau0)) continue;
+            goc[i] = (true, p, q, bulge, dau0, cuoi1);
             dung++;
         }
 
@@ -102,8 +106,8 @@ public static class PolylineCorners
         if (ext <= 0) return false;
 
         const double tol = 1e-9;
-        // The trim must fit strictly inside both edges. Neighbouring corners are checked
-        // separately, so their trims can still overlap on one shared edge.
+        // The trim must fit strictly inside both edges. Overlap with a neighbouring corner's
+        // trim on a shared edge is checked by the caller.
         if (ext > lenIn - tol || ext > lenOut - tol) return false;
 
         a = corner - uIn * ext;

@@ -78,6 +78,15 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void FilletPolylineSkipsCornersThatOverlapOnShortEdge()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 20)).Run("FILLET", "R", "15").Run("FILLET", "P", P(50, 0));
+        var v = s.One<CadPolyline>().Vertices;
+        Assert.Equal(6, v.Count);
+        Assert.All(v.Zip(v.Skip(1)), d => Assert.True((d.Second - d.First).Length > 1e-6));
+    }
+
+    [Fact]
     public void ChamferByDistancesAddsBevel()
     {
         var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("CHAMFER", "D", "10", "10", P(50, 0), P(0, 50));
