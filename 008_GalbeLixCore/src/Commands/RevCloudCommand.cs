@@ -461,9 +461,9 @@ public sealed class RevCloudCommand : CadCommandBase
                 // Arc segments are flattened to points so the cloud follows the bulges and not
                 // just the chords between vertices.
                 path = p.HasArcs ? p.Flatten().ToList() : p.Vertices.ToList();
-                // Any polyline with three or more vertices is treated as closed even if its
-                // IsClosed flag is off, so the cloud wraps back to the first vertex.
-                closed = p.IsClosed || p.Vertices.Count >= 3;
+                // The cloud is closed only when the polyline's IsClosed flag is set, so an open
+                // polyline gives an open cloud.
+                closed = p.IsClosed;
                 return true;
             // A circle with radius near zero matches no case and is rejected.
             case CadCircle c when c.Radius > 1e-9:
