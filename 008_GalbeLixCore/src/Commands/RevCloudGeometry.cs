@@ -205,8 +205,10 @@ public static class RevCloudGeometry
 
             var tangent = delta * (1.0 / len);
             var t = carry;
-            // The 1e-9 slack keeps a sample landing exactly on a segment end despite rounding.
-            while (t <= len + 1e-9)
+            // The 1e-9 slack keeps a sample landing exactly on a segment end despite rounding; the
+            // wrap segment of a closed path stops short of the start point, which is already sampled.
+            var limit = closed && s == segCount - 1 ? len - 1e-9 : len + 1e-9;
+            while (t <= limit)
             {
                 // pick runs across all segments, so the min/max alternation continues around
                 // corners instead of restarting per segment.
