@@ -195,9 +195,9 @@ public sealed class SecurityOptionsCommand : CadCommandBase
         }
 
         var trusted = GetTrustedPaths(ctx);
-        // Duplicate detection uses FindMatch, so a path whose last folder name matches an existing
-        // entry also counts as present and is not added.
-        var existing = FindMatch(trusted, path);
+        // Duplicate detection compares whole paths, so folders that only share a last name are
+        // distinct entries.
+        var existing = FindExact(trusted, path);
         if (existing != null)
         {
             ctx.Msg($"SECURITYOPTIONS A: '{existing}' đã có trong danh sách tin cậy.");
@@ -221,8 +221,10 @@ public sealed class SecurityOptionsCommand : CadCommandBase
 
         var trusted = GetTrustedPaths(ctx);
         // Removal also accepts a bare folder or file name; the first entry whose name matches is
-        // removed, even if several share it.
-        var match = FindMatch(trusted, path);
+        // removed, even if several share it. A full path must match an entry as a whole.
+        var rawTrimmed = (rawPath ?? "").Trim().TrimEnd('\\', '/');
+        var isBareName = rawTrimmed.IndexOfAny(new[] { '\\', '/', ':' }) < 0;
+        var match = isBareName ? FindMatch(trusted, path) : FindExact(trusted, path);
         if (match == null)
         {
             ctx.Msg($"SECURITYOPTIONS R: không tìm thấy '{path}' trong danh sách tin cậy.");
@@ -323,6 +325,17 @@ public sealed class SecurityOptionsCommand : CadCommandBase
                 return item;
         }
 
+        return null;
+    }
+
+    private static string? FindExact(IReadOnlyList<string> paths, string path)
+    {
+        var query = (path ?? "").Trim().TrimEnd('\\', '/');
+        foreach (var item in paths)
+        {
+            if (string.Equals((item ?? "").Trim().TrimEnd('\\', '/'), query, StringComparison.OrdinalIgnoreCase))
+                return item;
+        }
         return null;
     }
 
