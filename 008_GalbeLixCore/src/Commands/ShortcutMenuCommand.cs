@@ -4,7 +4,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// <c>SHORTCUTMENU</c> — đặt <see cref="DraftingSettings.ShortcutMenu"/> (0–16):
+/// <c>SHORTCUTMENU</c> — đặt <see cref="DraftingSettings.ShortcutMenu"/> (0–31):
 /// bit 1 default, 2 edit, 4 command, 8 command options, 16 time-sensitive.
 /// </summary>
 public sealed class ShortcutMenuCommand : CadCommandBase
@@ -14,9 +14,8 @@ public sealed class ShortcutMenuCommand : CadCommandBase
     public override void Start(CommandContext ctx)
     {
         int current = ctx.Settings.ShortcutMenu;
-        // The accepted range is 0 to 16, not the full 0 to 31 mask, so combinations above 16, such
-        // as 17, are rejected.
-        Prompt = "SHORTCUTMENU (0–16, bit flags: 1=default, 2=edit, 4=command, 8=command options, 16=time-sensitive):";
+        // The accepted range is the full 0 to 31 mask, so any combination of the bit flags is allowed.
+        Prompt = "SHORTCUTMENU (0–31, bit flags: 1=default, 2=edit, 4=command, 8=command options, 16=time-sensitive):";
         ctx.Msg("SHORTCUTMENU hiện tại: " + FormatShortcutMenu(current));
     }
 
@@ -31,12 +30,12 @@ public sealed class ShortcutMenuCommand : CadCommandBase
         if (!int.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value)
             && !int.TryParse(trimmed, out value))
         {
-            ctx.Msg("SHORTCUTMENU: nhập số nguyên (0–16).");
+            ctx.Msg("SHORTCUTMENU: nhập số nguyên (0–31).");
             return CommandResult.Continue;
         }
         if (!IsValidShortcutMenu(value))
         {
-            ctx.Msg("SHORTCUTMENU: giá trị phải từ 0 đến 16.");
+            ctx.Msg("SHORTCUTMENU: giá trị phải từ 0 đến 31.");
             return CommandResult.Continue;
         }
         ctx.Settings.ShortcutMenu = value;
@@ -47,7 +46,7 @@ public sealed class ShortcutMenuCommand : CadCommandBase
 
     public override CommandResult OnEnter(CommandContext ctx) => CommandResult.Completed;
 
-    public static bool IsValidShortcutMenu(int shortcutMenu) => shortcutMenu is >= 0 and <= 16;
+    public static bool IsValidShortcutMenu(int shortcutMenu) => shortcutMenu is >= 0 and <= 31;
 
     public static string FormatShortcutMenu(int shortcutMenu)
     {
@@ -59,7 +58,7 @@ public sealed class ShortcutMenuCommand : CadCommandBase
         if ((shortcutMenu & 4) != 0) names.Add("command");
         if ((shortcutMenu & 8) != 0) names.Add("command options");
         if ((shortcutMenu & 16) != 0) names.Add("time-sensitive");
-        // Every value from 1 to 16 sets at least one bit, so the plain-number fallback is reached
+        // Every value from 1 to 31 sets at least one bit, so the plain-number fallback is reached
         // only for values outside that range.
         if (names.Count > 0) return $"{shortcutMenu} ({string.Join(" + ", names)})";
         return shortcutMenu.ToString(CultureInfo.InvariantCulture);
