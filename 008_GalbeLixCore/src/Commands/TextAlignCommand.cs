@@ -118,7 +118,7 @@ public sealed class TextAlignCommand : CadCommandBase
                         return CommandResult.Cancelled;
                     }
                     // Enter = căn theo X text đầu tiên.
-                    return ApplyAlign(ctx, texts, _mode, texts[0].Position.X);
+                    return ApplyAlign(ctx, texts, _mode, EdgeX(texts[0], _mode, DoBeRong(texts[0])));
                 }
         }
         return CommandResult.Continue;

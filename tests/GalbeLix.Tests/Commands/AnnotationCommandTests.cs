@@ -15,6 +15,17 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void TextalignRightOnEnterLinesUpOnFirstTextsRightEdge()
+    {
+        var s = new LenhPhien().Run("TEXT", P(0, 0), "300", "0", "AB", "").Run("TEXT", P(0, -500), "300", "0", "ABCDEF", "");
+        foreach (var x in s.All<CadText>()) x.IsSelected = true;
+        s.Run("TEXTALIGN", "R", "");
+        var t = s.All<CadText>();
+        Assert.Equal(0, t[0].Position.X, 6);
+        Assert.Equal(t[0].Position.X + TextAlignCommand.DoBeRong(t[0]), t[1].Position.X + TextAlignCommand.DoBeRong(t[1]), 6);
+    }
+
+    [Fact]
     public void MtextInBoxIsMultiline()
     {
         var t = new LenhPhien().Run("MTEXT", P(0, 1000), P(2000, 0), "Dong 1\\PDong 2", "").One<CadText>();
