@@ -46,7 +46,7 @@ public static class ThuocTinhBanChen
         var daCo = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         double tiLe = TiLe(br);
         double xoayBanChen = br.RotationRad * 180.0 / Math.PI;
-        if (doc.Blocks.TryGetValue(br.BlockName, out var blk))
+        if (doc != null && doc.Blocks.TryGetValue(br.BlockName, out var blk))
             foreach (var ad in blk.Entities.OfType<CadAttributeDef>())
             {
                 // Blank tags are skipped. If two definitions share a tag, ignoring case, only the
