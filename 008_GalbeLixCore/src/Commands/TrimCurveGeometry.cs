@@ -205,7 +205,9 @@ public static class TrimCurveGeometry
         thamSo.Sort();
 
         // A pick outside the sweep is clamped to the nearer end so a segment is still found.
-        double pBam = Math.Clamp(ThamSoTrenCung(GocCua(tam, pick), a0, quet), 0, 1);
+        double tBam = ThamSoTrenCung(GocCua(tam, pick), a0, quet);
+        if (tBam > 1) tBam = tBam - 1 < 2 * Math.PI / Math.Abs(quet) - tBam ? 1 : 0;
+        double pBam = Math.Clamp(tBam, 0, 1);
         var moc = new List<double> { 0 }; moc.AddRange(thamSo); moc.Add(1);
         int idx = 0;
         for (; idx < moc.Count - 1; idx++)

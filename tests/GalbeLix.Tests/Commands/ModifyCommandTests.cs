@@ -62,6 +62,17 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void TrimArcPickedJustBeforeItsStartRemovesTheNearPiece()
+    {
+        // Arc 0°..90° on radius 100, cut at 60° by x = 50; the pick lies 2° before the start.
+        var s = new LenhPhien().Run("ARC", P(100, 0), P(70.710678, 70.710678), P(0, 100))
+            .Run("LINE", P(50, 0), P(50, 150), "").Run("TRIM", P(99.939, -3.49), "");
+        var a = s.One<CadArc>();
+        Assert.Equal(50, a.Start.X, 3);
+        Assert.Equal(0, a.End.X, 3);
+    }
+
+    [Fact]
     public void ExtendReachesBoundary()
     {
         var s = OneLine().Run("LINE", P(150, -50), P(150, 50), "").Run("EXTEND", P(90, 0), "");
