@@ -106,9 +106,9 @@ namespace GalbeLix.Core.Commands
             try { soDaXu = TrimExtendOps.ApplyFence(ctx, duong, cat, Edges); }
             finally { ctx.Undo.EndGroup(Name); }
 
-            // Records the count as the sum of all segments the drag touched. A later UNDO then
-            // steps back one segment at a time, not one whole drag.
-            GhiKetQua(soDaXu, ctx);
+            // Records the whole drag as one change, matching its single undo group, so a later
+            // UNDO steps back one whole drag.
+            GhiKetQua(soDaXu > 0 ? 1 : 0, ctx);
             string thao_tac = cat ? "cắt" : "kéo dài";
             ctx.Msg(soDaXu > 0 ? $"{Name}: {thao_tac} {soDaXu} nét theo đường kéo."
                                : $"{Name}: đường kéo không cắt qua nét nào {thao_tac} được.");

@@ -1,3 +1,4 @@
+using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
@@ -70,6 +71,19 @@ public class ModifyCommandTests
         var a = s.One<CadArc>();
         Assert.Equal(50, a.Start.X, 3);
         Assert.Equal(0, a.End.X, 3);
+    }
+
+    [Fact]
+    public void TrimUndoAfterDragStepsBackOnlyTheDrag()
+    {
+        var s = OneLine().Run("LINE", P(0, 20), P(100, 20), "").Run("LINE", P(50, -50), P(50, 50), "");
+        s.Ctx.Settings.TrimExtendMode = 0;
+        s.Run("TRIM", "");
+        ((TrimCommand)s.Engine.Active!).ApDungDuongKeoTuDo([P(80, -10), P(80, 30)], s.Ctx);
+        s.Engine.SubmitText("U", s.Ctx);
+        s.Engine.SubmitText("U", s.Ctx);
+        Assert.Equal(3, s.All<CadLine>().Count);
+        Assert.Equal(2, s.All<CadLine>().Count(l => l.End.X == 100));
     }
 
     [Fact]
