@@ -518,6 +518,7 @@ namespace GalbeLix.Core.Commands
             int changed = 0;
             foreach ((CadLine line, Vec2 at) in hits)
             {
+                if (ctx.Document.IsOnLockedLayer(line)) { continue; }
                 // Each line pushes its own undo step, so undoing a fence or window reverts one
                 // line at a time. The count includes only lines that actually changed.
                 if (trim ? TryTrimLine(ctx, line, at, edges) : TryExtendLine(ctx, line, at, edges)) { changed++; }

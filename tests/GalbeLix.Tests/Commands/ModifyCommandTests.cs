@@ -87,6 +87,17 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void TrimFenceSkipsLineOnLockedLayer()
+    {
+        var s = OneLine().Run("LINE", P(50, -50), P(50, 50), "");
+        var khoa = s.Doc.GetOrCreateLayer("KHOA");
+        khoa.IsLocked = true;
+        s.All<CadLine>().Single(l => l.Start.Y == 0).LayerId = khoa.Id;
+        s.Run("TRIM", "F", P(80, -10), P(80, 10), "", "");
+        Assert.Contains(s.All<CadLine>(), l => l.Start == P(0, 0) && l.End == P(100, 0));
+    }
+
+    [Fact]
     public void ExtendReachesBoundary()
     {
         var s = OneLine().Run("LINE", P(150, -50), P(150, 50), "").Run("EXTEND", P(90, 0), "");
