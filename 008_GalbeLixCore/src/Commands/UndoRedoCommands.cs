@@ -31,14 +31,14 @@ public sealed class UndoCommand : CadCommandBase
 
     /// <summary>
     /// Enter takes the default shown in brackets for whichever prompt is active: full undo for
-    /// Control, ON/Y for the toggles, one step otherwise.
+    /// Control, the current value for the toggles, one step otherwise.
     /// </summary>
     public override CommandResult OnEnter(CommandContext ctx) => _buoc switch
     {
         Buoc.MucDieuKhien => DatMuc(MucHoanTac.Tat_ca, ctx),
-        Buoc.TuGom => DatTuGom(true, ctx),
-        Buoc.GopThuPhong => DatGopThuPhong(true, ctx),
-        Buoc.GopLop => DatGopLop(true, ctx),
+        Buoc.TuGom => DatTuGom(ctx.Undo.TuGomTheoMuc, ctx),
+        Buoc.GopThuPhong => DatGopThuPhong(ctx.Undo.GopThuPhongVaRe, ctx),
+        Buoc.GopLop => DatGopLop(ctx.Undo.GopHopThoaiLop, ctx),
         _ => Lui(1, ctx)
     };
 
