@@ -124,11 +124,16 @@ public static class LinetypeCatalog
         // The alignment prefix must be exactly "A," with A in either case; anything else is
         // rejected.
         if (t.Length < 2 || (t[0] != 'A' && t[0] != 'a') || t[1] != ',') return false;
+        bool inBracket = false;
         foreach (var raw in t[2..].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            // Bracketed text or shape segments are skipped, but any following pieces split on
-            // their inner commas still reach the number parse.
-            if (raw.StartsWith('[')) continue;
+            // Bracketed text or shape segments are skipped, together with the pieces split on
+            // their inner commas up to the closing bracket.
+            if (inBracket || raw.StartsWith('['))
+            {
+                inBracket = !raw.EndsWith(']');
+                continue;
+            }
             // One unreadable or infinite value rejects the whole line; invariant culture keeps '.'
             // as the decimal mark.
             if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value)) return false;
