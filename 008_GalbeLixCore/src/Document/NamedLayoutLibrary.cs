@@ -231,8 +231,8 @@ public static class NamedLayoutLibrary
     public static IEnumerable<string> Names(ProjectDocument doc)
     {
         yield return ModelLayoutName;
-        // The strip is sorted by name, so the order set by Move does not show here.
-        foreach (var n in doc.NamedLayouts.Keys.OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
+        // The strip follows the map's stored order, so the order set by Move shows here.
+        foreach (var n in doc.NamedLayouts.Keys)
             yield return n;
     }
 
