@@ -86,9 +86,9 @@ namespace GalbeLix.Core.Document
         {
             return kind switch
             {
-                TableCellKind.Header => new TableCellStyle { Alignment = TableCellAlignment.MiddleCenter },
+                TableCellKind.Header => new TableCellStyle { Alignment = TableCellAlignment.MiddleCenter, Type = TableCellType.Header },
                 TableCellKind.Title => new TableCellStyle { Alignment = TableCellAlignment.MiddleCenter, TextHeightMm = 350, MergeCells = true },
-                _ => new TableCellStyle(),
+                _ => new TableCellStyle { Type = TableCellType.Data },
             };
         }
 
