@@ -190,7 +190,7 @@ public sealed class CadHatch : Entity
         // No vertex lies in the box and no edge crosses it, so the box is either fully inside the
         // polygon or separate from it. Here the box's centre is tested; a test of the polygon's
         // vertex average would miss a box that lies fully inside it.
-        var centroid = new Vec2(Boundary.Average(p => p.X), Boundary.Average(p => p.Y));
+        var centroid = new Vec2((min.X + max.X) / 2, (min.Y + max.Y) / 2);
         return ContainsPoint(centroid);
     }
 
@@ -812,11 +812,10 @@ public sealed class CadHatch : Entity
             return false;
 
         var delta = a - origin;
-        var s = Vec2.Cross(delta, dir) / denom;
-        // Only the segment's parameter s is limited, with a small tolerance so hits exactly at
-        // vertices still count. The line's parameter t is unbounded apart from a 1e12 guard
-        // against near-parallel blow-up.
-        if (s < -1e-9 || s > 1.0 + 1e-9)
+        // An edge counts only when its ends lie on opposite sides of the line, a vertex on the
+        // line being taken as the non-positive side, so a shared vertex is counted once. The
+        // line's parameter t is unbounded apart from a 1e12 guard against near-parallel blow-up.
+        if ((Vec2.Cross(dir, a - origin) > 0) == (Vec2.Cross(dir, b - origin) > 0))
             return false;
 
         t = Vec2.Cross(delta, seg) / denom;

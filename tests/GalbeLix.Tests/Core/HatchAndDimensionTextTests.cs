@@ -32,6 +32,16 @@ public class HatchAndDimensionTextTests
     }
 
     [Fact]
+    public void Ansi31_row_through_two_corners_is_drawn()
+    {
+        // The 45° row through (0,0) meets the square only at its corners (0,0) and (1000,1000).
+        var net = new CadHatch { Boundary = Square, Pattern = HatchPatterns.Ansi31 }.GeneratePatternSegments();
+        double diagonal = net.Where(s => Math.Abs(s.Item1.X - s.Item1.Y) < 1e-6 && Math.Abs(s.Item2.X - s.Item2.Y) < 1e-6)
+            .Sum(s => Vec2.Distance(s.Item1, s.Item2));
+        Assert.Equal(1000 * Math.Sqrt(2), diagonal, 3);
+    }
+
+    [Fact]
     public void Dimension_label_uses_prefix_style_and_override()
     {
         var styles = new DimStyleLibrary();
