@@ -172,7 +172,7 @@ namespace GalbeLix.Core.Entities
             yield return Insertion;
             yield return new Vec2(max.X, max.Y);
             yield return new Vec2(min.X, min.Y);
-            yield return new Vec2(min.X, max.Y);
+            yield return new Vec2(max.X, min.Y);
         }
 
         public override bool HitTest(Vec2 world, double tol)
