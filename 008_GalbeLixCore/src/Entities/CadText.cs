@@ -332,19 +332,23 @@ public sealed class CadText : Entity
         var lat = PhepLat;
         string[] dongChu = (DisplayContent ?? "").Split('\n');
         double[]? leDong = LeDongMm();
+        var (perCot, soCot, _) = ColumnPlan();
+        double buocCot = WrapWidthMm + ColumnGutterMm;
         for (int i = 0; i < dongChu.Length; i++)
         {
             string dong = dongChu[i];
             // Empty rows yield no characters but still take up their own row, since y comes from
-            // i.
+            // the row index.
             if (dong.Length == 0) continue;
+            int cot = soCot == 1 ? 0 : Math.Min(i / perCot, soCot - 1);
+            int hang = i - cot * perCot;
             // Each line is justified on its own measured width, not the block width, so shorter
             // lines centre or right-align inside the block.
             double mepTrai = -HorizontalAnchorOffset(Justify, TextMetrics.DoBeRong(dong, StyleName, Height));
             if (leDong != null && i < leDong.Length)
                 mepTrai += MTextBoTri.DoiNgang(Justify, leDong[i]);
             // Rows step downward from the first baseline by LineStep * Height.
-            double y = -i * LineStep * Height;
+            double y = -hang * LineStep * Height;
             // Mirroring maps y through the flip's offset and scale, so upside-down text reverses
             // the row order around the block.
             double yLat = lat.OffsetY + lat.ScaleY * y;
@@ -359,7 +363,7 @@ public sealed class CadText : Entity
                 double xLat = lat.OffsetX + lat.ScaleX * (lat.ScaleX < 0 ? x + rong : x);
                 // WidthFactor stretches only the along-baseline coordinate; a non-positive factor
                 // is treated as 1 here.
-                yield return new OKyTu(ky.ToString(), goc + right * (heSoRong * xLat) + up * yLat, i);
+                yield return new OKyTu(ky.ToString(), goc + right * (heSoRong * xLat + cot * buocCot) + up * yLat, i);
             }
         }
     }
