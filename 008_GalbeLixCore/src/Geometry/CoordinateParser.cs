@@ -103,7 +103,8 @@ public static partial class CoordinateParser
         // AbsoluteXy is tried before DistanceOnly and Polar because "10,5" would otherwise be read
         // by the comma-decimal rule of DistanceOnly as the single number 10,5. A match whose
         // numbers do not parse falls through to later patterns instead of failing.
-        if (m.Success && TryDouble(m.Groups[2].Value, out var ax) && TryDouble(m.Groups[3].Value, out var ay))
+        if (m.Success && !(chapNhanXyz && AbsoluteXyz.IsMatch(s))
+            && TryDouble(m.Groups[2].Value, out var ax) && TryDouble(m.Groups[3].Value, out var ay))
         {
             // Group 1 is the '#' prefix: with it the point is already in world coordinates and the
             // UCS is ignored.
@@ -111,8 +112,8 @@ public static partial class CoordinateParser
             return true;
         }
 
-        // XYZ is checked only after XY failed, so "1,2,3" never reaches here when it is a valid XY
-        // form; with three parts it cannot be.
+        // XYZ is checked after XY; when XYZ is enabled, a string matching the XYZ form is skipped
+        // by the XY branch above, so "1,2,3" is read here.
         if (chapNhanXyz)
         {
             m = AbsoluteXyz.Match(s);
@@ -127,7 +128,7 @@ public static partial class CoordinateParser
         m = RelativeXy.Match(s);
         // With no last point, "@dx,dy" is not rejected here but falls through; no later pattern
         // accepts a leading '@' without '<', so the result is false.
-        if (m.Success && lastPoint is { } last1
+        if (m.Success && !(chapNhanXyz && RelativeXyz.IsMatch(s)) && lastPoint is { } last1
             && TryDouble(m.Groups[1].Value, out var dxR) && TryDouble(m.Groups[2].Value, out var dyR))
         {
             // Relative offsets are rotated but not shifted by the UCS origin: an offset is a
