@@ -112,8 +112,16 @@ public static class BoDoc
     {
         var viNay = s.Vi;
         s.Tien(); // qua dấu nháy đơn
-        var biTrich = DocMotGiaTri(s);
-        return new DanhSach(new GiaTri[] { new KyHieu("trích-dẫn", viNay), biTrich }, viNay);
+        s.VaoSau(viNay);
+        try
+        {
+            var biTrich = DocMotGiaTri(s);
+            return new DanhSach(new GiaTri[] { new KyHieu("trích-dẫn", viNay), biTrich }, viNay);
+        }
+        finally
+        {
+            s.RaKhoiSau();
+        }
     }
 
     /// <summary>Đọc chuỗi «"…"» có dãy thoát. Không chấp nhận xuống dòng bên trong.</summary>
