@@ -1043,6 +1043,19 @@ public sealed class NoiKichBan
                 $"'{tu}' không phải một giá trị hợp lệ của '{khoa}'. " +
                 $"Nhận được: {string.Join(", ", Enum.GetNames(nen))}.", vi);
         }
+        if (nen == typeof(Vec2))
+        {
+            var d = CanDiem(gt, "sua " + khoa, vi);
+            return new Vec2(d.X, d.Y);
+        }
+        if (nen == typeof(Guid))
+        {
+            if (gt is MaVat mv) return mv.Ma;
+            string tuMa = ChuKichBan.Hien(gt);
+            if (Guid.TryParse(tuMa, out var g)) return g;
+            throw LoiTao.SaiKieu(
+                $"'{tuMa}' không phải một mã hợp lệ cho '{khoa}'.", vi);
+        }
 
 
 
