@@ -179,7 +179,7 @@ public sealed class UndoStack
             return;
         }
         // At level Mot the new entry replaces the single one kept.
-        if (Muc == MucHoanTac.Mot) _undo.Clear();
+        if (Muc == MucHoanTac.Mot) { _undo.Clear(); if (SanPhien.HasValue) SanPhien = 0; }
         _undo.Push(action);
         _redo.Clear();
         Changed?.Invoke();

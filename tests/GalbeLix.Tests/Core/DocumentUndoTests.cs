@@ -43,6 +43,19 @@ public class DocumentUndoTests
     }
 
     [Fact]
+    public void Level_one_session_keeps_its_own_step_undoable_and_drops_it_at_close()
+    {
+        var undo = new UndoStack();
+        undo.DatMuc(MucHoanTac.Mot);
+        undo.Push(new LambdaUndo("A", () => { }, () => { }));
+        undo.BatDauPhien();
+        undo.Push(new LambdaUndo("B", () => { }, () => { }));
+        Assert.True(undo.CanUndo);
+        undo.KetThucPhien();
+        Assert.Equal(0, undo.Depth);
+    }
+
+    [Fact]
     public void Unchanged_boundary_gives_an_empty_regen()
     {
         var doc = ProjectDocument.CreateDefault();
