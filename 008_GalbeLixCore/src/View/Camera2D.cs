@@ -111,7 +111,8 @@ public sealed class Camera2D
     public void PanScreen(double dx, double dy)
     {
         // Y is added because of the screen flip.
-        Target = new Vec2(Target.X - dx * Scale, Target.Y + dy * Scale);
+        // The screen-aligned offset is mapped back through the orbit so the content follows the drag.
+        Target = OrbitUnproject(new Vec2(Target.X - dx * Scale, Target.Y + dy * Scale));
     }
 
     public void ZoomAt(double sx, double sy, double viewW, double viewH, double factor)
