@@ -27,6 +27,14 @@ public class ArchitectureTests
     }
 
     [Fact]
+    public void A_wall_is_not_joined_to_the_line_of_a_distant_wall()
+    {
+        // Tường thứ hai dừng 100 mm trước đường kéo dài của tường thứ nhất, còn tường ấy ở xa 4000 mm.
+        var s = new AecPhien().Run("WALL", P(0, 0), P(1000, 0), "").Run("WALL", P(5000, 3000), P(5000, 100), "");
+        Assert.Equal(P(5000, 100), s.All<AecWall>()[1].End);
+    }
+
+    [Fact]
     public void Wall_layers_set_the_style_thickness_and_presets_load()
     {
         var s = new AecPhien();
@@ -49,6 +57,18 @@ public class ArchitectureTests
         s = new AecPhien().Phong().Run("SPACEAUTO");
         var room = Assert.Single(s.All<AecSpace>());
         Assert.InRange(room.AreaMm2, 15e6, 20e6);
+    }
+
+    [Fact]
+    public void Spaceauto_splits_at_a_partition_ending_just_short_and_skips_a_lone_wall()
+    {
+        var s = new AecPhien().Phong();
+        s.Doc.AddEntity(new AecWall { Start = P(2500, 4000), End = P(2500, 0.5), Thickness = 200 });
+        s.Run("SPACEAUTO");
+        Assert.Equal(2, s.All<AecSpace>().Count);
+
+        s = new AecPhien().Run("WALL", P(0, 0), P(5000, 0), "").Run("SPACEAUTO");
+        Assert.Empty(s.All<AecSpace>());
     }
 
     [Fact]

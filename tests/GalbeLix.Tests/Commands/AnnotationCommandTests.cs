@@ -1,3 +1,4 @@
+using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
@@ -14,11 +15,29 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void TextalignRightOnEnterLinesUpOnFirstTextsRightEdge()
+    {
+        var s = new LenhPhien().Run("TEXT", P(0, 0), "300", "0", "AB", "").Run("TEXT", P(0, -500), "300", "0", "ABCDEF", "");
+        foreach (var x in s.All<CadText>()) x.IsSelected = true;
+        s.Run("TEXTALIGN", "R", "");
+        var t = s.All<CadText>();
+        Assert.Equal(0, t[0].Position.X, 6);
+        Assert.Equal(t[0].Position.X + TextAlignCommand.DoBeRong(t[0]), t[1].Position.X + TextAlignCommand.DoBeRong(t[1]), 6);
+    }
+
+    [Fact]
     public void MtextInBoxIsMultiline()
     {
         var t = new LenhPhien().Run("MTEXT", P(0, 1000), P(2000, 0), "Dong 1\\PDong 2", "").One<CadText>();
         Assert.True(t.IsMultiline);
         Assert.Contains("Dong 2", t.Content);
+    }
+
+    [Fact]
+    public void MtextHeightOptionBeforeFirstCorner()
+    {
+        var t = new LenhPhien().Run("MTEXT", "H", "50", P(0, 1000), P(2000, 0), "Chu", "").One<CadText>();
+        Assert.Equal(50, t.Height);
     }
 
     [Fact]
@@ -133,5 +152,18 @@ public class AnnotationCommandTests
         s.Run("U");
         Assert.Equal("ANSI31", h.Pattern);
         Assert.Equal(1, h.PatternScale);
+    }
+
+    [Fact]
+    public void HatchRecreatedBoundaryLinksEveryLoop()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 100)).Run("RECTANG", P(40, 40), P(60, 60))
+            .Run("HATCH", P(20, 20), "");
+        var h = s.One<CadHatch>();
+        s.Run("HATCHEDIT");
+        ((HatchEditCommand)s.Engine.Active!).BeginRecreate(h, s.Ctx);
+        s.Engine.SubmitText("P", s.Ctx);
+        s.Engine.SubmitText("Y", s.Ctx);
+        Assert.Equal(s.All<CadPolyline>().Skip(2).Select(p => p.Id), h.BoundaryEntityIds);
     }
 }

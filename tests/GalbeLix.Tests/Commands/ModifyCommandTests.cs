@@ -1,3 +1,4 @@
+using GalbeLix.Core.Commands;
 using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
@@ -62,6 +63,41 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void TrimArcPickedJustBeforeItsStartRemovesTheNearPiece()
+    {
+        // Arc 0°..90° on radius 100, cut at 60° by x = 50; the pick lies 2° before the start.
+        var s = new LenhPhien().Run("ARC", P(100, 0), P(70.710678, 70.710678), P(0, 100))
+            .Run("LINE", P(50, 0), P(50, 150), "").Run("TRIM", P(99.939, -3.49), "");
+        var a = s.One<CadArc>();
+        Assert.Equal(50, a.Start.X, 3);
+        Assert.Equal(0, a.End.X, 3);
+    }
+
+    [Fact]
+    public void TrimUndoAfterDragStepsBackOnlyTheDrag()
+    {
+        var s = OneLine().Run("LINE", P(0, 20), P(100, 20), "").Run("LINE", P(50, -50), P(50, 50), "");
+        s.Ctx.Settings.TrimExtendMode = 0;
+        s.Run("TRIM", "");
+        ((TrimCommand)s.Engine.Active!).ApDungDuongKeoTuDo([P(80, -10), P(80, 30)], s.Ctx);
+        s.Engine.SubmitText("U", s.Ctx);
+        s.Engine.SubmitText("U", s.Ctx);
+        Assert.Equal(3, s.All<CadLine>().Count);
+        Assert.Equal(2, s.All<CadLine>().Count(l => l.End.X == 100));
+    }
+
+    [Fact]
+    public void TrimFenceSkipsLineOnLockedLayer()
+    {
+        var s = OneLine().Run("LINE", P(50, -50), P(50, 50), "");
+        var khoa = s.Doc.GetOrCreateLayer("KHOA");
+        khoa.IsLocked = true;
+        s.All<CadLine>().Single(l => l.Start.Y == 0).LayerId = khoa.Id;
+        s.Run("TRIM", "F", P(80, -10), P(80, 10), "", "");
+        Assert.Contains(s.All<CadLine>(), l => l.Start == P(0, 0) && l.End == P(100, 0));
+    }
+
+    [Fact]
     public void ExtendReachesBoundary()
     {
         var s = OneLine().Run("LINE", P(150, -50), P(150, 50), "").Run("EXTEND", P(90, 0), "");
@@ -78,11 +114,28 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void FilletPolylineSkipsCornersThatOverlapOnShortEdge()
+    {
+        var s = new LenhPhien().Run("RECTANG", P(0, 0), P(100, 20)).Run("FILLET", "R", "15").Run("FILLET", "P", P(50, 0));
+        var v = s.One<CadPolyline>().Vertices;
+        Assert.Equal(6, v.Count);
+        Assert.All(v.Zip(v.Skip(1)), d => Assert.True((d.Second - d.First).Length > 1e-6));
+    }
+
+    [Fact]
     public void ChamferByDistancesAddsBevel()
     {
         var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("CHAMFER", "D", "10", "10", P(50, 0), P(0, 50));
         Assert.Equal(3, s.All<CadLine>().Count);
         Assert.Contains(s.All<CadLine>(), x => Math.Abs(Vec(x) - Math.Sqrt(200)) < 1e-6);
+    }
+
+    [Fact]
+    public void ChamferUndoRestoresTrimmedLines()
+    {
+        var s = OneLine().Run("LINE", P(0, 0), P(0, 100), "").Run("CHAMFER", "D", "10", "10", P(50, 0), P(0, 50)).Run("U");
+        Assert.Equal(2, s.All<CadLine>().Count);
+        Assert.All(s.All<CadLine>(), x => Assert.Equal(P(0, 0), x.Start));
     }
 
     private static double Vec(CadLine x) => (x.End - x.Start).Length;
@@ -132,6 +185,13 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void UndoAfterOopsErasesRestoredLineAgain()
+    {
+        var s = OneLine().Run("ERASE", "ALL", "").Run("OOPS").Run("U");
+        Assert.Empty(s.All<CadLine>());
+    }
+
+    [Fact]
     public void RectangularArrayCopiesRowsAndColumns()
     {
         var s = new LenhPhien().Run("CIRCLE", P(0, 0), "5").Run("ARRAY", "ALL", "", "R", "2", "3", "50", "40");
@@ -144,6 +204,14 @@ public class ModifyCommandTests
     public void PeditClosesPolyline()
     {
         var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("PEDIT", P(50, 0), "C", "");
+        Assert.True(s.One<CadPolyline>().IsClosed);
+    }
+
+    [Fact]
+    public void PeditUndoOfLineConversionKeepsPickedPolylines()
+    {
+        var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("LINE", P(200, 0), P(300, 0), "")
+            .Run("PEDIT", "M", "ALL", "", "Y", "U", "C", "");
         Assert.True(s.One<CadPolyline>().IsClosed);
     }
 }
