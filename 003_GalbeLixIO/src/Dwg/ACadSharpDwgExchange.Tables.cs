@@ -20,7 +20,7 @@ namespace GalbeLix.IO.Dwg;
 /// </summary>
 public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
 {
-    // Thành viên: xem phần ở ACadSharpDwgExchange.14.cs (bản chèn, khối ẩn "*T{n}", bảng, kho kiểu).
+    // Thành viên: xem phần ở ACadSharpDwgExchange.DxfWriters.cs (bản chèn, khối ẩn "*T{n}", bảng, kho kiểu).
     private sealed partial class BangGocCho
     {
     }

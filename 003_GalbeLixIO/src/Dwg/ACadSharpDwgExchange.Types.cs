@@ -70,7 +70,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         double K,
         bool MacDinh);
 
-    // Thành viên: xem phần ở ACadSharpDwgExchange.13.cs.
+    // Thành viên: xem phần ở ACadSharpDwgExchange.AttributesHatchScale.cs.
     private sealed partial class HatchTho
     {
     }
