@@ -90,7 +90,7 @@ public static class ChuGiaiCoDien {
     public static readonly string[] TieuDeCot = ["KÝ HIỆU", "TÊN GỌI", "ĐƠN VỊ", "SỐ LƯỢNG"];
 
     /// <summary>Đo bề rộng chữ ở cao chữ của bảng.</summary>
-    internal static double xf(string s) => TextMetrics.DoBeRong(s, "", CaoChuMm);
+    internal static double DoRongChu(string s) => TextMetrics.DoBeRong(s, "", CaoChuMm);
 
     /// <summary>
     /// Every width includes 500 mm of padding. The symbol column is at least 1 000 mm and the name
@@ -99,10 +99,10 @@ public static class ChuGiaiCoDien {
     public static double[] BeRongCot(IReadOnlyList<DongChuGiai> dong) {
         const double le = 500;
         return [
-            Math.Max(RongCotKyHieuMm, xf(TieuDeCot[0]) + le),
-            Math.Max(2_500, dong.Select(d => xf(d.Ten)).Append(xf(TieuDeCot[1])).Max() + le),
-            Math.Max(xf(TieuDeCot[2]), dong.Select(d => xf(d.DonVi)).DefaultIfEmpty(0).Max()) + le,
-            Math.Max(xf(TieuDeCot[3]), dong.Select(d => xf(d.SoLuong)).DefaultIfEmpty(0).Max()) + le,
+            Math.Max(RongCotKyHieuMm, DoRongChu(TieuDeCot[0]) + le),
+            Math.Max(2_500, dong.Select(d => DoRongChu(d.Ten)).Append(DoRongChu(TieuDeCot[1])).Max() + le),
+            Math.Max(DoRongChu(TieuDeCot[2]), dong.Select(d => DoRongChu(d.DonVi)).DefaultIfEmpty(0).Max()) + le,
+            Math.Max(DoRongChu(TieuDeCot[3]), dong.Select(d => DoRongChu(d.SoLuong)).DefaultIfEmpty(0).Max()) + le,
         ];
     }
 
