@@ -44,9 +44,9 @@ public sealed partial class ACadSharpDwgExchange
     public bool NapThamChieuNgoai { get; init; } = true;
 
     // ── Vân tay ──────────────────────────────────────────────────────────
-    private static string np(double v) => Math.Round(v, 3).ToString("0.###", CultureInfo.InvariantCulture);
+    private static string So3Le(double v) => Math.Round(v, 3).ToString("0.###", CultureInfo.InvariantCulture);
 
-    private static string nq(double goc) => NormalizePositive(goc).ToString("0.####", CultureInfo.InvariantCulture);
+    private static string Goc4Le(double goc) => NormalizePositive(goc).ToString("0.####", CultureInfo.InvariantCulture);
 
     // ── Hình đơn giản của đối tượng AEC ──────────────────────────────────
     private static Ac.Line NetAc(Vec2 a, Vec2 b) => new(new XYZ(a.X, a.Y, 0), new XYZ(b.X, b.Y, 0));

@@ -185,17 +185,17 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
     {
         switch (ent)
         {
-            case LwPolyline p: return "PL:" + string.Join(";", p.Vertices.Select(v => np(v.Location.X) + "," + np(v.Location.Y)));
-            case ACadSharp.Entities.Line l: return $"LN:{np(l.StartPoint.X)},{np(l.StartPoint.Y)};{np(l.EndPoint.X)},{np(l.EndPoint.Y)}";
-            case ACadSharp.Entities.TextEntity t: return $"TX:{np(t.InsertPoint.X)},{np(t.InsertPoint.Y)};{t.Value}";
-            case ACadSharp.Entities.Arc a: { double end = NormalizePositive(a.EndAngle - a.StartAngle); return "AR:" + nq(a.StartAngle) + ";" + nq(a.StartAngle + end / 2) + ";" + nq(a.StartAngle + end); }
-            case ACadSharp.Entities.Circle c: return $"CI:{np(c.Center.X)},{np(c.Center.Y)};{np(c.Radius)}";
-            case ACadSharp.Entities.Point p: return "PT:" + np(p.Location.X) + "," + np(p.Location.Y);
+            case LwPolyline p: return "PL:" + string.Join(";", p.Vertices.Select(v => So3Le(v.Location.X) + "," + So3Le(v.Location.Y)));
+            case ACadSharp.Entities.Line l: return $"LN:{So3Le(l.StartPoint.X)},{So3Le(l.StartPoint.Y)};{So3Le(l.EndPoint.X)},{So3Le(l.EndPoint.Y)}";
+            case ACadSharp.Entities.TextEntity t: return $"TX:{So3Le(t.InsertPoint.X)},{So3Le(t.InsertPoint.Y)};{t.Value}";
+            case ACadSharp.Entities.Arc a: { double end = NormalizePositive(a.EndAngle - a.StartAngle); return "AR:" + Goc4Le(a.StartAngle) + ";" + Goc4Le(a.StartAngle + end / 2) + ";" + Goc4Le(a.StartAngle + end); }
+            case ACadSharp.Entities.Circle c: return $"CI:{So3Le(c.Center.X)},{So3Le(c.Center.Y)};{So3Le(c.Radius)}";
+            case ACadSharp.Entities.Point p: return "PT:" + So3Le(p.Location.X) + "," + So3Le(p.Location.Y);
             case ACadSharp.Entities.Insert i:
                 string? bUV = i.Block?.Name;
                 if (bUV != null && bUV.StartsWith(TienToKhoiCoDien, StringComparison.Ordinal)) // khối RENNOBEX_: chỉ tên + điểm chèn
-                    return $"IN:{bUV};{np(i.InsertPoint.X)},{np(i.InsertPoint.Y)}";
-                return $"IN:{i.Block?.Name};{np(i.InsertPoint.X)},{np(i.InsertPoint.Y)};{np(i.Rotation * 180.0 / Math.PI)};{np(i.XScale)},{np(i.YScale)}";
+                    return $"IN:{bUV};{So3Le(i.InsertPoint.X)},{So3Le(i.InsertPoint.Y)}";
+                return $"IN:{i.Block?.Name};{So3Le(i.InsertPoint.X)},{So3Le(i.InsertPoint.Y)};{So3Le(i.Rotation * 180.0 / Math.PI)};{So3Le(i.XScale)},{So3Le(i.YScale)}";
             default: return null; // hình dạng không lập vân tay (Spline, OLE2, …)
         }
     }
