@@ -302,17 +302,17 @@ public sealed class DimStyleCommand : CadCommandBase
 
     public static IEnumerable<string> DongBien(DimStyleDefinition s)
     {
-        yield return $"  {"DIMASZ",-12}{cbm(s.ArrowSizeMm),-12} Cỡ đầu mút";
+        yield return $"  {"DIMASZ",-12}{SoGon(s.ArrowSizeMm),-12} Cỡ đầu mút";
         yield return $"  {"DIMDEC",-12}{s.DecimalPlaces,-12} Số chữ số thập phân";
-        yield return $"  {"DIMDLE",-12}{cbm(s.DimLineExtendMm),-12} Đường kích thước nhô quá đường gióng";
-        yield return $"  {"DIMEXE",-12}{cbm(s.ExtLineExtendMm),-12} Đường gióng nhô quá đường kích thước";
-        yield return $"  {"DIMEXO",-12}{cbm(s.ExtLineOffsetMm),-12} Hở đường gióng tới điểm đo";
-        yield return $"  {"DIMGAP",-12}{cbm(s.TextGapMm),-12} Hở chữ tới đường kích thước";
-        yield return $"  {"DIMLFAC",-12}{cbm(s.MeasurementScale),-12} Hệ số nhân trị số đo";
-        yield return $"  {"DIMRND",-12}{cbm(s.RoundingMm),-12} Làm tròn trị số đo";
-        yield return $"  {"DIMSCALE",-12}{cbm(s.OverallScale),-12} Hệ số tỉ lệ tổng thể";
-        yield return $"  {"DIMTSZ",-12}{cbm(s.TickSizeMm),-12} Cỡ gạch chéo (0 = theo cỡ đầu mút)";
-        yield return $"  {"DIMTXT",-12}{cbm(s.TextHeightMm),-12} Chiều cao chữ";
+        yield return $"  {"DIMDLE",-12}{SoGon(s.DimLineExtendMm),-12} Đường kích thước nhô quá đường gióng";
+        yield return $"  {"DIMEXE",-12}{SoGon(s.ExtLineExtendMm),-12} Đường gióng nhô quá đường kích thước";
+        yield return $"  {"DIMEXO",-12}{SoGon(s.ExtLineOffsetMm),-12} Hở đường gióng tới điểm đo";
+        yield return $"  {"DIMGAP",-12}{SoGon(s.TextGapMm),-12} Hở chữ tới đường kích thước";
+        yield return $"  {"DIMLFAC",-12}{SoGon(s.MeasurementScale),-12} Hệ số nhân trị số đo";
+        yield return $"  {"DIMRND",-12}{SoGon(s.RoundingMm),-12} Làm tròn trị số đo";
+        yield return $"  {"DIMSCALE",-12}{SoGon(s.OverallScale),-12} Hệ số tỉ lệ tổng thể";
+        yield return $"  {"DIMTSZ",-12}{SoGon(s.TickSizeMm),-12} Cỡ gạch chéo (0 = theo cỡ đầu mút)";
+        yield return $"  {"DIMTXT",-12}{SoGon(s.TextHeightMm),-12} Chiều cao chữ";
         yield return "  " + DescribeDetails(s);
     }
 
@@ -1193,7 +1193,7 @@ public sealed class DimStyleCommand : CadCommandBase
         ["LT"] = "lớp riêng của chữ kích thước (rỗng = theo đối tượng)",
     };
 
-    internal static string cbm(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
+    internal static string SoGon(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
 
     private static CommandResult UnknownOption(CommandContext ctx)
     {

@@ -150,7 +150,7 @@ public sealed class CadPolyline : Entity
         // If every start and end width matches the first one within 1e-12, the list collapses into
         // Width and the per-segment lists are cleared.
         double dong = ws[0].Dau;
-        if (ws.All(w => bsw(w.Dau, dong) && bsw(w.Cuoi, dong)))
+        if (ws.All(w => GanBang(w.Dau, dong) && GanBang(w.Cuoi, dong)))
         {
             Width = dong;
             StartWidths = new List<double>();
@@ -166,7 +166,7 @@ public sealed class CadPolyline : Entity
     /// This uses an absolute tolerance of 1e-12, so widths that are very close but not identical
     /// still count as uniform.
     /// </summary>
-    internal static bool bsw(double a, double b) => Math.Abs(a - b) <= 1e-12;
+    internal static bool GanBang(double a, double b) => Math.Abs(a - b) <= 1e-12;
 
     /// <summary>
     /// Đảo chiều: đảo thứ tự đỉnh, bulge đổi dấu, bề rộng đầu/cuối hoán đổi theo đoạn.
