@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         Console.WriteLine($"UITEST B7 [{nhan}] doi tuong sinh ra = {DemDoiTuong() - truoc}, ghi chu 'Da bo' = {DemGhiChuDaBo() - noteTruoc}, Chay bat = {chay?.IsEnabled}, Bo bat = {bo?.IsEnabled}");
     }
 
-    void MainWindow_Loaded(object a, RoutedEventArgs b)
+    void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         KhoiDongTrace.Moc("Loaded: bắt đầu");
         ApplyWorkspace(WorkspaceCombo.SelectedIndex);
