@@ -9,7 +9,6 @@ using GalbeLix.Core;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Text;
-using CSLayer = ACadSharp.Tables.Layer;
 using LibArc = ACadSharp.Entities.Arc;
 using LibCircle = ACadSharp.Entities.Circle;
 using LibEllipse = ACadSharp.Entities.Ellipse;

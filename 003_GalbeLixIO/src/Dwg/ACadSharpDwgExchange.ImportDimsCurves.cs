@@ -11,8 +11,6 @@ using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
 
 using CadDoc = ACadSharp.CadDocument;
-using Ent = ACadSharp.Entities.Entity;
-using Ln = ACadSharp.Tables.Layer;
 
 namespace GalbeLix.IO.Dwg;
 

@@ -10,7 +10,7 @@ using GalbeLix.Aec;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Entities;
-using Cad = ACadSharp.Entities;
+using Ac = ACadSharp.Entities;
 using CadDoc = ACadSharp.CadDocument;
 
 namespace GalbeLix.IO.Dwg
@@ -22,7 +22,7 @@ namespace GalbeLix.IO.Dwg
         // chon loai chinh xac (typed cast)
         // ===================================================================
         private static GalbeLix.Core.Entities.Entity? MapAcEntityByType(
-            Cad.Entity ent, Guid layerId, Guid levelId, bool kieuDaoDocDuoc)
+            Ac.Entity ent, Guid layerId, Guid levelId, bool kieuDaoDocDuoc)
         {
             // Order matters here: AttributeDefinition derives from TextEntity, so its case must
             // stay above the TextEntity case or attribute definitions would be mapped as plain
@@ -30,7 +30,7 @@ namespace GalbeLix.IO.Dwg
             // result.
             switch (ent)
             {
-            case Cad.Line acLine:
+            case Ac.Line acLine:
             {
                 var cadLine = new GalbeLix.Core.Entities.CadLine
                 {
@@ -42,7 +42,7 @@ namespace GalbeLix.IO.Dwg
                 return cadLine;
             }
 
-            case Cad.Arc arc:
+            case Ac.Arc arc:
             {
                 var cadArc = new GalbeLix.Core.Entities.CadArc
                 {
@@ -55,7 +55,7 @@ namespace GalbeLix.IO.Dwg
                 return cadArc;
             }
 
-            case Cad.Circle circle:
+            case Ac.Circle circle:
             {
                 var cadCircle = new GalbeLix.Core.Entities.CadCircle
                 {
@@ -67,7 +67,7 @@ namespace GalbeLix.IO.Dwg
                 return cadCircle;
             }
 
-            case Cad.LwPolyline lw:
+            case Ac.LwPolyline lw:
             {
                 var poly = new GalbeLix.Core.Entities.CadPolyline
                 {
@@ -87,13 +87,13 @@ namespace GalbeLix.IO.Dwg
                 return DocBeRong(poly, ngayBong, widths);
             }
 
-            case Cad.AttributeDefinition attDef:
+            case Ac.AttributeDefinition attDef:
                 return MapAttributeDefinition(attDef, layerId, levelId);
 
-            case Cad.TextEntity textEntity:
+            case Ac.TextEntity textEntity:
                 return MapText(textEntity, layerId, levelId);
 
-            case Cad.MText mText:
+            case Ac.MText mText:
             {
                 // MText là thành phần phụ của MLeader thì bỏ qua — chữ đó
                 // đã được đọc cùng đường dẫn.
@@ -101,51 +101,51 @@ namespace GalbeLix.IO.Dwg
                 return MapMText(mText, layerId, levelId);
             }
 
-            case Cad.DimensionArc aDim:
+            case Ac.DimensionArc aDim:
                 return GanXDataKichThuoc(MapArcDimension(aDim, layerId, levelId), aDim);
 
-            case Cad.DimensionLinear lDim:
+            case Ac.DimensionLinear lDim:
                 return GanXDataKichThuoc(MapAlignedDimension(
                     lDim, layerId, levelId, false, lDim.Rotation), lDim);
 
-            case Cad.DimensionAligned aDimLine:
+            case Ac.DimensionAligned aDimLine:
                 return GanXDataKichThuoc(MapAlignedDimension(
                     aDimLine, layerId, levelId, true), aDimLine);
 
-            case Cad.DimensionRadius radDim:
+            case Ac.DimensionRadius radDim:
                 return GanXDataKichThuoc(MapRadialDimension(radDim, layerId, levelId, false), radDim);
 
-            case Cad.DimensionDiameter diaDim:
+            case Ac.DimensionDiameter diaDim:
                 return GanXDataKichThuoc(MapRadialDimension(diaDim, layerId, levelId, true), diaDim);
 
-            case Cad.DimensionOrdinate ordDim:
+            case Ac.DimensionOrdinate ordDim:
                 return GanXDataKichThuoc(MapOrdinateDimension(ordDim, layerId, levelId), ordDim);
 
-            case Cad.DimensionAngular2Line ang2Dim:
+            case Ac.DimensionAngular2Line ang2Dim:
                 return GanXDataKichThuoc(MapAngularDimension(ang2Dim, layerId, levelId), ang2Dim);
 
-            case Cad.DimensionAngular3Pt ang3Dim:
+            case Ac.DimensionAngular3Pt ang3Dim:
                 return GanXDataKichThuoc(MapAngular3PtDimension(ang3Dim, layerId, levelId), ang3Dim);
 
-            case Cad.MultiLeader multiLeader:
+            case Ac.MultiLeader multiLeader:
                 return DocMultiLeader(multiLeader, layerId, levelId);
 
-            case Cad.Hatch hatch:
+            case Ac.Hatch hatch:
                 return MapHatch(hatch, layerId, levelId, kieuDaoDocDuoc);
 
-            case Cad.Leader legacyLeader:
+            case Ac.Leader legacyLeader:
                 if (LaThanhPhanPhuMLeader(legacyLeader)) return null;
                 // Conversion to a multileader is tried first. The plain leader mapping is used
                 // only when DocMLeader returns null.
                 return (GalbeLix.Core.Entities.Entity?)DocMLeader(legacyLeader, layerId, levelId) ?? MapLeader(legacyLeader, layerId, levelId);
 
-            case Cad.Ellipse ellipse:
+            case Ac.Ellipse ellipse:
                 return MapEllipse(ellipse, layerId, levelId);
 
-            case Cad.Spline spline:
+            case Ac.Spline spline:
                 return MapSpline(spline, layerId, levelId);
 
-            case Cad.Point cadPoint:
+            case Ac.Point cadPoint:
             {
                 var point = new GalbeLix.Core.Entities.CadPoint
                 {
@@ -156,25 +156,25 @@ namespace GalbeLix.IO.Dwg
                 return point;
             }
 
-            case Cad.Polyline2D p2d:
+            case Ac.Polyline2D p2d:
                 return MapPolyline2D(p2d, layerId, levelId);
 
-            case Cad.Polyline3D p3d:
+            case Ac.Polyline3D p3d:
                 return MapPolyline3D(p3d, layerId, levelId);
 
-            case Cad.Solid solid:
+            case Ac.Solid solid:
                 return MapSolid(solid, layerId, levelId);
 
-            case Cad.Face3D face3D:
+            case Ac.Face3D face3D:
                 return MapFace3D(face3D, layerId, levelId);
 
-            case Cad.Wipeout wipeout:
+            case Ac.Wipeout wipeout:
                 return MapWipeout(wipeout, layerId, levelId);
 
-            case Cad.RasterImage rasterImage:
+            case Ac.RasterImage rasterImage:
                 return MapRasterImage(rasterImage, layerId, levelId);
 
-            case Cad.Insert insert:
+            case Ac.Insert insert:
                 return MapInsert(insert, layerId, levelId);
 
             default:
@@ -234,7 +234,7 @@ namespace GalbeLix.IO.Dwg
                 ? TextMirrorFlag.UpsideDown : TextMirrorFlag.None);
 
         /// <summary>Ghi Core canh/điểm neo vào TextEntity AcCad.</summary>
-        private static void GhiCanhLe(Cad.TextEntity te, TextJustify ngang,
+        private static void GhiCanhLe(Ac.TextEntity te, TextJustify ngang,
                                       TextVerticalJustify doc,
                                       Vec2 neo, Vec2 chanChu)
         {
@@ -252,7 +252,7 @@ namespace GalbeLix.IO.Dwg
         // ===================================================================
         // TEXT
         // ===================================================================
-        private static GalbeLix.Core.Entities.CadText MapText(Cad.TextEntity text,
+        private static GalbeLix.Core.Entities.CadText MapText(Ac.TextEntity text,
             Guid layerId, Guid levelId)
         {
             var (ngang, doc, diemNeo) = DocCanhLe(
@@ -320,7 +320,7 @@ namespace GalbeLix.IO.Dwg
             return cadText;
         }
 
-        private static GalbeLix.Core.Entities.CadText MapMText(Cad.MText mtext, Guid layerId, Guid levelId)
+        private static GalbeLix.Core.Entities.CadText MapMText(Ac.MText mtext, Guid layerId, Guid levelId)
         {
             double height = mtext.Height > 0 ? mtext.Height : CaoChuKetCau;
             // Giải mã Unicode trong chuỗi MText trước.
@@ -330,7 +330,7 @@ namespace GalbeLix.IO.Dwg
             // decoded escapes.
             string okUni = daGiai == (mtext.Value ?? "")
                 ? mtext.PlainText
-                : new Cad.MText { Value = daGiai }.PlainText;
+                : new Ac.MText { Value = daGiai }.PlainText;
             // Chuyển định dạng MText sang dạng Core; null thì dùng chữ thường.
             string? giaiMa = GalbeLix.Core.Text.MTextFormat
                 .FromExchange(daGiai, height);
@@ -371,7 +371,7 @@ namespace GalbeLix.IO.Dwg
         /// <summary>
         /// Ghi cột của CadText Core vào ColumnData của MText ACad (㊳b).
         /// </summary>
-        private static void GhiCotMText(Cad.MText mt,
+        private static void GhiCotMText(Ac.MText mt,
             GalbeLix.Core.Entities.CadText text)
         {
             // A count of 1 means a single ordinary column, so nothing is written. A missing
@@ -405,7 +405,7 @@ namespace GalbeLix.IO.Dwg
         /// Cột của MText ACad → CadText Core (㊳b). Cột động cho
         /// ColumnCount = 0.
         /// </summary>
-        private static void DocCotMText(Cad.MText mtext,
+        private static void DocCotMText(Ac.MText mtext,
             GalbeLix.Core.Entities.CadText t)
         {
             var cd = mtext.ColumnData;

@@ -17,11 +17,8 @@ using Color = ACadSharp.Color;
 using Entity = GalbeLix.Core.Entities.Entity;
 using Hatch = ACadSharp.Entities.Hatch;
 using Ellipse = GalbeLix.Core.Entities.CadEllipse;
-using Image = GalbeLix.Core.Entities.CadImageReference;
-using MText = GalbeLix.Core.Entities.CadText;
 using Point = GalbeLix.Core.Entities.CadPoint;
 using Spline = GalbeLix.Core.Entities.CadSpline;
-using Text = GalbeLix.Core.Entities.CadText;
 
 namespace GalbeLix.IO.Dwg;
 

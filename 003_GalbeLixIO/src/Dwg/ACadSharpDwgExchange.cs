@@ -14,9 +14,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Arc = ACadSharp.Entities.Arc;
 using Hatch = ACadSharp.Entities.Hatch;
-using IMText = GalbeLix.Core.Entities.CadText;
 using Spline = ACadSharp.Entities.Spline;
-using Image = GalbeLix.Core.Entities.CadImageReference;
 
 namespace GalbeLix.IO.Dwg;
 
