@@ -9,7 +9,6 @@ using GalbeLix.Core.Geometry;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
-using SkiaPaths = SkiaSharp.SKPath;
 using SkiaRect = SkiaSharp.SKRect;
 
 namespace GalbeLix.Ui.Wpf;
@@ -382,7 +381,7 @@ public sealed partial class CadCanvas : SKElement
                 var (cx, cy) = Camera.WorldToScreen(k.Tam, w, h);
                 float r = (float)(k.BanKinh / Camera.Scale);
                 canvas.DrawLine((float)cx, (float)cy, (float)cx + r, (float)cy, mem);
-                using var cung = new SkiaPaths();
+                using var cung = new SKPath();
                 // Skia measures angles clockwise because screen y points down, so the world angles
                 // are negated.
                 cung.AddArc(new SkiaRect((float)cx - r, (float)cy - r, (float)cx + r, (float)cy + r),

@@ -9,7 +9,6 @@ using GalbeLix.Core.Document;
 using GalbeLix.Core.Geometry;
 using GalbeLix.Core.Entities;
 using WpfKey = System.Windows.Input.Key;
-using IoFileIO = System.IO.File;
 using GalbeLix.Aec;
 using DocConstruct = GalbeLix.Core.Document.Construct;    // tránh đụng với GalbeLix.Core.Entities.Construct nếu có
 using GalbeLix.Core.Text;
