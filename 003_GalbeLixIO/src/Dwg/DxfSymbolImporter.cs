@@ -9,9 +9,8 @@ using Entity = GalbeLix.Core.Entities.Entity;
 namespace GalbeLix.IO.Dwg;
 
 /// <summary>
-/// CFG354 (CFG127). Nhập 2D symbol từ DXF khi <see cref="Libraries.SymbolDatasheet"/> tìm thấy ký hiệu
-/// nhưng YAML không bơm geometry (symbol 2D intentional). Chỉ 2D DXF — 3D phần tin cả sau CFG343,
-/// còn 2D chỉ cần HOST-SPEC §3.3.3.
+/// Nhập 2D symbol từ DXF khi <see cref="Libraries.SymbolDatasheet"/> tìm thấy ký hiệu
+/// nhưng YAML không bơm geometry (symbol 2D intentional). Chỉ 2D DXF.
 /// </summary>
 public static class DxfSymbolImporter
 {
@@ -21,7 +20,6 @@ public static class DxfSymbolImporter
     /// <summary>
     /// Đọc DXF, mở Insert trong model space/block chính, map bằng DWG faithfulness path, gói thành
     /// <see cref="BlockDefinition"/>. Null nếu không File.Exists / không gì hữu ích.
-    /// CFG372 (Kiểm #125 bục: Insert trong DXF symbols).
     /// </summary>
     public static BlockDefinition? TryImport(string dxfPath, string blockName,
         double scale = 25.4)
@@ -58,7 +56,7 @@ public static class DxfSymbolImporter
                     e.Transform(p => new Vec2(p.X * scale, p.Y * scale));
             }
 
-            // CFG372: Insert với basePoint lệch (0,0) → ký hiệu chèn lệch. Dịch
+            // Insert với basePoint lệch (0,0) → ký hiệu chèn lệch. Dịch
             // hình đã map về tâm gốc trước khi gói BlockDefinition.
             CenterAtOrigin(ents);
 
@@ -78,7 +76,7 @@ public static class DxfSymbolImporter
         string.Equals(name, "*Model_Space", StringComparison.OrdinalIgnoreCase)
         || name?.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) == true;
 
-    /// <summary>Hình học hoặc mở Insert (CFG372). Insert invisible bị bỏ.</summary>
+    /// <summary>Hình học hoặc mở Insert. Insert invisible bị bỏ.</summary>
     private static void ThemHinh(List<Entity> ra, ACadSharp.Entities.Entity ent, int sau)
     {
         // Invisible entities are dropped before the Insert check, so a hidden Insert drops its
@@ -94,7 +92,7 @@ public static class DxfSymbolImporter
     }
 
     /// <summary>
-    /// CFG372 (Kiểm #125): mở CadBlockReference trong DXF symbol ra entity gốc với
+    /// Mở CadBlockReference trong DXF symbol ra entity gốc với
     /// RaToaDoBanVe. Insert lồng trong block được mở đệ quy tới độ sâu giới hạn; block rỗng bị bỏ.
     /// </summary>
     private static void MoBanChen(List<Entity> ra, Insert chen, int sau)

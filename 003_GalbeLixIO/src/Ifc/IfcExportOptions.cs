@@ -3,7 +3,7 @@ using GalbeLix.Aec.Styles;
 
 namespace GalbeLix.IO.Ifc;
 
-/// <summary>Tham số xuất IFC (Phase 6.0/6.1).</summary>
+/// <summary>Tham số xuất IFC.</summary>
 public sealed class IfcExportOptions
 {
     /// <summary>

@@ -4,7 +4,7 @@ using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.IO.Pdf;
 
-/// <summary>Plot thiết kế theo occurrence <b>Layout</b>: tờ giấy + khung nhìn (<c>VIEW</c>) chiếu model (TuTinh v4 §188).</summary>
+/// <summary>Plot thiết kế theo occurrence <b>Layout</b>: tờ giấy + khung nhìn (<c>VIEW</c>) chiếu model.</summary>
 public static class LayoutPlotService
 {
     /// <summary>Tờ mặc định (A3 ngang) khi occurrence <b>Layout</b> không mang plot settings — chỉ dùng cho layout
@@ -37,7 +37,7 @@ public static class LayoutPlotService
     }
 
     /// <summary>Plot MỘT tờ. <paramref name="sheetName"/> chỉ để ghi chú LÊN trang (không còn vai trò kỹ thuật);
-    /// trang lấy từ thiết lập tờ của chính tờ đó (TuTinh v4 §216) — caller chọn tờ bằng <c>CurrentLayoutName</c>.</summary>
+    /// trang lấy từ thiết lập tờ của chính tờ đó — caller chọn tờ bằng <c>CurrentLayoutName</c>.</summary>
     public static void ExportLayoutSvg(ProjectDocument doc, string svgPath, string? sheetName = null)
     {
         // SVG attributes are formatted through the current culture, so it is switched to invariant
@@ -49,7 +49,7 @@ public static class LayoutPlotService
     }
 
     /// <summary>Plot MỘT occurrence <b>Layout</b> CỤ THỂ ra file (đuôi <c>.pdf</c> → PDF, còn lại → SVG) — CLI
-    /// <c>--layout &lt;tên&gt; --output</c> (TuTinh v4 §188/§215). Layout không tồn tại → ném lỗi.</summary>
+    /// <c>--layout &lt;tên&gt; --output</c>. Layout không tồn tại → ném lỗi.</summary>
     public static void ExportOneLayout(ProjectDocument doc, string layoutName, string path)
     {
         // The Model occurrence is drawing space, not a sheet, so asking for it by name is rejected
@@ -71,8 +71,8 @@ public static class LayoutPlotService
     }
 
     /// <summary>Chạy <paramref name="xuLy"/> trên occurrence <b>Layout</b> có tên <paramref name="ten"/> rồi KHÔI PHỤC
-    /// occurrence đang mở + danh sách khung nhìn tờ của nó. <b>Dùng chung cho VẼ (plot) và XUẤT RIÊNG từng tờ theo tên</b>
-    /// (TuTinh v4 §128/§188): tài liệu có thể được dùng lại cho lệnh sau. Tên không tồn tại → ném
+    /// occurrence đang mở + danh sách khung nhìn tờ của nó. <b>Dùng chung cho VẼ (plot) và XUẤT RIÊNG từng tờ theo tên</b>:
+    /// tài liệu có thể được dùng lại cho lệnh sau. Tên không tồn tại → ném
     /// <see cref="ArgumentException"/>.</summary>
     public static void TrenTo(ProjectDocument doc, string ten, Action xuLy)
     {
@@ -100,7 +100,7 @@ public static class LayoutPlotService
     }
 
     /// <summary>Duyệt MỌI occurrence <b>Layout</b> (khác <b>Model</b> — đó là không gian vẽ, không phải tờ), gọi <paramref name="xuLy"/>
-    /// trên từng tờ rồi PHỤC HỒI occurrence gốc. SVG/PDF đa tờ dùng chung một nhịp (TuTinh v4 §132/§188).</summary>
+    /// trên từng tờ rồi PHỤC HỒI occurrence gốc. SVG/PDF đa tờ dùng chung một nhịp.</summary>
     public static void ForEachLayout(ProjectDocument doc, Action<string> xuLy)
     {
         var modelBefore = doc.CurrentLayoutName;
@@ -144,7 +144,7 @@ public static class LayoutPlotService
         sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
         sw.WriteLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{pageW:0.###}mm\" height=\"{pageH:0.###}mm\" viewBox=\"0 0 {pageW:0.###} {pageH:0.###}\">");
         sw.WriteLine("<rect width=\"100%\" height=\"100%\" fill=\"white\"/>");
-        // Hướng vẽ 180° của tờ (TuTinh v4 §216): cùng thuật toán mọi backend.
+        // Hướng vẽ 180° của tờ: cùng thuật toán mọi backend.
         var upsideDown = UpsideDown(doc);
         // The centre is half the page in mm, e.g. an A3 landscape page rotates about (210, 148.5).
         if (upsideDown) sw.WriteLine(FormattableString.Invariant($"<g transform=\"rotate(180 {pageW / 2:0.###} {pageH / 2:0.###})\">"));
@@ -153,7 +153,7 @@ public static class LayoutPlotService
         sw.WriteLine("</svg>");
     }
 
-    /// <summary>Hướng vẽ 180° của tờ hiện tại theo thiết lập tờ. Một nguồn cho SVG/PDF (TuTinh v4 §216).</summary>
+    /// <summary>Hướng vẽ 180° của tờ hiện tại theo thiết lập tờ. Một nguồn cho SVG/PDF.</summary>
     public static bool UpsideDown(ProjectDocument doc)
         => PlotPageGeometry.ResolveRecord(doc)?.UpsideDown ?? false;
 
@@ -226,7 +226,7 @@ public static class LayoutPlotService
         // 0.25 divided by the scale gives a model-space tolerance, e.g. 0.25/0.01 = 25 model units
         // at 1:100.
         var dv = scale > 0 ? 0.25 / scale : 0.25;
-        // Ghi đè theo khung nhìn (TuTinh v4 §188): lớp bị đóng băng trong khung nhìn này thì không vẽ.
+        // Ghi đè theo khung nhìn: lớp bị đóng băng trong khung nhìn này thì không vẽ.
         var storeKey = ViewportLayerOverrides.PaperViewportStoreKey(vp.Id);
         // Overrides are keyed by layer name while entities carry a layer id, so ids are mapped to
         // names once per viewport.

@@ -73,7 +73,7 @@ public static class PdfPlotService
     }
 
     /// <summary>Plot toàn bộ occurrence <b>Layout</b> ra MỘT PDF đa tờ — mỗi Layout một trang, cùng hình học SVG
-    /// (<see cref="LayoutPlotService.ComposeLayout"/>). Trả số tờ đã ghi (TuTinh v4 §188).</summary>
+    /// (<see cref="LayoutPlotService.ComposeLayout"/>). Trả số tờ đã ghi.</summary>
     public static int ExportLayoutsPdf(ProjectDocument doc, string pdfPath, SkiaPlotOptions? options = null)
     {
         int pages = 0;
@@ -91,7 +91,7 @@ public static class PdfPlotService
         return pages;
     }
 
-    /// <summary>Plot MỘT occurrence <b>Layout</b> đã chọn ra PDF (TuTinh v4 §128): trang = đúng <see cref="LayoutPlotService.ComposeLayout"/>.</summary>
+    /// <summary>Plot MỘT occurrence <b>Layout</b> đã chọn ra PDF: trang = đúng <see cref="LayoutPlotService.ComposeLayout"/>.</summary>
     public static void ExportCurrentLayoutPdf(ProjectDocument doc, string pdfPath, string sheetName, SkiaPlotOptions? options = null)
     {
         UnderInvariantCulture(() =>

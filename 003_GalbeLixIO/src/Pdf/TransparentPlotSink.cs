@@ -2,7 +2,7 @@ using GalbeLix.Core.Geometry;
 
 namespace GalbeLix.IO.Pdf;
 
-/// <summary>Sink bao nhân hệ số mờ vào nét/tô/chữ/ảnh/gradient trước khi chuyển xuống sink trong (TuTinh v4 §216).
+/// <summary>Sink bao nhân hệ số mờ vào nét/tô/chữ/ảnh/gradient trước khi chuyển xuống sink trong.
 /// Tô không màu giữ nguyên.</summary>
 internal sealed class TransparentPlotSink : IPlotSink
 {
