@@ -97,8 +97,8 @@ public partial class MainWindow
         // Each hook checks its own variable and queues its work at Background priority, so that
         // work runs after this method returns, after the question below has been submitted.
         ChayKeyTestNeuDuocYeuCau();
-        ChayUiTestNeuDuocYeuCau();   // ZALLETIA_UITEST=1: gọi qua UI như bấm Enter/dán văn bản thật — TUR.X
-        ChayUiTestB3B7NeuDuocYeuCau();  // ZALLETIA_UITEST=B3B7: toàn bộ dọc đường trợ lý, không dùng RunAssistScript — TUR.Z-level3
+        ChayUiTestNeuDuocYeuCau();   // ZALLETIA_UITEST=1: gọi qua UI như bấm Enter/dán văn bản thật
+        ChayUiTestB3B7NeuDuocYeuCau();  // ZALLETIA_UITEST=B3B7: toàn bộ dọc đường trợ lý, không dùng RunAssistScript
         DungCanhChup();
         AssistInput?.Focus();
         // Giá trị "1" chỉ mở panel; giá trị khác là câu hỏi gửi luôn.
@@ -258,7 +258,7 @@ public partial class MainWindow
         return dsL;
     }
 
-    /// <summary>TUR.Z: lấy 2 nút Chạy/Bỏ của khối script CUỐI CÙNG (mới nhất).</summary>
+    /// <summary>Lấy 2 nút Chạy/Bỏ của khối script CUỐI CÙNG (mới nhất).</summary>
     private (Button? chay, Button? bo) TimNutKhoiCuoi()
     {
         if (AssistThread is null) return (null, null);

@@ -614,7 +614,7 @@ Plot: xuất SVG → mở browser → in PDF", "ZalleTia — Help (F1)");
                 PageSetupDlg_Click(this, new RoutedEventArgs());
         }
 
-        // ——— Custom title bar (Sprint 1.8) ———
+        // ——— Custom title bar ———
         private void AppMenuBtn_Click(object sender, RoutedEventArgs e)
         {
             FillRecentList(AppMenuRecentList);

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private IEnumerable<UIElement> DongDoiTuong(Entity? e)
     {
         switch (e)
-        { // Hình học (dòng 2.7 §12.1.3) — sửa được qua số (§16.7.1)
+        { // Hình học — sửa được qua số
             case CadLine line:
                 yield return TieuDe(ChuoiProp("Prop_Geometry", "Hình học"));
                 // Vec2 is replaced as a whole. Each setter keeps the other coordinate.
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
                 foreach (var hang in DongKieuOBang(table))
                     yield return hang;
                 break;
-            // ─── Kích thước (§14.2): đo, sửa văn bản ghi đè (§16.7.8) ──
+            // ─── Kích thước: đo, sửa văn bản ghi đè ──
             case GalbeLix.Core.Entities.CadDimension dim:
                 yield return TieuDe(ChuoiProp("Prop_Geometry", "Hình học"));
                 // The measurement is taken from a clone with its override cleared, so the row
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                 // Empty input sets the override to null, so the measured value is shown again.
                 yield return DongChuSua(ChuoiProp("Prop_TextOverride", "Chữ đè"), dim.TextOverride ?? "", v => dim.TextOverride = string.IsNullOrEmpty(v) ? null : v);
                 break;
-            // ─── Khối (Block) ──── (§14.1.5): vị trí + gốc chèn ───
+            // ─── Khối (Block): vị trí + gốc chèn ───
             case GalbeLix.Core.Entities.CadBlockReference br:
                 yield return TieuDe(ChuoiProp("Prop_Geometry", "Hình học"));
                 {
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>§16.4.3.1: ô số hàng + dropdown kiểu ô cho hàng CHỌN.</summary>
+    /// <summary>Ô số hàng + dropdown kiểu ô cho hàng CHỌN.</summary>
     private IEnumerable<UIElement> DongKieuOBang(CadTable bang)
     {
         string mucViTri = ChuoiProp("Prop_CellStyleDefault", "Theo vị trí hàng");
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
     }
 }
 
-/// <summary>Converter WPF nội bộ: ô mẫu preview trong PI Cell Style (§16.4.3.1).</summary>
+/// <summary>Converter WPF nội bộ: ô mẫu preview trong PI Cell Style.</summary>
 public sealed class MauXemTruocConverter : IValueConverter
 {
     /// <summary>

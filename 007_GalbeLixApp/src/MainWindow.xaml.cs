@@ -53,7 +53,7 @@ public partial class MainWindow : Window
     private TextPointer? _bhCuoiKhiBamPhai;   // cuối vùng chọn khi bấm phải chuột
     private bool _dangNapProp;                // gỡ tín hiệu chữ đổi khi phần mềm tự điền
     private GalbeLix.Core.Entities.CadTable? _bangKieuO;
-    // TUR.S — thanh chữ nổi tại vùng soạn thảo.
+    // Thanh chữ nổi tại vùng soạn thảo.
     internal const string TenThanhChuNoi = "InPlaceFloatBar";
     private Border? _thanhChuNoi;
     private ComboBox? _nStyle, _nFont, _nHeight, _nColor, _nSpacing, _nSymbol, _nList, _nOblique, _nTracking, _nWidth;
