@@ -5,19 +5,16 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Assist;
 
 /// <summary>
-/// Built-in, always-on intent interpreter — the AI-neutral core (Architecture.txt §12,
-/// AI_Assistant_PRD.md §11.1).
+/// Built-in, always-on intent interpreter — the AI-neutral core.
 ///
 /// It is a hand-tuned grammar over the designer's OWN wording: a verb, a construction
 /// word, coordinates to the millimetre, a length with a unit. Every shape is written as
 /// the numeric tokens the COMMAND LINE accepts — never as curve-picking gestures — so the
 /// result is deterministic across window sizes, DPI and themes, and a plain-text command
-/// stream can reproduce the drawing exactly (AI_Assistant_PRD.md FR-04,
-/// AutoCAD_Engine_Redesign_Plan.txt P2-20).
+/// stream can reproduce the drawing exactly.
 ///
-/// RESTRAINT (PRD §11.1 / §17): when the sentence is ambiguous the rule engine ASKS
-/// rather than guesses. Guessing is the documented cause of “mất niềm tin vào AI”
-/// (CAD_AI_NL_Integration_Spec.md §4).
+/// RESTRAINT: when the sentence is ambiguous the rule engine ASKS
+/// rather than guesses. Guessing is the documented cause of “mất niềm tin vào AI”.
 /// </summary>
 public sealed class RuleInterpreter : IIntentInterpreter
 {
@@ -157,8 +154,8 @@ public sealed class RuleInterpreter : IIntentInterpreter
     }
 
     /// <summary>
-    /// “Trim cắt net thừa”, “cách nối hai tường” — the exact conversational language the
-    /// PRD calls out in §8.3 but that used to fall through to the request-help reply.
+    /// “Trim cắt net thừa”, “cách nối hai tường” — the exact conversational language that
+    /// used to fall through to the request-help reply.
     /// Only matched when the sentence names a construction tool, so a free-form question
     /// still reaches the LLM tier.
     /// </summary>

@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTNAMEFORMAT</c> — constraint name format (SD §8.10). Default prompt (0..1) <c>0</c>; <c>Tắt</c> 0, <c>Bật</c> 1; persists <see cref="DraftingSettings.ConstraintnameformatCount"/> and <see cref="DraftingSettings.ConstraintnameformatLastRun"/>.
+    /// <c>CONSTRAINTNAMEFORMAT</c> — constraint name format. Default prompt (0..1) <c>0</c>; <c>Tắt</c> 0, <c>Bật</c> 1; persists <see cref="DraftingSettings.ConstraintnameformatCount"/> and <see cref="DraftingSettings.ConstraintnameformatLastRun"/>.
     /// </summary>
     public sealed class ConstraintnameformatCommand : CadCommandBase
     {

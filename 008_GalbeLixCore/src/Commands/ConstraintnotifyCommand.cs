@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTNOTIFY</c> — constraint notifications per SD §8.10 (integer 0..1). Default <c>1</c>; persists <see cref="DraftingSettings.ConstraintnotifyCount"/>, <see cref="DraftingSettings.ConstraintnotifyLastRun"/>.
+    /// <c>CONSTRAINTNOTIFY</c> — constraint notifications (integer 0..1). Default <c>1</c>; persists <see cref="DraftingSettings.ConstraintnotifyCount"/>, <see cref="DraftingSettings.ConstraintnotifyLastRun"/>.
     /// </summary>
     public sealed class ConstraintnotifyCommand : CadCommandBase
     {

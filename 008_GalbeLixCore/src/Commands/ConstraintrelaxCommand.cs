@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTRELAX</c> — constraint relax per SD §8.10. Integer in [0,1]: 0 = Tắt/off, 1 = Bật/on. Default <c>0</c>; persists <see cref="DraftingSettings.ConstraintrelaxCount"/>, <see cref="DraftingSettings.ConstraintrelaxLastRun"/>.
+    /// <c>CONSTRAINTRELAX</c> — constraint relax. Integer in [0,1]: 0 = Tắt/off, 1 = Bật/on. Default <c>0</c>; persists <see cref="DraftingSettings.ConstraintrelaxCount"/>, <see cref="DraftingSettings.ConstraintrelaxLastRun"/>.
     /// </summary>
     public sealed class ConstraintrelaxCommand : CadCommandBase
     {

@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTSETTINGS</c> — Constraint Settings flag (SD §8.10). Integer in [0,1]; default <c>0</c>; persists <see cref="DraftingSettings.ConstraintsettingsCount"/> and <see cref="DraftingSettings.ConstraintsettingsLastRun"/>.
+    /// <c>CONSTRAINTSETTINGS</c> — Constraint Settings flag. Integer in [0,1]; default <c>0</c>; persists <see cref="DraftingSettings.ConstraintsettingsCount"/> and <see cref="DraftingSettings.ConstraintsettingsLastRun"/>.
     /// </summary>
     public sealed class ConstraintsettingsCommand : CadCommandBase
     {

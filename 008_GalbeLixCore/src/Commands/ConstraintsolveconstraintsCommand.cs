@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTSOLVECONSTRAINTS</c> — Solve Constraints flag (SD §8.10). Integer in [0,1]; default <c>1</c>; persists <see cref="DraftingSettings.ConstraintsolveconstraintsCount"/> and <see cref="DraftingSettings.ConstraintsolveconstraintsLastRun"/>.
+    /// <c>CONSTRAINTSOLVECONSTRAINTS</c> — Solve Constraints flag. Integer in [0,1]; default <c>1</c>; persists <see cref="DraftingSettings.ConstraintsolveconstraintsCount"/> and <see cref="DraftingSettings.ConstraintsolveconstraintsLastRun"/>.
     /// </summary>
     public sealed class ConstraintsolveconstraintsCommand : CadCommandBase
     {

@@ -5,7 +5,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands
 {
     /// <summary>
-    /// <c>CONSTRAINTSOLVEMODE</c> — Constraint Solve Mode per SD §8.10 Action 3 (integer in [0,1]); default <c>1</c>; persists <see cref="DraftingSettings.ConstraintsolvemodeCount"/> and <see cref="DraftingSettings.ConstraintsolvemodeLastRun"/>.
+    /// <c>CONSTRAINTSOLVEMODE</c> — Constraint Solve Mode (integer in [0,1]); default <c>1</c>; persists <see cref="DraftingSettings.ConstraintsolvemodeCount"/> and <see cref="DraftingSettings.ConstraintsolvemodeLastRun"/>.
     /// </summary>
     public sealed class ConstraintsolvemodeCommand : CadCommandBase
     {

@@ -20,7 +20,7 @@ public sealed class FilletradCommand : CadCommandBase
     public override void Start(CommandContext ctx)
     {
         var value = ResolveValue(ctx.Settings);
-        // "FILLETRAD fillet radius <0>:" (prompt văn bản FILLETRAD.md).
+        // "FILLETRAD fillet radius <0>:" (prompt văn bản).
         Prompt = $"FILLETRAD fillet radius <{FormatNumber(value)}>:";
         ctx.Msg(FormatStatus(ctx.Settings));
     }
@@ -32,7 +32,7 @@ public sealed class FilletradCommand : CadCommandBase
     {
         var t = (text ?? "").Trim();
         if (string.IsNullOrEmpty(t))
-            return OnEnter(ctx);   // ENTER trống = báo trạng thái (FILLETRAD.md)
+            return OnEnter(ctx);   // ENTER trống = báo trạng thái
 
         if (!TryParseValue(t, out var value))
         {
@@ -52,7 +52,7 @@ public sealed class FilletradCommand : CadCommandBase
     public static CommandResult ReportCurrent(CommandContext ctx)
     {
         EnsureDefaults(ctx.Settings);
-        // FILLETRAD.md: "FILLETRAD radius <hiện tại>" — không ghi vào settings.
+        // "FILLETRAD radius <hiện tại>" — không ghi vào settings.
         ctx.Msg(FormatStatus(ctx.Settings));
         return CommandResult.Completed;
     }

@@ -5,7 +5,7 @@ namespace GalbeLix.Core.Commands;
 
 /// <summary>
 /// Command FILLMODE Of AutoCAD 2026: điều khiển combine/fill pattern cho các đối tượng 2D.
-/// Count valid là 0 hoặc 1 (FILLMODE.md). Only trạng thái ngữ nghĩa; MIGHT khong ve pattern.
+/// Count valid là 0 hoặc 1. Only trạng thái ngữ nghĩa; MIGHT khong ve pattern.
 /// </summary>
 public sealed class FillmodeCommand : CadCommandBase
 {
@@ -33,7 +33,7 @@ public sealed class FillmodeCommand : CadCommandBase
     {
         var t = (text ?? "").Trim();
         if (string.IsNullOrEmpty(t))
-            return OnEnter(ctx);   // ENTER trống = báo trạng thái (FILLMODE.md)
+            return OnEnter(ctx);   // ENTER trống = báo trạng thái
 
         if (!TryParseCount(t, out var count))
         {
@@ -55,7 +55,7 @@ public sealed class FillmodeCommand : CadCommandBase
     public static CommandResult ReportCurrent(CommandContext ctx)
     {
         EnsureDefaults(ctx.Settings);
-        // FILLMODE.md: "Current FILLMODE setting is <N>" — không ghi vào settings.
+        // "Current FILLMODE setting is <N>" — không ghi vào settings.
         ctx.Msg(FormatStatus(ctx.Settings));
         return CommandResult.Completed;
     }

@@ -3,7 +3,7 @@ namespace GalbeLix.Core.Commands;
 /// <summary>Quét thư viện: tên = tên tệp (bỏ đường dẫn, đuôi .dxf); dày → bỏ bớt file.</summary>
 public static class InsertPaletteLibrary
 {
-    /// <summary>Trần số file quét — thư viện dày → bỏ bớt (T-3.4.12).</summary>
+    /// <summary>Trần số file quét — thư viện dày → bỏ bớt.</summary>
     public const int MaxFiles = 2000;
 
     /// <summary>Duyệt → danh sách tên (duyệt trước, quét sau — test C: tệp hỏng vẫn ở danh sách).</summary>
@@ -37,7 +37,7 @@ public static class InsertPaletteLibrary
                     }
                     // Subfolders are pushed in descending order so they pop in ascending order.
                     foreach (var d in Directory.EnumerateDirectories(dang).OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase))
-                        // Symlink/junction: đuôi tên th, nội dung là DXF → lộ ổ đĩa qua chèn thử (sweep §15 F-1).
+                        // Symlink/junction: đuôi tên th, nội dung là DXF → lộ ổ đĩa qua chèn thử.
                         if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) == 0) ngan.Push(d);
                 }
                 catch (Exception t) when (t is IOException or UnauthorizedAccessException)
@@ -55,7 +55,7 @@ public static class InsertPaletteLibrary
         // Only .dxf files count; the extension check ignores case.
         if (!string.Equals(Path.GetExtension(tep), ".dxf", StringComparison.OrdinalIgnoreCase)) return;
 
-        var ten = Path.GetFileNameWithoutExtension(tep);   // bỏ đường dẫn + đuôi (T-3.4.12)
+        var ten = Path.GetFileNameWithoutExtension(tep);   // bỏ đường dẫn + đuôi
         if (string.IsNullOrWhiteSpace(ten)) return;
         // The full path is stored so entries from different folders with the same file name stay
         // distinct.

@@ -5,7 +5,7 @@ namespace GalbeLix.Core.Commands;
 /// <summary>Một mục tên khối + đường dẫn nguồn (rỗng = khối đã có trong bản vẽ).</summary>
 public sealed record InsertPaletteEntry(string Name, string? SourcePath = null);
 
-/// <summary>Yêu thích / gần đây / thư viện (T-3.4.12, T-4.13). Nguồn gốc (<c>%AppData%/ZalleTia/khoi-bang.json</c>), ghi <c>tmp+move</c>:
+/// <summary>Yêu thích / gần đây / thư viện. Nguồn gốc (<c>%AppData%/ZalleTia/khoi-bang.json</c>), ghi <c>tmp+move</c>:
 /// lỗi → bỏ qua + tiếp tục. Trùng (tên, nguồn) không phân biệt hoa-thường; ≤256; <c>Version</c> tăng mỗi lần đổi để vạch sổ lại.</summary>
 public sealed class InsertPaletteLists
 {
@@ -40,7 +40,7 @@ public sealed class InsertPaletteLists
         if (m is null) return;
         // Re-using the entry already at the top changes nothing, so Version stays put and the
         // palette is not redrawn.
-        if (_recent.Count > 0 && Bang(_recent[0], m)) return;   // đã đầu → không tính (T-4.13)
+        if (_recent.Count > 0 && Bang(_recent[0], m)) return;   // đã đầu → không tính
         // Remove any older copy first so an entry appears once; the list stays newest-first.
         _recent.RemoveAll(x => Bang(x, m));
         _recent.Insert(0, m);
@@ -69,7 +69,7 @@ public sealed class InsertPaletteLists
         Version++;
     }
 
-    /// <summary>Bỏ qua nếu tên đã có; trả <c>false</c> khi đạt 200 (T-4.13: không vượt).</summary>
+    /// <summary>Bỏ qua nếu tên đã có; trả <c>false</c> khi đạt 200 (không vượt).</summary>
     public bool AddFavorite(InsertPaletteEntry e)
     {
         var m = Chuan(e);
@@ -108,7 +108,7 @@ public sealed class InsertPaletteLists
         return n > 0;
     }
 
-    /// <summary>Tải; thiếu/hỏng → danh sách rỗng (T-3.4.12: hỏng thì bỏ qua, vẫn chạy).</summary>
+    /// <summary>Tải; thiếu/hỏng → danh sách rỗng (hỏng thì bỏ qua, vẫn chạy).</summary>
     public static InsertPaletteLists Load()
     {
         var kq = new InsertPaletteLists();
@@ -142,7 +142,7 @@ public sealed class InsertPaletteLists
         return kq;
     }
 
-    /// <summary>Ghi <c>tmp</c> rồi <c>move</c>; lỗi ghi → vẫn chạy, bỏ trong phiên. (qua cổng: GT-1.4)</summary>
+    /// <summary>Ghi <c>tmp</c> rồi <c>move</c>; lỗi ghi → vẫn chạy, bỏ trong phiên.</summary>
     public void Save()
     {
         try
@@ -161,7 +161,7 @@ public sealed class InsertPaletteLists
             File.WriteAllText(tmp, JsonSerializer.Serialize(du), new System.Text.UTF8Encoding(false));
             File.Move(tmp, tep, overwrite: true);
         }
-        catch { /* hỏng/thiếu → vẫn chạy, phiên này bỏ qua (T-3.4.12) */ }
+        catch { /* hỏng/thiếu → vẫn chạy, phiên này bỏ qua */ }
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using GalbeLix.Core.Entities;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// <c>INSERT name,insPt,scale,rot</c> — source selector + export names + INSERT option list (PALETTE-INSERT.md).
+/// <c>INSERT name,insPt,scale,rot</c> — source selector + export names + INSERT option list.
 /// </summary>
 public static class InsertPaletteModel
 {
@@ -193,7 +193,7 @@ public static class InsertPaletteModel
     /// their entity count, ready-but-absent blocks render dim with no count, case-insensitive filter.
     /// </summary>
     // A row is emitted only when its export declaration names an EXISTING source file
-    // (PALETTE-INSERT.md "missing source files are omitted"). fileExists is injectable so the behavior
+    // (missing source files are omitted). fileExists is injectable so the behavior
     // is testable without touching disk.
     public static IReadOnlyList<InsertPaletteRow> EntryRows(
         IReadOnlyDictionary<string, BlockDefinition> blocks,

@@ -1,7 +1,7 @@
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// msInsert — chế độ chèn của hộp Chèn khối (T-4.05). Chỉ chở số/cờ người dùng chọn trên MỘT lần gọi;
+/// msInsert — chế độ chèn của hộp Chèn khối. Chỉ chở số/cờ người dùng chọn trên MỘT lần gọi;
 /// mặc định: điểm chèn trên khung; hệ số = 1; góc = 0; dãy = Tắt; nổ = Tắt.
 /// </summary>
 public sealed class InsertPaletteOptions
@@ -19,16 +19,16 @@ public sealed class InsertPaletteOptions
     /// A uniform scale is kept as its own value, separate from the per-axis factors; all scales
     /// default to 1.
     /// </summary>
-    public double Scale { get; set; } = 1;                             // khi Uniform — giữ nguyên để Hoàn tác/Phương trình (T-3.6.7)
+    public double Scale { get; set; } = 1;                             // khi Uniform — giữ nguyên để Hoàn tác/Phương trình
     public double ScaleX { get; set; } = 1;
     public double ScaleY { get; set; } = 1;
-    public double ScaleZ { get; set; } = 1;                             // vô hướng công khai — DWG 2017 [F-R2-1]
+    public double ScaleZ { get; set; } = 1;                             // vô hướng công khai — DWG 2017
     /// <summary>
     /// Degrees, counterclockwise positive; defaults to 0.
     /// </summary>
     public double RotationDeg { get; set; } = 0;                       // độ, dương = ngược chiều kim đồng hồ
-    public bool RotationOnScreen { get; set; }                    // phương án góc: kéo trên khung (T-3.6.4)
-    public bool RepeatPlacement { get; set; } = false;            // dãy: đặt lặp tới Esc/Hoàn tác gộp 1 (C6)
-    public bool Explode { get; set; } = false;                            // nổ ngay sau chèn — HĐ-kịp-thời (C7)
-    public bool ScaleOnScreen { get; set; } = false;             // ← Thiết lập Hệ số = Trên khung kèm tính tham chiếu (T-4.06 §6.8.2); Chèn (msInsert) lấy bên ngoài
+    public bool RotationOnScreen { get; set; }                    // phương án góc: kéo trên khung
+    public bool RepeatPlacement { get; set; } = false;            // dãy: đặt lặp tới Esc/Hoàn tác gộp 1
+    public bool Explode { get; set; } = false;                            // nổ ngay sau chèn — HĐ-kịp-thời
+    public bool ScaleOnScreen { get; set; } = false;             // ← Thiết lập Hệ số = Trên khung kèm tính tham chiếu; Chèn (msInsert) lấy bên ngoài
 }

@@ -1,5 +1,5 @@
 namespace GalbeLix.Core.Commands;
 
-/// <summary>Mục của sổ Khối bằng / Thư viện (<c>T-4.13</c> Khối bằng, <c>T-4.36</c> Thư viện): tên + số khối (Khối bằng) + đường dẫn nguồn (<c>""</c> = khối đã có trong bản vẽ; Thư viện = đường dẫn file mục đó). Rỗng = hàng phụ "(Không có khối tham chiếu trong bản vẽ)" hoặc "(Trống)" — KHÔNG ghép vào tên-khối; mục nối ghi tên <c>"Tên — N khối"</c>. Bản vẽ hỏng (D-4.1): nhãn <c>"(Bản vẽ lỗi — không duyệt được khối tham chiếu)"</c> + SourcePath="" — KHÁC rỗng để <c>IsPaletteDim</c> xám nút +, NHƯNG khác tên khối thật.
+/// <summary>Mục của sổ Khối bằng / Thư viện: tên + số khối (Khối bằng) + đường dẫn nguồn (<c>""</c> = khối đã có trong bản vẽ; Thư viện = đường dẫn file mục đó). Rỗng = hàng phụ "(Không có khối tham chiếu trong bản vẽ)" hoặc "(Trống)" — KHÔNG ghép vào tên-khối; mục nối ghi tên <c>"Tên — N khối"</c>. Bản vẽ hỏng: nhãn <c>"(Bản vẽ lỗi — không duyệt được khối tham chiếu)"</c> + SourcePath="" — KHÁC rỗng để <c>IsPaletteDim</c> xám nút +, NHƯNG khác tên khối thật.
 /// (<c>InsertPalette.cs</c> giữ hợp đồng cũ 3.4.03 trên mục nối.)</summary>
 public sealed record InsertPaletteRow(string Name, int EntityCount, string? SourcePath = null);

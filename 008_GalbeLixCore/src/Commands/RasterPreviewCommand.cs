@@ -3,7 +3,7 @@ using GalbeLix.Core.Drafting;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 41 — command RASTERPREVIEW (toggle hiển thị thumbnail approximate cho raster overlay).
+/// Command RASTERPREVIEW (toggle hiển thị thumbnail approximate cho raster overlay).
 /// Cú pháp: RASTERPREVIEW. Prompt trả về ON/OFF/TOGGLE/1/0.
 ///
 /// Chế độ:

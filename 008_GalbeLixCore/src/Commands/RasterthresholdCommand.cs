@@ -4,7 +4,7 @@ using System.Globalization;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 93 — command RASTERTHRESHOLD (ngưỡng megapixel raster 0..100).
+/// Command RASTERTHRESHOLD (ngưỡng megapixel raster 0..100).
 /// Storage drawing-local DraftingSettings.RasterthresholdCount + status report + prompt cycle.
 /// </summary>
 public sealed class RasterthresholdCommand : CadCommandBase

@@ -4,7 +4,7 @@ using GalbeLix.Core.Undo;
 
 namespace GalbeLix.Core.Commands;
 
-/// <summary>Phase 69 — RAY: tia bán vô hạn từ 2 điểm.</summary>
+/// <summary>RAY: tia bán vô hạn từ 2 điểm.</summary>
 public sealed class RayCommand : CadCommandBase
 {
     /// <summary>

@@ -4,8 +4,8 @@ using System.Globalization;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 100 — command READONLY ((0=Ghi được, 1=Chỉ đọc) Chế độ ghi bản vẽ (CAD-compat)), CAD-compatible với .NET 8.
-/// Behavior giống FILEDIA/CMDECHO/MENUBAR (Phase 92/94/95): storage drawing-local DraftingSettings.ReadonlyCount + status report + prompt cycle.
+/// Command READONLY ((0=Ghi được, 1=Chỉ đọc) Chế độ ghi bản vẽ (CAD-compat)), CAD-compatible với .NET 8.
+/// Behavior giống FILEDIA/CMDECHO/MENUBAR: storage drawing-local DraftingSettings.ReadonlyCount + status report + prompt cycle.
 /// Note: Không thay đổi file permission thực, không lock file, không đổi document/geometry/DXF.
 /// </summary>
 public sealed class ReadonlyCommand : CadCommandBase

@@ -4,10 +4,10 @@ using GalbeLix.Core.Undo;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 104 — <c>RECOVERALL</c> (AutoCAD 2027 "Thu hồi Tất cả").
+/// <c>RECOVERALL</c> (AutoCAD 2027 "Thu hồi Tất cả").
 ///
 /// Map CAD: khôi phục hàng loạt <b>mọi</b> drawing corrupt trong một
-/// thư mục. AutoCAD's RECOVERALL chạy <c>RECOVER</c> (Phase 103) cho
+/// thư mục. AutoCAD's RECOVERALL chạy <c>RECOVER</c> cho
 /// mỗi <c>.dwg</c>/<c>.dxf</c> mà nó tìm thấy bên trong folder. GalbeLix
 /// thay bằng <c>.zalletia.json</c> (project native).
 ///
@@ -109,7 +109,7 @@ public sealed class RecoverAllCommand : CadCommandBase
 
         ctx.Msg($"RECOVERALL: đã phục hồi {ok} / lỗi {fail}");
 
-        // Phase 104 — convenience: if single file recovered, switch the host
+        // Convenience: if single file recovered, switch the host
         // document so user sees the healthy state immediately (optional UX).
         if (files.Count == 1 && ok == 1 && lastRecovered != null && ctx.LoadProject != null)
         {

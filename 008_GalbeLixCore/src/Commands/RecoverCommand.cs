@@ -3,20 +3,20 @@ using GalbeLix.Core.Document;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 103 — <c>RECOVER</c> (CAD 2027 CORE CMD "Recover").
+/// <c>RECOVER</c> (CAD 2027 CORE CMD "Recover").
 /// Quét + khôi phục drawing UI GalbeLix. CAD's RECOVER loads a .dwg /
 /// .dxf file, scans for corrupt objects, and produces a healthy copy. So
 /// GalbeLix, RECOVER applies <see cref="AuditPlan"/> on the current
 /// document and (after preview + Enter confirmation) repairs orphan
 /// LayerId remaps + missing block insert removes.
-/// Policy (Phase 103):
+/// Policy:
 /// <list type="bullet">
 /// <item><description>Pass 1 — run <see cref="AuditPlan.Analyze"/>. Report counts.</description></item>
 /// <item><description>If issues detected, print a preview banner
 /// ("RECOVER: phát hiện N orphan LayerId — sẽ gán …") before the final prompt
 /// so the user sees exactly what will change before apply.</description></item>
 /// <item><description>On Enter confirm: reuse <see cref="AuditCommand.ApplyFix"/>
-/// (Phase 102) to apply the plan. The exact same fix path; no regression
+/// to apply the plan. The exact same fix path; no regression
 /// to AUDIT.</description></item>
 /// <item><description>Esc cancels before any mutation (no side-effects).</description></item>
 /// </list>

@@ -4,8 +4,8 @@ using System.Globalization;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 95 — command RECOVERAUTO ((0=Tắt, 1=Hỏi, 2=Tự động) Bật/Tắt Autoread Recovery (CAD-compat)), CAD-compatible với .NET 8.
-/// Behavior giống FILEDIA/CMDECHO/MENUBAR (Phase 92/94): storage drawing-local DraftingSettings.* + status report + prompt cycle.
+/// Command RECOVERAUTO ((0=Tắt, 1=Hỏi, 2=Tự động) Bật/Tắt Autoread Recovery (CAD-compat)), CAD-compatible với .NET 8.
+/// Behavior giống FILEDIA/CMDECHO/MENUBAR: storage drawing-local DraftingSettings.* + status report + prompt cycle.
 /// </summary>
 public sealed class RecoverautoCommand : CadCommandBase
 {

@@ -4,8 +4,8 @@ using System.Globalization;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 95 — command RECOVERYMODE ((0=Tắt, 1=Bật, 2=Tự hỏi) Chế độ phục hồi khi mở file lỗi (CAD-compat)), CAD-compatible với .NET 8.
-/// Behavior giống FILEDIA/CMDECHO/MENUBAR (Phase 92/94): storage drawing-local DraftingSettings.* + status report + prompt cycle.
+/// Command RECOVERYMODE ((0=Tắt, 1=Bật, 2=Tự hỏi) Chế độ phục hồi khi mở file lỗi (CAD-compat)), CAD-compatible với .NET 8.
+/// Behavior giống FILEDIA/CMDECHO/MENUBAR: storage drawing-local DraftingSettings.* + status report + prompt cycle.
 /// Note: storage drawing-local DraftingSettings (không persist AppSettings.json); không disk I/O kích hoạt khi load/save.
 /// </summary>
 public sealed class RecoverymodeCommand : CadCommandBase

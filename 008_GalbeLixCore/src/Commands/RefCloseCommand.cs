@@ -5,8 +5,8 @@ using GalbeLix.Core.Undo;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Phase 98 — command REFCLOSE (Đóng phiên REFEDIT, CAD-compat), CAD-compatible với .NET 8.
-/// Behavior giống BCLOSE/CLOSEALL/NEW (Phase 13/70/97): status/prompt/undo/message, headless test support.
+/// Command REFCLOSE (Đóng phiên REFEDIT, CAD-compat), CAD-compatible với .NET 8.
+/// Behavior giống BCLOSE/CLOSEALL/NEW: status/prompt/undo/message, headless test support.
 /// </summary>
 public sealed class RefCloseCommand : CadCommandBase
 {
@@ -54,7 +54,7 @@ public sealed class RefCloseCommand : CadCommandBase
 
     public static CommandResult CloseSession(CommandContext ctx, string mode)
     {
-        // Phase 99 — đóng phiên thật.
+        // Đóng phiên thật.
         var phien = ctx.Document.PhienSuaThamChieu;
         // The session object may be null while flags are set; the flags are still cleared below.
         if (phien is not null)

@@ -22,7 +22,7 @@ public sealed class RotateCommand : CadCommandBase
     private bool _newByPoints;
     private Vec2? _newPointA;
 
-    // R16.2 (bug 11.29) — fence cũng xoay đối tượng.
+    // Fence cũng xoay đối tượng.
     public override bool NhaTapChonSauKhiXong => true;
 
     public override bool ChonQuaImpliedSelect => true;
@@ -71,7 +71,7 @@ public sealed class RotateCommand : CadCommandBase
         _refPointA = _newPointA = null;
         _newByPoints = false;
         ExpectsNumericText = false;
-        // Boundary §A.14 — quy ước XY của phép xoay theo người dùng.
+        // Quy ước XY của phép xoay theo người dùng.
         ctx.Msg(
             $"Góc dương hiện hành trong UCS: ANGDIR={(ctx.Settings.AngdirCount == 0 ? "ngược chiều kim đồng hồ" : "cùng chiều kim đồng hồ")}  ANGBASE={ctx.Settings.AngbaseValue.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture)}");
         if (ImpliedSelect.HasSelection(ctx))
@@ -107,7 +107,7 @@ public sealed class RotateCommand : CadCommandBase
         _askRefFrom = true;
         _askRefTo = false;
         _refPointA = null;
-        RubberBandFrom = null;     // boundary 6.5
+        RubberBandFrom = null;
         ExpectsNumericText = true;
         Prompt = "Góc tham chiếu <số hoặc 2 điểm> <0>:";
     }
@@ -144,7 +144,7 @@ public sealed class RotateCommand : CadCommandBase
 
         if (_askRefFrom)
         {
-            // R16.5 (boundary 6.1) — điểm 1 và điểm 2 của đoạn tham
+            // Điểm 1 và điểm 2 của đoạn tham
             // chiếu phải khác nhau, nếu không góc không xác định (NaN
             // → xoay hỏng). Lệnh chờ điểm khác.
             if (_refPointA is null)
@@ -241,7 +241,7 @@ public sealed class RotateCommand : CadCommandBase
         if (_base is null) return CommandResult.Continue;
         if (_askRefFrom)
         {
-            // R16.5 — Enter chỉ chọn được 0°; chưa có đủ hai điểm
+            // Enter chỉ chọn được 0°; chưa có đủ hai điểm
             // (reference lấy bằng điểm) thì đoạn tham chiếu trùng
             // nhau → góc NaN. Lệnh chờ tiếp chứ không coi như 0.
             if (_refPointA is not null)
@@ -258,7 +258,7 @@ public sealed class RotateCommand : CadCommandBase
 
         if (_askRefTo)
         {
-            // R16.5 — Enter chỉ dùng được cho góc số; `P` mà lại
+            // Enter chỉ dùng được cho góc số; `P` mà lại
             // bỏ trống điểm thì chưa có hiệu.
             if (_newByPoints)
             {
@@ -282,7 +282,7 @@ public sealed class RotateCommand : CadCommandBase
 
         if (_askRefFrom)
         {
-            // R16.5 — trong lúc chờ điểm 2 của đoạn tham chiếu, text
+            // Trong lúc chờ điểm 2 của đoạn tham chiếu, text
             // lẫn (tọa độ, từ khóa) trước đây bị coi là góc số mà
             // không nói gì. Báo rõ thay vì im lặng.
             if (_refPointA is not null ||
@@ -309,7 +309,7 @@ public sealed class RotateCommand : CadCommandBase
                 {
                     _newByPoints = true;
                     _newPointA = null;
-                    // R16.5 (boundary 6.6) — chuyển sang 2-điểm: bỏ
+                    // Chuyển sang 2-điểm: bỏ
                     // neo đàn hồi cũ (từ pivot tới góc tham chiếu).
                     RubberBandFrom = null;
                     ExpectsNumericText = false;

@@ -24,7 +24,7 @@ public sealed class ScaleCommand : CadCommandBase
 
     public override bool NhaTapChonSauKhiXong => true;
 
-    // R16.2 (bug 11.29) — 3b: fence cũng là ImpliedSelect.ConsumesBoxPoint.
+    // Fence cũng là ImpliedSelect.ConsumesBoxPoint.
     public override bool ChonQuaImpliedSelect => true;
 
     public override string Name => "SCALE";
@@ -95,7 +95,7 @@ public sealed class ScaleCommand : CadCommandBase
                 return ApplyScale(ctx, _base.Value, Vec2.Distance(_base.Value, point), _copyMode);
 
             case Phase.RefLength:
-                // R16.5 — điểm chọn đo chiều dài tham chiếu đọng lại
+                // Điểm chọn đo chiều dài tham chiếu đọng lại
                 // trên màn hình khi lệnh chạy tiếp.
                 if (_lengthPointA is null)
                 {
@@ -159,7 +159,7 @@ public sealed class ScaleCommand : CadCommandBase
                     _phase = Phase.RefLength;
                     ExpectsNumericText = true;
                     _lengthPointA = null;
-                    RubberBandFrom = null;   // boundary 6.5 — đoạn preview cũ nối sai
+                    RubberBandFrom = null;   // Đoạn preview cũ nối sai
                     Prompt = "Chiều dài tham chiếu <số hoặc 2 điểm>:";
                     return CommandResult.Continue;
                 }

@@ -4,10 +4,7 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Option list <c>screenbox</c> (0-1) — goal/part_5_driver.md §4.8.1.
-///
-/// Sources: CAD_Reference_Working <c>09_Screenbox_0_1.md</c>,
-/// ACAD <c>aslh_s/n_screenbox__screenbox_[0-1].aslh</c>.
+/// Option list <c>screenbox</c> (0-1).
 ///
 /// Prompt form: <c>SCREENBOX (hộp màn hình 0-1) &lt;N&gt;:</c> — ENTER keeps;
 /// type integer 0..1 then ENTER.
@@ -86,7 +83,7 @@ public sealed class ScreenboxCommand : CadCommandBase
         RunScreenbox(ResolveCount(ctx.Settings), ctx);
 
     /// <summary>
-    /// Scripted <c>screenbox N</c> — sets count (0-1) and completes (§4.8.1).
+    /// Scripted <c>screenbox N</c> — sets count (0-1) and completes.
     /// </summary>
     public static CommandResult RunScreenbox(int count, CommandContext ctx)
     {

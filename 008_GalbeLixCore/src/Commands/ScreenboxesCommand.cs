@@ -4,10 +4,7 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Option list <c>screenboxes</c> (0-100) — goal/part_5_driver.md §4.8.2.
-///
-/// Sources: CAD_Reference_Working <c>03_Screenboxes_0-100.md</c>,
-/// ACAD <c>aslh_s/n_screenboxes__screenboxes_[0-100].aslh</c>.
+/// Option list <c>screenboxes</c> (0-100).
 ///
 /// Prompt form: <c>SCREENBOXES (ô màn hình 0-100) &lt;N&gt;:</c> — ENTER keeps;
 /// type integer 0..100 then ENTER.

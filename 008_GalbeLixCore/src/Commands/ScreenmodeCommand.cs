@@ -4,10 +4,7 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Option list <c>screenmode</c> (0-3) — goal/part_5_driver.md §4.8.4.
-///
-/// Sources: CAD_Reference_Working <c>19_Screenmode_0-3.md</c>,
-/// ACAD <c>aslh_s/n_screenmode__screenmode_[0-3].aslh</c>.
+/// Option list <c>screenmode</c> (0-3).
 ///
 /// Prompt form: <c>SCREENMODE (chế độ màn hình 0-3) &lt;N&gt;:</c> — ENTER keeps;
 /// type integer 0..3 then ENTER.
@@ -82,7 +79,7 @@ public sealed class ScreenmodeCommand : CadCommandBase
         RunScreenmode(ResolveCount(ctx.Settings), ctx);
 
     /// <summary>
-    /// Scripted <c>screenmode N</c> — sets count (0-3) and completes (§4.8.4).
+    /// Scripted <c>screenmode N</c> — sets count (0-3) and completes.
     /// </summary>
     public static CommandResult RunScreenmode(int count, CommandContext ctx)
     {

@@ -4,11 +4,8 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Option list <c>screensize</c> — goal/part_5_driver.md §4.8.5 / §5.14 r22.
-/// Bare ENTER reports the current setting and changes nothing (§5.14 bare-ENTER exception).
-///
-/// Sources: CAD_Reference_Working <c>11_Screensize_path.md</c>,
-/// ACAD <c>aslh_s/n_screensize__screensize_[path].aslh</c>.
+/// Option list <c>screensize</c>.
+/// Bare ENTER reports the current setting and changes nothing.
 ///
 /// Prompt text: <c>SCREENSIZE screen size &lt;…&gt;:</c>; default coordinate fallback `0.0000,0.0000`.
 ///

@@ -2,7 +2,7 @@ namespace GalbeLix.Core.Commands;
 
 /// <summary>
 /// CAD <c>SCRIPT</c> — feed a .scr file through the same command engine
-/// (ScriptRunner, Part 5 §5).
+/// (ScriptRunner).
 /// </summary>
 public sealed class ScriptCommand : CadCommandBase
 {
@@ -135,7 +135,7 @@ public sealed class ScriptRunResult
 }
 
 /// <summary>
-/// Executes parsed CAD script lines through <see cref="CommandEngine"/> (Part 5 §5.6.1 / §5.7).
+/// Executes parsed CAD script lines through <see cref="CommandEngine"/>.
 /// </summary>
 public static class ScriptRunner
 {

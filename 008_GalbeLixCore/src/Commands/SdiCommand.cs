@@ -4,11 +4,8 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Commands;
 
 /// <summary>
-/// Switch wrapper <c>sdi</c> (on/off) — goal/part_5_driver.md §5.13 r21.
+/// Switch wrapper <c>sdi</c> (on/off).
 /// Prompt default is the saved SDI mode: Off (<c>0</c>) or On (<c>1</c>).
-///
-/// Source: CAD_Reference_Working <c>16_SDI_On-Off.md</c>,
-/// ACAD <c>aslh_s/n_sdi__switch_wrapper_.aslh</c>.
 ///
 /// Prompt form: <c>SDI (0=Off, 1=On) &lt;0&gt;:</c> — bare ENTER reports current mode;
 /// type 0 or 1 then ENTER (or an on/off switch name).
@@ -27,7 +24,7 @@ public sealed class SdiCommand : CadCommandBase
     public override void Start(CommandContext ctx)
     {
         var count = ResolveCount(ctx.Settings);
-        // Bracket form: ENTER alone reports the current SDI (§5.13 r21 bare ENTER).
+        // Bracket form: ENTER alone reports the current SDI.
         Prompt = $"{Name} (0=Off, 1=On) <{count}>:";
         ctx.Msg(FormatStatus(ctx.Settings));
     }

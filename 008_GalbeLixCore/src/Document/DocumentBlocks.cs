@@ -21,8 +21,7 @@ public static class DocumentBlocks
         var referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var danhSachCho = new Queue<string>();
 
-        // VẬT TỰ VẼ MANG TÊN KHỐI là tham chiếu như mọi <c>CadBlockReference</c>
-        // (DxfGhiChuPhienBan §45.4.2).
+        // VẬT TỰ VẼ MANG TÊN KHỐI là tham chiếu như mọi <c>CadBlockReference</c>.
         foreach (var tenKhoi in TenKhoiDuocTro(AllEntities(doc)))
         {
             if (referenced.Add(tenKhoi))

@@ -3,7 +3,7 @@ using GalbeLix.Core.Entities;
 namespace GalbeLix.Core.Document;
 
 /// <summary>
-/// Báo cáo toàn vẹn dữ liệu của một tài liệu (DxfGhiChuPhienBan §32.1).
+/// Báo cáo toàn vẹn dữ liệu của một tài liệu.
 ///
 /// <para>Đây là tầng <em>chẩn đoán</em>; tầng kia mới là sửa chữa và lưu lại. Gom
 /// về một chỗ vì <see cref="GalbeLix.Shell.UI.MainWindow"/> và trang
@@ -155,7 +155,7 @@ public sealed class DocumentIntegrityReport
                 AutoFixable: true));
         }
 
-        // ĐỊNH NGHĨA KHỐI ĐỘNG KHAI SAI: báo THẲNG LỖI (DxfGhiChuPhienBan v59), tìm
+        // ĐỊNH NGHĨA KHỐI ĐỘNG KHAI SAI: báo THẲNG LỖI, tìm
         // ngay lúc chẩn đoán chứ không đợi đến lúc một chỗ kéo mà không ăn.
         foreach (var block in doc.Blocks.Values.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
         {
@@ -193,7 +193,7 @@ public sealed class DocumentIntegrityReport
     /// <summary>
     /// Dòng chẩn đoán gọn, theo thứ tự loại.
     ///
-    /// <para>"Danh sách cụ thể (mã ID)" ở DxfGhiChuPhienBan §32.1: trước đây trang
+    /// <para>"Danh sách cụ thể (mã ID)": trước đây trang
     /// Chẩn đoán chỉ đếm số lượng, nên câu trả lời cho "lỗi ở đâu" luôn là "tự đi
     /// tìm" — đúng cách làm văn bản này chê là phi kinh tế.</para>
     /// </summary>

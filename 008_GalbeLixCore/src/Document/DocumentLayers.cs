@@ -44,7 +44,7 @@ public static class DocumentLayers
         var used = CollectUsedLayerIds(doc, excludingBlockNames);
         return doc.Layers
             .Where(l => !ProtectedLayerNames.Contains(l.Name))
-            // Lớp phụ thuộc của tham chiếu không phải lớp do người dùng tạo (DxfGhiChuPhienBan v62).
+            // Lớp phụ thuộc của tham chiếu không phải lớp do người dùng tạo.
             .Where(l => !LopThamChieu.LaLopPhuThuoc(l))
             .Where(l => !used.Contains(l.Id))
             .OrderBy(l => l.Name, StringComparer.OrdinalIgnoreCase)

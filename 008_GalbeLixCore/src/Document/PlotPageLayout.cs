@@ -49,7 +49,7 @@ public sealed record PlotPageLayout(
 }
 
 /// <summary>
-/// Khổ giấy và tính tỉ lệ trang in (§8.4).
+/// Khổ giấy và tính tỉ lệ trang in.
 /// </summary>
 public static class PlotPageGeometry
 {

@@ -3,7 +3,7 @@ namespace GalbeLix.Core.Drafting;
 using System.Globalization;
 using GalbeLix.Core.Document;
 
-/// <summary>Hiển thị/parse bề dày nét — AutoCAD <c>LWUNITS</c>, <c>CELWEIGHT</c>, <c>DIMLWD</c> (.docs/16-FEATURE-BACKLOG.md).</summary>
+/// <summary>Hiển thị/parse bề dày nét — AutoCAD <c>LWUNITS</c>, <c>CELWEIGHT</c>, <c>DIMLWD</c>.</summary>
 public static class LineweightDisplay
 {
     /// <summary>Bề dày mặc định nội bộ khi <c>LWDEFAULT = 0</c>.</summary>
@@ -33,10 +33,10 @@ public static class LineweightDisplay
     /// <summary><c>DIMLWD</c> sentinel DEFAULT.</summary>
     public const int DimLwDefault = -1;
 
-    /// <summary><c>DIMLWD</c> minimum value (.docs/tasks/M4-SPEC.md §4.3.2 item 14 L10).</summary>
+    /// <summary><c>DIMLWD</c> minimum value.</summary>
     public const int DimLwMin = -3;
 
-    /// <summary><c>DIMLWD</c> maximum value, tính bằng hundredths of mm (.docs/tasks/M4-SPEC.md §4.3.2 item 14 L10).</summary>
+    /// <summary><c>DIMLWD</c> maximum value, tính bằng hundredths of mm.</summary>
     public const int DimLwMax = 211;
 
     /// <summary>Tập bề dày chuẩn tính bằng phần trăm mm (mm × 100), 23 giá trị.</summary>
@@ -45,10 +45,10 @@ public static class LineweightDisplay
         5, 9, 13, 15, 18, 20, 25, 30, 35, 40, 50, 53, 60, 70, 80, 90, 100, 106, 120, 140, 158, 200, 211,
     ];
 
-    /// <summary>Kiểm tra giá trị <c>CELWEIGHT</c> theo hundredths-of-mm có thuộc bảng chuẩn hay không (.docs/research/LineweightLineweight.md §3.1 Rule 5).</summary>
+    /// <summary>Kiểm tra giá trị <c>CELWEIGHT</c> theo hundredths-of-mm có thuộc bảng chuẩn hay không.</summary>
     public static bool LaBacChuan(int phanTramMm) => BacChuanPhanTramMm.Contains(phanTramMm);
 
-    /// <summary>Làm tròn về giá trị bậc chuẩn gần nhất; khi cách đều thì chọn bậc thấp hơn (.docs/research/LineweightLineweight.md §3.1 Rule 5).</summary>
+    /// <summary>Làm tròn về giá trị bậc chuẩn gần nhất; khi cách đều thì chọn bậc thấp hơn.</summary>
     public static double LamTronVeBacChuanMm(double mm)
     {
         // Zero and negative values (sentinels or "no weight") come back unchanged rather than
@@ -112,7 +112,7 @@ public static class LineweightDisplay
             ? FormatLwDefault(lwDefault)
             : lwDefault == 0 ? $"0 (default {FormatMm(DefaultLwMm, lwUnits)})" : FormatMm(lwDefault, lwUnits);
 
-    /// <summary>In <c>LWEIGHT</c> status (.docs/tasks/ALIAS-LWEIGHT-SPEC.md §2).</summary>
+    /// <summary>In <c>LWEIGHT</c> status.</summary>
     public static string FormatCurrent(double currentLineweight, double lwDefault)
         => currentLineweight > 0
             ? $"{currentLineweight:0.##} mm"
@@ -138,11 +138,11 @@ public static class LineweightDisplay
     public static double ResolveEffectiveCurrentMm(DraftingSettings settings)
         => settings.CurrentLineweight > 0 ? settings.CurrentLineweight : ResolveEffectiveMm(settings.LwDefault);
 
-    /// <summary>Entity không có layer ref (tool draw, flat entity): <c>0</c> rơi về <c>CurrentLineweight</c>/<c>LwDefault</c> (.docs/tasks/ALIAS-LWEIGHT-SPEC.md §5).</summary>
+    /// <summary>Entity không có layer ref (tool draw, flat entity): <c>0</c> rơi về <c>CurrentLineweight</c>/<c>LwDefault</c>.</summary>
     public static double ResolveEntityMm(double entityLineweightMm, DraftingSettings settings)
         => entityLineweightMm > 0 ? entityLineweightMm : ResolveEffectiveCurrentMm(settings);
 
-    /// <summary>Resolve theo chuỗi ưu tiên Entity → Layer → Default cho entity gắn layer (.docs/research/LineweightLineweight.md §3.3).</summary>
+    /// <summary>Resolve theo chuỗi ưu tiên Entity → Layer → Default cho entity gắn layer.</summary>
     public static double ResolveEntityMm(double entityLineweightMm, Layer? layer, DraftingSettings settings)
     {
         // Only a positive entity weight wins; 0 and negative values fall through to the layer.
@@ -156,7 +156,7 @@ public static class LineweightDisplay
         return ResolveLayerMm(layer, settings);
     }
 
-    /// <summary>Resolve bề dày layer: <c>Layer.LineweightMm</c> nếu &gt; 0; ngược lại (kể cả giá trị âm) rơi về <c>LwDefault</c> (.docs/research/LineweightLineweight.md §3.2–§3.3). Âm không bao giờ lọt vào stroke width.</summary>
+    /// <summary>Resolve bề dày layer: <c>Layer.LineweightMm</c> nếu &gt; 0; ngược lại (kể cả giá trị âm) rơi về <c>LwDefault</c>. Âm không bao giờ lọt vào stroke width.</summary>
     public static double ResolveLayerMm(Layer? layer, DraftingSettings settings)
         => layer is not null && layer.LineweightMm > 0 ? layer.LineweightMm : ResolveEffectiveMm(settings.LwDefault);
 
@@ -164,11 +164,11 @@ public static class LineweightDisplay
     public static double CeLweightToMm(int ceLweight)
         => ceLweight <= 0 ? 0.0 : ceLweight / 100.0;
 
-    /// <summary>Chuyển bề dày mm sang giá trị <c>CELWEIGHT</c> (hundredths of mm). mm không dương → sentinel <see cref="CeLweightByLayer"/> (.docs/tasks/LWEIGHT-FORMAT-SPEC.md §3.3).</summary>
+    /// <summary>Chuyển bề dày mm sang giá trị <c>CELWEIGHT</c> (hundredths of mm). mm không dương → sentinel <see cref="CeLweightByLayer"/>.</summary>
     public static int CeLweightFromMm(double mm)
         => !(mm > 0) ? CeLweightByLayer : (int)Math.Round(mm * 100.0, MidpointRounding.AwayFromZero);
 
-    /// <summary>Format giá trị <c>CELWEIGHT</c> thành chuỗi hiển thị (.docs/tasks/LWEIGHT-FORMAT-SPEC.md §3.4).</summary>
+    /// <summary>Format giá trị <c>CELWEIGHT</c> thành chuỗi hiển thị.</summary>
     public static string FormatCeLweight(int ceLweight)
         => ceLweight switch
         {
@@ -177,7 +177,7 @@ public static class LineweightDisplay
             _ => ceLweight.ToString(CultureInfo.InvariantCulture),
         };
 
-    /// <summary>Parse input người dùng cho <c>CELWEIGHT</c> (case-insensitive) theo .docs/tasks/LWEIGHT-FORMAT-SPEC.md §3.5.</summary>
+    /// <summary>Parse input người dùng cho <c>CELWEIGHT</c> (case-insensitive).</summary>
     public static bool TryParseCeLweight(string input, out int ceLweight, out string? error)
     {
         // Assigned before any return so the out parameter is set on every path. A failed
@@ -236,9 +236,9 @@ public static class LineweightDisplay
         return false;
     }
 
-    // ---- DIMLWD (.docs/tasks/M4-SPEC.md §4.3.2 item 14 L9–L10) ----
+    // ---- DIMLWD ----
 
-    /// <summary>Định dạng <c>DIMLWD</c> thành chuỗi hiển thị BYLAYER/BYBLOCK/DEFAULT hoặc số nguyên (.docs/tasks/M4-SPEC.md §4.3.2 item 14 L9).</summary>
+    /// <summary>Định dạng <c>DIMLWD</c> thành chuỗi hiển thị BYLAYER/BYBLOCK/DEFAULT hoặc số nguyên.</summary>
     public static string FormatDimLw(int dimLw)
         => dimLw switch
         {
@@ -248,10 +248,10 @@ public static class LineweightDisplay
             _ => dimLw.ToString(CultureInfo.InvariantCulture),
         };
 
-    /// <summary>Kiểm tra <c>DIMLWD</c> có thuộc dải hợp lệ hay không (.docs/tasks/M4-SPEC.md §4.3.2 item 14 L10): BYLAYER (-3), BYBLOCK (-2), DEFAULT (-1), hoặc 0–211.</summary>
+    /// <summary>Kiểm tra <c>DIMLWD</c> có thuộc dải hợp lệ hay không: BYLAYER (-3), BYBLOCK (-2), DEFAULT (-1), hoặc 0–211.</summary>
     public static bool IsValidDimLw(int dimLw) => dimLw >= DimLwMin && dimLw <= DimLwMax;
 
-    /// <summary>Parse input người dùng cho <c>DIMLWD</c> (case-insensitive: <c>BYLAYER</c>/<c>BYBLOCK</c>/<c>DEFAULT</c> hoặc số nguyên trong dải hợp lệ) theo .docs/tasks/M4-SPEC.md §4.3.2 item 14 L10. <paramref name="commandName"/> được dùng trong thông báo lỗi (<c>"DIMLWD"</c> hoặc <c>"NEW DIMLWD"</c>).</summary>
+    /// <summary>Parse input người dùng cho <c>DIMLWD</c> (case-insensitive: <c>BYLAYER</c>/<c>BYBLOCK</c>/<c>DEFAULT</c> hoặc số nguyên trong dải hợp lệ). <paramref name="commandName"/> được dùng trong thông báo lỗi (<c>"DIMLWD"</c> hoặc <c>"NEW DIMLWD"</c>).</summary>
     public static bool TryParseDimLw(string input, string commandName, out int dimLw, out string? error)
     {
         // Assigned before any return; a failed parse below overwrites it with 0.

@@ -2,7 +2,7 @@ namespace GalbeLix.Core.Drafting;
 
 using GalbeLix.Core.Geometry;
 
-/// <summary>Kiểu nét dùng cho bắt điểm mở rộng: đoạn, đường vô hạn, tia (.docs/research/OsnapExtended.md §4.1).</summary>
+/// <summary>Kiểu nét dùng cho bắt điểm mở rộng: đoạn, đường vô hạn, tia.</summary>
 public enum KieuNetBatDiem
 {
     Doan = 1,

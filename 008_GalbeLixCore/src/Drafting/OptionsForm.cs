@@ -4,7 +4,7 @@ using GalbeLix.Core.Geometry;
 namespace GalbeLix.Core.Drafting;
 
 /// <summary>
-/// Form-state thuần cho OPTIONS (.docs/OPTIONS-SPEC.md): đọc từ <see cref="DraftingSettings"/>, kiểm tra, rồi chỉ ghi
+/// Form-state thuần cho OPTIONS: đọc từ <see cref="DraftingSettings"/>, kiểm tra, rồi chỉ ghi
 /// những trường đã đổi so với snapshot gốc <see cref="_goc"/>, để Doc→Ghi không đổi gì trên settings không chạm tới.
 /// </summary>
 public sealed class OptionsForm

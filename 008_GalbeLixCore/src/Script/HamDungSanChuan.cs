@@ -6,7 +6,7 @@ using System.Text;
 
 namespace GalbeLix.Core.Script;
 
-/// <summary>Bảng hàm sẵn của máy (blueprint §7): toán, so sánh, logic, chuỗi, danh sách, từ điển.</summary>
+/// <summary>Bảng hàm sẵn của máy: toán, so sánh, logic, chuỗi, danh sách, từ điển.</summary>
 public static class HamDungSanChuan
 {
     /// <summary>Đăng ký toàn bộ bảng hàm sẵn của máy. Nơi khác muốn thêm hàm thì viết một bộ đăng ký riêng, không sửa ở đây.</summary>
