@@ -103,6 +103,6 @@ public static class TuyenBeRong
         double tk = Math.Tan(theta / 2.0);
         // Near a reversal tan(θ/2) grows without bound; it is capped at 4, so a 90° turn with
         // half-width 100 gives 100.
-        return Math.Abs(nuaRong) * Math.Min(double.IsFinite(tk) ? tk : 4.0, 4.0);
+        return Math.Abs(nuaRong) * Math.Min(double.IsFinite(tk) ? tk : MiterLimit, MiterLimit);
     }
 }

@@ -74,7 +74,7 @@ public static class WallQuantityTakeoff
     public static double OpeningAreaM2(
         AecWall wall, System.Collections.Generic.IEnumerable<AecHostedOpening> openings,
         double heightMm = double.PositiveInfinity)
-        => wall.OpeningAreaMm2(heightMm, openings) / (1000.0 * 1000.0);
+        => wall.OpeningAreaMm2(heightMm, openings) / (MmPerM * MmPerM);
 
     /// <summary>
     /// Liệt kê từng lớp của mọi wall trong tài liệu; thiếu style vẫn dùng độ dày wall. Mỗi
