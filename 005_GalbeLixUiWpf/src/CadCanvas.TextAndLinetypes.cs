@@ -192,7 +192,7 @@ public sealed partial class CadCanvas : SKElement
                 var bt = boTri[j];
                 // Selected text ignores run colours so the selection colour shows across the whole
                 // block.
-                butChu.Color = ((Entity)text).IsSelected ? stroke.Color : MauDoan(doan.Style, stroke.Color);
+                butChu.Color = text.IsSelected ? stroke.Color : MauDoan(doan.Style, stroke.Color);
                 font.Typeface = PhongDoan(doan.Style);
                 font.ScaleX = (float)(doan.Style.Width > 0 ? doan.Style.Width : 1);
                 font.SkewX = (float)-MTextBoTri.HeSoXien(doan.Style.ObliqueDeg);
