@@ -475,7 +475,7 @@ public sealed partial class CadCanvas : SKElement
                     var after = gripEntity.CloneEntity();
                     var dims = _gripDims ?? new List<CadDimension>();
                     var beforeDims = _gripDimBefore ?? new List<Entity>();
-                    var afterDims = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+                    var afterDims = dims.Select(d => d.CloneEntity()).ToList();
                     var before = _gripBefore;
                     Context.Undo.Push(new LambdaUndo("GRIP",
                         () => { EntityGeometry.CopyGeom(before, gripEntity); EntityGeometry.CopyAll(beforeDims, dims); Context.Redraw(); },

@@ -233,7 +233,7 @@ public sealed partial class CadCanvas : SKElement
             // null, and later code must allow for that.
             _gripDims = HostedDimensionSync.HostedLinear(Document,
                 new[] { (c.Id, c.Start, c.End) });
-            _gripDimBefore = _gripDims.Select(d => (GalbeLix.Core.Entities.Entity)d.CloneEntity()).ToList();
+            _gripDimBefore = _gripDims.Select(d => d.CloneEntity()).ToList();
         }
         else
         {

@@ -52,7 +52,7 @@ public sealed class CeilingEditCommand : CadCommandBase
 
         // Snapshots must be taken before any property is set, so each undo entry holds the true
         // pre-edit state.
-        var before = chon.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = chon.Select(t => t.CloneEntity()).ToList();
         foreach (var t in chon)
         {
             if (day is { } d) t.ThicknessMm = d;

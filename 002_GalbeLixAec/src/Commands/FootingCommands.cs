@@ -257,7 +257,7 @@ public sealed class FootingEditCommand : CadCommandBase
         }
         // Clones are taken before any change so each undo entry keeps the old state; the list
         // order matches chon, which the loop below relies on.
-        var truocSua = chon.Select(m => (Entity)m.CloneEntity()).ToList();
+        var truocSua = chon.Select(m => m.CloneEntity()).ToList();
         foreach (var m in chon)
         {
             if (rong != null) m.WidthMm = rong.Value;

@@ -42,7 +42,7 @@ public sealed class RampEditCommand : CadCommandBase
         }
 
         // Clones are taken before the edit so each undo pair holds the state before and after it.
-        var before = chon.Select(r => (Entity)r.CloneEntity()).ToList();
+        var before = chon.Select(r => r.CloneEntity()).ToList();
         foreach (var r in chon)
         {
             if (rong is { } w) r.WidthMm = w;

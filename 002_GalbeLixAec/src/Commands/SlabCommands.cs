@@ -80,7 +80,7 @@ public sealed class SlabEditCommand : CadCommandBase
         }
 
         // Geometry undo per slab
-        var truoc = chon.Select(s => (Entity)s.CloneEntity()).ToList();
+        var truoc = chon.Select(s => s.CloneEntity()).ToList();
         foreach (var s in chon)
         {
             // A part left out of the reply keeps each slab's existing value, so "C-50" leaves

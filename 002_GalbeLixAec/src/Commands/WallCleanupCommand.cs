@@ -92,7 +92,7 @@ public sealed class WallCleanupCommand : CadCommandBase
         {
             // Clone keeps the original id so Restore can pair each clone with its original by
             // index.
-            var c = (Entity)e.CloneEntity();
+            var c = e.CloneEntity();
             c.Id = e.Id;
             return c;
         }).ToList();

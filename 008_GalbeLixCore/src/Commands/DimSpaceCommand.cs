@@ -216,9 +216,9 @@ public sealed class DimSpaceCommand : CadCommandBase
             // The before snapshots must be cloned before any DimLinePoint is written, and the
             // after snapshots only once every write is done. Undo and redo copy these snapshots
             // back onto the same instances.
-            var before = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+            var before = dims.Select(d => d.CloneEntity()).ToList();
             foreach (var (d, p) in changing) d.DimLinePoint = p;
-            var after = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+            var after = dims.Select(d => d.CloneEntity()).ToList();
             ctx.Undo.Push(new LambdaUndo(
                 "DIMSPACE",
                 () => { EntityGeometry.CopyAll(before, dims); ctx.Redraw(); },
@@ -286,13 +286,13 @@ public sealed class DimSpaceCommand : CadCommandBase
             return CommandResult.Completed;
         }
 
-        var before = changing.Select(d => (Entity)d.CloneEntity()).ToList();
+        var before = changing.Select(d => d.CloneEntity()).ToList();
         // The new positions are computed against offsets from before any write, so the order of
         // updates does not matter.
         foreach (var (d, newOff) in newOffsets)
             if (changing.Contains(d))
                 d.DimLinePoint = d.DimLinePointAtOffset(newOff);
-        var after = changing.Select(d => (Entity)d.CloneEntity()).ToList();
+        var after = changing.Select(d => d.CloneEntity()).ToList();
 
         ctx.Undo.Push(new LambdaUndo(
             "DIMSPACE",

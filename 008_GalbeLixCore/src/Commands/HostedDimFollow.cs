@@ -35,7 +35,7 @@ public static class HostedDimFollow
             var map = HostedDimensionSync.Capture(list);
             // Kích thước gắn với các entity này; snapshot trước để undo.
             var dims = HostedDimensionSync.HostedLinear(ctx.Document, map);
-            var beforeDims = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+            var beforeDims = dims.Select(d => d.CloneEntity()).ToList();
             // The hook runs inside the undo group, before the change, so anything it records
             // belongs to the same undoable step.
             TruocKhiDoiHinh?.Invoke(ctx, list);
@@ -61,7 +61,7 @@ public static class HostedDimFollow
             // The after-snapshot is taken after the solver and hatch steps, so redo restores the
             // fully settled result and not only the raw edit.
             var after = list.Select(e => e.CloneEntity()).ToList();
-            var afterDims = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+            var afterDims = dims.Select(d => d.CloneEntity()).ToList();
             ctx.Undo.Push(new LambdaUndo(undoName,
                 () =>
                 {

@@ -199,7 +199,7 @@ public sealed class JustifyTextCommand : CadCommandBase
 
         // The before state is captured before any text is modified. Capturing it after the loop
         // would make undo restore the new values.
-        var truoc = doiChu.Select(t => (Entity)t.CloneEntity()).ToList();
+        var truoc = doiChu.Select(t => t.CloneEntity()).ToList();
         foreach (var t in doiChu)
         {
             // The sizing is recomputed from the still-unchanged NaturalWidth and Height. It must
@@ -214,7 +214,7 @@ public sealed class JustifyTextCommand : CadCommandBase
             t.Height = chieuCao!.Value;
             t.WidthFactor = tyLeW;
         }
-        var sau = doiChu.Select(t => (Entity)t.CloneEntity()).ToList();
+        var sau = doiChu.Select(t => t.CloneEntity()).ToList();
         // One LambdaUndo covers every changed text, so a single undo reverts the whole batch.
         ctx.Undo.Push(new LambdaUndo($"JUSTIFYTEXT {kieu}",
             () => { EntityGeometry.CopyAll(truoc, doiChu); ctx.Redraw(); },
@@ -377,11 +377,11 @@ public sealed class JustifyTextCommand : CadCommandBase
             return CommandResult.Completed;
         }
 
-        var before = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = changing.Select(t => t.CloneEntity()).ToList();
         // Every assignment is applied, including unchanged ones. Those only get their own values
         // written back, so restricting undo to the changing list is enough.
         ApplyAssignments(newValues);
-        var after = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var after = changing.Select(t => t.CloneEntity()).ToList();
 
         ctx.Undo.Push(new LambdaUndo("JUSTIFYTEXT",
             () => { EntityGeometry.CopyAll(before, changing); ctx.Redraw(); },

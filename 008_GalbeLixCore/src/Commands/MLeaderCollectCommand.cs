@@ -209,11 +209,11 @@ namespace GalbeLix.Core.Commands
             // The before clones must be taken before CollectLandings runs, and the after clones
             // just after it, so the undo entry holds both states of exactly the leaders that
             // change.
-            var before = changing.Select(m => (Entity)m.CloneEntity()).ToList();
+            var before = changing.Select(m => m.CloneEntity()).ToList();
             // All leaders are moved, including the unchanged ones; for those the write sets the
             // same point again.
             CollectLandings(leaders, collectPoint, resolvedSpacing);
-            var after = changing.Select(m => (Entity)m.CloneEntity()).ToList();
+            var after = changing.Select(m => m.CloneEntity()).ToList();
 
             ctx.Undo.Push(new LambdaUndo(
                 "MLEADERCOLLECT",

@@ -265,7 +265,7 @@ public sealed class NumberCommand : CadCommandBase
         var sorted = SortForNumbering(texts);
         // Snapshots are clones taken before and after mutation, so undo and redo copy state back
         // into the same entity instances rather than replacing them.
-        var before = sorted.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = sorted.Select(t => t.CloneEntity()).ToList();
 
         var number = start;
         foreach (var text in sorted)
@@ -276,7 +276,7 @@ public sealed class NumberCommand : CadCommandBase
             number += increment;
         }
 
-        var after = sorted.Select(t => (Entity)t.CloneEntity()).ToList();
+        var after = sorted.Select(t => t.CloneEntity()).ToList();
         // Pushed after the texts are already changed, so the first redo is never needed to apply
         // the numbering.
         ctx.Undo.Push(new LambdaUndo(

@@ -366,7 +366,7 @@ public sealed class StretchCommand : CadCommandBase
         var hostings = HostedDimensionSync.Capture(targets);
         var dims = HostedDimensionSync.HostedLinear(ctx.Document, hostings);
         var before     = targets.Select(e => e.CloneEntity()).ToList();
-        var beforeDims = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+        var beforeDims = dims.Select(d => d.CloneEntity()).ToList();
 
         // Move-whole objects are excluded from vertex stretching, so they are not shifted twice.
         // When there are no windows but there is a move-whole set, nothing is stretched, because
@@ -405,7 +405,7 @@ public sealed class StretchCommand : CadCommandBase
             try
             {
                 var after = targets.Select(e => e.CloneEntity()).ToList();
-                var afterDims = dims.Select(d => (Entity)d.CloneEntity()).ToList();
+                var afterDims = dims.Select(d => d.CloneEntity()).ToList();
                 ctx.Undo.Push(new LambdaUndo("STRETCH",
                     undo: () => { EntityGeometry.CopyAll(before, targets); EntityGeometry.CopyAll(beforeDims, dims); ctx.Redraw(); },
                     redo: () => { EntityGeometry.CopyAll(after, targets); EntityGeometry.CopyAll(afterDims, dims); ctx.Redraw(); }));

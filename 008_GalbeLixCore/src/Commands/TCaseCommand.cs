@@ -298,14 +298,14 @@ public sealed class TCaseCommand : CadCommandBase
 
         // Snapshots are taken only for texts that will change, so unchanged texts are never part
         // of the undo step.
-        var before = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = changing.Select(t => t.CloneEntity()).ToList();
 
         // Contents are assigned only after the before snapshots exist, and the after clones are
         // taken once all assignments are done.
         for (int i = 0; i < changing.Count; i++)
             changing[i].Content = newContents[i];
 
-        var after = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var after = changing.Select(t => t.CloneEntity()).ToList();
         ctx.Undo.Push(new LambdaUndo(
             "TCASE",
             () =>

@@ -231,7 +231,7 @@ public sealed class TCountCommand : CadCommandBase
 
         // Items are numbered in selection order. Snapshots taken before and after the change let
         // undo and redo copy state back into the same target instances.
-        var before = targets.Select(e => (Entity)e.CloneEntity()).ToList();
+        var before = targets.Select(e => e.CloneEntity()).ToList();
         int n = start;
         foreach (var entity in targets)
         {
@@ -241,7 +241,7 @@ public sealed class TCountCommand : CadCommandBase
             n++;
         }
 
-        var after = targets.Select(e => (Entity)e.CloneEntity()).ToList();
+        var after = targets.Select(e => e.CloneEntity()).ToList();
         ctx.Undo.Push(new LambdaUndo(
             "TCOUNT",
             () =>

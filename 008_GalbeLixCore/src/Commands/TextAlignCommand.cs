@@ -369,9 +369,9 @@ public sealed class TextAlignCommand : CadCommandBase
 
         // Snapshots must bracket the mutation: "before" is taken before AlignTexts, and "after" is
         // taken after it. Both cover only the changing texts, which keeps undo and redo symmetric.
-        var before = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = changing.Select(t => t.CloneEntity()).ToList();
         AlignTexts(texts, mode, alignX);
-        var after = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var after = changing.Select(t => t.CloneEntity()).ToList();
 
         // Undo and redo copy the saved clones back into the live entities, so the same CadText
         // instances stay in the document.

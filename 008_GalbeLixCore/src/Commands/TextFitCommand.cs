@@ -207,10 +207,10 @@ public sealed class TextFitCommand : CadCommandBase
 
         // Snapshots taken before and after the height change let undo and redo copy state back
         // into the same live entities.
-        var before = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var before = changing.Select(t => t.CloneEntity()).ToList();
         for (int i = 0; i < changing.Count; i++)
             changing[i].Height = newHeights[i];
-        var after = changing.Select(t => (Entity)t.CloneEntity()).ToList();
+        var after = changing.Select(t => t.CloneEntity()).ToList();
 
         // The change has already been applied, so the pushed entry is undo-ready and redo restores
         // the after snapshots.

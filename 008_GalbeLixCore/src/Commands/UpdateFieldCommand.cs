@@ -55,7 +55,7 @@ public sealed class UpdateFieldCommand : CadCommandBase
         // pass a fixed time for repeatable output.
         DateTime now = localNow ?? DateTime.Now;
         // Snapshots must be taken before Refresh so undo can restore the old display values.
-        var before = targets.Select(f => (Entity)f.CloneEntity()).ToList();
+        var before = targets.Select(f => f.CloneEntity()).ToList();
 
         int updated = 0;
         foreach (var field in targets)
@@ -71,7 +71,7 @@ public sealed class UpdateFieldCommand : CadCommandBase
             return CommandResult.Completed;
         }
 
-        var after = targets.Select(f => (Entity)f.CloneEntity()).ToList();
+        var after = targets.Select(f => f.CloneEntity()).ToList();
         // Undo and redo copy the snapshots back into the same target instances. This relies on
         // those objects still being the ones held by the document.
         ctx.Undo.Push(new LambdaUndo(
