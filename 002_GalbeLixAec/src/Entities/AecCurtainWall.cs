@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace GalbeLix.Aec.Entities
 {
     /// <summary>
-    /// 幕墙（v2 P1-5）：沿单一直线、竖向定高的玻璃幕墙，带竖梃与可选横梃。
+    /// 幕墙：沿单一直线、竖向定高的玻璃幕墙，带竖梃与可选横梃。
     /// v3 P1 起支持按楼层高度竖向变化：<see cref="HeightMm"/> 为 0 表示按楼层跟随
     /// （`楼层高 − 离地高 SillOffsetMm`）；否则为固定窗高。
     /// </summary>

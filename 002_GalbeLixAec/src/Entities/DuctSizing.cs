@@ -3,7 +3,7 @@ using System;
 namespace GalbeLix.Aec.Entities
 {
     /// <summary>
-    /// 风管换算与尺寸校核 — 纯静态工具（v2 P2-2）。统一单位：流量 m³/h、面积 m²、速度 m/s、
+    /// 风管换算与尺寸校核 — 纯静态工具。统一单位：流量 m³/h、面积 m²、速度 m/s、
     /// 几何量 mm。矩形风管等效直径 `De = 1.3 · (a·b)^0.625 / (a+b)^0.25`（a/b 取毫米）。
     /// 本类只做纯数学，不依赖 Entity/Document/WPF/渲染。
     /// </summary>

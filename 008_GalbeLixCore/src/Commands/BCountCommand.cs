@@ -40,7 +40,7 @@ public sealed class BCountCommand : CadCommandBase
         return CommandResult.Completed;
     }
 
-    /// <summary>Ten hien thi — co ten thi phan Block name (C2).</summary>
+    /// <summary>Ten hien thi — co ten thi phan Block name.</summary>
     public static string DisplayBlockName(string? blockName)
     {
         // Blank or whitespace names are grouped under "(empty)"; other names are trimmed, so " A"

@@ -3,7 +3,7 @@ using GalbeLix.Core.Entities;
 
 namespace GalbeLix.Core.Commands;
 
-/// <summary>BATTMAN — quản lý attribute definition trong block def (WP-18.02).</summary>
+/// <summary>BATTMAN — quản lý attribute definition trong block def.</summary>
 public sealed class BattmanCommand : CadCommandBase
 {
     /// <summary>
