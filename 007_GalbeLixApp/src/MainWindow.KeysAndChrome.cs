@@ -739,7 +739,7 @@ Plot: xuất SVG → mở browser → in PDF", "ZalleTia — Help (F1)");
             LevelText.Visibility = Visibility.Collapsed;
             // If a tab being hidden is the selected one, selection moves to the first tab so the
             // ribbon never shows a collapsed tab.
-            if (RibbonTabs.SelectedItem == (object)ArchitectureTab || RibbonTabs.SelectedItem == (object)ToolPalettesTab)
+            if (RibbonTabs.SelectedItem == ArchitectureTab || RibbonTabs.SelectedItem == ToolPalettesTab)
                 RibbonTabs.SelectedIndex = 0;
 
             if (index == 2)
