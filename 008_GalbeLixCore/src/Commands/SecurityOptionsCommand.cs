@@ -197,7 +197,7 @@ public sealed class SecurityOptionsCommand : CadCommandBase
         var trusted = GetTrustedPaths(ctx);
         // Duplicate detection compares whole paths, so folders that only share a last name are
         // distinct entries.
-        var existing = FindExact(trusted, path);
+        var existing = FindMatch(trusted, path, byName: false);
         if (existing != null)
         {
             ctx.Msg($"SECURITYOPTIONS A: '{existing}' đã có trong danh sách tin cậy.");
@@ -224,7 +224,7 @@ public sealed class SecurityOptionsCommand : CadCommandBase
         // removed, even if several share it. A full path must match an entry as a whole.
         var rawTrimmed = (rawPath ?? "").Trim().TrimEnd('\\', '/');
         var isBareName = rawTrimmed.IndexOfAny(new[] { '\\', '/', ':' }) < 0;
-        var match = isBareName ? FindMatch(trusted, path) : FindExact(trusted, path);
+        var match = FindMatch(trusted, path, byName: isBareName);
         if (match == null)
         {
             ctx.Msg($"SECURITYOPTIONS R: không tìm thấy '{path}' trong danh sách tin cậy.");
@@ -271,7 +271,7 @@ public sealed class SecurityOptionsCommand : CadCommandBase
         _ => level.ToString(CultureInfo.InvariantCulture)
     };
 
-    public static string? FindMatch(IReadOnlyList<string> paths, string nameOrPath)
+    public static string? FindMatch(IReadOnlyList<string> paths, string nameOrPath, bool byName = true)
     {
         if (paths.Count == 0 || string.IsNullOrWhiteSpace(nameOrPath))
             return null;
@@ -286,6 +286,9 @@ public sealed class SecurityOptionsCommand : CadCommandBase
                 string.Equals(item, nameOrPath.Trim(), StringComparison.OrdinalIgnoreCase))
                 return item;
         }
+        // byName false stops at whole paths, so folders that only share a last name stay distinct.
+        if (!byName)
+            return null;
 
         string queryName;
         try
@@ -325,17 +328,6 @@ public sealed class SecurityOptionsCommand : CadCommandBase
                 return item;
         }
 
-        return null;
-    }
-
-    private static string? FindExact(IReadOnlyList<string> paths, string path)
-    {
-        var query = (path ?? "").Trim().TrimEnd('\\', '/');
-        foreach (var item in paths)
-        {
-            if (string.Equals((item ?? "").Trim().TrimEnd('\\', '/'), query, StringComparison.OrdinalIgnoreCase))
-                return item;
-        }
         return null;
     }
 
