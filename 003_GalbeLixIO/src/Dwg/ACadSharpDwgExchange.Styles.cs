@@ -67,7 +67,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
         }
     }
 
-    private static bool IsReservedBlockName(string name) =>
+    internal static bool IsReservedBlockName(string name) =>
         string.Equals(name, "*Model_Space", StringComparison.OrdinalIgnoreCase) ||
         name?.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) == true;
 

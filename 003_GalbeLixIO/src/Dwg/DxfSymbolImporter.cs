@@ -73,8 +73,7 @@ public static class DxfSymbolImporter
     }
 
     private static bool IsReserved(string? name) =>
-        string.Equals(name, "*Model_Space", StringComparison.OrdinalIgnoreCase)
-        || name?.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) == true;
+        name is not null && ACadSharpDwgExchange.IsReservedBlockName(name);
 
     /// <summary>Hình học hoặc mở Insert. Insert invisible bị bỏ.</summary>
     private static void ThemHinh(List<Entity> ra, ACadSharp.Entities.Entity ent, int sau)
