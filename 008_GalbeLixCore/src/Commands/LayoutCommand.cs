@@ -89,6 +89,13 @@ public sealed class LayoutCommand : CadCommandBase
         // Gõ thẳng tuỳ chọn kèm tên, ví dụ "N A1"
         if (ten.Length > 0)
         {
+            // T with a name asks for the template step and answers it with that name, when a
+            // template can be loaded.
+            if (tuyChon == "T")
+            {
+                var hoi = HoiTen("T", ctx);
+                return ctx.LoadProjectDocument is null ? hoi : BuocTepMau(ten, ctx);
+            }
             // N, S and D act at once when a name is typed on the same line. The other options
             // still have follow-up questions.
             return tuyChon switch
@@ -96,9 +103,6 @@ public sealed class LayoutCommand : CadCommandBase
                 "N" => Create(ten, ctx),
                 "S" => Set(ten, ctx),
                 "D" => Delete(ten, ctx),
-                "T" => ctx.LoadProjectDocument is null
-                    ? HoiTen("T", ctx)
-                    : (HoiTen("T", ctx), BuocTepMau(ten, ctx)).Item2,
                 _ => BatDauVoiTen(tuyChon, ten, ctx)
             };
         }
