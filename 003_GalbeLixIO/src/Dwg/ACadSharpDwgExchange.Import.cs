@@ -188,7 +188,7 @@ public sealed partial class ACadSharpDwgExchange : IDwgExporter, IDwgImporter
             case LwPolyline p: return "PL:" + string.Join(";", p.Vertices.Select(v => So3Le(v.Location.X) + "," + So3Le(v.Location.Y)));
             case ACadSharp.Entities.Line l: return $"LN:{So3Le(l.StartPoint.X)},{So3Le(l.StartPoint.Y)};{So3Le(l.EndPoint.X)},{So3Le(l.EndPoint.Y)}";
             case ACadSharp.Entities.TextEntity t: return $"TX:{So3Le(t.InsertPoint.X)},{So3Le(t.InsertPoint.Y)};{t.Value}";
-            case ACadSharp.Entities.Arc a: { double end = NormalizePositive(a.EndAngle - a.StartAngle); return "AR:" + Goc4Le(a.StartAngle) + ";" + Goc4Le(a.StartAngle + end / 2) + ";" + Goc4Le(a.StartAngle + end); }
+            case ACadSharp.Entities.Arc a: { double end = NormalizePositive(a.EndAngle - a.StartAngle); return "AR:" + So3Le(a.Center.X) + "," + So3Le(a.Center.Y) + ";" + So3Le(a.Radius) + ";" + Goc4Le(a.StartAngle) + ";" + Goc4Le(a.StartAngle + end / 2) + ";" + Goc4Le(a.StartAngle + end); }
             case ACadSharp.Entities.Circle c: return $"CI:{So3Le(c.Center.X)},{So3Le(c.Center.Y)};{So3Le(c.Radius)}";
             case ACadSharp.Entities.Point p: return "PT:" + So3Le(p.Location.X) + "," + So3Le(p.Location.Y);
             case ACadSharp.Entities.Insert i:

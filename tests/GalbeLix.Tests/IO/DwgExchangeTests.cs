@@ -1,3 +1,4 @@
+using GalbeLix.Aec.Entities;
 using GalbeLix.Core.Document;
 using GalbeLix.Core.Entities;
 using GalbeLix.Core.Geometry;
@@ -38,6 +39,25 @@ public class DwgExchangeTests
         Assert.Equal("ANSI31", Assert.Single(vat.OfType<CadHatch>()).Pattern);
         var kt = Assert.Single(vat.OfType<CadDimension>());
         Assert.Equal(1000, Math.Abs(kt.End.X - kt.Start.X), 6);
+    }
+
+    [Fact]
+    public void ArcWithAecArcAnglesElsewhereIsKept()
+    {
+        using var tam = new TempDir();
+        string tep = tam.File("cut.dxf");
+        var doc = ProjectDocument.CreateDefault();
+        // Cung thường quét 0°→90° như các cung của cút gió, nhưng ở tâm và bán kính khác.
+        doc.AddEntity(new CadArc { Start = new Vec2(6000, 0), Mid = new Vec2(5000 + 500 * Math.Sqrt(2), 500 * Math.Sqrt(2)), End = new Vec2(5000, 1000) });
+        doc.AddEntity(new AecDuctFitting { Kind = DuctFittingKind.Elbow, InletAngleRad = Math.PI / 2 });
+        var dwg = new ACadSharpDwgExchange();
+        dwg.ExportActiveConstruct(doc, tep);
+
+        var lai = ProjectDocument.CreateDefault();
+        dwg.ImportIntoActiveConstruct(lai, tep);
+
+        Assert.Single(lai.ModelEntities.OfType<AecDuctFitting>());
+        Assert.Equal(6000, Assert.Single(lai.ModelEntities.OfType<CadArc>()).Start.X, 3);
     }
 
     [Fact]
