@@ -123,8 +123,7 @@ public sealed class ArrayPathCommand : CadCommandBase
             return CommandResult.Cancelled;
         }
 
-        // The spacing parse is tried first, so a bare number like "5" is read as a spacing, not a
-        // count. TryParseSpacing accepts input without an S prefix.
+        // A spacing needs the S prefix, so a bare number like "5" is read as a count.
         if (TryParseSpacing(input, out var spacing))
         {
             var samples = PolylinePathGeometry.SamplePointsBySpacing(_path, spacing);
@@ -197,6 +196,8 @@ public sealed class ArrayPathCommand : CadCommandBase
             t = t[2..].Trim();
         else if (t.StartsWith("S", StringComparison.OrdinalIgnoreCase))
             t = t[1..].Trim();
+        else
+            return false;
 
         if (t.Length == 0)
             return false;

@@ -201,6 +201,15 @@ public class ModifyCommandTests
     }
 
     [Fact]
+    public void ArrayPathTakesBareNumberAsCopyCount()
+    {
+        var s = new LenhPhien().Run("CIRCLE", P(0, 50), "5").Run("PLINE", P(0, 0), P(300, 0), "")
+            .Run("ARRAYPATH", P(5, 50), "", P(150, 0), "4");
+        Assert.Equal(4, s.All<CadCircle>().Count);
+        Assert.Contains(s.All<CadCircle>(), c => (c.Center - P(300, 50)).Length < 1e-6);
+    }
+
+    [Fact]
     public void PeditClosesPolyline()
     {
         var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), P(100, 100), "").Run("PEDIT", P(50, 0), "C", "");
