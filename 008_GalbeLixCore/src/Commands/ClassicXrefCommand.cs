@@ -6,8 +6,8 @@ namespace GalbeLix.Core.Commands;
 /// <c>R</c> nạp lại, <c>U</c> gỡ nạp, <c>D</c> tháo.
 /// <para>
 /// Trong khi lệnh active, cờ <c>ClassicXrefDialog</c> bật. Khi một bước
-/// <c>L</c>/<c>R</c>/<c>U</c>/<c>D</c> (hoặc gọi tắt có tên) hoàn tất, lệnh kết thúc
-/// và đóng dialog.
+/// <c>L</c>/<c>R</c>/<c>U</c>/<c>D</c> (hoặc gọi tắt có tên) hoàn tất, hoặc khi hủy lệnh,
+/// lệnh kết thúc và đóng dialog.
 /// Gọi tắt: <c>R &lt;tên&gt;</c>, <c>U &lt;tên&gt;</c>, <c>D &lt;tên&gt;</c>.
 /// </para>
 /// </summary>
@@ -29,8 +29,8 @@ public sealed class ClassicXrefCommand : CadCommandBase
     {
         _step = Step.Option;
         _pending = PendingAction.None;
-        // The dialog flag stays on until a step returns Completed; an input that returns Continue
-        // leaves it open.
+        // The dialog flag stays on until a step returns Completed or the command is cancelled; an
+        // input that returns Continue leaves it open.
         ctx.Settings.ClassicXrefDialog = true;
         // Counted only for the opening message; the list is enumerated again when L runs.
         int n = ExternalReferencesCommand.EnumerateXrefs(ctx).Count;
@@ -64,6 +64,12 @@ public sealed class ClassicXrefCommand : CadCommandBase
         return _step == Step.Name
             ? FinishAction(ApplyPending(ctx, trimmed), ctx)
             : FinishAction(HandleOption(trimmed, ctx), ctx);
+    }
+
+    public override void OnCancel(CommandContext ctx)
+    {
+        base.OnCancel(ctx);
+        CloseDialog(ctx);
     }
 
     // ------------------------------------------------------------------ option

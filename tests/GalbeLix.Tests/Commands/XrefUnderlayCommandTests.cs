@@ -24,6 +24,14 @@ public class XrefUnderlayCommandTests
     }
 
     [Fact]
+    public void ClassicXrefCancelledWhileAskingNameClosesDialog()
+    {
+        var s = new LenhPhien().Run("CLASSICXREF", "R");
+        s.Engine.Cancel(s.Ctx);
+        Assert.False(s.Ctx.Settings.ClassicXrefDialog);
+    }
+
+    [Fact]
     public void PdfattachPlacesUnderlayAtPoint()
     {
         var s = new LenhPhien().Run("PDFATTACH", TepTam("mat.pdf"), "", P(50, 60), "");
