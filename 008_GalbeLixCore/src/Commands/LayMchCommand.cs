@@ -29,6 +29,7 @@ public sealed class LayMchCommand : CadCommandBase
         {
             _step = Step.Select;
             Prompt = "Chọn đối tượng (Enter khi xong):";
+            ExpectsSelection = true;
         }
 
         ctx.Msg("LAYMCH — đổi layer theo đối tượng đích");
@@ -51,6 +52,7 @@ public sealed class LayMchCommand : CadCommandBase
 
         _step = Step.Destination;
         Prompt = "Chọn đối tượng đích hoặc nhập tên layer:";
+        ExpectsSelection = false;
         return CommandResult.Continue;
     }
 

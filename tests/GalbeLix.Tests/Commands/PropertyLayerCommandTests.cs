@@ -37,6 +37,16 @@ public class PropertyLayerCommandTests
     }
 
     [Fact]
+    public void LaymchPicksObjectsThenDestinationLayer()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "").Run("CIRCLE", P(500, 500), "20");
+        var a = s.Doc.GetOrCreateLayer("A");
+        s.One<CadCircle>().LayerId = a.Id;
+        s.Run("LAYMCH", P(50, 0), "", P(520, 500));
+        Assert.Equal(a.Id, s.One<CadLine>().LayerId);
+    }
+
+    [Fact]
     public void LinetypeCreateThenSetCurrent()
     {
         var s = new LenhPhien().Run("LINETYPE", "C", "MYDASH", "net thu", "A,10,-5", "S", "MYDASH", "");
