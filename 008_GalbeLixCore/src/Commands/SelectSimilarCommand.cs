@@ -20,6 +20,7 @@ public sealed class SelectSimilarCommand : CadCommandBase
         if (seed is not null)
         {
             ApplySelectSimilar(ctx, seed);
+            ctx.Commands?.ReleaseActive();
             return;
         }
 

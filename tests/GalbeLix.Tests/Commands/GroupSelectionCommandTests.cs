@@ -37,6 +37,16 @@ public class GroupSelectionCommandTests
     }
 
     [Fact]
+    public void SelectSimilarFromPreselectionEndsTheCommand()
+    {
+        var s = BaNet();
+        s.All<CadLine>()[0].IsSelected = true;
+        s.Run("SELECTSIMILAR");
+        Assert.Equal(2, Chon(s).Count);
+        Assert.Null(s.Engine.Active);
+    }
+
+    [Fact]
     public void FilterByTypeSelectsAndSavesNamedFilter()
     {
         var s = BaNet().Run("FILTER", "LUU=HAI TYPE=LINE");
