@@ -91,8 +91,12 @@ public sealed class SnapCommand : CadCommandBase
                 return CommandResult.Continue;
 
             default: // Cu
-                if (KhopChu(s, "ON")) return DatBat(ctx, true);
-                if (KhopChu(s, "OFF")) return DatBat(ctx, false);
+                if (KhopChu(s, "ON", "OFF"))
+                {
+                    ctx.Settings.SnapLegacy = KhopChu(s, "ON");
+                    ctx.Msg("SNAP: kiểu cũ " + (ctx.Settings.SnapLegacy ? "bật" : "tắt") + ".");
+                    return CommandResult.Completed;
+                }
                 ctx.Msg("SNAP: chỉ nhận ON hoặc OFF.");
                 return CommandResult.Continue;
         }

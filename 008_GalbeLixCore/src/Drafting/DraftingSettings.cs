@@ -427,6 +427,7 @@ public sealed class DraftingSettings
     public double SnapAngDeg { get; set; }
     public double SnapBaseX { get; set; }
     public double SnapBaseY { get; set; }
+    public bool SnapLegacy { get; set; }
     /// <summary>Alias cũ của <see cref="_snapToGrid"/></summary>
     public int SnapMode { get => _snapToGrid ? 1 : 0; set => _snapToGrid = value != 0; }
 

@@ -74,6 +74,13 @@ public class DrawingSetupCommandTests
     }
 
     [Fact]
+    public void SnapLegacyOffLeavesSnapOn()
+    {
+        var s = new LenhPhien().Run("SNAP", "ON").Run("SNAP", "L", "OFF");
+        Assert.True(s.Ctx.Settings.SnapToGrid);
+    }
+
+    [Fact]
     public void PickaddOffMakesEachPickReplaceSelection()
     {
         var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "").Run("LINE", P(0, 50), P(100, 50), "")
