@@ -141,9 +141,8 @@ public sealed class TorientCommand : CadCommandBase
     public static bool TryParseAngleDeg(string input, out double degrees)
     {
         degrees = 0;
-        // Parses with the current culture only, unlike the count parsers, so the decimal separator
-        // follows the locale.
-        return double.TryParse(input.Trim(), out degrees);
+        // A dot is always the decimal mark; a lone comma also reads as one, then the current culture.
+        return NumberInput.TryParse(input, out degrees);
     }
 
     public static string FormatRotation(double degrees)

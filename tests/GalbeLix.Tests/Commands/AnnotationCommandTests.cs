@@ -41,6 +41,17 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void TorientReadsDotDecimalUnderCommaLocale()
+    {
+        var s = new LenhPhien().Run("TEXT", P(0, 0), "300", "0", "AB", "");
+        var cu = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        try { s.Run("TORIENT", P(100, 150), "45.5"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cu; }
+        Assert.Equal(45.5, s.One<CadText>().RotationDeg);
+    }
+
+    [Fact]
     public void TableWithColsRowsAtInsertionPoint()
     {
         var t = new LenhPhien().Run("TABLE", "3", "4", P(0, 0)).One<CadTable>();
