@@ -11,7 +11,8 @@ namespace GalbeLix.Core.Commands;
 /// hàm mà lệnh nắn dùng khi lưu),
 /// rồi neo lại mốc cố định (<see cref="GeometricConstraintKind.Fix"/>
 /// không có điểm cố định: đối tượng được chụp lại trước khi giải để
-/// "FIX không nhúc nhích"); dừng khi mọi điểm khóa đã yên (ngưỡng
+/// "FIX không nhúc nhích"; có điểm cố định: điểm khóa gần điểm ấy nhất được
+/// dời về chỗ của nó lúc bắt đầu giải); dừng khi mọi điểm khóa đã yên (ngưỡng
 /// <see cref="ToleranceMm"/>) hoặc hết số vòng
 /// (<see cref="MaxIterations"/>) — không vòng lặp vô hạn, kể cả khi ràng buộc
 /// mâu thuẫn nhau.
@@ -67,6 +68,8 @@ public static class ConstraintSolver
         // chụp lại đối tượng trước khi giải; mỗi vòng khôi phục đối tượng
         // ấy về bản chụp sau khi vá các ràng buộc khác, để nó không nhúc nhích.
         var pinned = new Dictionary<Guid, Entity>();
+        // Fix có điểm cố định: ghim điểm khóa gần điểm ấy nhất, tại chỗ của nó lúc bắt đầu giải.
+        var pinnedPoints = new List<(Guid Id, int Index, Vec2 At)>();
         foreach (GeometricConstraint c in constraints.Geometric)
         {
             // Only a Fix without a fixed point pins the whole entity. A second Fix on the same
@@ -78,6 +81,13 @@ public static class ConstraintSolver
                 // Clone before any pass runs, so every pass restores the pinned entity to its
                 // state from before solving, not from the previous pass.
                 pinned[fixedEnt.Id] = fixedEnt.CloneEntity();
+            }
+            else if (c.Kind == GeometricConstraintKind.Fix && c.FixedPoint is Vec2 fp
+                && entities.TryGetValue(c.FirstId, out Entity? pointEnt)
+                && pointEnt.GetSnapPoints().ToList() is { Count: > 0 } pts)
+            {
+                int index = pts.IndexOf(pts.MinBy(p => Vec2.Distance(p, fp)));
+                pinnedPoints.Add((pointEnt.Id, index, pts[index]));
             }
         }
 
@@ -91,7 +101,7 @@ public static class ConstraintSolver
             {
                 if (constraint.Kind == GeometricConstraintKind.Fix)
                 {
-                    continue; // mốc, không phải quan hệ giữa hai đối tượng để vá (ở trên)
+                    continue; // mốc, không phải quan hệ giữa hai đối tượng để vá (ghim ở trên và cuối vòng)
                 }
                 if (!entities.TryGetValue(constraint.FirstId, out Entity? first))
                 {
@@ -118,6 +128,15 @@ public static class ConstraintSolver
                     // Restoring after the other constraints are patched undoes any pull they put
                     // on the pinned entity during this pass.
                     live.ApplyGeometryFrom(saved);
+                }
+            }
+            // Dời cả đối tượng để điểm bị ghim về lại chỗ cũ; hướng và hình của nó giữ nguyên.
+            foreach ((Guid pointId, int index, Vec2 at) in pinnedPoints)
+            {
+                if (entities.TryGetValue(pointId, out Entity? live))
+                {
+                    Vec2 shift = at - live.GetSnapPoints().ElementAt(index);
+                    live.Transform(p => p + shift);
                 }
             }
             // A change in point count makes MaxShift return double.MaxValue, so that pass never

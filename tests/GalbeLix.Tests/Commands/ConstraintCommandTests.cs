@@ -1,4 +1,5 @@
 using GalbeLix.Core.Entities;
+using GalbeLix.Core.Geometry;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
 namespace GalbeLix.Tests.Commands;
@@ -13,6 +14,18 @@ public class ConstraintCommandTests
         var b = s.All<CadLine>()[1];
         Assert.Equal(b.Start.Y, b.End.Y, 6);
         Assert.Single(s.Doc.Constraints.Geometric);
+    }
+
+    [Fact]
+    public void SolverKeepsPointFixedWhenParallelPullsTheLine()
+    {
+        var s = new LenhPhien().Run("LINE", P(0, 0), P(100, 0), "").Run("LINE", P(0, 50), P(100, 100), "")
+            .Run("GCPARALLEL", P(50, 0), P(50, 75));
+        var b = s.All<CadLine>()[1];
+        var ghim = b.End;
+        s.Run("GEOMCONSTRAINT", "F", ghim).Run("GCVERTICAL", P(50, 0));
+        Assert.Equal(0, Vec2.Distance(ghim, b.End), 6);
+        Assert.Equal(b.Start.X, b.End.X, 6);
     }
 
     [Fact]
