@@ -154,10 +154,10 @@ public static IReadOnlyList<string> DescribeGeometry(Entity entity)
                     $"  Width        = {pl.Width:0.###} mm",
                     $"  Tổng chiều dài = {ExpressToolSupport.PolylineLength(pl):0.###} mm",
                 };
-                // Area is shown only for closed outlines of at least three vertices; its absolute
-                // value hides the winding direction.
-                if (pl.IsClosed && pl.Vertices.Count >= 3)
-                    lines.Add($"  Area         = {Math.Abs(ExpressToolSupport.SignedArea(pl.Vertices)):0.###} mm²");
+                // Area is shown only for closed outlines of at least three vertices, or two joined
+                // by arcs; it counts each arc's bulge and hides the winding direction.
+                if (pl.IsClosed && (pl.Vertices.Count >= 3 || (pl.Vertices.Count == 2 && pl.HasArcs)))
+                    lines.Add($"  Area         = {PolylinePathGeometry.ComputeArea(pl):0.###} mm²");
                 int n = Math.Min(pl.Vertices.Count, MaxVertexLines);
                 for (int i = 0; i < n; i++)
                     lines.Add($"    [{i}] {ExpressToolSupport.FormatPoint(pl.Vertices[i])}");

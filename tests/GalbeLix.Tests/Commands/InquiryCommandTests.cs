@@ -1,3 +1,4 @@
+using GalbeLix.Core.Entities;
 using static GalbeLix.Tests.Commands.LenhPhien;
 
 namespace GalbeLix.Tests.Commands;
@@ -30,6 +31,14 @@ public class InquiryCommandTests
         var s = new LenhPhien().Run("CIRCLE", P(0, 0), "10");
         s.Log.Clear();
         Said(s.Run("LIST", "ALL", ""), "bán kính  10");
+    }
+
+    [Fact]
+    public void ListpropertiesAreaFollowsArcSegments()
+    {
+        var s = new LenhPhien().Run("PLINE", P(0, 0), P(100, 0), "A", P(100, 100), "L", P(0, 100), "C");
+        s.One<CadPolyline>().IsSelected = true;
+        Said(s.Run("LISTPROPERTIES", ""), "Area         = 13926.991");
     }
 
     [Fact]
