@@ -284,15 +284,17 @@ public sealed class MtEditCommand : CadCommandBase, IInPlaceTextEdit
         // changes are not part of the undo step.
         var truoc = snapshot ?? text.CloneEntity();
         string normalized = CadText.NormalizeLineBreaks(newContent ?? "");
-        // Unchanged content and format create no undo entry; column settings are not compared, so
-        // a change to columns alone counts as no change.
+        // Unchanged content, format and columns create no undo entry.
         if (truoc is CadText snapT
             && string.Equals(snapT.Content, normalized, StringComparison.Ordinal)
             && snapT.Height.Equals(text.Height)
             && snapT.Justify == text.Justify
             && snapT.LineSpacingFactor.Equals(text.LineSpacingFactor)
             && snapT.WrapWidthMm.Equals(text.WrapWidthMm)
-            && string.Equals(snapT.StyleName, text.StyleName, StringComparison.Ordinal))
+            && string.Equals(snapT.StyleName, text.StyleName, StringComparison.Ordinal)
+            && snapT.ColumnCount == text.ColumnCount
+            && snapT.ColumnGutterMm.Equals(text.ColumnGutterMm)
+            && snapT.ColumnHeightMm.Equals(text.ColumnHeightMm))
         {
             ctx.Msg("MTEDIT: không đổi.");
             ctx.Redraw();

@@ -52,6 +52,19 @@ public class AnnotationCommandTests
     }
 
     [Fact]
+    public void MteditColumnChangeAloneIsUndoable()
+    {
+        var s = new LenhPhien().Run("MTEXT", P(0, 1000), P(2000, 0), "Chu", "");
+        var t = s.One<CadText>();
+        int cot = t.ColumnCount;
+        t.IsSelected = true;
+        Assert.True(((MtEditCommand)s.Run("MTEDIT").Engine.Active!).TrySetInPlaceColumns(cot + 1, null, null));
+        s.Engine.SubmitText(t.Content, s.Ctx);
+        s.Ctx.Undo.Undo();
+        Assert.Equal(cot, t.ColumnCount);
+    }
+
+    [Fact]
     public void TableWithColsRowsAtInsertionPoint()
     {
         var t = new LenhPhien().Run("TABLE", "3", "4", P(0, 0)).One<CadTable>();
