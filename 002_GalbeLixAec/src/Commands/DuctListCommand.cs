@@ -141,9 +141,9 @@ public sealed class DuctCheckCommand : CadCommandBase
         foreach (var d in dan.OrderBy(u => u.Tag, StringComparer.OrdinalIgnoreCase))
         {
             var tk = d.Tally(tatCa);
-            // Only outdoor condensers are flagged for having no run; other unit kinds may stand
-            // without one.
-            if (d.Kind == AcUnitKind.Outdoor && !tk.HasRun)
+            // Only indoor units are flagged for having no run; outdoor condensers stand without
+            // one.
+            if (d.Kind == AcUnitKind.Indoor && !tk.HasRun)
             {
                 sai++;
                 ctx.Msg($"  · Dàn {d.PlanLabel} chưa có tuyến gió nào.");

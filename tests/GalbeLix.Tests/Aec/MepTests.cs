@@ -16,6 +16,14 @@ public class MepTests
     }
 
     [Fact]
+    public void Duct_check_flags_the_indoor_unit_without_a_run_not_the_condenser()
+    {
+        var s = new AecPhien().Run("ACUNIT", P(0, 0)).Run("ACUNIT", "N", P(5000, 0)).Run("DUCTCHECK");
+        Assert.Contains("  · Dàn FCU-1 chưa có tuyến gió nào.", s.Log);
+        Assert.DoesNotContain("  · Dàn ODU-1 chưa có tuyến gió nào.", s.Log);
+    }
+
+    [Fact]
     public void Plumbing_fixtures_and_pipes()
     {
         var s = new AecPhien().Run("PLUMBFIX", "X", P(500, 500), "").Run("PLUMBPIPE", P(0, 0), P(3000, 0), "");
