@@ -25,6 +25,7 @@ public sealed class PlumbAssignCommand : CadCommandBase
         if (thietBi.Count == 0)
         {
             ctx.Msg("PLUMBASSIGN: chưa chọn thiết bị vệ sinh nào. Chọn trước rồi gọi lại lệnh.");
+            ctx.Commands?.ReleaseActive();
             return;
         }
 
@@ -33,6 +34,7 @@ public sealed class PlumbAssignCommand : CadCommandBase
         if (PlumbShared.SelectedPipe(ctx) is { } dang)
         {
             Dau(ctx, thietBi, dang);
+            ctx.Commands?.ReleaseActive();
             return;
         }
 
@@ -41,6 +43,7 @@ public sealed class PlumbAssignCommand : CadCommandBase
         if (nTuyen > 1)
         {
             ctx.Msg($"PLUMBASSIGN: tập chọn có {nTuyen} tuyến ống, không rõ đấu vào tuyến nào.");
+            ctx.Commands?.ReleaseActive();
             return;
         }
 

@@ -31,6 +31,15 @@ public class MepTests
         Assert.Single(s.All<AecPipeRun>());
     }
 
+    [Fact]
+    public void Plumb_assign_to_the_one_selected_run_ends_the_command()
+    {
+        var s = new AecPhien().Run("PLUMBFIX", "X", P(500, 500), "").Run("PLUMBPIPE", P(0, 0), P(3000, 0), "")
+            .Run("SELECTALL").Run("PLUMBASSIGN");
+        Assert.Contains(s.Log, m => m.StartsWith("PLUMBASSIGN: đấu"));
+        Assert.Null(s.Engine.Active);
+    }
+
     /// <summary>Một mạch, hai ổ cắm gán vào mạch, một tuyến dây của mạch và một tuyến máng cáp.</summary>
     private static (AecPhien, AecElectricalCircuit) Dien()
     {
