@@ -84,10 +84,9 @@ public static class ConstraintSolver
             }
             else if (c.Kind == GeometricConstraintKind.Fix && c.FixedPoint is Vec2 fp
                 && entities.TryGetValue(c.FirstId, out Entity? pointEnt)
-                && pointEnt.GetSnapPoints().ToList() is { Count: > 0 } pts)
+                && GeometricConstraintCommand.NearestSnapPoint(pointEnt, fp) is Vec2 near)
             {
-                int index = pts.IndexOf(pts.MinBy(p => Vec2.Distance(p, fp)));
-                pinnedPoints.Add((pointEnt.Id, index, pts[index]));
+                pinnedPoints.Add((pointEnt.Id, pointEnt.GetSnapPoints().ToList().IndexOf(near), near));
             }
         }
 

@@ -792,7 +792,7 @@ public sealed class GeometricConstraintCommand : CadCommandBase
     /// Điểm bắt dính của đối tượng gần chỗ trúng nhất; đối tượng không có
     /// điểm bắt dính thì trả null.
     /// </summary>
-    private static Vec2? NearestSnapPoint(Entity entity, Vec2 near)
+    internal static Vec2? NearestSnapPoint(Entity entity, Vec2 near)
     {
         Vec2? best = null;
         // Ties keep the first snap point that was found. A shape with no snap points returns null.
